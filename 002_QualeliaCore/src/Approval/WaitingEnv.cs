@@ -1,0 +1,4 @@
+namespace Qualelia.Core.Approval;
+
+/// <summary>A prompt currently awaiting a response, with how much of its time window is left.</summary>
+public sealed record WaitingEnv(EnvReleasePrompt Prompt, TimeSpan Remaining);

@@ -1,0 +1,38 @@
+using System.Collections.Immutable;
+using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Contracts;
+using KeePassLib;
+using KeePassLib.Cryptography;
+using KeePassLib.Keys;
+#if !NET7_0_OR_GREATER
+using System.Runtime.CompilerServices;
+#endif
+
+namespace Qualelia.Core
+{
+    /// <summary>
+    /// How reading a vault's saved state ended.
+    /// </summary>
+    public enum SavedRead
+    {
+        Current,
+
+        Unsaved,
+
+        ChangedOnDisk,
+
+        Unreadable,
+    }
+
+    /// <summary>The save state of an open vault.</summary>
+    public enum VaultSaveStatus
+    {
+        Saved,
+
+        Unsaved,
+
+        ChangedOnDisk,
+
+        Unreadable,
+    }
+}
