@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
 using System.Text.Json;
-using Qualelia.Shared;
 using KeePassLib;
 #if !NET7_0_OR_GREATER
 using System.Runtime.CompilerServices;

@@ -2,7 +2,6 @@ using System.Diagnostics.Contracts;
 using KeePassLib;
 using KeePassLib.Cryptography;
 using Qualelia.Core.Audit;
-using Qualelia.Shared;
 #if !NET5_0_OR_GREATER
 using System.Runtime.CompilerServices;
 #endif

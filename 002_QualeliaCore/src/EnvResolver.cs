@@ -7,7 +7,6 @@ using KeePassLib;
 using KeePassLib.Cryptography;
 using KeePassLib.Keys;
 using KeePassLib.Resources;
-using Qualelia.Shared;
 
 namespace Qualelia.Core
 {

@@ -5,7 +5,6 @@ using KeePassLib.Collections;
 using KeePassLib.Cryptography;
 using KeePassLib.Keys;
 using KeePassLib.Serialization;
-using Qualelia.Shared;
 #if !NET5_0_OR_GREATER
 using System.Runtime.CompilerServices;
 #endif

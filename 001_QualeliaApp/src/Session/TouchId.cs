@@ -14,7 +14,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
-using Qualelia.Core.Security;
 namespace Qualelia.App.Session;
 /// <summary>
 /// Where the vault key turns by Touch ID. A secret this process added to the

@@ -10,11 +10,9 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Qualelia.App.Errors;
 using Qualelia.App.Session;
 using Qualelia.Core;
 using Qualelia.Core.Import;
-using Qualelia.Core.Paths;
 
 namespace Qualelia.App.ViewModels;
 

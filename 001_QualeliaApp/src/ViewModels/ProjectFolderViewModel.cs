@@ -19,7 +19,6 @@ using Qualelia.Core;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Processes;
 using Qualelia.Core.Projects;
-using Qualelia.Core.Secrets;
 
 namespace Qualelia.App.ViewModels;
 

@@ -8,9 +8,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Qualelia.App.Resources;
-using Qualelia.App.Services;
-using Qualelia.Core.Abstractions;
-using Qualelia.Infrastructure.NoteShare;
 
 namespace Qualelia.App.ViewModels;
 

@@ -16,7 +16,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Qualelia.App.Controls;
 using Qualelia.App.Resources;
-using Qualelia.App.Services;
 
 namespace Qualelia.App.Views;
 

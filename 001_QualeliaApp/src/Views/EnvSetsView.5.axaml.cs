@@ -11,12 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Qualelia.App.Controls;
-using Qualelia.App.Services;
-using Qualelia.App.Spawn;
-using Qualelia.Core.Entities;
-using Qualelia.Core.EnvSets;
-using Qualelia.Core.Repositories;
-using Qualelia.Core.Services;
 
 namespace Qualelia.App.Views;
 

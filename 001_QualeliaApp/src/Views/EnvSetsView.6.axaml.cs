@@ -18,7 +18,6 @@ using Avalonia.Platform.Storage;
 using Qualelia.App.Controls;
 using Qualelia.App.Resources;
 using Qualelia.App.ViewModels;
-using Qualelia.Core.EnvSets;
 
 namespace Qualelia.App.Views;
 

@@ -19,9 +19,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Qualelia.App.Controls;
 using Qualelia.App.Resources;
-using Qualelia.App.Services;
 using Qualelia.App.ViewModels;
-using Qualelia.Infrastructure.Secrets;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 

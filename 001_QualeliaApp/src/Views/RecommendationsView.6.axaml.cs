@@ -22,7 +22,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Qualelia.App.Controls;
 using Qualelia.App.Resources;
-using Qualelia.Core.Domain.Recommended;
 
 namespace Qualelia.App.Views;
 

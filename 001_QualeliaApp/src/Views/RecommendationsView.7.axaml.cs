@@ -13,8 +13,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Messaging;
 using Qualelia.App.Controls;
-using Qualelia.App.Models;
-using Qualelia.App.Services;
 using Qualelia.App.ViewModels;
 
 namespace Qualelia.App.Views;

@@ -12,7 +12,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Qualelia.Core.Models;
 using Qualelia.App.Controls;
 using Qualelia.App.ViewModels;
 

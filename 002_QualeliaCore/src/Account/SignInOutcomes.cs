@@ -53,26 +53,4 @@ namespace Qualelia.Core.Account
         Failed,
     }
 
-    /// <summary>How finishing a sign-in through a link ended.</summary>
-    public enum SignInLinkEnd
-    {
-        /// <summary>This install holds a token.</summary>
-        SignedIn,
-
-        /// <summary>The sign-in had already been confirmed.</summary>
-        Confirmed,
-
-        /// <summary>The link answers a sign-in this install did not start.</summary>
-        NotAskedHere,
-
-        /// <summary>
-        /// Expired, WrongCode and Failed share their names with SignInConfirm but not their
-        /// numbers: here they are 3, 4 and 5, and there they are 1, 2 and 3.
-        /// </summary>
-        Expired,
-
-        WrongCode,
-
-        Failed,
-    }
 }

@@ -5,7 +5,6 @@ using System.Diagnostics.Contracts;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
-using Qualelia.Shared;
 using KeePassLib;
 using KeePassLib.Cryptography;
 using KeePassLib.Cryptography.Cipher;

@@ -11,9 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
-using Qualelia.Infrastructure.Resources;
-using Qualelia.Infrastructure.Windows;
-using Qualelia.Shared;
 using KeePassLib;
 using KeePassLib.Cryptography;
 using KeePassLib.Cryptography.Cipher;
@@ -83,13 +80,4 @@ namespace Qualelia.Core.Agents
         Identity,
     }
 
-    /// <summary>The level at which an agent access rule is set.</summary>
-    public enum RuleLevel
-    {
-        Settings,
-
-        Agent,
-
-        Item,
-    }
 }

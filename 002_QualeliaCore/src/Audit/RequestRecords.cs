@@ -12,7 +12,6 @@ using Qualelia.Core.Approval;
 using Qualelia.Core.Browser;
 using Qualelia.Core.Editing;
 using Qualelia.Core.Ipc;
-using Qualelia.Core.Network;
 using Qualelia.Core.Tokens;
 
 namespace Qualelia.Core.Audit;

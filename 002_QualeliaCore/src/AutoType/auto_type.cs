@@ -5,9 +5,6 @@
  */
 namespace Qualelia.Core.AutoType;
 
-/// <summary>Where a sequence came from. Most to least specific.</summary>
-public enum AutoTypeSource { Association, Item, Group, Default }
-
 /// <summary>Keystrokes KeePass's syntax can name beyond ordinary text.</summary>
 public enum AutoTypeKey
 {
@@ -26,21 +23,6 @@ public enum AutoTypeKey
 /// <summary>A modifier applies to the keystroke that follows it.</summary>
 [Flags]
 public enum AutoTypeModifiers { None = 0, Shift = 1, Control = 2, Alt = 4 }
-
-/// <summary>How a window pattern compared with a title.</summary>
-internal enum PatternMatch
-{
-    /// <summary>The title has the pattern, around any wildcard.</summary>
-    Fits,
-
-    /// <summary>It does not.</summary>
-    Differs,
-
-    /// <summary>The title could not be read this time.</summary>
-    Unreadable,
-
-    TimedOut,
-}
 
 /// <summary>Reads the one-time code settings an entry holds, or says why it cannot.</summary>
 internal delegate Totp.TotpSpec TotpReader(out string refusal);

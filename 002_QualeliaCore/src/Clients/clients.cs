@@ -1,8 +1,6 @@
 using Qualelia.Core.Audit;
 using Qualelia.Core.Ipc;
 using System.Text.Json;
-using Qualelia.Core.Installation;
-using Qualelia.Core.Native;
 using Qualelia.Core.Processes;
 using Qualelia.Core.Settings;
 

@@ -5,7 +5,6 @@
  */
 using System;
 using Qualelia.Core.Clients;
-using Qualelia.Core.Put;
 
 namespace Qualelia.Core.Health;
 

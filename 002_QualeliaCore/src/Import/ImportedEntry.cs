@@ -1,5 +1,3 @@
-using Qualelia.Core.Export;
-using Qualelia.Core.Vault;
 
 namespace Qualelia.Core.Import;
 

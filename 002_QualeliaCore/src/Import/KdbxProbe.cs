@@ -1,4 +1,3 @@
-using Qualelia.Core.Vaults;
 
 namespace Qualelia.Core.Import;
 

@@ -8,7 +8,6 @@
  * the wrapped object when it is accessed.
  */
 using Qualelia.Core.Audit;
-using Qualelia.Core.Bindings;
 
 namespace Qualelia.Core.Ipc;
 

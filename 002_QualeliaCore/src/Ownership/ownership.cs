@@ -4,8 +4,6 @@
  * locking.
  */
 using Qualelia.Core.Ipc;
-using Qualelia.Core.Installation;
-using Qualelia.Core.Native;
 using Qualelia.Core.Processes;
 using Qualelia.Core.Settings;
 

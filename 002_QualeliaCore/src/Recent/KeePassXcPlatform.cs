@@ -1,5 +1,4 @@
 using Qualelia.Core.Ipc;
-using Qualelia.Core.Installation;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Qualelia.Core.Processes;

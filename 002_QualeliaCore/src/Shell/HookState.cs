@@ -9,7 +9,6 @@
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Qualelia.Core.Vault;
 
 namespace Qualelia.Core.Shell;
 

@@ -9,7 +9,6 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using Qualelia.Core.Settings;
-using Qualelia.Core.Vault;
 
 namespace Qualelia.Core.Terms;
 

@@ -11,7 +11,6 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
-using Qualelia.Core.Globalization;
 
 namespace Qualelia.Core.Totp;
 

@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Headless;
+
+namespace Qualelia.Tests;
+
+/// <summary>One headless Avalonia session for every UI test, on its own UI thread.</summary>
+public static class Headless
+{
+    private static readonly Lazy<HeadlessUnitTestSession> _session =
+        new(() => HeadlessUnitTestSession.StartNew(typeof(Headless)));
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Qualelia.App.App>()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+
+    public static Task<T> Run<T>(Func<T> action) => _session.Value.Dispatch(action, CancellationToken.None);
+}
