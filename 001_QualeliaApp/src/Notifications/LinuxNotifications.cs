@@ -110,7 +110,9 @@ internal sealed class LinuxNotifications : ISystemNotifications
 					_service,
 					"ActionInvoked",
 					(message, _) => message.GetBodyReader().ReadUInt32(),
-					OnActionInvoked).ConfigureAwait(false);
+					OnActionInvoked,
+					ObserverFlags.None,
+					emitOnCapturedContext: false).ConfigureAwait(false);
 			}
 			catch
 			{
@@ -172,7 +174,7 @@ internal sealed class LinuxNotifications : ISystemNotifications
 
 		// Actions are key/label pairs: both the default click and the button show notice.Action,
 		// and either runs the same callback because the watch reads only the notification id.
-		message.WriteArray([_clickKey, notice.Action, _buttonKey, notice.Action]);
+		message.WriteArray(new[] { _clickKey, notice.Action, _buttonKey, notice.Action });
 
 		// Time-sensitive notices are marked critical and expire with the approval window; all others
 		// leave the expiry to the server.

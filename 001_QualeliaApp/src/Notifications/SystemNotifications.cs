@@ -12,10 +12,12 @@ internal static class SystemNotifications
 {
     internal static ISystemNotifications ForThisProcess()
     {
+#if WINDOWS
         if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
         {
             return new WindowsNotifications("com.qualelia.app");
         }
+#endif
 
         // Only a bundled app has the identity a grant attaches to
         if (OperatingSystem.IsMacOS() && MacNotifications.InBundle())
