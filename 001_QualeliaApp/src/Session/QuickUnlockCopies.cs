@@ -257,7 +257,7 @@ internal sealed class QuickUnlockCopies : IDisposable
         key = [];
         // With no response or any outcome but Done, whatever was released is zeroed and the
         // outcome is mapped; Gone becomes Unreadable, so Open discards the copy.
-        if (released is null || outcome != KeyOutcome.Done)
+        if (released is null || outcome != KeyOutcome.Released)
         {
             CryptographicOperations.ZeroMemory(released);
             return outcome switch

@@ -1,0 +1,79 @@
+/*
+ * The shell's sidebar over the vault set: one VaultRow per listed vault, its places beneath it when
+ * it is unlocked and expanded, and the locked page for a vault of the set that is locked. Locking or
+ * closing one vault from its row leaves the others as they are. A file dropped on the window is
+ * offered as a vault to open beside these.
+ */
+using Qualelia.App.Session;
+using Qualelia.Core;
+
+namespace Qualelia.App.ViewModels;
+
+internal sealed partial class ShellViewModel
+{
+    private readonly Dictionary<AppVaultSession, VaultSection> _sections = [];
+
+    /// <summary>The locked page for the vault picked in the sidebar while it is locked.</summary>
+    internal LockedVaultViewModel? Locked { get; private set; }
+
+    partial void RefreshSidebar()
+    {
+        var rows = new List<object> { new AccountRow(AccountSection.LocalTitle) };
+        foreach (var open in Vaults.Listed)
+        {
+            if (!_sections.TryGetValue(open.Session, out var section))
+                _sections[open.Session] = section = new VaultSection(open.Session, () => Vaults.PathOf(open.Session));
+            if (!section.CountsVaultOpenNow)
+                section.Count();
+            rows.Add(new VaultRow(section, section.IsExpanded, section.IsLocked));
+            if (section.IsExpanded && !section.IsLocked)
+                rows.AddRange(ItemPlaces.InOrder
+                    .Where(place => ItemPlaces.ShownEmpty(place) || section.CountOf(place) > 0)
+                    .Select(place => new PlaceRow(section, place, section.CountOf(place) is var count and > 0 ? count.ToString(System.Globalization.CultureInfo.CurrentCulture) : "")));
+        }
+        SidebarRows.Clear();
+        foreach (var row in rows)
+            SidebarRows.Add(row);
+        if (SelectedSidebarRow is VaultRow { Vault.IsLocked: true } locked)
+            ShowLocked(locked.Vault);
+    }
+
+    partial void OnSelectedSidebarRowChanged(object? value)
+    {
+        if (value is VaultRow { Vault.IsLocked: true } row)
+            ShowLocked(row.Vault);
+        else if (value is VaultRow or PlaceRow)
+            Content = null;
+    }
+
+    private void ShowLocked(VaultSection vault)
+    {
+        if (Locked?.Vault == vault || UnlockFor is null)
+            return;
+        Locked?.Dispose();
+        Locked = new LockedVaultViewModel(vault, UnlockFor(vault.Session));
+        Content = Locked;
+    }
+
+    private OpenVault? Of(VaultSection vault) => Vaults.All.FirstOrDefault(open => open.Session == vault.Session);
+
+    /// <summary>Locks one vault of the set and leaves the rest open.</summary>
+    internal Task LockAloneAsync(VaultSection vault) =>
+        Of(vault) is { } open ? Vaults.LockAloneAsync(open) : Task.CompletedTask;
+
+    /// <summary>Locks one vault and takes it out of the set.</summary>
+    internal void CloseVault(VaultSection vault)
+    {
+        if (Of(vault) is { } open)
+            Vaults.Close(open);
+    }
+
+    /// <summary>What a dropped file would do here: a vault file opens beside these.</summary>
+    internal FileDrop? OfferFile(string path) =>
+        KdbxHeader.IsVaultFile(path)
+            ? new FileDrop($"Open {Path.GetFileNameWithoutExtension(path)}", () => Hand(path), false)
+            : null;
+
+    /// <summary>A dropped file nothing here takes.</summary>
+    internal void RefuseFile(string path) => Notice = $"{Path.GetFileName(path)} is not a vault, so nothing here takes it.";
+}
