@@ -72,7 +72,7 @@ public static class EntryNameSanitizer
         return new(text, !string.Equals(text, raw, StringComparison.Ordinal));
     }
 
-    private static string Scrub(string raw, int maximumLength, bool allowPathSeparator = false)
+    internal static string Scrub(string raw, int maximumLength, bool allowPathSeparator = false, bool display = false)
     {
         StringBuilder scrubbed = new(Math.Min(raw.Length, maximumLength));
         // Two chars hold any rune, since a scalar outside the Basic Multilingual Plane encodes as
@@ -88,7 +88,7 @@ public static class EntryNameSanitizer
             if (length + rune.Utf16SequenceLength > maximumLength) break;
             length += rune.Utf16SequenceLength;
 
-            if (IsSafe(rune, allowPathSeparator))
+            if (display ? IsPrintable(rune) : IsSafe(rune, allowPathSeparator))
             {
                 int units = rune.EncodeToUtf16(encoded);
                 scrubbed.Append(encoded[..units]);
@@ -157,7 +157,12 @@ public static class EntryNameSanitizer
     /// A character that keeps a line printable: none of the ways one name can smuggle a layout
     /// break, lose its glyph, or reverse its own display order in an ordinary string.
     /// </summary>
-    private static bool IsSafe(Rune rune, bool allowPathSeparator)
+    private static bool IsSafe(Rune rune, bool allowPathSeparator) =>
+        // Safe unless structural, except that '/' passes when the caller allows path separators.
+        IsPrintable(rune) && (!IsStructural(rune) || allowPathSeparator && rune.Value == '/');
+
+    /// <summary>A character that neither breaks the line nor hides or reorders what is printed.</summary>
+    private static bool IsPrintable(Rune rune)
     {
         // Enumerating ill-formed UTF-16, such as a lone surrogate, yields the replacement
         // character, so such input is unsafe too.
@@ -172,8 +177,7 @@ public static class EntryNameSanitizer
             case UnicodeCategory.PrivateUse:
                 return false;
         }
-        // Safe unless structural, except that '/' passes when the caller allows path separators.
-        return !IsStructural(rune) || allowPathSeparator && rune.Value == '/';
+        return true;
     }
 
     /// <summary>
