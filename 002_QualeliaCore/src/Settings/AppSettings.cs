@@ -78,6 +78,7 @@ public sealed record AppSettings
         if (!Toml.TryDecode(bytes, _limits, out var text, out problem) || !Toml.TryParse(text, _limits, out var document, ref problem))
             return false;
 
+        var read = settings;
         var accounts = new List<string>();
         foreach (var table in document.Tables)
         {
@@ -97,15 +98,15 @@ public sealed record AppSettings
                 var value = pair.Value;
                 bool ok = pair.Key switch
                 {
-                    "vault" => Text(value, v => settings = settings with { Vault = v }),
-                    "terms_agreed" => Text(value, v => settings = settings with { TermsAgreed = v }),
-                    "keep_log_days" => Number(value, v => settings = settings with { KeepLogDays = v }),
-                    "idle_timeout_seconds" => Number(value, v => settings = settings with { IdleTimeoutSeconds = v }),
-                    "send_crash_reports" => Flag(value, v => settings = settings with { SendCrashReports = v }),
-                    "check_for_updates" => Flag(value, v => settings = settings with { CheckForUpdates = v }),
-                    "stay_in_tray" => Flag(value, v => settings = settings with { StayInTray = v }),
-                    "reduce_transparency" => Flag(value, v => settings = settings with { ReduceTransparency = v }),
-                    "lock_when_minimized" => Flag(value, v => settings = settings with { LockWhenMinimized = v }),
+                    "vault" => Text(value, v => read = read with { Vault = v }),
+                    "terms_agreed" => Text(value, v => read = read with { TermsAgreed = v }),
+                    "keep_log_days" => Number(value, v => read = read with { KeepLogDays = v }),
+                    "idle_timeout_seconds" => Number(value, v => read = read with { IdleTimeoutSeconds = v }),
+                    "send_crash_reports" => Flag(value, v => read = read with { SendCrashReports = v }),
+                    "check_for_updates" => Flag(value, v => read = read with { CheckForUpdates = v }),
+                    "stay_in_tray" => Flag(value, v => read = read with { StayInTray = v }),
+                    "reduce_transparency" => Flag(value, v => read = read with { ReduceTransparency = v }),
+                    "lock_when_minimized" => Flag(value, v => read = read with { LockWhenMinimized = v }),
                     "window_bounds" => Text(value, v => bounds = v),
                     "window_mode" => Text(value, v => mode = v),
                     "window_zoom" => Text(value, v => zoom = v),
@@ -119,9 +120,9 @@ public sealed record AppSettings
                     return Fail($"line {pair.Line}: {pair.Key} has a value of the wrong kind", out problem);
             }
             if (bounds is not null)
-                settings = settings with { Window = WindowLayout.Read(bounds, mode, sidebarHidden, zoom, sorts, widths) };
+                read = read with { Window = WindowLayout.Read(bounds, mode, sidebarHidden, zoom, sorts, widths) };
         }
-        settings = settings with { AccountVaults = accounts };
+        settings = read with { AccountVaults = accounts };
         return true;
     }
 

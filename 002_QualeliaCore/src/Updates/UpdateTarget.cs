@@ -8,6 +8,7 @@
  * qualelia-app-1.2.0-win-x64.msi.
  */
 using System.Runtime.InteropServices;
+using Qualelia.Infrastructure;
 
 namespace Qualelia.Core.Updates;
 
