@@ -72,7 +72,7 @@ public sealed class BrowserHosts
         }
         // Inspect, Write and Remove all go through pointers when a registry is present, so on
         // Windows one is required.
-        if (places.Platform == OperatingSystemKind.Windows && registry is null)
+        if (places.Platform == McpClientPlatform.Windows && registry is null)
         {
             throw new ArgumentException("Windows reads manifests through the registry", nameof(registry));
         }

@@ -437,7 +437,21 @@ public sealed partial class TerminalRequests
             // One that will not go is swept next time.
         }
     }
+    /// <summary>This user's temporary directory as macOS names it, without a trailing separator; <see langword="null" /> when the system will not say.</summary>
+    private static string? DarwinUserTempDir()
+    {
+        const int DarwinUserTempDirName = 65537; // _CS_DARWIN_USER_TEMP_DIR
+        var needed = confstr(DarwinUserTempDirName, null, 0);
+        if (needed == 0)
+            return null;
+        var buffer = new byte[(int)needed];
+        if (confstr(DarwinUserTempDirName, buffer, needed) == 0)
+            return null;
+        var text = System.Text.Encoding.UTF8.GetString(buffer).TrimEnd('\0');
+        return text.Length == 0 ? null : Path.TrimEndingDirectorySeparator(text);
+    }
+
     /// <remarks><c>confstr</c>, where <c>_CS_DARWIN_USER_TEMP_DIR</c> names this user's temporary directory.</remarks>
     [DllImport("libc")]
-    private static extern nuint confstr(int name, byte[] buffer, nuint length);
+    private static extern nuint confstr(int name, byte[]? buffer, nuint length);
 }
