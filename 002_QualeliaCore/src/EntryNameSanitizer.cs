@@ -114,18 +114,18 @@ public static class EntryNameSanitizer
     /// a display that only prints a cell's worth.
     /// </summary>
     /// <param name="path">A path a source handed us, in its printed form.</param>
-    /// <param name="maximumDepth">The most segments kept.</param>
+    /// <param name="maximumSegments">The most segments kept.</param>
     public static SanitizedName SanitizePath(
-        string path, int maximumDepth = 16, int maximumLength = MaximumLength)
+        string path, int maximumSegments = 16, int maximumLength = MaximumLength)
     {
         ArgumentNullException.ThrowIfNull(path);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumDepth);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumSegments);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumLength);
         if (path.Length == 0) return new(string.Empty, false);
 
         string[] segments = path.Split('/');
-        // Segments past maximumDepth are dropped, and that alone marks the result altered.
-        int kept = Math.Min(segments.Length, maximumDepth);
+        // Segments past maximumSegments are dropped, and that alone marks the result altered.
+        int kept = Math.Min(segments.Length, maximumSegments);
         StringBuilder sanitized = new(Math.Min(path.Length, maximumLength));
         bool alteredSoFar = kept != segments.Length;
 

@@ -293,6 +293,24 @@ public sealed partial record McpClientProgram(
         return false;
     }
 
+    // Whether the file is a script whose first line hands it to Node through env; an unreadable
+    // file reads as one that does not.
+    private static bool NeedsNode(string path)
+    {
+        try
+        {
+            using var file = File.OpenRead(path);
+            Span<byte> start = stackalloc byte[EnvNode.Length + 1];
+            int read = file.ReadAtLeast(start, start.Length, throwOnEndOfStream: false);
+            return start[..read].StartsWith(EnvNode)
+                && (read == EnvNode.Length || start[EnvNode.Length] is (byte)'\n' or (byte)'\r' or (byte)' ' or (byte)'\t');
+        }
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
     // Whether Windows starts the file as it stands, without a shell.
     private static bool StartsDirectly(string path)
         => Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase)

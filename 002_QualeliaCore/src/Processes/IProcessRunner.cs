@@ -8,5 +8,5 @@ namespace Qualelia.Core.Processes;
 /// <summary>Runs a program to completion with its input, output and a time limit.</summary>
 public interface IProcessRunner
 {
-    ProcessResult Run(string fileName, IReadOnlyList<string> arguments, string? stdin, Encoding stdinEncoding, TimeSpan timeout);
+    ProcessResult Run(string fileName, IReadOnlyList<string> arguments, string? standardInput, Encoding standardInputEncoding, TimeSpan timeout);
 }
