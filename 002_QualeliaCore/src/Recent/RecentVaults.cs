@@ -1,33 +1,26 @@
 /*
- * The vaults opened on this machine, newest first, kept in recent.toml under the home as one
- * [[vault]] table per file. Load gives an empty list for a missing or unreadable file; TryLoad says
- * what is wrong with one. Opened puts a file at the front without repeating it, Forget drops it,
- * and Save writes the whole list over the file.
+ * The recently opened vaults, newest first, kept in recent.toml under the data home as one
+ * [[vault]] table with a path per vault. A missing file is an empty list; Load gives an empty
+ * list for an unreadable one too, while TryLoad says what is wrong with it. Save writes the whole
+ * file atomically.
  */
 using System.Text;
-using Qualelia.Core.Settings;
 using Qualelia.Infrastructure;
 
 namespace Qualelia.Core.Recent;
 
-/// <summary>One vault file opened on this machine.</summary>
+/// <summary>One vault on the recent list.</summary>
 public sealed record RecentVault(string Path);
 
-/// <summary>The recently opened vaults, newest first.</summary>
 public static class RecentVaults
 {
     private const string _table = "vault";
+    private const string _pathKey = "path";
+    private static readonly TomlLimits _limits = TomlLimits.Policy with { StringLength = 4096, LineLength = 4200 };
 
-    /// <summary>How many files the list keeps.</summary>
-    public const int Kept = 20;
-
-    private static readonly TomlLimits _limits = TomlLimits.Policy with { StringLength = 4096, LineLength = 4200, Tables = Kept + 1 };
-
-    /// <summary>The list in <paramref name="path"/>; empty when it is missing or cannot be read.</summary>
     public static IReadOnlyList<RecentVault> Load(string path) =>
         TryLoad(path, out var vaults, out _) ? vaults : [];
 
-    /// <summary>Reads the list; a missing file is an empty list and <see langword="true"/>.</summary>
     public static bool TryLoad(string path, out IReadOnlyList<RecentVault> vaults, out string problem)
     {
         vaults = [];
@@ -49,12 +42,12 @@ public static class RecentVaults
         problem = string.Empty;
         if (!Toml.TryDecode(bytes, _limits, out var text, out problem) || !Toml.TryParse(text, _limits, out var document, ref problem))
             return false;
-        List<RecentVault> read = [];
-        foreach (var table in document.Tables.Where(table => table.Name == _table))
+        var read = new List<RecentVault>();
+        foreach (var table in document.Tables)
         {
-            if (!table.TryGet("path", out var held) || held.Value.Kind != TomlValueKind.Text)
+            if (table.Name != _table || !table.TryGet(_pathKey, out var held) || held.Value.Kind != TomlValueKind.Text || held.Value.Text.Length == 0)
             {
-                problem = $"line {table.Line}: [[{_table}]] holds one path";
+                problem = $"line {table.Line}: each [[{_table}]] holds one path";
                 return false;
             }
             read.Add(new RecentVault(held.Value.Text));
@@ -63,23 +56,12 @@ public static class RecentVaults
         return true;
     }
 
-    /// <summary>The list with <paramref name="vaultPath"/> at its front, once.</summary>
-    public static IReadOnlyList<RecentVault> Opened(IReadOnlyList<RecentVault> vaults, string vaultPath)
-    {
-        var full = System.IO.Path.GetFullPath(vaultPath);
-        return [new RecentVault(full), .. Forget(vaults, full).Take(Kept - 1)];
-    }
-
-    /// <summary>The list without <paramref name="vaultPath"/>.</summary>
-    public static IReadOnlyList<RecentVault> Forget(IReadOnlyList<RecentVault> vaults, string vaultPath) =>
-        [.. vaults.Where(vault => !ChosenVault.Same(vault.Path, vaultPath))];
-
-    /// <summary>Writes <paramref name="vaults"/> over the file; <see langword="false"/> when it cannot be written.</summary>
+    /// <summary>Writes <paramref name="vaults"/> in order over the file; <see langword="false"/> when it cannot be written.</summary>
     public static bool Save(string path, IReadOnlyList<RecentVault> vaults)
     {
-        var writer = new TomlWriter(_limits).Comment(" Vaults opened on this computer, newest first.");
-        foreach (var vault in vaults.Take(Kept))
-            writer.BlankLine().Table(_table).Text("path", vault.Path);
+        var writer = new TomlWriter(_limits).Comment(" Vaults opened lately, newest first.");
+        foreach (var vault in vaults)
+            writer.BlankLine().Table(_table).Text(_pathKey, vault.Path);
         try
         {
             HomeFiles.Replace(path, Encoding.UTF8.GetBytes(writer.ToString()));
@@ -90,4 +72,18 @@ public static class RecentVaults
             return false;
         }
     }
+
+    /// <summary>How many vaults the list keeps.</summary>
+    public const int Kept = 20;
+
+    /// <summary>The list with <paramref name="vaultPath"/> at its front, once, as after opening it.</summary>
+    public static IReadOnlyList<RecentVault> Opened(IReadOnlyList<RecentVault> vaults, string vaultPath)
+    {
+        var full = System.IO.Path.GetFullPath(vaultPath);
+        return [new RecentVault(full), .. Forget(vaults, full).Take(Kept - 1)];
+    }
+
+    /// <summary>The list without every entry naming <paramref name="vaultPath"/>'s file.</summary>
+    public static IReadOnlyList<RecentVault> Forget(IReadOnlyList<RecentVault> vaults, string vaultPath) =>
+        vaults.Where(vault => !PathIdentity.SameFile(vault.Path, vaultPath)).ToList();
 }
