@@ -34,5 +34,11 @@ namespace Qualelia.Core
         ChangedOnDisk,
 
         Unreadable,
+
+        /// <summary>The last save could not write the file.</summary>
+        Failed,
+
+        /// <summary>The file changed on disk while this copy holds changes of its own.</summary>
+        Conflict,
     }
 }

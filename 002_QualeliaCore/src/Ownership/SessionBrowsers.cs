@@ -546,7 +546,7 @@ public sealed class SessionBrowsers : IBrowserRequests
     }
     // The login is read again from the vault by uuid. Any outcome other than Read, or a null
     // login, is refused as VaultChanged.
-    if (vault.ReadSavedLogin(item.Name.Uuid, out SavedLogin? saved) is not SavedReadOutcome.Read || saved is null)
+    if (vault.ReadSavedLogin(item.Name.Uuid, out SavedLogin? saved) is not SavedRead.Current || saved is null)
     {
       return Refuse(browser, pairing.Id, AuditMethod.VaultChanged,
           "the item could not be read as the vault's file holds it", origin, item: item.Name);
