@@ -111,15 +111,25 @@ public sealed partial class Vault
         var theirs = Deletions(other);
         var root = _db.RootGroup;
 
-        // Groups first, parents before children, so entries find their groups.
+        // Groups first, parents before children, so entries find their groups. A group both
+        // copies made under one parent with one name (each with its own uuid) is one group here,
+        // since qualelia names groups by path.
+        var groups = new Dictionary<PwUuid, PwGroup> { [other.RootGroup.Uuid] = root };
+        PwGroup? Mapped(PwUuid uuid) => groups.GetValueOrDefault(uuid) ?? root.FindGroup(uuid, true);
         foreach (var group in other.RootGroup.GetGroups(true))
         {
             var held = root.FindGroup(group.Uuid, true);
             if (held is null)
             {
-                var parent = root.FindGroup(group.ParentGroup!.Uuid, true) ?? root;
-                parent.AddGroup(KeePassInterop.Shell(group), true);
-                took = true;
+                var parent = Mapped(group.ParentGroup!.Uuid) ?? root;
+                var namesake = parent.Groups.FirstOrDefault(child => child.Name == group.Name);
+                if (namesake is null)
+                {
+                    namesake = KeePassInterop.Shell(group);
+                    parent.AddGroup(namesake, true);
+                    took = true;
+                }
+                groups[group.Uuid] = namesake;
                 continue;
             }
             if (held.Name != group.Name && group.LastModificationTime > held.LastModificationTime)
@@ -153,7 +163,7 @@ public sealed partial class Vault
                     mine.Remove(key);
                     kept.Add(new MergeKept(ShownName(other, entry), false, false));
                 }
-                var home = root.FindGroup(entry.ParentGroup!.Uuid, true) ?? root;
+                var home = Mapped(entry.ParentGroup!.Uuid) ?? root;
                 home.AddEntry(entry.CloneDeep(), true);
                 taken.Add(ShownName(other, entry));
                 took = true;
@@ -169,7 +179,7 @@ public sealed partial class Vault
                 if (conflict) conflicts.Add(new MergeConflict(NameOf(held), change < 0));
             }
             if (!held.ParentGroup!.Uuid.Equals(entry.ParentGroup!.Uuid) && entry.LocationChanged > held.LocationChanged
-                && root.FindGroup(entry.ParentGroup.Uuid, true) is { } target)
+                && Mapped(entry.ParentGroup.Uuid) is { } target && !ReferenceEquals(target, held.ParentGroup))
             {
                 Move(held, target);
                 held.LocationChanged = entry.LocationChanged;
