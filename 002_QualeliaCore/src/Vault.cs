@@ -20,7 +20,7 @@ namespace Qualelia.Core;
 /// <summary>An unlocked vault file.</summary>
 public sealed partial class Vault : IDisposable
 {
-    private readonly PwDatabase _db;
+    private PwDatabase _db;
     private byte[]? _fileDigest;
     private bool _pending;
     private bool _failed;
@@ -134,12 +134,12 @@ public sealed partial class Vault : IDisposable
         }
         catch (KdbxFormatException exception)
         {
-            throw new VaultException($"'{path}' is damaged and could not be read: {exception.Message}", exception);
+            throw new VaultException($"'{path}' could not be read: {exception.Message}", exception);
         }
         catch (Exception exception) when (exception is EndOfStreamException or InvalidDataException or FormatException
                                               or System.Xml.XmlException or CryptographicException)
         {
-            throw new VaultException($"'{path}' is damaged and could not be read: {exception.Message}", exception);
+            throw new VaultException($"'{path}' could not be read: {exception.Message}", exception);
         }
         return db;
     }

@@ -176,6 +176,25 @@ public sealed class VaultTests : IDisposable
     }
 
     [Fact]
+    public void BackupRestores()
+    {
+        var vault = Create();
+        var name = new EntryName("Web", "Mail");
+        vault.CreateEntryAtPath(Login("Mail", "before"));
+        vault.Save();
+        Assert.Equal(VaultBackupOutcome.Written, vault.Backup(TimeSpan.Zero, out _));
+        Assert.Equal(VaultBackupOutcome.SkippedRecent, vault.Backup(TimeSpan.FromHours(1), out _));
+        vault.UpdateEntry(name, vault.Find(name)! with { Password = "after" });
+        vault.Save();
+
+        var report = vault.RestoreBackup(Assert.Single(vault.ReadBackups()));
+        Assert.Equal("before", vault.Find(name)!.Password);
+        Assert.NotEqual(report.Restored.Path, report.Preserved.Path);
+        using var reopened = Reopen(vault);
+        Assert.Equal("before", reopened.Find(name)!.Password);
+    }
+
+    [Fact]
     public void WrittenFileNamesTheKdfItWasCreatedWith()
     {
         var vault = Create();
