@@ -132,14 +132,14 @@ public sealed partial class Vault
                 groups[group.Uuid] = namesake;
                 continue;
             }
-            if (held.Name != group.Name && group.LastModificationTime > held.LastModificationTime)
+            if (held.Name != group.Name && S(group.LastModificationTime) > S(held.LastModificationTime))
             {
                 renamed.Add(new MergeRenamedGroup(GroupPathOf(held), held.Name));
                 held.Name = group.Name;
                 held.LastModificationTime = group.LastModificationTime;
                 took = true;
             }
-            if (!held.ParentGroup!.Uuid.Equals(group.ParentGroup!.Uuid) && group.LocationChanged > held.LocationChanged
+            if (!held.ParentGroup!.Uuid.Equals(group.ParentGroup!.Uuid) && S(group.LocationChanged) > S(held.LocationChanged)
                 && root.FindGroup(group.ParentGroup.Uuid, true) is { } newParent && !newParent.IsContainedIn(held) && newParent != held)
             {
                 held.ParentGroup.Groups.Remove(held);
@@ -159,7 +159,7 @@ public sealed partial class Vault
             {
                 if (mine.TryGetValue(key, out var deletedAt))
                 {
-                    if (entry.LastModificationTime <= deletedAt) continue;
+                    if (S(entry.LastModificationTime) <= S(deletedAt)) continue;
                     mine.Remove(key);
                     kept.Add(new MergeKept(ShownName(other, entry), false, false));
                 }
@@ -178,7 +178,7 @@ public sealed partial class Vault
                 }
                 if (conflict) conflicts.Add(new MergeConflict(NameOf(held), change < 0));
             }
-            if (!held.ParentGroup!.Uuid.Equals(entry.ParentGroup!.Uuid) && entry.LocationChanged > held.LocationChanged
+            if (!held.ParentGroup!.Uuid.Equals(entry.ParentGroup!.Uuid) && S(entry.LocationChanged) > S(held.LocationChanged)
                 && Mapped(entry.ParentGroup.Uuid) is { } target && !ReferenceEquals(target, held.ParentGroup))
             {
                 Move(held, target);
@@ -191,7 +191,7 @@ public sealed partial class Vault
         foreach (var (key, deletedAt) in theirs)
         {
             if (root.FindEntry(new PwUuid(Convert.FromHexString(key)), true) is not { } held) continue;
-            if (held.LastModificationTime > deletedAt)
+            if (S(held.LastModificationTime) > S(deletedAt))
             {
                 kept.Add(new MergeKept(NameOf(held), true, IsTrash(held.ParentGroup!)));
                 continue;
@@ -213,14 +213,16 @@ public sealed partial class Vault
     private int EntryMerge(PwEntry held, PwEntry theirs, out bool conflict)
     {
         conflict = false;
-        if (held.LastModificationTime == theirs.LastModificationTime)
+        if (S(held.LastModificationTime) == S(theirs.LastModificationTime))
         {
-            JoinHistory(held, theirs);
-            return 0;
+            // Two different states within one second cannot be ordered; the open copy's stays current.
+            conflict = !SameContent(held, theirs);
+            JoinHistory(held, theirs, conflict ? theirs : null);
+            return conflict ? -1 : 0;
         }
-        var theirsNewer = theirs.LastModificationTime > held.LastModificationTime;
+        var theirsNewer = S(theirs.LastModificationTime) > S(held.LastModificationTime);
         var (newer, older) = theirsNewer ? (theirs, held) : (held, theirs);
-        conflict = !newer.History.Any(state => state.LastModificationTime == older.LastModificationTime);
+        conflict = !newer.History.Any(state => S(state.LastModificationTime) == S(older.LastModificationTime));
         if (!theirsNewer)
         {
             JoinHistory(held, theirs, conflict ? theirs : null);
@@ -247,8 +249,8 @@ public sealed partial class Vault
     {
         var states = entry.History.CloneShallowToList();
         foreach (var state in other.History.Concat(extra is null ? [] : [extra]))
-            if (state.LastModificationTime != entry.LastModificationTime
-                && !states.Any(held => held.LastModificationTime == state.LastModificationTime))
+            if (S(state.LastModificationTime) != S(entry.LastModificationTime)
+                && !states.Any(held => S(held.LastModificationTime) == S(state.LastModificationTime)))
             {
                 var copy = state.CloneDeep();
                 copy.History.Clear();
@@ -260,6 +262,16 @@ public sealed partial class Vault
         if (_db.HistoryMaxItems >= 0)
             while (entry.History.UCount > (uint)_db.HistoryMaxItems) entry.History.RemoveAt(0);
     }
+
+    private static bool SameContent(PwEntry a, PwEntry b) =>
+        a.Strings.Count() == b.Strings.Count()
+        && a.Strings.All(pair => b.Strings.Get(pair.Key)?.ReadString() == pair.Value.ReadString())
+        && a.Binaries.Count() == b.Binaries.Count()
+        && a.Binaries.All(pair => b.Binaries.Get(pair.Key) is { } other && other.ReadData().AsSpan().SequenceEqual(pair.Value.ReadData()))
+        && a.Tags.SequenceEqual(b.Tags) && a.Expires == b.Expires && (!a.Expires || S(a.ExpiryTime) == S(b.ExpiryTime));
+
+    /// <summary>A time in whole seconds, as KDBX 4 stores it, so a state read back from a file matches the one written.</summary>
+    private static long S(DateTime time) => time.Ticks / TimeSpan.TicksPerSecond;
 
     private static EntryName ShownName(PwDatabase db, PwEntry entry)
     {

@@ -157,6 +157,20 @@ public sealed class VaultTests : IDisposable
         using var merged = Vault.Open(path, Password);
         Assert.NotNull(merged.Find("Web/One"));
         Assert.NotNull(merged.Find("Web/Two"));
+
+        // Both change one item: the newer change is current, the other is kept in its history.
+        // (KDBX keeps whole seconds, so the changes are a second apart.)
+        var one = new EntryName("Web", "One");
+        Thread.Sleep(1100);
+        merged.UpdateEntry(one, merged.Find(one)! with { Password = "older" });
+        merged.Save();
+        Thread.Sleep(1100);
+        second.UpdateEntry(one, second.Find("Web/One")! with { Password = "newer" });
+        Assert.Throws<VaultChangedOnDiskException>(second.Save);
+        var save = second.MergeConflictedCopy(path, true)!;
+        Assert.Equal(one, Assert.Single(save.Report!.Conflicts).Item);
+        Assert.Equal("newer", second.Find(one)!.Password);
+        Assert.Contains(second.ReadHistory(one)!, revision => revision.Fields.Password == "older");
     }
 
     [Fact]
