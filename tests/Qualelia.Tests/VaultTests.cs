@@ -67,6 +67,8 @@ public sealed class VaultTests : IDisposable
             using var reopened = Reopen(vault, keyfile);
             Assert.NotNull(reopened.ReadEntries());
             Assert.Throws<InvalidMasterPasswordException>(() => Vault.Open(reopened.Path, Password));
+            using var parts = new VaultKeyParts(System.Text.Encoding.UTF8.GetBytes(Password), File.ReadAllBytes(keyfile), null, null);
+            using var fromParts = Vault.Open(reopened.Path, parts);
         }
     }
 

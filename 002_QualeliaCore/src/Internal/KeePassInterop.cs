@@ -74,18 +74,17 @@ internal static class KeePassInterop
     {
         var key = new CompositeKey();
         if (passwordUtf8 is not null) key.AddUserKey(new KcpPassword(passwordUtf8));
-        if (keyfilePath is not null && File.Exists(keyfilePath))
+        if (keyfileBytes is not null)
         {
-            key.AddUserKey(Keyfile(keyfilePath));
-        }
-        else if (keyfileBytes is not null)
-        {
-            // KeePassLib reads key files from disk only, so bytes without their file go through a
-            // private temporary copy that is deleted at once.
+            // Bytes taken when the vault was unlocked win over the file, which may have changed
+            // since. KeePassLib reads key files from disk only, so they go through a private
+            // temporary copy that is deleted at once.
             var temp = Path.Combine(Path.GetTempPath(), "qualelia-" + Guid.NewGuid().ToString("N") + ".key");
             try
             {
-                File.WriteAllBytes(temp, keyfileBytes);
+                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using (var file = new FileStream(temp, options)) file.Write(keyfileBytes);
                 key.AddUserKey(Keyfile(temp));
             }
             finally
@@ -95,7 +94,8 @@ internal static class KeePassInterop
         }
         else if (keyfilePath is not null)
         {
-            throw new VaultException($"The keyfile '{keyfilePath}' is not there.");
+            if (!File.Exists(keyfilePath)) throw new VaultException($"The keyfile '{keyfilePath}' is not there.");
+            key.AddUserKey(Keyfile(keyfilePath));
         }
         if (hardwareKey is not null) key.AddUserKey(new ChallengeResponseKey(hardwareKey));
         if (key.UserKeyCount == 0) throw new ArgumentException("A vault's key has at least one part.");
