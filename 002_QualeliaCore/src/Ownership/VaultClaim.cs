@@ -1,7 +1,7 @@
 /*
- * One program's claim to hold a vault: a small file in the qualelia home, named after the vault's
- * identity, kept open and locked for as long as the claim lives. It records the kind of program
- * and its process id, so another program can say who holds the vault.
+ * One program's claim to hold a vault: a lock file in the qualelia home, named after the vault's
+ * identity, kept open and locked for as long as the claim lives, and beside it a note of the kind
+ * of program and its process id, so another program can say who holds the vault.
  */
 using System.Globalization;
 
@@ -35,16 +35,13 @@ public sealed class VaultClaim : IDisposable
         FileStream held;
         try
         {
-            held = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            held = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
         catch (IOException exception)
         {
             throw new VaultException($"'{vaultPath}' is held by another qualelia program.", exception);
         }
-        held.SetLength(0);
-        var text = string.Create(CultureInfo.InvariantCulture, $"{kind}\n{Environment.ProcessId}\n");
-        held.Write(System.Text.Encoding.UTF8.GetBytes(text));
-        held.Flush(true);
+        File.WriteAllText(path, string.Create(CultureInfo.InvariantCulture, $"{kind}\n{Environment.ProcessId}\n"));
         return new VaultClaim(Path.GetFullPath(vaultPath), kind, held);
     }
 
@@ -54,23 +51,24 @@ public sealed class VaultClaim : IDisposable
         var path = ClaimPath(home, vaultPath);
         try
         {
-            // A claim nobody holds opens for writing; a held one refuses, and is then read.
-            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read)) return null;
+            // A lock nobody holds opens; a held one refuses, and the note beside it is read.
+            using (new FileStream(path + ".lock", FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return null;
         }
         catch (FileNotFoundException) { return null; }
         catch (DirectoryNotFoundException) { return null; }
         catch (IOException) { }
         try
         {
-            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            var lines = reader.ReadToEnd().Split('\n');
+            var lines = File.ReadAllText(path).Split('\n');
             return lines.Length >= 2 && Enum.TryParse(lines[0], out OwnerKind kind)
                    && int.TryParse(lines[1], NumberStyles.None, CultureInfo.InvariantCulture, out var pid)
                 ? new VaultHolder(kind, pid)
                 : null;
         }
-        catch (IOException) { return null; }
-        catch (UnauthorizedAccessException) { return null; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Throws unless this claim is for <paramref name="path"/>.</summary>
