@@ -54,6 +54,31 @@ public sealed class TomlDocument
 
 public static class Toml
 {
+    /// <summary>Reads and parses a TOML file; a missing file is no problem and gives no document.</summary>
+    public static bool TryReadFile(string path, TomlLimits limits, out TomlDocument? document, out string problem)
+    {
+        document = null;
+        byte[] bytes;
+        try
+        {
+            bytes = File.ReadAllBytes(path);
+        }
+        catch (Exception caught) when (caught is FileNotFoundException or DirectoryNotFoundException)
+        {
+            problem = string.Empty;
+            return true;
+        }
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
+        {
+            problem = caught.Message;
+            return false;
+        }
+        if (!TryDecode(bytes, limits, out var text, out problem) || !TryParse(text, limits, out var parsed, ref problem))
+            return false;
+        document = parsed;
+        return true;
+    }
+
     /// <summary>Decodes strict UTF-8 within the byte limit, dropping a byte order mark.</summary>
     public static bool TryDecode(byte[] bytes, TomlLimits limits, out string text, out string problem)
     {

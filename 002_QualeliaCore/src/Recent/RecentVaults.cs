@@ -24,24 +24,10 @@ public static class RecentVaults
     public static bool TryLoad(string path, out IReadOnlyList<RecentVault> vaults, out string problem)
     {
         vaults = [];
-        byte[] bytes;
-        try
-        {
-            bytes = File.ReadAllBytes(path);
-        }
-        catch (Exception caught) when (caught is FileNotFoundException or DirectoryNotFoundException)
-        {
-            problem = string.Empty;
+        if (!Toml.TryReadFile(path, _limits, out var document, out problem))
+            return false;
+        if (document is null)
             return true;
-        }
-        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
-        {
-            problem = caught.Message;
-            return false;
-        }
-        problem = string.Empty;
-        if (!Toml.TryDecode(bytes, _limits, out var text, out problem) || !Toml.TryParse(text, _limits, out var document, ref problem))
-            return false;
         var read = new List<RecentVault>();
         foreach (var table in document.Tables)
         {
