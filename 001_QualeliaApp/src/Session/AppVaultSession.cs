@@ -113,11 +113,6 @@ internal sealed class AppVaultSession : IDisposable
             problem = $"{Path.GetFileName(full)} is not there any more. Locate it, or choose another vault.";
             return UnlockOutcome.NotFound;
         }
-        if (!KdbxHeader.IsVaultFile(full))
-        {
-            problem = $"{Path.GetFileName(full)} is not a vault file.";
-            return UnlockOutcome.NotAKdbx;
-        }
         // Opening the same file again under the claim this session already holds reuses it.
         VaultClaim? claim = null;
         try

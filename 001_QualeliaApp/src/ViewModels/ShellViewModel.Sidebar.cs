@@ -70,7 +70,7 @@ internal sealed partial class ShellViewModel
 
     /// <summary>What a dropped file would do here: a vault file opens beside these.</summary>
     internal FileDrop? OfferFile(string path) =>
-        KdbxHeader.IsVaultFile(path)
+        UnlockViewModel.VaultFile(path)
             ? new FileDrop($"Open {Path.GetFileNameWithoutExtension(path)}", () => Hand(path), false)
             : null;
 

@@ -162,7 +162,10 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
     internal static string DropCaption(string path) => $"Use {Path.GetFileName(path)} as the key file";
 
     /// <summary>Whether a dropped file would be taken: a key file for the vault on the form.</summary>
-    internal bool TakesDrop(string path) => ShowsPasswordForm && File.Exists(path) && !KdbxHeader.IsVaultFile(path);
+    internal bool TakesDrop(string path) => ShowsPasswordForm && File.Exists(path) && !VaultFile(path);
+
+    /// <summary>Whether <paramref name="path"/> names a vault file rather than a key file.</summary>
+    internal static bool VaultFile(string path) => string.Equals(Path.GetExtension(path), ".kdbx", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Takes a dropped file as the key file; false when it is not taken.</summary>
     internal bool TakeDrop(string path)

@@ -8,7 +8,6 @@
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
-using Qualelia.App.Controls;
 using Qualelia.App.ViewModels;
 
 namespace Qualelia.App.Views;
@@ -23,7 +22,6 @@ internal sealed partial class ShellView : UserControl
     public ShellView()
     {
         InitializeComponent();
-        Cue = this.FindControl<DropCue>("Cue")!;
         DataContextChanged += (_, _) =>
         {
             var old = _shell;
@@ -37,9 +35,6 @@ internal sealed partial class ShellView : UserControl
         };
         AttachedToVisualTree += (_, _) => NameTheWindow();
     }
-
-    /// <summary>The cue shown over the window while a file is dragged over it.</summary>
-    internal DropCue Cue { get; }
 
     private void OnFrameChanged(object? sender, PropertyChangedEventArgs e)
     {
