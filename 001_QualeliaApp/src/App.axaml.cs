@@ -4,12 +4,16 @@
  */
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
 using Qualelia.App.Theme;
 using Qualelia.App.Views;
+using Qualelia.Core.Audit;
 
 namespace Qualelia.App;
 
@@ -18,6 +22,11 @@ public partial class App : Application
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     private ISystemNotifications? _notifications;
+    private AppVaultSession? _session;
+    private QuickUnlockCopies? _quick;
+    private IdleWatcher? _idle;
+    /// <summary>What the idle watcher drives: the window's session, or the set it belongs to.</summary>
+    private IIdleWatched? _watched;
 
     /// <summary>Whether an agent's request earns a system notice: none while the window is in front.</summary>
     internal RequestNotices? RequestNotices { get; private set; }
@@ -32,14 +41,59 @@ public partial class App : Application
             _notifications = SystemNotifications.ForThisProcess();
             new CalmPermission(_notifications, () => false).Offer();
             RequestNotices = new RequestNotices(_notifications, TimeProvider.System, () => window.IsActive);
+            StartVaults(window);
             desktop.Exit += (_, _) => Quit();
         }
         base.OnFrameworkInitializationCompleted();
     }
 
+    /// <summary>
+    /// The window's vault session under this home, the unlock screen and the shell over it, quick
+    /// unlock where the machine has one, the vault set where it can be served, and the idle lock.
+    /// </summary>
+    private void StartVaults(MainWindow window)
+    {
+        var home = QualeliaHome.Resolve(null);
+        var preferences = new DesktopPreferences(home);
+        // Touch ID or Windows Hello where the machine has one; none on Linux, and then no quick copies.
+        var keys = MachineQuickUnlock.Keys(home);
+        _quick = keys is null ? null : new QuickUnlockCopies(keys);
+        _session = new AppVaultSession(home, AppVaultSession.Clamp(preferences.IdleTimeout));
+        _watched = _session;
+        preferences.Changed += (_, _) => _session.IdleTimeout = AppVaultSession.Clamp(preferences.IdleTimeout);
+        UnlockViewModel UnlockFor(AppVaultSession session) =>
+            new(session, window.Picker, _quick, () => window.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
+        var unlock = UnlockFor(_session);
+        var shell = new ShellViewModel(_session, window.OpenAnother) { UnlockFor = UnlockFor };
+        window.Join(_session, unlock, shell);
+        Serving(window, preferences, unlock, shell);
+        _idle = new IdleWatcher(window, _watched, () => preferences.LockWhenMinimized, LockMinimized);
+    }
+
+    /// <summary>Serves the window's session within a vault set, where the set can be served.</summary>
+    partial void Serving(MainWindow window, DesktopPreferences preferences, UnlockViewModel unlock, ShellViewModel shell);
+
+    /// <summary>Minimizing locks, where the preference says so.</summary>
+    private void LockMinimized()
+    {
+        var locked = false;
+        LockingSetMinimized(ref locked);
+        if (!locked)
+            _session?.Lock(VaultLockReason.Minimized);
+    }
+
+    partial void LockingSetMinimized(ref bool locked);
+
+    /// <summary>Lets the set go, where there is one.</summary>
+    partial void QuitVaults();
+
     // The quit order: what was started last is disposed first.
     private void Quit()
     {
+        _idle?.Dispose();
+        QuitVaults();
+        _session?.Dispose();
+        _quick?.Dispose();
         _notifications?.Dispose();
     }
 }

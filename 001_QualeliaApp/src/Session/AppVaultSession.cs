@@ -14,7 +14,7 @@ using Qualelia.Core.Ownership;
 namespace Qualelia.App.Session;
 
 /// <summary>One vault the window can open, write to and lock.</summary>
-internal sealed class AppVaultSession : IDisposable
+internal sealed class AppVaultSession : IIdleWatched, IDisposable
 {
     /// <summary>The shortest and longest idle timeout a preference may set.</summary>
     private static readonly TimeSpan _shortest = TimeSpan.FromMinutes(1), _longest = TimeSpan.FromHours(24);
@@ -333,6 +333,10 @@ internal sealed class AppVaultSession : IDisposable
             return new(WriteOutcome.Locked, default!);
         }
     }
+
+    void IIdleWatched.Touch() => Touch();
+
+    void IIdleWatched.Reevaluate() => Reevaluate();
 
     /// <summary>Locks, and takes no vault again.</summary>
     public void Dispose()

@@ -19,6 +19,8 @@ internal sealed partial class ShellViewModel
     partial void RefreshSidebar()
     {
         var rows = new List<object> { new AccountRow(AccountSection.LocalTitle) };
+        if (Vaults is null)
+            return;
         foreach (var open in Vaults.Listed)
         {
             if (!_sections.TryGetValue(open.Session, out var section))
@@ -55,17 +57,26 @@ internal sealed partial class ShellViewModel
         Content = Locked;
     }
 
-    private OpenVault? Of(VaultSection vault) => Vaults.All.FirstOrDefault(open => open.Session == vault.Session);
+    partial void Showing(AppVaultSession session, ref bool shown)
+    {
+        RefreshSidebar();
+        if (SidebarRows.OfType<VaultRow>().FirstOrDefault(row => row.Vault.Session == session) is not { } row)
+            return;
+        SelectedSidebarRow = row;
+        shown = true;
+    }
+
+    private OpenVault? Of(VaultSection vault) => Vaults?.All.FirstOrDefault(open => open.Session == vault.Session);
 
     /// <summary>Locks one vault of the set and leaves the rest open.</summary>
     internal Task LockAloneAsync(VaultSection vault) =>
-        Of(vault) is { } open ? Vaults.LockAloneAsync(open) : Task.CompletedTask;
+        Of(vault) is { } open ? Vaults!.LockAloneAsync(open) : Task.CompletedTask;
 
     /// <summary>Locks one vault and takes it out of the set.</summary>
     internal void CloseVault(VaultSection vault)
     {
         if (Of(vault) is { } open)
-            Vaults.Close(open);
+            Vaults!.Close(open);
     }
 
     /// <summary>What a dropped file would do here: a vault file opens beside these.</summary>

@@ -1,10 +1,11 @@
 /*
- * The shell around the open vaults: which destination is showing and its page, the rail of places,
+ * The shell around the open vault: which destination is showing and its page, the rail of places,
  * the sidebar's visibility, the window title, and the two questions that can stand over the page
- * (discard a draft, or open a vault handed to the app instead of this one). Locking goes to every
- * open vault through OpenVaults; the set's events arrive on the sessions' threads and are posted to
- * the UI thread before anything here changes. The sidebar's vault rows, and the locked page for a
- * vault of the set, are in ShellViewModel.Sidebar.cs, with the row types they are built from.
+ * (discard a draft, or open a vault handed to the app beside this one). It follows the window's
+ * session; the session's events arrive on its own thread and are posted to the UI thread before
+ * anything here changes. With several vaults open (ShellViewModel.Vaults.cs) locking and the title
+ * go through the set, and the sidebar's vault rows and the locked page for a vault of the set are
+ * in ShellViewModel.Sidebar.cs, with the row types they are built from.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,27 +22,25 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     private readonly Action<string?>? _openAnother;
     private Action? _discard, _keep;
 
-    /// <param name="openAnother">Opens a further vault beside these, at a path or chosen by the person when null.</param>
-    internal ShellViewModel(OpenVaults vaults, Action<string?>? openAnother = null)
+    /// <param name="openAnother">Opens a further vault beside this one, at a path or chosen by the person when null.</param>
+    internal ShellViewModel(AppVaultSession session, Action<string?>? openAnother = null)
     {
-        ArgumentNullException.ThrowIfNull(vaults);
-        Vaults = vaults;
+        ArgumentNullException.ThrowIfNull(session);
+        Session = session;
         _openAnother = openAnother;
+        Rail = [.. Destinations.Places.Select(place => new NavItem(place) { HasDot = place.Kind == DestinationKind.AgentActivity })];
         Current = Destinations.Of(DestinationKind.Entries);
         WindowTitle = "Qualelia";
-        Rail = [.. Destinations.Places.Select(place => new NavItem(place) { HasDot = place.Kind == DestinationKind.AgentActivity })];
-        SelectedRailPlace = Rail[0];
-        Vaults.Opened += OnVaultsChanged;
-        Vaults.Locked += OnVaultsLocked;
-        Vaults.PlacesChanged += OnVaultsChanged;
+        Session.Opened += OnVaultsChanged;
+        Session.Locked += OnVaultsLocked;
+        _watch = new VaultFileWatch(session);
         Refresh();
     }
 
-    /// <summary>The vaults open in this window.</summary>
-    internal OpenVaults Vaults { get; }
+    private readonly VaultFileWatch _watch;
 
     /// <summary>The session of the window's own vault.</summary>
-    internal AppVaultSession Session => Vaults.InView.Session;
+    internal AppVaultSession Session { get; }
 
     /// <summary>Makes the unlock form for a locked vault of the set; set by the window.</summary>
     internal Func<AppVaultSession, UnlockViewModel>? UnlockFor { get; init; }
@@ -105,7 +104,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     internal partial string? Notice { get; set; }
 
     /// <summary>Whether the window's vault file was changed by another program since it was read.</summary>
-    internal bool HasVaultChanged => Vaults.InView.Watch?.HasChanged == true;
+    internal bool HasVaultChanged => _watch.HasChanged;
 
     partial void OnCurrentChanged(Destination value)
     {
@@ -135,9 +134,17 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     internal void CloseSidebarOverlay() => SidebarOverlays = false;
 
-    /// <summary>Locks every open vault.</summary>
+    /// <summary>Locks the open vault, or every open vault where there are several.</summary>
     [RelayCommand]
-    private Task Lock() => Vaults.LockAllAsync(VaultLockReason.Manual);
+    private Task Lock()
+    {
+        Task? locking = null;
+        LockingAll(ref locking);
+        return locking ?? Session.LockAsync(VaultLockReason.Manual);
+    }
+
+    /// <summary>Locks every vault of the set, where there is one.</summary>
+    partial void LockingAll(ref Task? locking);
 
     /// <summary>Opens a further vault beside the ones open.</summary>
     [RelayCommand]
@@ -175,7 +182,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     internal void Hand(string path)
     {
         ArgumentException.ThrowIfNullOrEmpty(path);
-        if (Vaults.Holding(Path.GetFullPath(path)) is { Session.IsUnlocked: true })
+        if (Session.IsUnlocked && string.Equals(Session.VaultPath, Path.GetFullPath(path), StringComparison.Ordinal))
             return;
         HandedPath = Path.GetFullPath(path);
     }
@@ -196,24 +203,42 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     private void OnVaultsLocked(object? sender, VaultLockReason e) => UiThread.Post(Refresh);
 
-    /// <summary>Reads the set again: the title, the reload offer and the sidebar.</summary>
+    /// <summary>Reads the vaults again: the title, the reload offer and the sidebar.</summary>
     private void Refresh()
     {
-        var open = Vaults.Unlocked;
-        var named = OpenVaults.NameShown(Session) ?? open.Select(vault => OpenVaults.NameShown(vault.Session)).FirstOrDefault(name => name is not null);
+        var named = Session.IsUnlocked && Session.VaultPath is { } path ? Path.GetFileNameWithoutExtension(path) : null;
+        Naming(ref named);
         WindowTitle = named is null ? "Qualelia" : $"{named} — Qualelia";
         OnPropertyChanged(nameof(HasVaultChanged));
         ReloadCommand.NotifyCanExecuteChanged();
         RefreshSidebar();
     }
 
+    /// <summary>Shows the vault of <paramref name="session"/>: its places, or its locked page; false where the shell has no page for it.</summary>
+    internal bool Show(AppVaultSession session)
+    {
+        var shown = false;
+        Showing(session, ref shown);
+        return shown;
+    }
+
+    /// <summary>Picks the vault's row in the sidebar, where the rows are in.</summary>
+    partial void Showing(AppVaultSession session, ref bool shown);
+
+    /// <summary>The name the title takes where the window's own vault is locked but another of the set is open.</summary>
+    partial void Naming(ref string? named);
+
     /// <summary>The sidebar's rows, rebuilt from the set; nothing until the row types are in.</summary>
     partial void RefreshSidebar();
 
     public void Dispose()
     {
-        Vaults.Opened -= OnVaultsChanged;
-        Vaults.Locked -= OnVaultsLocked;
-        Vaults.PlacesChanged -= OnVaultsChanged;
+        Session.Opened -= OnVaultsChanged;
+        Session.Locked -= OnVaultsLocked;
+        _watch.Dispose();
+        Leaving();
     }
+
+    /// <summary>Lets go of the set's events.</summary>
+    partial void Leaving();
 }

@@ -1,0 +1,52 @@
+/*
+ * The start's vault set: the window's session served beside every vault the account holds, each
+ * with its authority answering agents, the notice for a knock on a locked vault, and the idle and
+ * minimize locks going to the whole set.
+ */
+using Qualelia.App.Notifications;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+
+namespace Qualelia.App;
+
+public partial class App
+{
+    private OpenVaults? _vaults;
+    private LockedNotice? _locked;
+
+    partial void Serving(MainWindow window, DesktopPreferences preferences, UnlockViewModel unlock, ShellViewModel shell)
+    {
+        var home = _session!.Home;
+        _vaults = new OpenVaults(_session, () => new AppVaultSession(home, AppVaultSession.Clamp(preferences.IdleTimeout)),
+            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(),
+                AppAuthority.RequestLock(session, UiThread.Post), null, set.Turns, () => set.KeysBesides(session), set.Pairings),
+            preferences);
+        _vaults.HoldAccount();
+        _watched = _vaults;
+        shell.Serve(_vaults);
+        window.Serve(_vaults);
+        _locked = new LockedNotice(_vaults, () =>
+        {
+            window.Show();
+            window.Activate();
+        }, TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
+            null, _notifications);
+        _locked.Watch(unlock);
+    }
+
+    partial void LockingSetMinimized(ref bool locked)
+    {
+        if (_vaults is null)
+            return;
+        _vaults.LockAll(VaultLockReason.Minimized);
+        locked = true;
+    }
+
+    partial void QuitVaults()
+    {
+        _locked?.Dispose();
+        // The set disposes each vault's authority and session on the sessions' own thread.
+        _vaults?.QuitAsync().Wait(TimeSpan.FromSeconds(5));
+    }
+}
