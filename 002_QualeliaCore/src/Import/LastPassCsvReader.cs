@@ -7,6 +7,8 @@
  * trailing notes. Those sections become a tag, the item's username, password or url, or hidden
  * fields. The fav column becomes a tag, and grouping is split on backslashes into folders.
  */
+using Qualelia.Infrastructure;
+
 namespace Qualelia.Core.Import;
 
 /// <summary>Reads the comma-separated file Last Pass exports: url, username, password, extra, name, grouping, totp and fav, and secure notes whose form is written into the extra.</summary>
@@ -138,7 +140,7 @@ sealed class LastPassCsvReader : IExportReader
 						default:
 							// Every other section, including a Username, Password or URL the item
 							// already had, is kept as a hidden field under its section name.
-							fields.Add(new(sectionName, sectionValue, Hidden: true));
+							fields.Add(new(sectionName, sectionValue, Protect: true));
 
 							break;
 					}
