@@ -1,5 +1,5 @@
 // Import jobs through the Core's own classes: another app's export (LastPass CSV, KeePassXC CSV,
-// Bitwarden JSON, a 1Password 1PUX built here) and a KeePass database made through Vault, each
+// 1Password CSV, Bitwarden JSON, a 1Password 1PUX built here) and a KeePass database made through Vault, each
 // with two items landing in an unlocked vault; what is skipped is reported; a malformed file is
 // refused with its reason.
 using System.IO.Compression;
@@ -53,6 +53,7 @@ public sealed class ImportTests : IDisposable
     [Theory]
     [InlineData("lastpass.csv", "LastPass CSV", "Personal/Mail", "Personal/Money/Bank", "folder Empty")]
     [InlineData("keepassxc.csv", "KeePassXC CSV", "Web/Mail", "Bank", "item Recycle Bin/Old")]
+    [InlineData("onepassword.csv", "1Password CSV", "Mail", "Bank", "the row on line 4")]
     [InlineData("bitwarden.json", "Bitwarden JSON", "Personal/Mail", "Bank", "item Old")]
     public void ExportFileImportsItsTwoItemsAndReportsWhatItSkipped(string file, string format, string mail, string bank, string skipped)
     {
