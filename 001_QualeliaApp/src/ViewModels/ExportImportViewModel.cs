@@ -166,7 +166,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>How many items were held back as duplicates of what is already there.</summary>
-    internal int HeldCount => Plan?.Rows.Count(row => row.Collision == ExportCollision.Collides) ?? 0;
+    internal int HeldCount => Plan?.Rows.Count(row => row.Collision != ExportCollision.None) ?? 0;
 
     /// <summary>
     /// Counts rows the current plan marks as colliding. With no plan it is 0.
@@ -385,7 +385,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
         // decision for each colliding index. It reuses plan.Into so both passes resolve to the
         // same destination.
         if (SkipHeld)
-            plan = source.Plan(vault, plan.Into, plan.Rows.Where(row => row.Collision == ExportCollision.Collides).ToDictionary(row => row.Index, _ => CollisionDecision.Skip));
+            plan = source.Plan(vault, plan.Into, plan.Rows.Where(row => row.Collision != ExportCollision.None).ToDictionary(row => row.Index, _ => CollisionDecision.Skip));
 
         // Written to the field directly rather than through the setter, which would call Lay
         // again.
