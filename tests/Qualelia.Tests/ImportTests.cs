@@ -3,6 +3,7 @@
 // with two items landing in an unlocked vault; what is skipped is reported; a malformed file is
 // refused with its reason.
 using System.IO.Compression;
+using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Import;
 using Qualelia.Core.Internal;
@@ -129,5 +130,29 @@ public sealed class ImportTests : IDisposable
         Assert.Equal("pw1", reopened.Find("source/Web/Mail")!.Password);
         Assert.Equal("pw2", reopened.Find("source/Bank")!.Password);
         Assert.Null(reopened.Find("source/Web/Old"));
+    }
+
+    [Fact]
+    public void KeePassRowTurnedOffInTheGridIsSkipped()
+    {
+        string sourcePath;
+        using (var source = Create("source.kdbx"))
+        {
+            source.CreateEntryAtPath(new VaultEntry { Title = "Mail", GroupPath = "Web", Password = "pw1" });
+            source.CreateEntryAtPath(new VaultEntry { Title = "Bank", GroupPath = "Money", Password = "pw2" });
+            source.Save();
+            sourcePath = source.Path;
+        }
+        var import = KdbxImport.Open(sourcePath, Password);
+        var rows = import.Plan("Old").Rows.Select(row => new ImportRowViewModel(row, () => { })).ToList();
+        rows.Single(row => row.SourceGroup == "Money").Include = false;
+        rows.Single(row => row.SourceGroup == "Web").Destination = "Web";
+        var plan = new ImportPlan([.. rows.Select(row => row.Row)], "Old");
+
+        using var vault = Create("into.kdbx");
+        Assert.Equal([new ImportSkip("Money", 1)], import.Skipped(plan));
+        Assert.Equal(1, import.Commit(vault, plan, vault.Save).Entries);
+        Assert.Equal("pw1", vault.Find("Web/Mail")!.Password);
+        Assert.Null(vault.Find("Old/Money/Bank"));
     }
 }
