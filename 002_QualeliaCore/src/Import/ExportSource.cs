@@ -60,7 +60,8 @@ public sealed class ExportSource : IDisposable
         for (int index = 0; index < Items.Count; index++)
         {
             ExportItem item = Items[index];
-            EntryName name = new(string.Join('/', (into.Length == 0 ? item.Folder : item.Folder.Prepend(into)).Select(part => part.Replace('/', '-'))), item.Title.Replace('/', '-'));
+            IEnumerable<string> folder = item.Folder.Where(part => part.Trim().Length > 0).Select(part => part.Replace('/', '-'));
+            EntryName name = new(string.Join('/', into.Length == 0 ? folder : folder.Prepend(into)), item.Title.Replace('/', '-'));
             if (refusal is not null || !Vault.IsCreatable(name, out why))
             {
                 rows.Add(new(index, item.Title, null, ExportCollision.None, CollisionDecision.Skip, refusal ?? why));
