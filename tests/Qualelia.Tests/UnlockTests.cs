@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -194,6 +195,20 @@ public class UnlockTests : IDisposable
         });
         Assert.IsType<ShellView>(shown.open);
         Assert.IsType<UnlockView>(shown.locked);
+    }
+
+    [Fact]
+    public void AKnockOnALockedVaultsEndpointIsHeard()
+    {
+        var name = LockedAppEndpoint.NameFor(VaultIdentity.Of(_home, VaultPath()));
+        var knocks = 0;
+        using (LockedAppEndpoint.Listen(name, () => Interlocked.Increment(ref knocks), reason => Assert.Fail(reason)))
+        {
+            using (var knock = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                knock.Connect(5000);
+            SpinWait.SpinUntil(() => Volatile.Read(ref knocks) > 0, TimeSpan.FromSeconds(5));
+        }
+        Assert.Equal(1, knocks);
     }
 
     private sealed class StoppedClock : TimeProvider
