@@ -189,8 +189,8 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
         if (!string.Equals(SelectedPath, full, StringComparison.Ordinal))
             KeyFilePath = null;
         _usePassword = false;
-        SelectedRecentVault = RecentVaults.FirstOrDefault(item => string.Equals(item.Path, full, StringComparison.Ordinal));
         SelectedPath = full;
+        SelectedRecentVault = RecentVaults.FirstOrDefault(item => string.Equals(item.Path, full, StringComparison.Ordinal));
         FileChosen?.Invoke(this, EventArgs.Empty);
     }
 
