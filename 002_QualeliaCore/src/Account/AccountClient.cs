@@ -49,6 +49,9 @@ public sealed class AccountClient
     /// <summary>qualelia.com over HTTPS: the same address sharing uses.</summary>
     public static Uri Endpoint => ShareEndpoint.Default;
 
+    /// <param name="handler">The handler every exchange goes through, e.g. <see cref="ShareClient.CreateTransport"/>.</param>
+    public AccountClient(HttpMessageHandler handler) => _handler = handler ?? throw new ArgumentNullException(nameof(handler));
+
     /// <summary>How long one exchange is allowed to take in all, connection and answer
     /// together.</summary>
     internal TimeSpan Timeout { get; init; } = ShareClient.Timeout;
@@ -90,7 +93,7 @@ public sealed class AccountClient
         // carries an empty Code.
         var proof = string.Empty;
         // Any missing or misshaped field fails the whole answer as Protocol. A "code" property
-        // that is present but not four ASCII digits fails it as well, while an absent one is
+        // that is present but not six ASCII digits fails it as well, while an absent one is
         // allowed.
         if (!TryRead(body, out var answer) || !TryString(answer, "id", out var id) || !IsId(id)
             || !TryString(answer, "poll", out var poll) || !IsId(poll)
@@ -235,7 +238,7 @@ public sealed class AccountClient
             json.WriteString("poll", login.Poll);
             json.WriteString("code", code);
         });
-        // The code is sent as given; its four-digit shape is only checked on the code that
+        // The code is sent as given; its six-digit shape is only checked on the code that
         // LoginAsync reads.
         var (status, body, failure, _) = await SendAsync(request, ct).ConfigureAwait(false);
         if (failure != ShareFailure.None)
@@ -331,10 +334,10 @@ public sealed class AccountClient
     internal static bool IsId(string value) => AccountStore.IsServiceValue(value);
 
     /// <summary>
-    /// Exactly four characters, each one an ASCII digit 0 to 9.
+    /// Exactly <see cref="AccountSignIn.CodeLength"/> characters, each one an ASCII digit 0 to 9.
     /// </summary>
     private static bool IsCode(string value) =>
-        value.Length == 4 && value.All(char.IsAsciiDigit);
+        value.Length == AccountSignIn.CodeLength && value.All(char.IsAsciiDigit);
 
     /// <summary>Builds a request carrying exactly one JSON object as its body.</summary>
     private static HttpRequestMessage Json(HttpMethod method, string path, Action<Utf8JsonWriter> write)

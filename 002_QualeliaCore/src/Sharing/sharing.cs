@@ -22,6 +22,10 @@ public enum ShareFailure
     AccountRequired,
     /// <summary>The link is dead; a retry will not change it.</summary>
     Gone,
+    /// <summary>The server answered, but not in a form this client reads.</summary>
+    Bad,
+    /// <summary>The server went away mid-exchange, after the request may have been acted on.</summary>
+    ServerMissing,
 }
 
 /// <summary>
