@@ -1,0 +1,183 @@
+// Account sign-in and share links through the Core's own classes (AccountSignIn, ShareService,
+// ShareAddress, ShareOpener, ShareReceipt) against stubs/ShareServer started in this process on a
+// free 127.0.0.1 port, which QUALELIA_SHARE_URL points the Core at.
+using System.Net;
+using System.Net.Sockets;
+using Qualelia.Core;
+using Qualelia.Core.Account;
+using Qualelia.Core.Internal;
+using Qualelia.Core.Ownership;
+using Qualelia.Core.Sharing;
+using Qualelia.Stubs.ShareServer;
+
+namespace Qualelia.Tests;
+
+/// <summary>One stand-in server for the share tests, and the environment pointing at it.</summary>
+public sealed class ShareServerFixture : IDisposable
+{
+    public ShareServerFixture()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Server = ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName);
+        Environment.SetEnvironmentVariable(ShareEndpoint.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
+    }
+
+    public ShareServer Server { get; }
+
+    public void Dispose() => Server.Dispose();
+}
+
+public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
+{
+    private const string Passphrase = "plump-otter-sings-below-seven-lanterns";
+    private readonly ShareServerFixture _fixture;
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-share-").FullName;
+    private readonly HttpMessageHandler _transport = ShareClient.CreateTransport();
+
+    public ShareTests(ShareServerFixture fixture)
+    {
+        _fixture = fixture;
+        TestKeyDerivation.Cheap = true;
+    }
+
+    public void Dispose()
+    {
+        _transport.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private AccountSignIn SignInFor(string home)
+    {
+        Directory.CreateDirectory(home);
+        return new AccountSignIn(new AccountClient(_transport), new AccountStore(home), TimeProvider.System);
+    }
+
+    /// <summary>The code the stand-in "emailed" to <paramref name="email"/>.</summary>
+    private string MailedCode(string email) =>
+        File.ReadAllLines(_fixture.Server.MailFile(email)).Single(line => line.StartsWith("code: ")).Substring(6);
+
+    private async Task<AccountSignIn> SignedInAsync(string home, string email)
+    {
+        var signIn = SignInFor(home);
+        var (login, message) = await signIn.StartAsync(email, default);
+        Assert.True(login is not null, message);
+        var outcome = await signIn.ConfirmCodeAsync(login, MailedCode(email), default);
+        Assert.Equal(SignInLinkEnd.SignedIn, outcome.End);
+        return signIn;
+    }
+
+    private Vault NewVault(string name)
+    {
+        var path = Path.Combine(_dir, name);
+        using var claim = VaultClaim.Take(Path.Combine(_dir, "home-" + name), path, OwnerKind.DesktopApp);
+        Assert.Equal(VaultCreationOutcome.Created, VaultCreation.TryCreate(claim, path, "pw", "pw", null, out var vault, out var failure));
+        return vault!;
+    }
+
+    [Fact]
+    public async Task SignsInWithTheEmailedCodeAndRefusesAWrongOne()
+    {
+        var home = Path.Combine(_dir, "a");
+        var signIn = SignInFor(home);
+        var (login, _) = await signIn.StartAsync("  ann@example.org ", default);
+        Assert.NotNull(login);
+
+        var code = MailedCode("ann@example.org");
+        var wrong = (int.Parse(code) + 1) % 1_000_000;
+        var refused = await signIn.ConfirmCodeAsync(login, wrong.ToString("D6"), default);
+        Assert.Equal(SignInLinkEnd.WrongCode, refused.End);
+        Assert.Contains("4 tries left", refused.Message);
+        Assert.Null(signIn.Current);
+
+        var done = await signIn.ConfirmCodeAsync(login, code[..3] + " " + code[3..], default);
+        Assert.Equal(SignInLinkEnd.SignedIn, done.End);
+        Assert.Equal("ann@example.org", signIn.Current!.Email);
+        var status = await signIn.StatusAsync(default);
+        Assert.Equal("ann@example.org", status.Details!.Email);
+
+        Assert.True((await signIn.SignOutAsync(false, default)).Ok);
+        Assert.Null(signIn.Current);
+    }
+
+    [Fact]
+    public async Task SharesAnItemWithAPassphraseOpensItInAnotherVaultAndRevokesIt()
+    {
+        var sender = await SignedInAsync(Path.Combine(_dir, "s"), "sam@example.org");
+        var service = new ShareService(new ShareClient(_transport), new AccountStore(Path.Combine(_dir, "s")), TimeProvider.System);
+        using var mine = NewVault("mine.kdbx");
+        mine.CreateEntryAtPath(new VaultEntry { Title = "Bank", Username = "sam", Password = "hunter22", Url = "https://bank.example" });
+        mine.SetFields(new EntryName("", "Bank"), [new FieldWrite("PIN", "0042", true)]);
+
+        using var passphrase = new SecretBuffer();
+        passphrase.Append(Passphrase);
+        var made = await service.CreateAsync(mine, new ShareRequest(new EntryName("", "Bank"), "", TimeSpan.FromHours(2), 3, passphrase, "Ann"), default);
+        Assert.True(made.Ok, made.Message);
+        Assert.DoesNotContain("hunter22", made.Link);
+        var info = Assert.Single(ShareService.List(mine));
+        Assert.Equal(made.Info, info);
+
+        var (status, failure) = await service.StatusAsync(info, default);
+        Assert.Equal(ShareFailure.None, failure);
+        Assert.True(status!.Exists && status.NeedsPassphrase);
+        Assert.Equal(3, status.ViewsLeft);
+        Assert.InRange(status.ExpiresAt!.Value - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(118), TimeSpan.FromMinutes(121));
+
+        // The recipient, signed out, on the same machine's stand-in.
+        Assert.True(ShareAddress.TryRead(made.Link!, out var address));
+        Assert.False(address.IsElsewhere);
+        var opener = new ShareOpener(new ShareClient(_transport));
+        var wrong = await opener.OpenAsync(address, "not-the-passphrase".AsMemory(), null, default);
+        Assert.Equal(ShareOpenEnd.WrongPassphrase, wrong.End);
+        Assert.Equal(3, (await service.StatusAsync(info, default)).Status!.ViewsLeft);
+
+        var opened = await opener.OpenAsync(address, Passphrase.AsMemory(), null, default);
+        Assert.Equal(ShareOpenEnd.Opened, opened.End);
+        Assert.Equal(2, opened.ViewsLeft);
+        Assert.Equal("sam@example.org", opened.SharedBy);
+
+        using var theirs = NewVault("theirs.kdbx");
+        theirs.CreateEntryAtPath(new VaultEntry { Title = "Old bank", Username = "ann" });
+        var received = ShareReceipt.AddItem(theirs, opened.Payload, ShareReceipt.FreeTitle(theirs, opened.Payload.Title), opened.SharedBy);
+        Assert.Empty(received.Skipped);
+        Assert.Equal("hunter22", theirs.Find(received.Name)!.Password);
+        Assert.Equal("0042", theirs.Fields(received.Name)!.Single(f => f.Name == "PIN").Value);
+        var password = opened.Payload.Fields.Single(f => f.Name == "password");
+        Assert.True(ShareReceipt.Replaces(theirs, new EntryName("", "Old bank"), opened.Payload.Fields.Single(f => f.Name == "username")));
+        Assert.True(ShareReceipt.AddToField(theirs, new EntryName("", "Old bank"), password));
+        Assert.Equal("hunter22", theirs.Find(new EntryName("", "Old bank"))!.Password);
+
+        var (revoked, why) = await service.RevokeAsync(mine, info, default);
+        Assert.True(revoked == ShareFailure.None, why);
+        Assert.Empty(ShareService.List(mine));
+        Assert.False((await service.StatusAsync(info, default)).Status!.Exists);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, Passphrase.AsMemory(), null, default)).End);
+
+        Assert.True((await sender.SignOutAsync(false, default)).Ok);
+    }
+
+    [Fact]
+    public async Task AChosenFieldOpensAsOftenAsItsViewLimitAllows()
+    {
+        await SignedInAsync(Path.Combine(_dir, "f"), "fay@example.org");
+        var service = new ShareService(new ShareClient(_transport), new AccountStore(Path.Combine(_dir, "f")), TimeProvider.System);
+        using var mine = NewVault("field.kdbx");
+        mine.CreateEntryAtPath(new VaultEntry { Title = "Wifi", Username = "guest", Password = "lemon-tree" });
+
+        var made = await service.CreateAsync(mine, new ShareRequest(new EntryName("", "Wifi"), "password", TimeSpan.FromMinutes(10), 1, null, null), default);
+        Assert.True(made.Ok, made.Message);
+        Assert.True(ShareAddress.TryRead(made.Link!, out var address));
+        var opener = new ShareOpener(new ShareClient(_transport));
+
+        var peek = await opener.PeekAsync(address, default);
+        Assert.Equal(ShareOpenEnd.Opened, peek.End);
+        Assert.Equal(1, peek.ViewsLeft);
+        var opened = await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default);
+        Assert.Equal(ShareOpenEnd.Opened, opened.End);
+        Assert.Equal(0, opened.ViewsLeft);
+        Assert.Equal("lemon-tree", Assert.Single(opened.Payload.Fields).Value);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default)).End);
+    }
+}
