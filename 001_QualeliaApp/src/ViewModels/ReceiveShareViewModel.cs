@@ -173,6 +173,9 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAskingToLeave)), NotifyPropertyChangedFor(nameof(LeaveQuestion)), NotifyPropertyChangedFor(nameof(LeaveLabel)), NotifyPropertyChangedFor(nameof(ConfirmCommand)), NotifyPropertyChangedFor(nameof(CancelKeyCommand)), NotifyPropertyChangedFor(nameof(ShowsOpenedActions))]
     internal partial ShareLeave? Leaving { get; private set; }
 
+    /// <summary>Whether the leave question is up.</summary>
+    internal bool IsAskingToLeave => Leaving is not null;
+
     /// <summary>
     /// A null Leaving falls to the close wording, the same as ShareLeave.Close.
     /// </summary>
@@ -465,11 +468,11 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
                 OffersOpen = true;
                 IsReady = true;
                 return;
-            case ShareOpenEnd.Refused:
+            case ShareOpenEnd.Failed:
                 // A refusal may change, so asking again stays offered.
                 Fail(opened.Message, retry: true);
                 return;
-            case ShareOpenEnd.Unreachable:
+            case ShareOpenEnd.Gone:
                 // An unreachable link is final, and the message also tells the user to ask the
                 // sender for a new one.
                 Fail(opened.Message, retry: false);
@@ -524,7 +527,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
                 NeedsPassphrase = true;
                 Status = Strings.ThisLinkNeedsItsPassphrase;
                 return;
-            case ShareOpenEnd.Refused:
+            case ShareOpenEnd.WrongPassphrase:
                 // Likely a wrong passphrase: the box is emptied, but IsReady stays set so typing
                 // it again and pressing Open retries the opening directly, without the retry
                 // label.
@@ -532,10 +535,10 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
                 IsError = true;
                 Status = SharingViewModel.Sentence(opened.Message);
                 return;
-            case ShareOpenEnd.Unreachable:
+            case ShareOpenEnd.Gone:
                 Fail(opened.Message, retry: false);
                 return;
-            case ShareOpenEnd.AccountSignInRequired:
+            case ShareOpenEnd.SignInExpired:
                 AskToSignInAgain();
                 return;
         }
@@ -543,7 +546,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
         // Retry is withheld only when the view was deleted just now and no views are left. Spent
         // DeletedNow with ViewsLeft null or 0 is final, while DeletedNow with ViewsLeft 2 is
         // retryable, since a null count is not greater than 0.
-        Fail(opened.Message, retry: opened.Spent is not ShareViewSpent.DeletedNow || opened.ViewsLeft > 0);
+        Fail(opened.Message, retry: opened.Spent is not ShareViewSpent.Yes || opened.ViewsLeft > 0);
     }
 
     /// <summary>Stop at an answer that did not open: said as an error, with asking again offered only where it may help.</summary>

@@ -35,7 +35,7 @@ internal static class UseText
         // A null use throws here, before its State is read.
         ArgumentNullException.ThrowIfNull(use);
 
-        if (use.State is EntryUseState.HeldOpen)
+        if (use.State is EntryUseState.InUse)
             return Strings.TimeInUse;
         // The property pattern both tests for a value and unwraps the nullable into at in one
         // step.

@@ -24,15 +24,21 @@ namespace Qualelia.App.Views {
         });
 
         /// <summary>
-        /// Bindings resolve against each item, which must expose IsSelected and Name.
+        /// Bindings resolve against each item, which must expose IsChecked and Label (ShareFieldChoice).
         /// </summary>
         private static readonly FuncDataTemplate<object> OptionItemTemplate = new FuncDataTemplate<object>((_, _) => new CheckBox {
-            [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected"),
-            [!ContentControl.ContentProperty] = new Binding("Name"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("IsChecked"),
+            [!ContentControl.ContentProperty] = new Binding("Label"),
         });
 
         private static readonly FuncDataTemplate<object> TtlItemTemplate = new FuncDataTemplate<object>((_, _) => new TextBlock {
             [!TextBlock.TextProperty] = new Binding { Converter = SharingViewModel.TtlInWords },
         });
+
+        private static Panel BuildChoicePanel() => SingleRowPanelTemplate.Build();
+
+        private static Control? BuildFieldChoice() => OptionItemTemplate.Build(null);
+
+        private static Control? BuildExpiryChoice() => TtlItemTemplate.Build(null);
     }
 }

@@ -445,7 +445,7 @@ internal sealed partial class ShareDialogView : UserControl
         expires.Classes.Add("choice");
         expires.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExpiryOptions"));
         expires.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedExpiry"));
-        expires.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildExpiryChoice());
+        expires.ItemTemplate = new FuncDataTemplate<TimeSpan>((_, _) => BuildExpiryChoice());
         expiresPanel.Children.Add(expires);
 
         var viewsPanel = new StackPanel { Spacing = 6 };
@@ -475,7 +475,7 @@ internal sealed partial class ShareDialogView : UserControl
         passphrase.Classes.Add("size-14");
         passphrase.AllowsPaste = true;
         passphrase.Bind(MaskedInput.SinkProperty, new Binding("Passphrase"));
-        passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("Passphrase.Length"));
+        passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("Passphrase.MaskedLength"));
         ToolTip.SetTip(passphrase, Strings.NotStoredSendItAnotherWayThanXdd068f);
         AutomationProperties.SetName(passphrase, Strings.Passphrase);
         passphrasePanel.Children.Add(passphrase);

@@ -214,7 +214,7 @@ public sealed partial class AccountSignIn
     }
 
     /// <summary>Signs this pc out, optionally ending every other signed-in session of the account.</summary>
-    public async Task<AccountChange> SignOutAsync(bool everywhere, CancellationToken ct)
+    public async Task<AccountChange> SignOutAsync(bool everywhere, CancellationToken ct = default)
     {
         // Signing out with no stored account counts as done.
         if (_store.Read() is not { } account)
@@ -235,7 +235,7 @@ public sealed partial class AccountSignIn
     }
 
     /// <summary>Deletes the account behind this pc's own sign-in, and this pc forgets it.</summary>
-    public async Task<AccountChange> DeleteAsync(CancellationToken ct)
+    public async Task<AccountChange> DeleteAsync(CancellationToken ct = default)
     {
         if (_store.Read() is not { } account)
         {

@@ -45,7 +45,7 @@ public sealed class ShareOpener {
     /// passphrase is needed at all. The same outcomes as opening, told in the
     /// same words.
     /// </summary>
-    public async Task<ShareOpened> PeekAsync(ShareAddress address, CancellationToken ct) {
+    public async Task<ShareOpened> PeekAsync(ShareAddress address, CancellationToken ct = default) {
         ArgumentNullException.ThrowIfNull(address);
 
         // The client rebound to this link's server; every request below goes through it rather
@@ -91,7 +91,7 @@ public sealed class ShareOpener {
     /// or says why not.
     /// </summary>
     /// <param name="passphrase">Empty and not needed when the link carries no passphrase.</param>
-    public async Task<ShareOpened> OpenAsync(ShareAddress address, ReadOnlyMemory<char> passphrase, SignedInAccount opensAs, CancellationToken ct) {
+    public async Task<ShareOpened> OpenAsync(ShareAddress address, ReadOnlyMemory<char> passphrase, SignedInAccount opensAs, CancellationToken ct = default) {
         ArgumentNullException.ThrowIfNull(address);
 
         // The status is read afresh rather than taken from an earlier peek, so the checks below

@@ -92,6 +92,9 @@ public sealed class ShareService
         return (ShareFailure.None, string.Empty);
     }
 
+    /// <summary>What <paramref name="failure"/> reads as for a share on <paramref name="info"/>'s server.</summary>
+    public string Describe(ShareInfo info, ShareFailure failure) => _client.WithEndpoint(info.Endpoint).Describe(failure);
+
     /// <summary>Forgets the records of shares whose time is up.</summary>
     public ExpiredShares ForgetExpired(Vault vault)
     {
