@@ -3,6 +3,7 @@
 // free 127.0.0.1 port, which QUALELIA_SHARE_URL points the Core at.
 using System.Net;
 using System.Net.Sockets;
+using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Account;
 using Qualelia.Core.Internal;
@@ -179,5 +180,28 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.Equal(0, opened.ViewsLeft);
         Assert.Equal("lemon-tree", Assert.Single(opened.Payload.Fields).Value);
         Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default)).End);
+    }
+
+    [Fact]
+    public async Task TheSignInPanelTakesTheMailedCodeAfterAWrongOne()
+    {
+        using var panel = new AccountSignInViewModel(SignInFor(Path.Combine(_dir, "p")), TimeProvider.System, null) { Email = "pia@example.org" };
+        SignedInAccount? signedIn = null;
+        panel.SignedIn += (_, account) => signedIn = account;
+
+        await panel.SendSignInCodeCommand.ExecuteAsync(null);
+        Assert.True(panel.IsAwaitingCode, panel.Error);
+        var code = MailedCode("pia@example.org");
+        panel.Code = code == "000000" ? "111111" : "000000";
+        await panel.ConfirmCodeCommand.ExecuteAsync(null);
+        Assert.True(panel.HasError);
+        Assert.Null(signedIn);
+
+        panel.Code = code;
+        await panel.ConfirmCodeCommand.ExecuteAsync(null);
+        for (var waited = 0; signedIn is null && waited < 100; waited++)
+            await Task.Delay(50);
+        Assert.Equal("pia@example.org", signedIn?.Email);
+        Assert.True(panel.IsEnteringEmail);
     }
 }
