@@ -7,7 +7,8 @@
  *   confirms, and polling (POST /v1/account/login/{id}/poll) then hands out a kpa_ token.
  *   GET /v1/account reads, DELETE /v1/account/token(s) signs out, DELETE /v1/account deletes.
  * - Share links are kept for real: POST /v1/shares (signed in) stores the ciphertext envelope and
- *   check value with a view limit and an expiry; GET /v1/shares/{id} tells its status;
+ *   check value with a view limit and an expiry; GET /v1/shares/{id} tells its status (and, to
+ *   its sender, who opened it when);
  *   POST /v1/shares/{id}/open spends a view and returns the envelope; DELETE /v1/shares/{id} (the
  *   sender only) revokes. A share past its expiry or out of views is gone (404).
  * The server never sees a link's key or passphrase: it only stores what it is handed.
@@ -42,6 +43,7 @@ public sealed class ShareServer : IDisposable
         public required bool Passphrase;
         public required int ViewsLeft;
         public required DateTimeOffset Expires;
+        public List<(DateTimeOffset At, string? By)> Opens = [];
     }
 
     private readonly HttpListener _listener = new();
@@ -165,12 +167,18 @@ public sealed class ShareServer : IDisposable
             case ("POST", ["v1", "shares"]):
                 return CreateShare(signedIn, body, now);
             case ("GET", ["v1", "shares", var id]):
+                // Only the sender is told who opened it.
                 return Live(id, now) is { } share
-                    ? (200, new { views_left = share.ViewsLeft, expires_at = Time(share.Expires), check = share.Check, passphrase = share.Passphrase, shared_by = share.Owner })
+                    ? (200, new
+                    {
+                        views_left = share.ViewsLeft, expires_at = Time(share.Expires), check = share.Check, passphrase = share.Passphrase, shared_by = share.Owner,
+                        opens = signedIn?.Email == share.Owner ? share.Opens.Select(open => new { at = Time(open.At), by = open.By }).ToArray() : [],
+                    })
                     : (404, new { error = "gone" });
             case ("POST", ["v1", "shares", var id, "open"]):
                 if (Live(id, now) is not { } opened)
                     return (404, new { error = "gone" });
+                opened.Opens.Add((now, signedIn?.Email));
                 if (--opened.ViewsLeft == 0)
                     _shares.Remove(id);
                 _log.WriteLine($"share {id} opened by {signedIn?.Email ?? "someone not signed in"}; {opened.ViewsLeft} views left");

@@ -138,6 +138,8 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.Equal(ShareOpenEnd.Opened, opened.End);
         Assert.Equal(2, opened.ViewsLeft);
         Assert.Equal("sam@example.org", opened.SharedBy);
+        var opens = (await service.StatusAsync(info, default)).Status!.Opens;
+        Assert.Null(Assert.Single(opens).By);
 
         using var theirs = NewVault("theirs.kdbx");
         theirs.CreateEntryAtPath(new VaultEntry { Title = "Old bank", Username = "ann" });

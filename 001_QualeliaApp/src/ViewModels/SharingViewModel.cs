@@ -104,7 +104,7 @@ internal sealed partial class SharingViewModel : ObservableObject
             var updated = failure != ShareFailure.None || status is null
                 ? Row(info, Sentence(_service.Describe(info, failure)), ShareStatusTone.Muted, row.Opens)
                 : status.Exists
-                    ? Row(info, UseText.ShareOpensWarning(status.ViewsLeft), ShareStatusTone.Ok, true)
+                    ? Row(info, UseText.ShareOpensWarning(status.ViewsLeft), ShareStatusTone.Ok, true) with { Receipt = string.Join("\n", UseText.ShareReceipt(status.Opens)) }
                     : Row(info, Sentence(_service.Describe(info, ShareFailure.Gone)), ShareStatusTone.Info, false);
             Replace(row, _ => updated);
         }

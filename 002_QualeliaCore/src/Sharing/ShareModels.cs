@@ -18,6 +18,9 @@ public sealed record ShareStatus(
     public bool NeedsPassphrase { get; init; }
 
     public string? SharedBy { get; init; }
+
+    /// <summary>Who opened it and when, as the server tells the sender only; empty otherwise.</summary>
+    public IReadOnlyList<ShareOpenReceipt> Opens { get; init; } = [];
 }
 
 public sealed record ShareEnvelope(string Envelope, string? SharedBy);

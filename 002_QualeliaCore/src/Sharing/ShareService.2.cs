@@ -70,11 +70,13 @@ public sealed class ShareService
             .OrderByDescending(info => info.CreatedAt)];
     }
 
-    /// <summary>How the share stands on its server now.</summary>
+    /// <summary>How the share stands on its server now, with its openings when this account sent it.</summary>
     public Task<(ShareStatus? Status, ShareFailure Failure)> StatusAsync(ShareInfo info, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(info);
-        return _client.WithEndpoint(info.Endpoint).StatusAsync(info.Id, ct);
+        // The sender's token goes only to the default server, where it also brings back who opened the link.
+        var token = ShareEndpoint.IsDefault(info.Endpoint) ? _accounts.Read()?.Token : null;
+        return _client.WithEndpoint(info.Endpoint).StatusAsync(info.Id, token, ct);
     }
 
     /// <summary>Ends the share on its server and forgets its record; the failure and its words when the server did not agree.</summary>
