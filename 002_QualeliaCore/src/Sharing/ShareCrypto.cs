@@ -22,7 +22,7 @@ public static class ShareCrypto
     private const int _tagBytes = 16;
 
     /// <summary>PBKDF2-SHA256 rounds for a passphrase.</summary>
-    internal static int PassphraseRounds { get; set; } = 600_000;
+    private const int _passphraseRounds = 600_000;
 
     private static readonly byte[] _info = "qualelia share v1"u8.ToArray();
     private static readonly byte[] _checkLabel = "qualelia share check"u8.ToArray();
@@ -122,7 +122,7 @@ public static class ShareCrypto
         {
             var utf8 = new byte[Encoding.UTF8.GetByteCount(passphrase)];
             Encoding.UTF8.GetBytes(passphrase, utf8);
-            var stretched = Rfc2898DeriveBytes.Pbkdf2(utf8, salt, PassphraseRounds, HashAlgorithmName.SHA256, _keyBytes);
+            var stretched = Rfc2898DeriveBytes.Pbkdf2(utf8, salt, _passphraseRounds, HashAlgorithmName.SHA256, _keyBytes);
             CryptographicOperations.ZeroMemory(utf8);
             input = [.. key, .. stretched];
         }
