@@ -130,11 +130,11 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(ShareAddress.TryRead(made.Link!, out var address));
         Assert.False(address.IsElsewhere);
         var opener = new ShareOpener(new ShareClient(_transport));
-        var wrong = await opener.OpenAsync(address, "not-the-passphrase".AsMemory(), null, default);
+        var wrong = await opener.OpenAsync(address, "not-the-passphrase".AsMemory(), null!, default);
         Assert.Equal(ShareOpenEnd.WrongPassphrase, wrong.End);
         Assert.Equal(3, (await service.StatusAsync(info, default)).Status!.ViewsLeft);
 
-        var opened = await opener.OpenAsync(address, Passphrase.AsMemory(), null, default);
+        var opened = await opener.OpenAsync(address, Passphrase.AsMemory(), null!, default);
         Assert.Equal(ShareOpenEnd.Opened, opened.End);
         Assert.Equal(2, opened.ViewsLeft);
         Assert.Equal("sam@example.org", opened.SharedBy);
@@ -156,7 +156,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(revoked == ShareFailure.None, why);
         Assert.Empty(ShareService.List(mine));
         Assert.False((await service.StatusAsync(info, default)).Status!.Exists);
-        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, Passphrase.AsMemory(), null, default)).End);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, Passphrase.AsMemory(), null!, default)).End);
 
         Assert.True((await sender.SignOutAsync(false, default)).Ok);
     }
@@ -177,11 +177,11 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         var peek = await opener.PeekAsync(address, default);
         Assert.Equal(ShareOpenEnd.Opened, peek.End);
         Assert.Equal(1, peek.ViewsLeft);
-        var opened = await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default);
+        var opened = await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default);
         Assert.Equal(ShareOpenEnd.Opened, opened.End);
         Assert.Equal(0, opened.ViewsLeft);
         Assert.Equal("lemon-tree", Assert.Single(opened.Payload.Fields).Value);
-        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default)).End);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default)).End);
     }
 
     [Fact]

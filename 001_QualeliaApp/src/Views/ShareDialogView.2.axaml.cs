@@ -37,8 +37,8 @@ namespace Qualelia.App.Views {
 
         private static Panel BuildChoicePanel() => SingleRowPanelTemplate.Build();
 
-        private static Control? BuildFieldChoice() => OptionItemTemplate.Build(null);
+        private static Control BuildFieldChoice() => OptionItemTemplate.Build(null);
 
-        private static Control? BuildExpiryChoice() => TtlItemTemplate.Build(null);
+        private static Control BuildExpiryChoice() => TtlItemTemplate.Build(null);
     }
 }
