@@ -40,7 +40,8 @@ internal sealed class KeePassXcDatabaseItem(string path)
 
     internal string Name { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileName(path), 128).Text;
 
-    internal string AutomationId => "KeePassXc" + Name;
+    /// <summary>Public, because the list reads it through a reflection binding.</summary>
+    public string AutomationId => "KeePassXc" + Name;
 
     public override string ToString() => Name;
 }
