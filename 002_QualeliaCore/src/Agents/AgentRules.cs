@@ -97,8 +97,8 @@ public sealed record AgentRules
     {
         FieldCategory.Passkey => CategoryRule.Block,
         FieldCategory.Url => CategoryRule.Allow,
-        FieldCategory.Username => ShowsUsername ? CategoryRule.Allow : CategoryRule.Settings,
-        _ => Rules.TryGetValue(category, out var rule) ? rule : CategoryRule.Settings
+        FieldCategory.Username => ShowsUsername ? CategoryRule.Allow : CategoryRule.Ask,
+        _ => Rules.TryGetValue(category, out var rule) ? rule : CategoryRule.Ask
     };
 
     /// <summary>An agent's own rule for a category, or none, which leaves the settings rule standing.</summary>
@@ -254,7 +254,7 @@ public sealed record AgentRules
         // Validation runs before the confirmed check, so a malformed answer throws even when
         // unconfirmed. The item must pass IsItem, and Settings is refused because a remembered
         // answer must allow or block.
-        if (!AgentNames.IsNamed(answer.Agent) || !IsItem(answer.Item) || answer.Field.Length == 0 || answer.Rule == CategoryRule.Settings)
+        if (!AgentNames.IsNamed(answer.Agent) || !IsItem(answer.Item) || answer.Field.Length == 0 || answer.Rule == CategoryRule.Ask)
         {
             throw new ArgumentException("a remembered answer names an agent, an item and a field, and allows or blocks", nameof(answer));
         }
@@ -498,7 +498,7 @@ public sealed record AgentRules
     private static void Unconfirmed(CategoryRule rule)
     {
         // Settings and Block pass, while Allow and any undefined enum value throw.
-        if (rule is not (CategoryRule.Settings or CategoryRule.Block))
+        if (rule is not (CategoryRule.Ask or CategoryRule.Block))
         {
             throw new ArgumentOutOfRangeException(nameof(rule), rule, "Allow is set only with the person's confirmation");
         }

@@ -39,7 +39,7 @@ public sealed record SavePrompt
 	/// The authority reported by the local server when it accepted this prompt's agent identity. When none
 	/// was given, one made from <see cref="Client"/> alone.
 	/// </summary>
-	public RequesterIdentity Identity { get => field ?? new RequesterIdentity(Client); init; } = null!;
+	public RequesterIdentity Identity { get => field ?? new RequesterIdentity(Client, null, false); init; } = null!;
 
 	/// <summary>
 	/// The item's title alone. When none was given, the last segment of <see cref="Where"/>.

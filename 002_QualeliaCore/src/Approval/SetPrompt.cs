@@ -56,7 +56,7 @@ public sealed record SetPrompt
 	/// The authority reported by the local server when it accepted this prompt's agent identity. When none
 	/// was given, one made from <see cref="Client"/> alone.
 	/// </summary>
-	public RequesterIdentity Identity { get => field ?? new RequesterIdentity(Client); init; } = null!;
+	public RequesterIdentity Identity { get => field ?? new RequesterIdentity(Client, null, false); init; } = null!;
 
 	/// <summary>The fields being asked for, in the order given.</summary>
 	public required IReadOnlyList<SetPromptField> Fields { get; init; }

@@ -45,7 +45,7 @@ internal sealed class WindowsCodeSignatures : ICodeSignatures
     [DllImport("wintrust.dll", ExactSpelling = true)]
     private static extern int WinVerifyTrust(nint window, ref Guid action, ref TrustData data);
 
-    public (CallerSignature Status, string? Signer) Check(string executable, MacAuditToken? running)
+    public (CallerSignature Signature, string SignedBy) Check(string executable, MacAuditToken? running)
     {
         ArgumentNullException.ThrowIfNull(executable);
 
