@@ -1,31 +1,36 @@
 /*
- * How qualelia compares file paths: the full path with links resolved, compared without case where
- * the file system ignores it (Windows and macOS) and with case elsewhere.
+ * Tells whether two paths name one file: both are made full, their links followed to the final
+ * target, and then compared the way the platform's file system compares names (without case on
+ * Windows and macOS, with case elsewhere).
  */
 namespace Qualelia.Core;
 
-/// <summary>Path comparison as the platform's file system does it.</summary>
+/// <summary>Path comparison as the file system sees it.</summary>
 public static class PathIdentity
 {
-    /// <summary>How two paths compare on this platform.</summary>
+    /// <summary>How this platform's file system compares names.</summary>
     public static StringComparison Comparison { get; } =
         OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-    /// <summary>The full path with its final link resolved, or the full path where it cannot be.</summary>
+    /// <summary>The full path with links followed; a path that cannot be resolved stays full but unresolved.</summary>
     public static string Canonical(string path)
     {
-        ArgumentNullException.ThrowIfNull(path);
-        var full = Path.GetFullPath(path);
+        string full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         try
         {
-            return File.ResolveLinkTarget(full, returnFinalTarget: true) is { } target ? Path.GetFullPath(target.FullName) : full;
+            FileSystemInfo info = Directory.Exists(full) ? new DirectoryInfo(full) : new FileInfo(full);
+            if (info.ResolveLinkTarget(returnFinalTarget: true) is { } target)
+                return Path.TrimEndingDirectorySeparator(Path.GetFullPath(target.FullName));
+            // A link in a parent folder is followed by resolving the parent.
+            if (Path.GetDirectoryName(full) is { } parent && !string.Equals(parent, full, StringComparison.Ordinal))
+                return Path.Combine(Canonical(parent), Path.GetFileName(full));
         }
-        catch (IOException)
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
         {
-            return full;
         }
+        return full;
     }
 
-    /// <summary>Whether the two paths name one file.</summary>
-    public static bool SameFile(string one, string other) => string.Equals(Canonical(one), Canonical(other), Comparison);
+    public static bool SameFile(string left, string right) =>
+        string.Equals(Canonical(left), Canonical(right), Comparison);
 }

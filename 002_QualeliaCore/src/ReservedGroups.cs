@@ -1,19 +1,18 @@
 /*
- * The vault groups qualelia keeps for itself (".qualelia" and everything under it: keys, records),
- * which no terminal, agent or listing reaches as items.
+ * Names the folders the program keeps for itself inside a vault: .qualelia and everything under
+ * it (.qualelia/keys, .qualelia/browsers). Entries there are records, never the user's items, so
+ * listings, rotations and edits pass them by.
  */
 namespace Qualelia.Core;
 
-/// <summary>Groups reserved to qualelia.</summary>
+/// <summary>The vault folders that hold the program's own records.</summary>
 public static class ReservedGroups
 {
+    /// <summary>The folder every reserved folder sits in.</summary>
     public const string Root = ".qualelia";
 
-    /// <summary>Whether <paramref name="groupPath"/> is a reserved group or lies inside one.</summary>
-    public static bool IsReserved(string groupPath)
-    {
-        ArgumentNullException.ThrowIfNull(groupPath);
-        var path = groupPath.TrimStart('/');
-        return path.Equals(Root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(Root + "/", StringComparison.OrdinalIgnoreCase);
-    }
+    /// <summary>Whether <paramref name="groupPath"/> is <see cref="Root"/> or a folder under it.</summary>
+    public static bool IsReserved(string groupPath) =>
+        string.Equals(groupPath, Root, StringComparison.Ordinal)
+        || groupPath.StartsWith(Root + "/", StringComparison.Ordinal);
 }
