@@ -20,7 +20,7 @@ public sealed record EnvWritePlan(IReadOnlyList<EnvKeyWrite> Keys, IReadOnlyDict
     /// <summary>Why nothing may be written, or null.</summary>
     public string? Refusal { get; init; }
 
-    public IReadOnlyList<EnvKeyWrite> Created => [.. Keys.Where(static key => key.Change == EnvWriteChange.Created)];
+    public IReadOnlyList<EnvKeyWrite> Created => [.. Keys.Where(static key => key.Change == EnvWriteChange.New)];
 
     public IReadOnlyList<EnvKeyWrite> Updated => [.. Keys.Where(static key => key.Change == EnvWriteChange.Replaces)];
 

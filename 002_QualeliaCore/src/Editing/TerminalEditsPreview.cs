@@ -257,7 +257,7 @@ public static partial class TerminalEdits
         }
         var item = ApprovalPrompt.Shown(written.Entry);
         var value = set.Value.Describe("value");
-        var what = written.Change == EnvWriteChange.Created
+        var what = written.Change == EnvWriteChange.New
             ? $"Adds {Name(set.Key)} to {home} on {item} with {value}."
             : $"Replaces {Name(set.Key)} on {item} with {value}"
                 + "; the old value stays in the item's history.";
@@ -382,7 +382,7 @@ public static partial class TerminalEdits
             .GroupBy(key => (key.Entry, key.Change)))
         {
             var names = Joined([.. group.Select(key => Name(key.Key))]);
-            says.Add(group.Key.Change == EnvWriteChange.Created
+            says.Add(group.Key.Change == EnvWriteChange.New
                 ? $"New on {ApprovalPrompt.Shown(group.Key.Entry)}: {names}."
                 : $"Updated on {ApprovalPrompt.Shown(group.Key.Entry)}: {names};"
                     + " the previous values stay in the item's history.");

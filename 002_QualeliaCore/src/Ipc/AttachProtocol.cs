@@ -183,5 +183,5 @@ public sealed record FindRequest(
     public string? Project { get; init; }
 
     /// <summary>The fields the vault may judge, with no name attached to prove it was asked for.</summary>
-    public AccessQuery Query => new(Text, Host, Kind, RelatedTo, Project);
+    public AccessQuery Query => new() { Text = Text, Host = Host, Kind = Kind, RelatedTo = RelatedTo, Project = Project };
 }

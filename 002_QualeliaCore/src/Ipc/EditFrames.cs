@@ -287,7 +287,7 @@ internal sealed class KeysFrame
 
     public string Group => _entry.GroupPath;
     public string Title => _entry.Title;
-    public IEnumerable<string> New => _keys.Where(key => key.Change == EnvWriteChange.Created)
+    public IEnumerable<string> New => _keys.Where(key => key.Change == EnvWriteChange.New)
         .Select(key => key.Key);
     public IEnumerable<string> Updated => _keys.Where(key => key.Change == EnvWriteChange.Replaces)
         .Select(key => key.Key);
