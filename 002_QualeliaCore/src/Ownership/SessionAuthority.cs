@@ -1,0 +1,345 @@
+/*
+ * The one answerer behind a vault's endpoint. An attach is granted the session id of the lifetime
+ * the vault is unlocked under, and every later request must carry it: a vault locked or unlocked
+ * anew since then refuses the old session. Each kind of request goes to the service that decides
+ * it (credentials and names, edits, saves, item changes, browsers), and every answer is recorded
+ * in the audit log before it leaves; a grant the log could not take is refused instead.
+ */
+using System.Collections.Concurrent;
+using Qualelia.Core.Approval;
+using Qualelia.Core.Audit;
+using Qualelia.Core.Browser;
+using Qualelia.Core.Ipc;
+
+namespace Qualelia.Core.Ownership;
+
+/// <summary>Decides what a vault session answers on its endpoint.</summary>
+public sealed class SessionAuthority : IApproverHandler
+{
+    private readonly VaultIdentity _vault;
+    private readonly Func<SessionLifetime?> _current;
+    private readonly ApproverHandler _credentials;
+    private readonly RequestRecorder _recorder;
+    private readonly SessionEnvironments _environments;
+    private readonly Action _lockNow;
+    private readonly TimeProvider _clock;
+    private readonly SessionEditor? _editor;
+    private readonly SessionBrowsers? _browsers;
+    private readonly SessionSaver? _saver;
+    private readonly SessionItemChanger? _changer;
+    private readonly ConcurrentDictionary<string, AttachRequest> _attached = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, string> _pairings = new(StringComparer.Ordinal);
+
+    public SessionAuthority(VaultIdentity vault, Func<SessionLifetime?> current, ApproverHandler credentials, Func<AuditLog?> audit,
+        SessionEnvironments environments, Action lockNow, TimeProvider clock, SessionEditor? editor = null,
+        SessionBrowsers? browsers = null, SessionSaver? saver = null, SessionItemChanger? changer = null)
+    {
+        ArgumentNullException.ThrowIfNull(vault);
+        ArgumentNullException.ThrowIfNull(current);
+        ArgumentNullException.ThrowIfNull(credentials);
+        ArgumentNullException.ThrowIfNull(audit);
+        _vault = vault;
+        _current = current;
+        _credentials = credentials;
+        _recorder = new RequestRecorder(audit);
+        _environments = environments;
+        _lockNow = lockNow ?? (() => { });
+        _clock = clock ?? TimeProvider.System;
+        _editor = editor;
+        _browsers = browsers;
+        _saver = saver;
+        _changer = changer;
+    }
+
+    /// <summary>Told of a fault no request could be answered through.</summary>
+    public Action<Exception>? Unexpected { get; init; }
+
+    /// <summary>The clients attached now, by connection.</summary>
+    public IReadOnlyDictionary<string, AttachRequest> Attached => _attached;
+
+    public ValueTask<AttachReply> AttachAsync(AttachRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Live() is not { } lifetime)
+        {
+            return ValueTask.FromResult(AttachReply.Refused(AuditMethod.VaultLocked, "the vault is locked; unlock it in the qualelia app"));
+        }
+
+        if (request.Vault.Length > 0 && !Names(request.Vault))
+        {
+            return ValueTask.FromResult(AttachReply.Refused(AuditMethod.NoSession, "this qualelia process holds " + _vault.Path + ", not " + request.Vault));
+        }
+
+        _attached[connectionId] = request;
+        return ValueTask.FromResult(AttachReply.To(lifetime.Id) with { OwnerVersion = CoreInfo.Version });
+    }
+
+    public ValueTask<NamesReply> ListAsync(NamesRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Refusal(request.Session) is { } refused)
+        {
+            return ValueTask.FromResult(new NamesReply(false, [], refused.Reason, true) { Refusal = refused.Method });
+        }
+
+        return Listed(request, connectionId, cancellationToken);
+    }
+
+    private async ValueTask<NamesReply> Listed(NamesRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        var reply = await _credentials.ListAsync(request, connectionId, cancellationToken).ConfigureAwait(false);
+        var client = ClientOf(connectionId, null, null, request.ClientLabel);
+        var recorded = reply.Refusal is { } method
+            ? _recorder.Recorded(RequestRecords.Listing(client, AuditDecision.Denied, method, reply.Reason, request.Exposure, request.Session, _vault.Key))
+            : _recorder.Recorded(RequestRecords.Listed(client, reply.Names.Count, request.Exposure, request.Session, _vault.Key));
+        return recorded || reply.Refusal is not null
+            ? reply with { Session = request.Session, Recorded = recorded }
+            : new NamesReply(true, [], "the audit log could not be written, so nothing was listed", true) { Refusal = AuditMethod.Failed };
+    }
+
+    public async ValueTask<CredentialReply> RequestAsync(CredentialRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var reply = Refusal(request.Session) is { } refused
+            ? new CredentialReply(AuditDecision.Denied, refused.Method, refused.Reason)
+            : await _credentials.RequestAsync(request, connectionId, cancellationToken).ConfigureAwait(false);
+        var record = RequestRecords.Credential(ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel),
+            request.Entry, request.Attachment is null ? request.Field : "attachment", RequestRecords.Naming(request.Attachment, request.Reason),
+            reply.Decision, reply.Method, reply.Reason ?? string.Empty, reply.Entry.Length > 0 ? reply.Entry : null, request.Exposure,
+            request.Session, _vault.Key);
+        if (_recorder.Recorded(record))
+        {
+            return reply with { Session = request.Session, Recorded = true };
+        }
+
+        // No value leaves that the log does not hold.
+        return reply.Decision == AuditDecision.Granted
+            ? new CredentialReply(AuditDecision.Denied, AuditMethod.Failed, "the audit log could not be written, so nothing was released")
+            : reply;
+    }
+
+    public ValueTask<EnvReply> ReleaseEnvAsync(EnvRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (request.Launch is not null)
+        {
+            return ReleaseLaunchAsync(request, connectionId, cancellationToken);
+        }
+
+        var refused = Refusal(request.Session);
+        return ValueTask.FromResult(RecordedEnv(request, new EnvReply(
+            EnvResolved.Refused(request.Project, refused is null ? EnvOutcome.Unusable : EnvOutcome.NoSession, null, request.Profile, null),
+            refused?.Reason ?? "this qualelia process does not resolve project environments yet") { Refusal = refused?.Method ?? AuditMethod.NotImplemented }, connectionId));
+    }
+
+    /// <summary>Releases the environment a launch pass was issued for, once.</summary>
+    public ValueTask<EnvReply> ReleaseLaunchAsync(EnvRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var lifetime = Live();
+        var taken = lifetime is not null && request.Launch is { } pass && _environments.Launches is { } launches
+            && launches.TryTake(pass, lifetime.Id, out _);
+        return ValueTask.FromResult(RecordedEnv(request, new EnvReply(
+            EnvResolved.Refused(request.Project, taken ? EnvOutcome.Unusable : EnvOutcome.Unauthorized, null, request.Profile, null),
+            taken ? "this qualelia process does not resolve project environments yet" : "the launch pass is not one this vault issued, or it was used")
+        {
+            Refusal = taken ? AuditMethod.NotImplemented : AuditMethod.NoSession,
+        }, connectionId));
+    }
+
+    private EnvReply RecordedEnv(EnvRequest request, EnvReply reply, string connectionId)
+    {
+        var recorded = _recorder.Recorded(RequestRecords.EnvRun(request.Project, request.Profile,
+            reply.Refusal ?? AuditMethod.Prompt, reply, request.Session, _vault.Key));
+        return reply.Set.Outcome == EnvOutcome.Resolved && !recorded
+            ? new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.Unusable, null, request.Profile, null), "the audit log could not be written") { Refusal = AuditMethod.Failed }
+            : reply;
+    }
+
+    public ValueTask<LockReply> LockAsync(LockRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Refusal(request.Session) is { } refused)
+        {
+            return ValueTask.FromResult(new LockReply(false, refused.Reason));
+        }
+
+        _lockNow();
+        return ValueTask.FromResult(new LockReply(true, "locked"));
+    }
+
+    public async ValueTask<EditReply> EditAsync(EditRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Refusal(request.Session ?? string.Empty) is { } refused || _editor is null || Live() is not { } lifetime)
+        {
+            return new EditReply(AuditDecision.Denied, Refusal(request.Session ?? string.Empty)?.Method ?? AuditMethod.NotImplemented,
+                Refusal(request.Session ?? string.Empty)?.Reason ?? "this qualelia process takes no edits");
+        }
+
+        return await _editor.DecideAsync(request, lifetime,
+            reply => _recorder.Recorded(RequestRecords.Edit(ClientOf(connectionId, null, null, null), request.Edit, reply.Decision, reply.Method, request.Session, _vault.Key)),
+            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async ValueTask<SaveReply> SaveAsync(SaveRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Refusal(request.Session ?? string.Empty) is { } refused)
+        {
+            return new SaveReply(AuditDecision.Denied, refused.Method, refused.Reason);
+        }
+
+        if (_saver is null || Live() is not { } lifetime)
+        {
+            return new SaveReply(AuditDecision.Denied, AuditMethod.NotImplemented, "this qualelia process does not save values agents ask for");
+        }
+
+        var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
+        return await _saver.DecideAsync(request, connectionId, lifetime,
+            reply => _recorder.Recorded(RequestRecords.Save(client, request, reply.Decision, reply.Method, reply.Reason, request.Session, _vault.Key)),
+            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async ValueTask<ItemChangeReply> ChangeItemAsync(ItemChangeRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (Refusal(request.Session) is { } refused)
+        {
+            return new ItemChangeReply(AuditDecision.Denied, refused.Method, refused.Reason);
+        }
+
+        if (_changer is null || Live() is not { } lifetime)
+        {
+            return new ItemChangeReply(AuditDecision.Denied, AuditMethod.NotImplemented, "this qualelia process does not change items agents ask about");
+        }
+
+        var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
+        var decided = await _changer.DecideAsync(request, connectionId, lifetime,
+            made => _recorder.Recorded(RequestRecords.ItemChange(client, request, made.Reply.Decision, made.Reply.Method, made.Reply.Reason,
+                made.Resolved, made.Item, request.Session, _vault.Key)),
+            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+        return decided.Reply with { Recorded = decided.Recorded };
+    }
+
+    public ValueTask<BrowserReply> PairBrowserAsync(BrowserPairRequest request, string connectionId, CancellationToken cancellationToken) =>
+        _browsers is null ? Unanswered() : _browsers.PairAsync(request, BrowserOf(connectionId), connectionId, cancellationToken);
+
+    public ValueTask<BrowserReply> CheckBrowserAsync(BrowserCheckRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        if (_browsers is null)
+        {
+            return Unanswered();
+        }
+
+        _pairings[connectionId] = request.Pairing;
+        return _browsers.CheckAsync(request, BrowserOf(connectionId), connectionId, cancellationToken);
+    }
+
+    public ValueTask<BrowserListReply> ListBrowserAsync(BrowserListRequest request, string connectionId, CancellationToken cancellationToken) =>
+        _browsers is null
+            ? ValueTask.FromResult(new BrowserListReply(BrowserOutcome.Refused, "this qualelia process does not answer browsers"))
+            : _browsers.ListAsync(request, BrowserOf(connectionId), connectionId, cancellationToken);
+
+    public ValueTask<BrowserFillReply> ReleaseBrowserAsync(BrowserReleaseRequest request, string connectionId, CancellationToken cancellationToken) =>
+        _browsers is null
+            ? ValueTask.FromResult(new BrowserFillReply(BrowserOutcome.Refused, "this qualelia process does not answer browsers"))
+            : _browsers.ReleaseAsync(request, BrowserOf(connectionId), connectionId, cancellationToken);
+
+    public ValueTask<BrowserReply> ShowBrowserAsync(BrowserShowRequest request, string connectionId, CancellationToken cancellationToken) =>
+        _browsers is null ? Unanswered() : _browsers.ShowAsync(request, BrowserOf(connectionId), connectionId, cancellationToken);
+
+    public ValueTask<BrowserReply> LockBrowserAsync(BrowserLockRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        if (_browsers is null || !_pairings.ContainsKey(connectionId))
+        {
+            return Unanswered();
+        }
+
+        _lockNow();
+        return ValueTask.FromResult(new BrowserReply(BrowserOutcome.Done, "locked"));
+    }
+
+    /// <summary>Forgets what the connection attached as.</summary>
+    public void Disconnected(string connectionId)
+    {
+        _attached.TryRemove(connectionId, out _);
+        _pairings.TryRemove(connectionId, out _);
+        _credentials.Disconnected(connectionId);
+    }
+
+    /// <summary>Detaches every connection checked in under <paramref name="pairing"/>, which was just removed.</summary>
+    public void Unbind(string pairing)
+    {
+        foreach (var (connection, held) in _pairings)
+        {
+            if (string.Equals(held, pairing, StringComparison.Ordinal))
+            {
+                _pairings.TryRemove(connection, out _);
+                _attached.TryRemove(connection, out _);
+            }
+        }
+    }
+
+    /// <summary>Merges what another program saved into the held vault, installs the merged copy through <paramref name="swap"/>, and records it.</summary>
+    public VaultMergeSave Merge(Vault vault, Func<Vault, bool> swap, string surface)
+    {
+        ArgumentNullException.ThrowIfNull(vault);
+        ArgumentNullException.ThrowIfNull(swap);
+        var merged = vault.MergeConflictedCopy(vault.Path, true)
+            ?? new VaultMergeSave(VaultMergeSaveOutcome.Unchanged, "nothing to merge");
+        if (merged.Copy is { } copy && !swap(copy))
+        {
+            copy.Dispose();
+        }
+
+        if (merged.Report is { } report)
+        {
+            _recorder.Recorded(RequestRecords.Merge(AuditClient.Of("qualelia", CoreInfo.Version, surface), report, Live()?.Id, _vault.Key));
+        }
+
+        return merged;
+    }
+
+    private SessionLifetime? Live() => _current() is { IsLive: true } lifetime && _environments.VaultFor(lifetime) is not null ? lifetime : null;
+
+    private bool Names(string vault)
+    {
+        try
+        {
+            return PathIdentity.SameFile(vault, _vault.Path);
+        }
+        catch (Exception exception) when (exception is IOException or ArgumentException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Why <paramref name="session"/> gets no answer now, or null when it does.</summary>
+    private (AuditMethod Method, string Reason)? Refusal(string session)
+    {
+        if (Live() is not { } lifetime)
+        {
+            return (AuditMethod.VaultLocked, "the vault is locked; unlock it in the qualelia app");
+        }
+
+        return string.Equals(session, lifetime.Id, StringComparison.Ordinal)
+            ? null
+            : (AuditMethod.NoSession, "this session is not the vault's current one; attach again");
+    }
+
+    private AuditClient ClientOf(string connectionId, string? name, string? version, string? label)
+    {
+        var attached = _attached.TryGetValue(connectionId, out var request) ? request.Client : null;
+        return AuditClient.Of(name ?? attached?.Name, version ?? attached?.Version, label ?? attached?.Label);
+    }
+
+    private BrowserIdentity BrowserOf(string connectionId) =>
+        _attached.TryGetValue(connectionId, out var request) && BrowserIdentity.All.FirstOrDefault(browser =>
+            string.Equals(browser.Caller, request.Browser, StringComparison.OrdinalIgnoreCase)) is { } known
+            ? known
+            : BrowserIdentity.ChromeWebStore;
+
+    private static ValueTask<BrowserReply> Unanswered() =>
+        ValueTask.FromResult(new BrowserReply(BrowserOutcome.Refused, "this qualelia process does not answer browsers"));
+}
