@@ -52,9 +52,13 @@ public sealed class ApproverClient : IAsyncDisposable
 
     /// <summary>Sends <paramref name="request"/> and returns the reply frame as it came, or null when the holder closed the connection.</summary>
     /// <remarks>A cancellation withdraws the request before it is passed on.</remarks>
-    public async Task<byte[]?> ExchangeAsync(object request, CancellationToken cancellationToken)
+    public Task<byte[]?> ExchangeAsync(object request, CancellationToken cancellationToken) =>
+        ExchangeAsync(ApproverProtocol.Encode(request), cancellationToken);
+
+    /// <summary>Sends <paramref name="frame"/>, already encoded, and returns the reply frame.</summary>
+    public async Task<byte[]?> ExchangeAsync(byte[] frame, CancellationToken cancellationToken)
     {
-        await _framer.WriteAsync(ApproverProtocol.Encode(request), cancellationToken).ConfigureAwait(false);
+        await _framer.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
         try
         {
             return await _framer.ReadAsync(cancellationToken).ConfigureAwait(false);
