@@ -55,7 +55,7 @@ public static class AccessIndex
         // and drops any after them. Because the sequence is lazy, no reach is computed for entries
         // past the cap.
         admitted.AddRange(index.Select(entry => (entry, reach: exposure.Reach(entry.Listing.Name, entry.Listing.Tags)))
-            .Where(admitted => admitted.reach != ExposureReach.Closed)
+            .Where(admitted => admitted.reach != ExposureReach.None)
             .Select(admitted => admitted.entry.Within(admitted.reach))
             .Take(Unenumerated));
 

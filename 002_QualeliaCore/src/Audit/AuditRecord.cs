@@ -87,7 +87,7 @@ public sealed record AuditRecord
     /// equality compares this list by reference, so two records whose Entries lists hold the same
     /// strings but are separate list objects compare unequal.
     /// </summary>
-    public IReadOnlyList<string>? Entries { get; init; }
+    public IReadOnlyList<string>? Entries { get; set; }
 
     /// <summary>Tool-calls-grant duration revisions only — otherwise absent — the launch-time
     /// command the client DECLARED (it has program + subcommand + label + policies, not the argv;
@@ -103,7 +103,7 @@ public sealed record AuditRecord
     /// <summary>The collision-bounded bridge from an outcome to the exactly matching request
     /// command-digest row. <see cref="HashOf"/> is the producer-asserted producer, so the exact
     /// cardinality invariant lives in one place.</summary>
-    public string? CommandSha256 { get; init; }
+    public string? CommandSha256 { get; set; }
 
     /// <summary>The persistent checkpoint-revision id this revision replaced — grounds its own
     /// line in the durable states/events sequence, so the audit and the operator's
@@ -122,6 +122,7 @@ public sealed record AuditRecord
     /// (relationship rule C-1/C-2): an <c>EmptiedRemove</c> restatement creates the new checkpoint
     /// and removes the old, exactly like an <c>Actual</c> one, so it is journalled as
     /// <see cref="AuditRemoval.Emptied"/>.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("removed")]
     public AuditRemoval? Removal { get; init; }
 
     /// <summary>Set on the ONE synthetic record that <see cref="AuditWriter.CompactAsync"/>

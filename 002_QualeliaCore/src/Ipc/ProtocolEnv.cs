@@ -95,9 +95,9 @@ internal sealed class VariableRow
     public string Value => variable.Value;
 
     public static IEnumerable<VariableRow>? Of(EnvResolved set)
-        => set.Outcome == EnvOutcome.Granted ? set.Variables.Select(variable => new VariableRow(variable)) : null;
+        => set.Outcome == EnvOutcome.Resolved ? set.Variables.Select(variable => new VariableRow(variable)) : null;
 
     /// <summary>The fills of a granted set, or null when there are none.</summary>
     public static IEnumerable<VariableRow>? FillsOf(EnvResolved set)
-        => set.Outcome == EnvOutcome.Granted && set.Fills.Count > 0 ? set.Fills.Select(fill => new VariableRow(fill)) : null;
+        => set.Outcome == EnvOutcome.Resolved && set.Fills.Count > 0 ? set.Fills.Select(fill => new VariableRow(fill)) : null;
 }
