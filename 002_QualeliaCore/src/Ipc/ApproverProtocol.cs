@@ -38,44 +38,19 @@ public static class ApproverProtocol
     };
 
     /// <summary>The frame for <paramref name="message"/>, a request or reply record.</summary>
+    /// <remarks>
+    /// A record goes out through the frame class named after it (<c>CredentialReply</c> through
+    /// <c>CredentialReplyFrame</c>), found by name so that each kind's frame stays beside its records;
+    /// the kinds without a frame class are framed here.
+    /// </remarks>
     public static byte[] Encode(object message)
     {
         ArgumentNullException.ThrowIfNull(message);
         object frame = message switch
         {
-            AttachRequest request => new AttachRequestFrame(request),
-            AttachReply reply => new AttachReplyFrame(reply),
-            CredentialRequest request => new CredentialRequestFrame(request),
-            CredentialReply reply => new CredentialReplyFrame(reply),
-            EnvRequest request => new EnvRequestFrame(request),
-            EnvReply reply => new EnvReplyFrame(reply),
-            TokenEnvRequest request => new TokenEnvRequestFrame(request),
-            RunReply reply => new RunReplyFrame(reply),
-            FindRequest request => new FindRequestFrame(request),
-            FindReply reply => new FindReplyFrame(reply),
             LockRequest request => new AttachedFrame("lock", request.Vault, request.Session),
-            LockReply reply => new LockReplyFrame(reply),
             ShellLoadRequest request => new ShellRequestFrame("shell-load", request),
-            ShellAliveReply reply => new ShellAliveReplyFrame(reply),
             WithdrawRequest => new WithdrawFrame(),
-            EditRequest request => new EditRequestFrame(request),
-            EditReply reply => new EditReplyFrame(reply, true),
-            RulesChangeRequest request => new RulesChangeRequestFrame(request),
-            RulesChangeReply reply => new RulesChangeReplyFrame(reply),
-            SaveRequest request => new SaveRequestFrame(request),
-            SaveReply reply => new SaveReplyFrame(reply),
-            SetRequest request => new SetRequestFrame(request),
-            SetReply reply => new SetReplyFrame(reply),
-            ItemChangeRequest request => new ItemChangeRequestFrame(request),
-            ItemChangeReply reply => new ItemChangeReplyFrame(reply),
-            BrowserPairRequest request => new BrowserPairRequestFrame(request),
-            BrowserCheckRequest request => new BrowserCheckRequestFrame(request),
-            BrowserListRequest request => new BrowserListRequestFrame(request),
-            BrowserReleaseRequest request => new BrowserReleaseRequestFrame(request),
-            BrowserShowRequest request => new BrowserShowRequestFrame(request),
-            BrowserReply reply => new BrowserReplyFrame(reply),
-            BrowserListReply reply => new BrowserListReplyFrame(reply),
-            BrowserFillReply reply => new BrowserFillReplyFrame(reply),
             NamesRequest request => Framed("names", request),
             NamesReply reply => Framed("names", new
             {
@@ -84,9 +59,18 @@ public static class ApproverProtocol
             }),
             RunRequest request => Framed("run", request),
             BrowserLockRequest request => Framed("browser-lock", request),
-            _ => throw new ArgumentException($"{message.GetType().Name} is not a message the approver pipe carries", nameof(message)),
+            _ => FrameOf(message),
         };
-        return frame as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(frame, frame.GetType(), Options);
+        return JsonSerializer.SerializeToUtf8Bytes(frame, frame.GetType(), Options);
+    }
+
+    /// <summary>The frame class <c>&lt;record&gt;Frame</c> around <paramref name="message"/>; a reply frame that can carry keys carries them.</summary>
+    private static object FrameOf(object message)
+    {
+        var type = typeof(ApproverProtocol).Assembly.GetType(typeof(ApproverProtocol).Namespace + "." + message.GetType().Name + "Frame")
+            ?? throw new ArgumentException($"{message.GetType().Name} is not a message the approver pipe carries", nameof(message));
+        var constructor = type.GetConstructors().First(candidate => candidate.GetParameters() is [var first, ..] && first.ParameterType == message.GetType());
+        return constructor.Invoke(constructor.GetParameters().Length == 1 ? [message] : [message, true]);
     }
 
     /// <summary>A shell request as <c>shell-load</c> or, when <paramref name="alive"/>, as <c>shell-alive</c>.</summary>
@@ -158,11 +142,6 @@ public static class ApproverProtocol
                     Session = Text(root, "session") ?? string.Empty,
                     ShellStart = root.TryGetProperty("shellStart", out var start) && start.TryGetInt64(out var ticks) ? ticks : null,
                     FileLines = Strings(root, "fileLines") ?? [],
-                },
-                "edit" => new EditRequest(root.Deserialize<TerminalEdit>(Options)!)
-                {
-                    Vault = Text(root, "vault") ?? string.Empty,
-                    Session = Text(root, "session") ?? string.Empty,
                 },
                 "rules-change" => new RulesChangeRequest(
                     Text(root, "agent") ?? string.Empty,
