@@ -1,0 +1,91 @@
+/*
+ * The approval channel the desktop app gives the approval gate: each question opens its prompt
+ * window on the UI thread and waits for the answer the window's view model gives. When the gate
+ * withdraws the question (its window ran out, or the asker gave up) the window closes unanswered.
+ * A window that fails on its way up is reported and answered as a failure. Questions whose windows
+ * are not in the build yet get the interface's default: no channel.
+ */
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+using Qualelia.Core.Approval;
+
+namespace Qualelia.App.Session;
+
+/// <summary>Puts each approval question to the person in its prompt window.</summary>
+internal sealed class WindowApprovalChannel : IApprovalChannel
+{
+    private readonly Action<Exception, string>? _unexpected;
+
+    /// <param name="unexpected">Told of a window that failed on its way up, with the crash reports' prompt site.</param>
+    internal WindowApprovalChannel(Action<Exception, string>? unexpected = null)
+    {
+        _unexpected = unexpected;
+    }
+
+    /// <summary>The vault the questions are about, for the windows' titles.</summary>
+    internal string? Vault { get; init; }
+
+    /// <summary>The prompt window up now, if any.</summary>
+    internal PromptWindow? Showing { get; private set; }
+
+    /// <summary>Brings the prompt up now forward; false when none is up.</summary>
+    internal bool ShowPrompt()
+    {
+        if (Showing is not { } window)
+        {
+            return false;
+        }
+
+        window.BringForward();
+        return true;
+    }
+
+    public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new ApprovalViewModel(prompt) { Vault = Vault }, static model => new ApprovalWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(EnvReleasePrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new EnvApprovalViewModel(prompt) { Vault = Vault }, static model => new EnvApprovalWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(SetPrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new SetApprovalViewModel(prompt) { Vault = Vault }, static model => new SetApprovalWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(TerminalEditPrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new TerminalEditViewModel(prompt) { Vault = Vault }, static model => new TerminalEditWindow(model), cancellationToken);
+
+    /// <summary>Opens the window <paramref name="window"/> makes for the model <paramref name="model"/> makes, and waits for its answer.</summary>
+    private async ValueTask<ApprovalAnswer> ShowAsync<TModel>(Func<TModel> model, Func<TModel, PromptWindow> window, CancellationToken cancellationToken)
+        where TModel : PromptViewModel
+    {
+        try
+        {
+            return await Dispatcher.UIThread.InvokeAsync(async () =>
+            {
+                var asked = model();
+                var shown = window(asked);
+                await using var withdrawn = cancellationToken.Register(() => Dispatcher.UIThread.Post(asked.Withdraw));
+                Showing = shown;
+                shown.Show();
+                shown.Activate();
+                try
+                {
+                    return await asked.Answered;
+                }
+                finally
+                {
+                    Showing = null;
+                    shown.Close();
+                }
+            });
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _unexpected?.Invoke(exception, "WindowApprovalChannel.Show");
+            return ApprovalAnswer.Failed;
+        }
+    }
+}

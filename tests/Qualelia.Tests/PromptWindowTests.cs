@@ -1,0 +1,33 @@
+/*
+ * The app's approval channel opens the approval window for a credential question, and the
+ * window's Deny answers the approval gate's question.
+ */
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+using Qualelia.Core;
+using Qualelia.Core.Approval;
+
+namespace Qualelia.Tests;
+
+public sealed class PromptWindowTests
+{
+    [Fact]
+    public async Task The_approval_window_opens_for_a_credential_question_and_Deny_answers_it()
+    {
+        var (window, answer) = await Headless.Run(async () =>
+        {
+            var channel = new WindowApprovalChannel();
+            var prompt = ApprovalPrompt.For("test", new EntryName("Work", "GitHub"), "password", "deploy the site", "tester");
+            var asking = channel.AskAsync(prompt, CancellationToken.None).AsTask();
+            await Task.Delay(50);
+            var shown = channel.Showing;
+            var model = (ApprovalViewModel)shown!.DataContext!;
+            model.DenyCommand.Execute(null);
+            return (shown.GetType().Name, await asking);
+        }).Unwrap();
+
+        Assert.Equal(nameof(ApprovalWindow), window);
+        Assert.Equal(ApprovalAnswer.Denied, answer);
+    }
+}
