@@ -43,7 +43,7 @@ public static class EnvDiff
                     lines.Add(new(row.Key, EnvDiffKind.Unusable, cell.Profile, cell.Problem));
 
             // A value the first stage shares with the second is reported as redundant.
-            if (ahead.State == EnvCellState.Value && ahead.SameValueAs.Contains(b, StringComparer.Ordinal))
+            if (ahead.State == EnvCellState.Set && ahead.SameValueAs.Contains(b, StringComparer.Ordinal))
                 lines.Add(new(row.Key, EnvDiffKind.SameValue, a, b));
         }
         return lines;

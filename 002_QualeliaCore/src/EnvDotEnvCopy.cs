@@ -69,7 +69,7 @@ public sealed class EnvDotEnvCopy : IDisposable
             out var problems);
         // NoProject gets the project message, and every other non-Found outcome is reported as a
         // missing stage.
-        if (listing.Outcome != EnvOutcome.Found)
+        if (listing.Outcome != EnvOutcome.Resolved)
             return Refused(listing.Outcome, listing.Outcome == EnvOutcome.NoProject
                 ? $"there is no environment '{project}'" : $"'{project}' has no '{stage}' stage");
 

@@ -1,13 +1,20 @@
 /*
  * Reads and writes the tag that makes an item a member of a project's environment:
- * "env:<project>" for the whole project, "env:<project>:<environment>" for one environment. Any
- * other tag is no project tag; one that starts with "env:" but does not read is malformed.
+ * "env:<project>" puts an item in the project's dev stage, "env:<project>:<environment>" in that
+ * environment. Any other tag is no project tag; one that starts with "env:" but does not read is
+ * malformed.
  */
 namespace Qualelia.Core;
 
 /// <summary>One tag, read as a project membership.</summary>
 public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project, string? Environment)
 {
+    /// <summary>Why a malformed tag does not read, or null.</summary>
+    public string? Problem { get; init; }
+
+    /// <summary>Whether a malformed tag names a protected stage, so its item is still treated as protected.</summary>
+    public bool Protects { get; init; }
+
     public const string Prefix = "env:";
 
     /// <summary>The longest project or environment name a tag takes.</summary>
@@ -24,8 +31,14 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
 
         var parts = tag[Prefix.Length..].Split(':');
         return parts.Length <= 2 && IsName(parts[0]) && (parts.Length == 1 || IsName(parts[1]))
-            ? new ProjectTag(ProjectTagKind.Member, tag, parts[0], parts.Length == 2 ? parts[1] : null)
-            : new ProjectTag(ProjectTagKind.Malformed, tag, null, null);
+            ? new ProjectTag(ProjectTagKind.Member, tag, parts[0], parts.Length == 2 ? parts[1] : "dev")
+            : new ProjectTag(ProjectTagKind.Malformed, tag, null, null)
+            {
+                Problem = parts.Length > 2 ? "it has more than one ':' after the project"
+                    : !IsName(parts[0]) ? $"a project's name is 1 to {NameLength} letters, digits, '.', '_' or '-'"
+                    : $"a stage's name is 1 to {NameLength} letters, digits, '.', '_' or '-'",
+                Protects = parts.Skip(1).Any(static part => EnvProfileNames.IsProtected(part.Trim())),
+            };
     }
 
     /// <summary>The tag for <paramref name="project"/> and <paramref name="environment"/> (empty for the whole project).</summary>

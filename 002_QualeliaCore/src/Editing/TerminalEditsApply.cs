@@ -160,7 +160,7 @@ public static partial class TerminalEdits
         // reason. Not found becomes a refusal saying the vault is unchanged.
         return removal.Outcome switch
         {
-            EnvRemoveOutcome.NotFound => Refuse(
+            EnvRemoveOutcome.NothingMatched => Refuse(
                 EditRefusalKind.NotFound,
                 "'" + remove.Key + "' was not removed; the vault is unchanged"),
             EnvRemoveOutcome.Refused or EnvRemoveOutcome.Ambiguous => Refuse(

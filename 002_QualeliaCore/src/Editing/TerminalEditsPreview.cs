@@ -289,7 +289,7 @@ public static partial class TerminalEdits
         }
 
         var listing = EnvResolution.List(vault, remove.Project, remove.Environment);
-        if (listing.Outcome != EnvOutcome.Found)
+        if (listing.Outcome != EnvOutcome.Resolved)
         {
             return Refused(
                 EditRefusalKind.NotFound,

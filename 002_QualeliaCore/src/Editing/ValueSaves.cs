@@ -66,7 +66,7 @@ public static class ValueSaves
                 {
                     Holder = project,
                     Creates = plan.CreatesHome,
-                    Replaces = plan.Keys[0].Change is not EnvKeyChange.Add,
+                    Replaces = plan.Keys[0].Change is not EnvWriteChange.New,
                     HolderTags = plan.CreatesHome ? new[] { plan.Tag } : vault.Tags(project) ?? Array.Empty<string>(),
                 }
                 : new SaveCheck
@@ -134,7 +134,7 @@ public static class ValueSaves
         // returned and the remaining edits are not run.
         foreach (TerminalEdit edit in Edits(request, value, now.Creates))
         {
-            result = TerminalEdits.Apply(vault, edit, scene);
+            result = TerminalEdits.Apply(vault, edit, scene, null);
             if (result.Refusal is not null)
             {
                 return result;

@@ -219,12 +219,12 @@ public sealed class FolderAdoption
             var referenceState = GitIgnore.Inspect(path, git);
             if (state.Tracked == true)
             {
-                warnings |= FolderAdoptionWarnings.SourceTracked;
+                warnings |= FolderAdoptionWarnings.DotEnvTracked;
             }
 
             if (referenceState.Ignored == true)
             {
-                warnings |= FolderAdoptionWarnings.ReferenceIgnored;
+                warnings |= FolderAdoptionWarnings.ReferenceFileIgnored;
             }
 
             // A null Tracked or Ignored is taken as git being unable to answer. The flags combine,
@@ -232,7 +232,7 @@ public sealed class FolderAdoption
             // GitUnavailable.
             if (state.Tracked is null || referenceState.Ignored is null)
             {
-                warnings |= FolderAdoptionWarnings.GitUnavailable;
+                warnings |= FolderAdoptionWarnings.GitUnchecked;
             }
         }
 
