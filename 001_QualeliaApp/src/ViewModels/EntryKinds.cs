@@ -86,7 +86,7 @@ internal static class EntryKinds
         // Login.
         if (kind == EntryKind.Password
             && System.Linq.Enumerable.Any(list, static tag =>
-                Qualelia.Core.ProjectTag.Read(tag).Kind == Qualelia.Core.ProjectTagKind.Environment))
+                Qualelia.Core.ProjectTag.Read(tag).Kind == Qualelia.Core.ProjectTagKind.Member))
         {
             return EntryKind.Environment;
         }

@@ -13,7 +13,7 @@ internal sealed record EnvTagProblemRow(
 {
     /// <summary>The tag in its lower-case form when that reads as an environment tag,
     /// or null when lower-casing does not make it readable.</summary>
-    internal string? Fixed => ProjectTag.Read(Problem.Tag.ToLowerInvariant()) is { Kind: ProjectTagKind.Environment } tag
+    internal string? Fixed => ProjectTag.Read(Problem.Tag.ToLowerInvariant()) is { Kind: ProjectTagKind.Member } tag
         ? tag.Tag : null;
 
     internal bool HasFix => Fixed is not null;
