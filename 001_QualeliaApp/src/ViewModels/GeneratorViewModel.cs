@@ -15,7 +15,7 @@ internal sealed partial class GeneratorViewModel : ObservableObject
 {
     internal int MinLength => 8;
     internal int MaxLength => 128;
-    internal int MinWords => 3;
+    internal int MinWords => 4;
     internal int MaxWords => 12;
 
     [ObservableProperty]
@@ -76,9 +76,14 @@ internal sealed partial class GeneratorViewModel : ObservableObject
     internal SecretRecipe? Recipe => Error is null ? Drafted : null;
 
     /// <summary>What the panel warns of: an error, or a weak recipe.</summary>
-    internal string? Warning => Error ?? (Recipe is { Bits: < 64 } ? "Short: easier to guess than it looks." : null);
+    internal string? Warning => Error ?? (Bits < 64 ? "Short: easier to guess than it looks." : null);
 
-    internal string StrengthText => Recipe is { } recipe ? $"About {(int)recipe.Bits} bits" : string.Empty;
+    /// <summary>The recipe's entropy; a word is three syllables of 17 consonants and 5 vowels.</summary>
+    private double Bits => Recipe is not { } recipe ? 0
+        : recipe.Kind == SecretRecipeKind.Words ? recipe.Words.WordCount * 3 * Math.Log2(17 * 5)
+        : recipe.Characters.Bits;
+
+    internal string StrengthText => Recipe is null ? string.Empty : $"About {(int)Bits} bits";
 
     internal string StrengthTip => "How many guesses, as a power of two, a guesser who knows these options needs at most.";
 
