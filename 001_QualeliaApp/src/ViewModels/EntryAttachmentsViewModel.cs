@@ -20,7 +20,7 @@ namespace Qualelia.App.ViewModels;
 /// The files attached to one item: listing, adding, replacing, saving and removing them.
 /// A save is the one flow here that ends outside the vault; the file it writes is the
 /// user's plaintext, and locking forgets nothing at that path.
-internal sealed class EntryAttachmentsViewModel : ObservableObject, IDisposable
+internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDisposable
 {
     /// <summary>
     /// Shared ending for messages shown when the vault call sets its kept flag to false; Attach and
@@ -188,7 +188,7 @@ internal sealed class EntryAttachmentsViewModel : ObservableObject, IDisposable
                 Note = $"Saved {row.DisplayName} to {Shown(destinationName)}. The file isn't encrypted, " +
                     $"and {could}. Delete it when you're done: qualelia can't take it back.";
                 break;
-            case AttachmentSaveOutcome.AlreadyExists:
+            case AttachmentSaveOutcome.PathAlreadyExists:
                 _report("There's already a file there, and qualelia won't replace it. " +
                     "Save again and choose a name that isn't taken.");
                 break;

@@ -33,7 +33,7 @@ internal static class EntryKinds
         return entry.Kind switch
         {
             Qualelia.Core.ItemKind.Login => EntryKind.Login,
-            Qualelia.Core.ItemKind.Note => EntryKind.Note,
+            Qualelia.Core.ItemKind.SecureNote => EntryKind.Note,
             Qualelia.Core.ItemKind.ApiKey => EntryKind.ApiKey,
             Qualelia.Core.ItemKind.Database => EntryKind.Database,
             Qualelia.Core.ItemKind.Server => EntryKind.Server,
@@ -86,7 +86,7 @@ internal static class EntryKinds
         // Login.
         if (kind == EntryKind.Password
             && System.Linq.Enumerable.Any(list, static tag =>
-                Qualelia.Core.ProjectTag.Read(tag).Kind == Qualelia.Core.ProjectTagKind.Environment))
+                Qualelia.Core.ProjectTag.Read(tag) is { Kind: Qualelia.Core.ProjectTagKind.Member, Environment: not null }))
         {
             return EntryKind.Environment;
         }
