@@ -248,7 +248,7 @@ internal sealed record EntryRow(string Title, string GroupPath,
         get
         {
             // A name or group match is already visible in the title, so nothing extra is shown.
-            if (Fields.HasFlag(MatchedFields.Name) || Fields.HasFlag(MatchedFields.Group))
+            if (Fields.HasFlag(MatchedFields.Title) || Fields.HasFlag(MatchedFields.GroupPath))
             {
                 return string.Empty;
             }

@@ -47,7 +47,7 @@ internal sealed record TemplateChoice(ItemTemplate Template, string Label, strin
     ItemTemplate.ApiKey => ItemKind.ApiKey,
     ItemTemplate.Environment => ItemKind.Environment,
     ItemTemplate.Card => ItemKind.Card,
-    ItemTemplate.Note => ItemKind.Note,
+    ItemTemplate.Note => ItemKind.SecureNote,
     ItemTemplate.Identity => ItemKind.Identity,
     ItemTemplate.SshKey => ItemKind.SshKey,
     ItemTemplate.Server => ItemKind.Server,
