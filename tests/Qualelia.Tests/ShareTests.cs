@@ -3,6 +3,7 @@
 // free 127.0.0.1 port, which QUALELIA_SHARE_URL points the Core at.
 using System.Net;
 using System.Net.Sockets;
+using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Account;
 using Qualelia.Core.Internal;
@@ -129,14 +130,16 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(ShareAddress.TryRead(made.Link!, out var address));
         Assert.False(address.IsElsewhere);
         var opener = new ShareOpener(new ShareClient(_transport));
-        var wrong = await opener.OpenAsync(address, "not-the-passphrase".AsMemory(), null, default);
+        var wrong = await opener.OpenAsync(address, "not-the-passphrase".AsMemory(), null!, default);
         Assert.Equal(ShareOpenEnd.WrongPassphrase, wrong.End);
         Assert.Equal(3, (await service.StatusAsync(info, default)).Status!.ViewsLeft);
 
-        var opened = await opener.OpenAsync(address, Passphrase.AsMemory(), null, default);
+        var opened = await opener.OpenAsync(address, Passphrase.AsMemory(), null!, default);
         Assert.Equal(ShareOpenEnd.Opened, opened.End);
         Assert.Equal(2, opened.ViewsLeft);
         Assert.Equal("sam@example.org", opened.SharedBy);
+        var opens = (await service.StatusAsync(info, default)).Status!.Opens;
+        Assert.Null(Assert.Single(opens).By);
 
         using var theirs = NewVault("theirs.kdbx");
         theirs.CreateEntryAtPath(new VaultEntry { Title = "Old bank", Username = "ann" });
@@ -153,7 +156,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(revoked == ShareFailure.None, why);
         Assert.Empty(ShareService.List(mine));
         Assert.False((await service.StatusAsync(info, default)).Status!.Exists);
-        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, Passphrase.AsMemory(), null, default)).End);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, Passphrase.AsMemory(), null!, default)).End);
 
         Assert.True((await sender.SignOutAsync(false, default)).Ok);
     }
@@ -174,10 +177,33 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         var peek = await opener.PeekAsync(address, default);
         Assert.Equal(ShareOpenEnd.Opened, peek.End);
         Assert.Equal(1, peek.ViewsLeft);
-        var opened = await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default);
+        var opened = await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default);
         Assert.Equal(ShareOpenEnd.Opened, opened.End);
         Assert.Equal(0, opened.ViewsLeft);
         Assert.Equal("lemon-tree", Assert.Single(opened.Payload.Fields).Value);
-        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null, default)).End);
+        Assert.Equal(ShareOpenEnd.Gone, (await opener.OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default)).End);
+    }
+
+    [Fact]
+    public async Task TheSignInPanelTakesTheMailedCodeAfterAWrongOne()
+    {
+        using var panel = new AccountSignInViewModel(SignInFor(Path.Combine(_dir, "p")), TimeProvider.System, null) { Email = "pia@example.org" };
+        SignedInAccount? signedIn = null;
+        panel.SignedIn += (_, account) => signedIn = account;
+
+        await panel.SendSignInCodeCommand.ExecuteAsync(null);
+        Assert.True(panel.IsAwaitingCode, panel.Error);
+        var code = MailedCode("pia@example.org");
+        panel.Code = code == "000000" ? "111111" : "000000";
+        await panel.ConfirmCodeCommand.ExecuteAsync(null);
+        Assert.True(panel.HasError);
+        Assert.Null(signedIn);
+
+        panel.Code = code;
+        await panel.ConfirmCodeCommand.ExecuteAsync(null);
+        for (var waited = 0; signedIn is null && waited < 100; waited++)
+            await Task.Delay(50);
+        Assert.Equal("pia@example.org", signedIn?.Email);
+        Assert.True(panel.IsEnteringEmail);
     }
 }
