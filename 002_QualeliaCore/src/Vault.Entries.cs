@@ -128,6 +128,9 @@ public sealed partial class Vault
         return true;
     }
 
+    /// <summary>The group a trashed entry was deleted from, or null when it is not in the trash.</summary>
+    public string? TrashedFrom(EntryName trashed) => Entry(trashed)?.CustomData.Get(TrashedFromKey);
+
     /// <summary>Moves an entry out of the recycle bin to the group it was removed from (or the root when that is gone).</summary>
     public RestoreOutcome RestoreEntry(EntryName trashed)
     {
