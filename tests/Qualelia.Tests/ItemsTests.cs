@@ -1,0 +1,315 @@
+// Item jobs through the app's own view models over an unlocked vault: add from templates, search,
+// edit (an empty title refused), copy with the clipboard cleared when the countdown ends, trash,
+// restore and delete for good, history, attachments, a TOTP code against RFC 6238, and the
+// generator by characters and by words.
+using Qualelia.App.Clipboard;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.Core;
+using Qualelia.Core.Internal;
+
+namespace Qualelia.Tests;
+
+public sealed class ItemsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-items-").FullName;
+    private readonly AppVaultSession _session;
+    private readonly TestClipboard _board = new();
+    private readonly ManualClock _clock = new(DateTimeOffset.UnixEpoch.AddSeconds(59));
+    private readonly ClipboardCountdown _clipboard;
+    private readonly EntriesViewModel _items;
+
+    public ItemsTests()
+    {
+        TestKeyDerivation.Cheap = true;
+        _session = new AppVaultSession(Path.Combine(_dir, "home"), clock: _clock);
+        var created = _session.Create(Path.Combine(_dir, "v.kdbx"), "correct horse", "correct horse", null, out var failure);
+        Assert.True(created == VaultCreationOutcome.Created, failure);
+        _clipboard = new ClipboardCountdown(_board, _clock);
+        _items = new EntriesViewModel(_session, _clipboard, _clock);
+    }
+
+    public void Dispose()
+    {
+        _items.Dispose();
+        _clipboard.Dispose();
+        _session.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private EntryDetailViewModel AddLogin(string title = "GitHub", string password = "hunter2") =>
+        _items.Add(ItemTemplate.Login, title, "ann", password, "https://github.com/login") is not null
+            ? _items.Detail! : throw new InvalidOperationException(_items.Error);
+
+    [Fact]
+    public void AddsFromTwoTemplatesAndFindsByTitleUsernameAndUrl()
+    {
+        AddLogin();
+        Assert.NotNull(_items.Add(ItemTemplate.Card, "Visa"));
+        var card = _session.Unlocked!.Fields(new EntryName("", "Visa"))!;
+        Assert.Contains(card, field => field.Name == "Number" && field.IsProtected);
+        Assert.Contains("Credit Card", _session.Unlocked!.Tags(new EntryName("", "Visa"))!);
+
+        foreach (var query in new[] { "git", "ann", "github.com/login" })
+        {
+            _items.Search = query;
+            Assert.Equal("GitHub", Assert.Single(_items.Rows).Title);
+        }
+        _items.Search = "visa";
+        Assert.Equal("Visa", Assert.Single(_items.Rows).Title);
+        _items.Search = "nothing like it";
+        Assert.Empty(_items.Rows);
+        Assert.True(_items.ListEmptyOffersClearSearch);
+        _items.ClearSearchCommand.Execute(null);
+        Assert.Equal(["GitHub", "Visa"], _items.Rows.Select(row => row.Title));
+    }
+
+    [Fact]
+    public void EditRefusesAnEmptyTitleThenSavesFieldsAndTags()
+    {
+        var detail = AddLogin();
+        detail.BeginEditCommand.Execute(null);
+        var edit = detail.Edit!;
+        edit.Title = "  ";
+        Assert.False(edit.Save());
+        Assert.Equal("An item needs a title.", edit.Error);
+
+        edit.Title = "GitHub work";
+        edit.Username = "bob";
+        var pin = edit.AddField();
+        pin.Name = "PIN";
+        foreach (var c in "1234") pin.Value.Type(c);
+        edit.TagDraft = "work";
+        edit.AddTagCommand.Execute(null);
+        Assert.True(edit.Save(), edit.Error);
+
+        var name = new EntryName("", "GitHub work");
+        Assert.Equal("bob", _session.Unlocked!.Find(name)!.Username);
+        Assert.Equal("1234", _session.Unlocked!.Fields(name)!.Single(field => field.Name == "PIN").Value);
+        Assert.Contains("work", _session.Unlocked!.Tags(name)!);
+        Assert.Equal("GitHub work", _items.Selected!.Title);
+    }
+
+    [Fact]
+    public async Task CopiedPasswordLeavesTheClipboardWhenTheCountdownEnds()
+    {
+        var detail = AddLogin(password: "s3cret-pass");
+        await detail.CopyPasswordCommand.ExecuteAsync(null);
+        Assert.Equal("s3cret-pass", _board.Text);
+        Assert.True(_clipboard.IsCounting);
+        _clock.Advance(TimeSpan.FromSeconds(14));
+        Assert.Equal("s3cret-pass", _board.Text);
+        _clock.Advance(TimeSpan.FromSeconds(1));
+        Assert.Null(_board.Text);
+        Assert.False(_clipboard.IsCounting);
+
+        // A copy made by someone else meanwhile is not ours to clear.
+        await detail.CopyPasswordCommand.ExecuteAsync(null);
+        await _board.SetTextAsync("mine");
+        _clock.Advance(TimeSpan.FromSeconds(15));
+        Assert.Equal("mine", _board.Text);
+    }
+
+    [Fact]
+    public void TrashRestoresDeletesForGoodAndEmpties()
+    {
+        AddLogin("One");
+        AddLogin("Two");
+        AddLogin("Three");
+        _items.Selected = _items.Rows.Single(row => row.Title == "One");
+        _items.DeleteCommand.Execute(null);
+        Assert.DoesNotContain(_items.Rows, row => row.Title == "One");
+
+        var trash = new TrashViewModel(_session);
+        trash.Selected = Assert.Single(trash.Rows);
+        trash.RestoreCommand.Execute(null);
+        Assert.True(trash.IsEmpty, trash.Error);
+        _items.Refresh();
+        Assert.Contains(_items.Rows, row => row.Title == "One");
+
+        _items.Selected = _items.Rows.Single(row => row.Title == "One");
+        _items.DeleteCommand.Execute(null);
+        trash.Read();
+        trash.Selected = trash.Rows.Single();
+        trash.AskPurgeCommand.Execute(null);
+        Assert.True(trash.IsConfirmingPurge);
+        trash.PurgeCommand.Execute(null);
+        Assert.True(trash.IsEmpty);
+        Assert.Null(_session.Unlocked!.EntryNameOf(_session.Unlocked!.ReadEntries(true).FirstOrDefault(e => e.Title == "One")?.Uuid ?? "none"));
+
+        foreach (var title in new[] { "Two", "Three" })
+        {
+            _items.Selected = _items.Rows.Single(row => row.Title == title);
+            _items.DeleteCommand.Execute(null);
+        }
+        trash.Read();
+        Assert.Equal(2, trash.Rows.Count);
+        trash.EmptyCommand.Execute(null);
+        Assert.True(trash.IsEmpty);
+        Assert.Empty(_session.Unlocked!.ReadEntries(includeTrash: true));
+    }
+
+    [Fact]
+    public void UndoBringsBackTheItemJustDeleted()
+    {
+        AddLogin();
+        _items.DeleteCommand.Execute(null);
+        Assert.Empty(_items.Rows);
+        Assert.True(_items.CanUndo);
+        _items.UndoCommand.Execute(null);
+        Assert.Equal("GitHub", Assert.Single(_items.Rows).Title);
+    }
+
+    [Fact]
+    public void AnOlderRevisionComesBack()
+    {
+        var detail = AddLogin();
+        detail.BeginEditCommand.Execute(null);
+        var edit = detail.Edit!;
+        edit.Username = "bob";
+        Assert.True(edit.Save(), edit.Error);
+        Assert.Equal("bob", detail.Username);
+
+        var revision = Assert.Single(detail.History.Rows);
+        Assert.True(revision.UsernameDiffers);
+        detail.History.Selected = revision;
+        detail.History.RestoreCommand.Execute(null);
+        Assert.Equal("ann", detail.Username);
+        Assert.Equal("ann", _session.Unlocked!.Find(detail.Name)!.Username);
+    }
+
+    [Fact]
+    public async Task AttachmentIsAddedSavedOutAndRemoved()
+    {
+        var detail = AddLogin();
+        var file = Path.Combine(_dir, "recovery.txt");
+        await File.WriteAllTextAsync(file, "codes: 1 2 3");
+        var picker = new TestPicker(Path.Combine(_dir, "out.txt"));
+        var attachments = new EntryAttachmentsViewModel(_session, detail.Name, picker, _ => { }, () => { });
+        attachments.AddDropped(file);
+        var row = Assert.Single(attachments.Rows);
+        Assert.Equal("recovery.txt", row.Name);
+
+        await row.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("codes: 1 2 3", await File.ReadAllTextAsync(picker.Destination));
+
+        row.RemoveCommand.Execute(null);
+        attachments.ConfirmRemoveCommand.Execute(null);
+        Assert.Empty(attachments.Rows);
+        Assert.Empty(_session.Unlocked!.Attachments(detail.Name)!);
+    }
+
+    [Fact]
+    public async Task OneTimeCodeMatchesRfc6238()
+    {
+        var detail = AddLogin();
+        // RFC 6238's SHA-1 secret "12345678901234567890" in base32; at T = 59 s the 8-digit code is
+        // 94287082, so the 6-digit one is 287082.
+        Assert.True(detail.SetTotp("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ"), _items.Error);
+        Assert.NotNull(detail.Totp);
+        Assert.Equal("287082", detail.ReadTotpCode());
+        await detail.Totp!.CopyCommand.ExecuteAsync(null);
+        Assert.Equal("287082", _board.Text);
+    }
+
+    [Fact]
+    public void GeneratesByCharactersAndByWords()
+    {
+        var options = new GeneratorViewModel { Length = 24, UseSymbols = false };
+        using var field = new SecretField(_clipboard);
+        field.Generate(options.Recipe!.Value);
+        var password = field.Compose()!;
+        Assert.Equal(24, password.Length);
+        Assert.All(password, c => Assert.True(char.IsAsciiLetterOrDigit(c)));
+        Assert.True(field.IsGenerated);
+
+        options.IsWords = true;
+        options.WordCount = 5;
+        options.Separator = ".";
+        field.Generate(options.Recipe!.Value);
+        var words = field.Compose()!.Split('.');
+        Assert.Equal(5, words.Length);
+        Assert.All(words, word => Assert.Matches("^[a-z]{6}$", word));
+
+        options.UseLetters = options.UseDigits = false;
+        options.IsCharacters = true;
+        Assert.Null(options.Recipe);
+        Assert.NotNull(options.Error);
+    }
+
+    private sealed class TestClipboard : IAppClipboard
+    {
+        internal string? Text { get; private set; }
+        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
+        public Task<string?> GetTextAsync() => Task.FromResult(Text);
+        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
+    }
+
+    private sealed class TestPicker(string destination) : IVaultFilePicker
+    {
+        internal string Destination => destination;
+        public Task<string?> PickAttachmentDestinationAsync(string suggestedName) => Task.FromResult<string?>(destination);
+        public Task<string?> PickVaultAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickNewVaultAsync(string suggestedName) => Task.FromResult<string?>(null);
+        public Task<string?> PickKeyFileAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickBackupAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickAttachmentAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickDotEnvAsync(string? directory) => Task.FromResult<string?>(null);
+        public Task<string?> PickDotEnvFolderAsync(string? directory) => Task.FromResult<string?>(null);
+        public Task<string?> PickReferenceFileAsync(string suggestedName, string? folder) => Task.FromResult<string?>(null);
+    }
+}
+
+/// <summary>A clock the test moves by hand; its timers fire as it passes their times.</summary>
+internal sealed class ManualClock(DateTimeOffset start) : TimeProvider
+{
+    private readonly List<ManualTimer> _timers = [];
+    private DateTimeOffset _now = start;
+
+    public override DateTimeOffset GetUtcNow() => _now;
+
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
+    {
+        var timer = new ManualTimer(this, callback, state);
+        timer.Change(dueTime, period);
+        lock (_timers) _timers.Add(timer);
+        return timer;
+    }
+
+    /// <summary>Moves the clock on one second at a time, firing what falls due.</summary>
+    internal void Advance(TimeSpan by)
+    {
+        var end = _now + by;
+        while (_now < end)
+        {
+            var step = end - _now < TimeSpan.FromSeconds(1) ? end - _now : TimeSpan.FromSeconds(1);
+            _now += step;
+            ManualTimer[] due;
+            lock (_timers) due = [.. _timers.Where(timer => timer.Next is { } next && next <= _now)];
+            foreach (var timer in due) timer.Fire();
+        }
+    }
+
+    private sealed class ManualTimer(ManualClock clock, TimerCallback callback, object? state) : ITimer
+    {
+        private TimeSpan _period;
+        internal DateTimeOffset? Next { get; private set; }
+
+        public bool Change(TimeSpan dueTime, TimeSpan period)
+        {
+            _period = period;
+            Next = dueTime == Timeout.InfiniteTimeSpan ? null : clock._now + dueTime;
+            return true;
+        }
+
+        internal void Fire()
+        {
+            Next = _period is { Ticks: > 0 } p && _period != Timeout.InfiniteTimeSpan ? Next + p : null;
+            callback(state);
+        }
+
+        public void Dispose() { Next = null; lock (clock._timers) clock._timers.Remove(this); }
+        public ValueTask DisposeAsync() { Dispose(); return ValueTask.CompletedTask; }
+    }
+}
