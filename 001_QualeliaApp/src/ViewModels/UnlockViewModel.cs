@@ -40,7 +40,8 @@ internal sealed class KeePassXcDatabaseItem(string path)
 
     internal string Name { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileName(path), 128).Text;
 
-    internal string AutomationId => "KeePassXc" + Name;
+    /// <summary>Public, because the list reads it through a reflection binding.</summary>
+    public string AutomationId => "KeePassXc" + Name;
 
     public override string ToString() => Name;
 }
@@ -162,7 +163,10 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
     internal static string DropCaption(string path) => $"Use {Path.GetFileName(path)} as the key file";
 
     /// <summary>Whether a dropped file would be taken: a key file for the vault on the form.</summary>
-    internal bool TakesDrop(string path) => ShowsPasswordForm && File.Exists(path) && !KdbxHeader.IsVaultFile(path);
+    internal bool TakesDrop(string path) => ShowsPasswordForm && File.Exists(path) && !VaultFile(path);
+
+    /// <summary>Whether <paramref name="path"/> names a vault file rather than a key file.</summary>
+    internal static bool VaultFile(string path) => string.Equals(Path.GetExtension(path), ".kdbx", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Takes a dropped file as the key file; false when it is not taken.</summary>
     internal bool TakeDrop(string path)
@@ -186,8 +190,8 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
         if (!string.Equals(SelectedPath, full, StringComparison.Ordinal))
             KeyFilePath = null;
         _usePassword = false;
-        SelectedRecentVault = RecentVaults.FirstOrDefault(item => string.Equals(item.Path, full, StringComparison.Ordinal));
         SelectedPath = full;
+        SelectedRecentVault = RecentVaults.FirstOrDefault(item => string.Equals(item.Path, full, StringComparison.Ordinal));
         FileChosen?.Invoke(this, EventArgs.Empty);
     }
 
