@@ -237,6 +237,22 @@ public sealed class ItemsTests : IDisposable
         Assert.NotNull(options.Error);
     }
 
+    [Fact]
+    public async Task TheItemsScreenListsAndShowsTheChosenItem()
+    {
+        AddLogin();
+        var shown = await Headless.Run(() =>
+        {
+            var window = new Avalonia.Controls.Window { Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
+            window.Show();
+            var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("Rows");
+            var title = window.FindDescendantNamed<Avalonia.Controls.TextBlock>("DetailTitle")?.Text;
+            window.Close();
+            return (rows?.ItemCount, title);
+        });
+        Assert.Equal((1, "GitHub"), shown);
+    }
+
     private sealed class TestClipboard : IAppClipboard
     {
         internal string? Text { get; private set; }
@@ -259,6 +275,12 @@ public sealed class ItemsTests : IDisposable
         public Task<string?> PickDotEnvFolderAsync(string? directory) => Task.FromResult<string?>(null);
         public Task<string?> PickReferenceFileAsync(string suggestedName, string? folder) => Task.FromResult<string?>(null);
     }
+}
+
+internal static class Find
+{
+    internal static T? FindDescendantNamed<T>(this Avalonia.Visual root, string name) where T : Avalonia.Controls.Control =>
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(root).OfType<T>().FirstOrDefault(control => control.Name == name);
 }
 
 /// <summary>A clock the test moves by hand; its timers fire as it passes their times.</summary>

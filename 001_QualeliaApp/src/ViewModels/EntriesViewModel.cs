@@ -35,6 +35,9 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal TimeProvider Clock { get; }
     internal EntryActivity Activity { get; }
 
+    /// <summary>The templates a new item starts from.</summary>
+    internal IReadOnlyList<TemplateChoice> Templates => TemplateChoice.All;
+
     /// <summary>The choices of the sort menu.</summary>
     internal IReadOnlyList<SortOption> SortOptions => SortOption.All;
 

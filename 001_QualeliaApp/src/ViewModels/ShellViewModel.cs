@@ -110,7 +110,11 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     {
         SelectedRailPlace = Rail.FirstOrDefault(item => item.Destination.Kind == (value.Parent ?? value.Kind));
         Content = null;
+        Paging(value);
     }
+
+    /// <summary>Sets Content to the page of <paramref name="value"/>, for the pages that are in (ShellViewModel.Pages.cs).</summary>
+    partial void Paging(Destination value);
 
     partial void OnSelectedRailPlaceChanged(NavItem? value)
     {

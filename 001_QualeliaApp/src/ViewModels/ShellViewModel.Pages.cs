@@ -1,0 +1,40 @@
+/*
+ * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
+ * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
+ * the one ClipboardCountdown the shell holds, over the app window's clipboard.
+ */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Qualelia.App.Clipboard;
+using Qualelia.App.Navigation;
+
+namespace Qualelia.App.ViewModels;
+
+internal sealed partial class ShellViewModel
+{
+    private ClipboardCountdown? _clipboard;
+    private EntriesViewModel? _items;
+
+    /// <summary>The clipboard every page copies through, with its countdown (Edit › Clear the clipboard now).</summary>
+    internal ClipboardCountdown Clipboard => _clipboard ??= new ClipboardCountdown(
+        new AvaloniaAppClipboard(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow),
+        Session.Clock);
+
+    /// <summary>The items page, made when first shown.</summary>
+    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
+
+    partial void Paging(Destination value)
+    {
+        switch (value.Kind)
+        {
+            case DestinationKind.Entries:
+                Items.Refresh();
+                Content = Items;
+                break;
+            case DestinationKind.Trash:
+                Content = new TrashViewModel(Session);
+                break;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+/*
+ * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
+ * the trash for a TrashViewModel; any other content leaves the area empty under its heading.
+ */
+using Avalonia.Controls;
+using Qualelia.App.ViewModels;
+
+namespace Qualelia.App.Views;
+
+internal sealed partial class ShellView
+{
+    partial void ShowPage(object? content)
+    {
+        var page = this.FindControl<ContentControl>("Page");
+        if (page is null)
+            return;
+        if (content is EntriesViewModel items)
+            items.Refresh();
+        page.Content = content switch
+        {
+            EntriesViewModel => new EntriesView { DataContext = content },
+            _ => null,
+        };
+    }
+}
