@@ -253,6 +253,23 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal((1, "GitHub"), shown);
     }
 
+    [Fact]
+    public async Task TheTrashScreenListsADeletedItem()
+    {
+        AddLogin();
+        _items.DeleteCommand.Execute(null);
+        var trash = new TrashViewModel(_session);
+        var count = await Headless.Run(() =>
+        {
+            var window = new Avalonia.Controls.Window { Width = 900, Height = 600, Content = new Qualelia.App.Views.TrashView { DataContext = trash } };
+            window.Show();
+            var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("TrashRows")?.ItemCount;
+            window.Close();
+            return rows;
+        });
+        Assert.Equal(1, count);
+    }
+
     private sealed class TestClipboard : IAppClipboard
     {
         internal string? Text { get; private set; }

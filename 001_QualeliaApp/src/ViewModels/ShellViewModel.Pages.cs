@@ -21,6 +21,9 @@ internal sealed partial class ShellViewModel
         new AvaloniaAppClipboard(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow),
         Session.Clock);
 
+    /// <summary>The open vault's name, as the list screens show it beside their title.</summary>
+    internal string? VaultName => Session.VaultPath is { } path ? System.IO.Path.GetFileNameWithoutExtension(path) : null;
+
     /// <summary>The items page, made when first shown.</summary>
     internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
 

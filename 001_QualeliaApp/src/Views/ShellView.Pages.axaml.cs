@@ -19,6 +19,7 @@ internal sealed partial class ShellView
         page.Content = content switch
         {
             EntriesViewModel => new EntriesView { DataContext = content },
+            TrashViewModel => new TrashView { DataContext = content },
             _ => null,
         };
     }
