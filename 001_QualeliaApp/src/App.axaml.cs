@@ -67,8 +67,12 @@ public partial class App : Application
         var shell = new ShellViewModel(_session, window.OpenAnother) { UnlockFor = UnlockFor };
         window.Join(_session, unlock, shell);
         Serving(window, preferences, unlock, shell);
+        QuickSearching(window, shell);
         _idle = new IdleWatcher(window, _watched, () => preferences.LockWhenMinimized, LockMinimized);
     }
+
+    /// <summary>The global quick search shortcut, where the desktop offers one (App.QuickSearch.cs).</summary>
+    partial void QuickSearching(MainWindow window, ShellViewModel shell);
 
     /// <summary>Serves the window's session within a vault set, where the set can be served.</summary>
     partial void Serving(MainWindow window, DesktopPreferences preferences, UnlockViewModel unlock, ShellViewModel shell);

@@ -270,6 +270,29 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal(1, count);
     }
 
+    [Fact]
+    public async Task QuickSearchFindsAnItemAndCopiesItsPassword()
+    {
+        AddLogin(password: "quick-one");
+        Assert.Equal(new Qualelia.App.GlobalShortcuts.GlobalChord(
+                Qualelia.App.GlobalShortcuts.ChordModifiers.Control | Qualelia.App.GlobalShortcuts.ChordModifiers.Alt, Qualelia.App.GlobalShortcuts.ChordKey.K),
+            Qualelia.App.GlobalShortcuts.GlobalChord.Parse("Ctrl+Alt+K"));
+        var closed = false;
+        var quick = new QuickSearchViewModel(new EntriesViewModel(_session, _clipboard, _clock), _clipboard, _ => "v", () => closed = true, (_, _) => { });
+        var listed = await Headless.Run(() =>
+        {
+            var window = new Qualelia.App.Views.QuickSearchWindow(quick);
+            window.Show();
+            quick.Search = "github";
+            var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("QuickSearchResults")?.ItemCount;
+            return rows;
+        });
+        Assert.Equal(1, listed);
+        await quick.CopyPasswordAsync();
+        Assert.Equal("quick-one", _board.Text);
+        Assert.True(closed);
+    }
+
     private sealed class TestClipboard : IAppClipboard
     {
         internal string? Text { get; private set; }

@@ -23,7 +23,7 @@ namespace Qualelia.App.Views;
 /// row. The result list is capped at 378 px. Escape asks the view-model to close the
 /// window, and the window closes itself when it loses activation.
 /// </summary>
-internal sealed class QuickSearchWindow : Window
+internal sealed partial class QuickSearchWindow : Window
 {
     // A fixed, stable title (no vault data in it).
     internal static readonly string FixedTitle = Strings.QuickSearch + " - qualelia";

@@ -1,0 +1,55 @@
+/*
+ * The quick search from anywhere on the desktop: on Linux the X11 chord (QUALELIA_SEARCH_SHORTCUT,
+ * e.g. "Ctrl+Alt+K", else Ctrl+Shift+Space) opens a QuickSearchWindow over the window's vault,
+ * searching through its own EntriesViewModel and copying through the shell's clipboard countdown.
+ * Enter copies the password and closes it; Ctrl+Enter shows the item in the main window.
+ */
+using Qualelia.App.GlobalShortcuts;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+
+namespace Qualelia.App;
+
+public partial class App
+{
+    private IGlobalShortcut? _searchShortcut;
+    private QuickSearchWindow? _quickSearch;
+
+    /// <summary>Claims the chord and opens the quick search when it is struck.</summary>
+    partial void QuickSearching(MainWindow window, ShellViewModel shell)
+    {
+        if (!OperatingSystem.IsLinux())
+            return;
+        _searchShortcut = X11GlobalShortcut.Open();
+        var chord = GlobalChord.Parse(Environment.GetEnvironmentVariable("QUALELIA_SEARCH_SHORTCUT")) ?? GlobalChord.Default;
+        if (_searchShortcut.TryRegister(chord))
+            _searchShortcut.Pressed += (_, _) => OpenQuickSearch(window, shell);
+    }
+
+    /// <summary>Opens the quick search, or brings the open one forward; nothing while the vault is locked.</summary>
+    internal void OpenQuickSearch(MainWindow window, ShellViewModel shell)
+    {
+        if (_quickSearch is { IsVisible: true } open)
+        {
+            open.Activate();
+            return;
+        }
+        if (!shell.Session.IsUnlocked)
+            return;
+        QuickSearchWindow? shown = null;
+        var model = new QuickSearchViewModel(new EntriesViewModel(shell.Session, shell.Clipboard, shell.Session.Clock), shell.Clipboard,
+            _ => shell.VaultName ?? string.Empty, () => shown?.Close(),
+            (item, _) =>
+            {
+                shown?.Close();
+                shell.Current = Navigation.Destinations.Of(Navigation.DestinationKind.Entries);
+                shell.Items.Refresh();
+                shell.Items.Selected = shell.Items.Rows.FirstOrDefault(row => row.Is(item));
+                window.Activate();
+            });
+        shown = new QuickSearchWindow(model);
+        shown.Closed += (_, _) => model.Dispose();
+        _quickSearch = shown;
+        shown.Show();
+    }
+}
