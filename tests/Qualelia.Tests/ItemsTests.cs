@@ -293,6 +293,25 @@ public sealed class ItemsTests : IDisposable
         Assert.True(closed);
     }
 
+    [Fact]
+    public async Task TheShellShowsTheItemsAndTheTrash()
+    {
+        AddLogin();
+        var shown = await Headless.Run(() =>
+        {
+            var shell = new ShellViewModel(_session);
+            var window = new Avalonia.Controls.Window { Width = 1100, Height = 700, Content = new Qualelia.App.Views.ShellView { DataContext = shell } };
+            window.Show();
+            var items = window.FindDescendantNamed<Avalonia.Controls.ListBox>("Rows")?.ItemCount;
+            shell.Current = Qualelia.App.Navigation.Destinations.Of(Qualelia.App.Navigation.DestinationKind.Trash);
+            window.UpdateLayout();
+            var trash = window.FindDescendantNamed<Avalonia.Controls.ListBox>("TrashRows") is not null;
+            window.Close();
+            return (items, trash);
+        });
+        Assert.Equal((1, true), shown);
+    }
+
     private sealed class TestClipboard : IAppClipboard
     {
         internal string? Text { get; private set; }
