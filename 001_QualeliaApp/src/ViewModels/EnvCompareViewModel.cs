@@ -33,7 +33,7 @@ internal sealed record EnvPastePreviewRow(
 
   /// <summary>
   /// A line with an empty key has no name to show, so it is labelled by its line number instead.
-  /// Only EnvPasteChange.None marks the row refused and gives it a tooltip, while any change value
+  /// Only EnvPasteChange.Unchanged marks the row refused and gives it a tooltip, while any change value
   /// other than Add, Replace or Unchanged takes its wording from ShortReason.
   /// </summary>
   internal static EnvPastePreviewRow Of(EnvPasteRow row, string project) => new(
@@ -41,17 +41,17 @@ internal sealed record EnvPastePreviewRow(
           : UseText.Line(row.Line),
       Change: row.Change switch
       {
-        EnvPasteChange.Add => Strings.PasteAdds,
-        EnvPasteChange.Replace => Strings.PasteReplaces,
+        EnvPasteChange.New => Strings.PasteAdds,
+        EnvPasteChange.Replaces => Strings.PasteReplaces,
         EnvPasteChange.Unchanged => Strings.PasteUnchanged,
         _ => ShortReason(row),
       },
       Also: AlsoChanges(row.AlsoIn, project),
-      IsRefused: row.Change == EnvPasteChange.None)
+      IsRefused: row.Change == EnvPasteChange.Unchanged)
   {
     // The Change column holds the short refusal wording, and this keeps the full sanitized reason
     // for the tooltip, so a refused row reads briefly but can still be explained.
-    Tip = row.Change == EnvPasteChange.None
+    Tip = row.Change == EnvPasteChange.Unchanged
         ? EntryNameSanitizer.SanitizeProse(row.Reason).Text : null,
   };
 
@@ -63,8 +63,8 @@ internal sealed record EnvPastePreviewRow(
       Key: EntryNameSanitizer.Sanitize(write.Key).Text,
       Change: write.Change switch
       {
-        EnvWriteChange.Add => Strings.PasteAdds,
-        EnvWriteChange.Replace => Strings.PasteReplaces,
+        EnvWriteChange.New => Strings.PasteAdds,
+        EnvWriteChange.Replaces => Strings.PasteReplaces,
         _ => Strings.PasteUnchanged,
       },
       Also: AlsoChanges(write.AlsoIn, project),
@@ -218,7 +218,7 @@ internal sealed record EnvKeyRow(
   /// Whether the open stage's line carries a value and that value is the same as
   /// another stage's.
   /// </summary>
-  internal bool IsSameAs => Selected.State == EnvCellState.Value && Selected.SameValueAs.Count > 0;
+  internal bool IsSameAs => Selected.State == EnvCellState.Set && Selected.SameValueAs.Count > 0;
 
   /// <summary>What the open stage's cell says when its value is the same as other
   /// stages' values, naming those stages. Empty when <see cref="IsSameAs"/> is not.</summary>
@@ -236,7 +236,7 @@ internal sealed record EnvKeyRow(
 
   /// <summary>What the open stage's cell says when the variable itself is faulty.
   /// Empty otherwise.</summary>
-  internal string Problem => Selected.State == EnvCellState.Fault
+  internal string Problem => Selected.State == EnvCellState.Unusable
       ? Selected.Note
       : string.Empty;
 

@@ -241,7 +241,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         // One message serves both refusals: the overwrite rule here and the AlreadyExists outcome
         // below.
         string remove = file + " is a vault, so nothing was written. Choose another file.";
-        if (VaultOverwriteRule.Check(vault.Path, file) != VaultOverwrite.Allowed)
+        if (VaultOverwriteRule.Check(vault.Path, file) != VaultOverwrite.None)
         {
             return remove;
         }
@@ -257,20 +257,20 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         string stage = _stage();
         var export = EnvReferenceExport.Run(vault, Project, stage, file, replace);
         // Only Wrote counts as written. Every other outcome leaves the caller reporting in place.
-        written = export.Outcome is EnvReferenceExportOutcome.Wrote;
+        written = export.Outcome is EnvReferenceExportOutcome.Written;
 
         // A count of 1 reads "1 reference" and a count of 3 reads "3 references". Trailing periods
         // are trimmed from the problems, so the sentences joined after them do not double the
         // stop.
         return export.Outcome switch
         {
-            EnvReferenceExportOutcome.Wrote => $"Wrote {(export.Count == 1 ? "1 reference" : $"{export.Count} references")} to {file}. It holds no value and is safe to commit.",
+            EnvReferenceExportOutcome.Written => $"Wrote {(export.Count == 1 ? "1 reference" : $"{export.Count} references")} to {file}. It holds no value and is safe to commit.",
 
             // `Gone` means the entry left between the click and the write.
-            EnvReferenceExportOutcome.Empty or EnvReferenceExportOutcome.Gone
+            EnvReferenceExportOutcome.NoProject or EnvReferenceExportOutcome.NoProfile
                 => $"{DisplayName}/{stage} has no variables yet, so nothing was written.",
-            EnvReferenceExportOutcome.NoName => $"{EntryNameSanitizer.SanitizeProse(export.Problem, 1024).Text.TrimEnd('.')}. Nothing was written. Correct that, then export again.",
-            EnvReferenceExportOutcome.AlreadyExists => remove,
+            EnvReferenceExportOutcome.Refused => $"{EntryNameSanitizer.SanitizeProse(export.Problem, 1024).Text.TrimEnd('.')}. Nothing was written. Correct that, then export again.",
+            EnvReferenceExportOutcome.Unwritable when !replace && System.IO.File.Exists(file) => remove,
             _ => $"{file} could not be written: {export.Problem?.TrimEnd('.')}. Choose another place.",
         };
     }

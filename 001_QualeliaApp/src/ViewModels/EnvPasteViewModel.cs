@@ -217,7 +217,7 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
         }
         // Matches exactly one key write that creates the key and whose AlsoIn list is empty. An
         // update, several writes, or a key also held elsewhere goes to the preview instead.
-        if (plan.Keys is [{ Change: EnvWriteChange.Create, AlsoIn: [] }])
+        if (plan.Keys is [{ Change: EnvWriteChange.New, AlsoIn: [] }])
         {
             if (Write(key, value, plan.Keys))
             {
@@ -250,7 +250,7 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
     /// <summary>Plans saving this one variable into the project's current stage.</summary>
     private EnvWritePlan PlanVariable(EnvStore store, string key, SecretBuffer value) =>
         store.PlanAtHome(_project, _stage(),
-            [new KeyValuePair<string, string>(key, new string(value.Value))]);
+            [new EnvVariable(key, new string(value.Value))]);
 
     /// <summary>
     /// Pastes into the name field: text with '=' or a line break is read as a .env, a variable name
@@ -339,8 +339,8 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
         // empty parts.
         Notes = string.Join(" ", new[] { refusal, NotesOf(plan.Notes) }.Where(note => note.Length > 0));
         SaveLabel = UseText.SaveCounts(
-            plan.Rows.Count(row => row.Change == EnvPasteChange.Create),
-            plan.Rows.Count(row => row.Change == EnvPasteChange.Update));
+            plan.Rows.Count(row => row.Change == EnvPasteChange.New),
+            plan.Rows.Count(row => row.Change == EnvPasteChange.Replaces));
         // The preview is shown even when nothing would be written; in that case CanSave is false
         // and Confirm stays disabled.
         CanSave = plan.WritesAnything;
@@ -408,7 +408,7 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
         }
         // Counted from the shown rows, which equal the fresh plan's rows because the sequence
         // check passed.
-        var count = shown.Count(row => row.Change is EnvPasteChange.Create or EnvPasteChange.Update);
+        var count = shown.Count(row => row.Change is EnvPasteChange.New or EnvPasteChange.Replaces);
         Cancel();
         _announce(UseText.Saved(
                 count, EntryNameSanitizer.Sanitize(stage, 128).Text), ToastTone.Success);
@@ -511,9 +511,9 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
         // Keys are grouped by note kind into comma-separated lists. For example, notes of the
         // first kind for A and B produce one sentence that names "A, B".
         var quoted = string.Join(", ", read
-            .Where(note => note.Kind == DotEnvNoteKind.QuotedExpansion).Select(note => note.Key));
+            .Where(note => note.Kind == DotEnvNoteKind.InlineCommentRemoved).Select(note => note.Key));
         var literal = string.Join(", ", read
-            .Where(note => note.Kind == DotEnvNoteKind.UnquotedExpansion).Select(note => note.Key));
+            .Where(note => note.Kind == DotEnvNoteKind.LiteralInterpolation).Select(note => note.Key));
         var parts = new List<string>();
         if (quoted.Length > 0)
         {

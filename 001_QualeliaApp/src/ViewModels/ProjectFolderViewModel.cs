@@ -929,7 +929,7 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
         var result = adoption.ImportOnly(edit =>
         {
             var saved = _session.Write(edit, changed => changed);
-            return saved.Outcome is WriteOutcome.Saved or WriteOutcome.NotSaved
+            return saved.Outcome is WriteOutcome.Saved or WriteOutcome.NothingToSave
                 ? null
                 : saved.Problem("import it again");
         });
@@ -983,7 +983,7 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
             notes.Add(Strings.ReferenceFileIsIgnoredByGit);
         }
 
-        if (adoption.Warnings.HasFlag(FolderAdoptionWarnings.IgnoreRulesUnknown))
+        if (adoption.Warnings.HasFlag(FolderAdoptionWarnings.GitUnchecked))
         {
             notes.Add(Strings.GitCouldNotBeAsked);
         }
@@ -1005,10 +1005,10 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
         var result = adoption.Apply(edit =>
         {
             var saved = _session.Write(edit, changed => changed);
-            return saved.Outcome is WriteOutcome.Saved or WriteOutcome.NotSaved
+            return saved.Outcome is WriteOutcome.Saved or WriteOutcome.NothingToSave
                 ? null
                 : saved.Problem("move it again");
-        }, allowReplace: true);
+        }, deleteDotEnv: true);
 
         // The review closes before the result is looked at, so even a failed move leaves no stale
         // proposal to confirm.
@@ -1017,7 +1017,7 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
         // A move that stopped part-way may still have brought values in, and the list
         // behind the sheet is still filtering by what it loaded first — so that is
         // refreshed too, as ImportKeep does.
-        if (result.Done.Contains(FolderAdoptionStep.ValuesMoved))
+        if (result.Done.Contains(FolderAdoptionStep.Vault))
         {
             _moved();
         }
@@ -1081,9 +1081,9 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
     /// </summary>
     private static string Stopped(FolderAdoptionStep? step) => step switch
     {
-        FolderAdoptionStep.ValuesMoved => "Nothing was moved:",
-        FolderAdoptionStep.ReferenceWritten => "The values are in qualelia, but .env.qualelia was not written:",
-        FolderAdoptionStep.GitIgnoreUpdated => "The values are in qualelia and .env.qualelia is written, but .gitignore was not changed:",
+        FolderAdoptionStep.Vault => "Nothing was moved:",
+        FolderAdoptionStep.ReferenceFile => "The values are in qualelia, but .env.qualelia was not written:",
+        FolderAdoptionStep.GitIgnore => "The values are in qualelia and .env.qualelia is written, but .gitignore was not changed:",
         _ => "Everything else is done, but .env was kept:",
     };
 

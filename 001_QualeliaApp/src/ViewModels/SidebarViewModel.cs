@@ -75,13 +75,13 @@ internal static class ItemPlaces
     internal static bool Holds(ItemPlace place, EntryKind kind) => place switch
     {
         ItemPlace.All => true,
-        ItemPlace.Logins => kind is EntryKind.Login or EntryKind.Totp,
+        ItemPlace.Logins => kind is EntryKind.Login,
         ItemPlace.ApiKeys => kind is EntryKind.ApiKey,
         ItemPlace.Cards => kind is EntryKind.Card,
         ItemPlace.Notes => kind is EntryKind.Note,
         ItemPlace.Servers => kind is EntryKind.Server,
         ItemPlace.Databases => kind is EntryKind.Database,
-        ItemPlace.Other => kind is EntryKind.Other or EntryKind.Passkey or EntryKind.Binary,
+        ItemPlace.Other => kind is EntryKind.Password or EntryKind.Identity or EntryKind.SshKey or EntryKind.Wifi,
         _ => false,
     };
 
@@ -233,7 +233,7 @@ internal sealed class VaultSection
             {
                 // Tags are looked up by group path and title together, and an entry with no tags
                 // there gets an empty list.
-                var kind = EntryKinds.Of(item, projects.GetValueOrDefault((item.GroupPath, item.Title), []));
+                var kind = EntryKinds.Of(item, projects.GetValueOrDefault(item.Path) ?? []);
                 // One entry counts toward every place that holds its kind: a Totp entry adds 1 to
                 // All and 1 to Logins, and nothing to Environments, Favorites or Shared.
                 foreach (var place in ItemPlaces.InOrder.Where(place => ItemPlaces.Holds(place, kind)))
