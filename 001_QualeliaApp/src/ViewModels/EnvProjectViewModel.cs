@@ -1,0 +1,185 @@
+/*
+ * One project open on the Environments screen: its stages in catalog order, the stage chosen, that
+ * stage's variables and items, the copy, paste and folder pieces working on it, and adding a stage,
+ * renaming and deleting the project through the Core's previews.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Clipboard;
+using Qualelia.App.Session;
+using Qualelia.Core;
+using Qualelia.Core.Projects;
+
+namespace Qualelia.App.ViewModels;
+
+/// <summary>The open project.</summary>
+internal sealed partial class EnvProjectViewModel : ObservableObject
+{
+    private readonly AppVaultSession _session;
+    private readonly Action<string?> _report;
+    private readonly Action _changed;
+
+    internal EnvProjectViewModel(AppVaultSession session, ClipboardCountdown clipboard, string name, Action<string?> report, Action changed)
+    {
+        _session = session;
+        _report = report;
+        _changed = changed;
+        Name = name;
+        Copy = new EnvCopyMenu(session, clipboard, name, () => SelectedProfile, () => Folder?.Directory ?? string.Empty, () => null, null, report, (text, _) => report(text));
+        Paste = new EnvPasteViewModel(session, clipboard, name, () => SelectedProfile, text => report(text), (text, _) => report(text), () => { Refresh(); _changed(); });
+        Folder = new ProjectFolderViewModel(session, name, null, report, (text, _) => report(text));
+        Refresh();
+    }
+
+    internal string Name { get; }
+
+    internal EnvCopyMenu Copy { get; }
+
+    internal EnvPasteViewModel Paste { get; }
+
+    internal ProjectFolderViewModel Folder { get; }
+
+    [ObservableProperty]
+    internal partial IReadOnlyList<ProjectEnvironment> Environments { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial string SelectedProfile { get; set; } = "dev";
+
+    [ObservableProperty]
+    internal partial IReadOnlyList<EnvVariableRow> Variables { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial IReadOnlyList<EnvMemberRow> Members { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial bool IsAddingProfile { get; private set; }
+
+    [ObservableProperty]
+    internal partial string NewProfileName { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    internal partial bool IsRenaming { get; private set; }
+
+    [ObservableProperty]
+    internal partial string NameEditorText { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    internal partial int RenameFocusRequests { get; private set; }
+
+    [ObservableProperty]
+    internal partial bool IsConfirmingDelete { get; private set; }
+
+    /// <summary>Reads the stages, and the chosen stage's variables and items, again.</summary>
+    internal void Refresh()
+    {
+        if (_session.Unlocked is not { } vault) return;
+        Environments = ProjectCatalog.Read(vault).Projects.FirstOrDefault(project => project.Name == Name)?.Environments ?? [];
+        if (Environments.Count > 0 && Environments.All(stage => stage.Name != SelectedProfile)) SelectedProfile = Environments[0].Name;
+        var listing = EnvResolution.List(vault, Name, SelectedProfile);
+        Variables = [.. listing.Sources.Select(source => new EnvVariableRow(source.Key, source.Entry,
+            new RelayCommand(() => Copy.CopyDotEnvCommand.Execute(null)),
+            new RelayCommand(() => Paste.FocusCommand.Execute(null)),
+            new RelayCommand(() => Remove(source))))];
+        Members = [.. (Environments.FirstOrDefault(stage => stage.Name == SelectedProfile)?.Members ?? [])
+            .Select(entry => new EnvMemberRow(entry, new RelayCommand(() => Untag(entry))))];
+    }
+
+    partial void OnSelectedProfileChanged(string value) => Refresh();
+
+    private void Remove(EnvSource source)
+    {
+        var saved = _session.Write(vault => new EnvStore(vault).Remove(Name, SelectedProfile, source.Key, source.Entry), removal => removal.Outcome == EnvRemoveOutcome.FieldRemoved);
+        _report(saved.Value.Refusal ?? saved.Problem("remove it again"));
+        Refresh();
+    }
+
+    private void Untag(EntryName entry)
+    {
+        ProjectTag.TryFor(Name, SelectedProfile, out var tag, out _);
+        var saved = _session.Write(vault => vault.RemoveTags(entry, [.. (vault.Tags(entry) ?? []).Where(held => ProjectTag.Read(held) is { Kind: ProjectTagKind.Member } read
+            && read.Project == Name && read.Environment == SelectedProfile)]), changed => changed);
+        _report(saved.Problem("take it out again"));
+        Refresh();
+        _changed();
+    }
+
+    [RelayCommand]
+    private void BeginAddProfile()
+    {
+        NewProfileName = string.Empty;
+        IsAddingProfile = true;
+    }
+
+    /// <summary>Adds the stage: its home item, tagged.</summary>
+    [RelayCommand]
+    private void AddProfile()
+    {
+        var stage = NewProfileName.Trim();
+        if (!ProjectTag.TryFor(Name, stage, out var tag, out var problem) || !EnvProfileNames.IsValid(stage, out _))
+        {
+            _report(problem);
+            return;
+        }
+
+        var home = EnvStore.HomeEntry(Name, stage);
+        var saved = _session.Write(vault =>
+        {
+            if (vault.Find(home) is not null) return vault.AddTag(home, tag);
+            vault.CreateEntry(new VaultEntry { Title = home.Title, GroupPath = home.GroupPath }, [], [tag]);
+            return true;
+        }, changed => changed);
+        _report(saved.Problem("add it again"));
+        IsAddingProfile = false;
+        SelectedProfile = stage;
+        Refresh();
+        _changed();
+    }
+
+    [RelayCommand]
+    private void BeginRename()
+    {
+        NameEditorText = Name;
+        IsRenaming = true;
+        RenameFocusRequests++;
+    }
+
+    [RelayCommand]
+    private void CancelRename() => IsRenaming = false;
+
+    [RelayCommand]
+    private void CommitRename()
+    {
+        var renamed = NameEditorText.Trim();
+        string? problem = null;
+        var saved = _session.Write(vault =>
+        {
+            var rename = ProjectRename.Preview(vault, Name, renamed);
+            problem = rename.Refusal;
+            return problem is null && rename.TryApply(vault, out problem);
+        }, changed => changed);
+        _report(string.IsNullOrEmpty(problem) ? saved.Problem("rename it again") : problem);
+        IsRenaming = false;
+        Folder.RenameMapping(renamed);
+        _changed();
+    }
+
+    [RelayCommand]
+    private void BeginDelete() => IsConfirmingDelete = true;
+
+    [RelayCommand]
+    private void CancelDelete() => IsConfirmingDelete = false;
+
+    [RelayCommand]
+    private void Delete()
+    {
+        string? problem = null;
+        var saved = _session.Write(vault => ProjectDeletion.Preview(vault, Name).TryApply(vault, out problem), changed => changed);
+        _report(string.IsNullOrEmpty(problem) ? saved.Problem("delete it again") : problem);
+        IsConfirmingDelete = false;
+        Folder.RemoveMapping();
+        _changed();
+    }
+}
