@@ -15,17 +15,17 @@ namespace Qualelia.App.Controls;
 public static class ShowInView
 {
     public static readonly AttachedProperty<bool> OnShowProperty =
-        AvaloniaProperty.RegisterAttached<Border, bool>("OnShow", typeof(ShowInView));
+        AvaloniaProperty.RegisterAttached<Control, bool>("OnShow", typeof(ShowInView));
 
     public static readonly AttachedProperty<bool> ScrollsProperty =
-        AvaloniaProperty.RegisterAttached<Border, bool>("Scrolls", typeof(ShowInView));
+        AvaloniaProperty.RegisterAttached<Control, bool>("Scrolls", typeof(ShowInView));
 
     /// <summary>A part with OnShow came into view.</summary>
     public static event EventHandler<Control>? Shown;
 
     static ShowInView()
     {
-        Visual.IsVisibleProperty.Changed.AddClassHandler<Border>((border, e) =>
+        Visual.IsVisibleProperty.Changed.AddClassHandler<Control>((border, e) =>
         {
             if (e.NewValue is not true || !(GetOnShow(border) || GetScrolls(border)))
                 return;
@@ -35,10 +35,10 @@ public static class ShowInView
         });
     }
 
-    public static bool GetOnShow(Border border) => border.GetValue(OnShowProperty);
-    public static void SetOnShow(Border border, bool value) => border.SetValue(OnShowProperty, value);
-    public static bool GetScrolls(Border border) => border.GetValue(ScrollsProperty);
-    public static void SetScrolls(Border border, bool value) => border.SetValue(ScrollsProperty, value);
+    public static bool GetOnShow(Control border) => border.GetValue(OnShowProperty);
+    public static void SetOnShow(Control border, bool value) => border.SetValue(OnShowProperty, value);
+    public static bool GetScrolls(Control border) => border.GetValue(ScrollsProperty);
+    public static void SetScrolls(Control border, bool value) => border.SetValue(ScrollsProperty, value);
 
     /// <summary>Gives the keyboard to the first control in <paramref name="part"/> that takes it.</summary>
     public static void TakeTheKeyboard(Control part) =>

@@ -38,7 +38,7 @@ namespace Qualelia.App.Views
         {
             var nameScope = new NameScope();
 
-            Resources.AddDeferred("PasteRow", _ => BuildPasteRowTheme());
+            Resources["PasteRow"] = BuildPasteRowTheme();
             AddStyles();
             Content = BuildSplit(nameScope);
 

@@ -1,5 +1,6 @@
 namespace Qualelia.App.Views
 {
+    using Avalonia;
     using Avalonia.Controls;
     using Avalonia.Data;
     using Avalonia.Layout;
