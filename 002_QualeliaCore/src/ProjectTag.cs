@@ -13,6 +13,9 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
     /// <summary>The longest project or environment name a tag takes.</summary>
     public const int NameLength = 64;
 
+    /// <summary>Whether the tag puts its item under a project, read or not, so agent requests for it are asked live.</summary>
+    public bool Protects => Kind != ProjectTagKind.None;
+
     /// <summary>What <paramref name="tag"/> says about project membership.</summary>
     public static ProjectTag Read(string tag)
     {
