@@ -160,6 +160,7 @@ public sealed class RecommendationsTests : IDisposable
         var vault = Vault.Open(path, Password);
         Assert.True(vault.KeyDerivation.IsWeakerThanQualelias);
         Assert.True(vault.StrengthenKeyDerivation());
+        vault.Save();
 
         using var reopened = Reopen(vault);
         Assert.False(reopened.KeyDerivation.IsWeakerThanQualelias);

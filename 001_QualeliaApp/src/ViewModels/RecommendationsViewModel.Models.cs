@@ -44,7 +44,7 @@ internal sealed class ReminderRow : IRecommendationRow
     internal string Entry { get; }
     internal ItemMark? Mark { get; }
     internal static string Heading(ReminderReason reason)
-        => reason is ReminderReason.ExpirySoon ? "Expires soon" : "Marked as needing an update";
+        => reason is ReminderReason.ExpiresSoon ? "Expires soon" : "Marked as needing an update";
     /// <summary>
     /// Only a UUID of 32 hex digits with no hyphens ("N" format) parses; any other text gives
     /// Guid.Empty.
@@ -55,7 +55,7 @@ internal sealed class ReminderRow : IRecommendationRow
     /// A finding with no date gives an empty Detail, so HasDetail is false.
     /// </summary>
     internal string Detail => Finding.When is { } date
-        ? Finding.Reason is ReminderReason.ExpirySoon ? UseText.Expires(date) : UseText.Marked(date)
+        ? Finding.Reason is ReminderReason.ExpiresSoon ? UseText.Expires(date) : UseText.Marked(date)
         : string.Empty;
     internal bool HasDetail => Detail.Length > 0;
     internal string EntryPath => RecommendationsViewModel.Shown(Finding.Entry);
@@ -63,7 +63,7 @@ internal sealed class ReminderRow : IRecommendationRow
     /// An expiryDays of 1 gives the singular sentence; 7 gives "within the next 7 days". The
     /// invariant culture fixes how the number is written.
     /// </summary>
-    internal static string Reason(ReminderReason reason, int expiryDays) => reason is ReminderReason.ExpirySoon
+    internal static string Reason(ReminderReason reason, int expiryDays) => reason is ReminderReason.ExpiresSoon
         ? expiryDays != 1
             ? string.Create(CultureInfo.InvariantCulture, $"Their expiry date is within the next {expiryDays} days.")
             : "Their expiry date is within the next day."
@@ -74,8 +74,8 @@ internal sealed class ReminderRow : IRecommendationRow
     /// </summary>
     internal string PageLabel => Finding.Page?.Kind switch
     {
-        NewCredentialPageKind.ApiKeys => "Open key page",
-        NewCredentialPageKind.LogIn => "Open password page",
+        NewCredentialPageKind.Provider => "Open key page",
+        NewCredentialPageKind.ChangePassword => "Open password page",
         _ => "Open URL",
     };
     internal string PageAddress => Finding.Page is { } page
