@@ -2083,6 +2083,14 @@ namespace Qualelia.App.Resources
             }
         }
 
+        public static string NewSincePrefixFormat
+        {
+            get
+            {
+                return Manager.GetString("NewSincePrefixFormat", CultureInfo.CurrentUICulture);
+            }
+        }
+
         public static string Dismissed
         {
             get

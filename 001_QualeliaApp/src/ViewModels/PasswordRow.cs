@@ -48,7 +48,7 @@ internal sealed class PasswordRow : IRecommendationRow
 
     internal PasswordFinding Finding { get; }
 
-    internal string Entry { get; }
+    public string Entry { get; }
 
     /// <summary>
     /// Any kind other than Weak or Reused is labelled as expired, here and in every switch below.
@@ -71,26 +71,26 @@ internal sealed class PasswordRow : IRecommendationRow
     };
 
     // The mark the board wears for this row.
-    internal ItemMark Mark { get; }
+    public ItemMark Mark { get; }
 
     // The colour behind the mark. A value that doesn't parse as N digits is "no colour", not an error.
-    internal Guid Hue => Guid.TryParseExact(Finding.EntryUuid, "N", out Guid hue) ? hue : Guid.Empty;
+    public Guid Hue => Guid.TryParseExact(Finding.EntryUuid, "N", out Guid hue) ? hue : Guid.Empty;
 
     /// <summary>
     /// The short form of Where. For a reused password it passes the sharer list to UseText.AlsoOn.
     /// An expired finding with no ExpiredUtc gives empty text, and HasDetail then reports no
     /// detail.
     /// </summary>
-    internal string Detail => Finding.Problem switch
+    public string Detail => Finding.Problem switch
     {
         PasswordProblem.Weak => "Short or predictable enough to be guessed",
         PasswordProblem.Reused => UseText.AlsoOn(Sharers()),
         _ => Finding.ExpiredUtc is { } expired ? UseText.Expired(expired) : string.Empty,
     };
 
-    internal bool HasDetail => Detail.Length > 0;
+    public bool HasDetail => Detail.Length > 0;
 
-    internal string EntryPath => RecommendationsViewModel.Shown(Finding.Entry);
+    public string EntryPath => RecommendationsViewModel.Shown(Finding.Entry);
 
     // Which part of the audit a finding sits under: the heading of its group, then the explanation behind each row's dot.
     internal static string Heading(PasswordProblem problem) => problem switch
@@ -120,17 +120,17 @@ internal sealed class PasswordRow : IRecommendationRow
     /// For a weak row on Mail that is not dismissed, this reads "Weak password on Mail, short or
     /// predictable enough to be guessed, needs review".
     /// </summary>
-    internal string Description => $"{Problem} {Where}, {StateLabel.ToLowerInvariant()}";
+    public string Description => $"{Problem} {Where}, {StateLabel.ToLowerInvariant()}";
 
     public RelayCommand OpenCommand { get; }
 
-    internal RelayCommand ChangePasswordCommand { get; }
+    public RelayCommand ChangePasswordCommand { get; }
 
     // A guessable secret can be replaced in place.
-    internal bool OffersChangePassword => Finding.Problem == PasswordProblem.Weak && NeedsReview;
+    public bool OffersChangePassword => Finding.Problem == PasswordProblem.Weak && NeedsReview;
 
     // Names the item so the same button reads true in every row.
-    internal string ChangePasswordName => $"Change the password of {Entry}";
+    public string ChangePasswordName => $"Change the password of {Entry}";
 
     public RelayCommand DismissCommand { get; }
 

@@ -26,30 +26,30 @@ internal sealed partial class ConflictedCopyRow : ObservableObject
 
     internal string Path { get; }
 
-    internal string Name { get; }
+    public string Name { get; }
 
     /// <summary>
     /// Any non-null Review, even an empty string, counts as reviewed and hides the Review action.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsReviewed), nameof(OffersReview))]
-    internal partial string? Review { get; set; }
+    public partial string? Review { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(OffersReview), nameof(IsIdle))]
-    internal partial bool Busy { get; set; }
+    public partial bool Busy { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasMessage))]
-    internal partial string? Message { get; set; }
+    public partial string? Message { get; set; }
 
-    internal bool IsReviewed => Review is not null;
+    public bool IsReviewed => Review is not null;
 
-    internal bool OffersReview => Review is null && !Busy;
+    public bool OffersReview => Review is null && !Busy;
 
-    internal bool IsIdle => !Busy;
+    public bool IsIdle => !Busy;
 
-    internal bool HasMessage => !string.IsNullOrEmpty(Message);
+    public bool HasMessage => !string.IsNullOrEmpty(Message);
 
     [RelayCommand]
     Task ReviewChangesAsync() => owner.ReviewAsync(this);

@@ -41,7 +41,7 @@ internal sealed class ReminderRow : IRecommendationRow
         ReviewAgainCommand = new RelayCommand(() => owner.ReviewAgain(this));
     }
     internal ItemReminder Finding { get; }
-    internal string Entry { get; }
+    public string Entry { get; }
     internal ItemMark? Mark { get; }
     internal static string Heading(ReminderReason reason)
         => reason is ReminderReason.ExpiresSoon ? "Expires soon" : "Marked as needing an update";
@@ -54,10 +54,10 @@ internal sealed class ReminderRow : IRecommendationRow
     /// <summary>
     /// A finding with no date gives an empty Detail, so HasDetail is false.
     /// </summary>
-    internal string Detail => Finding.When is { } date
+    public string Detail => Finding.When is { } date
         ? Finding.Reason is ReminderReason.ExpiresSoon ? UseText.Expires(date) : UseText.Marked(date)
         : string.Empty;
-    internal bool HasDetail => Detail.Length > 0;
+    public bool HasDetail => Detail.Length > 0;
     internal string EntryPath => RecommendationsViewModel.Shown(Finding.Entry);
     /// <summary>
     /// An expiryDays of 1 gives the singular sentence; 7 gives "within the next 7 days". The
@@ -68,11 +68,11 @@ internal sealed class ReminderRow : IRecommendationRow
             ? string.Create(CultureInfo.InvariantCulture, $"Their expiry date is within the next {expiryDays} days.")
             : "Their expiry date is within the next day."
         : "Tagged needs-update by you or an agent.";
-    internal bool HasPage => Finding.Page is not null;
+    public bool HasPage => Finding.Page is not null;
     /// <summary>
     /// A null Page also falls to the default arm.
     /// </summary>
-    internal string PageLabel => Finding.Page?.Kind switch
+    public string PageLabel => Finding.Page?.Kind switch
     {
         NewCredentialPageKind.Provider => "Open key page",
         NewCredentialPageKind.ChangePassword => "Open password page",
@@ -88,10 +88,10 @@ internal sealed class ReminderRow : IRecommendationRow
     /// <summary>
     /// With an empty Detail the text reads, for example, "Expires soon: Mail, , needs review".
     /// </summary>
-    internal string Description => $"{Heading(Finding.Reason)}: {Entry}, {Detail}, {StateLabel.ToLowerInvariant()}";
-    internal string PageDescription => $"{PageLabel} for {Entry}: {PageAddress}";
+    public string Description => $"{Heading(Finding.Reason)}: {Entry}, {Detail}, {StateLabel.ToLowerInvariant()}";
+    public string PageDescription => $"{PageLabel} for {Entry}: {PageAddress}";
     public RelayCommand OpenCommand { get; }
-    internal AsyncRelayCommand OpenPageCommand { get; }
+    public AsyncRelayCommand OpenPageCommand { get; }
     public RelayCommand DismissCommand { get; }
     public RelayCommand ReviewAgainCommand { get; }
 }

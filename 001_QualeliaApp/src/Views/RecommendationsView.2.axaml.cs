@@ -29,15 +29,6 @@ namespace Qualelia.App.Views;
 internal sealed partial class RecommendationsView : UserControl
 {
     /// <summary>
-    /// The tree is built once here. Its bindings have no explicit source, so they resolve against
-    /// whatever DataContext this control receives or inherits later.
-    /// </summary>
-    public RecommendationsView()
-    {
-        BuildLayout();
-    }
-
-    /// <summary>
     /// Children go into a vertical StackPanel, so the order of the Add calls below is the on-screen
     /// order. That order is: header, vault title, empty state, device changes, key file, password
     /// protection, status message, note keys, lost tags, password groups, reminder groups and other

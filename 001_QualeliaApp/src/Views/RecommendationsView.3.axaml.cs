@@ -9,6 +9,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -27,11 +28,6 @@ internal sealed partial class RecommendationsView : UserControl
     /// </summary>
     private static readonly FuncDataTemplate<object> ConflictedCopyTemplate =
         new((_, nameScope) => CreateConflictedCopyRow(nameScope));
-
-    public RecommendationsView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Each call builds a new control tree, so no controls are shared between rows.
@@ -52,7 +48,7 @@ internal sealed partial class RecommendationsView : UserControl
         // Binding to the resource observable, rather than reading the resource once, lets the
         // colour follow later changes to that resource.
         summary.Bind(TextBlock.ForegroundProperty, summary.GetResourceObservable("KpTextSecondary"));
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var explanation = new TextBlock();
         content.Children.Add(explanation);
@@ -71,18 +67,18 @@ internal sealed partial class RecommendationsView : UserControl
         review.Classes.Add("size-13");
         review.TextWrapping = TextWrapping.Wrap;
         review.Bind(TextBlock.ForegroundProperty, review.GetResourceObservable("KpTextPrimary"));
-        review.Bind(TextBlock.TextProperty, new Binding("ReviewText"));
-        review.Bind(Visual.IsVisibleProperty, new Binding("IsReviewing"));
+        review.Bind(TextBlock.TextProperty, new Binding("Review"));
+        review.Bind(Visual.IsVisibleProperty, new Binding("IsReviewed"));
 
         var error = new TextBlock();
         content.Children.Add(error);
         error.Classes.Add("caption");
         error.TextWrapping = TextWrapping.Wrap;
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("KpDanger"));
-        error.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        error.Bind(TextBlock.TextProperty, new Binding("Message"));
         // HasError decides visibility separately from ErrorMessage, so the two must be kept
         // consistent by the data context.
-        error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
 
         var actions = new StackPanel();
         content.Children.Add(actions);
@@ -97,8 +93,8 @@ internal sealed partial class RecommendationsView : UserControl
         reviewButton.Content = Strings.ReviewAndMerge;
         // The button is hidden rather than disabled, so it takes no space when reviewing is
         // unavailable.
-        reviewButton.Bind(Visual.IsVisibleProperty, new Binding("CanReview"));
-        reviewButton.Bind(Button.CommandProperty, new Binding("ReviewCommand"));
+        reviewButton.Bind(Visual.IsVisibleProperty, new Binding("OffersReview"));
+        reviewButton.Bind(Button.CommandProperty, new Binding("ReviewChangesCommand"));
 
         var cancelButton = new Button();
         actions.Children.Add(cancelButton);
@@ -107,7 +103,7 @@ internal sealed partial class RecommendationsView : UserControl
         cancelButton.Classes.Add("sm");
         cancelButton.Classes.Add("ghost");
         cancelButton.Content = Strings.Cancel;
-        cancelButton.Bind(Visual.IsVisibleProperty, new Binding("IsReviewing"));
+        cancelButton.Bind(Visual.IsVisibleProperty, new Binding("IsReviewed"));
         // Stays visible but greyed out while IsIdle is false, so it cannot be pressed during that
         // time.
         cancelButton.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
@@ -119,7 +115,7 @@ internal sealed partial class RecommendationsView : UserControl
         nameScope.Register("MergeConflictedCopy", mergeButton);
         mergeButton.Classes.Add("sm");
         mergeButton.Content = Strings.Merge;
-        mergeButton.Bind(Visual.IsVisibleProperty, new Binding("IsReviewing"));
+        mergeButton.Bind(Visual.IsVisibleProperty, new Binding("IsReviewed"));
         mergeButton.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
         mergeButton.Bind(Button.CommandProperty, new Binding("MergeCommand"));
 

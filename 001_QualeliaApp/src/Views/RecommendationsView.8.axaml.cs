@@ -15,8 +15,6 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class RecommendationsView : UserControl
 {
-    public RecommendationsView() => InitializeComponent();
-
     private static StackPanel CreateSpacedPanel() => new StackPanel { Spacing = 20 };
 
     private StackPanel CreateReminderSection()
@@ -29,11 +27,11 @@ internal sealed partial class RecommendationsView : UserControl
         reason.Name = "ReminderReason";
         // Registering by name lets name lookups in this view find the heading; if no name scope is
         // attached, the call is skipped.
-        NameScope.GetNameScope(this)?.Register("ReminderReason", reason);
+        if (NameScope.GetNameScope(this) is { IsCompleted: false } names) names.Register("ReminderReason", reason);
         reason.Classes.Add("section-heading");
         AutomationProperties.SetHeadingLevel(reason, 3);
-        reason.Bind(TextBlock.TextProperty, new Binding("ReminderReason"));
-        reason.Bind(ToolTip.TipProperty, new Binding("ReminderReasonDetail"));
+        reason.Bind(TextBlock.TextProperty, new Binding("Heading"));
+        reason.Bind(ToolTip.TipProperty, new Binding("Reason"));
 
         var group = new Border();
         section.Children.Add(group);
@@ -41,7 +39,7 @@ internal sealed partial class RecommendationsView : UserControl
 
         var reminders = new ItemsControl();
         group.Child = reminders;
-        reminders.Bind(ItemsControl.ItemsSourceProperty, new Binding("Reminders"));
+        reminders.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         reminders.ItemsPanel = new FuncTemplate<Panel?>(CreateReminderPanel);
         // Both template arguments are ignored; the row reaches its ReminderRow through the data
         // context that the items control assigns to it.

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -34,12 +35,12 @@ namespace Qualelia.App.Views
                 };
                 grid.ColumnSpacing = 12;
                 grid.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
-                grid.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+                grid.Bind(AutomationProperties.NameProperty, new Binding("Description"));
 
                 var monogram = new Monogram();
                 grid.Children.Add(monogram);
-                monogram.Bind(Monogram.TitleProperty, new Binding("Title"));
-                monogram.Bind(Monogram.IdProperty, new Binding("Id"));
+                monogram.Bind(Monogram.TitleProperty, new Binding("Entry"));
+                monogram.Bind(Monogram.IdProperty, new Binding("Hue"));
                 monogram.Bind(Monogram.MarkProperty, new Binding("Mark"));
                 monogram.Size = 30;
                 monogram.VerticalAlignment = VerticalAlignment.Center;
@@ -49,7 +50,7 @@ namespace Qualelia.App.Views
                 Grid.SetColumn(details, 1);
                 details.Spacing = 2;
                 details.VerticalAlignment = VerticalAlignment.Center;
-                details.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+                details.Bind(ToolTip.TipProperty, new Binding("EntryPath"));
 
                 var header = new StackPanel();
                 details.Children.Add(header);
@@ -62,7 +63,7 @@ namespace Qualelia.App.Views
                 nameScope.Register("PasswordItem", passwordItem);
                 passwordItem.Classes.Add("row-title");
                 passwordItem.TextTrimming = TextTrimming.CharacterEllipsis;
-                passwordItem.Bind(TextBlock.TextProperty, new Binding("Title"));
+                passwordItem.Bind(TextBlock.TextProperty, new Binding("Entry"));
                 passwordItem.VerticalAlignment = VerticalAlignment.Center;
 
                 var dismissedChip = new Border();
@@ -78,8 +79,8 @@ namespace Qualelia.App.Views
                 details.Children.Add(caption);
                 caption.Classes.Add("caption");
                 caption.TextWrapping = TextWrapping.Wrap;
-                caption.Bind(TextBlock.TextProperty, new Binding("Message"));
-                caption.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+                caption.Bind(TextBlock.TextProperty, new Binding("Detail"));
+                caption.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
 
                 var actions = new StackPanel();
                 grid.Children.Add(actions);
@@ -92,8 +93,8 @@ namespace Qualelia.App.Views
                 actions.Children.Add(changePasswordButton);
                 changePasswordButton.Classes.Add("sm");
                 changePasswordButton.Content = Strings.ChangePasswordLabel;
-                changePasswordButton.Bind(AutomationProperties.NameProperty, new Binding("ChangePasswordAccessibleName"));
-                changePasswordButton.Bind(Visual.IsVisibleProperty, new Binding("CanChangePassword"));
+                changePasswordButton.Bind(AutomationProperties.NameProperty, new Binding("ChangePasswordName"));
+                changePasswordButton.Bind(Visual.IsVisibleProperty, new Binding("OffersChangePassword"));
                 changePasswordButton.Bind(Button.CommandProperty, new Binding("ChangePasswordCommand"));
 
                 var dismissButton = new Button();
@@ -102,8 +103,8 @@ namespace Qualelia.App.Views
                 dismissButton.Classes.Add("ghost");
                 dismissButton.Classes.Add("on-point");
                 dismissButton.Content = Strings.Dismiss;
-                dismissButton.Bind(AutomationProperties.NameProperty, new Binding("Title") { StringFormat = Strings.DismissValue });
-                dismissButton.Bind(Visual.IsVisibleProperty, new Binding("CanDismiss"));
+                dismissButton.Bind(AutomationProperties.NameProperty, new Binding("Entry") { StringFormat = Strings.DismissValue });
+                dismissButton.Bind(Visual.IsVisibleProperty, new Binding("NeedsReview"));
                 dismissButton.Bind(Button.CommandProperty, new Binding("DismissCommand"));
 
                 var reviewAgainButton = new Button();
@@ -111,7 +112,7 @@ namespace Qualelia.App.Views
                 reviewAgainButton.Classes.Add("sm");
                 reviewAgainButton.Classes.Add("ghost");
                 reviewAgainButton.Content = Strings.ReviewAgain;
-                reviewAgainButton.Bind(AutomationProperties.NameProperty, new Binding("Title") { StringFormat = Strings.ReviewValueAgain });
+                reviewAgainButton.Bind(AutomationProperties.NameProperty, new Binding("Entry") { StringFormat = Strings.ReviewValueAgain });
                 reviewAgainButton.Bind(Visual.IsVisibleProperty, new Binding("IsDismissed"));
                 reviewAgainButton.Bind(Button.CommandProperty, new Binding("ReviewAgainCommand"));
 
