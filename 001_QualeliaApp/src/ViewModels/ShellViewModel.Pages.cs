@@ -1,7 +1,8 @@
 /*
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
- * the one ClipboardCountdown the shell holds, over the app window's clipboard.
+ * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
+ * RecommendationsViewModel, whose rows open their item on the Entries page.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -27,6 +28,13 @@ internal sealed partial class ShellViewModel
     /// <summary>The items page, made when first shown.</summary>
     internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
 
+    /// <summary>The items page, with the item chosen (the security page's rows open their item so).</summary>
+    private void OpenItem(Qualelia.Core.EntryName entry)
+    {
+        Current = Destinations.Of(DestinationKind.Entries);
+        Items.Selected = Items.Rows.FirstOrDefault(row => row.Title == entry.Title && row.GroupPath == entry.GroupPath);
+    }
+
     partial void Paging(Destination value)
     {
         switch (value.Kind)
@@ -37,6 +45,11 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Trash:
                 Content = new TrashViewModel(Session);
+                break;
+            case DestinationKind.Recommendations:
+                var recommendations = new RecommendationsViewModel(Session);
+                recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
+                Content = recommendations;
                 break;
         }
     }
