@@ -180,7 +180,7 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
         OnPropertyChanged(nameof(IsEmpty));
     }
 
-    /// <summary>The item's title as shown, or null when the vault no longer has it.</summary>
+    /// <summary>The item's title as shown.</summary>
     internal string? Named(EntryName entry) => EntryNameSanitizer.Sanitize(entry.Title, 128).Text;
 
     /// <summary>The mark the item wears on the board, or null when it is gone.</summary>
@@ -275,7 +275,7 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
                 : $"Merging brings in what the copy has that this vault lacks; {report.Conflicts.Count + report.Kept.Count} items changed on both sides keep the other version in their history.";
     });
 
-    /// <summary>Merges the copy into the vault and saves; the copy is left on the disk.</summary>
+    /// <summary>Merges the copy into the vault and saves (the file as it was is kept among the backups), then deletes the copy so it is not offered again.</summary>
     internal Task MergeAsync(ConflictedCopyRow row) => Busy(row, vault =>
     {
         var merge = vault.MergeConflictedCopy(row.Path, true);
@@ -290,10 +290,10 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
             row.Message = VaultMergeSave.Refusal(merge.Outcome, merge.Reason);
     });
 
-    private async Task Busy(ConflictedCopyRow row, Action<Vault> step)
+    private Task Busy(ConflictedCopyRow row, Action<Vault> step)
     {
         if (_session.Unlocked is not { } vault)
-            return;
+            return Task.CompletedTask;
         row.Busy = true;
         try
         {
@@ -303,8 +303,8 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
         {
             row.Busy = false;
         }
-        await Task.CompletedTask;
         Refresh();
+        return Task.CompletedTask;
     }
 
     private string DismissalsPath => QualeliaHome.RecommendationsPath(_session.Home);
