@@ -55,5 +55,7 @@ namespace Qualelia.Core
 
         /// <summary>The destination was locked, and nothing was written.</summary>
         Locked,
+        Nothing,
+        Revoked,
     }
 }
