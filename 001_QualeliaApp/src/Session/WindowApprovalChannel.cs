@@ -57,6 +57,13 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
     public ValueTask<ApprovalAnswer> AskAsync(TerminalEditPrompt prompt, CancellationToken cancellationToken) =>
         ShowAsync(() => new TerminalEditViewModel(prompt) { Vault = Vault }, static model => new TerminalEditWindow(model), cancellationToken);
 
+    public async ValueTask<PairingAnswer> AskAsync(PairingPrompt prompt, CancellationToken cancellationToken)
+    {
+        PairingViewModel? asked = null;
+        var answer = await ShowAsync(() => asked = new PairingViewModel(prompt) { Vault = Vault }, static model => new PairingWindow(model), cancellationToken);
+        return new PairingAnswer(answer, asked?.Name);
+    }
+
     /// <summary>Opens the window <paramref name="window"/> makes for the model <paramref name="model"/> makes, and waits for its answer.</summary>
     private async ValueTask<ApprovalAnswer> ShowAsync<TModel>(Func<TModel> model, Func<TModel, PromptWindow> window, CancellationToken cancellationToken)
         where TModel : PromptViewModel
