@@ -41,7 +41,7 @@ internal sealed record AuditHistory(AuditReadKind Kind, string Error)
         }
 
         var report = AuditChainVerifier.Verify(path, keyId: null, checkpoints: checkpoints);
-        if (report.Verdict == AuditChainVerdict.NoKey)
+        if (report.Verdict == AuditChainVerdict.Empty)
         {
             // No chain key yet means there is nothing to verify it against, so the entries are not shown unverified.
             return new(AuditReadKind.Unchecked, report.Error);
@@ -50,7 +50,7 @@ internal sealed record AuditHistory(AuditReadKind Kind, string Error)
         // A Tampered verdict marks the whole read as tampered but still carries every entry, so
         // the window can show which lines broke. Edited keeps only the lines of findings that are
         // breaks. Total counts the entries read, not the unreadable ones.
-        return new(report.Verdict == AuditChainVerdict.Tampered ? AuditReadKind.Tampered : AuditReadKind.Readable, string.Empty)
+        return new(report.Verdict == AuditChainVerdict.Broken ? AuditReadKind.Broken : AuditReadKind.Intact, string.Empty)
         {
             Entries = entries,
             Total = entries.Count,
