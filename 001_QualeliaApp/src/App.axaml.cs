@@ -22,6 +22,7 @@ public partial class App : Application
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     private ISystemNotifications? _notifications;
+    private CrashReporting? _crashes;
     private AppVaultSession? _session;
     private QuickUnlockCopies? _quick;
     private IdleWatcher? _idle;
@@ -55,6 +56,10 @@ public partial class App : Application
     {
         var home = QualeliaHome.Resolve(null);
         var preferences = new DesktopPreferences(home);
+        // Crashes are kept in the outbox and sent only once the terms are agreed and sending is on.
+        _crashes = CrashReporting.ForThisProcess(home, preferences);
+        _crashes.Hook();
+        _crashes.Start();
         // Touch ID or Windows Hello where the machine has one; none on Linux, and then no quick copies.
         var keys = MachineQuickUnlock.Keys(home);
         _quick = keys is null ? null : new QuickUnlockCopies(keys);
@@ -95,5 +100,6 @@ public partial class App : Application
         _session?.Dispose();
         _quick?.Dispose();
         _notifications?.Dispose();
+        _crashes?.Dispose();
     }
 }
