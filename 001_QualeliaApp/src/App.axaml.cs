@@ -35,6 +35,8 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         FontWeights.Pin(this, FontManager.Current);
+        if (ReadingDirection.Of(System.Globalization.CultureInfo.CurrentUICulture) == FlowDirection.RightToLeft)
+            Styles.Add(ReadingDirection.RightToLeftWindows());
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var window = new MainWindow();
