@@ -59,6 +59,16 @@ public static class RecentVaults
         }
     }
 
+    /// <summary>How many vaults the list keeps.</summary>
+    public const int Kept = 20;
+
+    /// <summary>The list with <paramref name="vaultPath"/> at its front, once, as after opening it.</summary>
+    public static IReadOnlyList<RecentVault> Opened(IReadOnlyList<RecentVault> vaults, string vaultPath)
+    {
+        var full = System.IO.Path.GetFullPath(vaultPath);
+        return [new RecentVault(full), .. Forget(vaults, full).Take(Kept - 1)];
+    }
+
     /// <summary>The list without every entry naming <paramref name="vaultPath"/>'s file.</summary>
     public static IReadOnlyList<RecentVault> Forget(IReadOnlyList<RecentVault> vaults, string vaultPath) =>
         vaults.Where(vault => !PathIdentity.SameFile(vault.Path, vaultPath)).ToList();
