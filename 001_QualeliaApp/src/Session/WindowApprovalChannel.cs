@@ -21,7 +21,7 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
 {
     private readonly Action<Exception, string>? _unexpected;
 
-    /// <param name="unexpected">Told of a window that failed on its way up, with the crash reports' prompt site.</param>
+    /// <param name="unexpected">Told of a window that failed on its way up, with <see cref="CrashReporting.PromptSite"/>.</param>
     internal WindowApprovalChannel(Action<Exception, string>? unexpected = null)
     {
         _unexpected = unexpected;
@@ -91,7 +91,7 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            _unexpected?.Invoke(exception, "WindowApprovalChannel.Show");
+            _unexpected?.Invoke(exception, CrashReporting.PromptSite);
             return ApprovalAnswer.Failed;
         }
     }
