@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
+using Qualelia.App.Terms;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Theme;
 using Qualelia.App.Views;
@@ -28,6 +29,9 @@ public partial class App : Application
     private IdleWatcher? _idle;
     /// <summary>What the idle watcher drives: the window's session, or the set it belongs to.</summary>
     private IIdleWatched? _watched;
+
+    /// <summary>The terms of use this device agrees to, asked in a dialog over the main window.</summary>
+    internal TermsGate? Terms { get; private set; }
 
     /// <summary>Whether an agent's request earns a system notice: none while the window is in front.</summary>
     internal RequestNotices? RequestNotices { get; private set; }
@@ -62,6 +66,10 @@ public partial class App : Application
         _crashes = CrashReporting.ForThisProcess(home, preferences);
         _crashes.Hook();
         _crashes.Start();
+        Terms = new TermsGate(preferences)
+        {
+            Ask = asking => new TermsAgreementWindow { DataContext = asking }.ShowDialog(window),
+        };
         // Touch ID or Windows Hello where the machine has one; none on Linux, and then no quick copies.
         var keys = MachineQuickUnlock.Keys(home);
         _quick = keys is null ? null : new QuickUnlockCopies(keys);
