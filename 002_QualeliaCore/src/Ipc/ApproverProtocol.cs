@@ -100,8 +100,8 @@ public static class ApproverProtocol
         }
     }
 
-    /// <summary>Reads a request frame into its record; false for a frame that is not a request this protocol names.</summary>
-    public static bool TryDecodeRequest(byte[] frame, out object? message)
+    /// <summary>Reads a frame of this protocol's version with <paramref name="read"/>; false for any other frame.</summary>
+    private static bool TryRead(byte[] frame, out object? message, Func<JsonElement, object?> read)
     {
         message = null;
         try
@@ -113,7 +113,19 @@ public static class ApproverProtocol
                 return false;
             }
 
-            message = Text(root, "kind") switch
+            message = read(root);
+            return message is not null;
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or NotSupportedException)
+        {
+            message = null;
+            return false;
+        }
+    }
+
+    /// <summary>Reads a request frame into its record; false for a frame that is not a request this protocol names.</summary>
+    public static bool TryDecodeRequest(byte[] frame, out object? message) => TryRead(frame, out message, root =>
+            Text(root, "kind") switch
             {
                 "attach" => new AttachRequest(Text(root, "vault") ?? string.Empty)
                 {
@@ -161,30 +173,11 @@ public static class ApproverProtocol
                 "browser-show" => root.Deserialize<BrowserShowRequest>(Options),
                 "browser-lock" => root.Deserialize<BrowserLockRequest>(Options),
                 _ => null,
-            };
-            return message is not null;
-        }
-        catch (Exception exception) when (exception is JsonException or InvalidOperationException or NotSupportedException)
-        {
-            message = null;
-            return false;
-        }
-    }
+            });
 
     /// <summary>Reads a reply frame into its record; false for a frame that is not a reply this protocol names.</summary>
-    public static bool TryDecode(byte[] frame, out object? message)
-    {
-        message = null;
-        try
-        {
-            using var document = JsonDocument.Parse(frame);
-            var root = document.RootElement;
-            if (root.ValueKind != JsonValueKind.Object || Number(root, "v") != Version)
-            {
-                return false;
-            }
-
-            message = Text(root, "kind") switch
+    public static bool TryDecode(byte[] frame, out object? message) => TryRead(frame, out message, root =>
+            Text(root, "kind") switch
             {
                 "attach" => new AttachReply(Text(root, "session"), Method(root), Text(root, "reason") ?? string.Empty)
                 {
@@ -216,15 +209,7 @@ public static class ApproverProtocol
                 "browser-list" => root.Deserialize<BrowserListReply>(Options),
                 "browser-release" => root.Deserialize<BrowserFillReply>(Options),
                 _ => null,
-            };
-            return message is not null;
-        }
-        catch (Exception exception) when (exception is JsonException or InvalidOperationException or NotSupportedException)
-        {
-            message = null;
-            return false;
-        }
-    }
+            });
 
     /// <summary>The message in <paramref name="frame"/>, read by <paramref name="decode"/>; it converts to the record the caller awaits, or null.</summary>
     public static DecodedFrame Decoded(byte[]? frame, FrameDecoder decode) =>
