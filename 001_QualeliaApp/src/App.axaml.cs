@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
+using Qualelia.App.Terms;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Theme;
 using Qualelia.App.Views;
@@ -22,11 +23,15 @@ public partial class App : Application
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     private ISystemNotifications? _notifications;
+    private CrashReporting? _crashes;
     private AppVaultSession? _session;
     private QuickUnlockCopies? _quick;
     private IdleWatcher? _idle;
     /// <summary>What the idle watcher drives: the window's session, or the set it belongs to.</summary>
     private IIdleWatched? _watched;
+
+    /// <summary>The terms of use this device agrees to, asked in a dialog over the main window.</summary>
+    internal TermsGate? Terms { get; private set; }
 
     /// <summary>Whether an agent's request earns a system notice: none while the window is in front.</summary>
     internal RequestNotices? RequestNotices { get; private set; }
@@ -34,6 +39,8 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         FontWeights.Pin(this, FontManager.Current);
+        if (ReadingDirection.Of(System.Globalization.CultureInfo.CurrentUICulture) == FlowDirection.RightToLeft)
+            Styles.Add(ReadingDirection.RightToLeftWindows());
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var window = new MainWindow();
@@ -55,6 +62,14 @@ public partial class App : Application
     {
         var home = QualeliaHome.Resolve(null);
         var preferences = new DesktopPreferences(home);
+        // Crashes are kept in the outbox and sent only once the terms are agreed and sending is on.
+        _crashes = CrashReporting.ForThisProcess(home, preferences);
+        _crashes.Hook();
+        _crashes.Start();
+        Terms = new TermsGate(preferences)
+        {
+            Ask = asking => new TermsAgreementWindow { DataContext = asking }.ShowDialog(window),
+        };
         // Touch ID or Windows Hello where the machine has one; none on Linux, and then no quick copies.
         var keys = MachineQuickUnlock.Keys(home);
         _quick = keys is null ? null : new QuickUnlockCopies(keys);
@@ -95,5 +110,6 @@ public partial class App : Application
         _session?.Dispose();
         _quick?.Dispose();
         _notifications?.Dispose();
+        _crashes?.Dispose();
     }
 }
