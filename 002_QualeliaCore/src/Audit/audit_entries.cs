@@ -68,6 +68,7 @@ public enum AuditMethod
     ShellGrant,
     Protected,
     Unbound,
+    Withdrawn,
 }
 
 /// <summary>The names the log writes in the tool column.</summary>

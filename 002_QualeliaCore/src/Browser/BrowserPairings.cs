@@ -706,7 +706,7 @@ public sealed class BrowserPairings
         // and an object of seals.
         if (record.ValueKind != JsonValueKind.Object ||
             !record.TryGetProperty("name", out JsonElement nameValue) ||
-            nameValue.GetString() is not { } name || PairingNames.Problem(name) is not null ||
+            nameValue.GetString() is not { } name || PairingNames.Problem(name, []) is not null ||
             !record.TryGetProperty("identity", out JsonElement identityValue) ||
             BrowserIdentity.Of(identityValue.GetString()) is not { } identity ||
             !record.TryGetProperty("created", out JsonElement createdValue) ||

@@ -56,10 +56,10 @@ public enum ApproverMessageKind
 }
 
 /// <summary>How one of the browser's requests ended.</summary>
-public enum BrowserOutcome { Done, Locked, Refused, NotPaired }
+public enum BrowserOutcome { Done, Locked, Refused, NotPaired, Withdrawn }
 
 /// <summary>Where the search window opens.</summary>
-public enum BrowserShow { Open, NewLogin, Unlock }
+public enum BrowserShow { Open, NewLogin, Unlock, Passwords }
 
 /// <summary>Whose signature the connecting process stands behind.</summary>
 internal interface ICodeSignatures

@@ -362,7 +362,7 @@ public sealed class SessionBrowsers : IBrowserRequests
     IReadOnlyList<string> locked = _pairings.Locked();
     // A page that LoginLookup cannot read is answered Done with no names, not refused, and the
     // locked-vault list is still included.
-    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, featureFlag: false, out LoginLookup? lookup, out LookupRefusal? empty))
+    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, httpAuthentication: false, out LoginLookup? lookup, out LookupRefusal empty))
     {
       // A page qualelia fills no login on is answered with no names.
       return new BrowserListReply(BrowserOutcome.Done, string.Empty) { LockedVaults = locked };
@@ -425,7 +425,7 @@ public sealed class SessionBrowsers : IBrowserRequests
     {
       return new BrowserFillReply(outcome, reason);
     }
-    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, featureFlag: false, out LoginLookup? lookup, out _))
+    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, httpAuthentication: false, out LoginLookup? lookup, out _))
     {
       return new BrowserFillReply(BrowserOutcome.Refused, "qualelia fills no login on this page");
     }
