@@ -1,0 +1,81 @@
+// Browser jobs through the Core's own classes: a login looked up for a page by its site (and
+// not for a look-alike host), and a pairing listed, removed, then no longer vouched for.
+using System.Security.Cryptography;
+using Qualelia.Core;
+using Qualelia.Core.Agents;
+using Qualelia.Core.Browser;
+using Qualelia.Core.Internal;
+using Qualelia.Core.Ownership;
+
+namespace Qualelia.Tests;
+
+public sealed class BrowserTests : IDisposable
+{
+    private const string Password = "correct horse";
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-browser-").FullName;
+
+    public BrowserTests() => TestKeyDerivation.Cheap = true;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private Vault Create()
+    {
+        var path = Path.Combine(_dir, "v.kdbx");
+        using var claim = VaultClaim.Take(Path.Combine(_dir, "home"), path, OwnerKind.DesktopApp);
+        var outcome = VaultCreation.TryCreate(claim, path, Password, Password, null, out var vault, out var failure);
+        Assert.True(outcome == VaultCreationOutcome.Created, failure);
+        return vault!;
+    }
+
+    private static IReadOnlyList<BrowserItem> Found(Vault vault, string page)
+    {
+        Assert.Equal(SavedRead.Current, vault.ReadSavedBrowserItems(out var items));
+        if (!LoginLookup.TryRead(page, string.Empty, httpAuthentication: false, out var lookup, out _))
+        {
+            return [];
+        }
+        return LoginCandidates.Of(lookup, items, DateTimeOffset.UtcNow).Matched;
+    }
+
+    [Fact]
+    public void A_login_saved_for_the_site_answers_its_subdomain_and_not_a_look_alike()
+    {
+        using var vault = Create();
+        vault.CreateEntryAtPath(new VaultEntry
+        {
+            Title = "Example", GroupPath = "Web", Username = "ann", Password = "s3cret", Url = "https://example.com",
+        });
+        // The browser is offered what the file holds, so the item is saved first.
+        vault.Save();
+
+        var found = Assert.Single(Found(vault, "https://login.example.com"));
+        Assert.Equal("ann", found.Username);
+        Assert.Empty(Found(vault, "https://login.example.com.evil.test"));
+        Assert.Empty(Found(vault, "https://examp1e.com"));
+        // A public suffix is nobody's site: co.uk's own page is refused.
+        Assert.False(LoginLookup.TryRead("https://co.uk", string.Empty, false, out _, out var refusal));
+        Assert.Equal(LookupRefusal.PublicSuffix, refusal);
+    }
+
+    [Fact]
+    public void A_removed_pairing_is_no_longer_vouched_for()
+    {
+        using var vault = Create();
+        var pairings = BrowserPairings.In(Path.Combine(_dir, "home"));
+        PairingVault held = new(vault, edit =>
+        {
+            if (edit(vault)) vault.Save();
+            return AgentSave.Saved;
+        });
+        var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        var chrome = BrowserIdentity.ChromeWebStore;
+
+        Assert.True(pairings.TryAdd([held], "Chrome on desk", chrome, key, DateTimeOffset.UtcNow, out var problem), problem);
+        Assert.Equal("Chrome on desk", Assert.Single(pairings.List([vault])).Id);
+        Assert.Equal(PairingCheck.Valid, pairings.Verify([vault], "Chrome on desk", chrome, key, out _));
+
+        Assert.True(pairings.TryRemove([held], "Chrome on desk", out _, out problem), problem);
+        Assert.Empty(pairings.List([vault]));
+        Assert.Equal(PairingCheck.Unknown, pairings.Verify([vault], "Chrome on desk", chrome, key, out _));
+    }
+}
