@@ -66,7 +66,7 @@ internal sealed class PairingViewModel : PromptViewModel
     /// browser, never elevated.
     /// </summary>
     private static RequesterIdentity? Extension(Core.Browser.BrowserIdentity? identity) =>
-        identity is null ? null : new RequesterIdentity(identity.Browser, "qualelia extension", Elevated: false);
+        identity is null ? null : new RequesterIdentity(identity.Browser, "qualelia extension", Verified: false);
 
     internal override bool AnswersReturn => false;
 
