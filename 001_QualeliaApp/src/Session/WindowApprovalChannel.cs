@@ -3,7 +3,7 @@
  * window on the UI thread and waits for the answer the window's view model gives. When the gate
  * withdraws the question (its window ran out, or the asker gave up) the window closes unanswered.
  * A window that fails on its way up is reported and answered as a failure. Questions whose windows
- * are not in the build yet get the interface's default: no channel.
+ * are not in the build yet get the interface's default: no channel. A pairing answers with the name left in its window.
  */
 using System;
 using System.Threading;
@@ -56,6 +56,14 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
 
     public ValueTask<ApprovalAnswer> AskAsync(TerminalEditPrompt prompt, CancellationToken cancellationToken) =>
         ShowAsync(() => new TerminalEditViewModel(prompt) { Vault = Vault }, static model => new TerminalEditWindow(model), cancellationToken);
+
+    /// <summary>The pairing window shows the code; its answer carries the name the person left in it.</summary>
+    public async ValueTask<PairingAnswer> AskAsync(PairingPrompt prompt, CancellationToken cancellationToken)
+    {
+        PairingViewModel? asked = null;
+        var answer = await ShowAsync(() => asked = new PairingViewModel(prompt) { Vault = Vault }, static model => new PairingWindow(model), cancellationToken);
+        return new PairingAnswer(answer, asked?.Name);
+    }
 
     /// <summary>Opens the window <paramref name="window"/> makes for the model <paramref name="model"/> makes, and waits for its answer.</summary>
     private async ValueTask<ApprovalAnswer> ShowAsync<TModel>(Func<TModel> model, Func<TModel, PromptWindow> window, CancellationToken cancellationToken)
