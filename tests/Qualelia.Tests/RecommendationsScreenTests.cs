@@ -44,7 +44,7 @@ public sealed class RecommendationsScreenTests : IDisposable
     private void Add(string title, string password, string notes = "") =>
         Assert.Null(_session.Write(vault =>
         {
-            vault.CreateEntryAtPath(new VaultEntry { Title = title, GroupPath = "Web", Kind = ItemKind.Login, Password = password, Notes = notes });
+            vault.CreateEntryAtPath(new VaultEntry { Title = title, GroupPath = "Web", Kind = ItemKind.Login, Password = password, Notes = notes, Url = "https://github.com/login" });
             return true;
         }, added => added).Problem("add it again"));
 
