@@ -86,7 +86,7 @@ public static class EnvResolution
 
     /// <summary>Whether releasing <paramref name="entry"/>'s values always needs a person's live approval.</summary>
     public static bool RequiresLiveApproval(EnvSnapshotEntry entry) =>
-        entry.Tags.Select(ProjectTag.Read).Any(tag => tag.Protects
+        entry.Tags.Select(ProjectTag.Read).Any(tag => tag.Kind == ProjectTagKind.Malformed
             || tag.Kind == ProjectTagKind.Member && EnvProfileNames.IsProtected(tag.Environment!));
 
     /// <summary>Whether the key is a custom field named like a standard one ("PASSWORD"), which is never released.</summary>

@@ -12,13 +12,13 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
     /// <summary>Why a malformed tag does not read, or null.</summary>
     public string? Problem { get; init; }
 
-    /// <summary>Whether a malformed tag names a protected stage, so its item is still treated as protected.</summary>
-    public bool Protects { get; init; }
-
     public const string Prefix = "env:";
 
     /// <summary>The longest project or environment name a tag takes.</summary>
     public const int NameLength = 64;
+
+    /// <summary>Whether the tag puts its item under a project, read or not, so agent requests for it are asked live.</summary>
+    public bool Protects => Kind != ProjectTagKind.None;
 
     /// <summary>What <paramref name="tag"/> says about project membership.</summary>
     public static ProjectTag Read(string tag)
@@ -37,7 +37,6 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
                 Problem = parts.Length > 2 ? "it has more than one ':' after the project"
                     : !IsName(parts[0]) ? $"a project's name is 1 to {NameLength} letters, digits, '.', '_' or '-'"
                     : $"a stage's name is 1 to {NameLength} letters, digits, '.', '_' or '-'",
-                Protects = parts.Skip(1).Any(static part => EnvProfileNames.IsProtected(part.Trim())),
             };
     }
 

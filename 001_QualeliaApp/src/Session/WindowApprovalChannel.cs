@@ -3,7 +3,7 @@
  * window on the UI thread and waits for the answer the window's view model gives. When the gate
  * withdraws the question (its window ran out, or the asker gave up) the window closes unanswered.
  * A window that fails on its way up is reported and answered as a failure. Questions whose windows
- * are not in the build yet get the interface's default: no channel.
+ * are not in the build yet get the interface's default: no channel. A pairing answers with the name left in its window.
  */
 using System;
 using System.Threading;
@@ -21,7 +21,7 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
 {
     private readonly Action<Exception, string>? _unexpected;
 
-    /// <param name="unexpected">Told of a window that failed on its way up, with the crash reports' prompt site.</param>
+    /// <param name="unexpected">Told of a window that failed on its way up, with <see cref="CrashReporting.PromptSite"/>.</param>
     internal WindowApprovalChannel(Action<Exception, string>? unexpected = null)
     {
         _unexpected = unexpected;
@@ -57,6 +57,14 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
     public ValueTask<ApprovalAnswer> AskAsync(TerminalEditPrompt prompt, CancellationToken cancellationToken) =>
         ShowAsync(() => new TerminalEditViewModel(prompt) { Vault = Vault }, static model => new TerminalEditWindow(model), cancellationToken);
 
+    /// <summary>The pairing window shows the code; its answer carries the name the person left in it.</summary>
+    public async ValueTask<PairingAnswer> AskAsync(PairingPrompt prompt, CancellationToken cancellationToken)
+    {
+        PairingViewModel? asked = null;
+        var answer = await ShowAsync(() => asked = new PairingViewModel(prompt) { Vault = Vault }, static model => new PairingWindow(model), cancellationToken);
+        return new PairingAnswer(answer, asked?.Name);
+    }
+
     /// <summary>Opens the window <paramref name="window"/> makes for the model <paramref name="model"/> makes, and waits for its answer.</summary>
     private async ValueTask<ApprovalAnswer> ShowAsync<TModel>(Func<TModel> model, Func<TModel, PromptWindow> window, CancellationToken cancellationToken)
         where TModel : PromptViewModel
@@ -84,7 +92,7 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            _unexpected?.Invoke(exception, "WindowApprovalChannel.Show");
+            _unexpected?.Invoke(exception, CrashReporting.PromptSite);
             return ApprovalAnswer.Failed;
         }
     }

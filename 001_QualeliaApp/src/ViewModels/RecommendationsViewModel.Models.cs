@@ -41,10 +41,10 @@ internal sealed class ReminderRow : IRecommendationRow
         ReviewAgainCommand = new RelayCommand(() => owner.ReviewAgain(this));
     }
     internal ItemReminder Finding { get; }
-    internal string Entry { get; }
+    public string Entry { get; }
     internal ItemMark? Mark { get; }
     internal static string Heading(ReminderReason reason)
-        => reason is ReminderReason.ExpirySoon ? "Expires soon" : "Marked as needing an update";
+        => reason is ReminderReason.ExpiresSoon ? "Expires soon" : "Marked as needing an update";
     /// <summary>
     /// Only a UUID of 32 hex digits with no hyphens ("N" format) parses; any other text gives
     /// Guid.Empty.
@@ -54,28 +54,28 @@ internal sealed class ReminderRow : IRecommendationRow
     /// <summary>
     /// A finding with no date gives an empty Detail, so HasDetail is false.
     /// </summary>
-    internal string Detail => Finding.When is { } date
-        ? Finding.Reason is ReminderReason.ExpirySoon ? UseText.Expires(date) : UseText.Marked(date)
+    public string Detail => Finding.When is { } date
+        ? Finding.Reason is ReminderReason.ExpiresSoon ? UseText.Expires(date) : UseText.Marked(date)
         : string.Empty;
-    internal bool HasDetail => Detail.Length > 0;
+    public bool HasDetail => Detail.Length > 0;
     internal string EntryPath => RecommendationsViewModel.Shown(Finding.Entry);
     /// <summary>
     /// An expiryDays of 1 gives the singular sentence; 7 gives "within the next 7 days". The
     /// invariant culture fixes how the number is written.
     /// </summary>
-    internal static string Reason(ReminderReason reason, int expiryDays) => reason is ReminderReason.ExpirySoon
+    internal static string Reason(ReminderReason reason, int expiryDays) => reason is ReminderReason.ExpiresSoon
         ? expiryDays != 1
             ? string.Create(CultureInfo.InvariantCulture, $"Their expiry date is within the next {expiryDays} days.")
             : "Their expiry date is within the next day."
         : "Tagged needs-update by you or an agent.";
-    internal bool HasPage => Finding.Page is not null;
+    public bool HasPage => Finding.Page is not null;
     /// <summary>
     /// A null Page also falls to the default arm.
     /// </summary>
-    internal string PageLabel => Finding.Page?.Kind switch
+    public string PageLabel => Finding.Page?.Kind switch
     {
-        NewCredentialPageKind.ApiKeys => "Open key page",
-        NewCredentialPageKind.LogIn => "Open password page",
+        NewCredentialPageKind.Provider => "Open key page",
+        NewCredentialPageKind.ChangePassword => "Open password page",
         _ => "Open URL",
     };
     internal string PageAddress => Finding.Page is { } page
@@ -88,10 +88,10 @@ internal sealed class ReminderRow : IRecommendationRow
     /// <summary>
     /// With an empty Detail the text reads, for example, "Expires soon: Mail, , needs review".
     /// </summary>
-    internal string Description => $"{Heading(Finding.Reason)}: {Entry}, {Detail}, {StateLabel.ToLowerInvariant()}";
-    internal string PageDescription => $"{PageLabel} for {Entry}: {PageAddress}";
+    public string Description => $"{Heading(Finding.Reason)}: {Entry}, {Detail}, {StateLabel.ToLowerInvariant()}";
+    public string PageDescription => $"{PageLabel} for {Entry}: {PageAddress}";
     public RelayCommand OpenCommand { get; }
-    internal AsyncRelayCommand OpenPageCommand { get; }
+    public AsyncRelayCommand OpenPageCommand { get; }
     public RelayCommand DismissCommand { get; }
     public RelayCommand ReviewAgainCommand { get; }
 }
