@@ -312,6 +312,25 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal((1, true), shown);
     }
 
+    [Fact]
+    public async Task TheGenerateDialogAppliesAPassphraseToTheEditor()
+    {
+        var detail = AddLogin();
+        detail.BeginEditCommand.Execute(null);
+        var edit = detail.Edit!;
+        var choices = new GeneratorViewModel { IsWords = true, WordCount = 4, Separator = "-" };
+        var length = await Headless.Run(() =>
+        {
+            var dialog = Qualelia.App.Views.GeneratePasswordWindow.For(_clipboard, choices, edit.ReplacementPassword);
+            dialog.Show();
+            ((GeneratePasswordViewModel)dialog.DataContext!).ApplyCommand.Execute(null);
+            return edit.ReplacementPassword.MaskedLength;
+        });
+        Assert.Equal(4 * 6 + 3, length);
+        Assert.True(edit.Save(), edit.Error);
+        Assert.Matches("^[a-z]{6}(-[a-z]{6}){3}$", _session.Unlocked!.Find(detail.Name)!.Password);
+    }
+
     private sealed class TestClipboard : IAppClipboard
     {
         internal string? Text { get; private set; }

@@ -35,6 +35,9 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal TimeProvider Clock { get; }
     internal EntryActivity Activity { get; }
 
+    /// <summary>The generator options every Generate Password dialog of this screen starts from and hands back.</summary>
+    internal GeneratorViewModel GeneratorChoices { get; } = new();
+
     /// <summary>The templates a new item starts from.</summary>
     internal IReadOnlyList<TemplateChoice> Templates => TemplateChoice.All;
 
