@@ -27,6 +27,21 @@ internal sealed partial class ShellViewModel
     /// <summary>The items page, made when first shown.</summary>
     internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
 
+    /// <summary>The heading of the "+" menu.</summary>
+    internal string NewItemHeading => Resources.Strings.NewItem;
+
+    /// <summary>"More templates…": the items page with the new-item panel open on its templates.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    private void NewItem() => NewItemOfKind(ItemTemplate.Login);
+
+    /// <summary>A template of the "+" menu: the items page with the new-item panel open on it.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    private void NewItemOfKind(ItemTemplate template)
+    {
+        Current = Destinations.Of(DestinationKind.Entries);
+        Items.BeginAddOfKindCommand.Execute(template);
+    }
+
     partial void Paging(Destination value)
     {
         switch (value.Kind)
