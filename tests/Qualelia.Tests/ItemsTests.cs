@@ -285,6 +285,7 @@ public sealed class ItemsTests : IDisposable
             window.Show();
             quick.Search = "github";
             var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("QuickSearchResults")?.ItemCount;
+            window.Close();
             return rows;
         });
         Assert.Equal(1, listed);
@@ -324,7 +325,9 @@ public sealed class ItemsTests : IDisposable
             var dialog = Qualelia.App.Views.GeneratePasswordWindow.For(_clipboard, choices, edit.ReplacementPassword);
             dialog.Show();
             ((GeneratePasswordViewModel)dialog.DataContext!).ApplyCommand.Execute(null);
-            return edit.ReplacementPassword.MaskedLength;
+            var applied = edit.ReplacementPassword.MaskedLength;
+            dialog.Close();
+            return applied;
         });
         Assert.Equal(4 * 6 + 3, length);
         Assert.True(edit.Save(), edit.Error);
