@@ -285,6 +285,7 @@ public sealed class ItemsTests : IDisposable
             window.Show();
             quick.Search = "github";
             var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("QuickSearchResults")?.ItemCount;
+            window.Close();
             return rows;
         });
         Assert.Equal(1, listed);
@@ -310,6 +311,27 @@ public sealed class ItemsTests : IDisposable
             return (items, trash);
         });
         Assert.Equal((1, true), shown);
+    }
+
+    [Fact]
+    public async Task TheGenerateDialogAppliesAPassphraseToTheEditor()
+    {
+        var detail = AddLogin();
+        detail.BeginEditCommand.Execute(null);
+        var edit = detail.Edit!;
+        var choices = new GeneratorViewModel { IsWords = true, WordCount = 4, Separator = "-" };
+        var length = await Headless.Run(() =>
+        {
+            var dialog = Qualelia.App.Views.GeneratePasswordWindow.For(_clipboard, choices, edit.ReplacementPassword);
+            dialog.Show();
+            ((GeneratePasswordViewModel)dialog.DataContext!).ApplyCommand.Execute(null);
+            var applied = edit.ReplacementPassword.MaskedLength;
+            dialog.Close();
+            return applied;
+        });
+        Assert.Equal(4 * 6 + 3, length);
+        Assert.True(edit.Save(), edit.Error);
+        Assert.Matches("^[a-z]{6}(-[a-z]{6}){3}$", _session.Unlocked!.Find(detail.Name)!.Password);
     }
 
     private sealed class TestClipboard : IAppClipboard
