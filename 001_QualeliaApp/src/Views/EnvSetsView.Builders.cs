@@ -3,6 +3,7 @@
  * list, the malformed-tag panel, row and suggestion, the paste row's theme and the included
  * styles, and the open project's detail (stages, variables, items, and its actions).
  */
+using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
@@ -124,5 +125,11 @@ internal sealed partial class EnvSetsView
         detail.Children.Add(variables);
         detail.Children.Add(members);
         return detail;
+    }
+
+    private partial class XamlClosure_19
+    {
+        /// <summary>One item of a stage's members list (.9 asks for it by this name).</summary>
+        public static object Build_20(IServiceProvider serviceProvider) => BuildMemberRow();
     }
 }
