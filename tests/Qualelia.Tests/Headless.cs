@@ -1,6 +1,9 @@
 using Avalonia;
 using Avalonia.Headless;
 
+// Tests share process-wide state (the headless session, environment variables, the cheap KDF switch): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Qualelia.Tests;
 
 /// <summary>One headless Avalonia session for every UI test, on its own UI thread.</summary>
