@@ -121,6 +121,7 @@ public sealed class RecommendationsScreenTests : IDisposable
         page.StrengthenCommand.Execute(null);
         Assert.False(page.ShowsKeyDerivation);
         Assert.False(VaultKeyDerivation.Read(path)!.IsWeakerThanQualelias);
+        Assert.Equal(KeyDerivationFunction.Argon2d, VaultKeyDerivation.Read(path)!.Function);
     }
 
     [Fact]

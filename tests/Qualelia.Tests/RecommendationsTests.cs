@@ -147,27 +147,6 @@ public sealed class RecommendationsTests : IDisposable
     }
 
     [Fact]
-    public void TheKeyDerivationAdviceStrengthensTheVaultsKdf()
-    {
-        var path = Path.Combine(_dir, "old.kdbx");
-        var key = new CompositeKey();
-        key.AddUserKey(new KcpPassword(Password));
-        var db = new PwDatabase();
-        db.New(IOConnectionInfo.FromPath(path), key);
-        db.KdfParameters = KeePassInterop.KdfOf(new VaultKeyDerivation(KeyDerivationFunction.AesKdf, 1000, 0, 0));
-        db.Save(null);
-
-        var vault = Vault.Open(path, Password);
-        Assert.True(vault.KeyDerivation.IsWeakerThanQualelias);
-        Assert.True(vault.StrengthenKeyDerivation());
-        vault.Save();
-
-        using var reopened = Reopen(vault);
-        Assert.False(reopened.KeyDerivation.IsWeakerThanQualelias);
-        Assert.Equal(KeyDerivationFunction.Argon2d, VaultKeyDerivation.Read(path)!.Function);
-    }
-
-    [Fact]
     public void KeysInNotesMoveToFields()
     {
         var vault = Create();
