@@ -2,14 +2,15 @@
  * The approval channel the desktop app gives the approval gate: each question opens its prompt
  * window on the UI thread and waits for the answer the window's view model gives. When the gate
  * withdraws the question (its window ran out, or the asker gave up) the window closes unanswered.
- * A window that fails on its way up is reported and answered as a failure. Questions whose windows
- * are not in the build yet get the interface's default: no channel. A pairing answers with the name left in its window.
+ * A window that fails on its way up is reported and answered as a failure. A pairing answers with
+ * the name left in its window, a pick with the row picked, a save with the value typed.
  */
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using Qualelia.App.Clipboard;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
 using Qualelia.Core.Approval;
@@ -56,6 +57,39 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
 
     public ValueTask<ApprovalAnswer> AskAsync(TerminalEditPrompt prompt, CancellationToken cancellationToken) =>
         ShowAsync(() => new TerminalEditViewModel(prompt) { Vault = Vault }, static model => new TerminalEditWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(ItemChangePrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new ItemChangeViewModel(prompt) { Vault = Vault }, static model => new ItemChangeWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(ShellLoadPrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new ShellApprovalViewModel(prompt) { Vault = Vault }, static model => new ShellApprovalWindow(model), cancellationToken);
+
+    public ValueTask<ApprovalAnswer> AskAsync(RunPrompt prompt, CancellationToken cancellationToken) =>
+        ShowAsync(() => new RunApprovalViewModel(prompt) { Vault = Vault }, static model => new RunApprovalWindow(model), cancellationToken);
+
+    /// <summary>A name that answers to more than one item: the pick window lists them; its answer carries the row picked.</summary>
+    public async ValueTask<ItemPick> AskToPickAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
+    {
+        ItemPickViewModel? asked = null;
+        var answer = await ShowAsync(() => asked = new ItemPickViewModel(prompt) { Vault = Vault }, static model => new ItemPickWindow(model), cancellationToken);
+        return new ItemPick(answer, asked?.PickedIndex);
+    }
+
+    /// <summary>The save window takes the value from the person; an allowed answer carries it, and the field is wiped after.</summary>
+    public async ValueTask<SaveAnswer> AskToSaveAsync(SavePrompt prompt, CancellationToken cancellationToken)
+    {
+        SaveValueViewModel? asked = null;
+        try
+        {
+            var answer = await ShowAsync(() => asked = new SaveValueViewModel(prompt, new AvaloniaAppClipboard(() => Showing), TimeProvider.System) { Vault = Vault },
+                static model => new SaveValueWindow(model), cancellationToken);
+            return new SaveAnswer(answer, answer is ApprovalAnswer.ApprovedOnce or ApprovalAnswer.AlwaysAllowed ? asked?.Composed() : null);
+        }
+        finally
+        {
+            asked?.Dispose();
+        }
+    }
 
     /// <summary>The pairing window shows the code; its answer carries the name the person left in it.</summary>
     public async ValueTask<PairingAnswer> AskAsync(PairingPrompt prompt, CancellationToken cancellationToken)

@@ -41,8 +41,8 @@ internal sealed class ItemChangeViewModel : PromptViewModel
         // culture, so it reads the same whatever the user's locale.
         Question = prompt.Change switch
         {
-            ItemChangeKind.Trash => $"Let {Agent} move {_itemTitle} to Trash?",
-            ItemChangeKind.Expire =>
+            ItemChangeKind.MoveToTrash => $"Let {Agent} move {_itemTitle} to Trash?",
+            ItemChangeKind.MarkExpired =>
                 prompt.Expires is { } date
                     ? $"Let {Agent} mark {_itemTitle} as expired on {date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)}?"
                     : $"Let {Agent} mark {_itemTitle} as expired now?",
@@ -57,11 +57,11 @@ internal sealed class ItemChangeViewModel : PromptViewModel
         // item cannot come back, and any other kind falls to the text about the item's history.
         Explainer = prompt.Change switch
         {
-            ItemChangeKind.Trash => "It moves to Trash now, where you can restore it.",
-            ItemChangeKind.Create when prompt.Created is { } day =>
+            ItemChangeKind.MoveToTrash => "It moves to Trash now, where you can restore it.",
+            ItemChangeKind.Delete when prompt.Created is { } day =>
                 "An agent created it on " + day.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ". " +
                 "Trash will not hold it, and nothing can bring it back.",
-            ItemChangeKind.Create => "An agent created it. Trash will not hold it, and nothing can bring it back.",
+            ItemChangeKind.Delete => "An agent created it. Trash will not hold it, and nothing can bring it back.",
             _ => "qualelia saves this in the vault now; the item's history keeps how it was.",
         };
     }

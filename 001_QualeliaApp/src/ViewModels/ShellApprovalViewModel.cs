@@ -93,7 +93,7 @@ internal static class ShellHookLine
     {
         if (windows)
         {
-            return ShellKind.Pwsh;
+            return ShellKind.PowerShell;
         }
         // Matches only the file name, so "/bin/zsh" gives Zsh; a null or unrecognised shell falls
         // back to Zsh on macOS and Bash elsewhere.
@@ -102,7 +102,7 @@ internal static class ShellHookLine
             "zsh" => ShellKind.Zsh,
             "bash" => ShellKind.Bash,
             "fish" => ShellKind.Fish,
-            "pwsh" => ShellKind.Pwsh,
+            "pwsh" => ShellKind.PowerShell,
             _ => OperatingSystem.IsMacOS() ? ShellKind.Zsh : ShellKind.Bash,
         };
     }
