@@ -2,7 +2,7 @@
  * The one answerer behind a vault's endpoint. An attach is granted the session id of the lifetime
  * the vault is unlocked under, and every later request must carry it: a vault locked or unlocked
  * anew since then refuses the old session. Each kind of request goes to the service that decides
- * it (credentials and names, edits, saves, item changes, browsers), and every answer is recorded
+ * it (credentials and names, edits, saves, item changes, browsers, env, run and shell loads), and every answer is recorded
  * in the audit log before it leaves; a grant the log could not take is refused instead.
  */
 using System.Collections.Concurrent;
@@ -27,6 +27,7 @@ public sealed class SessionAuthority : IApproverHandler
     private readonly SessionBrowsers? _browsers;
     private readonly SessionSaver? _saver;
     private readonly SessionItemChanger? _changer;
+    private readonly SessionEnvReleaser _releaser;
     private readonly ConcurrentDictionary<string, AttachRequest> _attached = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, string> _pairings = new(StringComparer.Ordinal);
 
@@ -43,6 +44,7 @@ public sealed class SessionAuthority : IApproverHandler
         _credentials = credentials;
         _recorder = new RequestRecorder(audit);
         _environments = environments;
+        _releaser = new SessionEnvReleaser(environments);
         _lockNow = lockNow ?? (() => { });
         _clock = clock ?? TimeProvider.System;
         _editor = editor;
@@ -118,18 +120,22 @@ public sealed class SessionAuthority : IApproverHandler
             : reply;
     }
 
-    public ValueTask<EnvReply> ReleaseEnvAsync(EnvRequest request, string connectionId, CancellationToken cancellationToken)
+    public async ValueTask<EnvReply> ReleaseEnvAsync(EnvRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
         if (request.Launch is not null)
         {
-            return ReleaseLaunchAsync(request, connectionId, cancellationToken);
+            return await ReleaseLaunchAsync(request, connectionId, cancellationToken).ConfigureAwait(false);
         }
 
-        var refused = Refusal(request.Session);
-        return ValueTask.FromResult(RecordedEnv(request, new EnvReply(
-            EnvResolved.Refused(request.Project, refused is null ? EnvOutcome.Unusable : EnvOutcome.NoSession, null, request.Profile, null),
-            refused?.Reason ?? "this qualelia process does not resolve project environments yet") { Refusal = refused?.Method ?? AuditMethod.NotImplemented }, connectionId));
+        var reply = Refusal(request.Session) is not null || Live() is not { } lifetime
+            ? new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Profile, null), Refusal(request.Session)?.Reason ?? "the vault is locked")
+            {
+                Refusal = Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked,
+            }
+            : await _releaser.EnvAsync(request, ClientOf(connectionId, null, null, null), lifetime, cancellationToken).ConfigureAwait(false);
+        return RecordedEnv(request.Project, request.Profile, reply, RequestRecords.EnvRun(request.Project, request.Profile,
+            reply.Refusal ?? AuditMethod.Prompt, reply, request.Session, _vault.Key));
     }
 
     /// <summary>Releases the environment a launch pass was issued for, once.</summary>
@@ -137,22 +143,62 @@ public sealed class SessionAuthority : IApproverHandler
     {
         ArgumentNullException.ThrowIfNull(request);
         var lifetime = Live();
+        LaunchClaim? claim = null;
         var taken = lifetime is not null && request.Launch is { } pass && _environments.Launches is { } launches
-            && launches.TryTake(pass, lifetime.Id, out _);
-        return ValueTask.FromResult(RecordedEnv(request, new EnvReply(
-            EnvResolved.Refused(request.Project, taken ? EnvOutcome.Unusable : EnvOutcome.Unauthorized, null, request.Profile, null),
-            taken ? "this qualelia process does not resolve project environments yet" : "the launch pass is not one this vault issued, or it was used")
-        {
-            Refusal = taken ? AuditMethod.NotImplemented : AuditMethod.NoSession,
-        }, connectionId));
+            && launches.TryTake(pass, lifetime.Id, out claim);
+        var reply = taken
+            ? _releaser.Launch(claim!, lifetime!)
+            : new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.Unauthorized, null, request.Profile, null),
+                "the launch pass is not one this vault issued, or it was used") { Refusal = AuditMethod.NoSession };
+        var project = claim?.Project ?? request.Project;
+        var profile = claim?.Profile ?? request.Profile;
+        return ValueTask.FromResult(RecordedEnv(project, profile, reply, RequestRecords.EnvRun(project, profile,
+            reply.Refusal ?? (claim?.Pressed == true ? AuditMethod.Pressed : AuditMethod.Prompt), reply, lifetime?.Id, _vault.Key,
+            confirmedInApp: taken, opensTerminal: claim?.OpensTerminal == true)));
     }
 
-    private EnvReply RecordedEnv(EnvRequest request, EnvReply reply, string connectionId)
+    public async ValueTask<RunReply> ReleaseRunAsync(RunRequest request, string connectionId, CancellationToken cancellationToken)
     {
-        var recorded = _recorder.Recorded(RequestRecords.EnvRun(request.Project, request.Profile,
-            reply.Refusal ?? AuditMethod.Prompt, reply, request.Session, _vault.Key));
+        ArgumentNullException.ThrowIfNull(request);
+        var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
+        var reply = Refusal(request.Session) is not null || Live() is not { } lifetime
+            ? new RunReply(EnvResolved.Refused(request.Project ?? string.Empty, EnvOutcome.NoSession, null, request.Profile, null),
+                Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked, Refusal(request.Session)?.Reason ?? "the vault is locked")
+            : await _releaser.RunAsync(request, client, ApprovalGate.Asker(request.ClientLabel ?? string.Empty, connectionId), lifetime, cancellationToken).ConfigureAwait(false);
+        var granted = reply.Set.Outcome == EnvOutcome.Resolved;
+        var recorded = _recorder.Recorded(RequestRecords.Run(client, Audit.RunArguments.Of(request), request.Command.FirstOrDefault(),
+            granted ? AuditDecision.Granted : AuditDecision.Denied, reply.Method, reply.Reason, reply.Entries, request.Exposure, request.Session, _vault.Key));
+        return granted && !recorded
+            ? new RunReply(EnvResolved.Refused(request.Project ?? string.Empty, EnvOutcome.Unusable, null, request.Profile, null), AuditMethod.Failed,
+                "the audit log could not be written, so nothing was released")
+            : reply with { Session = request.Session, Recorded = recorded };
+    }
+
+    public async ValueTask<EnvReply> LoadShellAsync(ShellLoadRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var (reply, method) = Refusal(request.Session) is not null || Live() is not { } lifetime
+            ? (new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Stage, null), Refusal(request.Session)?.Reason ?? "the vault is locked"),
+                Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked)
+            : await _releaser.ShellAsync(request, PipeCaller.Lineage, lifetime, cancellationToken).ConfigureAwait(false);
+        return RecordedEnv(request.Project, request.Stage, reply with { Refusal = reply.Refusal ?? (reply.Set.Outcome == EnvOutcome.Resolved ? null : method) },
+            RequestRecords.ShellLoad(request.Shell, request.Project, request.Stage, method, reply, request.Directory, request.Session, _vault.Key));
+    }
+
+    public ValueTask<ShellAliveReply> IsShellGrantAliveAsync(ShellLoadRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        return ValueTask.FromResult(Refusal(request.Session) is not null || Live() is not { } lifetime
+            ? new ShellAliveReply(false, Refusal(request.Session)?.Reason ?? "the vault is locked")
+            : _releaser.Alive(request, PipeCaller.Lineage, lifetime));
+    }
+
+    /// <summary>The reply once <paramref name="record"/> is in the log; values the log does not hold are not released.</summary>
+    private EnvReply RecordedEnv(string project, string? profile, EnvReply reply, AuditRecord record)
+    {
+        var recorded = _recorder.Recorded(record);
         return reply.Set.Outcome == EnvOutcome.Resolved && !recorded
-            ? new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.Unusable, null, request.Profile, null), "the audit log could not be written") { Refusal = AuditMethod.Failed }
+            ? new EnvReply(EnvResolved.Refused(project, EnvOutcome.Unusable, null, profile, null), "the audit log could not be written") { Refusal = AuditMethod.Failed }
             : reply;
     }
 
