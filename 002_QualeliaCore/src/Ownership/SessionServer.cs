@@ -64,6 +64,12 @@ public sealed class SessionServer : IDisposable
     /// <summary>The browsers paired with the open vault; null where no pairing store rides along.</summary>
     public SessionBrowsers? Browsers { get; private init; }
 
+    /// <summary>The gate every request asks through, for the front end to show what waits on it.</summary>
+    internal ApprovalGate Gate => _gate;
+
+    /// <summary>The launch passes of this session, which the front end mints when the person approves a launch.</summary>
+    internal LaunchPasses? Launches { get; private init; }
+
     public static SessionServer Build(SessionServerOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
@@ -146,7 +152,7 @@ public sealed class SessionServer : IDisposable
                 options.OtherCheckpointKeys);
             compactions.Start();
 
-            return new SessionServer(authority, gate, checkpoints, compactions) { Browsers = browsers };
+            return new SessionServer(authority, gate, checkpoints, compactions) { Browsers = browsers, Launches = passes };
         }
         catch
         {
