@@ -17,4 +17,7 @@ public static class Headless
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
 
     public static Task<T> Run<T>(Func<T> action) => _session.Value.Dispatch(action, CancellationToken.None);
+
+    /// <summary>Runs <paramref name="action"/> on the UI thread and keeps the dispatcher going until its task ends (timers, posts from other threads).</summary>
+    public static Task<T> RunAsync<T>(Func<Task<T>> action) => _session.Value.Dispatch(action, CancellationToken.None);
 }

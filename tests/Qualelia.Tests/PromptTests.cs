@@ -1,0 +1,200 @@
+/*
+ * Agents ask over the pipe and the person answers in prompt windows: the app's SessionHost serves an
+ * unlocked vault (a project "web" with a "dev" stage, two items named GitHub, an item "Old"), a
+ * request goes through the Core's ApproverClient, the WindowApprovalChannel opens the prompt window
+ * for its kind, and the window's own commands answer it. A shell load is asked of the authority
+ * directly, as the terminal's lineage (qualelia started by a bash) cannot be had over a test socket.
+ */
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.Core;
+using Qualelia.Core.Audit;
+using Qualelia.Core.Internal;
+using Qualelia.Core.Ipc;
+
+namespace Qualelia.Tests;
+
+public sealed class PromptTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-prompts-").FullName;
+    private readonly string _pipe = "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
+    private readonly AppVaultSession _session;
+    private readonly WindowApprovalChannel _channel = new();
+    private readonly SessionHost _host;
+
+    public PromptTests()
+    {
+        TestKeyDerivation.Cheap = true;
+        _session = new AppVaultSession(Path.Combine(_dir, "home"));
+        Assert.Equal(VaultCreationOutcome.Created, _session.Create(Path.Combine(_dir, "v.kdbx"), "pw", "pw", null, out var failure));
+        var vault = _session.Unlocked!;
+        var store = new EnvStore(vault);
+        Assert.True(store.TryApply(store.Plan("web", "dev", [new("API_URL", "http://localhost"), new("TOKEN", "t0k")], null), out var message), message);
+        vault.CreateEntryAtPath(new VaultEntry { Title = "GitHub", GroupPath = "Work", Password = "work-pw" });
+        vault.CreateEntryAtPath(new VaultEntry { Title = "GitHub", GroupPath = "Home", Password = "home-pw" });
+        vault.CreateEntryAtPath(new VaultEntry { Title = "Old", Password = "x" });
+        vault.Save();
+        _host = new SessionHost(_session, _pipe, () => _channel, null, false);
+    }
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _session.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>Sends <paramref name="request"/> over the pipe, lets <paramref name="answer"/> answer the window that comes up, and returns its type and the reply.</summary>
+    private async Task<(string Window, object? Reply)> AskAsync(Func<string, object> request, Action<PromptViewModel> answer)
+    {
+        for (var i = 0; i < 100 && _host.Serving is null; i++)
+            await Task.Delay(50);
+        // The agent's side runs off the UI thread, as an agent's process would.
+        var sending = Task.Run(async () =>
+        {
+            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), stop.Token);
+            var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
+            return await client.ExchangeAsync(request(attached!.Session!), stop.Token);
+        });
+        var window = await AnswerAsync(answer);
+        ApproverProtocol.TryDecode((await sending)!, out var reply);
+        return (window, reply);
+    }
+
+    /// <summary>Waits for the prompt window, lets it arm, and answers it through its view model.</summary>
+    private async Task<string> AnswerAsync(Action<PromptViewModel> answer)
+    {
+        for (var i = 0; i < 200 && _channel.Showing is null; i++)
+            await Task.Delay(50);
+        var shown = _channel.Showing!;
+        var model = (PromptViewModel)shown.DataContext!;
+        model.IsInFront = true;
+        await Task.Delay(PromptViewModel.ArmDelay + TimeSpan.FromMilliseconds(100));
+        answer(model);
+        return shown.GetType().Name;
+    }
+
+    private static void Allow(PromptViewModel model) => model.AllowOnceCommand.Execute(null);
+
+    [Fact]
+    public async Task An_env_request_for_a_project_stage_is_allowed_in_its_window_and_gets_the_values()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EnvRequest
+        {
+            Session = session, Project = "web", Profile = "dev", Command = ["make", "deploy"], Directory = _dir,
+        }, Allow));
+
+        Assert.Equal("EnvApprovalWindow", window);
+        var env = Assert.IsType<EnvReply>(reply);
+        Assert.Equal(EnvOutcome.Resolved, env.Set.Outcome);
+        Assert.Equal([new EnvVariable("API_URL", "http://localhost"), new EnvVariable("TOKEN", "t0k")], env.Set.Variables);
+        Assert.Contains("env/web/dev", File.ReadAllText(QualeliaHome.AuditPath(_session.Home, _session.Identity!)));
+    }
+
+    [Fact]
+    public async Task A_run_with_a_projects_stage_is_allowed_in_the_run_window_and_recorded()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new RunRequest
+        {
+            Session = session, Project = "web", Profile = "dev", Command = ["make", "deploy"], Reason = "deploy the site", ClientLabel = "tester",
+        }, model =>
+        {
+            Assert.Equal(["API_URL", "TOKEN"], ((RunApprovalViewModel)model).Variables.Select(row => row.Name));
+            Allow(model);
+        }));
+
+        Assert.Equal("RunApprovalWindow", window);
+        var run = Assert.IsType<RunReply>(reply);
+        Assert.Equal((EnvOutcome.Resolved, AuditMethod.Prompt, true), (run.Set.Outcome, run.Method, run.Recorded));
+        Assert.Equal(2, run.Set.Variables.Count);
+    }
+
+    [Fact]
+    public async Task A_name_two_items_answer_to_opens_the_pick_and_the_picked_one_is_given()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("GitHub", "password", "push the fix")
+        {
+            Session = session, ClientName = "test", ClientLabel = "tester",
+        }, model =>
+        {
+            var pick = (ItemPickViewModel)model;
+            pick.Picked = pick.Rows.Single(row => row.Details.StartsWith("Home", StringComparison.Ordinal));
+            Allow(model);
+        }));
+
+        Assert.Equal("ItemPickWindow", window);
+        var credential = Assert.IsType<CredentialReply>(reply);
+        Assert.Equal((AuditDecision.Granted, "home-pw"), (credential.Decision, credential.Value));
+    }
+
+    [Fact]
+    public async Task A_value_typed_in_the_save_window_goes_into_the_stage_and_not_to_the_agent()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new SaveRequest
+        {
+            Session = session, Project = "web", Environment = "dev", Key = "STRIPE_KEY", Reason = "store the new key", ClientLabel = "tester",
+        }, model =>
+        {
+            foreach (var c in "sk_live_1")
+                ((SaveValueViewModel)model).Value.Type(c);
+            Allow(model);
+        }));
+
+        Assert.Equal("SaveValueWindow", window);
+        Assert.Equal(AuditDecision.Granted, Assert.IsType<SaveReply>(reply).Decision);
+        Assert.Contains(new EnvVariable("STRIPE_KEY", "sk_live_1"), EnvResolution.List(_session.Unlocked!, "web", "dev").Variables);
+    }
+
+    [Fact]
+    public async Task Trashing_an_item_is_asked_in_the_item_change_window()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new ItemChangeRequest
+        {
+            Session = session, Entry = "Old", Change = "move_to_recycle_bin", Reason = "it is retired", ClientLabel = "tester", Exposure = [],
+        }, model =>
+        {
+            Assert.EndsWith("move Old to Trash?", ((ItemChangeViewModel)model).Question);
+            Allow(model);
+        }));
+
+        Assert.Equal("ItemChangeWindow", window);
+        Assert.Equal(AuditDecision.Granted, Assert.IsType<ItemChangeReply>(reply).Decision);
+        Assert.DoesNotContain(_session.Unlocked!.ReadEntries(), entry => entry.Title == "Old");
+    }
+
+    /// <summary>qualelia (pid 30) started by an interactive bash (pid 20, on a terminal).</summary>
+    private sealed class BashStartedQualelia : IProcessTree
+    {
+        public ProcessFacts Of(int pid) => pid switch
+        {
+            30 => new ProcessFacts(30, 20, "/usr/bin/qualelia", 300, 1),
+            20 => new ProcessFacts(20, 1, "/bin/bash", 200, 1),
+            _ => null!,
+        };
+    }
+
+    [Fact]
+    public async Task A_shell_load_is_allowed_in_the_shell_window_and_the_terminal_keeps_it()
+    {
+        var (window, first, again, alive) = await Headless.RunAsync(async () =>
+        {
+            for (var i = 0; i < 100 && _host.Answering is null; i++)
+                await Task.Delay(50);
+            PipeCaller.Lineage = PeerLineage.Of(30, new BashStartedQualelia(), static _ => false);
+            var request = new ShellLoadRequest("web", "dev", _dir, ShellKind.Bash, 20) { Session = _session.Lifetime!.Id, FileLines = [] };
+            var loading = _host.Answering!.LoadShellAsync(request, "terminal", CancellationToken.None).AsTask();
+            var shown = await AnswerAsync(Allow);
+            var first = await loading;
+            var again = await _host.Answering!.LoadShellAsync(request, "terminal", CancellationToken.None);
+            var alive = await _host.Answering!.IsShellGrantAliveAsync(request, "terminal", CancellationToken.None);
+            return (shown, first, again, alive);
+        });
+
+        Assert.Equal("ShellApprovalWindow", window);
+        Assert.Equal(EnvOutcome.Resolved, first.Set.Outcome);
+        Assert.Equal(2, first.Set.Variables.Count);
+        Assert.Equal((EnvOutcome.Resolved, "shown to this terminal before"), (again.Set.Outcome, again.Reason));
+        Assert.True(alive.Alive);
+    }
+}
