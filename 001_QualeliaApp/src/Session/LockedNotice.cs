@@ -11,6 +11,7 @@ using Avalonia.Controls;
 using Qualelia.App.Notifications;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
+using Qualelia.Core;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Ownership;
 using Qualelia.Core.Settings;
