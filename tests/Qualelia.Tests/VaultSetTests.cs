@@ -5,6 +5,7 @@ using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Internal;
+using Qualelia.Core.Ipc;
 
 namespace Qualelia.Tests;
 
@@ -68,8 +69,19 @@ public class VaultSetTests : IDisposable
             unlock.Offer(path);
             notice.Watch(unlock);
             var name = LockedAppEndpoint.NameFor(VaultIdentity.Of(_home, path));
-            using (var knock = new NamedPipeClientStream(".", name, PipeDirection.InOut))
-                knock.Connect(5000);
+            // A request to the locked vault is hung up on, unanswered, and counts as a knock.
+            Assert.Null(Task.Run(async () =>
+            {
+                await using var client = await ApproverClient.TryConnectAsync(name, TimeSpan.FromSeconds(5), CancellationToken.None);
+                try
+                {
+                    return await client!.AttachAsync(new AttachRequest(path), CancellationToken.None);
+                }
+                catch (IOException)
+                {
+                    return null;
+                }
+            }).GetAwaiter().GetResult());
             SpinWait.SpinUntil(() =>
             {
                 Dispatcher.UIThread.RunJobs();
@@ -83,6 +95,23 @@ public class VaultSetTests : IDisposable
     }
 
 
+    [Fact]
+    public async Task ThePipeAnswersAnAttachOnceTheVaultUnlocks()
+    {
+        var path = Created("Work");
+        var inView = new AppVaultSession(_home);
+        using var vaults = Vaults(inView);
+        using (var parts = new VaultKeyParts("right"u8.ToArray(), null, null, null))
+            Assert.Equal(UnlockOutcome.Opened, inView.Open(path, parts, out _));
+        var authority = vaults.InView.Authority;
+        Assert.True(SpinWait.SpinUntil(() => authority.Status is AuthorityStatus.Serving, TimeSpan.FromSeconds(10)));
+
+        var name = ((AuthorityStatus.Serving)authority.Status).Address;
+        await using var client = await ApproverClient.TryConnectAsync(name, TimeSpan.FromSeconds(5), CancellationToken.None);
+        var attached = await client!.AttachAsync(new AttachRequest(path) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
+        Assert.Equal(inView.Lifetime!.Id, attached?.Session);
+    }
+
     private sealed class CountingNotifications : ISystemNotifications
     {
         internal int Posted;
@@ -90,12 +119,12 @@ public class VaultSetTests : IDisposable
         public Task<IPostedNotice> PostAsync(SystemNotice notice, Action pressed)
         {
             Interlocked.Increment(ref Posted);
-            return Task.FromResult<IPostedNotice>(new Posted());
+            return Task.FromResult<IPostedNotice>(new Notice());
         }
 
         public void Dispose() { }
 
-        private sealed class Posted : IPostedNotice
+        private sealed class Notice : IPostedNotice
         {
             public void Remove() { }
         }
