@@ -19,8 +19,8 @@ public partial class App
     {
         var home = _session!.Home;
         _vaults = new OpenVaults(_session, () => new AppVaultSession(home, AppVaultSession.Clamp(preferences.IdleTimeout)),
-            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(),
-                AppAuthority.RequestLock(session, UiThread.Post), null, set.Turns, () => set.KeysBesides(session), set.Pairings),
+            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(_crashes!.Unexpected) { Vault = OpenVaults.NameShown(session) },
+                AppAuthority.RequestLock(session, UiThread.Post), _crashes!.Unexpected, set.Turns, () => set.KeysBesides(session), set.Pairings),
             preferences);
         _vaults.HoldAccount();
         _watched = _vaults;
@@ -31,7 +31,7 @@ public partial class App
             window.Show();
             window.Activate();
         }, TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
-            null, _notifications);
+            _crashes!.Unexpected, _notifications);
         _locked.Watch(unlock);
     }
 
