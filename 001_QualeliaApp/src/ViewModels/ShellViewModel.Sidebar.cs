@@ -38,6 +38,13 @@ internal sealed partial class ShellViewModel
             SidebarRows.Add(row);
         if (SelectedSidebarRow is VaultRow { Vault.IsLocked: true } locked)
             ShowLocked(locked.Vault);
+        // A vault opened from its locked page gives the page back to the place shown.
+        else if (Locked is { Vault.IsLocked: false } opened)
+        {
+            Locked = null;
+            opened.Dispose();
+            Paging(Current);
+        }
     }
 
     partial void OnSelectedSidebarRowChanged(object? value)
@@ -54,6 +61,9 @@ internal sealed partial class ShellViewModel
             return;
         Locked?.Dispose();
         Locked = new LockedVaultViewModel(vault, UnlockFor(vault.Session));
+        // The form offers the file this vault of the set was added for, not the screen's last choice.
+        if (vault.VaultPath.Length > 0)
+            Locked.Unlock.Offer(vault.VaultPath);
         Content = Locked;
     }
 
