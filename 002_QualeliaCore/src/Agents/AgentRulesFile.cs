@@ -511,7 +511,7 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
             // FieldCategory.Empty as no match.
             var category = FieldCategories.Ruled.FirstOrDefault(ruled =>
                 string.Equals(FieldCategories.Key(ruled), pair.Key, StringComparison.Ordinal));
-            if (category is FieldCategory.Empty || !TryWord(pair.Value.Text, out var one))
+            if (category is FieldCategory.Username || !TryWord(pair.Value.Text, out var one))
             {
                 error = $"{At(pair.Line)}: {pair.Key} = \"{pair.Value.Text}\" is not a rule qualelia reads; each is ask, allow or block";
                 return false;
@@ -561,7 +561,7 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
         {
             var category = FieldCategories.Ruled.FirstOrDefault(ruled =>
                 string.Equals(FieldCategories.Key(ruled), pair.Key, StringComparison.Ordinal));
-            if (category is FieldCategory.Empty)
+            if (category is FieldCategory.Username)
             {
                 error = At(pair.Line) + ": " + pair.Key + " is not a key qualelia reads in [[agent]]";
                 return false;

@@ -25,7 +25,7 @@ internal sealed record GroupAutoType(bool? Enabled, string Sequence);
 /// <summary>Where a keystroke sequence came from: the entry's own, an association, a group above the
 /// item, or the built-in default.</summary>
 /// <remarks>The order is most-to-least specific.</remarks>
-internal enum AutoTypeSource { Item, Association, Group, BuiltIn }
+public enum AutoTypeSource { Item, Association, Group, BuiltIn }
 
 /// <summary>The sequence a Quick Type run will use, and why.</summary>
 /// <remarks><paramref name="Association"/> is the association's one-based position in the entry's

@@ -7,6 +7,7 @@
  * while Remove deletes the pointer before the file. TurnOff removes nothing that Inspect reports
  * as not set up or as another's.
  */
+using Qualelia.Core.Clients;
 using Qualelia.Infrastructure;
 
 namespace Qualelia.Core.Browser;

@@ -31,7 +31,7 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
         if (linuxLink is not null) {
             // Prepare is attached only when the link currently reads Healthy. In any other state
             // the link path is still named, but with nothing to prepare.
-            program = new(linuxLink.LinkPath, linuxLink.Read().State == CliLinkState.Healthy
+            program = new(linuxLink.LinkPath, linuxLink.Read().State == CliLinkState.ThisCopy
                 ? () => Linked(linuxLink)
                 : null);
             // This branch always succeeds and leaves error empty, and the locator is never
@@ -59,7 +59,7 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
                     var setup = McpClientSetup.Apply(link);
                     // Only the Written status counts as success. Any other status is reported with
                     // the link path.
-                    return setup is { Status: McpSetupStatus.Written }
+                    return setup is { Status: McpSetupStatus.Done }
                         ? null
                         : $"{link.Link.LinkPath} could not be made";
                 }
@@ -71,7 +71,7 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
     private static string? Linked(ICliLink link) {
         var result = link.Link();
         // The message uses the result's Reason first, then its Refusal, then the outcome name.
-        return result.Outcome != CliLinkOutcome.Healthy
+        return result.Outcome is not (CliLinkOutcome.Linked or CliLinkOutcome.AlreadyLinked)
             ? $"{link.LinkPath} could not be made: {result.Reason ?? result.Refusal?.ToString() ?? result.Outcome.ToString()}"
             : null;
     }

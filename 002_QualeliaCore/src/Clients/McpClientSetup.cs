@@ -53,7 +53,7 @@ public static class McpClientSetup
         // and Platform always matches the machine.
         McpClientDetection undecided = new(machine.Platform, false, null, null, null);
 
-        if (client.Wiring == McpWiring.Command)
+        if (client.Wiring == McpWiring.OwnCli)
         {
             if (!McpClientProgram.TryLocate(client, machine, out McpClientProgram? program, out string? trouble))
             {
@@ -95,7 +95,7 @@ public static class McpClientSetup
 
         // Unlike Detect, this neither runs --version nor checks the path, so a client that has a
         // Problem still counts as installed.
-        if (client.Wiring != McpWiring.Command)
+        if (client.Wiring != McpWiring.OwnCli)
         {
             McpConfigLocation? location = client.Configuration;
             return location is not null && IsInstalled(client, location, machine);

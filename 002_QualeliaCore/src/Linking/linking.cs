@@ -9,7 +9,7 @@ namespace Qualelia.Core.Linking;
 public enum CliLinkRefusal { NotQualelia, BackupExists, Translocated, UnsafeProgram }
 
 /// <summary>What changing the link did or would have done.</summary>
-public enum CliLinkOutcome { Linked, Replaced, Cancelled, Refused, Failed }
+public enum CliLinkOutcome { Linked, AlreadyLinked, Replaced, Cancelled, Refused, Failed }
 
 /// <summary>What is at the link's path, or can be established about it.</summary>
 public enum CliLinkState { Absent, ThisCopy, OtherCopy, Foreign }
