@@ -30,15 +30,15 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
     /// </summary>
     internal bool IsConfirmingReplace { get; set { if (SetProperty(ref field, value)) { OnPropertyChanged(nameof(OffersSwitch)); OnPropertyChanged(nameof(SwitchedOn)); } } }
     /// <summary>
-    /// None means the browser itself is absent. ExtensionState.NotInstalled still counts as
+    /// None means the browser itself is absent. ExtensionState.NotFound still counts as
     /// installed.
     /// </summary>
-    internal bool IsInstalled => status.Extension != ExtensionState.None;
+    internal bool IsInstalled => status.Extension != ExtensionState.BrowserNotFound;
 
     /// <summary>
     /// Whether this qualelia is the one registered to answer this browser's extension.
     /// </summary>
-    internal bool IsOn => status.State == HostState.Registered;
+    internal bool IsOn => status.State == HostState.Qualelia;
 
     /// <summary>
     /// The other browsers the status reports as sharing this row's registration.
@@ -48,7 +48,7 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
     /// <summary>
     /// Whether the registration in this browser names a program that is not this one, so "Turn on" is a replacement.
     /// </summary>
-    internal bool ReplacesAnother => status.State == HostState.Replaced;
+    internal bool ReplacesAnother => status.State == HostState.Other;
     /// <summary>
     /// Uses the enum member's name as the displayed text.
     /// </summary>
@@ -64,19 +64,19 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
     /// </summary>
     internal string Status => status switch
     {
-        { Extension: ExtensionState.None } => Strings.NotInstalled,
+        { Extension: ExtensionState.BrowserNotFound } => Strings.NotInstalled,
 
-        { State: HostState.Moved } => Strings.QualeliaMovedTurnOnAgain,
+        { State: HostState.QualeliaMissing } => Strings.QualeliaMovedTurnOnAgain,
 
         // Another program's registration, named: it is not this window's to undo quietly.
-        { State: HostState.Replaced } => Strings.AnotherProgramAnswersItsExtension,
+        { State: HostState.Other } => Strings.AnotherProgramAnswersItsExtension,
 
-        { Extension: ExtensionState.Found } => Strings.ExtensionInstalled,
+        { Extension: ExtensionState.Installed } => Strings.ExtensionInstalled,
         _ => Strings.ExtensionNotInstalled
     };
 
     /// <summary>Where to get the extension, shown only when the browser is there and the extension is not.</summary>
-    internal string Hint => IsInstalled && status.Extension == ExtensionState.NotInstalled
+    internal string Hint => IsInstalled && status.Extension == ExtensionState.NotFound
         ? $"Get it from {Store}."
         : string.Empty;
 
@@ -105,8 +105,8 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
 
     /// <summary>Whether the row needs a warning: the registration moved or was replaced, or the extension is there but not answered.</summary>
     internal bool NeedsAttention => IsInstalled
-        && (status.State is HostState.Moved or HostState.Replaced
-            || status.Extension == ExtensionState.Found && !IsOn);
+        && (status.State is HostState.QualeliaMissing or HostState.Other
+            || status.Extension == ExtensionState.Installed && !IsOn);
 
     /// <summary>
     /// Edge maps to its own add-ons store, Firefox and LibreWolf share Firefox's, and every other

@@ -115,11 +115,11 @@ internal sealed partial class BrowserHostsViewModel : ObservableObject
         // already on or off.
         Message = change?.Outcome switch
         {
-            HostOutcome.Started when change.Replaced is { } other
+            HostOutcome.On when change.Replaced is { } other
                 => $"{browser} now starts qualelia at {_hosts!.Program}, in place of {other}.{note}",
-            HostOutcome.Started => $"{browser} now starts qualelia at {_hosts!.Program}.{note}",
-            HostOutcome.Stopped => $"{browser} no longer starts qualelia.{note}",
-            HostOutcome.OtherProgram => $"{browser} starts another program, {change.Replaced}, which qualelia leaves as it is.",
+            HostOutcome.On => $"{browser} now starts qualelia at {_hosts!.Program}.{note}",
+            HostOutcome.Off => $"{browser} no longer starts qualelia.{note}",
+            HostOutcome.LeftOther => $"{browser} starts another program, {change.Replaced}, which qualelia leaves as it is.",
             HostOutcome.Failed => $"{browser} was not turned {word}: {change.Reason?.TrimEnd('.')}. Try again.",
             _ => $"{browser} is already {word}."
         };
