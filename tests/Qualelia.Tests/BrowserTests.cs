@@ -1,9 +1,12 @@
 // Browser jobs through the Core's own classes: a login looked up for a page by its site (and
-// not for a look-alike host), and a pairing listed, removed, then no longer vouched for.
+// not for a look-alike host), a pairing listed, removed, then no longer vouched for, and the
+// native-messaging host turned on and off from the settings' browser rows under a temporary HOME.
 using System.Security.Cryptography;
+using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Agents;
 using Qualelia.Core.Browser;
+using Qualelia.Core.Clients;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ownership;
 
@@ -77,5 +80,32 @@ public sealed class BrowserTests : IDisposable
         Assert.True(pairings.TryRemove([held], "Chrome on desk", out _, out problem), problem);
         Assert.Empty(pairings.List([vault]));
         Assert.Equal(PairingCheck.Unknown, pairings.Verify([vault], "Chrome on desk", chrome, key, out _));
+    }
+
+    [Fact]
+    public void Turning_the_host_on_writes_each_browsers_manifest_where_it_reads_it_and_off_removes_it()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(_dir, "home")).FullName;
+        File.WriteAllText(Path.Combine(_dir, "qualelia"), "");
+        var places = HostPlaces.From(name => name == "HOME" ? home : null, McpClientPlatform.Linux);
+        Assert.True(HostProgram.TryForTheApp(null, _dir, null!, null, out var program, out var error), error);
+        var rows = new BrowserHostsViewModel(new BrowserHosts(places, null, program), string.Empty);
+        string[] manifests =
+        [
+            Path.Combine(home, ".config", "chromium", "NativeMessagingHosts", "com.qualelia.browser.json"),
+            Path.Combine(home, ".mozilla", "native-messaging-hosts", "com.qualelia.browser.json"),
+        ];
+
+        void Toggle(HostBrowser browser) => rows.ChangeCommand.Execute(rows.Rows.Single(row => row.Browser == browser));
+
+        Toggle(HostBrowser.Chromium);
+        Toggle(HostBrowser.Firefox);
+        Assert.All(manifests, manifest => Assert.Contains(Path.Combine(_dir, "qualelia"), File.ReadAllText(manifest)));
+        Assert.True(rows.Rows.Single(row => row.Browser == HostBrowser.Firefox).IsOn);
+
+        Toggle(HostBrowser.Chromium);
+        Toggle(HostBrowser.Firefox);
+        Assert.All(manifests, manifest => Assert.False(File.Exists(manifest)));
+        Assert.Equal("Firefox no longer starts qualelia. LibreWolf reads the same setting, so it is off too.", rows.Message);
     }
 }
