@@ -1,7 +1,8 @@
 /*
  * Resolves the program a command names the way a shell would: a name with a separator against
  * the working folder, a bare name against each folder of a PATH value, trying PATHEXT's
- * extensions on Windows. Off Windows only an executable file counts.
+ * extensions on Windows; relative folders are taken from the working folder. Off Windows only an
+ * executable file counts.
  */
 using System.Diagnostics.CodeAnalysis;
 
@@ -31,7 +32,7 @@ public static class RunProgram
         {
             foreach (var extension in extensions)
             {
-                var candidate = Path.GetFullPath(Path.Combine(folder, name + extension));
+                var candidate = Path.GetFullPath(Path.Combine(folder, name + extension), workingDirectory);
                 if (File.Exists(candidate) && Executable(candidate))
                 {
                     program = candidate;

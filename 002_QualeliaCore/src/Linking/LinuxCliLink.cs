@@ -25,9 +25,17 @@ public sealed class LinuxCliLink(string home, CliTarget target, SemanticVersion 
         var file = new FileInfo(LinkPath);
         if (!file.Exists)
             return new(file.LinkTarget is null ? CliLinkState.Absent : CliLinkState.Foreign);
-        if (file.Length > LargestScript || !CliLinkScript.TryRead(File.ReadAllText(LinkPath), out var named, out var written))
+        try
+        {
+            if (file.Length > LargestScript || !CliLinkScript.TryRead(File.ReadAllText(LinkPath), out var named, out var written))
+                return new(CliLinkState.Foreign);
+            return new(Same(named.Program, target.Program) ? CliLinkState.ThisCopy : CliLinkState.OtherCopy, named.Program, written);
+        }
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
+        {
+            // A dangling link or an unreadable file is not one qualelia wrote.
             return new(CliLinkState.Foreign);
-        return new(Same(named.Program, target.Program) ? CliLinkState.ThisCopy : CliLinkState.OtherCopy, named.Program, written);
+        }
     }
 
     public CliLinkResult Link() => Change(replace: false);
