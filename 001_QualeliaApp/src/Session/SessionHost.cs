@@ -296,10 +296,18 @@ internal sealed class SessionHost : IDisposable
             if (ApproverEndpoint.SocketPathProblem(address) is { } problem)
                 throw new IOException($"qualelia cannot listen at {address}: {problem}");
             var server = SessionServer.Build(options);
-            if (!Bind(server, address, serve.Stop.Token))
+            try
+            {
+                if (!Bind(server, address, serve.Stop.Token))
+                {
+                    server.Dispose();
+                    return;
+                }
+            }
+            catch (IOException)
             {
                 server.Dispose();
-                return;
+                throw;
             }
             using (_gate.EnterScope())
             {
