@@ -14,6 +14,7 @@ using Qualelia.Core.Audit;
 using Qualelia.Core.Editing;
 using Qualelia.Core.Ipc;
 using Qualelia.Core.Ownership;
+using Qualelia.Core.Settings;
 
 namespace Qualelia.App.Session;
 
@@ -282,6 +283,7 @@ internal sealed class SessionHost : IDisposable
                 Rules = serve.Rules,
                 Audit = () => audit,
                 AuditPath = audit.Path,
+                KeepLogDays = () => LogRetention.KeptDays(home),
                 LockNow = _requestLock,
                 Narrate = Narrated,
                 Clock = _session.Clock,
