@@ -41,7 +41,7 @@ public sealed partial class Vault : IDisposable
     public string Path { get; }
 
     /// <summary>The hardware key that is one of the vault's key parts, if any.</summary>
-    public HardwareKey? HardwareKey { get; }
+    public HardwareKey? HardwareKey { get; private set; }
 
     /// <summary>Runs before every save, and may write records into the vault; its result says whether it wrote any.</summary>
     public Func<Vault, bool>? BeforeEachSave { get; set; }
