@@ -14,6 +14,9 @@ namespace Qualelia.Core;
 
 public sealed partial class Vault
 {
+    /// <summary>Whether a key file is one of the vault's key parts.</summary>
+    public bool HasKeyfile => Live.MasterKey.ContainsType(typeof(KcpKeyFile));
+
     /// <summary>Applies <paramref name="change"/>, once <paramref name="current"/> is the vault's password.</summary>
     /// <exception cref="InvalidMasterPasswordException">The current password is not the vault's.</exception>
     /// <exception cref="VaultAccessUnconfirmedException">Saved, but the vault did not open again with the new key.</exception>

@@ -2,7 +2,8 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page.
+ * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
+ * SettingsViewModel over the app's preferences.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -27,6 +28,12 @@ internal sealed partial class ShellViewModel
 
     /// <summary>The items page, made when first shown.</summary>
     internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
+
+    /// <summary>The preferences the settings page changes; set by the app.</summary>
+    internal DesktopPreferences? Preferences { get; init; }
+
+    /// <summary>The file dialogs the settings page asks for; set by the app.</summary>
+    internal IVaultFilePicker? Picker { get; init; }
 
     /// <summary>The heading of the "+" menu.</summary>
     internal string NewItemHeading => Resources.Strings.NewItem;
@@ -65,6 +72,9 @@ internal sealed partial class ShellViewModel
                 var recommendations = new RecommendationsViewModel(Session);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
                 Content = recommendations;
+                break;
+            case DestinationKind.Settings when Preferences is not null:
+                Content = new SettingsViewModel(Session, Preferences, Picker);
                 break;
         }
     }

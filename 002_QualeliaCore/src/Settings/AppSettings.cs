@@ -41,6 +41,18 @@ public sealed record AppSettings
 
     public int IdleTimeoutSeconds { get; init; } = 900;
 
+    /// <summary>The look the app takes; the system's unless set.</summary>
+    public AppTheme Theme { get; init; }
+
+    /// <summary>The desktop chord that opens the search, or <c>null</c> for the default one.</summary>
+    public string? SearchShortcut { get; init; }
+
+    /// <summary>What the chord opens.</summary>
+    public SearchOpens SearchOpens { get; init; }
+
+    /// <summary>How many days before an item expires it is brought up; 0 turns the reminder off.</summary>
+    public int ExpiryReminderDays { get; init; } = 14;
+
     /// <summary>The window's last place, or <c>null</c> before it was ever kept.</summary>
     public WindowLayout? Window { get; init; }
 
@@ -93,6 +105,10 @@ public sealed record AppSettings
                     "stay_in_tray" => Flag(value, v => read = read with { StayInTray = v }),
                     "reduce_transparency" => Flag(value, v => read = read with { ReduceTransparency = v }),
                     "lock_when_minimized" => Flag(value, v => read = read with { LockWhenMinimized = v }),
+                    "theme" => Text(value, v => read = read with { Theme = Enum.TryParse<AppTheme>(v, true, out var t) ? t : AppTheme.System }),
+                    "search_shortcut" => Text(value, v => read = read with { SearchShortcut = v }),
+                    "search_opens" => Text(value, v => read = read with { SearchOpens = Enum.TryParse<SearchOpens>(v, true, out var o) ? o : SearchOpens.QuickSearch }),
+                    "expiry_reminder_days" => Number(value, v => read = read with { ExpiryReminderDays = v }),
                     "window_bounds" => Text(value, v => bounds = v),
                     "window_mode" => Text(value, v => mode = v),
                     "window_zoom" => Text(value, v => zoom = v),
@@ -122,7 +138,11 @@ public sealed record AppSettings
             .Number("idle_timeout_seconds", settings.IdleTimeoutSeconds)
             .Boolean("check_for_updates", settings.CheckForUpdates)
             .Boolean("reduce_transparency", settings.ReduceTransparency)
-            .Boolean("lock_when_minimized", settings.LockWhenMinimized);
+            .Boolean("lock_when_minimized", settings.LockWhenMinimized)
+            .Text("theme", settings.Theme.ToString().ToLowerInvariant())
+            .Text("search_opens", settings.SearchOpens.ToString().ToLowerInvariant())
+            .Number("expiry_reminder_days", settings.ExpiryReminderDays);
+        if (settings.SearchShortcut is { } shortcut) writer.Text("search_shortcut", shortcut);
         if (settings.SendCrashReports is { } send) writer.Boolean("send_crash_reports", send);
         if (settings.StayInTray is { } tray) writer.Boolean("stay_in_tray", tray);
         if (settings.Window is { } window)

@@ -1,0 +1,364 @@
+/*
+ * The settings screen: which leaf of SettingsSectionChoice shows, and the preferences the app shares
+ * with the command line in app.toml through DesktopPreferences (idle lock, lock when minimized,
+ * tray, the search chord and what it opens, transparency, theme, updates, how long the log is kept,
+ * the expiry reminder), the recent vaults to forget, the vault for agents and the command line, the
+ * command's link, and the export of an encrypted copy. Each change is written at once; the idle
+ * timeout is applied to the open session as it is saved. Changing the vault's access is in
+ * SettingsViewModel.Access.cs.
+ */
+using Avalonia;
+using Avalonia.Styling;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Resources;
+using Qualelia.App.Session;
+using Qualelia.Core;
+using Qualelia.Core.Audit;
+using Qualelia.Core.Linking;
+using Qualelia.Core.Recent;
+using Qualelia.Core.Settings;
+using Qualelia.Infrastructure;
+
+namespace Qualelia.App.ViewModels;
+
+/// <summary>The settings screen's leaves and what they change.</summary>
+internal sealed partial class SettingsViewModel : ObservableObject
+{
+    private readonly AppVaultSession _session;
+    private readonly DesktopPreferences _preferences;
+    private readonly IVaultFilePicker? _picker;
+    private readonly ICliLink? _cli;
+
+    internal SettingsViewModel(AppVaultSession session, DesktopPreferences preferences, IVaultFilePicker? picker = null)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(preferences);
+        _session = session;
+        _preferences = preferences;
+        _picker = picker;
+        _cli = CliLinkForThisProcess();
+        var now = preferences.Current;
+        Idle = IdleChoices.FirstOrDefault(choice => choice.Seconds == now.IdleTimeoutSeconds)
+            ?? new IdleChoice(now.IdleTimeoutSeconds, string.Format(Strings.ValueMinutes, now.IdleTimeoutSeconds / 60));
+        KeepLog = KeepLogChoices.FirstOrDefault(choice => choice.Days == now.KeepLogDays)
+            ?? new LogKeepChoice(now.KeepLogDays, string.Format(Strings.ValueDays, now.KeepLogDays));
+        ExpiryReminder = ExpiryReminderChoices.FirstOrDefault(choice => choice.Days == now.ExpiryReminderDays) ?? ExpiryReminderChoices[2];
+        SearchShortcut = SearchShortcutChoices.FirstOrDefault(choice => choice.Text == now.SearchShortcut) ?? SearchShortcutChoices[0];
+        SearchOpens = SearchOpensChoices.First(choice => choice.Opens == now.SearchOpens);
+        Theme = now.Theme;
+        ReadAgentVaults();
+        ReadCliLink();
+        _reading = false;
+    }
+
+    /// <summary>True while the constructor sets the pickers from the file, so nothing is written back.</summary>
+    private bool _reading = true;
+
+    /// <summary>The leaf showing.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SectionName), nameof(ShowsGeneral), nameof(ShowsThisVault),
+        nameof(ShowsBrowser), nameof(ShowsAgents), nameof(ShowsAccount))]
+    internal partial SettingsSectionChoice Section { get; set; } = SettingsSectionChoice.General;
+
+    /// <summary>The leaf's name, as SettingsFrame takes it.</summary>
+    internal string SectionName => Section.AutomationId["Section".Length..];
+
+    internal bool ShowsGeneral => Section == SettingsSectionChoice.General;
+    internal bool ShowsThisVault => Section == SettingsSectionChoice.ThisVault;
+    internal bool ShowsBrowser => Section == SettingsSectionChoice.Browser;
+    internal bool ShowsAgents => Section == SettingsSectionChoice.Agents;
+    internal bool ShowsAccount => Section == SettingsSectionChoice.Account;
+
+    // General
+
+    internal IReadOnlyList<IdleChoice> IdleChoices { get; } =
+    [
+        new(60, Strings.OneMinute), new(300, string.Format(Strings.ValueMinutes, 5)),
+        new(900, string.Format(Strings.ValueMinutes, 15)), new(1800, string.Format(Strings.ValueMinutes, 30)),
+        new(3600, string.Format(Strings.ValueHours, 1)), new(14400, string.Format(Strings.ValueHours, 4)),
+    ];
+
+    /// <summary>How long the vault stays open untouched.</summary>
+    [ObservableProperty]
+    internal partial IdleChoice Idle { get; set; }
+
+    partial void OnIdleChanged(IdleChoice value)
+    {
+        if (_reading) return;
+        Save(settings => settings with { IdleTimeoutSeconds = value.Seconds });
+        _session.IdleTimeout = AppVaultSession.Clamp(_preferences.IdleTimeout);
+    }
+
+    internal bool LockWhenMinimized
+    {
+        get => _preferences.LockWhenMinimized;
+        set => Save(settings => settings with { LockWhenMinimized = value });
+    }
+
+    internal bool StayInTray
+    {
+        get => _preferences.StaysInTray;
+        set => Save(settings => settings with { StayInTray = value });
+    }
+
+    internal IReadOnlyList<SearchShortcutChoice> SearchShortcutChoices { get; } =
+    [
+        new("Ctrl+Shift+Space", "Ctrl+Shift+Space"), new("Ctrl+Alt+K", "Ctrl+Alt+K"), new("Ctrl+Alt+Space", "Ctrl+Alt+Space"),
+    ];
+
+    /// <summary>The desktop chord that opens the search; it is claimed when the app next starts.</summary>
+    [ObservableProperty]
+    internal partial SearchShortcutChoice SearchShortcut { get; set; }
+
+    partial void OnSearchShortcutChanged(SearchShortcutChoice value)
+    {
+        if (!_reading) Save(settings => settings with { SearchShortcut = value.Text });
+    }
+
+    internal IReadOnlyList<SearchOpensChoice> SearchOpensChoices { get; } =
+    [
+        new(Qualelia.Core.Settings.SearchOpens.QuickSearch, "Quick search"), new(Qualelia.Core.Settings.SearchOpens.Window, "The main window"),
+    ];
+
+    [ObservableProperty]
+    internal partial SearchOpensChoice SearchOpens { get; set; }
+
+    partial void OnSearchOpensChanged(SearchOpensChoice value)
+    {
+        if (!_reading) Save(settings => settings with { SearchOpens = value.Opens });
+    }
+
+    internal bool ReduceTransparency
+    {
+        get => _preferences.ReduceTransparency;
+        set => Save(settings => settings with { ReduceTransparency = value });
+    }
+
+    internal IReadOnlyList<AppTheme> Themes { get; } = [AppTheme.System, AppTheme.Light, AppTheme.Dark];
+
+    /// <summary>The look the app takes, applied at once.</summary>
+    [ObservableProperty]
+    internal partial AppTheme Theme { get; set; }
+
+    partial void OnThemeChanged(AppTheme value)
+    {
+        if (Application.Current is { } app)
+            app.RequestedThemeVariant = value switch
+            {
+                AppTheme.Light => ThemeVariant.Light,
+                AppTheme.Dark => ThemeVariant.Dark,
+                _ => ThemeVariant.Default,
+            };
+        if (!_reading) Save(settings => settings with { Theme = value });
+    }
+
+    internal bool CheckForUpdates
+    {
+        get => _preferences.Current.CheckForUpdates;
+        set => Save(settings => settings with { CheckForUpdates = value });
+    }
+
+    internal IReadOnlyList<LogKeepChoice> KeepLogChoices { get; } =
+    [
+        new(7, Strings.N7Days), new(30, Strings.N30Days), new(90, Strings.N90Days), new(365, string.Format(Strings.ValueDays, 365)),
+    ];
+
+    /// <summary>How long the agent log is kept.</summary>
+    [ObservableProperty]
+    internal partial LogKeepChoice KeepLog { get; set; }
+
+    partial void OnKeepLogChanged(LogKeepChoice value)
+    {
+        if (!_reading) Save(settings => settings with { KeepLogDays = value.Days });
+    }
+
+    internal IReadOnlyList<ExpiryReminderChoice> ExpiryReminderChoices { get; } =
+    [
+        new(0, Strings.ExpiryReminderOff), new(7, Strings.ExpiryReminderSevenDays),
+        new(14, Strings.ExpiryReminderFourteenDays), new(30, Strings.ExpiryReminderThirtyDays),
+    ];
+
+    [ObservableProperty]
+    internal partial ExpiryReminderChoice ExpiryReminder { get; set; }
+
+    partial void OnExpiryReminderChanged(ExpiryReminderChoice value)
+    {
+        if (!_reading) Save(settings => settings with { ExpiryReminderDays = value.Days });
+    }
+
+    /// <summary>Writes one change to app.toml, and tells the bindings the file's values may have moved.</summary>
+    private void Save(Func<AppSettings, AppSettings> change)
+    {
+        _preferences.Update(change(_preferences.Current));
+        OnPropertyChanged(string.Empty);
+    }
+
+    // Recent vaults
+
+    /// <summary>How many vaults the recent list holds.</summary>
+    internal int RecentVaultsCount => RecentVaults.Load(QualeliaHome.RecentPath(_session.Home)).Count;
+
+    internal string RecentVaultsText => $"{Strings.RecentVaults}: {RecentVaultsCount}";
+
+    [ObservableProperty]
+    internal partial bool IsConfirmingForgetAll { get; private set; }
+
+    [RelayCommand]
+    private void AskForgetAll() => IsConfirmingForgetAll = true;
+
+    [RelayCommand]
+    private void CancelForgetAll() => IsConfirmingForgetAll = false;
+
+    /// <summary>Forgets which vaults were opened here; the vaults themselves stay.</summary>
+    [RelayCommand]
+    private void ConfirmForgetAll()
+    {
+        RecentVaults.Save(QualeliaHome.RecentPath(_session.Home), []);
+        IsConfirmingForgetAll = false;
+        OnPropertyChanged(nameof(RecentVaultsCount));
+        OnPropertyChanged(nameof(RecentVaultsText));
+    }
+
+    // This vault
+
+    /// <summary>The open vault's backups, in one line.</summary>
+    internal string BackupsSummary => _session.Unlocked is { } vault
+        ? $"{Strings.Backups}: {vault.ReadBackups().Count} — {vault.BackupFolder}"
+        : string.Empty;
+
+    [ObservableProperty]
+    internal partial string? ExportMessage { get; private set; }
+
+    /// <summary>Saves an encrypted copy of the vault file where the person chooses; it opens with the same key.</summary>
+    [RelayCommand]
+    private async Task Export()
+    {
+        if (_picker is null || _session.VaultPath is not { } path)
+            return;
+        var target = await _picker.PickNewVaultAsync(Path.GetFileNameWithoutExtension(path) + " copy.kdbx");
+        if (target is null)
+            return;
+        try
+        {
+            File.Copy(path, target, true);
+            ExportMessage = Path.GetFileName(target);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            ExportMessage = exception.Message;
+        }
+    }
+
+    // Agents: the vault they and the command line read
+
+    internal IReadOnlyList<AgentVaultChoice> AgentVaults { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial AgentVaultChoice? AgentVault { get; set; }
+
+    partial void OnAgentVaultChanged(AgentVaultChoice? value)
+    {
+        if (!_reading && value is not null && !ChosenVault.Same(value.Path, ChosenVault.Read(_session.Home)))
+            ChosenVault.Choose(_session.Home, value.Path, onlyIfNone: false);
+    }
+
+    /// <summary>Makes the open vault the one agents and the command line read.</summary>
+    [RelayCommand]
+    private void UseThisVault()
+    {
+        if (_session.VaultPath is not { } path)
+            return;
+        ChosenVault.Choose(_session.Home, path, onlyIfNone: false);
+        _reading = true;
+        ReadAgentVaults();
+        _reading = false;
+    }
+
+    private void ReadAgentVaults()
+    {
+        var chosen = ChosenVault.Read(_session.Home);
+        var paths = new List<string>();
+        foreach (var path in new[] { chosen, _session.VaultPath }
+                     .Concat(RecentVaults.Load(QualeliaHome.RecentPath(_session.Home)).Select(recent => recent.Path)))
+            if (path is not null && !paths.Any(held => ChosenVault.Same(held, path)))
+                paths.Add(path);
+        AgentVaults = [.. paths.Select(path => new AgentVaultChoice(path, Path.GetFileNameWithoutExtension(path)))];
+        OnPropertyChanged(nameof(AgentVaults));
+        AgentVault = AgentVaults.FirstOrDefault(choice => ChosenVault.Same(choice.Path, chosen));
+    }
+
+    // The command line's link
+
+    /// <summary>Where the qualelia command stands.</summary>
+    [ObservableProperty]
+    internal partial string CliLinkLine { get; private set; } = string.Empty;
+
+    [ObservableProperty]
+    internal partial string? CliLinkNote { get; private set; }
+
+    /// <summary>Whether another copy's qualelia holds the link, which Replace takes over.</summary>
+    [ObservableProperty]
+    internal partial bool OffersCliReplace { get; private set; }
+
+    [ObservableProperty]
+    internal partial bool CanLinkCli { get; private set; }
+
+    [ObservableProperty]
+    internal partial bool IsConfirmingCliReplace { get; private set; }
+
+    [RelayCommand]
+    private void LinkCli() => Linked(_cli?.Link());
+
+    [RelayCommand]
+    private void BeginReplaceCli() => IsConfirmingCliReplace = true;
+
+    [RelayCommand]
+    private void KeepCli()
+    {
+        IsConfirmingCliReplace = false;
+        _cli?.KeepCurrent();
+        ReadCliLink();
+    }
+
+    [RelayCommand]
+    private void ConfirmReplaceCli()
+    {
+        IsConfirmingCliReplace = false;
+        Linked(_cli?.Replace());
+    }
+
+    private void Linked(CliLinkResult? result)
+    {
+        ReadCliLink();
+        if (result is { Outcome: CliLinkOutcome.Refused or CliLinkOutcome.Failed })
+            CliLinkNote = result.Reason ?? result.Refusal?.ToString();
+    }
+
+    private void ReadCliLink()
+    {
+        var status = _cli?.Read();
+        CliLinkLine = status?.State switch
+        {
+            null => "The qualelia command can be linked only from this app's own installation.",
+            CliLinkState.ThisCopy => $"qualelia is linked at {_cli!.LinkPath}.",
+            CliLinkState.OtherCopy => $"{_cli!.LinkPath} runs another copy of Qualelia{(status.Version is { } v ? $" ({v})" : string.Empty)}.",
+            CliLinkState.Foreign => $"{_cli!.LinkPath} is another program, left as it is.",
+            _ => "The qualelia command is not linked yet.",
+        };
+        CliLinkNote = null;
+        CanLinkCli = status?.State == CliLinkState.Absent;
+        OffersCliReplace = status?.State == CliLinkState.OtherCopy;
+    }
+
+    /// <summary>The link of this copy's command, where this copy has one to link.</summary>
+    private static ICliLink? CliLinkForThisProcess()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        if (!OperatingSystem.IsLinux() || string.IsNullOrEmpty(home) || !SemanticVersion.TryParse(CoreInfo.Version, out var version))
+            return null;
+        var target = CliLinks.TargetFor(home, AppContext.BaseDirectory,
+            Environment.GetEnvironmentVariable("APPIMAGE"), Environment.GetEnvironmentVariable("APPDIR"));
+        return target is null ? null : new LinuxCliLink(home, target, version, Environment.GetEnvironmentVariable("PATH"));
+    }
+}
