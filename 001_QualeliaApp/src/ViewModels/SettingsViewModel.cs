@@ -11,10 +11,13 @@ using Avalonia;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Notifications;
 using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.Core;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Browser;
+using Qualelia.Core.Clients;
 using Qualelia.Core.Linking;
 using Qualelia.Core.Recent;
 using Qualelia.Core.Settings;
@@ -30,7 +33,9 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private readonly IVaultFilePicker? _picker;
     private readonly ICliLink? _cli;
 
-    internal SettingsViewModel(AppVaultSession session, DesktopPreferences preferences, IVaultFilePicker? picker = null)
+    /// <param name="authority">The open vault's authority, whose paired browsers the Browser leaf lists; none where the vault is not served.</param>
+    internal SettingsViewModel(AppVaultSession session, DesktopPreferences preferences, IVaultFilePicker? picker = null,
+        AppAuthority? authority = null)
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(preferences);
@@ -38,6 +43,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         _preferences = preferences;
         _picker = picker;
         _cli = CliLinkForThisProcess();
+        BrowserFill = authority is null ? null : new BrowserFillViewModel(authority, UiThread.Post);
         var now = preferences.Current;
         Idle = IdleChoices.FirstOrDefault(choice => choice.Seconds == now.IdleTimeoutSeconds)
             ?? new IdleChoice(now.IdleTimeoutSeconds, string.Format(Strings.ValueMinutes, now.IdleTimeoutSeconds / 60));
@@ -249,6 +255,28 @@ internal sealed partial class SettingsViewModel : ObservableObject
             ExportMessage = exception.Message;
         }
     }
+
+    // Browser
+
+    /// <summary>The browsers paired with the open vault, where it is served.</summary>
+    internal BrowserFillViewModel? BrowserFill { get; }
+
+    /// <summary>The browsers' host program, turned on and off per browser; read when the Browser leaf is first shown.</summary>
+    internal BrowserHostsViewModel BrowserHosts => field ??= ReadBrowserHosts();
+
+    private BrowserHostsViewModel ReadBrowserHosts()
+    {
+        Qualelia.Core.Browser.BrowserHosts? hosts = null;
+        if (HostProgram.TryForTheApp(_cli, AppContext.BaseDirectory, McpAppImage.ForThisProcess()!,
+                Environment.GetEnvironmentVariable("PATH"), out var program, out var error))
+            hosts = new Qualelia.Core.Browser.BrowserHosts(HostPlaces.ForThisUser(), null, program);
+        return new BrowserHostsViewModel(hosts!, error);
+    }
+
+    // Account
+
+    /// <summary>The Qualelia account, where the app signs in to one; set by the shell.</summary>
+    internal AccountViewModel? Account { get; init; }
 
     // Agents: the vault they and the command line read
 

@@ -74,7 +74,7 @@ internal sealed partial class ShellViewModel
                 Content = recommendations;
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker);
+                Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
                 break;
         }
     }

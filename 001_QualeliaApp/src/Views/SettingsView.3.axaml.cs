@@ -1,6 +1,6 @@
 /*
  * Builds the paired-device row in code, binding every element to the row's data context (Name,
- * Status, StatusTooltip, IsConfirmingUnpair). The row therefore follows whatever device object the
+ * Summary, Identity, IsConfirmingRemove). The row therefore follows whatever device object the
  * hosting list supplies. Two slots each hold a pair of elements that swap on IsConfirmingUnpair:
  * the unpair button or the cancel/confirm pair, and the status line or the question. All three
  * buttons resolve their commands from the data context of the nearest ancestor ItemsControl and
@@ -32,18 +32,18 @@ internal sealed partial class SettingsView
         unpair.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = Strings.RemoveThePairingValue });
         // The leading "!" negates the bound value, so this button and the confirm panel are never
         // visible at the same time.
-        unpair.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingUnpair"));
-        unpair.Bind(Button.CommandProperty, OwnerListCommand("BeginUnpairCommand"));
+        unpair.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingRemove"));
+        unpair.Bind(Button.CommandProperty, OwnerListCommand("AskRemoveCommand"));
         // An empty Binding passes the row's own data context, the device, as the parameter, so the
         // shared list command knows which row acted.
         unpair.Bind(Button.CommandParameterProperty, new Binding());
 
         var confirm = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8d };
-        confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingUnpair"));
+        confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingRemove"));
         ShowInView.SetOnShow(confirm, true);
 
         var cancel = new Button { Classes = { "ghost", "sm" }, Content = Strings.Cancel };
-        cancel.Bind(Button.CommandProperty, OwnerListCommand("CancelUnpairCommand"));
+        cancel.Bind(Button.CommandProperty, OwnerListCommand("CancelRemoveCommand"));
         cancel.Bind(Button.CommandParameterProperty, new Binding());
         confirm.Children.Add(cancel);
 
@@ -51,7 +51,7 @@ internal sealed partial class SettingsView
         confirmUnpair.Bind(
             AutomationProperties.NameProperty,
             new Binding("Name") { StringFormat = Strings.ConfirmRemovingThePairingValue });
-        confirmUnpair.Bind(Button.CommandProperty, OwnerListCommand("ConfirmUnpairCommand"));
+        confirmUnpair.Bind(Button.CommandProperty, OwnerListCommand("RemoveCommand"));
         confirmUnpair.Bind(Button.CommandParameterProperty, new Binding());
         confirm.Children.Add(confirmUnpair);
 
@@ -61,18 +61,18 @@ internal sealed partial class SettingsView
 
         var status = new TextBlock { Classes = { "size-13", "secondary" } };
         MachineRuns.SetInText(status, true);
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.Bind(TextBlock.TextProperty, new Binding("Summary"));
         status.TextTrimming = TextTrimming.CharacterEllipsis;
-        status.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        status.Bind(ToolTip.TipProperty, new Binding("Identity"));
         // Hidden during confirmation so the question below takes its place in the same cell.
-        status.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingUnpair"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingRemove"));
 
         var question = new TextBlock { Classes = { "size-13" } };
         // Name is inserted through the Strings.UnpairValue format, so the question names the
         // device being removed.
         question.Bind(TextBlock.TextProperty, new Binding("Name") { StringFormat = Strings.UnpairValue });
         question.TextTrimming = TextTrimming.CharacterEllipsis;
-        question.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingUnpair"));
+        question.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingRemove"));
 
         row.Content = new Panel { Children = { status, question } };
         return row;

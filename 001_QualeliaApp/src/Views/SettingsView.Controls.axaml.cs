@@ -1,17 +1,25 @@
 /*
  * The settings view's frame in code: it loads the markup (SettingsView.axaml, through
- * InitializeComponent in SettingsView.axaml.cs) and holds the named controls that
- * InitializeComponent looks up. The lookups of controls the markup leaves out (the browser, account
- * and update rows, whose models are not in yet) find nothing and stay null.
+ * InitializeComponent in SettingsView.axaml.cs), gives the paired browsers' list its rows
+ * (SettingsView.3) and holds the named controls that InitializeComponent looks up. The lookups of
+ * controls the markup leaves out (the account, update and shell-hook rows) find nothing and stay null.
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Qualelia.App.ViewModels;
 using Qualelia.App.Controls;
 
 namespace Qualelia.App.Views;
 
 internal sealed partial class SettingsView
 {
-    public SettingsView() => InitializeComponent();
+    public SettingsView()
+    {
+        InitializeComponent();
+        // The paired browsers' rows are SettingsView.3's, in rows separated by hairlines.
+        PairingsList?.ItemsPanel = new FuncTemplate<Panel?>(BuildGroupedRows);
+        PairingsList?.ItemTemplate = new FuncDataTemplate<PairingItem>((_, _) => BuildPairedDeviceRow());
+    }
 
     private ComboBox? AgentVault;
     private TextBlock? CliLinkLine;
