@@ -7,6 +7,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -24,6 +25,7 @@ public partial class App : Application
 
     private ISystemNotifications? _notifications;
     private CrashReporting? _crashes;
+    private AppUpdates? _updates;
     private AppVaultSession? _session;
     private QuickUnlockCopies? _quick;
     private IdleWatcher? _idle;
@@ -32,6 +34,9 @@ public partial class App : Application
 
     /// <summary>The terms of use this device agrees to, asked in a dialog over the main window.</summary>
     internal TermsGate? Terms { get; private set; }
+
+    /// <summary>Checking for and installing updates, for the menu and the settings page.</summary>
+    internal AppUpdates? Updates => _updates;
 
     /// <summary>Whether an agent's request earns a system notice: none while the window is in front.</summary>
     internal RequestNotices? RequestNotices { get; private set; }
@@ -66,6 +71,17 @@ public partial class App : Application
         _crashes = CrashReporting.ForThisProcess(home, preferences);
         _crashes.Hook();
         _crashes.Start();
+        // Where this copy can replace itself (on Linux, an AppImage), the feed is checked while the
+        // preference is on; a ready install starts the staged copy once this process has ended.
+        _updates = new AppUpdates(CoreUpdater.ForThisProcess(home), preferences, TimeProvider.System, work => Dispatcher.UIThread.Post(work))
+        {
+            Relaunch = install =>
+            {
+                install.Launch(Environment.ProcessId);
+                (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+            },
+        };
+        _updates.Start();
         Terms = new TermsGate(preferences)
         {
             Ask = asking => new TermsAgreementWindow { DataContext = asking }.ShowDialog(window),
@@ -114,6 +130,7 @@ public partial class App : Application
         _session?.Dispose();
         _quick?.Dispose();
         _notifications?.Dispose();
+        _updates?.Dispose();
         _crashes?.Dispose();
     }
 }

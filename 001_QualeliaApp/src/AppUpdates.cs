@@ -356,7 +356,7 @@ internal sealed class AppUpdates : ObservableObject, IDisposable
         // State stays Updating and only the stage becomes Restarting, so Status shows the
         // restarting line and HasPercent turns false. The notification is raised here directly
         // because State itself does not change.
-        _progress = new UpdateProgress(UpdateStage.Restarting, Fraction: null);
+        _progress = new UpdateProgress(UpdateStage.Installing, Fraction: null);
         OnPropertyChanged(string.Empty);
         // With Relaunch unset, nothing further happens and the page stays on the restarting line.
         Relaunch?.Invoke(install);
@@ -386,10 +386,10 @@ internal sealed class AppUpdates : ObservableObject, IDisposable
     private static string Refused(UpdateRefusal? refusal) => refusal switch
     {
         UpdateRefusal.Unreachable => Strings.UpdateRefusedUnreachable,
-        UpdateRefusal.Corrupt => Strings.UpdateRefusedChecksum,
-        UpdateRefusal.Unsigned => Strings.UpdateRefusedSignature,
-        UpdateRefusal.Renamed => Strings.UpdateRefusedPublisher,
-        UpdateRefusal.UnsignedCopy => Strings.UpdateRefusedUnsignedCopy,
+        UpdateRefusal.ChecksumMismatch => Strings.UpdateRefusedChecksum,
+        UpdateRefusal.SignatureInvalid => Strings.UpdateRefusedSignature,
+        UpdateRefusal.WrongPublisher => Strings.UpdateRefusedPublisher,
+        UpdateRefusal.UnsignedRunningCopy => Strings.UpdateRefusedUnsignedCopy,
         UpdateRefusal.NotNotarized => Strings.UpdateRefusedNotarization,
         UpdateRefusal.NotNewer => Strings.UpdateRefusedNotNewer,
         _ => Strings.UpdateRefusedCannotReplace,

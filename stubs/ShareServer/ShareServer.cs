@@ -12,6 +12,11 @@
  *   POST /v1/shares/{id}/open spends a view and returns the envelope; DELETE /v1/shares/{id} (the
  *   sender only) revokes. A share past its expiry or out of views is gone (404).
  * The server never sees a link's key or passphrase: it only stores what it is handed.
+ * - The update feed (when started with a feed folder): GET /updates/{path} serves the file of that
+ *   path under the folder as it is (latest.json, v1.2.0/qualelia-app-1.2.0-linux-x64.AppImage and
+ *   its .sha256), so QUALELIA_UPDATE_URL=http://127.0.0.1:N/updates/ points the app at it.
+ * - Crash reports (when started with a crash folder): POST /v1/crash stores the JSON body as one
+ *   file in that folder and answers 204, so QUALELIA_CRASH_URL=http://127.0.0.1:N sends there.
  */
 using System.Buffers.Text;
 using System.Globalization;
@@ -48,6 +53,8 @@ public sealed class ShareServer : IDisposable
 
     private readonly HttpListener _listener = new();
     private readonly string _mail;
+    private readonly string? _feed;
+    private readonly string? _crashes;
     private readonly TextWriter _log;
     private readonly object _gate = new();
     private readonly Dictionary<string, Login> _logins = [];
@@ -55,12 +62,16 @@ public sealed class ShareServer : IDisposable
     private readonly Dictionary<string, string> _tokens = [];           // token → email
     private readonly Dictionary<string, Share> _shares = [];
 
-    private ShareServer(int port, string mail, TextWriter log)
+    private ShareServer(int port, string mail, TextWriter log, string? feed, string? crashes)
     {
         Address = new Uri($"http://{IPAddress.Loopback}:{port}/");
         _mail = mail;
         _log = log;
+        _feed = feed is null ? null : Path.GetFullPath(feed);
+        _crashes = crashes;
         Directory.CreateDirectory(mail);
+        if (crashes is not null)
+            Directory.CreateDirectory(crashes);
         _listener.Prefixes.Add(Address.ToString());
     }
 
@@ -70,9 +81,18 @@ public sealed class ShareServer : IDisposable
     /// <summary>The file the sign-in mail to <paramref name="email"/> is written to.</summary>
     public string MailFile(string email) => Path.Combine(_mail, email + ".txt");
 
-    public static ShareServer Start(int port, string mail, TextWriter? log = null)
+    /// <summary>The feed's address, for QUALELIA_UPDATE_URL.</summary>
+    public Uri Feed => new(Address, "updates/");
+
+    /// <summary>The crash reports received, oldest first.</summary>
+    public IReadOnlyList<string> CrashReports() => _crashes is null ? []
+        : [.. Directory.GetFiles(_crashes, "*.json").Order(StringComparer.Ordinal).Select(File.ReadAllText)];
+
+    /// <param name="feed">The folder the update feed is served from; none when null.</param>
+    /// <param name="crashes">The folder crash reports are stored in; none taken when null.</param>
+    public static ShareServer Start(int port, string mail, TextWriter? log = null, string? feed = null, string? crashes = null)
     {
-        var server = new ShareServer(port, mail, log ?? TextWriter.Null);
+        var server = new ShareServer(port, mail, log ?? TextWriter.Null, feed, crashes);
         server._listener.Start();
         _ = Task.Run(server.ServeAsync);
         return server;
@@ -101,6 +121,8 @@ public sealed class ShareServer : IDisposable
     {
         var request = context.Request;
         var response = context.Response;
+        if (ServeFeed(request, response) || TakeCrash(request, response))
+            return;
         (int Status, object? Body) reply;
         try
         {
@@ -194,6 +216,42 @@ public sealed class ShareServer : IDisposable
                 return (204, null);
         }
         return (404, new { error = "no such route" });
+    }
+
+    /// <summary>GET /updates/{path}: the file under the feed folder, as it is.</summary>
+    private bool ServeFeed(HttpListenerRequest request, HttpListenerResponse response)
+    {
+        var path = request.Url!.AbsolutePath;
+        if (_feed is null || request.HttpMethod != "GET" || !path.StartsWith("/updates/", StringComparison.Ordinal))
+            return false;
+        var file = Path.GetFullPath(Path.Combine(_feed, Uri.UnescapeDataString(path["/updates/".Length..])));
+        var found = file.StartsWith(_feed + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(file);
+        _log.WriteLine($"GET {path} -> {(found ? 200 : 404)}");
+        response.StatusCode = found ? 200 : 404;
+        if (found)
+        {
+            var bytes = File.ReadAllBytes(file);
+            response.ContentType = "application/octet-stream";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes);
+        }
+        response.Close();
+        return true;
+    }
+
+    /// <summary>POST /v1/crash: the report kept as one file, answered 204.</summary>
+    private bool TakeCrash(HttpListenerRequest request, HttpListenerResponse response)
+    {
+        if (_crashes is null || request.HttpMethod != "POST" || request.Url!.AbsolutePath != "/v1/crash")
+            return false;
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        var text = reader.ReadToEnd();
+        var name = $"{DateTimeOffset.UtcNow:yyyyMMddTHHmmssfff}-{Token(6)}.json";
+        File.WriteAllText(Path.Combine(_crashes, name), text);
+        _log.WriteLine($"POST /v1/crash -> 204 ({text.Length} characters kept as {name})");
+        response.StatusCode = 204;
+        response.Close();
+        return true;
     }
 
     private (int, object?) StartLogin(string? email, DateTimeOffset now)

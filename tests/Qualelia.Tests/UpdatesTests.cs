@@ -1,0 +1,123 @@
+// Updates and crash reports against stubs/ShareServer started in this process on a free
+// 127.0.0.1 port: its /updates/ feed (a folder of files the tests write) through
+// QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL.
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Qualelia.App;
+using Qualelia.App.Resources;
+using Qualelia.Core.CrashReports;
+using Qualelia.Core.Updates;
+using Qualelia.Stubs.ShareServer;
+
+namespace Qualelia.Tests;
+
+/// <summary>One stand-in server with a feed folder and a crash folder, and the environment pointing at it.</summary>
+public sealed class FeedServerFixture : IDisposable
+{
+    public FeedServerFixture()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Server = ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName,
+            feed: Feed, crashes: Directory.CreateTempSubdirectory("qualelia-crashes-").FullName);
+        Environment.SetEnvironmentVariable(UpdateClient.EnvironmentVariable, Server.Feed.ToString());
+        Environment.SetEnvironmentVariable(CrashSender.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
+    }
+
+    public string Feed { get; } = Directory.CreateTempSubdirectory("qualelia-feed-").FullName;
+
+    public ShareServer Server { get; }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        Directory.Delete(Feed, true);
+    }
+}
+
+public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<FeedServerFixture>, IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("qualelia-updates-").FullName;
+
+    public void Dispose() => Directory.Delete(_home, true);
+
+    /// <summary>An AppImage as LinuxAppImageUpdate tells one: the ELF magic, then "AI" 2 at offset 8.</summary>
+    private static byte[] AppImage(string body) => [0x7f, (byte)'E', (byte)'L', (byte)'F', 2, 1, 1, 0, (byte)'A', (byte)'I', 2, .. System.Text.Encoding.UTF8.GetBytes(body)];
+
+    [Fact]
+    public async Task TheCheckFindsANewerVersionDownloadsItAndInstallsItOnlyWhenItsSha256Matches()
+    {
+        // This copy (1.0.0) runs as an AppImage; the feed offers 1.2.0.
+        var installed = Path.Combine(_home, "qualelia.AppImage");
+        File.WriteAllBytes(installed, AppImage("1.0.0"));
+        Environment.SetEnvironmentVariable("APPIMAGE", installed);
+        Environment.SetEnvironmentVariable("APPDIR", AppContext.BaseDirectory);
+        const string name = "qualelia-app-1.2.0-linux-x64.AppImage";
+        var release = Directory.CreateDirectory(Path.Combine(fixture.Feed, "v1.2.0")).FullName;
+        var offered = AppImage("1.2.0");
+        File.WriteAllText(Path.Combine(fixture.Feed, "latest.json"), """{"version": "1.2.0", "notes": "Faster unlock."}""");
+        File.WriteAllBytes(Path.Combine(release, name), offered);
+
+        using var updates = new AppUpdates(CoreUpdater.ForThisProcess(_home), new DesktopPreferences(_home), TimeProvider.System, work => work());
+        UpdateInstall? relaunched = null;
+        updates.Relaunch = install => relaunched = install;
+        await updates.CheckNowCommand.ExecuteAsync(null);
+        Assert.Equal(UpdateState.Available, updates.State);
+        Assert.Equal("Faster unlock.", updates.Notes);
+
+        // A sidecar whose digest is not the package's: refused, and the running copy left as it was.
+        File.WriteAllText(Path.Combine(release, name + ".sha256"), new string('0', 64) + "  " + name + "\n");
+        await updates.UpdateCommand.ExecuteAsync(null);
+        Assert.Equal(UpdateState.Refused, updates.State);
+        Assert.Equal(Strings.UpdateRefusedChecksum, updates.Status);
+        Assert.Null(relaunched);
+        Assert.Equal(AppImage("1.0.0"), File.ReadAllBytes(installed));
+
+        File.WriteAllText(Path.Combine(release, name + ".sha256"), Convert.ToHexStringLower(SHA256.HashData(offered)) + "  " + name + "\n");
+        await updates.UpdateCommand.ExecuteAsync(null);
+        Assert.True(relaunched?.IsReady);
+        Assert.Equal(offered, File.ReadAllBytes(installed));
+    }
+
+    [Fact]
+    public async Task ACrashIsNeitherKeptNorSentBeforeTheTermsAreAgreedAndIsKeptThenSentAfter()
+    {
+        var clock = new ManualClock(DateTimeOffset.UtcNow);
+        using var crashes = new CrashReporting(_home, new DesktopPreferences(_home),
+            CrashReporting.EndpointFor(Environment.GetEnvironmentVariable(CrashSender.EnvironmentVariable), null), clock);
+        crashes.Start();
+        var sentBefore = fixture.Server.CrashReports().Count;
+
+        Assert.False(crashes.Crash(Thrown("before the terms")));
+        clock.Advance(CrashSender.FirstPass);
+        Assert.Empty(crashes.Waiting());
+        Assert.Equal(sentBefore, fixture.Server.CrashReports().Count);
+
+        crashes.Agree(send: true);
+        Assert.True(crashes.Crash(Thrown("after the terms")));
+        Assert.Single(crashes.Waiting());
+        Assert.Equal(sentBefore, fixture.Server.CrashReports().Count);
+
+        clock.Advance(CrashSender.FirstPass);
+        for (var waited = 0; crashes.Waiting().Count > 0 && waited < 100; waited++)
+            await Task.Delay(50);
+        Assert.Empty(crashes.Waiting());
+        var sent = Assert.Single(fixture.Server.CrashReports().Skip(sentBefore));
+        Assert.Contains("InvalidOperationException", sent);
+    }
+
+    private static Exception Thrown(string message)
+    {
+        try
+        {
+            throw new InvalidOperationException(message);
+        }
+        catch (InvalidOperationException e)
+        {
+            return e;
+        }
+    }
+}
