@@ -175,7 +175,7 @@ internal sealed partial class DiagnosticsViewModel : ObservableObject
 	{
 		// Agreeing turns sending on in the same call; a false result means the agreement was not
 		// kept in app.toml.
-		var agreed = crashes.Agree(turnSendingOn: true);
+		var agreed = crashes.Agree(send: true);
 		CrashSwitchMoved();
 		Message = agreed
 			? string.Empty
