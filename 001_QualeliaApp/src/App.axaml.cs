@@ -95,7 +95,7 @@ public partial class App : Application
         UnlockViewModel UnlockFor(AppVaultSession session) =>
             new(session, window.Picker, _quick, () => window.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
         var unlock = UnlockFor(_session);
-        var shell = new ShellViewModel(_session, window.OpenAnother) { UnlockFor = UnlockFor, Preferences = preferences, Picker = window.Picker };
+        var shell = new ShellViewModel(_session, window.OpenAnother) { UnlockFor = UnlockFor, Preferences = preferences, Picker = window.Picker, Crashes = _crashes };
         window.Join(_session, unlock, shell);
         Serving(window, preferences, unlock, shell);
         QuickSearching(window, shell);

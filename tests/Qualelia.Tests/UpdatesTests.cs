@@ -1,11 +1,19 @@
 // Updates and crash reports against stubs/ShareServer started in this process on a free
 // 127.0.0.1 port: its /updates/ feed (a folder of files the tests write) through
-// QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL.
+// QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL; and the diagnostics
+// page's Copy Diagnostics button.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Qualelia.App;
+using Qualelia.App.Clipboard;
 using Qualelia.App.Resources;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+using Qualelia.Core;
 using Qualelia.Core.CrashReports;
 using Qualelia.Core.Updates;
 using Qualelia.Stubs.ShareServer;
@@ -107,6 +115,36 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
         Assert.Empty(crashes.Waiting());
         var sent = Assert.Single(fixture.Server.CrashReports().Skip(sentBefore));
         Assert.Contains("InvalidOperationException", sent);
+    }
+
+    [Fact]
+    public async Task DiagnosticsCopiesItsText()
+    {
+        var board = new Board();
+        using var session = new AppVaultSession(_home);
+        using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
+        var diagnostics = new DiagnosticsViewModel(session, _home, clipboard: clipboard);
+        await Headless.Run(() =>
+        {
+            var window = new Window { Content = new DiagnosticsView { DataContext = diagnostics }, Width = 800, Height = 600 };
+            window.Show();
+            var copy = window.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "CopyDiagnostics");
+            copy.Command!.Execute(null);
+            window.Close();
+            return 0;
+        });
+        for (var waited = 0; board.Text is null && waited < 100; waited++)
+            await Task.Delay(20);
+        Assert.Equal($"{Strings.Version}: {CoreInfo.Version}\n{Strings.Vault}: none\n{Strings.QualeliaHome}: {_home} ({Strings.SetByQualeliaHome})\n{Strings.AnsweringAgents}: {Strings.No}",
+            board.Text?.ReplaceLineEndings("\n"));
+    }
+
+    private sealed class Board : IAppClipboard
+    {
+        public string? Text { get; private set; }
+        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
+        public Task<string?> GetTextAsync() => Task.FromResult(Text);
+        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
     }
 
     private static Exception Thrown(string message)

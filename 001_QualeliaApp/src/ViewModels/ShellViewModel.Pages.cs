@@ -3,13 +3,15 @@
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
  * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
- * SettingsViewModel over the app's preferences.
+ * SettingsViewModel over the app's preferences, Diagnostics a DiagnosticsViewModel over the app's
+ * crash reporting and the window's vault authority.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
+using Qualelia.App.Session;
 
 namespace Qualelia.App.ViewModels;
 
@@ -31,6 +33,9 @@ internal sealed partial class ShellViewModel
 
     /// <summary>The preferences the settings page changes; set by the app.</summary>
     internal DesktopPreferences? Preferences { get; init; }
+
+    /// <summary>The crash reports the diagnostics page shows and switches; set by the app.</summary>
+    internal CrashReporting? Crashes { get; init; }
 
     /// <summary>The file dialogs the settings page asks for; set by the app.</summary>
     internal IVaultFilePicker? Picker { get; init; }
@@ -57,6 +62,9 @@ internal sealed partial class ShellViewModel
         Items.Selected = Items.Rows.FirstOrDefault(row => row.Title == entry.Title && row.GroupPath == entry.GroupPath);
     }
 
+    /// <summary>The authority answering agents for this window's vault, where the window serves a vault set.</summary>
+    partial void Authoritative(ref AppAuthority? authority);
+
     partial void Paging(Destination value)
     {
         switch (value.Kind)
@@ -75,6 +83,12 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Settings when Preferences is not null:
                 Content = new SettingsViewModel(Session, Preferences, Picker);
+                break;
+            case DestinationKind.Diagnostics:
+                AppAuthority? authority = null;
+                Authoritative(ref authority);
+                Content = new DiagnosticsViewModel(Session, System.Environment.GetEnvironmentVariable(Qualelia.Core.Audit.QualeliaHome.Variable),
+                    Crashes, authority, Clipboard);
                 break;
         }
     }

@@ -36,7 +36,7 @@ internal sealed partial class DiagnosticsView : UserControl
     {
         // Nothing opens unless the view sits inside a Window.
         if (_agreeing is not null
-            || GetTopLevel(this) is not Window window) return;
+            || TopLevel.GetTopLevel(this) is not Window window) return;
         _agreeing = new TermsAgreementWindow { DataContext = terms };
         _agreeing.Closed += (_, _) =>
         {

@@ -1,6 +1,6 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel; any other content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel; any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -22,6 +22,7 @@ internal sealed partial class ShellView
             TrashViewModel => new TrashView { DataContext = content },
             RecommendationsViewModel => new RecommendationsView { DataContext = content },
             SettingsViewModel => new SettingsView { DataContext = content },
+            DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
             _ => null,
         };
     }
