@@ -2,7 +2,7 @@
  * The settings screen: which leaf of SettingsSectionChoice shows, and the preferences the app shares
  * with the command line in app.toml through DesktopPreferences (idle lock, lock when minimized,
  * tray, the search chord and what it opens, transparency, theme, updates, how long the log is kept,
- * the expiry reminder), the recent vaults to forget, the vault for agents and the command line, the
+ * the expiry reminder) with the app's own update (App.Updates), the recent vaults to forget, the vault for agents and the command line, the
  * command's link, and the export of an encrypted copy. Each change is written at once; the idle
  * timeout is applied to the open session as it is saved. Changing the vault's access is in
  * SettingsViewModel.Access.cs.
@@ -164,6 +164,9 @@ internal sealed partial class SettingsViewModel : ObservableObject
         get => _preferences.Current.CheckForUpdates;
         set => Save(settings => settings with { CheckForUpdates = value });
     }
+
+    /// <summary>Checking for and installing updates, as the app runs them.</summary>
+    internal AppUpdates? Updates => (Application.Current as App)?.Updates;
 
     internal IReadOnlyList<LogKeepChoice> KeepLogChoices { get; } =
     [
