@@ -41,6 +41,8 @@ public sealed class FeedServerFixture : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable(UpdateClient.EnvironmentVariable, null);
+        Environment.SetEnvironmentVariable(CrashSender.EnvironmentVariable, null);
         Server.Dispose();
         Directory.Delete(Feed, true);
     }
@@ -49,8 +51,15 @@ public sealed class FeedServerFixture : IDisposable
 public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<FeedServerFixture>, IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("qualelia-updates-").FullName;
+    private readonly string? _appImage = Environment.GetEnvironmentVariable("APPIMAGE");
+    private readonly string? _appDir = Environment.GetEnvironmentVariable("APPDIR");
 
-    public void Dispose() => Directory.Delete(_home, true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("APPIMAGE", _appImage);
+        Environment.SetEnvironmentVariable("APPDIR", _appDir);
+        Directory.Delete(_home, true);
+    }
 
     /// <summary>An AppImage as LinuxAppImageUpdate tells one: the ELF magic, then "AI" 2 at offset 8.</summary>
     private static byte[] AppImage(string body) => [0x7f, (byte)'E', (byte)'L', (byte)'F', 2, 1, 1, 0, (byte)'A', (byte)'I', 2, .. System.Text.Encoding.UTF8.GetBytes(body)];
