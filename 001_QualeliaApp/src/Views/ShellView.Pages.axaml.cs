@@ -1,8 +1,8 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a
- * SettingsViewModel, diagnostics for a DiagnosticsViewModel, the unlock form of a locked vault of the set
- * for a LockedVaultViewModel; any other content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel,
+ * diagnostics for a DiagnosticsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel; any other
+ * content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
