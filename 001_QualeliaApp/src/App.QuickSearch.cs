@@ -1,6 +1,6 @@
 /*
  * The quick search from anywhere on the desktop: on Linux the X11 chord (QUALELIA_SEARCH_SHORTCUT,
- * e.g. "Ctrl+Alt+K", else Ctrl+Shift+Space) opens a QuickSearchWindow over the window's vault,
+ * e.g. "Ctrl+Alt+K", else the settings' chord, else Ctrl+Shift+Space) opens a QuickSearchWindow over the window's vault,
  * searching through its own EntriesViewModel and copying through the shell's clipboard countdown.
  * Enter copies the password and closes it; Ctrl+Enter shows the item in the main window.
  */
@@ -21,9 +21,20 @@ public partial class App
         if (!OperatingSystem.IsLinux())
             return;
         _searchShortcut = X11GlobalShortcut.Open();
-        var chord = GlobalChord.Parse(Environment.GetEnvironmentVariable("QUALELIA_SEARCH_SHORTCUT")) ?? GlobalChord.Default;
+        var chord = GlobalChord.Parse(Environment.GetEnvironmentVariable("QUALELIA_SEARCH_SHORTCUT"))
+            ?? GlobalChord.Parse(shell.Preferences?.Current.SearchShortcut) ?? GlobalChord.Default;
         if (_searchShortcut.TryRegister(chord))
-            _searchShortcut.Pressed += (_, _) => OpenQuickSearch(window, shell);
+            _searchShortcut.Pressed += (_, _) =>
+            {
+                // The settings may send the chord to the main window's items instead.
+                if (shell.Preferences?.Current.SearchOpens == Qualelia.Core.Settings.SearchOpens.Window)
+                {
+                    shell.Current = Navigation.Destinations.Of(Navigation.DestinationKind.Entries);
+                    window.Activate();
+                }
+                else
+                    OpenQuickSearch(window, shell);
+            };
     }
 
     /// <summary>Opens the quick search, or brings the open one forward; nothing while the vault is locked.</summary>
