@@ -110,7 +110,17 @@ internal sealed partial class SettingsViewModel
         AccessMessage = result.Outcome switch
         {
             AccessChangeOutcome.Changed => $"Changed. The vault as it was is kept at {result.Result!.Kept.Path}.",
-            AccessChangeOutcome.Refused => result.Result!.Outcome.ToString(),
+            AccessChangeOutcome.Refused => result.Result!.Outcome switch
+            {
+                VaultAccessOutcome.NothingToChange => "Nothing to change: every part is kept as it is.",
+                VaultAccessOutcome.EmptyPassword => "Type a new master password.",
+                VaultAccessOutcome.PasswordsDoNotMatch => "The two new passwords don't match. Type the same password twice.",
+                VaultAccessOutcome.WouldLeaveNoPassword => "The vault would be left without a master password.",
+                VaultAccessOutcome.NoKeyfileToRemove => "This vault has no key file to stop using.",
+                VaultAccessOutcome.NoHardwareKeyToRemove => "This vault has no YubiKey to remove.",
+                VaultAccessOutcome.HardwareKeyNotFound => "No YubiKey was found. Plug one in and try again.",
+                _ => "That key file can't be used for this vault. Choose another.",
+            },
             AccessChangeOutcome.WrongPassword => "That is not the vault's current master password.",
             AccessChangeOutcome.Locked => "The vault locked; nothing was changed.",
             AccessChangeOutcome.ChangedOnDisk => "Another program changed the vault file; nothing was changed.",
