@@ -3,7 +3,7 @@
  * with the command line in app.toml through DesktopPreferences (idle lock, lock when minimized,
  * tray, the search chord and what it opens, transparency, theme, updates, how long the log is kept,
  * the expiry reminder) with the app's own update (App.Updates), the recent vaults to forget, the vault for agents and the command line, the
- * command's link, and the export of an encrypted copy. Each change is written at once; the idle
+ * command's link, the export of an encrypted copy, the browsers and the account. Each change is written at once; the idle
  * timeout is applied to the open session as it is saved. Changing the vault's access is in
  * SettingsViewModel.Access.cs.
  */
@@ -15,12 +15,14 @@ using Qualelia.App.Notifications;
 using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.Core;
+using Qualelia.Core.Account;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Browser;
 using Qualelia.Core.Clients;
 using Qualelia.Core.Linking;
 using Qualelia.Core.Recent;
 using Qualelia.Core.Settings;
+using Qualelia.Core.Sharing;
 using Qualelia.Infrastructure;
 
 namespace Qualelia.App.ViewModels;
@@ -278,8 +280,10 @@ internal sealed partial class SettingsViewModel : ObservableObject
 
     // Account
 
-    /// <summary>The Qualelia account, where the app signs in to one; set by the shell.</summary>
-    internal AccountViewModel? Account { get; init; }
+    /// <summary>The Qualelia account share links need, signed in at the share service; made when first shown.</summary>
+    internal AccountViewModel Account => field ??= new AccountViewModel(
+        new AccountSignIn(new AccountClient(ShareClient.CreateTransport()), new AccountStore(_session.Home), _session.Clock),
+        _session.Clock, (Application.Current as App)?.Terms);
 
     // Agents: the vault they and the command line read
 
