@@ -2,13 +2,15 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page.
+ * RecommendationsViewModel, whose rows open their item on the Entries page. Activity shows the
+ * vault's audit log in a LogViewModel; Scoped Tokens a ScopedTokensViewModel.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
+using Qualelia.Core.Audit;
 
 namespace Qualelia.App.ViewModels;
 
@@ -65,6 +67,13 @@ internal sealed partial class ShellViewModel
                 var recommendations = new RecommendationsViewModel(Session);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
                 Content = recommendations;
+                break;
+            case DestinationKind.Log when Session.Identity is { } identity:
+                Content = new LogViewModel(QualeliaHome.AuditLogPath(Session.Home, identity),
+                    () => Session.Unlocked is { } vault ? AuditCheckpointKey.Read(vault, identity) : null, Clipboard, Session.Clock);
+                break;
+            case DestinationKind.Tokens:
+                Content = new ScopedTokensViewModel(Session, Clipboard);
                 break;
         }
     }

@@ -1,6 +1,6 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel; any other content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the activity log for a LogViewModel; any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -21,6 +21,7 @@ internal sealed partial class ShellView
             EntriesViewModel => new EntriesView { DataContext = content },
             TrashViewModel => new TrashView { DataContext = content },
             RecommendationsViewModel => new RecommendationsView { DataContext = content },
+            LogViewModel => new LogView { DataContext = content },
             _ => null,
         };
     }

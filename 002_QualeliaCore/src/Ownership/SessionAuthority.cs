@@ -14,7 +14,7 @@ using Qualelia.Core.Ipc;
 namespace Qualelia.Core.Ownership;
 
 /// <summary>Decides what a vault session answers on its endpoint.</summary>
-public sealed class SessionAuthority : IApproverHandler
+public sealed partial class SessionAuthority : IApproverHandler
 {
     private readonly VaultIdentity _vault;
     private readonly Func<SessionLifetime?> _current;
