@@ -22,6 +22,6 @@ public sealed record VaultIdentity(string Path, string Key)
         // Case counts on Linux only, so two spellings of one Windows or macOS path share a key.
         var keyed = OperatingSystem.IsLinux() ? path : path.ToUpperInvariant();
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(home) + "\n" + keyed));
-        return new VaultIdentity(path, Convert.ToHexStringLower(hash, 0, 10));
+        return new VaultIdentity(path, Convert.ToHexStringLower(hash, 0, 8));
     }
 }

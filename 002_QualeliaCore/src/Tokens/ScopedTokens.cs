@@ -96,7 +96,7 @@ public static class ScopedTokens
     {
         ArgumentNullException.ThrowIfNull(vault);
         found = null;
-        var parts = (token ?? string.Empty).Split('_');
+        var parts = (token ?? string.Empty).Split('_', 3);
         if (parts.Length != 3 || parts[0] + "_" != Prefix || parts[1].Length != 8 || parts[2].Length == 0)
             return TokenCheck.Malformed;
         switch (vault.ReadSavedRecords(ScopedToken.Group, ScopedToken.RecordField, out var records))

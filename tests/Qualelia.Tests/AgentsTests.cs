@@ -1,0 +1,137 @@
+/*
+ * The Agents area through the app's own classes: an unlocked vault served on a real pipe by the
+ * Core's SessionServer, its audit log at the vault's place in the home; the activity log screen
+ * lists the requests and checks the log's chain, which fails once a line is changed; a scoped token
+ * made on the tokens page is shown once, gets a project stage's variables over the pipe, and is
+ * refused after Revoke.
+ */
+using Qualelia.App.Clipboard;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.Core;
+using Qualelia.Core.Agents;
+using Qualelia.Core.Approval;
+using Qualelia.Core.Audit;
+using Qualelia.Core.Internal;
+using Qualelia.Core.Ipc;
+using Qualelia.Core.Ownership;
+
+namespace Qualelia.Tests;
+
+public sealed class AgentsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-agents-").FullName;
+    private readonly AppVaultSession _session;
+    private readonly string _log;
+
+    public AgentsTests()
+    {
+        TestKeyDerivation.Cheap = true;
+        _session = new AppVaultSession(Path.Combine(_dir, "home"));
+        var created = _session.Create(Path.Combine(_dir, "v.kdbx"), "correct horse", "correct horse", null, out var failure);
+        Assert.True(created == VaultCreationOutcome.Created, failure);
+        _log = QualeliaHome.AuditLogPath(_session.Home, _session.Identity!);
+        Directory.CreateDirectory(Path.GetDirectoryName(_log)!);
+    }
+
+    public void Dispose()
+    {
+        _session.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private sealed class Allowing : IApprovalChannel
+    {
+        public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken) =>
+            ValueTask.FromResult(ApprovalAnswer.ApprovedOnce);
+    }
+
+    private sealed class Board : IAppClipboard
+    {
+        public string? Text { get; private set; }
+        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
+        public Task<string?> GetTextAsync() => Task.FromResult(Text);
+        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
+    }
+
+    /// <summary>Sends each request over the vault's pipe, attached as "tester", and returns the replies.</summary>
+    private async Task<List<object?>> OverThePipeAsync(params Func<string, object>[] requests)
+    {
+        var pipe = "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
+        var lifetime = _session.Lifetime!;
+        using var server = SessionServer.Listen(pipe, new SessionServerOptions
+        {
+            Vault = _session.Identity!, Lifetime = lifetime, CurrentLifetime = () => _session.Lifetime,
+            UnlockedFor = held => held is null ? null : _session.UnlockedFor(held), Channel = new Allowing(),
+            Rules = IAgentRules.Defaults, Audit = () => new AuditLog(_log), AuditPath = _log, LockNow = () => { },
+        });
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var serving = server.RunAsync(stop.Token);
+        var replies = new List<object?>();
+        await using (var client = await ApproverClient.TryConnectAsync(pipe, TimeSpan.FromSeconds(5), stop.Token))
+        {
+            var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
+            foreach (var request in requests)
+            {
+                ApproverProtocol.TryDecode((await client.ExchangeAsync(request(attached!.Session!), stop.Token))!, out var reply);
+                replies.Add(reply);
+            }
+        }
+
+        await stop.CancelAsync();
+        await serving;
+        return replies;
+    }
+
+    [Fact]
+    public async Task The_activity_log_lists_the_requests_and_its_check_fails_once_a_line_is_changed()
+    {
+        await OverThePipeAsync(
+            session => new CredentialRequest("GitHub", "password", "deploy the site") { Session = session, ClientLabel = "tester" },
+            session => new TokenEnvRequest { Session = session, Token = "not-a-token", Project = "web", Profile = "dev" });
+
+        var log = new LogViewModel(_log);
+        Assert.Equal(2, log.Rows.Count);
+        Assert.Contains(log.Rows, row => row.Caller == "tester" && row.Subject == "GitHub" && row.Unhappy);
+        log.VerifyCommand.Execute(null);
+        Assert.True(log.IsIntact, log.Integrity);
+
+        File.WriteAllText(_log, File.ReadAllText(_log).Replace("deploy the site", "deploy the moon"));
+        log.VerifyCommand.Execute(null);
+        Assert.False(log.IsIntact);
+        Assert.Single(log.Findings);
+        Assert.Contains(log.Rows, row => row.Edited);
+    }
+
+    [Fact]
+    public async Task A_scoped_token_is_shown_once_gets_its_stage_and_is_refused_after_revoke()
+    {
+        _session.Write(vault => new EnvStore(vault).TryApply(new EnvStore(vault).Plan("web", "dev", [new EnvVariable("API_KEY", "k-123")], null), out _), applied => applied);
+        var board = new Board();
+        using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
+        var tokens = new ScopedTokensViewModel(_session, clipboard);
+        tokens.StartNewCommand.Execute(null);
+        tokens.TokenName = "ci";
+        tokens.Scope = "read:web/dev/*";
+        tokens.CreateCommand.Execute(null);
+        Assert.Null(tokens.FormError);
+        var token = tokens.Minted!.Reveal()!;
+        await tokens.CopyCommand.ExecuteAsync(null);
+        Assert.Equal(token, board.Text);
+        tokens.DoneCommand.Execute(null);
+        Assert.False(tokens.HasMinted);
+        var row = Assert.Single(tokens.Tokens);
+        Assert.DoesNotContain(token, row.Preview);
+
+        Func<string, object> ask = session => new TokenEnvRequest { Session = session, Token = token, Project = "web", Profile = "dev" };
+        var granted = (EnvReply)(await OverThePipeAsync(ask))[0]!;
+        Assert.True(EnvOutcome.Resolved == granted.Set.Outcome, granted.Reason);
+        Assert.Equal([new EnvVariable("API_KEY", "k-123")], granted.Set.Variables);
+
+        tokens.AskRevokeCommand.Execute(row);
+        tokens.ConfirmRevokeCommand.Execute(tokens.Tokens[0]);
+        Assert.True(tokens.IsEmpty);
+        var refused = (EnvReply)(await OverThePipeAsync(ask))[0]!;
+        Assert.Equal(EnvOutcome.Unauthorized, refused.Set.Outcome);
+    }
+}
