@@ -30,7 +30,7 @@ public sealed class AgentsTests : IDisposable
         _session = new AppVaultSession(Path.Combine(_dir, "home"));
         var created = _session.Create(Path.Combine(_dir, "v.kdbx"), "correct horse", "correct horse", null, out var failure);
         Assert.True(created == VaultCreationOutcome.Created, failure);
-        _log = QualeliaHome.AuditLogPath(_session.Home, _session.Identity!);
+        _log = QualeliaHome.AuditPath(_session.Home, _session.Identity!);
         Directory.CreateDirectory(Path.GetDirectoryName(_log)!);
     }
 

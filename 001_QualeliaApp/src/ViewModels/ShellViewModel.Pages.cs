@@ -69,7 +69,7 @@ internal sealed partial class ShellViewModel
                 Content = recommendations;
                 break;
             case DestinationKind.Log when Session.Identity is { } identity:
-                Content = new LogViewModel(QualeliaHome.AuditLogPath(Session.Home, identity),
+                Content = new LogViewModel(QualeliaHome.AuditPath(Session.Home, identity),
                     () => Session.Unlocked is { } vault ? AuditCheckpointKey.Read(vault, identity) : null, Clipboard, Session.Clock);
                 break;
             case DestinationKind.Tokens:

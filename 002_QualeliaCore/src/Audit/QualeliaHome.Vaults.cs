@@ -18,8 +18,4 @@ public static partial class QualeliaHome
     /// <summary>The last save count this computer saw of one vault.</summary>
     public static string SaveCountPath(string home, VaultIdentity vault) =>
         Path.Combine(VaultsDirectory(home), vault.Key + ".saves");
-
-    /// <summary>The audit log of one vault's agent requests, the activity log reads.</summary>
-    public static string AuditLogPath(string home, VaultIdentity vault) =>
-        Path.Combine(VaultsDirectory(home), vault.Key + ".audit.jsonl");
 }
