@@ -2,8 +2,9 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page. Activity shows the
- * vault's audit log in a LogViewModel; Scoped Tokens a ScopedTokensViewModel.
+ * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
+ * SettingsViewModel over the app's preferences. Activity shows the vault's audit log in a
+ * LogViewModel; Scoped Tokens a ScopedTokensViewModel.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -29,6 +30,12 @@ internal sealed partial class ShellViewModel
 
     /// <summary>The items page, made when first shown.</summary>
     internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
+
+    /// <summary>The preferences the settings page changes; set by the app.</summary>
+    internal DesktopPreferences? Preferences { get; init; }
+
+    /// <summary>The file dialogs the settings page asks for; set by the app.</summary>
+    internal IVaultFilePicker? Picker { get; init; }
 
     /// <summary>The heading of the "+" menu.</summary>
     internal string NewItemHeading => Resources.Strings.NewItem;
@@ -74,6 +81,9 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Tokens:
                 Content = new ScopedTokensViewModel(Session, Clipboard);
+                break;
+            case DestinationKind.Settings when Preferences is not null:
+                Content = new SettingsViewModel(Session, Preferences, Picker);
                 break;
         }
     }
