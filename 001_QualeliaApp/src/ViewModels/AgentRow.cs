@@ -135,12 +135,12 @@ internal sealed partial class AgentRow : ObservableObject, System.IDisposable
     internal bool SharesRules => Sessions.Count > 1;
 
     /// <summary>Offer to connect this tool when it is there but not connected, or its settings can't be read.</summary>
-    internal bool OffersConnect => Tool is not null && Presence?.State is McpToolState.Present or McpToolState.Unreadable;
+    internal bool OffersConnect => Tool is not null && Presence?.State is McpToolState.NotConnected or McpToolState.CannotTell;
     internal string ConnectLabel => "Connect " + Title + "…";
     internal string RepairLabel => "Repair " + Title + "…";
 
     /// <summary>Offer to disconnect this tool when it is connected, or its settings can't be read.</summary>
-    internal bool OffersDisconnect => Tool is not null && Presence?.State is McpToolState.Connected or McpToolState.Unreadable;
+    internal bool OffersDisconnect => Tool is not null && Presence?.State is McpToolState.Connected or McpToolState.CannotTell;
 
     /// <summary>Offer to repair this tool's entry.</summary>
     [ObservableProperty]
@@ -215,7 +215,7 @@ internal sealed partial class AgentRow : ObservableObject, System.IDisposable
         Status = string.Join(" · ", StatusParts(card));
         // Only the Unreadable and Unrecognized states show their Reason. Every other state clears
         // the detail to null.
-        StatusDetail = card.Presence?.State is McpToolState.Unreadable or McpToolState.Unrecognized
+        StatusDetail = card.Presence?.State is McpToolState.CannotTell or McpToolState.Problem
             ? card.Presence.Reason : null;
     }
 
@@ -289,8 +289,8 @@ internal sealed partial class AgentRow : ObservableObject, System.IDisposable
             yield return presence.State switch
             {
                 McpToolState.Connected => "Connected",
-                McpToolState.Present => "Not connected",
-                McpToolState.Unreadable => "Can't read its settings",
+                McpToolState.NotConnected => "Not connected",
+                McpToolState.CannotTell => "Can't read its settings",
                 _ => Title + " can't be connected",
             };
         }

@@ -33,9 +33,9 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
     /// <summary>The choices that set every kind of value at once: follow the defaults, ask, or block.</summary>
     internal IReadOnlyList<RuleChoice> AskChoices { get; } =
     [
-        new(Kind: null, Rule: null),
-        new(Kind: null, Rule: CategoryRule.Ask),
-        new(Kind: null, Rule: CategoryRule.Blocked)
+        new(kind: null, rule: null),
+        new(kind: null, rule: CategoryRule.Ask),
+        new(kind: null, rule: CategoryRule.Block)
     ];
 
     /// <summary>
@@ -282,7 +282,7 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
         List<RememberedRow> remembered = [];
         remembered.AddRange(rules.Answers.Where(answer => answer.Agent == Agent).Select(answer =>
             new RememberedRow(
-                $"{(answer.Rule == CategoryRule.Automatic ? "Always allowed" : "Always blocked")}: {Item(answer.Item)}, {Field(answer.Field)}",
+                $"{(answer.Rule == CategoryRule.Allow ? "Always allowed" : "Always blocked")}: {Item(answer.Item)}, {Field(answer.Field)}",
                 held => held.Forgetting(answer))));
         remembered.AddRange(rules.Picks.Where(pick => pick.Agent == Agent).Select(pick =>
             new RememberedRow(
@@ -355,8 +355,8 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
     /// </summary>
     private static string Words(CategoryRule rule) => rule switch
     {
-        CategoryRule.Automatic => Strings.AllowWithoutAsking,
-        CategoryRule.Blocked => Strings.Block,
+        CategoryRule.Allow => Strings.AllowWithoutAsking,
+        CategoryRule.Block => Strings.Block,
         _ => Strings.AskEveryTime
     };
 
@@ -415,7 +415,7 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
         {
             Confirming = null;
             Change(held => FieldCategories.Ruled.Aggregate(held, (each, category) => each.With(Agent, category, given)),
-                given == CategoryRule.Blocked ? $"{Shown} is refused every kind of value without you being asked." : $"You're asked before {Shown} gets any value.");
+                given == CategoryRule.Block ? $"{Shown} is refused every kind of value without you being asked." : $"You're asked before {Shown} gets any value.");
             return;
         }
         // Worked example: if the default for a category is Automatic and the agent's own rule is
@@ -440,7 +440,7 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
         var shown = FieldCategories.Shown(category);
         // Allowing one kind always asks first; its Pending has no Following, so ConfirmAllow makes
         // it without re-checking.
-        if (chosen == CategoryRule.Automatic)
+        if (chosen == CategoryRule.Allow)
         {
             Message = string.Empty;
             Confirming = new Pending(AgentRules.AllowConfirmation(Shown, category), $"Allow {shown}", held => held.Allowing(Agent, category, true),
@@ -462,15 +462,15 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
         Change(held => held.With(Agent, category, chosen), chosen switch
         {
             CategoryRule.Ask => $"You're asked before {Shown} gets {shown}.",
-            CategoryRule.Blocked => $"{Shown} is refused {shown} without you being asked.",
+            CategoryRule.Block => $"{Shown} is refused {shown} without you being asked.",
             _ => $"{Shown} gets {shown} as the default says."
         });
     }
 
     /// <summary>Whether following the default releases more of this kind of value than this agent was given already.</summary>
     private bool ReleasesMore(AgentRules rules, FieldCategory category)
-        => rules.RuleFor(category) == CategoryRule.Automatic
-            && rules.RuleFor(Agent, category) is { } own && own != CategoryRule.Automatic;
+        => rules.RuleFor(category) == CategoryRule.Allow
+            && rules.RuleFor(Agent, category) is { } own && own != CategoryRule.Allow;
 
     /// <summary>
     /// Joins names for a sentence: a, b and c gives "a, b and c", and a single name stands alone;

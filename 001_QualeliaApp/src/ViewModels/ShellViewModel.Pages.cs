@@ -4,7 +4,8 @@
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
  * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
  * SettingsViewModel over the app's preferences. Activity shows the vault's audit log in a
- * LogViewModel; Scoped Tokens a ScopedTokensViewModel.
+ * LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an AgentActivityViewModel over the
+ * vault's authority, which starts looking for the AI tools on this computer.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -81,6 +82,15 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Tokens:
                 Content = new ScopedTokensViewModel(Session, Clipboard);
+                break;
+            case DestinationKind.AgentActivity when Vaults?.All.FirstOrDefault(vault => vault.Session == Session)?.Authority is { } authority:
+                var agents = new AgentActivityViewModel(authority, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
+                    new Qualelia.Core.Processes.SystemProcessRunner(),
+                    () => McpBridgeTargetResult.ForDesktop(AppContext.BaseDirectory, Qualelia.Core.Clients.McpAppImage.ForThisProcess()!,
+                        Environment.GetEnvironmentVariable("PATH") ?? string.Empty),
+                    () => Current = Destinations.Of(DestinationKind.Log), Session.Clock);
+                Content = agents;
+                _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
                 Content = new SettingsViewModel(Session, Preferences, Picker);

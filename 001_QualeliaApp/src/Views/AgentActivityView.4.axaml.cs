@@ -74,11 +74,11 @@ internal sealed partial class AgentActivityView : UserControl
     private static Control BuildFoundToolRow()
     {
         var row = new FieldRow();
-        row.Bind(FieldRow.LabelProperty, new Binding("Name"));
+        row.Bind(FieldRow.LabelProperty, new Binding("Title"));
 
         var connect = new Button { Name = "ConnectFoundTool", Content = Strings.ConnectLabel };
         connect.Classes.Add("sm");
-        connect.Bind(Visual.IsVisibleProperty, new Binding("CanConnect"));
+        connect.Bind(Visual.IsVisibleProperty, new Binding("OffersConnect"));
         // The row's own DataContext is the item, so the command is read from the nearest
         // ItemsControl ancestor's DataContext.
         connect.Bind(Button.CommandProperty, new Binding("DataContext.ConnectFoundToolCommand")
@@ -87,14 +87,14 @@ internal sealed partial class AgentActivityView : UserControl
         });
         // A path-less binding passes the row's DataContext, the item itself, as the parameter.
         connect.Bind(Button.CommandParameterProperty, new Binding());
-        connect.Bind(AutomationProperties.NameProperty, new Binding("ConnectAutomationName"));
+        connect.Bind(AutomationProperties.NameProperty, new Binding("ConnectLabel"));
         row.Actions = connect;
 
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("size-13");
         detail.Classes.Add("secondary");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(ToolTip.TipProperty, new Binding("DetailTip"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Status"));
+        detail.Bind(ToolTip.TipProperty, new Binding("StatusDetail"));
         row.Content = detail;
 
         return row;

@@ -6,6 +6,7 @@
  * Name, Caption, HasCaption, IsOk, Attribution, Label and Detail. Each call returns a fresh
  * control tree, so one builder can serve every item.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -35,14 +36,14 @@ internal sealed partial class AgentActivityView : UserControl
         };
         // The tooltip is bound on the row grid itself, so hovering anywhere on the row shows the
         // service URL.
-        row.Bind(ToolTip.TipProperty, new Binding("ServiceUrl"));
+        row.Bind(ToolTip.TipProperty, new Binding("StatusDetail"));
 
         var tile = new Border();
         row.Children.Add(tile);
         tile.Classes.Add("row-tile");
         var initial = new TextBlock();
         tile.Child = initial;
-        initial.Bind(TextBlock.TextProperty, new Binding("Initial"));
+        initial.Bind(TextBlock.TextProperty, new Binding("Initials"));
         initial.HorizontalAlignment = HorizontalAlignment.Center;
         initial.VerticalAlignment = VerticalAlignment.Center;
         initial.Classes.Add("label");
@@ -71,7 +72,7 @@ internal sealed partial class AgentActivityView : UserControl
         var name = new TextBlock();
         header.Children.Add(name);
         name.Classes.Add("row-title");
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Title"));
         // Long names end in an ellipsis instead of wrapping.
         name.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -79,9 +80,9 @@ internal sealed partial class AgentActivityView : UserControl
         header.Children.Add(caption);
         Grid.SetColumn(caption, 1);
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Named"));
         // The caption hides when HasCaption is false, so its Auto column collapses to zero width.
-        caption.Bind(IsVisibleProperty, new Binding("HasCaption"));
+        caption.Bind(IsVisibleProperty, new Binding("HasNamed"));
         caption.VerticalAlignment = VerticalAlignment.Center;
 
         var status = new Grid
@@ -95,14 +96,14 @@ internal sealed partial class AgentActivityView : UserControl
         status.Children.Add(dot);
         dot.Classes.Add("dot");
         // The "ok" class is added while IsOk is true and removed otherwise.
-        dot.BindClass("ok", new Binding("IsOk"), null);
+        dot.BindClass("ok", new Binding("IsLive"), null);
         dot.VerticalAlignment = VerticalAlignment.Center;
 
         var attribution = new TextBlock();
         status.Children.Add(attribution);
         Grid.SetColumn(attribution, 1);
         attribution.Classes.Add("caption");
-        attribution.Bind(TextBlock.TextProperty, new Binding("Attribution"));
+        attribution.Bind(TextBlock.TextProperty, new Binding("Status"));
         attribution.TextTrimming = TextTrimming.CharacterEllipsis;
         MachineRuns.SetInText(attribution, true);
 

@@ -1,7 +1,7 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
  * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel, the activity log for a LogViewModel, the
- * scoped tokens for a ScopedTokensViewModel; any other content leaves the area empty under its heading.
+ * scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel; any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -25,6 +25,7 @@ internal sealed partial class ShellView
             SettingsViewModel => new SettingsView { DataContext = content },
             LogViewModel => new LogView { DataContext = content },
             ScopedTokensViewModel => new ScopedTokensView { DataContext = content },
+            AgentActivityViewModel => new AgentActivityView { DataContext = content },
             _ => null,
         };
     }

@@ -1,0 +1,25 @@
+/*
+ * The item templates the Agents screen's markup takes from the code-built pieces: an agent row
+ * (AgentActivityView.cs), a waiting request with Show the Prompt (.2), and a found tool with its
+ * Connect button (.4). The heading over each group is a markup template, laid out as the
+ * compiled-XAML piece .3 (a section title, or the spinner and words while still looking), which
+ * stays out of the build: it is decompiled output, calling the XAML compiler's own runtime
+ * helpers, and the markup builds the same tree.
+ */
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Qualelia.App.ViewModels;
+
+namespace Qualelia.App.Views;
+
+internal sealed partial class AgentActivityView
+{
+    /// <summary>Once the markup is loaded, its lists take the code-built templates.</summary>
+    protected override void OnInitialized()
+    {
+        base.OnInitialized();
+        this.FindControl<ListBox>("AgentRows")!.DataTemplates.Add(new FuncDataTemplate<AgentRow>((_, _) => BuildAgentRow()));
+        this.FindControl<ItemsControl>("WaitingRequests")!.ItemTemplate = new FuncDataTemplate<WaitingRow>((_, scope) => CreateActivityRow(scope));
+        this.FindControl<ItemsControl>("FoundTools")!.ItemTemplate = new FuncDataTemplate<AgentRow>((_, _) => BuildFoundToolRow());
+    }
+}
