@@ -3,18 +3,25 @@
  * Core's SessionServer, its audit log at the vault's place in the home; the activity log screen
  * lists the requests and checks the log's chain, which fails once a line is changed; a scoped token
  * made on the tokens page is shown once, gets a project stage's variables over the pipe, and is
- * refused after Revoke.
+ * refused after Revoke; with two AI tools' config folders in a temporary HOME the Agents screen
+ * lists both; a kind of value moved from Ask to Allow on the rules card is released without a
+ * prompt; an "Always" answer remembered for an agent is removed in its settings, and it is asked
+ * again.
  */
+using Avalonia.Controls;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
 using Qualelia.Core;
 using Qualelia.Core.Agents;
 using Qualelia.Core.Approval;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Clients;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ipc;
 using Qualelia.Core.Ownership;
+using Qualelia.Core.Processes;
 
 namespace Qualelia.Tests;
 
@@ -44,6 +51,34 @@ public sealed class AgentsTests : IDisposable
     {
         public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken) =>
             ValueTask.FromResult(ApprovalAnswer.ApprovedOnce);
+    }
+
+    /// <summary>Answers every prompt with one answer, counting them.</summary>
+    private sealed class Answering(ApprovalAnswer answer) : IApprovalChannel
+    {
+        public int Asked;
+
+        public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Asked);
+            return ValueTask.FromResult(answer);
+        }
+    }
+
+    /// <summary>The app's authority over the session, once it serves; and a request for GitHub's password over its pipe.</summary>
+    private AppAuthority Serve(IApprovalChannel channel)
+    {
+        _session.Write(vault => { vault.CreateEntryAtPath(new VaultEntry { Title = "GitHub", Password = "s3cret" }); return true; }, made => made);
+        var authority = new AppAuthority(_session, null, () => channel);
+        Assert.True(SpinWait.SpinUntil(() => authority.Status is AuthorityStatus.Serving, TimeSpan.FromSeconds(10)));
+        return authority;
+    }
+
+    private static async Task<CredentialReply?> AskForGitHubAsync(AppAuthority authority)
+    {
+        await using var client = await ApproverClient.TryConnectAsync(((AuthorityStatus.Serving)authority.Status).Address, TimeSpan.FromSeconds(5), CancellationToken.None);
+        var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
+        return await client.RequestAsync(new CredentialRequest("GitHub", "password", "deploy") { Session = attached!.Session!, ClientLabel = "tester" }, CancellationToken.None);
     }
 
     private sealed class Board : IAppClipboard
@@ -133,5 +168,73 @@ public sealed class AgentsTests : IDisposable
         Assert.True(tokens.IsEmpty);
         var refused = (EnvReply)(await OverThePipeAsync(ask))[0]!;
         Assert.Equal(EnvOutcome.Unauthorized, refused.Set.Outcome);
+    }
+
+    [Fact]
+    public async Task The_Agents_screen_lists_the_AI_tools_whose_config_folders_are_in_HOME()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(_dir, "user")).FullName;
+        Directory.CreateDirectory(Path.Combine(home, ".config", "Code", "User"));
+        Directory.CreateDirectory(Path.Combine(home, ".cursor"));
+        var bin = Directory.CreateDirectory(Path.Combine(home, "empty-bin")).FullName;
+        var machine = McpClientMachine.From(name => name switch { "HOME" => home, "PATH" => bin, _ => null }, McpClientPlatform.Linux);
+        using var authority = new AppAuthority(_session, null, () => new Allowing());
+        using var agents = new AgentActivityViewModel(authority, null, machine, new SystemProcessRunner(), () => new McpBridgeTargetResult(null, "not here"));
+
+        await agents.LookAsync();
+
+        Assert.Equal(["cursor", "vscode"], agents.Found.Select(row => row.Tool!.Id).Order());
+        Assert.Same(AgentListHeading.Found, agents.Items[0]);
+        Assert.All(agents.Found, row => Assert.True(row.OffersConnect));
+        var listed = await Headless.Run(() =>
+        {
+            var view = new AgentActivityView { DataContext = agents };
+            var window = new Window { Content = view, Width = 900, Height = 600 };
+            window.Show();
+            var count = view.FindControl<ListBox>("AgentRows")!.ItemCount;
+            window.Close();
+            return count;
+        });
+        Assert.Equal(3, listed);
+    }
+
+    [Fact]
+    public async Task A_kind_moved_from_Ask_to_Allow_on_the_rules_card_is_released_without_a_prompt()
+    {
+        var channel = new Answering(ApprovalAnswer.Denied);
+        using var authority = Serve(channel);
+        var rules = new AgentRulesViewModel(authority);
+        CategoryChoice Choice(CategoryRule rule) =>
+            rules.Rows.Single(row => row.Category == FieldCategory.Password).Choices.Single(choice => choice.Rule == rule);
+        Assert.True(Choice(CategoryRule.Ask).IsChosen);
+        Assert.Equal(AuditDecision.Denied, (await AskForGitHubAsync(authority))?.Decision);
+
+        rules.ChooseCommand.Execute(Choice(CategoryRule.Allow));
+        Assert.True(rules.IsConfirming);
+        rules.ConfirmGrantCommand.Execute(null);
+        Assert.True(Choice(CategoryRule.Allow).IsChosen, rules.Message);
+
+        var reply = await AskForGitHubAsync(authority);
+        Assert.Equal(AuditDecision.Granted, reply?.Decision);
+        Assert.Equal("s3cret", reply?.Value);
+        Assert.Equal(1, channel.Asked);
+    }
+
+    [Fact]
+    public async Task An_answer_remembered_for_an_agent_is_removed_in_its_settings()
+    {
+        var channel = new Answering(ApprovalAnswer.AlwaysAllowed);
+        using var authority = Serve(channel);
+        Assert.Equal(AuditDecision.Granted, (await AskForGitHubAsync(authority))?.Decision);
+        await AskForGitHubAsync(authority);
+        Assert.Equal(1, channel.Asked);
+
+        using var settings = new AgentSettingsViewModel(authority, "tester");
+        var remembered = Assert.Single(settings.Remembered);
+        settings.RemoveCommand.Execute(remembered);
+        Assert.Empty(settings.Remembered);
+
+        await AskForGitHubAsync(authority);
+        Assert.Equal(2, channel.Asked);
     }
 }
