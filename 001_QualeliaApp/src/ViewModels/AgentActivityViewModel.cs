@@ -62,7 +62,11 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
     internal IReadOnlyList<AgentRow> Found => [.. _rows.Values.Where(row => row.Tool is not null)];
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNone))]
     internal partial bool IsLooking { get; private set; } = true;
+
+    /// <summary>Whether the looking is done and found nothing, nor is any agent attached.</summary>
+    internal bool HasNone => !IsLooking && _rows.Count == 0;
 
     /// <summary>The row opened, whose settings show in place of the list.</summary>
     [ObservableProperty]
@@ -242,6 +246,7 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
             Items.Add(AgentListHeading.Found);
         found.ForEach(Items.Add);
         OnPropertyChanged(nameof(Found));
+        OnPropertyChanged(nameof(HasNone));
         OnPropertyChanged(nameof(OffersSetupPrompt));
     }
 
