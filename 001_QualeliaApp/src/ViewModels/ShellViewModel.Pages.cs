@@ -3,7 +3,8 @@
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
  * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
- * SettingsViewModel over the app's preferences. Activity shows the vault's audit log in a
+ * SettingsViewModel over the app's preferences, Diagnostics a DiagnosticsViewModel over the app's
+ * crash reporting and the window's vault authority. Activity shows the vault's audit log in a
  * LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an AgentActivityViewModel over the
  * vault's authority, which starts looking for the AI tools on this computer.
  */
@@ -13,6 +14,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
 using Qualelia.Core.Audit;
+using Qualelia.App.Session;
 
 namespace Qualelia.App.ViewModels;
 
@@ -34,6 +36,9 @@ internal sealed partial class ShellViewModel
 
     /// <summary>The preferences the settings page changes; set by the app.</summary>
     internal DesktopPreferences? Preferences { get; init; }
+
+    /// <summary>The crash reports the diagnostics page shows and switches; set by the app.</summary>
+    internal CrashReporting? Crashes { get; init; }
 
     /// <summary>The file dialogs the settings page asks for; set by the app.</summary>
     internal IVaultFilePicker? Picker { get; init; }
@@ -60,6 +65,9 @@ internal sealed partial class ShellViewModel
         Items.Selected = Items.Rows.FirstOrDefault(row => row.Title == entry.Title && row.GroupPath == entry.GroupPath);
     }
 
+    /// <summary>The authority answering agents for this window's vault, where the window serves a vault set.</summary>
+    partial void Authoritative(ref AppAuthority? authority);
+
     partial void Paging(Destination value)
     {
         switch (value.Kind)
@@ -83,8 +91,12 @@ internal sealed partial class ShellViewModel
             case DestinationKind.Tokens:
                 Content = new ScopedTokensViewModel(Session, Clipboard);
                 break;
-            case DestinationKind.AgentActivity when Vaults?.All.FirstOrDefault(vault => vault.Session == Session)?.Authority is { } authority:
-                var agents = new AgentActivityViewModel(authority, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
+            case DestinationKind.AgentActivity:
+                AppAuthority? answering = null;
+                Authoritative(ref answering);
+                if (answering is null)
+                    break;
+                var agents = new AgentActivityViewModel(answering, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
                     new Qualelia.Core.Processes.SystemProcessRunner(),
                     () => McpBridgeTargetResult.ForDesktop(AppContext.BaseDirectory, Qualelia.Core.Clients.McpAppImage.ForThisProcess()!,
                         Environment.GetEnvironmentVariable("PATH") ?? string.Empty),
@@ -94,6 +106,12 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Settings when Preferences is not null:
                 Content = new SettingsViewModel(Session, Preferences, Picker);
+                break;
+            case DestinationKind.Diagnostics:
+                AppAuthority? authority = null;
+                Authoritative(ref authority);
+                Content = new DiagnosticsViewModel(Session, System.Environment.GetEnvironmentVariable(Qualelia.Core.Audit.QualeliaHome.Variable),
+                    Crashes, authority, Clipboard);
                 break;
         }
     }

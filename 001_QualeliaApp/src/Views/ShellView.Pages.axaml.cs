@@ -1,7 +1,9 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel, the activity log for a LogViewModel, the
- * scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel; any other content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel,
+ * diagnostics for a DiagnosticsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the activity
+ * log for a LogViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel; any other
+ * content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -26,6 +28,8 @@ internal sealed partial class ShellView
             LogViewModel => new LogView { DataContext = content },
             ScopedTokensViewModel => new ScopedTokensView { DataContext = content },
             AgentActivityViewModel => new AgentActivityView { DataContext = content },
+            DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
+            LockedVaultViewModel => new LockedVaultView { DataContext = content },
             _ => null,
         };
     }
