@@ -6,7 +6,8 @@
  * configuration (or runs its own command), Repair writes it again, Disconnect takes it out, each
  * through the Core's McpClientSetup, and the list is read again. The Connect sheet lists the
  * tools to connect and the entry to copy by hand; the requests waiting for an answer are listed
- * with Show the Prompt.
+ * with Show the Prompt. While the screen shows, it reads who is attached and what waits every two
+ * seconds.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -34,6 +35,7 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
     private readonly TimeProvider _clock;
     private readonly Dictionary<string, AgentRow> _rows = new(StringComparer.Ordinal);
     private IReadOnlyList<McpToolFinding> _found = [];
+    private ITimer? _ticks;
 
     /// <param name="bridge">Where the command the tools' entries start is, found when a tool is connected.</param>
     /// <param name="openActivity">Shows the activity log.</param>
@@ -143,6 +145,13 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
         List();
     }
 
+    /// <summary>Reads again every two seconds while <paramref name="shown"/>, on the UI thread.</summary>
+    internal void Watch(bool shown)
+    {
+        _ticks?.Dispose();
+        _ticks = shown ? _clock.CreateTimer(_ => Notifications.UiThread.Post(Refresh), null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2)) : null;
+    }
+
     /// <summary>Opens a row: its settings show in place of the list.</summary>
     internal void Open(AgentRow row)
     {
@@ -231,20 +240,27 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
         Refresh();
     }
 
+    /// <summary>Lists the rows under their headings; a list that reads the same is left as it is.</summary>
     private void List()
     {
-        Items.Clear();
+        var items = new List<object>();
         if (IsLooking)
-            Items.Add(AgentListHeading.Looking);
+            items.Add(AgentListHeading.Looking);
         var rows = _rows.Values.OrderBy(row => row.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
         var connected = rows.Where(row => row.IsConnected).ToList();
         if (connected.Count > 0)
-            Items.Add(AgentListHeading.Connected);
-        connected.ForEach(Items.Add);
+            items.Add(AgentListHeading.Connected);
+        items.AddRange(connected);
         var found = rows.Except(connected).ToList();
         if (found.Count > 0)
-            Items.Add(AgentListHeading.Found);
-        found.ForEach(Items.Add);
+            items.Add(AgentListHeading.Found);
+        items.AddRange(found);
+        if (!items.SequenceEqual(Items))
+        {
+            Items.Clear();
+            items.ForEach(Items.Add);
+        }
+
         OnPropertyChanged(nameof(Found));
         OnPropertyChanged(nameof(HasNone));
         OnPropertyChanged(nameof(OffersSetupPrompt));
@@ -252,6 +268,7 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
 
     public void Dispose()
     {
+        Watch(false);
         foreach (var row in _rows.Values)
             row.Dispose();
         Rules.Dispose();

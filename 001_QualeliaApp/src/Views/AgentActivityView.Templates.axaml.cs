@@ -4,7 +4,8 @@
  * Connect button (.4). The heading over each group is a markup template, laid out as the
  * compiled-XAML piece .3 (a section title, or the spinner and words while still looking), which
  * stays out of the build: it is decompiled output, calling the XAML compiler's own runtime
- * helpers, and the markup builds the same tree.
+ * helpers, and the markup builds the same tree. While the view is on screen its model reads again
+ * every two seconds.
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -21,5 +22,17 @@ internal sealed partial class AgentActivityView
         this.FindControl<ListBox>("AgentRows")!.DataTemplates.Add(new FuncDataTemplate<AgentRow>((_, _) => BuildAgentRow()));
         this.FindControl<ItemsControl>("WaitingRequests")!.ItemTemplate = new FuncDataTemplate<WaitingRow>((_, scope) => CreateActivityRow(scope));
         this.FindControl<ItemsControl>("FoundTools")!.ItemTemplate = new FuncDataTemplate<AgentRow>((_, _) => BuildFoundToolRow());
+    }
+
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        (DataContext as AgentActivityViewModel)?.Watch(true);
+    }
+
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        (DataContext as AgentActivityViewModel)?.Watch(false);
+        base.OnDetachedFromVisualTree(e);
     }
 }
