@@ -52,7 +52,7 @@ internal sealed record AppCommand(
 	internal KeyGesture? Shown => Keys.Count > 0 ? Keys[0] : null;
 
 	/// <summary>The live header; null for a fixed header.</summary>
-	internal Func<string>? Says { get; init; }
+	internal Func<string>? Says { get; set; }
 
 	/// <summary>The header to announce — <see cref="Says"/> where one rewords it.</summary>
 	internal string HeaderNow => Says?.Invoke() ?? Header;

@@ -21,7 +21,7 @@ public static class ShowInView
         AvaloniaProperty.RegisterAttached<Control, bool>("Scrolls", typeof(ShowInView));
 
     /// <summary>A part with OnShow came into view.</summary>
-    public static event EventHandler<Control>? Shown;
+    public static event Action<Control>? Shown;
 
     static ShowInView()
     {
@@ -31,7 +31,7 @@ public static class ShowInView
                 return;
             border.BringIntoView();
             if (GetOnShow(border))
-                Shown?.Invoke(null, border);
+                Shown?.Invoke(border);
         });
     }
 

@@ -43,7 +43,17 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     internal ProjectFolderViewModel Folder { get; }
 
     [ObservableProperty]
-    internal partial IReadOnlyList<ProjectEnvironment> Environments { get; private set; } = [];
+    internal partial IReadOnlyList<EnvEnvironmentEntries> Environments { get; private set; } = [];
+
+    /// <summary>While an item is being tagged into the chosen stage: the vault's items not in it yet.</summary>
+    [ObservableProperty]
+    internal partial IReadOnlyList<EnvEntryCandidate> Candidates { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial EnvEntryCandidate? Candidate { get; set; }
+
+    [ObservableProperty]
+    internal partial bool IsAddingEntry { get; private set; }
 
     [ObservableProperty]
     internal partial string SelectedProfile { get; set; } = "dev";
@@ -76,7 +86,8 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     internal void Refresh()
     {
         if (_session.Unlocked is not { } vault) return;
-        Environments = ProjectCatalog.Read(vault).Projects.FirstOrDefault(project => project.Name == Name)?.Environments ?? [];
+        Environments = [.. (ProjectCatalog.Read(vault).Projects.FirstOrDefault(project => project.Name == Name)?.Environments ?? [])
+            .Select(stage => new EnvEnvironmentEntries(stage.Name, stage.Members, new RelayCommand(() => BeginAddEntry(stage.Name))))];
         if (Environments.Count > 0 && Environments.All(stage => stage.Name != SelectedProfile)) SelectedProfile = Environments[0].Name;
         var listing = EnvResolution.List(vault, Name, SelectedProfile);
         Variables = [.. listing.Sources.Select(source => new EnvVariableRow(source.Key, source.Entry,
@@ -105,6 +116,32 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         Refresh();
         _changed();
     }
+
+    /// <summary>Chooses <paramref name="stage"/> and offers the vault's items that are not in it.</summary>
+    private void BeginAddEntry(string stage)
+    {
+        SelectedProfile = stage;
+        if (_session.Unlocked is not { } vault) return;
+        Candidates = [.. vault.ReadTags().Select(listed => listed.Name).Where(entry => !Members.Any(member => member.Entry == entry))
+            .Select(entry => new EnvEntryCandidate(entry, EntryNameSanitizer.Sanitize(entry.Title, 128).Text))];
+        Candidate = null;
+        IsAddingEntry = true;
+    }
+
+    /// <summary>Tags the chosen item into the chosen stage.</summary>
+    [RelayCommand]
+    private void AddEntry()
+    {
+        IsAddingEntry = false;
+        if (Candidate is not { } chosen || !ProjectTag.TryFor(Name, SelectedProfile, out var tag, out _)) return;
+        var saved = _session.Write(vault => vault.AddTag(chosen.Entry, tag), changed => changed);
+        _report(saved.Problem("add it again"));
+        Refresh();
+        _changed();
+    }
+
+    [RelayCommand]
+    private void CancelAddEntry() => IsAddingEntry = false;
 
     [RelayCommand]
     private void BeginAddProfile()

@@ -2,7 +2,8 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page.
+ * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an
+ * EnvSetsViewModel.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -60,6 +61,9 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Trash:
                 Content = new TrashViewModel(Session);
+                break;
+            case DestinationKind.EnvSets:
+                Content = new EnvSetsViewModel(Session, Clipboard);
                 break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);

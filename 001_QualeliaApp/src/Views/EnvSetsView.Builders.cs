@@ -70,11 +70,11 @@ internal sealed partial class EnvSetsView
         title.Classes.Add("title");
         title.Bind(TextBlock.TextProperty, new Binding(nameof(EnvProjectViewModel.Name)));
 
-        var stages = new ComboBox { ItemTemplate = new FuncDataTemplate<ProjectEnvironment>((stage, _) => new TextBlock { Text = stage?.Name }) };
+        var stages = new ComboBox { ItemTemplate = new FuncDataTemplate<EnvEnvironmentEntries>((stage, _) => new TextBlock { Text = stage?.Name }) };
         Avalonia.Automation.AutomationProperties.SetName(stages, Strings.AddStageLabel);
         stages.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(EnvProjectViewModel.Environments)));
         stages.Bind(SelectingItemsControl.SelectedValueProperty, new Binding(nameof(EnvProjectViewModel.SelectedProfile)) { Mode = BindingMode.TwoWay });
-        stages.SelectedValueBinding = new Binding(nameof(ProjectEnvironment.Name));
+        stages.SelectedValueBinding = new Binding(nameof(EnvEnvironmentEntries.Name));
 
         var actions = new WrapPanel { Orientation = Orientation.Horizontal };
         actions.Children.Add(CommandButton(Strings.CopyAsDotEnv, "Copy.CopyDotEnvCommand", "sm"));
@@ -117,6 +117,16 @@ internal sealed partial class EnvSetsView
         };
         members.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(EnvProjectViewModel.Members)));
 
+        var candidates = new ComboBox { MinWidth = 240 };
+        Avalonia.Automation.AutomationProperties.SetName(candidates, Strings.AddItem);
+        candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(EnvProjectViewModel.Candidates)));
+        candidates.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(EnvProjectViewModel.Candidate)) { Mode = BindingMode.TwoWay });
+        var addEntry = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        addEntry.Bind(IsVisibleProperty, new Binding(nameof(EnvProjectViewModel.IsAddingEntry)));
+        addEntry.Children.Add(candidates);
+        addEntry.Children.Add(CommandButton(Strings.AddItem, nameof(EnvProjectViewModel.AddEntryCommand), "sm", "primary"));
+        addEntry.Children.Add(CommandButton(Strings.Cancel, nameof(EnvProjectViewModel.CancelAddEntryCommand), "sm"));
+
         var detail = new StackPanel { Spacing = 12 };
         detail.Children.Add(title);
         detail.Children.Add(stages);
@@ -124,6 +134,7 @@ internal sealed partial class EnvSetsView
         detail.Children.Add(addStage);
         detail.Children.Add(variables);
         detail.Children.Add(members);
+        detail.Children.Add(addEntry);
         return detail;
     }
 

@@ -1,7 +1,7 @@
 /*
  * Joins ShellView.axaml.cs and ShellView.2.axaml.cs to the frame: the model's changes, the drag
- * handlers and Escape go to their handlers, the window's commands are told when the sidebar moves,
- * and each Content gets its page from the templates.
+ * handlers and Escape go to their handlers, and the window's commands are told when the sidebar
+ * moves; each Content's page is ShellView.Pages.axaml.cs's.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -22,8 +22,16 @@ internal sealed partial class ShellView
 
     partial void Hook(ShellViewModel? old, ShellViewModel? now)
     {
-        if (old is not null) old.PropertyChanged -= OnShellChanged;
-        if (now is not null) now.PropertyChanged += OnShellChanged;
+        if (old is not null)
+        {
+            old.PropertyChanged -= OnShellChanged;
+            old.SearchFocusRequested -= OnSearchFocusRequested;
+        }
+        if (now is not null)
+        {
+            now.PropertyChanged += OnShellChanged;
+            now.SearchFocusRequested += OnSearchFocusRequested;
+        }
         if (_hooked)
             return;
         _hooked = true;
@@ -32,19 +40,5 @@ internal sealed partial class ShellView
         AddHandler(DragDrop.DragLeaveEvent, OnDragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(KeyDownEvent, OnDiscardPromptEscape, RoutingStrategies.Tunnel);
-    }
-
-    partial void ShowPage(object? content)
-    {
-        var page = this.FindControl<ContentControl>("Page")!;
-        page.Content = content switch
-        {
-            LockedVaultViewModel locked => Templates.LockedVaultPage(),
-            EntriesViewModel => Templates.EntriesPage(),
-            SettingsViewModel => Templates.SettingsPage(),
-            _ => null,
-        };
-        if (page.Content is Control control)
-            control.DataContext = content;
     }
 }

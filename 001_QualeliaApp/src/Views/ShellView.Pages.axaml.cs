@@ -1,6 +1,6 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel; any other content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the Environments page for an EnvSetsViewModel; any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -21,6 +21,7 @@ internal sealed partial class ShellView
             EntriesViewModel => new EntriesView { DataContext = content },
             TrashViewModel => new TrashView { DataContext = content },
             RecommendationsViewModel => new RecommendationsView { DataContext = content },
+            EnvSetsViewModel => new EnvSetsView { DataContext = content },
             _ => null,
         };
     }

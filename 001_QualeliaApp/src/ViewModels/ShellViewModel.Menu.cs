@@ -1,0 +1,155 @@
+/*
+ * What the application menu asks of the shell beyond its pages: a new project and a .env file on
+ * the Environments page, another app's export read into the vault (ExportImportViewModel over the
+ * page), an item shared as a link (the share dialog over the page), a link opened (the received
+ * share over the page), the generator dialog, the search box, a file dropped on the shell, and
+ * whether anything covers the page. The window supplies the file chooser and opens the generator's window.
+ */
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Navigation;
+using Qualelia.Core;
+using Qualelia.Core.Account;
+using Qualelia.Core.Sharing;
+
+namespace Qualelia.App.ViewModels;
+
+internal sealed partial class ShellViewModel
+{
+    /// <summary>Asks the person for a file to import; set by the window.</summary>
+    internal Func<Task<string?>>? ChooseImportFile { get; set; }
+
+    /// <summary>Another app's export being read and imported, over the page.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasImport))]
+    internal partial ExportImportViewModel? Importing { get; private set; }
+
+    internal bool HasImport => Importing is not null;
+
+    /// <summary>The share dialog for one item, over the page.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasShare))]
+    internal partial SharingViewModel? Sharing { get; private set; }
+
+    internal bool HasShare => Sharing is not null;
+
+    /// <summary>A share link being opened, over the page.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasReceived))]
+    internal partial ReceiveShareViewModel? Received { get; private set; }
+
+    internal bool HasReceived => Received is not null;
+
+    /// <summary>Whether the generator's window is open over the shell; the window sets it.</summary>
+    [ObservableProperty]
+    internal partial bool HasGeneratorDialog { get; set; }
+
+    /// <summary>Whether an item sheet covers the page; the sheets set it.</summary>
+    [ObservableProperty]
+    internal partial bool HasSheet { get; set; }
+
+    /// <summary>Whether the shell waits for a touch of a hardware key; the key's prompt sets it.</summary>
+    [ObservableProperty]
+    internal partial bool IsWaitingForTouch { get; set; }
+
+    /// <summary>The table on the page whose order View › Reset List Order resets; set by the page that shows one.</summary>
+    internal TableState? TableInView { get; set; }
+
+    /// <summary>Asks the window to open the generator.</summary>
+    internal event EventHandler? GeneratorRequested;
+
+    /// <summary>Asks the page's search box for the keyboard.</summary>
+    internal event EventHandler? SearchFocusRequested;
+
+    internal void FocusSearch() => SearchFocusRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>The items page, with the keyboard in its search box.</summary>
+    internal void StartSearch()
+    {
+        Current = Destinations.Of(DestinationKind.Entries);
+        FocusSearch();
+    }
+
+    /// <summary>Whether leaving for <paramref name="leave"/> asks first about a link opened and not saved; <paramref name="then"/> runs on yes.</summary>
+    internal bool AsksBeforeDroppingShare(ShareLeave leave, Action then) => Received?.AskBeforeLeaving(leave, then) == true;
+
+    [RelayCommand]
+    private void NewProject()
+    {
+        Current = Destinations.Of(DestinationKind.EnvSets);
+        if (Content is EnvSetsViewModel sets) sets.NewProjectCommand.Execute(null);
+    }
+
+    /// <summary>Import .env: the Environments page, with the open project's file chooser.</summary>
+    [RelayCommand]
+    private void ImportEnv()
+    {
+        Current = Destinations.Of(DestinationKind.EnvSets);
+        if (Content is EnvSetsViewModel { OpenProject: { } project } && project.Folder.ChooseFileCommand.CanExecute(null))
+            project.Folder.ChooseFileCommand.Execute(null);
+    }
+
+    private bool CanImport() => Session.IsUnlocked && !HasImport;
+
+    [RelayCommand(CanExecute = nameof(CanImport))]
+    private async Task Import()
+    {
+        if (ChooseImportFile is not null && await ChooseImportFile() is { } path)
+            await ImportFrom(path);
+    }
+
+    private Task ImportFrom(string path)
+    {
+        var import = new ExportImportViewModel(Session, path, text => Notice = text, chooseAnother: () => { Importing = null; return ImportCommand.ExecuteAsync(null); });
+        import.Closed += (_, _) => { if (Importing == import) Importing = null; ImportCommand.NotifyCanExecuteChanged(); };
+        Importing = import;
+        ImportCommand.NotifyCanExecuteChanged();
+        return import.ReadAsync();
+    }
+
+    /// <summary>What a file dropped on the shell does: a vault opens beside this one, any other file is read as another app's export.</summary>
+    internal FileDrop? OfferFile(string path)
+    {
+        if (!Session.IsUnlocked || HasImport) return null;
+        var name = Path.GetFileName(path);
+        return string.Equals(Path.GetExtension(path), ".kdbx", StringComparison.OrdinalIgnoreCase)
+            ? new FileDrop($"Open {name} beside this vault", () => Hand(path), false)
+            : new FileDrop($"Import {name}", () => _ = ImportFrom(path), false);
+    }
+
+    /// <summary>Says that a dropped file is not taken.</summary>
+    internal void RefuseFile(string path) => Notice = $"{Path.GetFileName(path)} can't be opened here.";
+
+    [RelayCommand]
+    private void OpenGenerator() => GeneratorRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>The share dialog for <paramref name="item"/>.</summary>
+    [RelayCommand(CanExecute = nameof(CanShare))]
+    private void Share(EntryName? item)
+    {
+        if (item is null || Session.Unlocked is not { } vault || Session.Home is not { } home) return;
+        var transport = ShareClient.CreateTransport();
+        var accounts = new AccountStore(home);
+        SharingViewModel? sharing = null;
+        sharing = new SharingViewModel(new ShareService(new ShareClient(transport), accounts, Session.Clock), vault, Session.Clock,
+            () => Session.Write(_ => true, changed => changed), item, new AccountSignIn(new AccountClient(transport), accounts, Session.Clock),
+            Clipboard, () => { if (Sharing == sharing) Sharing = null; sharing?.Dispose(); });
+        Sharing = sharing;
+    }
+
+    private bool CanShare(EntryName? item) => item is not null && Session.IsUnlocked;
+
+    /// <summary>Opens a share link the person pastes, over the page.</summary>
+    [RelayCommand]
+    private void OpenShareLink()
+    {
+        var transport = ShareClient.CreateTransport();
+        var accounts = Session.Home is { } home ? new AccountStore(home) : null;
+        ReceiveShareViewModel? received = null;
+        received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts!), Clipboard,
+            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => Notice = text,
+            () => { if (Received == received) Received = null; }, Session.Clock,
+            accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock));
+        Received = received;
+    }
+}
