@@ -2,8 +2,8 @@
  * What the application menu asks of the shell beyond its pages: a new project and a .env file on
  * the Environments page, another app's export read into the vault (ExportImportViewModel over the
  * page), an item shared as a link (the share dialog over the page), a link opened (the received
- * share over the page), the generator dialog, the search box, a file dropped on the shell, and
- * whether anything covers the page. The window supplies the file chooser and opens the generator's window.
+ * share over the page), the generator dialog, the search box, and whether anything covers the
+ * page. The window supplies the file chooser and opens the generator's window.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -106,19 +106,6 @@ internal sealed partial class ShellViewModel
         ImportCommand.NotifyCanExecuteChanged();
         return import.ReadAsync();
     }
-
-    /// <summary>What a file dropped on the shell does: a vault opens beside this one, any other file is read as another app's export.</summary>
-    internal FileDrop? OfferFile(string path)
-    {
-        if (!Session.IsUnlocked || HasImport) return null;
-        var name = Path.GetFileName(path);
-        return string.Equals(Path.GetExtension(path), ".kdbx", StringComparison.OrdinalIgnoreCase)
-            ? new FileDrop($"Open {name} beside this vault", () => Hand(path), false)
-            : new FileDrop($"Import {name}", () => _ = ImportFrom(path), false);
-    }
-
-    /// <summary>Says that a dropped file is not taken.</summary>
-    internal void RefuseFile(string path) => Notice = $"{Path.GetFileName(path)} can't be opened here.";
 
     [RelayCommand]
     private void OpenGenerator() => GeneratorRequested?.Invoke(this, EventArgs.Empty);
