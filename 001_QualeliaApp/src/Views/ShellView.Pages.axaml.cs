@@ -1,8 +1,9 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
  * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the Environments page
- * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel; any
- * other content leaves the area empty under its heading.
+ * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the
+ * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel; any other content leaves
+ * the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -25,6 +26,8 @@ internal sealed partial class ShellView
             RecommendationsViewModel => new RecommendationsView { DataContext = content },
             EnvSetsViewModel => new EnvSetsView { DataContext = content },
             LockedVaultViewModel => new LockedVaultView { DataContext = content },
+            SettingsViewModel => new SettingsView { DataContext = content },
+            DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
             _ => null,
         };
     }
