@@ -105,7 +105,7 @@ internal sealed partial class ShellViewModel
                 _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker);
+                Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
                 break;
             case DestinationKind.Diagnostics:
                 AppAuthority? authority = null;
