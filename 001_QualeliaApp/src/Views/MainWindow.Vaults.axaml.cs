@@ -1,7 +1,7 @@
 /*
  * The main window over several vaults at once: once Serve hands it the set, the shell stays while
- * any vault of the set is open, another vault opens beside the others (its locked page in the
- * shell), and Close Vault closes the window's own vault within the set.
+ * any vault of the set is open, and another vault opens beside the others (its locked page in the
+ * shell); the menu's commands reach the set too.
  */
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -16,6 +16,7 @@ public partial class MainWindow
     internal void Serve(OpenVaults vaults)
     {
         _vaults = vaults;
+        JoinMenu();
         vaults.Opened += (_, _) => UiThread.Post(ShowScreen);
         vaults.Locked += (_, _) => UiThread.Post(ShowScreen);
         ShowScreen();
@@ -28,13 +29,5 @@ public partial class MainWindow
         if (_vaults is null || _shell is null || !AnyUnlocked)
             return;
         served = _shell.Show(_vaults.Add(path).Session);
-    }
-
-    partial void ClosingInSet(ref bool closed)
-    {
-        if (_vaults is null)
-            return;
-        _vaults.Close(_vaults.InView);
-        closed = true;
     }
 }

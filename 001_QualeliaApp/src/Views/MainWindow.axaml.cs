@@ -3,19 +3,20 @@
  * around an open vault). Join hands it the window's session and the two screens' models: while
  * the vault is open the shell shows, else the unlock screen, which offers the vault that was open
  * when it locked. With several vaults (MainWindow.Vaults.axaml.cs) the shell stays while any of
- * them is open. The menu button carries the File commands for vaults; Ctrl+L and Ctrl+O are their
- * chords, and Escape leaves an unlock screen opened over a vault that is still open.
+ * them is open. The menu button carries the application's menus (AppCommands, made into a flyout
+ * by AppMenu); their chords are answered here, right-clicking a row opens its menu, and Escape
+ * leaves an unlock screen opened over a vault that is still open.
  */
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
-using CommunityToolkit.Mvvm.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Qualelia.App.Notifications;
-using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
-using Qualelia.Core;
 using Qualelia.Core.Audit;
-using Qualelia.Core.Recent;
 
 namespace Qualelia.App.Views;
 
@@ -29,6 +30,7 @@ public partial class MainWindow : Window
     private bool _choosing;
     private UnlockView? _unlockView;
     private ShellView? _shellView;
+    private AppCommands? _commands;
 
     public MainWindow() => InitializeComponent();
 
@@ -48,9 +50,69 @@ public partial class MainWindow : Window
             if (e.PropertyName == nameof(ShellViewModel.WindowTitle) && Screen.Content is ShellView)
                 Title = shell.WindowTitle;
         };
+        shell.ChooseImportFile = () => (Picker as StorageVaultFilePicker)?.PickExportAsync() ?? Task.FromResult<string?>(null);
+        shell.GeneratorRequested += (_, _) => OpenGenerator();
         KeyDown += OnChord;
-        MenuButton.Flyout = FileMenu();
+        AddHandler(ContextRequestedEvent, OnContextRequested);
+        JoinMenu();
         ShowScreen();
+    }
+
+    /// <summary>The application's commands, as this window's menu and chords reach them.</summary>
+    internal AppCommands? Commands => _commands;
+
+    /// <summary>Makes the commands over this window's session, screens and vault set, and the menu from them.</summary>
+    private void JoinMenu()
+    {
+        if (_session is null || _unlock is null || _shell is null)
+            return;
+        _commands = new AppCommands(new AppCommandHost
+        {
+            Session = _session,
+            Vaults = _vaults,
+            Shell = () => Screen.Content is ShellView ? _shell : null!,
+            Unlock = () => _unlock,
+            Home = _session.Home,
+            Window = () => this,
+            OpenAnother = OpenAnother,
+            About = () => new AboutWindow().ShowDialog(this),
+            Quit = () => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown(),
+            OpenWeb = address => { if (address is not null) _ = Launcher.LaunchUriAsync(address); },
+            Search = () => _commands?.StartSearch(),
+            Updates = (Application.Current as App)?.Updates,
+        });
+        MenuButton.Flyout = AppMenu.Flyout(_commands);
+        if (_shellView is not null)
+            _shellView.Commands = _commands;
+    }
+
+    /// <summary>The generator dialog over this window; the shell is covered while it is open.</summary>
+    private void OpenGenerator()
+    {
+        if (_shell is null)
+            return;
+        var dialog = GeneratePasswordWindow.Standalone(_shell.Clipboard);
+        _shell.HasGeneratorDialog = true;
+        dialog.Closed += (_, _) => _shell.HasGeneratorDialog = false;
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>A right click on a row that has a menu of its own opens that menu.</summary>
+    private void OnContextRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (_commands is null || e.Source is not Control source)
+            return;
+        foreach (var control in source.GetSelfAndVisualAncestors().OfType<Control>())
+        {
+            if (control.DataContext is not { } row || !AppCommands.HasContextMenu(row))
+                continue;
+            if (_commands.ContextMenu(row) is { } entries)
+            {
+                AppMenu.Context(entries).ShowAt(control, true);
+                e.Handled = true;
+            }
+            return;
+        }
     }
 
     private void Opened()
@@ -81,7 +143,7 @@ public partial class MainWindow : Window
         var shown = Screen.Content;
         if (AnyUnlocked && !_choosing)
         {
-            Screen.Content = _shellView ??= new ShellView { DataContext = _shell };
+            Screen.Content = _shellView ??= new ShellView { DataContext = _shell, Commands = _commands };
             Title = _shell.WindowTitle;
             return;
         }
@@ -115,45 +177,6 @@ public partial class MainWindow : Window
     /// <summary>Opens the vault at <paramref name="path"/> beside the others, where there is a set.</summary>
     partial void OpeningBeside(string path, ref bool served);
 
-    /// <summary>The unlock screen showing, if one is.</summary>
-    private UnlockViewModel? Unlocking => Screen.Content is UnlockView { DataContext: UnlockViewModel unlock } ? unlock : null;
-
-    private void Lock()
-    {
-        if (AnyUnlocked && _shell is not null)
-            _shell.LockCommand.Execute(null);
-    }
-
-    private void OpenVault()
-    {
-        if (Unlocking is { } unlock && !AnyUnlocked)
-            Commands.Press(unlock.BrowseCommand);
-        else
-            OpenAnother(null);
-    }
-
-    private void OpenRecent(string path)
-    {
-        if (Unlocking is { } unlock && !AnyUnlocked)
-            unlock.Offer(path);
-        else
-            OpenAnother(path);
-    }
-
-    /// <summary>Closes the vault on screen.</summary>
-    private void CloseVault()
-    {
-        var closed = false;
-        ClosingInSet(ref closed);
-        if (!closed)
-            _session?.Lock(VaultLockReason.Closed);
-        _choosing = false;
-        ShowScreen();
-    }
-
-    /// <summary>Closes the vault on screen through the set, where there is one.</summary>
-    partial void ClosingInSet(ref bool closed);
-
     private void OnChord(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape && _choosing)
@@ -163,60 +186,9 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        if (!e.KeyModifiers.HasFlag(Chord))
+        if (_commands?.ForChord(e.Key, e.KeyModifiers) is not { } command)
             return;
-        switch (e.Key)
-        {
-            case Key.L when AnyUnlocked:
-                Lock();
-                break;
-            case Key.O:
-                OpenVault();
-                break;
-            default:
-                return;
-        }
+        command.Run();
         e.Handled = true;
     }
-
-    private static KeyModifiers Chord => OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
-
-    /// <summary>The File commands for vaults.</summary>
-    private MenuFlyout FileMenu()
-    {
-        var recent = new MenuItem { Header = Strings.OpenRecent };
-        var flyout = new MenuFlyout
-        {
-            Items =
-            {
-                Item(Strings.OpenVault, new RelayCommand(OpenVault), Key.O),
-                recent,
-                Item(Strings.CreateAVault, new RelayCommand(() => Commands.Press(Unlocking!.StartCreateCommand), () => Unlocking is not null)),
-                Item(Strings.RestoreABackupLabel, new RelayCommand(() => Commands.Press(Unlocking!.StartRestoreCommand), () => Unlocking is not null)),
-                new Separator(),
-                Item(Strings.LockLabel, new RelayCommand(Lock, () => AnyUnlocked), Key.L),
-                Item(Strings.CloseVault, new RelayCommand(CloseVault, () => AnyUnlocked)),
-            },
-        };
-        flyout.Opening += (_, _) =>
-        {
-            // Reread each time, so the commands and the recent list say how things stand now.
-            foreach (var item in flyout.Items.OfType<MenuItem>())
-                (item.Command as IRelayCommand)?.NotifyCanExecuteChanged();
-            recent.Items.Clear();
-            var home = _session?.Home;
-            foreach (var vault in home is null ? [] : RecentVaults.Load(QualeliaHome.RecentPath(home)))
-                recent.Items.Add(Item(DisplayTextSanitizer.Sanitize(Path.GetFileName(vault.Path), 512).Text,
-                    new RelayCommand(() => OpenRecent(vault.Path))));
-            recent.IsEnabled = recent.Items.Count > 0;
-        };
-        return flyout;
-    }
-
-    private static MenuItem Item(string header, IRelayCommand command, Key? key = null) => new()
-    {
-        Header = header,
-        Command = command,
-        InputGesture = key is { } chord ? new KeyGesture(chord, Chord) : null,
-    };
 }

@@ -36,6 +36,9 @@ internal sealed class StorageVaultFilePicker(Func<TopLevel?> window) : IVaultFil
 
     public Task<string?> PickReferenceFileAsync(string suggestedName, string? folder) => SaveAsync("Save the reference file", suggestedName, folder, _any);
 
+    /// <summary>Another app's export to import (File › Import from Another App).</summary>
+    public Task<string?> PickExportAsync() => OpenAsync("Import from another app", null, _any);
+
     private async Task<string?> OpenAsync(string title, string? directory, params FilePickerFileType[] types)
     {
         if (Provider() is not { CanOpen: true } provider)
