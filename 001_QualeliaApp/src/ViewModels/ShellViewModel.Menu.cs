@@ -7,6 +7,7 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Notifications;
 using Qualelia.App.Navigation;
 using Qualelia.Core;
 using Qualelia.Core.Account;
@@ -100,7 +101,7 @@ internal sealed partial class ShellViewModel
 
     private Task ImportFrom(string path)
     {
-        var import = new ExportImportViewModel(Session, path, text => Notice = text, chooseAnother: () => { Importing = null; return ImportCommand.ExecuteAsync(null); });
+        var import = new ExportImportViewModel(Session, path, text => Notice = text, chooseAnother: () => { Importing = null; return ImportCommand.ExecuteAsync(null); }, post: UiThread.Post);
         import.Closed += (_, _) => { if (Importing == import) Importing = null; ImportCommand.NotifyCanExecuteChanged(); };
         Importing = import;
         ImportCommand.NotifyCanExecuteChanged();

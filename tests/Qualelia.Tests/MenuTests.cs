@@ -1,0 +1,107 @@
+// The application menu as the main window joins it (AppCommands over the window's session and
+// screens): File › Import from Another App opens the import view, File › New Project starts a
+// project that the Project menu then acts on, and File › Lock (Ctrl+L) locks the vault.
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Qualelia.App;
+using Qualelia.App.Resources;
+using Qualelia.App.Session;
+using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
+using Qualelia.Core;
+using Qualelia.Core.Internal;
+using Qualelia.Core.Projects;
+
+namespace Qualelia.Tests;
+
+public sealed class MenuTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-menu-").FullName;
+    private readonly AppVaultSession _session;
+
+    public MenuTests()
+    {
+        TestKeyDerivation.Cheap = true;
+        _session = new AppVaultSession(Path.Combine(_dir, "home"));
+        var created = _session.Create(Path.Combine(_dir, "v.kdbx"), "correct horse", "correct horse", null, out var failure);
+        Assert.True(created == VaultCreationOutcome.Created, failure);
+    }
+
+    public void Dispose()
+    {
+        _session.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>The main window joined as the app joins it, shown over the open vault.</summary>
+    private (MainWindow Window, ShellViewModel Shell) Open()
+    {
+        var window = new MainWindow();
+        var shell = new ShellViewModel(_session, window.OpenAnother);
+        window.Join(_session, new UnlockViewModel(_session, window.Picker), shell);
+        window.Show();
+        return (window, shell);
+    }
+
+    private static AppCommand Command(MainWindow window, string menu, string header) =>
+        window.Commands!.Menus.Single(group => group.Header == menu).Entries.OfType<AppCommand>().Single(command => command.Header == header);
+
+    [Fact]
+    public async Task ImportFromAnotherAppOpensTheImportView()
+    {
+        var (shown, file) = await Headless.Run(() =>
+        {
+            var (window, shell) = Open();
+            shell.ChooseImportFile = () => Task.FromResult<string?>(Path.Combine(AppContext.BaseDirectory, "Data", "bitwarden.json"));
+            Command(window, Strings.FileMenu, AppCommands.ImportHeader).Run();
+            window.UpdateLayout();
+            var view = window.GetVisualDescendants().OfType<ExportImportView>().SingleOrDefault();
+            var file = shell.Importing?.FileName;
+            shell.Importing?.CancelCommand.Execute(null);
+            window.Close();
+            return (view?.IsEffectivelyVisible == true, file);
+        });
+        Assert.True(shown);
+        Assert.Equal("bitwarden.json", file);
+    }
+
+    [Fact]
+    public async Task NewProjectFromTheMenuCreatesAProjectTheProjectMenuActsOn()
+    {
+        var addsStage = await Headless.Run(() =>
+        {
+            var (window, shell) = Open();
+            window.Commands!.NewProject.Run();
+            var sets = (EnvSetsViewModel)shell.Content!;
+            sets.NewProjectName = "web";
+            sets.CreateProjectCommand.Execute(null);
+            var canAdd = Command(window, Strings.Project, Strings.AddStageLabel).CanRun();
+            window.Close();
+            return canAdd;
+        });
+        Assert.Equal(["web"], ProjectCatalog.Read(_session.Unlocked!).Projects.Select(project => project.Name));
+        Assert.True(addsStage);
+    }
+
+    [Fact]
+    public async Task LockFromTheMenuLocksAndShowsTheUnlockScreen()
+    {
+        var (chord, unlocking) = await Headless.Run(async () =>
+        {
+            var (window, _) = Open();
+            var lockNow = Command(window, Strings.FileMenu, Strings.LockLabel);
+            var chord = window.Commands!.ForChord(Key.L, KeyModifiers.Control) == lockNow;
+            lockNow.Run();
+            for (var i = 0; i < 100 && _session.IsUnlocked; i++)
+                await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+            var unlocking = window.Screen.Content is UnlockView;
+            window.Close();
+            return (chord, unlocking);
+        }).Unwrap();
+        Assert.True(chord);
+        Assert.False(_session.IsUnlocked);
+        Assert.True(unlocking);
+    }
+}
