@@ -2,19 +2,20 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
- * SettingsViewModel over the app's preferences, Diagnostics a DiagnosticsViewModel over the app's
- * crash reporting and the window's vault authority. Activity shows the vault's audit log in a
- * LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an AgentActivityViewModel over the
- * vault's authority, which starts looking for the AI tools on this computer.
+ * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an
+ * EnvSetsViewModel. Settings shows a SettingsViewModel over the app's preferences, Diagnostics a
+ * DiagnosticsViewModel over the app's crash reporting and the window's vault authority. Activity
+ * shows the vault's audit log in a LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an
+ * AgentActivityViewModel over the vault's authority, which starts looking for the AI tools on this
+ * computer.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
-using Qualelia.Core.Audit;
 using Qualelia.App.Session;
+using Qualelia.Core.Audit;
 
 namespace Qualelia.App.ViewModels;
 
@@ -79,6 +80,9 @@ internal sealed partial class ShellViewModel
             case DestinationKind.Trash:
                 Content = new TrashViewModel(Session);
                 break;
+            case DestinationKind.EnvSets:
+                Content = new EnvSetsViewModel(Session, Clipboard);
+                break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
@@ -105,7 +109,7 @@ internal sealed partial class ShellViewModel
                 _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker);
+                Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
                 break;
             case DestinationKind.Diagnostics:
                 AppAuthority? authority = null;
