@@ -152,7 +152,7 @@ public static class ApproverProtocol
                 {
                     Vault = Text(root, "vault") ?? string.Empty,
                     Session = Text(root, "session") ?? string.Empty,
-                    ShellStart = root.TryGetProperty("shellStart", out var start) && start.TryGetInt64(out var ticks) ? ticks : null,
+                    ShellStart = root.TryGetProperty("shellStart", out var start) && start.ValueKind == JsonValueKind.Number && start.TryGetInt64(out var ticks) ? ticks : null,
                     FileLines = Strings(root, "fileLines") ?? [],
                 },
                 "rules-change" => new RulesChangeRequest(

@@ -178,8 +178,8 @@ public sealed class ApproverHandler : IApproverHandler
         Item = _source.ItemId(item.Name) ?? EntryHandle.For(item.Name),
         Title = EntryNameSanitizer.Sanitize(item.Name.Title, 128).Text,
         Group = EntryNameSanitizer.SanitizePath(item.Name.GroupPath).Text,
-        Username = EntryNameSanitizer.Sanitize(item.Username, 128).Text,
-        Url = EntryNameSanitizer.Sanitize(item.Url, 256).Text,
+        Username = item.Username.Length > 0 ? EntryNameSanitizer.Sanitize(item.Username, 128).Text : string.Empty,
+        Url = item.Url.Length > 0 ? EntryNameSanitizer.Sanitize(item.Url, 256).Text : string.Empty,
         Protected = _source.IsProtected(item.Name, field),
     };
 
