@@ -7,12 +7,14 @@
  *   approver-client [--pipe NAME] [--vault PATH] [--label LABEL] KIND [name=value ...]
  *
  * The pipe is --pipe, else QUALELIA_APPROVER. KIND is attach, names, credential, find, env-profile,
- * token-env, run, shell-load, shell-alive, save, set, item_change, rules-change or lock. Fields
+ * token-env, run, shell-load, shell-alive, save, set, item_change, edit (action=add, set, remove,
+ * remove-field, env-set or env-remove), rules-change or lock. Fields
  * name the request's members (entry=, field=, reason=, project=, profile=, command="a b", ...);
  * lists (expose=, keys=, items=) are comma-separated, items= as entry:field pairs.
  */
 using System.Text;
 using Qualelia.Core;
+using Qualelia.Core.Editing;
 using Qualelia.Core.Ipc;
 
 var arguments = args.ToList();
@@ -43,6 +45,8 @@ var fields = arguments.Skip(1).Select(static pair => pair.Split('=', 2)).ToDicti
 string Field(string name, string otherwise = "") => fields.TryGetValue(name, out var value) ? value : otherwise;
 IReadOnlyList<string> List(string name) => Field(name).Split(',', StringSplitOptions.RemoveEmptyEntries);
 IReadOnlyList<string> Words(string name) => Field(name).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+// A stated value= goes as it is; without one the holder generates it.
+NewSecret Secret() => fields.TryGetValue("value", out var value) ? NewSecret.Of(value) : NewSecret.Generated(SecretRecipe.Default);
 
 await using var client = await ApproverClient.TryConnectAsync(pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
 if (client is null)
@@ -121,6 +125,16 @@ object request = kind switch
         Target = Field("target"), Vault = vault, Session = session,
     },
     "lock" => new LockRequest { Vault = vault, Session = session },
+    "edit" => new EditRequest(Field("action") switch
+    {
+        "add" => new AddItem(EntryName.Parse(Field("entry")), fields.GetValueOrDefault("username"), fields.GetValueOrDefault("url"), fields.GetValueOrDefault("notes"), Secret()),
+        "set" => new SetPassword(EntryName.Parse(Field("entry")), Secret()),
+        "remove" => new RemoveItem(Field("item")),
+        "remove-field" => new RemoveField(Field("item"), Field("field")),
+        "env-set" => new EnvSetKey(Field("project"), Field("environment", "dev"), Field("key"), Field("entry"), Secret()),
+        "env-remove" => new EnvRemoveKey(Field("project"), Field("environment", "dev"), Field("key"), Field("entry")),
+        var other => throw new ArgumentException($"{other} is not an edit this client sends (add, set, remove, remove-field, env-set, env-remove)"),
+    }) { Vault = vault, Session = session },
     _ => throw new ArgumentException($"{kind} is not a request this client sends"),
 };
 

@@ -172,6 +172,7 @@ public static class ApproverProtocol
                 "browser-release" => root.Deserialize<BrowserReleaseRequest>(Options),
                 "browser-show" => root.Deserialize<BrowserShowRequest>(Options),
                 "browser-lock" => root.Deserialize<BrowserLockRequest>(Options),
+                "edit" => EditOf(root),
                 _ => null,
             });
 
@@ -227,6 +228,49 @@ public static class ApproverProtocol
 
         return framed;
     }
+
+    /// <summary>An edit request as <see cref="EditRequestFrame"/> spreads it: the action word and that action's own fields; null for an action word this protocol does not name.</summary>
+    private static EditRequest? EditOf(JsonElement root)
+    {
+        var word = Text(root, "action");
+        if (Enum.GetValues<EditAction>().Where(action => ActionWord(action) == word).Select(static action => (EditAction?)action).FirstOrDefault() is not { } action)
+        {
+            return null;
+        }
+
+        string Said(string name) => Text(root, name) ?? string.Empty;
+        var name = new EntryName(Said("group"), Said("title"));
+        SecretRecipe? recipe = root.TryGetProperty("generate", out var generate) && generate.ValueKind == JsonValueKind.Object ? RecipeOf(generate) : null;
+        var secret = Text(root, "value") is { } value ? NewSecret.Of(value) : recipe is { } drawn ? NewSecret.Generated(drawn) : null;
+        TerminalEdit edit = action switch
+        {
+            EditAction.Add => new AddItem(name, Text(root, "username"), Text(root, "url"), Text(root, "notes"), secret),
+            EditAction.Set => new SetPassword(name, secret),
+            EditAction.SetFields => new SetFields(name, [.. Rows(root, "fields").Select(row => new FieldWrite(Text(row, "name") ?? string.Empty, Text(row, "value"), Flag(root, "plain") ? false : null))]),
+            EditAction.Remove => new RemoveItem(Said("item")),
+            EditAction.Rotate => new RotatePassword(name, recipe ?? SecretRecipe.Default),
+            EditAction.RemoveField => new RemoveField(Said("item"), Said("field")),
+            EditAction.EnvSet => new EnvSetKey(Said("project"), Said("environment"), Said("key"), Said("entry"), secret),
+            EditAction.EnvRemove => new EnvRemoveKey(Said("project"), Said("environment"), Said("key"), Said("entry")),
+            EditAction.EnvPull => new EnvPullFile(Said("project"), Said("environment"), Said("entry"), Said("dotenv")),
+            _ => new TagItem(Said("project"), Said("environment"), Said("item"), action == EditAction.EnvTag),
+        };
+        return new EditRequest(edit) { Vault = Text(root, "vault"), Session = Text(root, "session") };
+    }
+
+    /// <summary>The recipe <see cref="RecipeFrame"/> sends: words and their separator, or a length, an alphabet and whether lookalikes are left out.</summary>
+    private static SecretRecipe RecipeOf(JsonElement generate) => Text(generate, "kind") == "words"
+        ? SecretRecipe.For(PassphraseRecipe.Default with
+        {
+            WordCount = Number(generate, "words") ?? PassphraseRecipe.Default.WordCount,
+            Separator = Text(generate, "separator") is { Length: > 0 } separator ? separator[0] : PassphraseRecipe.Default.Separator,
+        })
+        : SecretRecipe.For(PasswordRecipe.Default with
+        {
+            Length = Number(generate, "length") ?? PasswordRecipe.Default.Length,
+            Alphabet = (PasswordAlphabet)(Number(generate, "alphabet") ?? (int)PasswordRecipe.Default.Alphabet),
+            ExcludeLookalikes = Flag(generate, "noLookalikes"),
+        });
 
     private static EnvResolved Resolved(JsonElement root) =>
         new(Text(root, "project") ?? string.Empty, Text(root, "profile"), (EnvOutcome)(Number(root, "outcome") ?? (int)EnvOutcome.Unreadable))

@@ -2,7 +2,7 @@
  * The one answerer behind a vault's endpoint. An attach is granted the session id of the lifetime
  * the vault is unlocked under, and every later request must carry it: a vault locked or unlocked
  * anew since then refuses the old session. Each kind of request goes to the service that decides
- * it (credentials and names, edits, saves, item changes, browsers, env, run and shell loads), and every answer is recorded
+ * it (credentials and names, linked sets, edits, saves, item changes, browsers, env, run and shell loads), and every answer is recorded
  * in the audit log before it leaves; a grant the log could not take is refused instead.
  */
 using System.Collections.Concurrent;
@@ -200,6 +200,78 @@ public sealed partial class SessionAuthority : IApproverHandler
         return reply.Set.Outcome == EnvOutcome.Resolved && !recorded
             ? new EnvReply(EnvResolved.Refused(project, EnvOutcome.Unusable, null, profile, null), "the audit log could not be written") { Refusal = AuditMethod.Failed }
             : reply;
+    }
+
+    /// <summary>A linked set: two to four fields the person allows together in the set window, each recorded as released.</summary>
+    public async ValueTask<SetReply> RequestSetAsync(SetRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
+        var set = string.Join(", ", request.Items.Select(static item => item.Entry + " · " + item.Field));
+        SetReply Denied(AuditMethod method, string reason)
+        {
+            var recorded = _recorder.Recorded(RequestRecords.SetRefused(client, set, request.Items, request.Reason, method, reason, [], request.Exposure, request.Session, _vault.Key));
+            return new SetReply { Decision = AuditDecision.Denied, Method = method, Reason = reason, Session = request.Session, Recorded = recorded };
+        }
+
+        if (Refusal(request.Session) is { } refused)
+        {
+            return Denied(refused.Method, refused.Reason);
+        }
+
+        if (Live() is not { } lifetime)
+        {
+            return Denied(AuditMethod.VaultLocked, "the vault is locked; unlock it in the qualelia app");
+        }
+
+        if (SetRequestRules.Check(request.Items, request.Reason) is { } problem)
+        {
+            return Denied(AuditMethod.InvalidRequest, $"the request's {problem.Argument} {problem.Rule}");
+        }
+
+        if (!EntryExposure.TryCreate(request.Exposure, out var exposure, out var badExposure))
+        {
+            return Denied(AuditMethod.InvalidRequest, "this bridge's --expose is not usable: " + badExposure);
+        }
+
+        var source = new VaultCredentialSource(() => _environments.VaultFor(lifetime), _clock);
+        var names = new List<EntryName>();
+        foreach (var item in request.Items)
+        {
+            if (!source.TryResolve(item.Entry, out var name, out _) || !EntryExposure.Permits(exposure!.Reach(name, source.Tags(name)), item.Field))
+            {
+                return Denied(AuditMethod.OutOfScope, "no item this bridge can see answers to " + EntryNameSanitizer.Sanitize(item.Entry, 128).Text);
+            }
+
+            names.Add(name);
+        }
+
+        var prompt = SetPrompt.For(request.ClientName, request.ClientLabel, names.Zip(request.Items, static (name, item) => (name, item.Field)), request.Reason);
+        var answer = await _environments.Gate.AskAsync([.. names.Zip(request.Items, static (name, item) => ApprovalGate.FieldKey(EntryHandle.For(name), item.Field))],
+            prompt, cancellationToken, ApprovalGate.Asker(request.ClientLabel, connectionId)).ConfigureAwait(false);
+        if (!answer.Releases() || !lifetime.IsLive)
+        {
+            return Denied(lifetime.IsLive ? answer.ToAuditMethod() : AuditMethod.VaultLocked, "a person did not allow the set");
+        }
+
+        var fields = new List<SetField>();
+        foreach (var (name, item) in names.Zip(request.Items))
+        {
+            if (!source.TryRead(name, item.Field, out var value, out _, out _))
+            {
+                return Denied(AuditMethod.Unfillable, $"{ApprovalPrompt.Shown(name)} holds no {EntryNameSanitizer.Sanitize(item.Field, 64).Text}");
+            }
+
+            using (value)
+            {
+                fields.Add(new SetField { Entry = ApprovalPrompt.Shown(name), Field = item.Field, Value = new string(value.Value), Item = source.ItemId(name) });
+            }
+        }
+
+        // No value leaves that the log does not hold.
+        return RequestRecords.SetReleased(client, set, request.Items, request.Reason, fields, "a person allowed the set", request.Exposure, request.Session, _vault.Key).All(_recorder.Recorded)
+            ? new SetReply { Decision = AuditDecision.Granted, Method = AuditMethod.Prompt, Reason = "granted", Fields = fields, Session = request.Session, Recorded = true }
+            : new SetReply { Decision = AuditDecision.Denied, Method = AuditMethod.Failed, Reason = "the audit log could not be written, so nothing was released", Session = request.Session };
     }
 
     public ValueTask<LockReply> LockAsync(LockRequest request, string connectionId, CancellationToken cancellationToken)
