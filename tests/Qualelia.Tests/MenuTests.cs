@@ -87,7 +87,7 @@ public sealed class MenuTests : IDisposable
     [Fact]
     public async Task LockFromTheMenuLocksAndShowsTheUnlockScreen()
     {
-        var (chord, unlocking) = await Headless.Run(async () =>
+        var (chord, unlocking) = await Headless.RunAsync(async () =>
         {
             var (window, _) = Open();
             var lockNow = Command(window, Strings.FileMenu, Strings.LockLabel);
@@ -99,7 +99,7 @@ public sealed class MenuTests : IDisposable
             var unlocking = window.Screen.Content is UnlockView;
             window.Close();
             return (chord, unlocking);
-        }).Unwrap();
+        });
         Assert.True(chord);
         Assert.False(_session.IsUnlocked);
         Assert.True(unlocking);
