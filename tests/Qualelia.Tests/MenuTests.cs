@@ -2,7 +2,6 @@
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, and File › Lock (Ctrl+L) locks the vault.
 using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Qualelia.App;
 using Qualelia.App.Resources;
@@ -93,9 +92,8 @@ public sealed class MenuTests : IDisposable
             var lockNow = Command(window, Strings.FileMenu, Strings.LockLabel);
             var chord = window.Commands!.ForChord(Key.L, KeyModifiers.Control) == lockNow;
             lockNow.Run();
-            for (var i = 0; i < 100 && _session.IsUnlocked; i++)
+            for (var i = 0; i < 250 && window.Screen.Content is not UnlockView; i++)
                 await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
             var unlocking = window.Screen.Content is UnlockView;
             window.Close();
             return (chord, unlocking);
