@@ -95,8 +95,12 @@ internal sealed partial class ShellViewModel
             case DestinationKind.Tokens:
                 Content = new ScopedTokensViewModel(Session, Clipboard);
                 break;
-            case DestinationKind.AgentActivity when Vaults?.All.FirstOrDefault(vault => vault.Session == Session)?.Authority is { } served:
-                var agents = new AgentActivityViewModel(served, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
+            case DestinationKind.AgentActivity:
+                AppAuthority? answering = null;
+                Authoritative(ref answering);
+                if (answering is null)
+                    break;
+                var agents = new AgentActivityViewModel(answering, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
                     new Qualelia.Core.Processes.SystemProcessRunner(),
                     () => McpBridgeTargetResult.ForDesktop(AppContext.BaseDirectory, Qualelia.Core.Clients.McpAppImage.ForThisProcess()!,
                         Environment.GetEnvironmentVariable("PATH") ?? string.Empty),
