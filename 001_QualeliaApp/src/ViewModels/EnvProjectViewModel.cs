@@ -22,7 +22,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     private readonly Action<string?> _report;
     private readonly Action _changed;
 
-    internal EnvProjectViewModel(AppVaultSession session, ClipboardCountdown clipboard, string name, Action<string?> report, Action changed)
+    internal EnvProjectViewModel(AppVaultSession session, ClipboardCountdown clipboard, string name, Action<string?> report, Action changed, IVaultFilePicker? picker = null)
     {
         _session = session;
         _report = report;
@@ -30,7 +30,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         Name = name;
         Copy = new EnvCopyMenu(session, clipboard, name, () => SelectedProfile, () => Folder?.Directory ?? string.Empty, () => null, null, report, (text, _) => report(text));
         Paste = new EnvPasteViewModel(session, clipboard, name, () => SelectedProfile, text => report(text), (text, _) => report(text), () => { Refresh(); _changed(); });
-        Folder = new ProjectFolderViewModel(session, name, null, report, (text, _) => report(text));
+        Folder = new ProjectFolderViewModel(session, name, picker, report, (text, _) => report(text));
         Refresh();
     }
 

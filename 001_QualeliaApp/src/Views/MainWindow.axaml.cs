@@ -82,6 +82,9 @@ public partial class MainWindow : Window
             Updates = (Application.Current as App)?.Updates,
         });
         MenuButton.Flyout = AppMenu.Flyout(_commands);
+        // macOS shows the same menus in its menu bar.
+        if (_commands.Mac)
+            NativeMenu.SetMenu(this, AppMenu.Bar(_commands));
         if (_shellView is not null)
             _shellView.Commands = _commands;
     }
