@@ -186,8 +186,8 @@ public class UnlockTests : IDisposable
             Dispatcher.UIThread.RunJobs();
             var open = window.FindControl<ContentControl>("Screen")!.Content;
             window.KeyPress(Key.L, RawInputModifiers.Control, PhysicalKey.L, "l");
-            SpinWait.SpinUntil(() => !inView.IsUnlocked, TimeSpan.FromSeconds(5));
-            Dispatcher.UIThread.RunJobs();
+            // The session lets the vault go before it raises Locked, which the screen follows: wait for the screen.
+            SpinWait.SpinUntil(() => { Dispatcher.UIThread.RunJobs(); return window.FindControl<ContentControl>("Screen")!.Content is UnlockView; }, TimeSpan.FromSeconds(5));
             var locked = window.FindControl<ContentControl>("Screen")!.Content;
             window.Close();
             inView.Dispose();
