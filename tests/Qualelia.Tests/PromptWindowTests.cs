@@ -15,7 +15,7 @@ public sealed class PromptWindowTests
     [Fact]
     public async Task The_approval_window_opens_for_a_credential_question_and_Deny_answers_it()
     {
-        var (window, answer) = await Headless.Run(async () =>
+        var (window, answer) = await Headless.RunAsync(async () =>
         {
             var channel = new WindowApprovalChannel();
             var prompt = ApprovalPrompt.For("test", new EntryName("Work", "GitHub"), "password", "deploy the site", "tester");
@@ -25,7 +25,7 @@ public sealed class PromptWindowTests
             var model = (ApprovalViewModel)shown!.DataContext!;
             model.DenyCommand.Execute(null);
             return (shown.GetType().Name, await asking);
-        }).Unwrap();
+        });
 
         Assert.Equal(nameof(ApprovalWindow), window);
         Assert.Equal(ApprovalAnswer.Denied, answer);
