@@ -1,8 +1,10 @@
 /*
  * The shell's page area for the pages that are in: the items screen for an EntriesViewModel and
- * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the settings for a SettingsViewModel,
- * diagnostics for a DiagnosticsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel; any other
- * content leaves the area empty under its heading.
+ * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the Environments page
+ * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the
+ * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel, the activity log for a
+ * LogViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
+ * any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
 using Qualelia.App.ViewModels;
@@ -23,9 +25,13 @@ internal sealed partial class ShellView
             EntriesViewModel => new EntriesView { DataContext = content },
             TrashViewModel => new TrashView { DataContext = content },
             RecommendationsViewModel => new RecommendationsView { DataContext = content },
+            EnvSetsViewModel => new EnvSetsView { DataContext = content },
+            LockedVaultViewModel => new LockedVaultView { DataContext = content },
             SettingsViewModel => new SettingsView { DataContext = content },
             DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
-            LockedVaultViewModel => new LockedVaultView { DataContext = content },
+            LogViewModel => new LogView { DataContext = content },
+            ScopedTokensViewModel => new ScopedTokensView { DataContext = content },
+            AgentActivityViewModel => new AgentActivityView { DataContext = content },
             _ => null,
         };
     }
