@@ -6,11 +6,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Session;
 using Qualelia.Core;
+using Qualelia.Core.Processes;
 using Qualelia.Core.Projects;
 
 namespace Qualelia.App.ViewModels;
@@ -19,18 +21,24 @@ namespace Qualelia.App.ViewModels;
 internal sealed partial class EnvProjectViewModel : ObservableObject
 {
     private readonly AppVaultSession _session;
+    private readonly ClipboardCountdown _clipboard;
     private readonly Action<string?> _report;
     private readonly Action _changed;
 
-    internal EnvProjectViewModel(AppVaultSession session, ClipboardCountdown clipboard, string name, Action<string?> report, Action changed)
+    internal EnvProjectViewModel(AppVaultSession session, ClipboardCountdown clipboard, string name, Action<string?> report, Action changed, IVaultFilePicker? picker = null)
     {
         _session = session;
+        _clipboard = clipboard;
         _report = report;
         _changed = changed;
         Name = name;
-        Copy = new EnvCopyMenu(session, clipboard, name, () => SelectedProfile, () => Folder?.Directory ?? string.Empty, () => null, null, report, (text, _) => report(text));
+        Copy = new EnvCopyMenu(session, clipboard, name, () => SelectedProfile, () => Folder?.Mapping?.Directory ?? string.Empty, () => null, picker, report, (text, _) => report(text));
         Paste = new EnvPasteViewModel(session, clipboard, name, () => SelectedProfile, text => report(text), (text, _) => report(text), () => { Refresh(); _changed(); });
-        Folder = new ProjectFolderViewModel(session, name, null, report, (text, _) => report(text));
+        Folder = new ProjectFolderViewModel(session, name, picker, report, (text, _) => report(text), KeysOf, () => { Refresh(); _changed(); })
+        {
+            Git = new SystemProcessRunner(),
+            SelectedStage = () => SelectedProfile,
+        };
         Refresh();
     }
 
@@ -64,6 +72,22 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     [ObservableProperty]
     internal partial IReadOnlyList<EnvMemberRow> Members { get; private set; } = [];
 
+    /// <summary>The stages side by side: one column per stage, one row per key (the compare).</summary>
+    [ObservableProperty]
+    internal partial IReadOnlyList<EnvProfileColumn> Columns { get; private set; } = [];
+
+    [ObservableProperty]
+    internal partial IReadOnlyList<EnvKeyRow> Keys { get; private set; } = [];
+
+    /// <summary>The stage whose name is being edited, or null.</summary>
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsRenamingStage))]
+    internal partial string? RenamingStage { get; private set; }
+
+    internal bool IsRenamingStage => RenamingStage is not null;
+
+    [ObservableProperty]
+    internal partial string StageNameText { get; set; } = string.Empty;
+
     [ObservableProperty]
     internal partial bool IsAddingProfile { get; private set; }
 
@@ -91,11 +115,73 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         if (Environments.Count > 0 && Environments.All(stage => stage.Name != SelectedProfile)) SelectedProfile = Environments[0].Name;
         var listing = EnvResolution.List(vault, Name, SelectedProfile);
         Variables = [.. listing.Sources.Select(source => new EnvVariableRow(source.Key, source.Entry,
-            new RelayCommand(() => Copy.CopyDotEnvCommand.Execute(null)),
-            new RelayCommand(() => Paste.FocusCommand.Execute(null)),
+            new AsyncRelayCommand(() => CopyValue(source.Key)),
+            new RelayCommand(() => Paste.BeginSet(source.Key)),
             new RelayCommand(() => Remove(source))))];
         Members = [.. (Environments.FirstOrDefault(stage => stage.Name == SelectedProfile)?.Members ?? [])
             .Select(entry => new EnvMemberRow(entry, new RelayCommand(() => Untag(entry))))];
+        var matrix = EnvMatrix.Build(vault, Name, _session.Clock);
+        Columns = [.. matrix.Profiles.Select(stage => new EnvProfileColumn(stage.Name, stage.IsProtected, stage.Name == SelectedProfile,
+            new RelayCommand(() => SelectedProfile = stage.Name))
+        {
+            MissingCount = matrix.Rows.Count(row => row.Cells.Any(cell => cell.Profile == stage.Name && cell.State == EnvCellState.Missing)),
+            IsRenaming = stage.Name == RenamingStage,
+            Rename = new RelayCommand(() => BeginRenameStage(stage.Name)),
+        })];
+        Keys = matrix.Profiles.All(stage => stage.Name != SelectedProfile) ? [] : [.. matrix.Rows.Select(row => new EnvKeyRow(row.Key,
+            [.. row.Cells.Select(cell => EnvProfileCell.Of(cell, cell.Profile == SelectedProfile ? Variables.FirstOrDefault(variable => variable.Key == row.Key) : null))],
+            SelectedProfile))];
+        Copy.Refresh([.. Variables.Select(variable => variable.Key)]);
+        Copy.Changed();
+        Folder.Refresh([.. Environments.Select(stage => stage.Name)]);
+    }
+
+    /// <summary>Copies one variable's value, read at the moment of the copy.</summary>
+    private Task CopyValue(string key) =>
+        _session.Unlocked is { } vault && EnvResolution.List(vault, Name, SelectedProfile).Variables.FirstOrDefault(variable => variable.Key == key) is { } found
+            ? _clipboard.CopyAsync(found.Value, key) : Task.CompletedTask;
+
+    /// <summary>The keys a stage holds, for the folder's scan.</summary>
+    private IReadOnlyList<string> KeysOf(string stage) =>
+        _session.Unlocked is { } vault ? [.. EnvResolution.List(vault, Name, stage).Sources.Select(source => source.Key)] : [];
+
+    private void BeginRenameStage(string stage)
+    {
+        StageNameText = stage;
+        RenamingStage = stage;
+        Refresh();
+    }
+
+    [RelayCommand]
+    private void CancelStageRename()
+    {
+        RenamingStage = null;
+        Refresh();
+    }
+
+    /// <summary>Renames the stage being edited: its items' tags and its home item, through the Core's preview.</summary>
+    [RelayCommand]
+    private void CommitStageRename()
+    {
+        if (RenamingStage is not { } stage) return;
+        var renamed = StageNameText.Trim();
+        string? problem = null;
+        var saved = _session.Write(vault =>
+        {
+            var rename = StageRename.Preview(vault, Name, stage, renamed);
+            problem = rename.Refusal;
+            return problem is null && rename.TryApply(vault, out problem);
+        }, changed => changed);
+        _report(string.IsNullOrEmpty(problem) ? saved.Problem("rename it again") : problem);
+        RenamingStage = null;
+        if (string.IsNullOrEmpty(problem) && saved.Value)
+        {
+            Folder.RenameStage(stage, renamed);
+            SelectedProfile = renamed;
+        }
+
+        Refresh();
+        _changed();
     }
 
     partial void OnSelectedProfileChanged(string value) => Refresh();

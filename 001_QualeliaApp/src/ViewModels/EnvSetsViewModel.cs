@@ -19,12 +19,14 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
 {
     private readonly AppVaultSession _session;
     private readonly ClipboardCountdown _clipboard;
+    private readonly IVaultFilePicker? _picker;
     private IReadOnlyList<EnvListRow> _all = [];
 
-    internal EnvSetsViewModel(AppVaultSession session, ClipboardCountdown clipboard)
+    internal EnvSetsViewModel(AppVaultSession session, ClipboardCountdown clipboard, IVaultFilePicker? picker = null)
     {
         _session = session;
         _clipboard = clipboard;
+        _picker = picker;
         Refresh();
     }
 
@@ -108,7 +110,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     partial void OnSelectedEnvironmentChanged(EnvListRow? value) =>
         SelectedProject = value is null ? null
             : SelectedProject?.Name == value.Name ? SelectedProject
-            : new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh);
+            : new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh, _picker);
 
     private void Filter() =>
         FilteredEnvironments = [.. _all.Where(row => row.Name.Contains(EnvironmentSearch.Trim(), StringComparison.OrdinalIgnoreCase))];
