@@ -90,7 +90,7 @@ internal sealed partial class ShellViewModel
             project.Folder.ChooseFileCommand.Execute(null);
     }
 
-    private bool CanImport() => Session.IsUnlocked && !HasImport;
+    private bool CanImport() => Session.IsUnlocked && !HasImport && !HasKeePassImport;
 
     [RelayCommand(CanExecute = nameof(CanImport))]
     private async Task Import()
@@ -101,6 +101,12 @@ internal sealed partial class ShellViewModel
 
     private Task ImportFrom(string path)
     {
+        if (Qualelia.Core.Import.KdbxImport.Inspect(path, out _) is not null)
+        {
+            ImportKeePass(path);
+            return Task.CompletedTask;
+        }
+
         var import = new ExportImportViewModel(Session, path, text => Notice = text, chooseAnother: () => { Importing = null; return ImportCommand.ExecuteAsync(null); }, post: UiThread.Post);
         import.Closed += (_, _) => { if (Importing == import) Importing = null; ImportCommand.NotifyCanExecuteChanged(); };
         Importing = import;
