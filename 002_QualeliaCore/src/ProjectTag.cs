@@ -30,13 +30,13 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
         }
 
         var parts = tag[Prefix.Length..].Split(':');
-        return parts.Length <= 2 && IsName(parts[0]) && (parts.Length == 1 || IsName(parts[1]))
+        return parts.Length <= 2 && IsName(parts[0]) && (parts.Length == 1 || IsStage(parts[1]))
             ? new ProjectTag(ProjectTagKind.Member, tag, parts[0], parts.Length == 2 ? parts[1] : "dev")
             : new ProjectTag(ProjectTagKind.Malformed, tag, null, null)
             {
                 Problem = parts.Length > 2 ? "it has more than one ':' after the project"
                     : !IsName(parts[0]) ? $"a project's name is 1 to {NameLength} letters, digits, '.', '_' or '-'"
-                    : $"a stage's name is 1 to {NameLength} letters, digits, '.', '_' or '-'",
+                    : $"a stage's name is 1 to {NameLength} lower-case letters, digits, '.', '_' or '-'",
             };
     }
 
@@ -50,9 +50,9 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
             return false;
         }
 
-        if (!string.IsNullOrEmpty(environment) && !IsName(environment))
+        if (!string.IsNullOrEmpty(environment) && !IsStage(environment))
         {
-            problem = $"an environment's name is 1 to {NameLength} letters, digits, '.', '_' or '-'";
+            problem = $"an environment's name is 1 to {NameLength} lower-case letters, digits, '.', '_' or '-'";
             return false;
         }
 
@@ -60,6 +60,9 @@ public sealed record ProjectTag(ProjectTagKind Kind, string Tag, string? Project
         problem = string.Empty;
         return true;
     }
+
+    /// <summary>A stage's name is a name in lower case (what is typed for one is lower-cased).</summary>
+    private static bool IsStage(string name) => IsName(name) && !name.Any(char.IsUpper);
 
     private static bool IsName(string? name) =>
         name is { Length: > 0 and <= NameLength } && name.All(static c => char.IsLetterOrDigit(c) || c is '.' or '_' or '-');

@@ -164,7 +164,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     private void CommitStageRename()
     {
         if (RenamingStage is not { } stage) return;
-        var renamed = StageNameText.Trim();
+        var renamed = EnvNameTyping.Stage(StageNameText.Trim());
         string? problem = null;
         var saved = _session.Write(vault =>
         {
@@ -240,7 +240,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
     [RelayCommand]
     private void AddProfile()
     {
-        var stage = NewProfileName.Trim();
+        var stage = EnvNameTyping.Stage(NewProfileName.Trim());
         if (!ProjectTag.TryFor(Name, stage, out var tag, out var problem) || !EnvProfileNames.IsValid(stage, out _))
         {
             _report(problem);
