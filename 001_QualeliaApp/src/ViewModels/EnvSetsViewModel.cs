@@ -36,7 +36,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     [ObservableProperty]
     internal partial string EnvironmentSearch { get; set; } = string.Empty;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasSelection))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasSelection)), NotifyCanExecuteChangedFor(nameof(ImportEnvCommand))]
     internal partial EnvListRow? SelectedEnvironment { get; set; }
 
     /// <summary>The row a menu acts on; picks it like a click.</summary>
@@ -94,21 +94,27 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
             return;
         }
 
+        // Read before the list is replaced: the list control lets go of a row that is no longer in it.
+        var open = SelectedEnvironment?.Name;
         var catalog = ProjectCatalog.Read(vault);
         _all = [.. catalog.Projects.Select(project => new EnvListRow(project.Name,
             project.Environments.SelectMany(stage => stage.Members).Distinct().Count()))];
         MalformedTags = [.. catalog.Problems.Select(problem => new EnvTagProblemRow(problem,
-            new RelayCommand(() => { }), new RelayCommand(() => FixTag(problem))))];
+            new RelayCommand(() => { }), new RelayCommand(() => BeginTagFix(problem))))];
+        _refreshing = true;
         Filter();
-        var open = SelectedEnvironment?.Name;
+        _refreshing = false;
         SelectedEnvironment = open is null ? null : _all.FirstOrDefault(row => row.Name == open);
         SelectedProject?.Refresh();
     }
 
     partial void OnEnvironmentSearchChanged(string value) => Filter();
 
+    /// <summary>While the list is replaced, the row it lets go of keeps its project open.</summary>
+    private bool _refreshing;
+
     partial void OnSelectedEnvironmentChanged(EnvListRow? value) =>
-        SelectedProject = value is null ? null
+        SelectedProject = value is null ? (_refreshing ? SelectedProject : null)
             : SelectedProject?.Name == value.Name ? SelectedProject
             : new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh, _picker);
 
@@ -165,6 +171,40 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         IsAddingProject = false;
         Refresh();
         SelectedEnvironment = _all.FirstOrDefault(row => row.Name == name);
+    }
+
+    /// <summary>The tag being fixed, while its change is asked.</summary>
+    private ProjectTagProblem? _fixing;
+
+    [ObservableProperty]
+    internal partial bool IsFixingTag { get; private set; }
+
+    /// <summary>What the tag being fixed becomes.</summary>
+    [ObservableProperty]
+    internal partial IReadOnlyList<string> TagSuggestions { get; private set; } = [];
+
+    private void BeginTagFix(ProjectTagProblem problem)
+    {
+        _fixing = problem;
+        TagSuggestions = [problem.Tag + " → " + problem.Tag.ToLowerInvariant()];
+        IsFixingTag = true;
+    }
+
+    [RelayCommand]
+    private void CancelTagFix() => IsFixingTag = false;
+
+    [RelayCommand]
+    private void ConfirmTagFix()
+    {
+        IsFixingTag = false;
+        if (_fixing is { } problem) FixTag(problem);
+    }
+
+    /// <summary>Import .env: the open project's file chooser.</summary>
+    [RelayCommand(CanExecute = nameof(HasSelection))]
+    private void ImportEnv()
+    {
+        if (OpenProject?.Folder.ChooseFileCommand is { } choose && choose.CanExecute(null)) choose.Execute(null);
     }
 
     /// <summary>Puts the lower-case form of the problem's tag in its place.</summary>

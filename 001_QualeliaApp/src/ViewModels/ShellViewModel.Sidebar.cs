@@ -4,6 +4,7 @@
  * closing one vault from its row leaves the others as they are. A file dropped on the window is
  * offered as a vault to open beside these.
  */
+using Qualelia.App.Navigation;
 using Qualelia.App.Session;
 using Qualelia.Core;
 
@@ -51,7 +52,14 @@ internal sealed partial class ShellViewModel
     {
         if (value is VaultRow { Vault.IsLocked: true } row)
             ShowLocked(row.Vault);
-        else if (value is VaultRow or PlaceRow)
+        // A place opens its page: Environments the projects, Trash the trash, the others the items.
+        else if (value is PlaceRow place)
+        {
+            var kind = place.Place switch { ItemPlace.Environments => DestinationKind.EnvSets, ItemPlace.Trash => DestinationKind.Trash, _ => DestinationKind.Entries };
+            if (Current.Kind == kind) Paging(Current);
+            else Current = Destinations.Of(kind);
+        }
+        else if (value is VaultRow)
             Content = null;
     }
 
