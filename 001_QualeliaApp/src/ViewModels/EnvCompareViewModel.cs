@@ -47,11 +47,11 @@ internal sealed record EnvPastePreviewRow(
         _ => ShortReason(row),
       },
       Also: AlsoChanges(row.AlsoIn, project),
-      IsRefused: row.Change == EnvPasteChange.Unchanged)
+      IsRefused: row.Change == EnvPasteChange.Refused)
   {
     // The Change column holds the short refusal wording, and this keeps the full sanitized reason
     // for the tooltip, so a refused row reads briefly but can still be explained.
-    Tip = row.Change == EnvPasteChange.Unchanged
+    Tip = row.Change == EnvPasteChange.Refused
         ? EntryNameSanitizer.SanitizeProse(row.Reason).Text : null,
   };
 
@@ -97,7 +97,7 @@ internal sealed record EnvPastePreviewRow(
     var key = row.Key;
     if (key.Length == 0) return EntryNameSanitizer.SanitizeProse(row.Reason).Text;
     if (FieldNameRules.IsStandard(key)) return Strings.PasteStandardName;
-    return EnvConvention.IsHomeVariableName(key)
+    return EnvConvention.IsHomeVariableName(key) || !EnvConvention.IsValidKey(key, out var why) && !why!.Contains("prefix", System.StringComparison.Ordinal)
         ? EntryNameSanitizer.SanitizeProse(row.Reason).Text
         : Strings.PasteReservedPrefix;
   }

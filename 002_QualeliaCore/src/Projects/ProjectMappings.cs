@@ -9,7 +9,7 @@ using Qualelia.Infrastructure;
 namespace Qualelia.Core.Projects;
 
 /// <summary>One project's folder in one vault, and the stage the folder uses ("dev" unless set).</summary>
-public sealed record ProjectMapping(string Vault, string Project, string Directory, string? stage)
+public sealed record ProjectMapping(string Vault, string Project, string Directory, [property: System.Text.Json.Serialization.JsonIgnore] string? stage)
 {
     public string Stage { get; init; } = stage ?? "dev";
 }
