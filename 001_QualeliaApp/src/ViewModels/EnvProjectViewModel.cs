@@ -44,6 +44,9 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
 
     internal string Name { get; }
 
+    /// <summary>Raised with the new name once the project is renamed, so the list can keep it open.</summary>
+    internal event EventHandler<string>? Renamed;
+
     internal EnvCopyMenu Copy { get; }
 
     internal EnvPasteViewModel Paste { get; }
@@ -287,6 +290,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         IsRenaming = false;
         Folder.RenameMapping(renamed);
         _changed();
+        if (string.IsNullOrEmpty(problem) && saved.Value) Renamed?.Invoke(this, renamed);
     }
 
     [RelayCommand]

@@ -116,7 +116,13 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     partial void OnSelectedEnvironmentChanged(EnvListRow? value) =>
         SelectedProject = value is null ? (_refreshing ? SelectedProject : null)
             : SelectedProject?.Name == value.Name ? SelectedProject
-            : new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh, _picker);
+            : Opened(new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh, _picker));
+
+    private EnvProjectViewModel Opened(EnvProjectViewModel project)
+    {
+        project.Renamed += (_, name) => SelectedEnvironment = _all.FirstOrDefault(row => row.Name == name);
+        return project;
+    }
 
     private void Filter() =>
         FilteredEnvironments = [.. _all.Where(row => row.Name.Contains(EnvironmentSearch.Trim(), StringComparison.OrdinalIgnoreCase))];
