@@ -1,6 +1,10 @@
 // The Environments screen through the app's own view models over an unlocked vault: a new project
-// with its dev stage, a second stage, a variable listed and removed; and the screen's view built
-// from its pieces showing the project in its list.
+// with its dev stage, a second stage, a variable typed in, listed and removed; a pasted .env
+// previewed and written, a repeated or malformed key refused; the stages compared; a stage copied
+// as .env, as references and as its run command, and exported; a folder linked, scanned and its
+// .env moved in (git's ignore check for real); a .env file imported into a stage; a stage and the
+// project renamed and deleted; a malformed project tag found and fixed; and the screen's view
+// built from its pieces showing the project in its list.
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Qualelia.App.Clipboard;
@@ -9,6 +13,7 @@ using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
 using Qualelia.Core;
 using Qualelia.Core.Internal;
+using Qualelia.Core.Projects;
 
 namespace Qualelia.Tests;
 
@@ -17,6 +22,7 @@ public sealed class EnvScreenTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-envscreen-").FullName;
     private readonly AppVaultSession _session;
     private readonly ClipboardCountdown _clipboard;
+    private readonly Board _board = new();
 
     public EnvScreenTests()
     {
@@ -24,7 +30,7 @@ public sealed class EnvScreenTests : IDisposable
         _session = new AppVaultSession(Path.Combine(_dir, "home"));
         var created = _session.Create(Path.Combine(_dir, "v.kdbx"), "correct horse", "correct horse", null, out var failure);
         Assert.True(created == VaultCreationOutcome.Created, failure);
-        _clipboard = new ClipboardCountdown(new Board(), TimeProvider.System);
+        _clipboard = new ClipboardCountdown(_board, TimeProvider.System);
     }
 
     public void Dispose()
@@ -53,19 +59,163 @@ public sealed class EnvScreenTests : IDisposable
         Assert.Equal(["dev"], project.Environments.Select(stage => stage.Name));
 
         project.BeginAddProfileCommand.Execute(null);
-        project.NewProfileName = "prod";
+        project.NewProfileName = "Prod";
         project.AddProfileCommand.Execute(null);
         Assert.Equal(["dev", "prod"], project.Environments.Select(stage => stage.Name));
         Assert.Equal("prod", project.SelectedProfile);
 
-        var store = new EnvStore(_session.Unlocked!);
-        Assert.True(store.TryApply(store.Plan("web", "prod", [new EnvVariable("API_URL", "https://example.org")], null), out _));
-        project.Refresh();
+        project.Paste.NewName = "api_url";
+        foreach (var c in "https://example.org") project.Paste.NewValue.Type(c);
+        project.Paste.SaveNewCommand.Execute(null);
         var variable = Assert.Single(project.Variables);
         Assert.Equal("API_URL", variable.Key);
 
         variable.RemoveCommand.Execute(null);
         Assert.Empty(project.Variables);
+    }
+
+    private EnvProjectViewModel Project(string name, string text)
+    {
+        var project = NewProject(name).OpenProject!;
+        var store = new EnvStore(_session.Unlocked!);
+        Assert.True(store.TryApply(EnvImport.PlanText(store, name, "dev", text.AsSpan()).Write, out var refused), refused);
+        project.Refresh();
+        return project;
+    }
+
+    [Fact]
+    public async Task PastedDotEnvIsPreviewedThenWritten()
+    {
+        var project = NewProject("web").OpenProject!;
+        await _clipboard.CopyPlainAsync("API_URL=https://example.org\nTOKEN=abc # old\n", "test");
+        await project.Paste.PasteCommand.ExecuteAsync(null);
+        Assert.True(project.Paste.IsPreviewing);
+        Assert.Equal(["API_URL", "TOKEN"], project.Paste.Rows.Select(row => row.Key));
+        Assert.Contains("TOKEN", project.Paste.Notes);
+        Assert.Empty(project.Variables);
+
+        project.Paste.ConfirmCommand.Execute(null);
+        Assert.Equal(["API_URL", "TOKEN"], project.Variables.Select(variable => variable.Key));
+    }
+
+    [Fact]
+    public async Task RepeatedAndMalformedKeysAreRefusedWithTheirMessage()
+    {
+        var project = NewProject("web").OpenProject!;
+        await _clipboard.CopyPlainAsync("A_KEY=1\nA_KEY=2\n9BAD=x\n", "test");
+        await project.Paste.PasteCommand.ExecuteAsync(null);
+        var refused = project.Paste.Rows.Where(row => row.IsRefused).ToList();
+        Assert.Equal(2, refused.Count);
+        Assert.Contains("given again", refused[0].Change);
+        Assert.Contains("not a variable name", refused[1].Change);
+    }
+
+    [Fact]
+    public void TwoStagesAreComparedKeyByKey()
+    {
+        var project = Project("web", "API_URL=http://localhost\nSHARED=same\n");
+        var store = new EnvStore(_session.Unlocked!);
+        Assert.True(store.TryApply(store.Plan("web", "prod", [new EnvVariable("SHARED", "same")], null), out _));
+        project.Refresh();
+
+        Assert.Equal(["dev", "prod"], project.Columns.Select(column => column.Name));
+        Assert.Equal(1, project.Columns[1].MissingCount);
+        var apiUrl = project.Keys.Single(row => row.Key == "API_URL");
+        Assert.True(apiUrl.Cells.Single(cell => cell.Profile == "prod").IsMissing);
+        Assert.Equal(["prod"], project.Keys.Single(row => row.Key == "SHARED").Selected.SameValueAs);
+    }
+
+    [Fact]
+    public async Task StageIsCopiedAsDotEnvReferencesAndRunCommandAndExported()
+    {
+        var project = Project("web", "API_URL=http://localhost\n");
+        await project.Copy.CopyDotEnvCommand.ExecuteAsync(null);
+        Assert.Equal("API_URL=http://localhost", (await _board.GetTextAsync())!.Trim());
+        await project.Copy.CopyReferencesCommand.ExecuteAsync(null);
+        Assert.Contains("API_URL=kp://env/web/dev/API_URL", await _board.GetTextAsync());
+        await project.Copy.CopyRunCommandCommand.ExecuteAsync(null);
+        Assert.Contains("-p dev web -- npm start", await _board.GetTextAsync());
+
+        var file = Path.Combine(_dir, ".env.qualelia");
+        project.Copy.ExportReferences(file);
+        Assert.Contains("API_URL=kp://env/web/dev/API_URL", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void LinkedFolderIsScannedAndItsDotEnvMovedIn()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "app")).FullName;
+        new Qualelia.Core.Processes.SystemProcessRunner().Run("git", ["init", "-q", folder], null, System.Text.Encoding.UTF8, TimeSpan.FromSeconds(30));
+        File.WriteAllText(Path.Combine(folder, ".env"), "API_URL=https://example.org\n");
+        var project = NewProject("web").OpenProject!;
+
+        project.Folder.SetUpCommand.Execute(null);
+        project.Folder.Directory = folder;
+        project.Folder.SaveCommand.Execute(null);
+        Assert.True(project.Folder.OffersMove);
+        project.Folder.BeginMoveCommand.Execute(null);
+        project.Folder.ConfirmMoveCommand.Execute(null);
+
+        Assert.Equal(["API_URL"], project.Variables.Select(variable => variable.Key));
+        Assert.False(File.Exists(Path.Combine(folder, ".env")));
+        Assert.Contains(".env", File.ReadAllText(Path.Combine(folder, ".gitignore")));
+        Assert.True(File.Exists(Path.Combine(folder, ".env.qualelia")));
+    }
+
+    [Fact]
+    public void DotEnvFileIsImportedIntoAStage()
+    {
+        var file = Path.Combine(_dir, ".env.staging");
+        File.WriteAllText(file, "API_URL=https://staging.example.org\n");
+        var project = NewProject("web").OpenProject!;
+
+        project.Folder.ReviewFile(file);
+        project.Folder.ImportKeepCommand.Execute(null);
+
+        Assert.Equal(["dev", "staging"], project.Environments.Select(stage => stage.Name));
+        Assert.Equal("https://staging.example.org", EnvResolution.List(_session.Unlocked!, "web", "staging").Variables.Single().Value);
+        Assert.True(File.Exists(file));
+    }
+
+    [Fact]
+    public void StageAndProjectAreRenamedAndDeleted()
+    {
+        var sets = NewProject("web");
+        var project = sets.OpenProject!;
+        project.BeginAddProfileCommand.Execute(null);
+        project.NewProfileName = "prod";
+        project.AddProfileCommand.Execute(null);
+
+        project.Columns.Single(column => column.Name == "prod").Rename!.Execute(null);
+        project.StageNameText = "live";
+        project.CommitStageRenameCommand.Execute(null);
+        Assert.Equal(["dev", "live"], project.Environments.Select(stage => stage.Name));
+        // A stage is deleted by taking its items out of it.
+        foreach (var member in project.Members) member.Remove.Execute(null);
+        Assert.Equal(["dev"], project.Environments.Select(stage => stage.Name));
+
+        project.BeginRenameCommand.Execute(null);
+        project.NameEditorText = "site";
+        project.CommitRenameCommand.Execute(null);
+        Assert.Equal("site", sets.OpenProject!.Name);
+        sets.OpenProject.BeginDeleteCommand.Execute(null);
+        sets.OpenProject.DeleteCommand.Execute(null);
+        Assert.Empty(ProjectCatalog.Read(_session.Unlocked!).Projects);
+        Assert.Empty(sets.FilteredEnvironments);
+    }
+
+    [Fact]
+    public void MalformedProjectTagIsFoundAndFixed()
+    {
+        _session.Write(vault => { vault.CreateEntry(new VaultEntry { Title = "Db", GroupPath = "Servers" }, [], ["env:Web:DEV"]); return true; }, changed => changed);
+        var sets = new EnvSetsViewModel(_session, _clipboard);
+        var problem = Assert.Single(sets.MalformedTags);
+        Assert.True(problem.HasFix);
+
+        problem.Change.Execute(null);
+        sets.ConfirmTagFixCommand.Execute(null);
+        Assert.Empty(sets.MalformedTags);
+        Assert.Equal(["web"], ProjectCatalog.Read(_session.Unlocked!).Projects.Select(project => project.Name));
     }
 
     [Fact]

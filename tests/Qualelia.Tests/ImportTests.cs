@@ -1,7 +1,8 @@
 // Import jobs through the Core's own classes: another app's export (LastPass CSV, KeePassXC CSV,
 // 1Password CSV, Bitwarden JSON, a 1Password 1PUX built here) and a KeePass database made through Vault, each
 // with two items landing in an unlocked vault; what is skipped is reported; a malformed file is
-// refused with its reason.
+// refused with its reason; a KeePass database chosen in File › Import from Another App opens its
+// own import in the shell, asks its password and lands its items.
 using System.IO.Compression;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
@@ -154,5 +155,25 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(1, import.Commit(vault, plan, vault.Save).Entries);
         Assert.Equal("pw1", vault.Find("Web/Mail")!.Password);
         Assert.Null(vault.Find("Old/Money/Bank"));
+    }
+
+    [Fact]
+    public async Task KeePassDatabaseChosenInTheShellIsImportedWithItsPassword()
+    {
+        using var session = new Qualelia.App.Session.AppVaultSession(Path.Combine(_dir, "home"));
+        session.Create(Path.Combine(_dir, "into.kdbx"), Password, Password, null, out _);
+        var (skipped, imported) = await Headless.Run(() =>
+        {
+            var shell = new ShellViewModel(session, _ => { }) { ChooseImportFile = () => Task.FromResult<string?>(Data("keepass.kdbx")) };
+            shell.ImportCommand.Execute(null);
+            var import = shell.KeePassImporting!;
+            foreach (var c in "kp") import.Password.Type(c);
+            import.OpenCommand.Execute(null);
+            import.ConfirmCommand.Execute(null);
+            return (import.Skipped, import.ImportedText);
+        });
+        Assert.Equal("Not imported: Recycle Bin (1 item).", skipped);
+        Assert.Equal("Imported 2 items from keepass.kdbx.", imported);
+        Assert.Equal("pw1", session.Unlocked!.Find("keepass/Web/Mail")!.Password);
     }
 }

@@ -264,7 +264,7 @@ internal sealed partial class EnvSetsView
 
         review.Children.Add(Text(new Binding("Folder.DeleteWarning")));
         review.Children.Add(Row(CommandButton("Move into the vault", "Folder.ConfirmMoveCommand", "sm", "primary"),
-            CommandButton("Import and keep the file", "Folder.ImportKeepCommand", "sm"),
+            CommandButton(Strings.ImportAndKeepTheFile, "Folder.ImportKeepCommand", "sm"),
             CommandButton(Strings.Cancel, "Folder.CancelMoveCommand", "sm")));
 
         return new StackPanel { Spacing = 6, Children = { line, setUp, banner, review } };
