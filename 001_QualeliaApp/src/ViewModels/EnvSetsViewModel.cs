@@ -22,6 +22,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     private readonly IVaultFilePicker? _picker;
     private IReadOnlyList<EnvListRow> _all = [];
 
+    /// <param name="picker">The file dialogs a project's .env import opens; none in a headless run.</param>
     internal EnvSetsViewModel(AppVaultSession session, ClipboardCountdown clipboard, IVaultFilePicker? picker = null)
     {
         _session = session;
