@@ -20,11 +20,14 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     private readonly AppVaultSession _session;
     private readonly ClipboardCountdown _clipboard;
     private readonly IVaultFilePicker? _picker;
+    private readonly Action<EntryName>? _openItem;
     private IReadOnlyList<EnvListRow> _all = [];
 
     /// <param name="picker">The file dialogs a project's .env import opens; none in a headless run.</param>
-    internal EnvSetsViewModel(AppVaultSession session, ClipboardCountdown clipboard, IVaultFilePicker? picker = null)
+    /// <param name="openItem">Shows an item on the items page (a malformed tag's item).</param>
+    internal EnvSetsViewModel(AppVaultSession session, ClipboardCountdown clipboard, IVaultFilePicker? picker = null, Action<EntryName>? openItem = null)
     {
+        _openItem = openItem;
         _session = session;
         _clipboard = clipboard;
         _picker = picker;
@@ -101,7 +104,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         _all = [.. catalog.Projects.Select(project => new EnvListRow(project.Name,
             project.Environments.SelectMany(stage => stage.Members).Distinct().Count()))];
         MalformedTags = [.. catalog.Problems.Select(problem => new EnvTagProblemRow(problem,
-            new RelayCommand(() => { }), new RelayCommand(() => BeginTagFix(problem))))];
+            new RelayCommand(() => _openItem?.Invoke(problem.Entry)), new RelayCommand(() => BeginTagFix(problem))))];
         _refreshing = true;
         Filter();
         _refreshing = false;

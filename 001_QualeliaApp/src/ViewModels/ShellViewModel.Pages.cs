@@ -81,7 +81,7 @@ internal sealed partial class ShellViewModel
                 Content = new TrashViewModel(Session);
                 break;
             case DestinationKind.EnvSets:
-                Content = new EnvSetsViewModel(Session, Clipboard, Picker);
+                Content = new EnvSetsViewModel(Session, Clipboard, Picker, OpenItem);
                 break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);

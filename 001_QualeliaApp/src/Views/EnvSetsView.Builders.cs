@@ -52,9 +52,12 @@ internal sealed partial class EnvSetsView
         fix.Bind(ContentControl.ContentProperty, new Binding(nameof(EnvTagProblemRow.FixLabel)));
         fix.Bind(Button.CommandProperty, new Binding(nameof(EnvTagProblemRow.Change)));
         fix.Bind(IsVisibleProperty, new Binding(nameof(EnvTagProblemRow.HasFix)));
+        var open = new Button { Content = Strings.OpenItem };
+        open.Classes.Add("sm");
+        open.Bind(Button.CommandProperty, new Binding(nameof(EnvTagProblemRow.Open)));
         var row = new StackPanel { Spacing = 4 };
         row.Children.Add(sentence);
-        row.Children.Add(fix);
+        row.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { fix, open } });
         return row;
     }
 
