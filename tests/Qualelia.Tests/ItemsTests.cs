@@ -2,6 +2,7 @@
 // edit (an empty title refused), copy with the clipboard cleared when the countdown ends, trash,
 // restore and delete for good, history, attachments, a TOTP code against RFC 6238, and the
 // generator by characters and by words.
+using Avalonia.VisualTree;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
@@ -314,6 +315,30 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task TheRailStacksItsPlacesWithTheAgentsDotAndACountBadge()
+    {
+        var shown = await Headless.Run(() =>
+        {
+            var shell = new ShellViewModel(_session);
+            var window = new Avalonia.Controls.Window { Width = 1100, Height = 700, Content = new Qualelia.App.Views.ShellView { DataContext = shell } };
+            window.Show();
+            shell.Rail[0].Count = "3";
+            window.UpdateLayout();
+            var rail = window.FindDescendantNamed<Avalonia.Controls.ListBox>("RailNav")!;
+            var panel = rail.ItemsPanelRoot;
+            var dots = rail.GetVisualDescendants().OfType<Avalonia.Controls.Border>().Count(dot => dot.Name == "RailAgentsDot" && dot.IsEffectivelyVisible);
+            var badge = rail.GetVisualDescendants().OfType<Avalonia.Controls.Border>().Single(b => b.Name == "RailBadge" && b.IsEffectivelyVisible);
+            var tip = Avalonia.Controls.ToolTip.GetTip((Avalonia.Controls.Control)rail.ContainerFromIndex(0)!.GetVisualDescendants().OfType<Avalonia.Controls.Panel>().First());
+            window.Close();
+            return (panel, dots, ((Avalonia.Controls.TextBlock)badge.Child!).Text, tip);
+        });
+        Assert.IsType<Qualelia.App.Controls.RailPanel>(shown.panel);
+        Assert.Equal(1, shown.dots);
+        Assert.Equal("3", shown.Text);
+        Assert.Equal("Items", shown.tip);
+    }
+
+    [Fact]
     public async Task TheGenerateDialogAppliesAPassphraseToTheEditor()
     {
         var detail = AddLogin();
@@ -332,6 +357,32 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal(4 * 6 + 3, length);
         Assert.True(edit.Save(), edit.Error);
         Assert.Matches("^[a-z]{6}(-[a-z]{6}){3}$", _session.Unlocked!.Find(detail.Name)!.Password);
+    }
+
+    [Fact]
+    public async Task AVaultFileAnotherProgramSavedIsMergedAndTheNoticeSaysSo()
+    {
+        AddLogin();
+        var path = _session.VaultPath!;
+        var theirs = Path.Combine(_dir, "theirs.kdbx");
+        File.Copy(path, theirs);
+        using (var other = new AppVaultSession(Path.Combine(_dir, "other-home")))
+        {
+            using (var parts = new VaultKeyParts("correct horse"u8.ToArray(), null, null, null))
+                Assert.Equal(UnlockOutcome.Opened, other.Open(theirs, parts, out _));
+            using var items = new EntriesViewModel(other, _clipboard, _clock);
+            Assert.NotNull(items.Add(ItemTemplate.Login, "Mail", "ann"));
+        }
+        var notice = await Headless.Run(() =>
+        {
+            using var shell = new ShellViewModel(_session);
+            File.Copy(theirs, path, true);
+            SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.Notice is not null; }, TimeSpan.FromSeconds(10));
+            return shell.Notice;
+        });
+        Assert.Equal("Another program saved v, and qualelia merged it with your changes and saved.", notice);
+        Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "Mail")));
+        Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub")));
     }
 
     private sealed class TestClipboard : IAppClipboard

@@ -29,14 +29,14 @@ internal sealed record MergeResult(
     internal bool Unflushed { get; init; }
 
     /// <summary>
-    /// NoChanges and ActivitySkipped count as neither Merged nor Refused, so a result can have both
+    /// Unchanged and Nothing count as neither Merged nor Refused, so a result can have both
     /// false.
     /// </summary>
-    internal bool Merged => Outcome is VaultMergeSaveOutcome.Merged or VaultMergeSaveOutcome.UnmergedEditsRebased;
+    internal bool Merged => Outcome is VaultMergeSaveOutcome.Saved or VaultMergeSaveOutcome.Updated;
 
     /// <summary>
     ///     Whether the outcome is none of those where the merge went ahead or had nothing to do.
     /// </summary>
-    internal bool Refused => Outcome is not (VaultMergeSaveOutcome.Merged or VaultMergeSaveOutcome.UnmergedEditsRebased or VaultMergeSaveOutcome.NoChanges
-        or VaultMergeSaveOutcome.ActivitySkipped);
+    internal bool Refused => Outcome is not (VaultMergeSaveOutcome.Saved or VaultMergeSaveOutcome.Updated or VaultMergeSaveOutcome.Unchanged
+        or VaultMergeSaveOutcome.Nothing);
 }

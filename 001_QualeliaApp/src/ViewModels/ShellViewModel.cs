@@ -34,6 +34,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
         Session.Opened += OnVaultsChanged;
         Session.Locked += OnVaultsLocked;
         _watch = new VaultFileWatch(session);
+        _watch.Changed += OnChangedOutside;
         Refresh();
     }
 
@@ -239,6 +240,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     {
         Session.Opened -= OnVaultsChanged;
         Session.Locked -= OnVaultsLocked;
+        _watch.Changed -= OnChangedOutside;
         _watch.Dispose();
         Leaving();
     }

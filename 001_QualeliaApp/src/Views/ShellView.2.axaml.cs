@@ -82,13 +82,13 @@ internal sealed partial class ShellView : UserControl
             // Registering in the item's scope makes the dot findable by name within this item.
             scope.Register("RailAgentsDot", agentsDot);
             agentsDot.Classes.Add("dot");
-            // AgentsAlert drives both the danger and refusing classes, so an alert adds both at
-            // once, while AgentsOk and AgentsStopped each switch on one class.
-            agentsDot.BindClass("ok", new Binding("AgentsOk"), null);
-            agentsDot.BindClass("danger", new Binding("AgentsAlert"), null);
-            agentsDot.BindClass("refusing", new Binding("AgentsAlert"), null);
-            agentsDot.BindClass("stopped", new Binding("AgentsStopped"), null);
-            agentsDot.Bind(Visual.IsVisibleProperty, new Binding("ShowAgentsDot"));
+            // DotDanger drives both the danger and refusing classes, so an alert adds both at
+            // once, while DotLive and DotStopped each switch on one class.
+            agentsDot.BindClass("ok", new Binding("DotLive"), null);
+            agentsDot.BindClass("danger", new Binding("DotDanger"), null);
+            agentsDot.BindClass("refusing", new Binding("DotDanger"), null);
+            agentsDot.BindClass("stopped", new Binding("DotStopped"), null);
+            agentsDot.Bind(Visual.IsVisibleProperty, new Binding("HasDot"));
             root.Children.Add(agentsDot);
 
             var badge = new Border
@@ -100,12 +100,12 @@ internal sealed partial class ShellView : UserControl
             };
             scope.Register("RailBadge", badge);
             badge.Classes.Add("badge");
-            // Visibility follows HasBadge alone; BadgeText does not affect whether the badge
+            // Visibility follows HasBadge alone; Count does not affect whether the badge
             // shows.
             badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
 
             var badgeText = new TextBlock();
-            badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Count"));
             badge.Child = badgeText;
             root.Children.Add(badge);
 

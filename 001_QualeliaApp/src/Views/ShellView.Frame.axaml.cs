@@ -22,6 +22,7 @@ internal sealed partial class ShellView : UserControl
     public ShellView()
     {
         InitializeComponent();
+        UseRailTemplates();
         DataContextChanged += (_, _) =>
         {
             var old = _shell;

@@ -4,9 +4,13 @@
  * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the
  * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel, the activity log for a
  * LogViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
- * any other content leaves the area empty under its heading.
+ * any other content leaves the area empty under its heading. Each page comes from the view's templates
+ * (ShellView.2.axaml.cs), and so do the rail's panel and its places.
  */
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Qualelia.App.ViewModels;
 
 namespace Qualelia.App.Views;
@@ -22,17 +26,33 @@ internal sealed partial class ShellView
             items.Refresh();
         page.Content = content switch
         {
-            EntriesViewModel => new EntriesView { DataContext = content },
-            TrashViewModel => new TrashView { DataContext = content },
-            RecommendationsViewModel => new RecommendationsView { DataContext = content },
-            EnvSetsViewModel => new EnvSetsView { DataContext = content },
-            LockedVaultViewModel => new LockedVaultView { DataContext = content },
-            SettingsViewModel => new SettingsView { DataContext = content },
-            DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
-            LogViewModel => new LogView { DataContext = content },
-            ScopedTokensViewModel => new ScopedTokensView { DataContext = content },
-            AgentActivityViewModel => new AgentActivityView { DataContext = content },
+            EntriesViewModel => Templates.EntriesPage(),
+            TrashViewModel => Templates.TrashPage(),
+            RecommendationsViewModel => Templates.RecommendationsPage(),
+            EnvSetsViewModel => Templates.EnvSetsPage(),
+            LockedVaultViewModel => Templates.LockedVaultPage(),
+            SettingsViewModel => Templates.SettingsPage(),
+            DiagnosticsViewModel => Templates.DiagnosticsPage(),
+            LogViewModel => Templates.LogPage(),
+            ScopedTokensViewModel => Templates.ScopedTokensPage(),
+            AgentActivityViewModel => Templates.AgentActivityPage(),
             _ => null,
         };
+        if (page.Content is Control control)
+            control.DataContext = content;
+    }
+
+    /// <summary>The rail's places stack in its own panel, each drawn by the rail item template with its tip and its spoken name.</summary>
+    private void UseRailTemplates()
+    {
+        var rail = this.FindControl<ListBox>("RailNav")!;
+        rail.ItemsPanel = new FuncTemplate<Panel?>(Templates.RailItemsPanel);
+        rail.ItemTemplate = new FuncDataTemplate<NavItem>((_, _) =>
+        {
+            var item = Templates.RailItem();
+            item.Bind(ToolTip.TipProperty, new Binding(nameof(NavItem.RailTip)));
+            item.Bind(AutomationProperties.NameProperty, new Binding(nameof(NavItem.RailName)));
+            return item;
+        });
     }
 }
