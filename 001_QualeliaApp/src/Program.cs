@@ -1,6 +1,7 @@
 /*
  * The program's start: falls back to invariant globalization where ICU is missing on Linux, then
- * builds and runs the Avalonia application with the classic desktop lifetime.
+ * builds and runs the Avalonia application with the classic desktop lifetime (on macOS once the
+ * display is awake, DisplayWait).
  */
 using Avalonia;
 using Qualelia.App.Globalization;
@@ -14,7 +15,11 @@ internal static class Program
     {
         if (OperatingSystem.IsLinux())
             IcuFallback.Apply();
-        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        Func<AppClaim, int> start = claim => BuildAvaloniaApp().StartWithClassicDesktopLifetime(claim.Args);
+        // On a Mac the loop waits for a sleeping display rather than failing beneath it.
+        if (OperatingSystem.IsMacOS())
+            start = new DisplayWait(new MacSession(), Console.Error, TimeSpan.FromSeconds(2)).Before(start);
+        return start(new AppClaim(args));
     }
 
     /// <summary>The app builder, also used by the headless tests.</summary>
