@@ -339,6 +339,31 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task TheEditSheetRenamesTheItemAndShowsAnAddedField()
+    {
+        var detail = AddLogin();
+        var shown = await Headless.Run(() =>
+        {
+            var window = new Avalonia.Controls.Window { Width = 1100, Height = 700, Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
+            window.Show();
+            detail.BeginEditCommand.Execute(null);
+            detail.Edit!.AddField();
+            window.UpdateLayout();
+            var sheet = window.GetVisualDescendants().OfType<Qualelia.App.Views.EditItemSheet>().Single();
+            var fieldRows = sheet.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>().Count(box => box.Name == "EditedFieldName");
+            sheet.FindDescendantNamed<Avalonia.Controls.TextBox>("DraftTitle")!.Text = "GitHub work";
+            var save = sheet.FindDescendantNamed<Avalonia.Controls.Button>("SaveEdit")!;
+            var open = sheet.IsVisible;
+            save.Command!.Execute(null);
+            var closed = !sheet.IsVisible;
+            window.Close();
+            return (open, fieldRows, closed);
+        });
+        Assert.Equal((true, 1, true), shown);
+        Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub work")));
+    }
+
+    [Fact]
     public async Task TheGenerateDialogAppliesAPassphraseToTheEditor()
     {
         var detail = AddLogin();

@@ -12,6 +12,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using Qualelia.App.Controls;
 using Qualelia.App.Resources;
 using Qualelia.App.ViewModels;
@@ -35,7 +36,7 @@ internal sealed partial class EditItemSheet : UserControl
             return element;
         }
 
-        Bind(IsVisibleProperty, new Binding("Edit.IsOpen") { FallbackValue = false });
+        Bind(IsVisibleProperty, new Binding("Detail.Edit.IsOpen") { FallbackValue = false });
         ShowInView.SetOnShow(this, true);
         Styles.Add(LoadSheetStyles());
 
@@ -57,8 +58,8 @@ internal sealed partial class EditItemSheet : UserControl
         };
         MachineRuns.SetInText(errorText, true);
         Grid.SetColumn(errorText, 1);
-        errorText.Bind(Announcer.SaysProperty, new Binding("EditError"));
-        errorText.Bind(TextBlock.TextProperty, new Binding("EditError"));
+        errorText.Bind(Announcer.SaysProperty, new Binding("Detail.Edit.Error"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("Detail.Edit.Error"));
 
         var errorNote = Named(new Border
         {
@@ -69,13 +70,13 @@ internal sealed partial class EditItemSheet : UserControl
                 Children = { errorIcon, errorText },
             },
         }, "EditError");
-        errorNote.Bind(IsVisibleProperty, new Binding("HasEditError"));
+        errorNote.Bind(IsVisibleProperty, new Binding("Detail.Edit.HasError") { FallbackValue = false });
 
         var cancelButton = Named(new Button { Content = Strings.Cancel }, "CancelEdit");
-        cancelButton.Bind(Button.CommandProperty, new Binding("Edit.CancelCommand") { FallbackValue = null });
+        cancelButton.Bind(Button.CommandProperty, new Binding("Detail.Edit.CancelCommand") { FallbackValue = null });
 
         var saveButton = Named(new Button { Content = Strings.Save, Classes = { "primary" } }, "SaveEdit");
-        saveButton.Bind(Button.CommandProperty, new Binding("Edit.SaveCommand") { FallbackValue = null });
+        saveButton.Bind(Button.CommandProperty, new Binding("Detail.Edit.SaveCommand") { FallbackValue = null });
 
         var footer = new StackPanel
         {
@@ -104,7 +105,7 @@ internal sealed partial class EditItemSheet : UserControl
         saveLineList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SaveLines"));
 
         var saveLines = Named(new Border { Classes = { "note" }, Child = saveLineList }, "SaveLines");
-        saveLines.Bind(IsVisibleProperty, new Binding("HasSaveLines"));
+        saveLines.Bind(IsVisibleProperty, new Binding("HasSaveLines") { FallbackValue = false });
         ShowInView.SetOnShow(saveLines, true);
 
         // Item header: monogram, title and notes about the title.
@@ -139,7 +140,7 @@ internal sealed partial class EditItemSheet : UserControl
             TextAlignment = TextAlignment.Center,
         }, "RenameAgentNote");
         renameAgentNote.Bind(TextBlock.TextProperty, new Binding("RenameAgentNote"));
-        renameAgentNote.Bind(IsVisibleProperty, new Binding("RenameAgentNote") { Converter = StringConverters.IsNotNullOrEmpty });
+        renameAgentNote.Bind(IsVisibleProperty, new Binding("RenameAgentNote") { Converter = StringConverters.IsNotNullOrEmpty, FallbackValue = false });
 
         // Username.
         var usernameBox = Named(new UsernameBox { Classes = { "bare" }, ListsAsTyped = true }, "DraftUsername");
@@ -167,6 +168,11 @@ internal sealed partial class EditItemSheet : UserControl
         ToolTip.SetTip(generateButton, Strings.GenerateAPassword);
         AutomationProperties.SetName(generateButton, Strings.GenerateAPassword);
 
+        // "…": the Generate Password dialog with its options, which the items screen opens.
+        var optionsButton = Named(new Button { Classes = { "ghost", "sm" }, Content = "…" }, "GenerateWithOptions");
+        optionsButton.Click += (sender, e) => this.FindAncestorOfType<EntriesView>()?.OnGenerateWithOptions(sender, e);
+        ToolTip.SetTip(optionsButton, Strings.GeneratePassword);
+
         var passwordInput = Named(new MaskedInput
         {
             Classes = { "bare" },
@@ -174,7 +180,7 @@ internal sealed partial class EditItemSheet : UserControl
             PlaceholderText = Strings.Unchanged,
         }, "ReplacementPassword");
         passwordInput.Bind(MaskedInput.SinkProperty, new Binding("ReplacementPassword"));
-        passwordInput.Bind(MaskedInput.MaskedLengthProperty, new Binding("ReplacementPassword.Length"));
+        passwordInput.Bind(MaskedInput.MaskedLengthProperty, new Binding("ReplacementPassword.MaskedLength"));
         AutomationProperties.SetName(passwordInput, Strings.NewPassword);
 
         var passwordHint = new TextBlock
@@ -183,14 +189,14 @@ internal sealed partial class EditItemSheet : UserControl
             TextAlignment = TextAlignment.Right,
             TextWrapping = TextWrapping.Wrap,
         };
-        passwordHint.Bind(IsVisibleProperty, new Binding("ReplacementPassword.Hint.Length"));
-        passwordHint.Bind(TextBlock.TextProperty, new Binding("ReplacementPassword.Hint"));
+        passwordHint.Bind(IsVisibleProperty, new Binding("ReplacementPassword.Note.Length"));
+        passwordHint.Bind(TextBlock.TextProperty, new Binding("ReplacementPassword.Note"));
 
         var passwordRow = new FieldRow
         {
             Classes = { "item-field", "adaptive" },
             Label = Strings.Password,
-            Actions = generateButton,
+            Actions = new StackPanel { Orientation = Orientation.Horizontal, Children = { generateButton, optionsButton } },
             Content = new StackPanel
             {
                 Spacing = 6,
@@ -365,7 +371,7 @@ internal sealed partial class EditItemSheet : UserControl
             Spacing = 16,
             Children = { saveLines, itemEdit, customFields, tagsGroup },
         };
-        rows.Bind(DataContextProperty, new Binding("Edit"));
+        rows.Bind(DataContextProperty, new Binding("Detail.Edit"));
 
         var editRows = Named(new ScrollViewer
         {
@@ -388,8 +394,8 @@ internal sealed partial class EditItemSheet : UserControl
         }, "EditSheet");
         KeyboardNavigation.SetTabNavigation(editSheet, KeyboardNavigationMode.Once);
         AutomationProperties.SetName(editSheet, Strings.EditItemSheet);
-        editSheet.Bind(FormKeys.ConfirmProperty, new Binding("Edit.SaveCommand") { FallbackValue = null });
-        editSheet.Bind(FormKeys.CancelProperty, new Binding("Edit.CancelCommand") { FallbackValue = null });
+        editSheet.Bind(FormKeys.ConfirmProperty, new Binding("Detail.Edit.SaveCommand") { FallbackValue = null });
+        editSheet.Bind(FormKeys.CancelProperty, new Binding("Detail.Edit.CancelCommand") { FallbackValue = null });
 
         Content = new Border
         {

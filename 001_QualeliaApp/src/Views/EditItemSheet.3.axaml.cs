@@ -11,6 +11,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Qualelia.App.Controls;
@@ -34,7 +35,7 @@ internal sealed partial class EditItemSheet : UserControl
         scope.Register("EditedField", row);
         row.Classes.Add("item-field");
         row.Classes.Add("named");
-        row.Bind(FieldRow.LabelProperty, new Binding("Label"));
+        row.Bind(FieldRow.LabelProperty, new Binding("DisplayName"));
 
         var actions = new StackPanel
         {
@@ -66,12 +67,12 @@ internal sealed partial class EditItemSheet : UserControl
         protect.Classes.Add("sm");
         // Protection can be toggled only while the field is editable, matching the name and value
         // inputs below.
-        protect.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+        protect.Bind(InputElement.IsEnabledProperty, new Binding("IsWritable"));
         protect.Bind(ToggleButton.IsCheckedProperty, new Binding("IsProtected"));
         ToolTip.SetTip(protect, Strings.ProtectThisField);
         // The accessible name is Label run through the Strings.ProtectValue format, so a screen
         // reader hears which field the toggle protects, while the tooltip stays generic.
-        protect.Bind(AutomationProperties.NameProperty, new Binding("Label") { StringFormat = Strings.ProtectValue });
+        protect.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = Strings.ProtectValue });
 
         // Both shield icons overlap in one Panel, and their bindings to IsProtected and its
         // negation keep exactly one visible, so the button shows the current state.
@@ -94,7 +95,7 @@ internal sealed partial class EditItemSheet : UserControl
         remove.Classes.Add("sm");
         remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         ToolTip.SetTip(remove, Strings.RemoveField);
-        remove.Bind(AutomationProperties.NameProperty, new Binding("Label") { StringFormat = Strings.RemoveValue });
+        remove.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = Strings.RemoveValue });
         remove.Content = new KpIcon { Icon = "trash-2", Size = 14d };
 
         var body = new StackPanel { Spacing = 4d };
@@ -114,7 +115,7 @@ internal sealed partial class EditItemSheet : UserControl
         scope.Register("EditedFieldName", nameBox);
         nameBox.Classes.Add("bare");
         nameBox.Classes.Add("mono");
-        nameBox.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+        nameBox.Bind(InputElement.IsEnabledProperty, new Binding("IsWritable"));
         nameBox.Bind(TextBox.TextProperty, new Binding("Name"));
         nameBox.PlaceholderText = Strings.FieldName;
         AutomationProperties.SetName(nameBox, Strings.FieldName);
@@ -126,12 +127,12 @@ internal sealed partial class EditItemSheet : UserControl
         Grid.SetColumn(valueInput, 1);
         valueInput.Classes.Add("bare");
         valueInput.AllowsPaste = true;
-        valueInput.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+        valueInput.Bind(InputElement.IsEnabledProperty, new Binding("IsWritable"));
         // Value reaches the input through Sink, while MaskedLength is fed Value.Length by a
         // separate binding.
         valueInput.Bind(MaskedInput.SinkProperty, new Binding("Value"));
         valueInput.Bind(MaskedInput.PlaceholderTextProperty, new Binding("ValuePlaceholder"));
-        valueInput.Bind(MaskedInput.MaskedLengthProperty, new Binding("Value.Length"));
+        valueInput.Bind(MaskedInput.MaskedLengthProperty, new Binding("Value.MaskedLength"));
         AutomationProperties.SetName(valueInput, Strings.FieldValue);
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -140,9 +141,9 @@ internal sealed partial class EditItemSheet : UserControl
         error.Classes.Add("danger");
         // The error line shows only when HasError is true, and Error feeds both Announcer.Says and
         // the visible text, so the announced message matches the one on screen.
-        error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
-        error.Bind(Announcer.SaysProperty, new Binding("Error"));
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("HasNameProblem"));
+        error.Bind(Announcer.SaysProperty, new Binding("NameProblem"));
+        error.Bind(TextBlock.TextProperty, new Binding("NameProblem"));
 
         var status = new TextBlock
         {
@@ -153,7 +154,7 @@ internal sealed partial class EditItemSheet : UserControl
         status.Classes.Add("caption");
         // The caption stays hidden unless Value.Strength.IsKnown, and its text is Value.Strength
         // itself, turned into a string by the binding.
-        status.Bind(Visual.IsVisibleProperty, new Binding("Value.Strength.IsKnown"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("Value.Strength.IsKnown") { FallbackValue = false });
         status.Bind(TextBlock.TextProperty, new Binding("Value.Strength"));
 
         return row;

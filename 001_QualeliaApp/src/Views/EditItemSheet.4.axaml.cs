@@ -38,8 +38,8 @@ internal sealed partial class EditItemSheet : UserControl
             // The 6 left and 6 bottom margins keep a gap between neighbouring chips and between
             // wrapped rows.
             chip.Margin = new Thickness(6, 0, 0, 6);
-            chip.Bind(ToolTip.TipProperty, new Binding("EditingColorTag"));
-            chip.Bind(AutomationProperties.NameProperty, new Binding("NameAutomationText"));
+            chip.Bind(ToolTip.TipProperty, new Binding("Tag"));
+            chip.Bind(AutomationProperties.NameProperty, new Binding("Display"));
 
             var dock = new DockPanel();
             chip.Child = dock;
@@ -50,11 +50,11 @@ internal sealed partial class EditItemSheet : UserControl
             dock.Children.Add(removeButton);
             DockPanel.SetDock(removeButton, Dock.Right);
             removeButton.Classes.Add("chip-remove");
-            removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveButtonAutomationText"));
-            removeButton.Bind(ToolTip.TipProperty, new Binding("RemoveButtonAutomationText"));
+            removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveLabel"));
+            removeButton.Bind(ToolTip.TipProperty, new Binding("RemoveLabel"));
             // The command is resolved on the chip's own data context, so each chip removes through
             // its own bound object.
-            removeButton.Bind(Button.CommandProperty, new Binding("RemoveTagCommand"));
+            removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             removeButton.Content = new KpIcon
             {
                 Icon = "x",
@@ -70,7 +70,7 @@ internal sealed partial class EditItemSheet : UserControl
             // A dynamic resource keeps the icon colour in step with later changes to that
             // resource.
             shieldIcon.Bind(KpIcon.ForegroundProperty, new DynamicResourceExtension("KpTextSecondary"));
-            shieldIcon.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
+            shieldIcon.Bind(Visual.IsVisibleProperty, new Binding("IsProject"));
 
             var warningIcon = new KpIcon();
             dock.Children.Add(warningIcon);
@@ -79,14 +79,14 @@ internal sealed partial class EditItemSheet : UserControl
             warningIcon.Icon = "alert-triangle";
             warningIcon.Size = 14;
             warningIcon.Bind(KpIcon.ForegroundProperty, new DynamicResourceExtension("KpTextSecondary"));
-            warningIcon.Bind(Visual.IsVisibleProperty, new Binding("IsPii"));
+            warningIcon.Bind(Visual.IsVisibleProperty, new Binding("IsPii") { FallbackValue = false });
 
             // The label is added last with no dock, so it fills whatever width the icons and
             // button leave. Long text is cut off with an ellipsis.
             var label = new TextBlock();
             dock.Children.Add(label);
             label.Margin = new Thickness(0, 0, 4, 0);
-            label.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            label.Bind(TextBlock.TextProperty, new Binding("Display"));
             label.TextTrimming = TextTrimming.CharacterEllipsis;
 
             return chip;

@@ -24,7 +24,7 @@ internal sealed partial class EditItemSheet : UserControl
 
     public EditItemSheet()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
 
         // Every showing of the editor starts with revealed values hidden again.
         PropertyChanged += (_, change) =>
@@ -72,7 +72,7 @@ internal sealed partial class EditItemSheet : UserControl
     }
 
     // When a field is added, its Name box is brought into view and focused.
-    private void FocusEditedFieldName(EditedFieldRow added)
+    private void FocusEditedFieldName(object? sender, EditedFieldRow added)
     {
         // Deferred so the search runs after pending dispatcher work, when the new row can exist.
         Dispatcher.UIThread.Post(() =>

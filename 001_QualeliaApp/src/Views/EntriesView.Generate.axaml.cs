@@ -10,7 +10,7 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class EntriesView
 {
-    private void OnGenerateWithOptions(object? sender, RoutedEventArgs e)
+    internal void OnGenerateWithOptions(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not EntriesViewModel { Detail.Edit: { } edit } items)
             return;
