@@ -357,9 +357,9 @@ public sealed class ItemsTests : IDisposable
             save.Command!.Execute(null);
             var closed = !sheet.IsVisible;
             window.Close();
-            return (open, fieldRows, closed);
+            return (open, fieldRows, closed, _items.Selected?.Title);
         });
-        Assert.Equal((true, 1, true), shown);
+        Assert.Equal((true, 1, true, "GitHub work"), shown);
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub work")));
     }
 

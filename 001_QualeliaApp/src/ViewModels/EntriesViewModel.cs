@@ -146,13 +146,14 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
             row.Apply(Activity, Clock.GetUtcNow());
             rows.Add(row);
         }
+        // Read before the rows change: the list drops its selection with its rows, and says so.
+        var chosen = Selected;
         Rows = Sort switch
         {
             SortOrder.Modified => [.. rows.OrderByDescending(row => row.ModifiedTicks ?? 0)],
             SortOrder.Username => [.. rows.OrderBy(row => row.Username, StringComparer.CurrentCultureIgnoreCase)],
             _ => [.. rows.OrderBy(row => row.Title, StringComparer.CurrentCultureIgnoreCase)],
         };
-        var chosen = Selected;
         Selected = chosen is null ? null : Rows.FirstOrDefault(row => row.Uuid == chosen.Uuid);
     }
 
