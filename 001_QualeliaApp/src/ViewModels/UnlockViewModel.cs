@@ -110,6 +110,7 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowWelcome), nameof(ShowsPasswordForm), nameof(ShowsPasswordField))]
+    [NotifyCanExecuteChangedFor(nameof(CreateCommand))]
     internal partial bool IsCreating { get; private set; }
 
     /// <summary>Where the vault being created will be saved.</summary>
