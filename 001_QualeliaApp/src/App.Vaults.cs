@@ -1,7 +1,8 @@
 /*
  * The start's vault set: the window's session served beside every vault the account holds, each
- * with its authority answering agents, the notice for a knock on a locked vault, and the idle and
- * minimize locks going to the whole set.
+ * with its authority answering agents, the notice for a knock on a locked vault, the window brought
+ * forward when a paired browser asks to be shown qualelia, and the idle and minimize locks going to
+ * the whole set.
  */
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -22,6 +23,12 @@ public partial class App
             (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(),
                 AppAuthority.RequestLock(session, UiThread.Post), null, set.Turns, () => set.KeysBesides(session), set.Pairings),
             preferences);
+        // A paired browser's show (open, new login, unlock, passwords) brings the window forward.
+        _vaults.Pairings.Show = (_, _, _) => UiThread.Post(() =>
+        {
+            window.Show();
+            window.Activate();
+        });
         _vaults.HoldAccount();
         _watched = _vaults;
         shell.Serve(_vaults);

@@ -8,7 +8,8 @@
  * The pipe is --pipe, else QUALELIA_APPROVER. KIND is pair, check, list, fill, show or lock.
  * Fields: key= (the extension's identification key, base64 of 32 bytes; pair makes and prints
  * one when none is given), pairing=, url=, submit=, uuid=, vault=, what= (open, newlogin,
- * unlock, passwords) and name= (show's vault name).
+ * unlock, passwords) and name= (show's vault name). The app locks only for a connection that
+ * checked its pairing, so lock sends check first on the same connection when pairing= is given.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -49,6 +50,10 @@ if (link is null)
 }
 
 var vault = Field("vault");
+if (kind == "lock" && Field("pairing").Length > 0)
+{
+    await link.CheckAsync(new BrowserCheckRequest(Field("pairing"), key) { Vault = vault }, CancellationToken.None);
+}
 object? reply = kind switch
 {
     "pair" => await link.PairAsync(new BrowserPairRequest(key) { Vault = vault }, CancellationToken.None),
