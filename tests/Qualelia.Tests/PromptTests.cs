@@ -78,6 +78,20 @@ public sealed class PromptTests : IDisposable
     private static void Allow(PromptViewModel model) => model.AllowOnceCommand.Execute(null);
 
     [Fact]
+    public async Task A_search_by_text_finds_the_items_it_names_and_is_logged()
+    {
+        for (var i = 0; i < 100 && _host.Serving is null; i++)
+            await Task.Delay(50);
+        await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
+        var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
+        var reply = await client.ExchangeAsync(new FindRequest([], "github", null, null, null) { ClientLabel = "tester", Session = attached!.Session! }, CancellationToken.None);
+
+        var found = System.Text.Json.JsonDocument.Parse(reply!).RootElement.GetProperty("found").EnumerateArray();
+        Assert.Equal(["Home/GitHub", "Work/GitHub"], found.Select(row => row.GetProperty("group").GetString() + "/" + row.GetProperty("title").GetString()));
+        Assert.Contains("find_access", File.ReadAllText(QualeliaHome.AuditPath(_session.Home, _session.Identity!)));
+    }
+
+    [Fact]
     public async Task An_env_request_for_a_project_stage_is_allowed_in_its_window_and_gets_the_values()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EnvRequest

@@ -137,7 +137,11 @@ public static class ApproverProtocol
                 },
                 "credential" => root.Deserialize<CredentialRequest>(Options)! with { ClientName = Text(root, "client") },
                 "names" => root.Deserialize<NamesRequest>(Options),
-                "find" => root.Deserialize<FindRequest>(Options)! with { Kind = Number(root, "itemKind") is { } kind ? (ItemKind)kind : null },
+                "find" => new FindRequest(Strings(root, "exposure") ?? [], Text(root, "text"), Text(root, "host"), Number(root, "itemKind") is { } kind ? (ItemKind)kind : null, Text(root, "relatedTo"))
+                {
+                    ClientLabel = Text(root, "clientLabel") ?? string.Empty, Vault = Text(root, "vault") ?? string.Empty,
+                    Session = Text(root, "session") ?? string.Empty, Project = Text(root, "project"),
+                },
                 "env-profile" => root.Deserialize<EnvRequest>(Options),
                 "token-env" => root.Deserialize<TokenEnvRequest>(Options),
                 "run" => root.Deserialize<RunRequest>(Options),

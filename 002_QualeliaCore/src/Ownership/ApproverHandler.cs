@@ -52,6 +52,28 @@ public sealed class ApproverHandler : IApproverHandler
             : new NamesReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
     }
 
+    public ValueTask<FindReply> FindAsync(FindRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (!EntryExposure.TryCreate(request.Exposure, out var exposure, out var problem))
+        {
+            return ValueTask.FromResult(new FindReply(true, [], "this bridge's --expose is not usable: " + problem, true) { Refusal = AuditMethod.InvalidRequest });
+        }
+
+        if (request.Query.IsEmpty)
+        {
+            return ValueTask.FromResult(new FindReply(true, [], "a search names text, a host, a kind, a related item or an environment", true) { Refusal = AuditMethod.InvalidRequest });
+        }
+
+        if (!_lister.TryIndex(exposure!, out var index, out _))
+        {
+            return ValueTask.FromResult(new FindReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
+        }
+
+        var found = AccessIndex.Find(index, request.Query);
+        return ValueTask.FromResult(new FindReply(true, found, string.Empty, found.Count < AccessIndex.MaximumResults) { Projects = AccessIndex.Projects(found, index) });
+    }
+
     public async ValueTask<CredentialReply> RequestAsync(CredentialRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);

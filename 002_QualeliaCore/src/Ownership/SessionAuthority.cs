@@ -2,7 +2,7 @@
  * The one answerer behind a vault's endpoint. An attach is granted the session id of the lifetime
  * the vault is unlocked under, and every later request must carry it: a vault locked or unlocked
  * anew since then refuses the old session. Each kind of request goes to the service that decides
- * it (credentials and names, linked sets, edits, saves, item changes, browsers, env, run and shell loads), and every answer is recorded
+ * it (credentials, names and searches, linked sets, edits, saves, item changes, browsers, env, run and shell loads), and every answer is recorded
  * in the audit log before it leaves; a grant the log could not take is refused instead.
  */
 using System.Collections.Concurrent;
@@ -97,6 +97,21 @@ public sealed partial class SessionAuthority : IApproverHandler
         return recorded || reply.Refusal is not null
             ? reply with { Session = request.Session, Recorded = recorded }
             : new NamesReply(true, [], "the audit log could not be written, so nothing was listed", true) { Refusal = AuditMethod.Failed };
+    }
+
+    public async ValueTask<FindReply> FindAsync(FindRequest request, string connectionId, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var reply = Refusal(request.Session) is { } refused
+            ? new FindReply(false, [], refused.Reason, true) { Refusal = refused.Method }
+            : await _credentials.FindAsync(request, connectionId, cancellationToken).ConfigureAwait(false);
+        var client = ClientOf(connectionId, null, null, request.ClientLabel);
+        var recorded = _recorder.Recorded(reply.Refusal is { } method
+            ? RequestRecords.Finding(client, request.Query, AuditDecision.Denied, method, reply.Reason, request.Exposure, request.Session, _vault.Key)
+            : RequestRecords.Found(client, request.Query, reply.Found, request.Exposure, request.Session, _vault.Key));
+        return recorded || reply.Refusal is not null
+            ? reply with { Session = request.Session, Recorded = recorded }
+            : new FindReply(true, [], "the audit log could not be written, so nothing was found", true) { Refusal = AuditMethod.Failed };
     }
 
     public async ValueTask<CredentialReply> RequestAsync(CredentialRequest request, string connectionId, CancellationToken cancellationToken)

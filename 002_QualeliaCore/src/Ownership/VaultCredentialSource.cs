@@ -154,6 +154,24 @@ public sealed class VaultEntryNameLister
         _vault = vault;
     }
 
+    /// <summary>The entries <paramref name="exposure"/> admits, with the login details a search matches on; false while the vault is locked.</summary>
+    public bool TryIndex(EntryExposure exposure, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<IndexedEntry>? index, out CredentialFailure failure)
+    {
+        ArgumentNullException.ThrowIfNull(exposure);
+        index = null;
+        failure = CredentialFailure.VaultLocked;
+        if (_vault() is not { } vault)
+        {
+            return false;
+        }
+
+        index = AccessIndex.Admitted(vault.ReadTags().Select(listed => vault.Find(listed.Name) is { } entry
+            ? new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, entry.Username.Length > 0 ? entry.Username : null)
+            : new IndexedEntry(listed, ItemKind.None, null, null)), exposure);
+        failure = default;
+        return true;
+    }
+
     /// <summary>The entries <paramref name="exposure"/> reaches, sorted by path; false while the vault is locked.</summary>
     public bool TryList(EntryExposure exposure, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<ListedEntry>? names, out CredentialFailure failure)
     {
