@@ -1,13 +1,17 @@
-// Browser jobs through the Core's own classes: a login looked up for a page by its site (and
+// Browser jobs: a browser paired over the vault's pipe through the pairing window and listed in the
+// settings' pairings; through the Core's own classes, a login looked up for a page by its site (and
 // not for a look-alike host), a pairing listed, removed, then no longer vouched for, and the
 // native-messaging host turned on and off from the settings' browser rows under a temporary HOME.
 using System.Security.Cryptography;
+using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
 using Qualelia.Core;
 using Qualelia.Core.Agents;
 using Qualelia.Core.Browser;
 using Qualelia.Core.Clients;
 using Qualelia.Core.Internal;
+using Qualelia.Core.Ipc;
 using Qualelia.Core.Ownership;
 
 namespace Qualelia.Tests;
@@ -39,6 +43,40 @@ public sealed class BrowserTests : IDisposable
         }
         return LoginCandidates.Of(lookup, items, DateTimeOffset.UtcNow).Matched;
     }
+
+    [Fact]
+    public async Task A_browser_paired_over_the_pipe_through_the_pairing_window_is_listed() => await Headless.RunAsync(async () =>
+    {
+        Create().Dispose();
+        WindowApprovalChannel? channel = null;
+        var inView = new AppVaultSession(_dir);
+        using var vaults = new OpenVaults(inView, () => new AppVaultSession(_dir),
+            (set, session) => new AppAuthority(session, null, () => channel = new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+        using (var parts = new VaultKeyParts(System.Text.Encoding.UTF8.GetBytes(Password), null, null, null))
+            Assert.Equal(UnlockOutcome.Opened, inView.Open(Path.Combine(_dir, "v.kdbx"), parts, out _));
+        var authority = vaults.InView.Authority;
+        for (var i = 0; i < 200 && authority.Status is not AuthorityStatus.Serving; i++)
+            await Task.Delay(50);
+        var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        var asking = Task.Run(async () =>
+        {
+            await using var link = await BrowserLink.TryConnectAsync(((AuthorityStatus.Serving)authority.Status).Address, TimeSpan.FromSeconds(5), CancellationToken.None);
+            return await link!.PairAsync(new BrowserPairRequest(key), CancellationToken.None);
+        });
+        for (var i = 0; i < 200 && channel?.Showing is not PairingWindow; i++)
+            await Task.Delay(50);
+        var shown = (PairingViewModel)channel!.Showing!.DataContext!;
+        shown.IsInFront = true;
+        shown.Name = "Desk Chrome";
+        await Task.Delay(PromptViewModel.ArmDelay + TimeSpan.FromMilliseconds(100));
+        shown.AllowOnceCommand.Execute(null);
+
+        var reply = await asking;
+        Assert.Equal((PairingCode.Of(key), BrowserOutcome.Done, "Desk Chrome"), (shown.Code, reply!.Outcome, reply.Pairing));
+        using var pairings = new BrowserFillViewModel(authority);
+        Assert.Equal("Desk Chrome", Assert.Single(pairings.Rows).Name);
+        return 0;
+    });
 
     [Fact]
     public void A_login_saved_for_the_site_answers_its_subdomain_and_not_a_look_alike()
