@@ -20,7 +20,7 @@ public partial class App
     {
         var home = _session!.Home;
         _vaults = new OpenVaults(_session, () => new AppVaultSession(home, AppVaultSession.Clamp(preferences.IdleTimeout)),
-            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(_crashes!.Unexpected) { Vault = OpenVaults.NameShown(session) },
+            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(_crashes!.Unexpected) { Vault = OpenVaults.NameShown(session), Notices = RequestNotices },
                 AppAuthority.RequestLock(session, UiThread.Post), _crashes!.Unexpected, set.Turns, () => set.KeysBesides(session), set.Pairings),
             preferences);
         // A paired browser's show (open, new login, unlock, passwords) brings the window forward.

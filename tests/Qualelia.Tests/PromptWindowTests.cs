@@ -1,6 +1,7 @@
 /*
  * The app's approval channel opens the approval window for a credential question, and the
- * window's Deny answers the approval gate's question.
+ * window's Deny answers the approval gate's question; asked while the app is not in front, it
+ * also raises a system notice.
  */
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
@@ -29,5 +30,32 @@ public sealed class PromptWindowTests
 
         Assert.Equal(nameof(ApprovalWindow), window);
         Assert.Equal(ApprovalAnswer.Denied, answer);
+    }
+
+    private sealed class Posted : Qualelia.App.Notifications.ISystemNotifications
+    {
+        public List<Qualelia.App.Notifications.SystemNotice> Notices { get; } = [];
+        public Task<Qualelia.App.Notifications.IPostedNotice> PostAsync(Qualelia.App.Notifications.SystemNotice notice, Action pressed)
+        {
+            Notices.Add(notice);
+            return Task.FromResult<Qualelia.App.Notifications.IPostedNotice>(null!);
+        }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task A_question_asked_while_the_app_is_not_in_front_raises_a_system_notice()
+    {
+        var posted = new Posted();
+        await Headless.RunAsync(async () =>
+        {
+            var channel = new WindowApprovalChannel { Notices = new Qualelia.App.Notifications.RequestNotices(posted, TimeProvider.System, () => false) };
+            var asking = channel.AskAsync(ApprovalPrompt.For("test", new EntryName("Work", "GitHub"), "password", "deploy", "tester"), CancellationToken.None).AsTask();
+            await Task.Delay(50);
+            ((ApprovalViewModel)channel.Showing!.DataContext!).DenyCommand.Execute(null);
+            return await asking;
+        });
+
+        Assert.Equal([Qualelia.App.Notifications.SystemNotice.RequestWaiting], posted.Notices);
     }
 }

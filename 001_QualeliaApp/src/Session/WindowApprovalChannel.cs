@@ -2,6 +2,7 @@
  * The approval channel the desktop app gives the approval gate: each question opens its prompt
  * window on the UI thread and waits for the answer the window's view model gives. When the gate
  * withdraws the question (its window ran out, or the asker gave up) the window closes unanswered.
+ * While the app is not in front a question also earns a system notice (RequestNotices).
  * A window that fails on its way up is reported and answered as a failure. A pairing answers with
  * the name left in its window, a pick with the row picked, a save with the value typed.
  */
@@ -30,6 +31,9 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
 
     /// <summary>The vault the questions are about, for the windows' titles.</summary>
     internal string? Vault { get; init; }
+
+    /// <summary>Posts the system notice a question earns while the window is not in front.</summary>
+    internal Notifications.RequestNotices? Notices { get; init; }
 
     /// <summary>The prompt window up now, if any.</summary>
     internal PromptWindow? Showing { get; private set; }
@@ -113,6 +117,8 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
                 Showing = shown;
                 shown.Show();
                 shown.Activate();
+                if (Notices?.Earned() == true)
+                    Notices.Raise(() => Dispatcher.UIThread.Post(shown.Activate));
                 try
                 {
                     return await asked.Answered;
