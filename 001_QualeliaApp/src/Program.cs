@@ -1,5 +1,6 @@
 /*
- * The program's start: falls back to invariant globalization where ICU is missing on Linux, then
+ * The program's start: falls back to invariant globalization where ICU is missing on Linux, relaunches
+ * itself on Windows with the runtime's diagnostics off (DiagnosticsRelaunch), then
  * builds and runs the Avalonia application with the classic desktop lifetime (on macOS once the
  * display is awake, DisplayWait).
  */
@@ -15,6 +16,9 @@ internal static class Program
     {
         if (OperatingSystem.IsLinux())
             IcuFallback.Apply();
+        // On Windows the first process runs the real one with the runtime's diagnostics off.
+        if (OperatingSystem.IsWindows() && DiagnosticsRelaunch.IsNeeded(Environment.GetEnvironmentVariable(DiagnosticsRelaunch.Variable), Environment.ProcessPath ?? string.Empty))
+            return DiagnosticsRelaunch.Run(Environment.ProcessPath!, args) ?? 1;
         Func<AppClaim, int> start = claim => BuildAvaloniaApp().StartWithClassicDesktopLifetime(claim.Args);
         // On a Mac the loop waits for a sleeping display rather than failing beneath it.
         if (OperatingSystem.IsMacOS())
