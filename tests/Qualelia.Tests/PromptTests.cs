@@ -4,11 +4,16 @@
  * request goes through the Core's ApproverClient, the WindowApprovalChannel opens the prompt window
  * for its kind, and the window's own commands answer it. A shell load is asked of the authority
  * directly, as the terminal's lineage (qualelia started by a bash) cannot be had over a test socket.
+ * A lock request is posted to the UI thread as the app's own (AppAuthority.RequestLock); a password
+ * kind the rules block is refused with no window.
  */
+using Qualelia.App.Notifications;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
+using Qualelia.Core.Agents;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Editing;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ipc;
 
@@ -34,7 +39,7 @@ public sealed class PromptTests : IDisposable
         vault.CreateEntryAtPath(new VaultEntry { Title = "GitHub", GroupPath = "Home", Password = "home-pw" });
         vault.CreateEntryAtPath(new VaultEntry { Title = "Old", Password = "x" });
         vault.Save();
-        _host = new SessionHost(_session, _pipe, () => _channel, null, false);
+        _host = new SessionHost(_session, _pipe, () => _channel, AppAuthority.RequestLock(_session, UiThread.Post), false);
     }
 
     public void Dispose()
@@ -47,19 +52,22 @@ public sealed class PromptTests : IDisposable
     /// <summary>Sends <paramref name="request"/> over the pipe, lets <paramref name="answer"/> answer the window that comes up, and returns its type and the reply.</summary>
     private async Task<(string Window, object? Reply)> AskAsync(Func<string, object> request, Action<PromptViewModel> answer)
     {
+        // The agent's side runs off the UI thread, as an agent's process would.
+        var sending = Task.Run(() => SendAsync(request));
+        var window = await AnswerAsync(answer);
+        return (window, await sending);
+    }
+
+    /// <summary>Sends <paramref name="request"/> over the pipe, attached as "tester", and returns the reply.</summary>
+    private async Task<object?> SendAsync(Func<string, object> request)
+    {
         for (var i = 0; i < 100 && _host.Serving is null; i++)
             await Task.Delay(50);
-        // The agent's side runs off the UI thread, as an agent's process would.
-        var sending = Task.Run(async () =>
-        {
-            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), stop.Token);
-            var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
-            return await client.ExchangeAsync(request(attached!.Session!), stop.Token);
-        });
-        var window = await AnswerAsync(answer);
-        ApproverProtocol.TryDecode((await sending)!, out var reply);
-        return (window, reply);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), stop.Token);
+        var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
+        ApproverProtocol.TryDecode((await client.ExchangeAsync(request(attached!.Session!), stop.Token))!, out var reply);
+        return reply;
     }
 
     /// <summary>Waits for the prompt window, lets it arm, and answers it through its view model.</summary>
@@ -175,6 +183,67 @@ public sealed class PromptTests : IDisposable
         Assert.Equal("ItemChangeWindow", window);
         Assert.Equal(AuditDecision.Granted, Assert.IsType<ItemChangeReply>(reply).Decision);
         Assert.DoesNotContain(_session.Unlocked!.ReadEntries(), entry => entry.Title == "Old");
+    }
+
+    [Fact]
+    public async Task A_linked_set_is_allowed_in_the_set_window_and_gets_every_value()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new SetRequest
+        {
+            Session = session, Items = [new("Work/GitHub", "password"), new("Old", "password")], Reason = "sign in", Exposure = [], ClientLabel = "tester",
+        }, model =>
+        {
+            Assert.Equal(2, ((SetApprovalViewModel)model).Fields.Count);
+            Allow(model);
+        }));
+
+        Assert.Equal("SetApprovalWindow", window);
+        var set = Assert.IsType<SetReply>(reply);
+        Assert.Equal(AuditDecision.Granted, set.Decision);
+        Assert.Equal(["work-pw", "x"], set.Fields.Select(field => field.Value));
+    }
+
+    [Fact]
+    public async Task A_terminal_edit_is_allowed_in_the_terminal_edit_window_and_written()
+    {
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EditRequest(new SetPassword(EntryName.Parse("Old"), NewSecret.Of("new-pw")))
+        {
+            Session = session,
+        }, Allow));
+
+        Assert.Equal("TerminalEditWindow", window);
+        Assert.Equal(AuditDecision.Granted, Assert.IsType<EditReply>(reply).Decision);
+        Assert.Equal("new-pw", _session.Unlocked!.ReadEntries().Single(entry => entry.Title == "Old").Password);
+    }
+
+    [Fact]
+    public async Task A_lock_request_locks_the_vault()
+    {
+        var reply = await Headless.RunAsync(async () =>
+        {
+            var reply = await SendAsync(session => new LockRequest { Session = session });
+            for (var i = 0; i < 100 && _session.Unlocked is not null; i++)
+                await Task.Delay(50);
+            return reply;
+        });
+
+        Assert.True(Assert.IsType<LockReply>(reply).Locked);
+        Assert.Null(_session.Unlocked);
+    }
+
+    [Fact]
+    public async Task A_password_the_rules_block_is_refused_with_no_prompt()
+    {
+        var reply = await Headless.RunAsync(async () =>
+        {
+            for (var i = 0; i < 100 && _host.Serving is null; i++)
+                await Task.Delay(50);
+            Assert.True(_host.ChangeRules("every agent", rules => rules.With(FieldCategory.Password, CategoryRule.Block)).Changed);
+            return await SendAsync(session => new CredentialRequest("Work/GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" });
+        });
+
+        var credential = Assert.IsType<CredentialReply>(reply);
+        Assert.Equal((AuditDecision.Denied, AuditMethod.Blocked, null), (credential.Decision, credential.Method, credential.Value));
     }
 
     /// <summary>qualelia (pid 30) started by an interactive bash (pid 20, on a terminal).</summary>

@@ -208,6 +208,7 @@ public static class ApproverProtocol
                 "shell-alive" => new ShellAliveReply(Flag(root, "alive"), Text(root, "reason") ?? string.Empty),
                 "rules-change" => new RulesChangeReply(Flag(root, "changed"), Text(root, "reason") ?? string.Empty) { Recorded = Flag(root, "recorded") },
                 "save" => new SaveReply(Decision(root), (AuditMethod)(Number(root, "method") ?? 0), Text(root, "reason") ?? string.Empty),
+                "set" => root.Deserialize<SetReply>(Options),
                 "item_change" => new ItemChangeReply(Decision(root), (AuditMethod)(Number(root, "method") ?? 0), Text(root, "reason") ?? string.Empty),
                 "edit" => new EditReply(Decision(root), (AuditMethod)(Number(root, "method") ?? 0), Text(root, "reason") ?? string.Empty) { Recorded = Flag(root, "recorded") },
                 "browser" => root.Deserialize<BrowserReply>(Options),
