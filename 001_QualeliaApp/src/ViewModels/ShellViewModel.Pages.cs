@@ -2,9 +2,12 @@
  * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
  * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
- * RecommendationsViewModel, whose rows open their item on the Entries page. Settings shows a
- * SettingsViewModel over the app's preferences, Diagnostics a DiagnosticsViewModel over the app's
- * crash reporting and the window's vault authority.
+ * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an
+ * EnvSetsViewModel. Settings shows a SettingsViewModel over the app's preferences, Diagnostics a
+ * DiagnosticsViewModel over the app's crash reporting and the window's vault authority. Activity
+ * shows the vault's audit log in a LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an
+ * AgentActivityViewModel over the vault's authority, which starts looking for the AI tools on this
+ * computer.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -12,6 +15,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
 using Qualelia.App.Session;
+using Qualelia.Core.Audit;
 
 namespace Qualelia.App.ViewModels;
 
@@ -76,10 +80,29 @@ internal sealed partial class ShellViewModel
             case DestinationKind.Trash:
                 Content = new TrashViewModel(Session);
                 break;
+            case DestinationKind.EnvSets:
+                Content = new EnvSetsViewModel(Session, Clipboard);
+                break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
                 Content = recommendations;
+                break;
+            case DestinationKind.Log when Session.Identity is { } identity:
+                Content = new LogViewModel(QualeliaHome.AuditPath(Session.Home, identity),
+                    () => Session.Unlocked is { } vault ? AuditCheckpointKey.Read(vault, identity) : null, Clipboard, Session.Clock);
+                break;
+            case DestinationKind.Tokens:
+                Content = new ScopedTokensViewModel(Session, Clipboard);
+                break;
+            case DestinationKind.AgentActivity when Vaults?.All.FirstOrDefault(vault => vault.Session == Session)?.Authority is { } served:
+                var agents = new AgentActivityViewModel(served, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
+                    new Qualelia.Core.Processes.SystemProcessRunner(),
+                    () => McpBridgeTargetResult.ForDesktop(AppContext.BaseDirectory, Qualelia.Core.Clients.McpAppImage.ForThisProcess()!,
+                        Environment.GetEnvironmentVariable("PATH") ?? string.Empty),
+                    () => Current = Destinations.Of(DestinationKind.Log), Session.Clock);
+                Content = agents;
+                _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
                 Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
