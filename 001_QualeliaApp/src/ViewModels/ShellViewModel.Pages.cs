@@ -5,7 +5,8 @@
  * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an
  * EnvSetsViewModel. Settings shows a SettingsViewModel over the app's preferences, Diagnostics a
  * DiagnosticsViewModel over the app's crash reporting and the window's vault authority. Activity
- * shows the vault's audit log in a LogViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an
+ * shows the vault's audit log in a LogViewModel; Share links the links this vault sent in a
+ * SharingViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an
  * AgentActivityViewModel over the vault's authority, which starts looking for the AI tools on this
  * computer.
  */
@@ -106,6 +107,10 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Settings when Preferences is not null:
                 Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
+                break;
+            case DestinationKind.Sharing when Session.Unlocked is { } vault:
+                Content = new SharingViewModel(new Qualelia.Core.Sharing.ShareService(new Qualelia.Core.Sharing.ShareClient(Qualelia.Core.Sharing.ShareClient.CreateTransport()),
+                    new Qualelia.Core.Account.AccountStore(Session.Home), Session.Clock), vault, Session.Clock, () => Session.Write(_ => true, changed => changed));
                 break;
             case DestinationKind.Diagnostics:
                 AppAuthority? authority = null;

@@ -1,8 +1,8 @@
 /*
  * Builds parts of the receive view in code: a row container, a labelled row for the received
  * value, and a text that shows only the label. Every binding resolves against the data context,
- * read as a ReceiveShareViewModel. The row's content is a press-to-copy button that runs
- * CopyReceivedCommand. Inside it, CanReveal picks one of two views of the value: plain selectable
+ * a ReceivedFieldRow. The row's content is a press-to-copy button that runs
+ * its CopyCommand. Inside it, IsProtected picks one of two views of the value: plain selectable
  * text or a masked reveal control.
  */
 using Avalonia;
@@ -30,7 +30,7 @@ internal sealed partial class ReceiveShareView : UserControl
         var fieldRow = new FieldRow();
         fieldRow.Classes.Add("item-field");
         fieldRow.ActionsFirst = true;
-        fieldRow.Bind(FieldRow.LabelProperty, new Binding(nameof(ReceiveShareViewModel.Label)));
+        fieldRow.Bind(FieldRow.LabelProperty, new Binding(nameof(ReceivedFieldRow.Label)));
 
         var pressToCopy = new PressToCopy();
         fieldRow.Content = pressToCopy;
@@ -40,11 +40,11 @@ internal sealed partial class ReceiveShareView : UserControl
         scope.Register("CopyReceived", pressToCopy);
         pressToCopy.Classes.Add("quiet");
         // Hover reveal follows the same CanReveal flag that swaps the two children below.
-        pressToCopy.Bind(PressToCopy.RevealsOnHoverProperty, new Binding(nameof(ReceiveShareViewModel.CanReveal)));
-        pressToCopy.Bind(Button.CommandProperty, new Binding(nameof(ReceiveShareViewModel.CopyReceivedCommand)));
-        pressToCopy.Bind(PressToCopy.SelectionLabelProperty, new Binding(nameof(ReceiveShareViewModel.Label)));
+        pressToCopy.Bind(PressToCopy.RevealsOnHoverProperty, new Binding(nameof(ReceivedFieldRow.IsProtected)));
+        pressToCopy.Bind(Button.CommandProperty, new Binding(nameof(ReceivedFieldRow.CopyCommand)));
+        pressToCopy.Bind(PressToCopy.SelectionLabelProperty, new Binding(nameof(ReceivedFieldRow.Label)));
         ToolTip.SetTip(pressToCopy, Strings.CopyTheValueTheClipboardClearsItself);
-        pressToCopy.Bind(AutomationProperties.NameProperty, new Binding(nameof(ReceiveShareViewModel.Label))
+        pressToCopy.Bind(AutomationProperties.NameProperty, new Binding(nameof(ReceivedFieldRow.Label))
         {
             StringFormat = Strings.CopyValue
         });
@@ -61,18 +61,18 @@ internal sealed partial class ReceiveShareView : UserControl
         selectableTextBlock.TextWrapping = TextWrapping.Wrap;
         // The leading "!" negates CanReveal, so the plain text shows only when the value cannot be
         // revealed.
-        selectableTextBlock.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(ReceiveShareViewModel.CanReveal)));
-        selectableTextBlock.Bind(TextBlock.TextProperty, new Binding(nameof(ReceiveShareViewModel.Received)));
+        selectableTextBlock.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(ReceivedFieldRow.IsProtected)));
+        selectableTextBlock.Bind(TextBlock.TextProperty, new Binding(nameof(ReceivedFieldRow.Shown)));
 
         var revealedValue = new RevealedValue();
         panel.Children.Add(revealedValue);
         revealedValue.Name = "ReceivedSecret";
         scope.Register("ReceivedSecret", revealedValue);
-        revealedValue.Bind(Visual.IsVisibleProperty, new Binding(nameof(ReceiveShareViewModel.CanReveal)));
+        revealedValue.Bind(Visual.IsVisibleProperty, new Binding(nameof(ReceivedFieldRow.IsProtected)));
         // An empty path binds the whole data context as Source, not a single property.
         revealedValue.Bind(RevealedValue.SourceProperty, new Binding());
-        revealedValue.Bind(RevealedValue.MaskedLengthProperty, new Binding(nameof(ReceiveShareViewModel.MaskedLength)));
-        revealedValue.Bind(AutomationProperties.NameProperty, new Binding(nameof(ReceiveShareViewModel.Label)));
+        revealedValue.Bind(RevealedValue.MaskedLengthProperty, new Binding(nameof(ReceivedFieldRow.MaskedLength)));
+        revealedValue.Bind(AutomationProperties.NameProperty, new Binding(nameof(ReceivedFieldRow.Label)));
         revealedValue.Bind(RevealedValue.FontFamilyProperty, new DynamicResourceExtension("KpMono"));
         // Width follows the Bounds of the nearest enclosing PressToCopy so a wrapped, shown value
         // fits the button; ClipToBounds then cuts anything larger.
@@ -95,7 +95,7 @@ internal sealed partial class ReceiveShareView : UserControl
     {
         var textBlock = new TextBlock();
         // Binds the label only, never the received value.
-        textBlock.Bind(TextBlock.TextProperty, new Binding(nameof(ReceiveShareViewModel.Label)));
+        textBlock.Bind(TextBlock.TextProperty, new Binding(nameof(ReceivedFieldRow.Label)));
         return textBlock;
     }
 }

@@ -418,6 +418,7 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivedFields", fields);
             fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReceivedFields"));
             fields.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 12 });
+            fields.ItemTemplate = new FuncDataTemplate<ReceivedFieldRow>((_, rowScope) => BuildReceivedRow(rowScope));
 
             var vaultPanel = new StackPanel();
             received.Children.Add(vaultPanel);

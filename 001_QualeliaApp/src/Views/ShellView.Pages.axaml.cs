@@ -3,7 +3,7 @@
  * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the Environments page
  * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the
  * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel, the activity log for a
- * LogViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
+ * LogViewModel, the share links for a SharingViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
  * any other content leaves the area empty under its heading.
  */
 using Avalonia.Controls;
@@ -31,6 +31,7 @@ internal sealed partial class ShellView
             DiagnosticsViewModel => new DiagnosticsView { DataContext = content },
             LogViewModel => new LogView { DataContext = content },
             ScopedTokensViewModel => new ScopedTokensView { DataContext = content },
+            SharingViewModel => new SharingView { DataContext = content },
             AgentActivityViewModel => new AgentActivityView { DataContext = content },
             _ => null,
         };
