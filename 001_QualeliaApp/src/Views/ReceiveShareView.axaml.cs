@@ -31,7 +31,7 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveDialog", dialog);
             dialog.Classes.Add("dialog");
             dialog.Bind(FormKeys.ConfirmProperty, new Binding("ConfirmCommand"));
-            dialog.Bind(FormKeys.CancelProperty, new Binding("Close"));
+            dialog.Bind(FormKeys.CancelProperty, new Binding("CloseCommand"));
             KeyboardNavigation.SetTabNavigation(dialog, KeyboardNavigationMode.Cycle);
             dialog.Width = 480;
             dialog.MaxWidth = 480;
@@ -75,14 +75,14 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveError", errorText);
             errorText.Classes.Add("size-13");
             errorText.TextWrapping = TextWrapping.Wrap;
-            errorText.Bind(Announcer.SaysProperty, new Binding("ErrorMessage"));
-            errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+            errorText.Bind(Announcer.SaysProperty, new Binding("Error"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
 
             var openActions = new Grid();
             footer.Children.Add(openActions);
             openActions.ColumnDefinitions = new ColumnDefinitions("Auto,*");
             openActions.ColumnSpacing = 8;
-            openActions.Bind(IsVisibleProperty, new Binding("IsPreview"));
+            openActions.Bind(IsVisibleProperty, new Binding("!IsOpened"));
 
             var closeReceive = new Button();
             openActions.Children.Add(closeReceive);
@@ -91,7 +91,7 @@ namespace Qualelia.App.Views {
             closeReceive.Classes.Add("ghost");
             closeReceive.Classes.Add("lg");
             closeReceive.Content = Strings.Close;
-            closeReceive.Bind(Button.CommandProperty, new Binding("Close"));
+            closeReceive.Bind(Button.CommandProperty, new Binding("CloseCommand"));
 
             var openReceived = new Button();
             openActions.Children.Add(openReceived);
@@ -100,12 +100,12 @@ namespace Qualelia.App.Views {
             Grid.SetColumn(openReceived, 1);
             openReceived.Classes.Add("primary");
             openReceived.Classes.Add("lg");
-            openReceived.BindClass("busy", new Binding("Open.IsRunning"), null);
+            openReceived.BindClass("busy", new Binding("OpenCommand.IsRunning"), null);
             openReceived.HorizontalAlignment = HorizontalAlignment.Stretch;
             openReceived.HorizontalContentAlignment = HorizontalAlignment.Center;
-            openReceived.Bind(IsVisibleProperty, new Binding("IsOpenVisible"));
+            openReceived.Bind(IsVisibleProperty, new Binding("OffersOpen"));
             openReceived.Bind(ContentControl.ContentProperty, new Binding("OpenLabel"));
-            openReceived.Bind(Button.CommandProperty, new Binding("Open"));
+            openReceived.Bind(Button.CommandProperty, new Binding("OpenCommand"));
 
             var signInActions = new Panel();
             openActions.Children.Add(signInActions);
@@ -118,29 +118,29 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveSendSignInLink", sendSignInLink);
             sendSignInLink.Classes.Add("primary");
             sendSignInLink.Classes.Add("lg");
-            sendSignInLink.BindClass("busy", new Binding("SignIn.SendSignInLink.IsRunning") { FallbackValue = "False" }, null);
+            sendSignInLink.BindClass("busy", new Binding("SignIn.SendLinkCommand.IsRunning") { FallbackValue = "False" }, null);
             sendSignInLink.HorizontalAlignment = HorizontalAlignment.Stretch;
             sendSignInLink.HorizontalContentAlignment = HorizontalAlignment.Center;
-            sendSignInLink.Bind(IsVisibleProperty, new Binding("SignIn.CanSendSignInLink") { FallbackValue = "False" });
+            sendSignInLink.Bind(IsVisibleProperty, new Binding("SignIn.CanSendLink") { FallbackValue = "False" });
             sendSignInLink.Content = Strings.SendSignInLink;
-            sendSignInLink.Bind(Button.CommandProperty, new Binding("SignIn.SendSignInLink") { FallbackValue = null });
+            sendSignInLink.Bind(Button.CommandProperty, new Binding("SignIn.SendLinkCommand") { FallbackValue = null });
 
             var sendSignInAgain = new Button();
             signInActions.Children.Add(sendSignInAgain);
             sendSignInAgain.Name = "ReceiveSendSignInAgain";
             scope.Register("ReceiveSendSignInAgain", sendSignInAgain);
             sendSignInAgain.Classes.Add("lg");
-            sendSignInAgain.BindClass("busy", new Binding("SignIn.SendSignInLinkAgain.IsRunning") { FallbackValue = "False" }, null);
+            sendSignInAgain.BindClass("busy", new Binding("SignIn.SendAgainCommand.IsRunning") { FallbackValue = "False" }, null);
             sendSignInAgain.HorizontalAlignment = HorizontalAlignment.Stretch;
             sendSignInAgain.HorizontalContentAlignment = HorizontalAlignment.Center;
-            sendSignInAgain.Bind(IsVisibleProperty, new Binding("SignIn.CanRequestFreshSignInLink") { FallbackValue = "False" });
+            sendSignInAgain.Bind(IsVisibleProperty, new Binding("SignIn.LinkSent") { FallbackValue = "False" });
             sendSignInAgain.Content = Strings.SendAgain;
-            sendSignInAgain.Bind(Button.CommandProperty, new Binding("SignIn.SendSignInLinkAgain") { FallbackValue = null });
+            sendSignInAgain.Bind(Button.CommandProperty, new Binding("SignIn.SendAgainCommand") { FallbackValue = null });
 
             var leaveQuestion = new StackPanel();
             footer.Children.Add(leaveQuestion);
             leaveQuestion.Spacing = 12;
-            leaveQuestion.Bind(IsVisibleProperty, new Binding("ShowDeepLinkPrompt"));
+            leaveQuestion.Bind(IsVisibleProperty, new Binding("IsAskingToLeave"));
 
             var leaveText = new TextBlock();
             leaveQuestion.Children.Add(leaveText);
@@ -148,8 +148,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveLeaveQuestion", leaveText);
             leaveText.Classes.Add("row-title");
             leaveText.TextWrapping = TextWrapping.Wrap;
-            leaveText.Bind(Announcer.SaysProperty, new Binding("DeepLinkPrompt"));
-            leaveText.Bind(TextBlock.TextProperty, new Binding("DeepLinkPrompt"));
+            leaveText.Bind(Announcer.SaysProperty, new Binding("LeaveQuestion"));
+            leaveText.Bind(TextBlock.TextProperty, new Binding("LeaveQuestion"));
 
             var leaveButtons = new StackPanel();
             leaveQuestion.Children.Add(leaveButtons);
@@ -163,7 +163,7 @@ namespace Qualelia.App.Views {
             scope.Register("KeepReceived", keepReceived);
             keepReceived.Classes.Add("ghost");
             keepReceived.Content = Strings.Cancel;
-            keepReceived.Bind(Button.CommandProperty, new Binding("CancelDeepLink"));
+            keepReceived.Bind(Button.CommandProperty, new Binding("CancelLeaveCommand"));
 
             var leaveReceived = new Button();
             leaveButtons.Children.Add(leaveReceived);
@@ -171,13 +171,13 @@ namespace Qualelia.App.Views {
             scope.Register("LeaveReceived", leaveReceived);
             leaveReceived.Classes.Add("danger");
             leaveReceived.Bind(ContentControl.ContentProperty, new Binding("LeaveLabel"));
-            leaveReceived.Bind(Button.CommandProperty, new Binding("LeaveDeepLink"));
+            leaveReceived.Bind(Button.CommandProperty, new Binding("ConfirmLeaveCommand"));
 
             var vaultActions = new Grid();
             footer.Children.Add(vaultActions);
             vaultActions.ColumnDefinitions = new ColumnDefinitions("Auto,*");
             vaultActions.ColumnSpacing = 8;
-            vaultActions.Bind(IsVisibleProperty, new Binding("CanAddToVault"));
+            vaultActions.Bind(IsVisibleProperty, new Binding("ShowsOpenedActions"));
 
             var closeReceived = new Button();
             vaultActions.Children.Add(closeReceived);
@@ -186,7 +186,7 @@ namespace Qualelia.App.Views {
             closeReceived.Classes.Add("ghost");
             closeReceived.Classes.Add("lg");
             closeReceived.Content = Strings.Close;
-            closeReceived.Bind(Button.CommandProperty, new Binding("Close"));
+            closeReceived.Bind(Button.CommandProperty, new Binding("CloseCommand"));
 
             var addToVault = new Button();
             vaultActions.Children.Add(addToVault);
@@ -197,9 +197,9 @@ namespace Qualelia.App.Views {
             addToVault.Classes.Add("lg");
             addToVault.HorizontalAlignment = HorizontalAlignment.Stretch;
             addToVault.HorizontalContentAlignment = HorizontalAlignment.Center;
-            addToVault.Bind(IsVisibleProperty, new Binding("!ChoosingItem"));
+            addToVault.Bind(IsVisibleProperty, new Binding("!IsAddingToItem"));
             addToVault.Content = Strings.AddToVault;
-            addToVault.Bind(Button.CommandProperty, new Binding("CheckVaultSelection"));
+            addToVault.Bind(Button.CommandProperty, new Binding("AddToVaultCommand"));
 
             var addToItem = new Button();
             vaultActions.Children.Add(addToItem);
@@ -210,9 +210,9 @@ namespace Qualelia.App.Views {
             addToItem.Classes.Add("lg");
             addToItem.HorizontalAlignment = HorizontalAlignment.Stretch;
             addToItem.HorizontalContentAlignment = HorizontalAlignment.Center;
-            addToItem.Bind(IsVisibleProperty, new Binding("ChoosingItem"));
+            addToItem.Bind(IsVisibleProperty, new Binding("IsAddingToItem"));
             addToItem.Content = Strings.AddToItem;
-            addToItem.Bind(Button.CommandProperty, new Binding("BeginAddToItem"));
+            addToItem.Bind(Button.CommandProperty, new Binding("AddToItemCommand"));
 
             // Body
             var scroller = new ScrollViewer();
@@ -255,7 +255,7 @@ namespace Qualelia.App.Views {
             closeX.Classes.Add("sm");
             ToolTip.SetTip(closeX, Strings.Close);
             AutomationProperties.SetName(closeX, Strings.Close);
-            closeX.Bind(Button.CommandProperty, new Binding("Close"));
+            closeX.Bind(Button.CommandProperty, new Binding("CloseCommand"));
             var closeIcon = new KpIcon();
             closeX.Content = closeIcon;
             closeIcon.Icon = "x";
@@ -265,7 +265,7 @@ namespace Qualelia.App.Views {
             var preview = new StackPanel();
             body.Children.Add(preview);
             preview.Spacing = 12;
-            preview.Bind(IsVisibleProperty, new Binding("IsPreview"));
+            preview.Bind(IsVisibleProperty, new Binding("!IsOpened"));
 
             var sender = new TextBlock();
             preview.Children.Add(sender);
@@ -273,19 +273,19 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveSender", sender);
             sender.Classes.Add("row-title");
             sender.TextWrapping = TextWrapping.Wrap;
-            sender.Bind(TextBlock.TextProperty, new Binding("SenderName"));
-            sender.Bind(IsVisibleProperty, new Binding("SenderName") { Converter = StringConverters.IsNotNullOrEmpty });
+            sender.Bind(TextBlock.TextProperty, new Binding("SenderText"));
+            sender.Bind(IsVisibleProperty, new Binding("SenderText") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var status = new TextBlock();
             preview.Children.Add(status);
             status.Name = "ReceiveStatus";
             scope.Register("ReceiveStatus", status);
             status.Classes.Add("size-13");
-            status.BindClass("danger", new Binding("IsStatusError"), null);
+            status.BindClass("danger", new Binding("IsError"), null);
             status.TextWrapping = TextWrapping.Wrap;
-            status.Bind(IsVisibleProperty, new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
-            status.Bind(Announcer.SaysProperty, new Binding("StatusMessage"));
-            status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+            status.Bind(IsVisibleProperty, new Binding("Status") { Converter = StringConverters.IsNotNullOrEmpty });
+            status.Bind(Announcer.SaysProperty, new Binding("Status"));
+            status.Bind(TextBlock.TextProperty, new Binding("Status"));
 
             var opensNote = new Border();
             preview.Children.Add(opensNote);
@@ -293,7 +293,7 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveOpensNote", opensNote);
             opensNote.Classes.Add("group");
             opensNote.Classes.Add("padded");
-            opensNote.Bind(IsVisibleProperty, new Binding("CanOpen"));
+            opensNote.Bind(IsVisibleProperty, new Binding("IsReady"));
 
             var opensNotePanel = new StackPanel();
             opensNote.Child = opensNotePanel;
@@ -305,8 +305,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveOpensOnce", opensOnce);
             opensOnce.Classes.Add("row-title");
             opensOnce.TextWrapping = TextWrapping.Wrap;
-            opensOnce.Bind(Announcer.SaysProperty, new Binding("OpenOnceCaption"));
-            opensOnce.Bind(TextBlock.TextProperty, new Binding("OpenOnceCaption"));
+            opensOnce.Bind(Announcer.SaysProperty, new Binding("OpensWarning"));
+            opensOnce.Bind(TextBlock.TextProperty, new Binding("OpensWarning"));
 
             var expires = new TextBlock();
             opensNotePanel.Children.Add(expires);
@@ -314,8 +314,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveExpires", expires);
             expires.Classes.Add("caption");
             expires.TextWrapping = TextWrapping.Wrap;
-            expires.Bind(TextBlock.TextProperty, new Binding("OpensOnceExpires"));
-            expires.Bind(IsVisibleProperty, new Binding("OpensOnceExpires") { Converter = StringConverters.IsNotNullOrEmpty });
+            expires.Bind(TextBlock.TextProperty, new Binding("ExpiresText"));
+            expires.Bind(IsVisibleProperty, new Binding("ExpiresText") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var privacy = new TextBlock();
             opensNotePanel.Children.Add(privacy);
@@ -323,8 +323,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivePrivacy", privacy);
             privacy.Classes.Add("caption");
             privacy.TextWrapping = TextWrapping.Wrap;
-            privacy.Bind(TextBlock.TextProperty, new Binding("PrivacyWarning"));
-            privacy.Bind(IsVisibleProperty, new Binding("PrivacyWarning") { Converter = StringConverters.IsNotNullOrEmpty });
+            privacy.Bind(TextBlock.TextProperty, new Binding("PrivacyText"));
+            privacy.Bind(IsVisibleProperty, new Binding("PrivacyText") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var signInPanel = new Panel();
             preview.Children.Add(signInPanel);
@@ -336,7 +336,7 @@ namespace Qualelia.App.Views {
             var linkPanel = new StackPanel();
             preview.Children.Add(linkPanel);
             linkPanel.Spacing = 6;
-            linkPanel.Bind(IsVisibleProperty, new Binding("NeedsLink"));
+            linkPanel.Bind(IsVisibleProperty, new Binding("AsksLink"));
 
             var linkLabel = new TextBlock();
             linkPanel.Children.Add(linkLabel);
@@ -350,12 +350,12 @@ namespace Qualelia.App.Views {
             link.Classes.Add("mono");
             AutomationProperties.SetName(link, Strings.ShareLinkToOpen);
             link.MaxLength = 512;
-            link.Bind(TextBox.TextProperty, new Binding("DeepLinkUrl"));
+            link.Bind(TextBox.TextProperty, new Binding("LinkText"));
 
             var passphrasePanel = new StackPanel();
             preview.Children.Add(passphrasePanel);
             passphrasePanel.Spacing = 6;
-            passphrasePanel.Bind(IsVisibleProperty, new Binding("IsEncrypted"));
+            passphrasePanel.Bind(IsVisibleProperty, new Binding("NeedsPassphrase"));
 
             var passphraseLabel = new TextBlock();
             passphrasePanel.Children.Add(passphraseLabel);
@@ -368,15 +368,15 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivePassphrase", passphrase);
             passphrase.Classes.Add("size-14");
             passphrase.AllowsPaste = true;
-            passphrase.Bind(MaskedInput.SinkProperty, new Binding("PassphraseSink"));
-            passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("PassphraseSink.MaskedLength"));
+            passphrase.Bind(MaskedInput.SinkProperty, new Binding("Passphrase"));
+            passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("Passphrase.MaskedLength"));
             AutomationProperties.SetName(passphrase, Strings.Passphrase);
 
             // After opening
             var received = new StackPanel();
             body.Children.Add(received);
             received.Spacing = 12;
-            received.Bind(IsVisibleProperty, new Binding("IsMaterializedView"));
+            received.Bind(IsVisibleProperty, new Binding("IsOpened"));
 
             var receivedHeader = new StackPanel();
             received.Children.Add(receivedHeader);
@@ -388,7 +388,7 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivedTitle", receivedTitle);
             receivedTitle.Classes.Add("row-title");
             receivedTitle.TextTrimming = TextTrimming.CharacterEllipsis;
-            receivedTitle.Bind(TextBlock.TextProperty, new Binding("ReceivedTitle"));
+            receivedTitle.Bind(TextBlock.TextProperty, new Binding("SharedTitle"));
 
             var receivedSender = new TextBlock();
             receivedHeader.Children.Add(receivedSender);
@@ -396,8 +396,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivedSender", receivedSender);
             receivedSender.Classes.Add("caption");
             receivedSender.TextWrapping = TextWrapping.Wrap;
-            receivedSender.Bind(TextBlock.TextProperty, new Binding("SenderName"));
-            receivedSender.Bind(IsVisibleProperty, new Binding("SenderName") { Converter = StringConverters.IsNotNullOrEmpty });
+            receivedSender.Bind(TextBlock.TextProperty, new Binding("SenderText"));
+            receivedSender.Bind(IsVisibleProperty, new Binding("SenderText") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var viewsLeft = new TextBlock();
             receivedHeader.Children.Add(viewsLeft);
@@ -405,8 +405,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceivedViewsLeft", viewsLeft);
             viewsLeft.Classes.Add("caption");
             viewsLeft.TextWrapping = TextWrapping.Wrap;
-            viewsLeft.Bind(Announcer.SaysProperty, new Binding("ReceivedViewsLeft"));
-            viewsLeft.Bind(TextBlock.TextProperty, new Binding("ReceivedViewsLeft"));
+            viewsLeft.Bind(Announcer.SaysProperty, new Binding("ViewsLeftText"));
+            viewsLeft.Bind(TextBlock.TextProperty, new Binding("ViewsLeftText"));
 
             var fieldsBox = new Border();
             received.Children.Add(fieldsBox);
@@ -416,14 +416,14 @@ namespace Qualelia.App.Views {
             fieldsBox.Child = fields;
             fields.Name = "ReceivedFields";
             scope.Register("ReceivedFields", fields);
-            fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReceivedFields"));
+            fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
             fields.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 12 });
             fields.ItemTemplate = new FuncDataTemplate<ReceivedFieldRow>((_, rowScope) => BuildReceivedRow(rowScope));
 
             var vaultPanel = new StackPanel();
             received.Children.Add(vaultPanel);
             vaultPanel.Spacing = 6;
-            vaultPanel.Bind(IsVisibleProperty, new Binding("ChoosingVault"));
+            vaultPanel.Bind(IsVisibleProperty, new Binding("ChoosesPlace"));
 
             var vaultLabel = new TextBlock();
             vaultPanel.Children.Add(vaultLabel);
@@ -436,13 +436,13 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveVault", vault);
             AutomationProperties.SetName(vault, Strings.Vault);
             vault.HorizontalAlignment = HorizontalAlignment.Stretch;
-            vault.Bind(ItemsControl.ItemsSourceProperty, new Binding("Vaults"));
-            vault.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("VaultChoice"));
+            vault.Bind(ItemsControl.ItemsSourceProperty, new Binding("Places"));
+            vault.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SaveIn"));
 
             var titlePanel = new StackPanel();
             received.Children.Add(titlePanel);
             titlePanel.Spacing = 6;
-            titlePanel.Bind(IsVisibleProperty, new Binding("!ChoosingItem"));
+            titlePanel.Bind(IsVisibleProperty, new Binding("!IsAddingToItem"));
 
             var titleLabel = new TextBlock();
             titlePanel.Children.Add(titleLabel);
@@ -454,7 +454,7 @@ namespace Qualelia.App.Views {
             itemTitle.Name = "ReceivedItemTitle";
             scope.Register("ReceivedItemTitle", itemTitle);
             AutomationProperties.SetName(itemTitle, Strings.Title);
-            itemTitle.Bind(TextBox.TextProperty, new Binding("ItemTitle"));
+            itemTitle.Bind(TextBox.TextProperty, new Binding("Title"));
 
             var beginAddToItem = new Button();
             titlePanel.Children.Add(beginAddToItem);
@@ -464,12 +464,12 @@ namespace Qualelia.App.Views {
             beginAddToItem.Classes.Add("sm");
             beginAddToItem.HorizontalAlignment = HorizontalAlignment.Left;
             beginAddToItem.Content = Strings.AddToAnItemsField;
-            beginAddToItem.Bind(Button.CommandProperty, new Binding("PickItem"));
+            beginAddToItem.Bind(Button.CommandProperty, new Binding("BeginAddToItemCommand"));
 
             var itemPanel = new StackPanel();
             received.Children.Add(itemPanel);
             itemPanel.Spacing = 6;
-            itemPanel.Bind(IsVisibleProperty, new Binding("ChoosingItem"));
+            itemPanel.Bind(IsVisibleProperty, new Binding("IsAddingToItem"));
 
             var fieldLabel = new TextBlock();
             itemPanel.Children.Add(fieldLabel);
@@ -482,12 +482,12 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveField", field);
             AutomationProperties.SetName(field, Strings.FieldToAdd);
             field.HorizontalAlignment = HorizontalAlignment.Stretch;
-            field.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReceivedFields"));
-            field.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("VaultFieldChoice"));
+            field.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
+            field.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("TargetField"));
             field.ItemTemplate = new FuncDataTemplate<ReceivedFieldRow>((row, _) => {
                 var text = new TextBlock();
                 text.TextWrapping = TextWrapping.Wrap;
-                text.Bind(TextBlock.TextProperty, new Binding("Setting"));
+                text.Bind(TextBlock.TextProperty, new Binding("Label"));
                 return text;
             });
 
@@ -502,8 +502,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveItem", item);
             AutomationProperties.SetName(item, Strings.Item);
             item.FilterMode = AutoCompleteFilterMode.ContainsOrdinal;
-            item.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("VaultItems"));
-            item.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("ItemChoice"));
+            item.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Items"));
+            item.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("TargetItem"));
 
             var replaces = new TextBlock();
             itemPanel.Children.Add(replaces);
@@ -511,8 +511,8 @@ namespace Qualelia.App.Views {
             scope.Register("ReceiveReplaces", replaces);
             replaces.Classes.Add("caption");
             replaces.TextWrapping = TextWrapping.Wrap;
-            replaces.Bind(TextBlock.TextProperty, new Binding("ReplaceCaption"));
-            replaces.Bind(IsVisibleProperty, new Binding("ReplaceCaption") { Converter = StringConverters.IsNotNullOrEmpty });
+            replaces.Bind(TextBlock.TextProperty, new Binding("ReplaceNote"));
+            replaces.Bind(IsVisibleProperty, new Binding("ReplaceNote") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var cancelChooseItem = new Button();
             itemPanel.Children.Add(cancelChooseItem);
@@ -520,7 +520,7 @@ namespace Qualelia.App.Views {
             cancelChooseItem.Classes.Add("sm");
             cancelChooseItem.HorizontalAlignment = HorizontalAlignment.Left;
             cancelChooseItem.Content = Strings.Cancel;
-            cancelChooseItem.Bind(Button.CommandProperty, new Binding("CancelChooseItem"));
+            cancelChooseItem.Bind(Button.CommandProperty, new Binding("CancelAddToItemCommand"));
 
             NameScope.SetNameScope(this, scope);
             scope.Complete();
