@@ -135,7 +135,7 @@ internal sealed partial class ShellViewModel
         var accounts = Session.Home is { } home ? new AccountStore(home) : null;
         ReceiveShareViewModel? received = null;
         received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts!), Clipboard,
-            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => Notice = text,
+            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => { Notice = text; Items.Refresh(); },
             () => { if (Received == received) Received = null; }, Session.Clock,
             accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock));
         Received = received;
