@@ -1,8 +1,13 @@
 // Account sign-in and share links through the Core's own classes (AccountSignIn, ShareService,
-// ShareAddress, ShareOpener, ShareReceipt) against stubs/ShareServer started in this process on a
-// free 127.0.0.1 port, which QUALELIA_SHARE_URL points the Core at.
+// ShareAddress, ShareOpener, ShareReceipt) and as the shell joins them (the share dialog from an
+// item, the Share links page, a link opened over the page, the settings' Account leaf) against
+// stubs/ShareServer started in this process on a free 127.0.0.1 port, which QUALELIA_SHARE_URL
+// points the Core at.
 using System.Net;
 using System.Net.Sockets;
+using Qualelia.App;
+using Qualelia.App.Navigation;
+using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Account;
@@ -205,5 +210,214 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
             await Task.Delay(50);
         Assert.Equal("pia@example.org", signedIn?.Email);
         Assert.True(panel.IsEnteringEmail);
+    }
+
+    /// <summary>Runs <paramref name="action"/> on the UI thread, running the dispatcher's jobs until it ends.</summary>
+    private static Task<T> OnUi<T>(Func<Task<T>> action) => Headless.Run(() =>
+    {
+        var task = action();
+        while (!task.IsCompleted)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        return task.GetAwaiter().GetResult();
+    });
+
+    private static Task OnUi(Func<Task> action) => OnUi(async () => { await action(); return true; });
+
+    /// <summary>An open vault session of its own home, holding <paramref name="items"/>.</summary>
+    private AppVaultSession OpenSession(string name, params VaultEntry[] items)
+    {
+        var session = new AppVaultSession(Path.Combine(_dir, "home-" + name));
+        Assert.Equal(VaultCreationOutcome.Created, session.Create(Path.Combine(_dir, name + ".kdbx"), "pw", "pw", null, out _));
+        foreach (var item in items)
+            session.Unlocked!.CreateEntryAtPath(item);
+        return session;
+    }
+
+    /// <summary>A link to the Bank item of <paramref name="session"/>, made by its signed-in account.</summary>
+    private async Task<string> LinkAsync(AppVaultSession session, int views, string? passphrase)
+    {
+        using var secret = new SecretBuffer();
+        secret.Append(passphrase ?? string.Empty);
+        var made = await new ShareService(new ShareClient(_transport), new AccountStore(session.Home), TimeProvider.System)
+            .CreateAsync(session.Unlocked!, new ShareRequest(new EntryName("", "Bank"), "", TimeSpan.FromHours(1), views, passphrase is null ? null : secret, null), default);
+        Assert.True(made.Ok, made.Message);
+        return made.Link!;
+    }
+
+    private static VaultEntry Bank => new() { Title = "Bank", Username = "sam", Password = "hunter22" };
+
+    /// <summary>The shell's Share links page, checked.</summary>
+    private static async Task<SharingViewModel> CheckedPageAsync(ShellViewModel shell)
+    {
+        shell.Current = Destinations.Of(DestinationKind.Sharing);
+        var page = Assert.IsType<SharingViewModel>(shell.Content);
+        await page.CheckStatusCommand.ExecuteAsync(null);
+        return page;
+    }
+
+    [Fact]
+    public async Task TheItemsShareDialogSharesTheWholeItemAndAChosenFieldWithAPassphraseExpiryAndViewLimit()
+    {
+        using var session = OpenSession("dialog", Bank);
+        await SignedInAsync(session.Home, "dan@example.org");
+        var links = await OnUi(async () =>
+        {
+            var shell = new ShellViewModel(session);
+            async Task<string> ShareAsync(bool whole, TimeSpan expiry, int views)
+            {
+                shell.ShareCommand.Execute(new EntryName("", "Bank"));
+                var dialog = shell.Sharing!;
+                dialog.ShareWholeItem = whole;
+                foreach (var field in dialog.Fields)
+                    field.IsChecked = field.Name == "password";
+                (dialog.SelectedExpiry, dialog.SelectedViews, dialog.RequirePassphrase) = (expiry, views, true);
+                foreach (var typed in Passphrase)
+                    dialog.Passphrase!.Type(typed);
+                await dialog.CreateLinkCommand!.ExecuteAsync(null);
+                var link = dialog.IsMade ? dialog.Link : dialog.ShareError + dialog.Unavailable;
+                dialog.DoneCommand!.Execute(null);
+                return link;
+            }
+            return new[] { await ShareAsync(true, TimeSpan.FromDays(7), 3), await ShareAsync(false, TimeSpan.FromHours(1), 1) };
+        });
+
+        Assert.All(links, link => Assert.True(ShareAddress.TryRead(link, out _), link));
+        var sent = ShareService.List(session.Unlocked!).OrderBy(info => info.Views).ToList();
+        Assert.Equal([("password", 1), ("", 3)], sent.Select(info => (info.Field, info.Views)));
+        Assert.InRange(sent[0].ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(58), TimeSpan.FromMinutes(61));
+        Assert.InRange(sent[1].ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromDays(6.9), TimeSpan.FromDays(7.1));
+        var (status, _) = await new ShareService(new ShareClient(_transport), new AccountStore(session.Home), TimeProvider.System).StatusAsync(sent[0], default);
+        Assert.True(status!.NeedsPassphrase);
+    }
+
+    [Fact]
+    public async Task ALinkOpenedInASecondVaultIsAddedAsAnItemAndIntoAnItemsField()
+    {
+        using var sender = OpenSession("from", Bank);
+        await SignedInAsync(sender.Home, "eve@example.org");
+        var link = await LinkAsync(sender, 2, Passphrase);
+        using var receiver = OpenSession("to", new VaultEntry { Title = "Old bank", Username = "ann" });
+
+        await OnUi(async () =>
+        {
+            var shell = new ShellViewModel(receiver);
+            async Task<ReceiveShareViewModel> OpenAsync()
+            {
+                shell.OpenShareLinkCommand.Execute(null);
+                var received = shell.Received!;
+                received.LinkText = link;
+                await received.Peeking;
+                foreach (var typed in Passphrase)
+                    received.Passphrase.Type(typed);
+                await received.OpenCommand.ExecuteAsync(null);
+                Assert.True(received.IsOpened, received.Status);
+                return received;
+            }
+            (await OpenAsync()).AddToVaultCommand.Execute(null);
+
+            var into = await OpenAsync();
+            into.BeginAddToItemCommand.Execute(null);
+            into.TargetItem = into.Items.Single(path => path.EndsWith("Old bank", StringComparison.Ordinal));
+            into.TargetField = into.Fields.Single(row => row.Name == "password");
+            into.AddToItemCommand.Execute(null);
+        });
+
+        var vault = receiver.Unlocked!;
+        Assert.Equal("hunter22", vault.Find(new EntryName("", "Bank"))!.Password);
+        Assert.Equal("hunter22", vault.Find(new EntryName("", "Old bank"))!.Password);
+    }
+
+    [Fact]
+    public async Task AWrongPassphraseIsRefusedWithoutUsingAView()
+    {
+        using var sender = OpenSession("wrong", Bank);
+        await SignedInAsync(sender.Home, "gil@example.org");
+        var link = await LinkAsync(sender, 1, Passphrase);
+        using var receiver = OpenSession("wrong-to");
+
+        var (opened, error, status) = await OnUi(async () =>
+        {
+            var shell = new ShellViewModel(receiver);
+            shell.OpenShareLinkCommand.Execute(null);
+            var received = shell.Received!;
+            received.LinkText = link;
+            await received.Peeking;
+            foreach (var typed in "not-the-passphrase")
+                received.Passphrase.Type(typed);
+            await received.OpenCommand.ExecuteAsync(null);
+            return (received.IsOpened, received.IsError, received.Status);
+        });
+
+        Assert.False(opened);
+        Assert.True(error, status);
+        var (left, _) = await new ShareService(new ShareClient(_transport), new AccountStore(sender.Home), TimeProvider.System)
+            .StatusAsync(Assert.Single(ShareService.List(sender.Unlocked!)), default);
+        Assert.Equal(1, left!.ViewsLeft);
+    }
+
+    private static Task<SharingViewModel> CheckedPageAsyncFor(AppVaultSession session) =>
+        OnUi(() => CheckedPageAsync(new ShellViewModel(session)));
+
+    [Fact]
+    public async Task TheShareLinksPageChecksHowALinkStands()
+    {
+        using var sender = OpenSession("status", Bank);
+        await SignedInAsync(sender.Home, "hal@example.org");
+        var link = await LinkAsync(sender, 3, null);
+        Assert.True(ShareAddress.TryRead(link, out var address));
+        Assert.Equal(ShareOpenEnd.Opened, (await new ShareOpener(new ShareClient(_transport)).OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default)).End);
+
+        var row = Assert.Single((await CheckedPageAsyncFor(sender)).Shares);
+
+        Assert.Equal(ShareStatusTone.Ok, row.StatusTone);
+        Assert.Equal(UseText.ShareOpensWarning(2), row.Status);
+        Assert.False(string.IsNullOrEmpty(row.Receipt));
+    }
+
+    [Fact]
+    public async Task ALinkRevokedOnTheShareLinksPageNoLongerOpens()
+    {
+        using var sender = OpenSession("revoke", Bank);
+        await SignedInAsync(sender.Home, "ida@example.org");
+        var link = await LinkAsync(sender, 3, null);
+        using var receiver = OpenSession("revoke-to");
+
+        var (left, refused) = await OnUi(async () =>
+        {
+            var page = await CheckedPageAsync(new ShellViewModel(sender));
+            page.AskRevokeCommand.Execute(page.Shares[0]);
+            await page.ConfirmRevokeCommand.ExecuteAsync(page.Shares[0]);
+            var shell = new ShellViewModel(receiver);
+            shell.OpenShareLinkCommand.Execute(null);
+            shell.Received!.LinkText = link;
+            await shell.Received.Peeking;
+            return (page.Shares.Count, shell.Received.Status);
+        });
+
+        Assert.Equal(0, left);
+        Assert.Empty(ShareService.List(sender.Unlocked!));
+        Assert.EndsWith(Qualelia.App.Resources.Strings.AskWhoeverSentItForANewLink, refused);
+    }
+
+    [Fact]
+    public async Task TheSettingsAccountLeafSignsOut()
+    {
+        using var session = OpenSession("out");
+        await SignedInAsync(session.Home, "joe@example.org");
+
+        var (before, after) = await OnUi(async () =>
+        {
+            var account = new SettingsViewModel(session, new DesktopPreferences(session.Home)).Account;
+            var before = account.IsSignedIn;
+            await account.SignOutCommand.ExecuteAsync(null);
+            return (before, account.IsSignedIn);
+        });
+
+        Assert.True(before);
+        Assert.False(after);
+        Assert.Null(new AccountStore(session.Home).Read());
     }
 }
