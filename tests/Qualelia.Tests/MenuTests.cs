@@ -2,7 +2,6 @@
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, and File › Lock (Ctrl+L) locks the vault.
 using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Qualelia.App;
 using Qualelia.App.Resources;
@@ -87,19 +86,18 @@ public sealed class MenuTests : IDisposable
     [Fact]
     public async Task LockFromTheMenuLocksAndShowsTheUnlockScreen()
     {
-        var (chord, unlocking) = await Headless.Run(async () =>
+        var (chord, unlocking) = await Headless.RunAsync(async () =>
         {
             var (window, _) = Open();
             var lockNow = Command(window, Strings.FileMenu, Strings.LockLabel);
             var chord = window.Commands!.ForChord(Key.L, KeyModifiers.Control) == lockNow;
             lockNow.Run();
-            for (var i = 0; i < 100 && _session.IsUnlocked; i++)
+            for (var i = 0; i < 250 && window.Screen.Content is not UnlockView; i++)
                 await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
             var unlocking = window.Screen.Content is UnlockView;
             window.Close();
             return (chord, unlocking);
-        }).Unwrap();
+        });
         Assert.True(chord);
         Assert.False(_session.IsUnlocked);
         Assert.True(unlocking);
