@@ -119,7 +119,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
             return;
         }
         var query = Search.Trim();
-        var entries = vault.ReadEntries().ToList();
+        var entries = vault.ReadEntries().Where(entry => !ReservedGroups.IsReserved(entry.GroupPath)).ToList();
         var tags = TagsByName(vault);
         var rows = new List<EntryRow>();
         foreach (var entry in entries)

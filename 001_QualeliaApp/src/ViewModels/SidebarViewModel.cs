@@ -229,7 +229,7 @@ internal sealed class VaultSection
             var projects = EntriesViewModel.TagsByName(vault);
             // Trashed entries are skipped. Holds is false for Trash, so this loop never adds to
             // the Trash count.
-            foreach (var item in vault.ReadEntries(includeTrash: false))
+            foreach (var item in vault.ReadEntries(includeTrash: false).Where(entry => !ReservedGroups.IsReserved(entry.GroupPath)))
             {
                 // Tags are looked up by group path and title together, and an entry with no tags
                 // there gets an empty list.
