@@ -3,7 +3,7 @@
  * the trash for a TrashViewModel, the security page for a RecommendationsViewModel, the Environments page
  * for an EnvSetsViewModel, the unlock form of a locked vault of the set for a LockedVaultViewModel, the
  * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel, the activity log for a
- * LogViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
+ * LogViewModel, the share links for a SharingViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
  * any other content leaves the area empty under its heading. Each page comes from the view's templates
  * (ShellView.2.axaml.cs), and so do the rail's panel and its places.
  */
@@ -35,6 +35,7 @@ internal sealed partial class ShellView
             DiagnosticsViewModel => Templates.DiagnosticsPage(),
             LogViewModel => Templates.LogPage(),
             ScopedTokensViewModel => Templates.ScopedTokensPage(),
+            SharingViewModel => Templates.SharingPage(),
             AgentActivityViewModel => Templates.AgentActivityPage(),
             _ => null,
         };
