@@ -1,6 +1,8 @@
 // The application menu as the main window joins it (AppCommands over the window's session and
 // screens): File › Import from Another App opens the import view, File › New Project starts a
-// project that the Project menu then acts on, and File › Lock (Ctrl+L) locks the vault.
+// project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, and About
+// Qualelia opens the About window.
+using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using Qualelia.App;
@@ -101,5 +103,23 @@ public sealed class MenuTests : IDisposable
         Assert.True(chord);
         Assert.False(_session.IsUnlocked);
         Assert.True(unlocking);
+    }
+
+    [Fact]
+    public async Task AboutQualeliaOpensTheAboutWindow()
+    {
+        var version = await Headless.RunAsync(async () =>
+        {
+            var (window, _) = Open();
+            window.Commands!.AppMenu.OfType<AppCommand>().Single(command => command.Header == Strings.AboutQualelia).Run();
+            for (var i = 0; i < 250 && window.OwnedWindows.Count == 0; i++)
+                await Task.Delay(20);
+            var about = window.OwnedWindows.OfType<AboutWindow>().SingleOrDefault();
+            var version = about?.FindControl<TextBlock>("VersionText")?.Text;
+            about?.Close();
+            window.Close();
+            return version;
+        });
+        Assert.Equal(AboutWindow.Version, version);
     }
 }
