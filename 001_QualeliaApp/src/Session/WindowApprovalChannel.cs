@@ -117,14 +117,15 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
                 Showing = shown;
                 shown.Show();
                 shown.Activate();
-                if (Notices?.Earned() == true)
-                    Notices.Raise(() => Dispatcher.UIThread.Post(shown.Activate));
+                var raised = Notices?.Earned() == true ? Notices.Raise(() => Dispatcher.UIThread.Post(shown.Activate)) : null;
                 try
                 {
                     return await asked.Answered;
                 }
                 finally
                 {
+                    // An answered question's notice is taken down with its window.
+                    raised?.Remove();
                     Showing = null;
                     shown.Close();
                 }
