@@ -115,9 +115,11 @@ internal sealed class WindowApprovalChannel : IApprovalChannel
                 var shown = window(asked);
                 await using var withdrawn = cancellationToken.Register(() => Dispatcher.UIThread.Post(asked.Withdraw));
                 Showing = shown;
+                // Whether the app is in front is read before the prompt takes the focus.
+                var earned = Notices?.Earned() == true;
                 shown.Show();
                 shown.Activate();
-                var raised = Notices?.Earned() == true ? Notices.Raise(() => Dispatcher.UIThread.Post(shown.Activate)) : null;
+                var raised = earned ? Notices!.Raise(() => Dispatcher.UIThread.Post(shown.Activate)) : null;
                 try
                 {
                     return await asked.Answered;
