@@ -166,7 +166,9 @@ public sealed class ApproverListener : IDisposable
         try
         {
             object reply = await DispatchAsync(kind, message, id, either.Token).ConfigureAwait(false);
-            await framer.WriteAsync(ApproverProtocol.Encode(reply), gone.Token).ConfigureAwait(false);
+            // A reply made is written even if the listener stops meanwhile (a lock request stops it):
+            // the connection stays open until its pending replies are out.
+            await framer.WriteAsync(ApproverProtocol.Encode(reply), CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException)
         {
