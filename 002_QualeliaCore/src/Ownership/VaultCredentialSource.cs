@@ -165,9 +165,9 @@ public sealed class VaultEntryNameLister
             return false;
         }
 
-        index = AccessIndex.Admitted(vault.ReadTags().Select(listed => vault.Find(listed.Name) is { } entry
-            ? new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, entry.Username.Length > 0 ? entry.Username : null)
-            : new IndexedEntry(listed, ItemKind.None, null, null)), exposure);
+        // Both lists walk the entries outside the recycle bin in vault order, so they pair up one to one.
+        index = AccessIndex.Admitted(vault.ReadTags().Zip(vault.ReadEntries(), static (listed, entry) =>
+            new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, entry.Username.Length > 0 ? entry.Username : null)), exposure);
         failure = default;
         return true;
     }
