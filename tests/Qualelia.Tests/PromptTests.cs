@@ -61,13 +61,19 @@ public sealed class PromptTests : IDisposable
     /// <summary>Sends <paramref name="request"/> over the pipe, attached as "tester", and returns the reply.</summary>
     private async Task<object?> SendAsync(Func<string, object> request)
     {
+        ApproverProtocol.TryDecode((await ExchangeAsync(request))!, out var reply);
+        return reply;
+    }
+
+    /// <summary>Sends <paramref name="request"/> over the pipe, attached as "tester", and returns the reply frame as it came.</summary>
+    private async Task<byte[]?> ExchangeAsync(Func<string, object> request)
+    {
         for (var i = 0; i < 100 && _host.Serving is null; i++)
             await Task.Delay(50);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), stop.Token);
         var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
-        ApproverProtocol.TryDecode((await client.ExchangeAsync(request(attached!.Session!), stop.Token))!, out var reply);
-        return reply;
+        return await client.ExchangeAsync(request(attached!.Session!), stop.Token);
     }
 
     /// <summary>Waits for the prompt window, lets it arm, and answers it through its view model.</summary>
@@ -88,11 +94,7 @@ public sealed class PromptTests : IDisposable
     [Fact]
     public async Task A_search_by_text_finds_the_items_it_names_and_is_logged()
     {
-        for (var i = 0; i < 100 && _host.Serving is null; i++)
-            await Task.Delay(50);
-        await using var client = await ApproverClient.TryConnectAsync(_pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
-        var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
-        var reply = await client.ExchangeAsync(new FindRequest([], "github", null, null, null) { ClientLabel = "tester", Session = attached!.Session! }, CancellationToken.None);
+        var reply = await ExchangeAsync(session => new FindRequest([], "github", null, null, null) { ClientLabel = "tester", Session = session });
 
         var found = System.Text.Json.JsonDocument.Parse(reply!).RootElement.GetProperty("found").EnumerateArray();
         Assert.Equal(["Home/GitHub", "Work/GitHub"], found.Select(row => row.GetProperty("group").GetString() + "/" + row.GetProperty("title").GetString()));

@@ -32,21 +32,10 @@ public sealed class PromptWindowTests
         Assert.Equal(ApprovalAnswer.Denied, answer);
     }
 
-    private sealed class Posted : Qualelia.App.Notifications.ISystemNotifications
-    {
-        public List<Qualelia.App.Notifications.SystemNotice> Notices { get; } = [];
-        public Task<Qualelia.App.Notifications.IPostedNotice> PostAsync(Qualelia.App.Notifications.SystemNotice notice, Action pressed)
-        {
-            Notices.Add(notice);
-            return Task.FromResult<Qualelia.App.Notifications.IPostedNotice>(null!);
-        }
-        public void Dispose() { }
-    }
-
     [Fact]
     public async Task A_question_asked_while_the_app_is_not_in_front_raises_a_system_notice()
     {
-        var posted = new Posted();
+        var posted = new RecordingNotifications();
         await Headless.RunAsync(async () =>
         {
             var channel = new WindowApprovalChannel { Notices = new Qualelia.App.Notifications.RequestNotices(posted, TimeProvider.System, () => false) };

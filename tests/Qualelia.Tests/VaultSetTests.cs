@@ -59,7 +59,7 @@ public class VaultSetTests : IDisposable
     public async Task AKnockOnALockedVaultRaisesTheNotice()
     {
         var path = Created("Work");
-        var notifications = new CountingNotifications();
+        var notifications = new RecordingNotifications();
         await Headless.Run(() =>
         {
             var inView = new AppVaultSession(_home);
@@ -85,13 +85,13 @@ public class VaultSetTests : IDisposable
             SpinWait.SpinUntil(() =>
             {
                 Dispatcher.UIThread.RunJobs();
-                return notifications.Posted > 0;
+                return !notifications.Notices.IsEmpty;
             }, TimeSpan.FromSeconds(5));
             notice.Dispose();
             vaults.Dispose();
             return 0;
         });
-        Assert.Equal(1, notifications.Posted);
+        Assert.Single(notifications.Notices);
     }
 
 
@@ -111,22 +111,23 @@ public class VaultSetTests : IDisposable
         var attached = await client!.AttachAsync(new AttachRequest(path) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
         Assert.Equal(inView.Lifetime!.Id, attached?.Session);
     }
+}
 
-    private sealed class CountingNotifications : ISystemNotifications
+/// <summary>Keeps each system notice posted, for the tests that look for one.</summary>
+internal sealed class RecordingNotifications : ISystemNotifications
+{
+    internal System.Collections.Concurrent.ConcurrentQueue<SystemNotice> Notices { get; } = new();
+
+    public Task<IPostedNotice> PostAsync(SystemNotice notice, Action pressed)
     {
-        internal int Posted;
+        Notices.Enqueue(notice);
+        return Task.FromResult<IPostedNotice>(new Notice());
+    }
 
-        public Task<IPostedNotice> PostAsync(SystemNotice notice, Action pressed)
-        {
-            Interlocked.Increment(ref Posted);
-            return Task.FromResult<IPostedNotice>(new Notice());
-        }
+    public void Dispose() { }
 
-        public void Dispose() { }
-
-        private sealed class Notice : IPostedNotice
-        {
-            public void Remove() { }
-        }
+    private sealed class Notice : IPostedNotice
+    {
+        public void Remove() { }
     }
 }
