@@ -2,9 +2,9 @@
  * The open vault: one KDBX file read into KeePassLib's model, edited in memory and written back
  * whole. This part holds creating and opening, saving (a file another program changed since it
  * was read is never written over: Save throws VaultChangedOnDiskException and the caller merges),
- * the save state, checkpoints, and what a save left behind (KeePassLib's stand-in reads and
- * writes KDBX 4 only, so no save leaves an older format behind). Entries, fields, records, facts and
- * merging live in the other Vault.*.cs parts.
+ * the save state, checkpoints, and what a save left behind (KeePassLib's stand-in writes KDBX 4
+ * only; a KDBX 3.1 file it read is saved as 4, which nothing here reports yet). Entries, fields,
+ * records, facts and merging live in the other Vault.*.cs parts.
  */
 using System.Security.Cryptography;
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for KeePassLib (not served on NuGet), written for this project: the KDBX 4 container (header, keys, blocks).
+// Stand-in for KeePassLib (not served on NuGet), written for this project: the KDBX 4 and 3.1 containers (header, keys, blocks).
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -22,7 +22,7 @@ namespace KeePassLib.Serialization
 
     public enum KdbxFormat { Default, PlainXml }
 
-    /// <summary>The file is not a KDBX 4 database, or it is damaged.</summary>
+    /// <summary>The file is not a KDBX 4 or 3.1 database, or it is damaged.</summary>
     public sealed class KdbxFormatException : Exception
     {
         public KdbxFormatException(string message) : base(message) { }
@@ -30,14 +30,16 @@ namespace KeePassLib.Serialization
         public KdbxFormatException(string message, Exception inner) : base(message, inner) { }
     }
 
-    /// <summary>Reads and writes a database as KDBX 4 (writes 4.1; reads 4.0 and 4.1) or as plain XML.</summary>
+    /// <summary>Reads and writes a database as KDBX 4 (writes 4.1; reads 3.1, 4.0 and 4.1) or as plain XML.</summary>
     public sealed partial class KdbxFile(PwDatabase db)
     {
         private const uint Signature1 = 0x9AA2D903, Signature2 = 0xB54BFB67;
         private const int BlockSize = 1 << 20;
         private const uint InnerChaCha20 = 3;
 
-        private sealed record Header(int Length, PwUuid Cipher, PwCompressionAlgorithm Compression, byte[] MasterSeed, byte[] Iv, KdfParameters Kdf);
+        /// <summary>The outer header; StartBytes, StreamId and StreamKey are KDBX 3's (null StartBytes in KDBX 4).</summary>
+        private sealed record Header(int Length, PwUuid Cipher, PwCompressionAlgorithm Compression, byte[] MasterSeed, byte[] Iv, KdfParameters Kdf,
+            byte[]? StartBytes, uint StreamId, byte[] StreamKey);
 
         public void Load(Stream s, KdbxFormat fmt, IStatusLogger? logger)
         {
@@ -57,31 +59,24 @@ namespace KeePassLib.Serialization
 
             var h = Guard(() => ReadHeader(file));
             var (encKey, hmacBase) = DeriveKeys(h.MasterSeed, h.Kdf, true);
-            if (!CryptographicOperations.FixedTimeEquals(Hmac(BlockKey(hmacBase, ulong.MaxValue), file.AsSpan(0, h.Length)), file.AsSpan(h.Length + 32, 32)))
+            if (h.StartBytes is null
+                && !CryptographicOperations.FixedTimeEquals(Hmac(BlockKey(hmacBase, ulong.MaxValue), file.AsSpan(0, h.Length)), file.AsSpan(h.Length + 32, 32)))
                 throw new InvalidCompositeKeyException();
 
             Guard(() =>
             {
-                var r = new Cursor(file, h.Length + 64);
-                using var cipherText = new MemoryStream();
-                for (ulong i = 0; ; i++)
-                {
-                    var mac = r.Bytes(32);
-                    var length = r.I32();
-                    if (length < 0) throw new KdbxFormatException("A block has a negative length; the file is damaged.");
-                    var data = r.Bytes(length);
-                    if (!CryptographicOperations.FixedTimeEquals(mac, BlockHmac(hmacBase, i, data)))
-                        throw new KdbxFormatException($"Block {i} failed its integrity check; the file is damaged.");
-                    if (length == 0) break;
-                    cipherText.Write(data);
-                }
-                var plain = PayloadCipher.Run(h.Cipher, false, encKey, h.Iv, cipherText.ToArray());
+                var plain = h.StartBytes is { } start ? Payload3(file, h, encKey, start) : Payload4(file, h, encKey, hmacBase);
                 if (h.Compression == PwCompressionAlgorithm.GZip)
                 {
                     using var gz = new GZipStream(new MemoryStream(plain), CompressionMode.Decompress);
                     using var unzipped = new MemoryStream();
                     gz.CopyTo(unzipped);
                     plain = unzipped.ToArray();
+                }
+                if (h.StartBytes is not null)
+                {
+                    ReadXml(plain, XorStream.Inner(h.StreamId, h.StreamKey), [], SHA256.HashData(file.AsSpan(0, h.Length)));
+                    return;
                 }
 
                 var inner = new Cursor(plain, 0);
@@ -174,14 +169,16 @@ namespace KeePassLib.Serialization
                 throw new KdbxFormatException("The file is not a KeePass database (wrong signature).");
             var minor = r.U16();
             var major = r.U16();
-            if (major != 4) throw new KdbxFormatException($"KDBX {major}.{minor} is not supported; only KDBX 4 files are read.");
+            if (major is not (3 or 4)) throw new KdbxFormatException($"KDBX {major}.{minor} is not supported; only KDBX 3.1 and 4 files are read.");
             PwUuid? cipher = null;
             var compression = PwCompressionAlgorithm.None;
-            byte[]? seed = null, iv = null;
+            byte[]? seed = null, iv = null, transformSeed = null, streamKey = null, startBytes = null;
+            ulong? rounds = null;
+            uint streamId = 0;
             KdfParameters? kdf = null;
             for (var id = r.Byte(); ; id = r.Byte())
             {
-                var data = r.Bytes(r.I32());
+                var data = r.Bytes(major == 4 ? r.I32() : r.U16());
                 if (id == 0) break;
                 switch (id)
                 {
@@ -193,16 +190,76 @@ namespace KeePassLib.Serialization
                     case 4: seed = data.Length == 32 ? data : throw new KdbxFormatException("The master seed has a wrong length."); break;
                     case 7: iv = data; break;
                     case 11: kdf = KdfParameters.Deserialize(data); break;
+                    case 5 when major == 3: transformSeed = data; break;
+                    case 6 when major == 3: rounds = BinaryPrimitives.ReadUInt64LittleEndian(data); break;
+                    case 8 when major == 3: streamKey = data; break;
+                    case 9 when major == 3: startBytes = data; break;
+                    case 10 when major == 3: streamId = BinaryPrimitives.ReadUInt32LittleEndian(data); break;
                 }
             }
             var length = r.Position;
-            if (!SHA256.HashData(file.AsSpan(0, length)).AsSpan().SequenceEqual(r.Bytes(32)))
-                throw new KdbxFormatException("The header's checksum does not match; the file is damaged.");
-            r.Bytes(32); // the header HMAC, checked once the key is known
+            if (major == 3)
+            {
+                // KDBX 3 checks its header by a hash in the XML, and derives its key by AES-KDF alone.
+                if (transformSeed is null || rounds is null || streamKey is null || startBytes is null)
+                    throw new KdbxFormatException("The header lacks a required field.");
+                kdf = new KdfParameters(AesKdf.AesKdfUuid);
+                kdf.SetByteArray(AesKdf.ParamSeed, transformSeed);
+                kdf.SetUInt64(AesKdf.ParamRounds, rounds.Value);
+            }
+            else
+            {
+                if (!SHA256.HashData(file.AsSpan(0, length)).AsSpan().SequenceEqual(r.Bytes(32)))
+                    throw new KdbxFormatException("The header's checksum does not match; the file is damaged.");
+                r.Bytes(32); // the header HMAC, checked once the key is known
+            }
             if (cipher is null || seed is null || iv is null || kdf is null)
                 throw new KdbxFormatException("The header lacks a required field.");
             PayloadCipher.IvLength(cipher);
-            return new Header(length, cipher, compression, seed, iv, kdf);
+            return new Header(length, cipher, compression, seed, iv, kdf, startBytes, streamId, streamKey ?? []);
+        }
+
+        /// <summary>KDBX 4's payload: HMAC-checked blocks after the header's hash and HMAC, then decrypted.</summary>
+        private static byte[] Payload4(byte[] file, Header h, byte[] encKey, byte[] hmacBase)
+        {
+            var r = new Cursor(file, h.Length + 64);
+            using var cipherText = new MemoryStream();
+            for (ulong i = 0; ; i++)
+            {
+                var mac = r.Bytes(32);
+                var length = r.I32();
+                if (length < 0) throw new KdbxFormatException("A block has a negative length; the file is damaged.");
+                var data = r.Bytes(length);
+                if (!CryptographicOperations.FixedTimeEquals(mac, BlockHmac(hmacBase, i, data)))
+                    throw new KdbxFormatException($"Block {i} failed its integrity check; the file is damaged.");
+                if (length == 0) break;
+                cipherText.Write(data);
+            }
+            return PayloadCipher.Run(h.Cipher, false, encKey, h.Iv, cipherText.ToArray());
+        }
+
+        /// <summary>KDBX 3's payload: decrypted whole, opening with the header's stream start bytes (a wrong key shows
+        /// there or in the padding), then SHA-256-checked blocks (index, hash, length, data; an empty block ends them).</summary>
+        private static byte[] Payload3(byte[] file, Header h, byte[] encKey, byte[] start)
+        {
+            byte[] plain;
+            try { plain = PayloadCipher.Run(h.Cipher, false, encKey, h.Iv, file[h.Length..]); }
+            catch (CryptographicException) { throw new InvalidCompositeKeyException(); }
+            if (plain.Length < start.Length || !CryptographicOperations.FixedTimeEquals(plain.AsSpan(0, start.Length), start))
+                throw new InvalidCompositeKeyException();
+            var r = new Cursor(plain, start.Length);
+            using var blocks = new MemoryStream();
+            for (uint i = 0; ; i++)
+            {
+                if (r.U32() != i) throw new KdbxFormatException($"Block {i} is out of order; the file is damaged.");
+                var hash = r.Bytes(32);
+                var data = r.Bytes(r.I32());
+                if (data.Length == 0) break;
+                if (!SHA256.HashData(data).AsSpan().SequenceEqual(hash))
+                    throw new KdbxFormatException($"Block {i} failed its integrity check; the file is damaged.");
+                blocks.Write(data);
+            }
+            return blocks.ToArray();
         }
 
         /// <summary>The payload key and the HMAC base key; challenge-response parts answer the master seed.</summary>

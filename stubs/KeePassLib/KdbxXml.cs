@@ -1,4 +1,4 @@
-// Stand-in for KeePassLib (not served on NuGet), written for this project: the KDBX 4 XML document.
+// Stand-in for KeePassLib (not served on NuGet), written for this project: the KDBX 4 (and 3.1) XML document.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.IO.Compression;
@@ -19,7 +19,8 @@ namespace KeePassLib.Serialization
         // "Protected" marks them once XOR'ed with the inner stream. Both passes walk in document order.
         private const string InMemory = "ProtectInMemory", Protected = "Protected";
 
-        private void ReadXml(byte[] xml, XorStream? xor, List<ProtectedBinary> binaries)
+        /// <summary>Reads the XML into the database; <paramref name="headerHash"/> (KDBX 3) must match Meta's HeaderHash where it has one.</summary>
+        private void ReadXml(byte[] xml, XorStream? xor, List<ProtectedBinary> binaries, byte[]? headerHash = null)
         {
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
             XDocument doc;
@@ -44,8 +45,12 @@ namespace KeePassLib.Serialization
                     case "RecycleBinUUID": db.RecycleBinUuid = Uuid(c); break;
                     case "HistoryMaxItems": db.HistoryMaxItems = int.Parse(c.Value, CultureInfo.InvariantCulture); break;
                     case "HistoryMaxSize": db.HistoryMaxSize = long.Parse(c.Value, CultureInfo.InvariantCulture); break;
+                    case "HeaderHash" when headerHash is not null:
+                        if (!Convert.FromBase64String(c.Value).AsSpan().SequenceEqual(headerHash))
+                            throw new KdbxFormatException("The header's checksum does not match; the file is damaged.");
+                        break;
                     case "CustomData": db.CustomData = Custom(c); break;
-                    case "Binaries": // plain XML only; KDBX 4 keeps attachments in the inner header
+                    case "Binaries": // plain XML and KDBX 3; KDBX 4 keeps attachments in the inner header
                         foreach (var b in c.Elements("Binary"))
                         {
                             var data = Convert.FromBase64String(b.Value);

@@ -53,6 +53,14 @@ public sealed class VaultTests : IDisposable
     }
 
     [Fact]
+    public void AKdbx31VaultOpens()
+    {
+        using var vault = Vault.Open(Path.Combine(AppContext.BaseDirectory, "Data", "kdbx31.kdbx"), "kp31");
+        var mail = Assert.Single(vault.ReadEntries());
+        Assert.Equal(("Mail", "ann", "s3cret-31"), (mail.Title, mail.Username, mail.Password));
+    }
+
+    [Fact]
     public void KeyfilesOpenTheVault()
     {
         var xml = PathOf("xml.keyx");
