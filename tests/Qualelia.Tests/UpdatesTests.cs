@@ -83,6 +83,7 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
         updates.Relaunch = install => relaunched = install;
         await updates.CheckNowCommand.ExecuteAsync(null);
         Assert.Equal(UpdateState.Available, updates.State);
+        Assert.Contains("1.2.0", updates.Status);
         Assert.Equal("Faster unlock.", updates.Notes);
 
         // A sidecar whose digest is not the package's: refused, and the running copy left as it was.
