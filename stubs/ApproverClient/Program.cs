@@ -64,11 +64,19 @@ Console.CancelKeyPress += (_, e) =>
 };
 
 var attach = new AttachRequest(vault) { Client = new AttachClient("approver-client", CoreInfo.Version, label, Environment.CurrentDirectory), Exposure = List("expose") };
+const string HungUp = "the vault's holder closed the connection without an answer";
 var attached = await client.AttachAsync(attach, stop.Token);
+if (attached is null)
+{
+    // A locked vault's pipe hangs up on every connection.
+    Console.Error.WriteLine(HungUp);
+    return 1;
+}
+
 if (kind == "attach" || attached is not { Attached: true, Session: { } session })
 {
-    Console.WriteLine(Encoding.UTF8.GetString(ApproverProtocol.Encode(attached ?? AttachReply.Refused(Qualelia.Core.Audit.AuditMethod.Failed, "no answer"))));
-    return attached?.Attached == true ? 0 : 1;
+    Console.WriteLine(Encoding.UTF8.GetString(ApproverProtocol.Encode(attached)));
+    return attached.Attached ? 0 : 1;
 }
 
 object request = kind switch
@@ -145,7 +153,7 @@ try
         : await client.ExchangeAsync(request, stop.Token);
     if (reply is null)
     {
-        Console.Error.WriteLine("the vault's holder closed the connection without an answer");
+        Console.Error.WriteLine(HungUp);
         return 1;
     }
 

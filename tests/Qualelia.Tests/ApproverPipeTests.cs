@@ -1,11 +1,12 @@
 /*
  * The approver pipe end to end: a credential request sent over a real Unix socket (a named pipe)
  * through the Core's ApproverClient reaches ApproverHandler behind ApproverListener, is put to a
- * scripted approval channel, and comes back granted or denied; and the audit log's hash chain
- * verifies until a line is changed.
+ * scripted approval channel, and comes back granted or denied; a holder that hangs up, as a locked
+ * vault's pipe does, is no reply; and the audit log's hash chain verifies until a line is changed.
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
+using Qualelia.App.Session;
 using Qualelia.Core;
 using Qualelia.Core.Agents;
 using Qualelia.Core.Approval;
@@ -92,6 +93,16 @@ public sealed class ApproverPipeTests
         var denied = await AskAsync(ApprovalAnswer.Denied, denying);
         Assert.Equal(AuditDecision.Denied, denied?.Decision);
         Assert.Null(denied?.Value);
+    }
+
+    [Fact]
+    public async Task A_holder_that_hangs_up_is_no_reply_rather_than_a_fault()
+    {
+        var pipe = "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
+        using var locked = LockedAppEndpoint.Listen(pipe, () => { }, reason => Assert.Fail(reason));
+        await using var client = await ApproverClient.TryConnectAsync(pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
+
+        Assert.Null(await client!.AttachAsync(new AttachRequest(string.Empty), CancellationToken.None));
     }
 
     [Fact]

@@ -2,8 +2,9 @@
  * Agents ask over the pipe and the person answers in prompt windows: the app's SessionHost serves an
  * unlocked vault (a project "web" with a "dev" stage, two items named GitHub, an item "Old"), a
  * request goes through the Core's ApproverClient, the WindowApprovalChannel opens the prompt window
- * for its kind, and the window's own commands answer it. A shell load is asked of the authority
- * directly, as the terminal's lineage (qualelia started by a bash) cannot be had over a test socket.
+ * for its kind (with the agent's name), and the window's own commands answer it; refusals are lines
+ * of the audit log too. A shell load is asked of the authority directly, as the terminal's lineage
+ * (qualelia started by a bash) cannot be had over a test socket.
  * A lock request is posted to the UI thread as the app's own (AppAuthority.RequestLock); a password
  * kind the rules block is refused with no window.
  */
@@ -216,6 +217,57 @@ public sealed class PromptTests : IDisposable
         Assert.Equal("TerminalEditWindow", window);
         Assert.Equal(AuditDecision.Granted, Assert.IsType<EditReply>(reply).Decision);
         Assert.Equal("new-pw", _session.Unlocked!.ReadEntries().Single(entry => entry.Title == "Old").Password);
+    }
+
+    [Fact]
+    public async Task The_agents_name_reaches_the_set_save_and_item_change_prompts()
+    {
+        var agents = await Headless.RunAsync(async () =>
+        {
+            var shown = new List<string>();
+            foreach (var request in new Func<string, object>[]
+            {
+                session => new SetRequest { Session = session, Items = [new("Work/GitHub", "password"), new("Old", "password")], Reason = "sign in", Exposure = [], ClientName = "claude" },
+                session => new SaveRequest { Session = session, Item = "Old", Field = "password", Reason = "store it", ClientName = "claude" },
+                session => new ItemChangeRequest { Session = session, Entry = "Old", Change = "move_to_recycle_bin", Reason = "retired", Exposure = [], ClientName = "claude" },
+            })
+                await AskAsync(request, model => { shown.Add(model.Agent); model.DenyCommand.Execute(null); });
+            return shown;
+        });
+
+        Assert.Equal(["claude", "claude", "claude"], agents);
+    }
+
+    [Fact]
+    public async Task An_added_item_without_username_url_or_notes_is_asked_and_written()
+    {
+        await Headless.RunAsync(() => AskAsync(session => new EditRequest(new AddItem(EntryName.Parse("Work/GitLab"), null, null, null, NewSecret.Of("lab-pw"))) { Session = session }, Allow));
+
+        Assert.Equal("lab-pw", _session.Unlocked!.ReadEntries().Single(entry => entry.Title == "GitLab").Password);
+    }
+
+    [Fact]
+    public async Task A_variable_set_without_an_item_goes_to_the_stages_home_item()
+    {
+        await Headless.RunAsync(() => AskAsync(session => new EditRequest(new EnvSetKey("web", "dev", "STRIPE_KEY", string.Empty, NewSecret.Of("sk_1"))) { Session = session }, Allow));
+
+        Assert.Contains(new EnvVariable("STRIPE_KEY", "sk_1"), EnvResolution.List(_session.Unlocked!, "web", "dev").Variables);
+    }
+
+    [Fact]
+    public async Task A_denied_save_a_denied_edit_and_a_malformed_item_change_are_each_a_line_of_the_log()
+    {
+        var change = await Headless.RunAsync(async () =>
+        {
+            static void Deny(PromptViewModel model) => model.DenyCommand.Execute(null);
+            await AskAsync(session => new SaveRequest { Session = session, Item = "Old", Field = "password", Reason = "store it", ClientLabel = "tester" }, Deny);
+            await AskAsync(session => new EditRequest(new SetPassword(EntryName.Parse("Old"), NewSecret.Of("new-pw"))) { Session = session }, Deny);
+            return await SendAsync(session => new ItemChangeRequest { Session = session, Entry = string.Empty, Change = "move_to_recycle_bin", Reason = "retired", Exposure = [] });
+        });
+
+        Assert.Equal("the request's entry is an item's name or path, at most 1024 characters", Assert.IsType<ItemChangeReply>(change).Reason);
+        var log = File.ReadAllText(QualeliaHome.AuditPath(_session.Home, _session.Identity!));
+        Assert.All(new[] { "request_save", "terminal_edit", "request_item_change" }, tool => Assert.Contains($"\"tool\":\"{tool}\"", log));
     }
 
     [Fact]

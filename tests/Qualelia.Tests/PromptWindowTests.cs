@@ -1,8 +1,10 @@
 /*
  * The app's approval channel opens the approval window for a credential question, and the
- * window's Deny answers the approval gate's question; asked while the app is not in front, it
- * also raises a system notice.
+ * window's Deny answers the approval gate's question; the env window wears the prompt styles; asked
+ * while the app is not in front, a question also raises a system notice.
  */
+using Avalonia.Controls;
+using Avalonia.Layout;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
@@ -30,6 +32,24 @@ public sealed class PromptWindowTests
 
         Assert.Equal(nameof(ApprovalWindow), window);
         Assert.Equal(ApprovalAnswer.Denied, answer);
+    }
+
+    [Fact]
+    public async Task The_env_window_wears_the_prompt_styles_with_its_buttons_side_by_side()
+    {
+        var orientation = await Headless.RunAsync(async () =>
+        {
+            var channel = new WindowApprovalChannel();
+            var prompt = EnvReleasePrompt.For("test", "tester", new EnvResolved("web", "dev", EnvOutcome.Resolved), ["make"], "/tmp", []);
+            var asking = channel.AskAsync(prompt, CancellationToken.None).AsTask();
+            await Task.Delay(50);
+            var orientation = ((StackPanel)channel.Showing!.FindControl<Button>("Deny")!.Parent!).Orientation;
+            ((PromptViewModel)channel.Showing.DataContext!).DenyCommand.Execute(null);
+            await asking;
+            return orientation;
+        });
+
+        Assert.Equal(Orientation.Horizontal, orientation);
     }
 
     [Fact]

@@ -48,7 +48,10 @@ public static class ItemChangeRules
 
         if (item is not null)
         {
-            return item;
+            // The shared check names the refused value; this check's problems name the argument, as
+            // the refusal ("the request's entry is ...") reads them. A valid entry never equals a
+            // refused reason.
+            return new CredentialRequestProblem(item.Argument == (request.Entry ?? string.Empty) ? "entry" : "reason", "is " + item.Rule);
         }
 
         // Casting the first arm to a nullable type lets the fallback arm be null. String matching

@@ -13,8 +13,9 @@ public static partial class TerminalEdits
     {
         entry = null;
         error = string.Empty;
-        // When no path is given, this succeeds with a null entry rather than an error.
-        if (path is null)
+        // When no path is given (null or empty, as the pipe hands an absent entry), this succeeds
+        // with a null entry rather than an error.
+        if (string.IsNullOrEmpty(path))
         {
             return true;
         }

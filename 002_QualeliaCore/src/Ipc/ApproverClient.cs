@@ -58,7 +58,16 @@ public sealed class ApproverClient : IAsyncDisposable
     /// <summary>Sends <paramref name="frame"/>, already encoded, and returns the reply frame.</summary>
     public async Task<byte[]?> ExchangeAsync(byte[] frame, CancellationToken cancellationToken)
     {
-        await _framer.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await _framer.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
+        }
+        catch (IOException)
+        {
+            // The holder hung up before the request reached it, as a locked vault's pipe does.
+            return null;
+        }
+
         try
         {
             return await _framer.ReadAsync(cancellationToken).ConfigureAwait(false);
@@ -67,6 +76,11 @@ public sealed class ApproverClient : IAsyncDisposable
         {
             await WithdrawAsync().ConfigureAwait(false);
             throw;
+        }
+        catch (IOException)
+        {
+            // The holder hung up with the request unread.
+            return null;
         }
     }
 

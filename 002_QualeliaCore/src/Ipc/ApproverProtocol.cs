@@ -167,9 +167,9 @@ public static class ApproverProtocol
                     Vault = Text(root, "vault") ?? string.Empty,
                     Session = Text(root, "session") ?? string.Empty,
                 },
-                "save" => root.Deserialize<SaveRequest>(Options),
-                "set" => root.Deserialize<SetRequest>(Options),
-                "item_change" => root.Deserialize<ItemChangeRequest>(Options),
+                "save" => root.Deserialize<SaveRequest>(Options)! with { ClientName = Text(root, "client") ?? string.Empty },
+                "set" => root.Deserialize<SetRequest>(Options)! with { ClientName = Text(root, "client") ?? "unknown" },
+                "item_change" => root.Deserialize<ItemChangeRequest>(Options)! with { ClientName = Text(root, "client") },
                 "browser-pair" => root.Deserialize<BrowserPairRequest>(Options),
                 "browser-check" => root.Deserialize<BrowserCheckRequest>(Options),
                 "browser-list" => root.Deserialize<BrowserListRequest>(Options),
@@ -249,7 +249,7 @@ public static class ApproverProtocol
         var secret = Text(root, "value") is { } value ? NewSecret.Of(value) : recipe is { } drawn ? NewSecret.Generated(drawn) : null;
         TerminalEdit edit = action switch
         {
-            EditAction.Add => new AddItem(name, Text(root, "username"), Text(root, "url"), Text(root, "notes"), secret),
+            EditAction.Add => new AddItem(name, Said("username"), Said("url"), Said("notes"), secret),
             EditAction.Set => new SetPassword(name, secret),
             EditAction.SetFields => new SetFields(name, [.. Rows(root, "fields").Select(row => new FieldWrite(Text(row, "name") ?? string.Empty, Text(row, "value"), Flag(root, "plain") ? false : null))]),
             EditAction.Remove => new RemoveItem(Said("item")),

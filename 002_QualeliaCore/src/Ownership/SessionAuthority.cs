@@ -310,9 +310,12 @@ public sealed partial class SessionAuthority : IApproverHandler
                 Refusal(request.Session ?? string.Empty)?.Reason ?? "this qualelia process takes no edits");
         }
 
-        return await _editor.DecideAsync(request, lifetime,
-            reply => _recorder.Recorded(RequestRecords.Edit(ClientOf(connectionId, null, null, null), request.Edit, reply.Decision, reply.Method, request.Session, _vault.Key)),
-            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+        bool Record(EditReply reply) =>
+            _recorder.Recorded(RequestRecords.Edit(ClientOf(connectionId, null, null, null), request.Edit, reply.Decision, reply.Method, request.Session, _vault.Key));
+        var decided = await _editor.DecideAsync(request, lifetime, Record, lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+
+        // A grant was recorded with its write; a refusal is recorded here.
+        return decided.Recorded ? decided : decided with { Recorded = Record(decided) };
     }
 
     public async ValueTask<SaveReply> SaveAsync(SaveRequest request, string connectionId, CancellationToken cancellationToken)
@@ -329,9 +332,11 @@ public sealed partial class SessionAuthority : IApproverHandler
         }
 
         var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
-        return await _saver.DecideAsync(request, connectionId, lifetime,
-            reply => _recorder.Recorded(RequestRecords.Save(client, request, reply.Decision, reply.Method, reply.Reason, request.Session, _vault.Key)),
-            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+        bool Record(SaveReply reply) => _recorder.Recorded(RequestRecords.Save(client, request, reply.Decision, reply.Method, reply.Reason, request.Session, _vault.Key));
+        var decided = await _saver.DecideAsync(request, connectionId, lifetime, Record, lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+
+        // A grant was recorded with its write; a refusal is recorded here.
+        return decided.Recorded ? decided : decided with { Recorded = Record(decided) };
     }
 
     public async ValueTask<ItemChangeReply> ChangeItemAsync(ItemChangeRequest request, string connectionId, CancellationToken cancellationToken)
@@ -348,11 +353,12 @@ public sealed partial class SessionAuthority : IApproverHandler
         }
 
         var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
-        var decided = await _changer.DecideAsync(request, connectionId, lifetime,
-            made => _recorder.Recorded(RequestRecords.ItemChange(client, request, made.Reply.Decision, made.Reply.Method, made.Reply.Reason,
-                made.Resolved, made.Item, request.Session, _vault.Key)),
-            lifetime.Waiting, cancellationToken).ConfigureAwait(false);
-        return decided.Reply with { Recorded = decided.Recorded };
+        bool Record(SessionItemChanger.Decided made) => _recorder.Recorded(RequestRecords.ItemChange(client, request, made.Reply.Decision, made.Reply.Method, made.Reply.Reason,
+            made.Resolved, made.Item, request.Session, _vault.Key));
+        var decided = await _changer.DecideAsync(request, connectionId, lifetime, Record, lifetime.Waiting, cancellationToken).ConfigureAwait(false);
+
+        // A grant was recorded with its write; a refusal is recorded here, but for the repeats a cooldown leaves out.
+        return decided.Reply with { Recorded = decided.Recorded || (!decided.Unrecorded && Record(decided)) };
     }
 
     public ValueTask<BrowserReply> PairBrowserAsync(BrowserPairRequest request, string connectionId, CancellationToken cancellationToken) =>
