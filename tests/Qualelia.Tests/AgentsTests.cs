@@ -4,12 +4,14 @@
  * lists the requests and checks the log's chain, which fails once a line is changed; a scoped token
  * made on the tokens page is shown once, gets a project stage's variables over the pipe, and is
  * refused after Revoke; with two AI tools' config folders in a temporary HOME the Agents screen
- * lists both; a kind of value moved from Ask to Allow on the rules card is released without a
+ * lists both, and an agent that attaches while the shell shows the Agents place is listed without
+ * leaving it; a kind of value moved from Ask to Allow on the rules card is released without a
  * prompt; an "Always" answer remembered for an agent is removed in its settings, and it is asked
  * again.
  */
 using Avalonia.Controls;
 using Qualelia.App.Clipboard;
+using Qualelia.App.Navigation;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
@@ -196,6 +198,32 @@ public sealed class AgentsTests : IDisposable
             return count;
         });
         Assert.Equal(3, listed);
+    }
+
+    [Fact]
+    public async Task The_Agents_place_lists_an_agent_that_attaches_while_it_shows()
+    {
+        var listed = await Headless.RunAsync(async () =>
+        {
+            using var vaults = new OpenVaults(_session, () => new AppVaultSession(_session.Home), (_, session) => new AppAuthority(session, null, () => new Allowing()));
+            using var shell = new ShellViewModel(_session);
+            shell.Serve(vaults);
+            var window = new Window { Width = 1100, Height = 720, Content = new ShellView { DataContext = shell } };
+            window.Show();
+            shell.Current = Destinations.Of(DestinationKind.AgentActivity);
+            var agents = (AgentActivityViewModel)shell.Content!;
+            var authority = vaults.InView.Authority;
+            for (var i = 0; i < 200 && (agents.IsLooking || authority.Status is not AuthorityStatus.Serving); i++)
+                await Task.Delay(50);
+            await using var client = await ApproverClient.TryConnectAsync(((AuthorityStatus.Serving)authority.Status).Address, TimeSpan.FromSeconds(5), CancellationToken.None);
+            await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
+            // The page reads again every two seconds while it shows.
+            for (var i = 0; i < 100 && !agents.Items.OfType<AgentRow>().Any(row => row.Title == "tester"); i++)
+                await Task.Delay(50);
+            window.Close();
+            return agents.Items.OfType<AgentRow>().Any(row => row.Title == "tester");
+        });
+        Assert.True(listed);
     }
 
     [Fact]

@@ -9,6 +9,7 @@
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.VisualTree;
 using Qualelia.App.ViewModels;
 
 namespace Qualelia.App.Views;
@@ -24,15 +25,32 @@ internal sealed partial class AgentActivityView
         this.FindControl<ItemsControl>("FoundTools")!.ItemTemplate = new FuncDataTemplate<AgentRow>((_, _) => BuildFoundToolRow());
     }
 
+    /// <summary>The model reading every two seconds while the view shows; the shell hands the page its model after it is attached.</summary>
+    private AgentActivityViewModel? _watched;
+
     protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
         base.OnAttachedToVisualTree(e);
-        (DataContext as AgentActivityViewModel)?.Watch(true);
+        Watch(DataContext as AgentActivityViewModel);
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (this.IsAttachedToVisualTree())
+            Watch(DataContext as AgentActivityViewModel);
     }
 
     protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
-        (DataContext as AgentActivityViewModel)?.Watch(false);
+        Watch(null);
         base.OnDetachedFromVisualTree(e);
+    }
+
+    private void Watch(AgentActivityViewModel? shown)
+    {
+        _watched?.Watch(false);
+        _watched = shown;
+        _watched?.Watch(true);
     }
 }
