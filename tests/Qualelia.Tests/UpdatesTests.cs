@@ -1,7 +1,7 @@
 // Updates and crash reports against stubs/ShareServer started in this process on a free
 // 127.0.0.1 port: its /updates/ feed (a folder of files the tests write) through
 // QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL; and the diagnostics
-// page's Copy Diagnostics button.
+// page's Copy Diagnostics button and its row for a run that ended unexpectedly.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -146,6 +146,28 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
             await Task.Delay(20);
         Assert.Equal($"{Strings.Version}: {CoreInfo.Version}\n{Strings.Vault}: none\n{Strings.QualeliaHome}: {_home} ({Strings.SetByQualeliaHome})\n{Strings.AnsweringAgents}: {Strings.No}",
             board.Text?.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public async Task ARunThatEndedUnexpectedlyIsListedOnDiagnosticsWithNoExceptionType()
+    {
+        var clock = new ManualClock(DateTimeOffset.UtcNow);
+        // Killed: agreed and sending, then never disposed, so its run is still marked as running.
+        new CrashReporting(_home, new DesktopPreferences(_home), null, clock).Agree(send: true);
+        using var crashes = new CrashReporting(_home, new DesktopPreferences(_home), null, clock);
+        crashes.Start();
+        using var session = new AppVaultSession(_home);
+        using var shell = new ShellViewModel(session) { Crashes = crashes };
+        var title = await Headless.Run(() =>
+        {
+            var window = new Window { Content = new ShellView { DataContext = shell }, Width = 1100, Height = 720 };
+            window.Show();
+            shell.Current = Qualelia.App.Navigation.Destinations.Of(Qualelia.App.Navigation.DestinationKind.Diagnostics);
+            window.UpdateLayout();
+            window.Close();
+            return Assert.Single(((DiagnosticsViewModel)shell.Content!).Reports).Title;
+        });
+        Assert.Equal($"Crash on {clock.GetUtcNow():yyyy-MM-dd} · ", title);
     }
 
     private sealed class Board : IAppClipboard

@@ -85,7 +85,8 @@ internal sealed partial class CrashReportRow : ObservableObject
 		// A missing occurred_on or exception type leaves null, which the interpolation prints as
 		// nothing.
 		var occurred = root.TryGetProperty("occurred_on", out var when) ? when.GetString() : null;
-		var exception = root.TryGetProperty("exception", out var values)
+		// A run that ended unrecorded carries "exception": null, and no type.
+		var exception = root.TryGetProperty("exception", out var values) && values.ValueKind == JsonValueKind.Object
 			&& values.TryGetProperty("type", out var type)
 			? type.GetString() : null;
 		// The type is cut after its last dot, so "System.InvalidOperationException" shows as
