@@ -1,7 +1,7 @@
 // The application menu as the main window joins it (AppCommands over the window's session and
 // screens): File › Import from Another App opens the import view, File › New Project starts a
-// project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, and About
-// Qualelia opens the About window.
+// project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, About
+// Qualelia opens the About window, and View › Zoom In scales the main window's content.
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -121,5 +121,20 @@ public sealed class MenuTests : IDisposable
             return version;
         });
         Assert.Equal(AboutWindow.Version, version);
+    }
+
+    [Fact]
+    public async Task ZoomInScalesTheMainWindowsContent()
+    {
+        var scale = await Headless.Run(() =>
+        {
+            var (window, _) = Open();
+            Command(window, Strings.ViewMenu, Strings.ZoomIn).Run();
+            var scale = (window.FindControl<LayoutTransformControl>("Zoom")!.LayoutTransform as Avalonia.Media.ScaleTransform)?.ScaleX;
+            InterfaceZoom.ActualSize();
+            window.Close();
+            return scale;
+        });
+        Assert.Equal(1.25, scale);
     }
 }

@@ -5,13 +5,14 @@
  * when it locked. With several vaults (MainWindow.Vaults.axaml.cs) the shell stays while any of
  * them is open. The menu button carries the application's menus (AppCommands, made into a flyout
  * by AppMenu); their chords are answered here, right-clicking a row opens its menu, and Escape
- * leaves an unlock screen opened over a vault that is still open.
+ * leaves an unlock screen opened over a vault that is still open. Its content follows the interface zoom.
  */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -32,7 +33,16 @@ public partial class MainWindow : Window
     private ShellView? _shellView;
     private AppCommands? _commands;
 
-    public MainWindow() => InitializeComponent();
+    public MainWindow()
+    {
+        InitializeComponent();
+        Zoomed();
+        InterfaceZoom.Changed += Zoomed;
+        Closed += (_, _) => InterfaceZoom.Changed -= Zoomed;
+    }
+
+    /// <summary>The window's content scaled by the interface zoom, as View › Zoom sets it.</summary>
+    private void Zoomed() => Zoom.LayoutTransform = new ScaleTransform(InterfaceZoom.Factor, InterfaceZoom.Factor);
 
     /// <summary>The file dialogs over this window.</summary>
     internal IVaultFilePicker Picker => _picker ??= new StorageVaultFilePicker(() => this);
