@@ -1,8 +1,8 @@
 /*
  * Backups of the vault file, kept in a folder beside it: taking one (skipped while the newest is
- * recent), listing them with what each holds (read with the vault's own key), and restoring one
- * over the file, which first keeps the file's current state as a backup of its own and then
- * reloads the open vault from what was restored.
+ * recent), listing them with what each holds (read with the vault's own key, where it opens them),
+ * and restoring one over the file, which first keeps the file's current state as a backup of its
+ * own and then reloads the open vault from what was restored.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -30,16 +30,17 @@ public sealed partial class Vault
         }
     }
 
-    /// <summary>The backups this vault's key opens, newest first, each with what it holds.</summary>
+    /// <summary>The backups beside the vault, newest first, each with what it holds where this vault's key opens it.</summary>
     public IReadOnlyList<VaultBackupSummary> ReadBackups()
     {
         var replaces = VaultFiles.Facts(Path) ?? new VaultFileFacts(Path, 0, DateTimeOffset.MinValue);
         var summaries = new List<VaultBackupSummary>();
         foreach (var backup in Backups())
         {
+            var bytes = Array.Empty<byte>();
             try
             {
-                var bytes = File.ReadAllBytes(backup.Path);
+                bytes = File.ReadAllBytes(backup.Path);
                 var db = Load(bytes, backup.Path, Live.MasterKey);
                 var entries = db.RootGroup.GetEntries(true).Where(entry => !IsTrashIn(db, entry.ParentGroup!)).ToList();
                 var projects = entries.SelectMany(entry => entry.Tags)
@@ -48,9 +49,15 @@ public sealed partial class Vault
                 summaries.Add(new VaultBackupSummary(Path, backup, entries.Count, (int)db.RootGroup.GetGroups(true).UCount,
                     projects, replaces, SHA256.HashData(bytes)));
             }
-            catch (Exception exception) when (exception is VaultException or IOException or UnauthorizedAccessException)
+            catch (VaultException)
             {
-                // A backup this key does not open, or one that cannot be read, is not offered.
+                // A backup under another key (kept before the access changed) is listed all the same,
+                // what it holds unknown: restoring it asks for its own password.
+                summaries.Add(new VaultBackupSummary(Path, backup, null, null, null, replaces, SHA256.HashData(bytes)));
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                // A backup that cannot be read is not offered.
             }
         }
         return summaries;

@@ -1,7 +1,7 @@
 /*
- * Records what a backup contains, counted as entries, groups and env projects, along with the
- * facts of the vault file state it replaces. Only this library can construct it, and Digest and
- * SaveCount stay internal.
+ * Records what a backup contains, counted as entries, groups and env projects (null where the
+ * vault's key does not open it), along with the facts of the vault file state it replaces. Only
+ * this library can construct it, and Digest and SaveCount stay internal.
  */
 namespace Qualelia.Core;
 
@@ -10,7 +10,7 @@ namespace Qualelia.Core;
 /// </summary>
 public sealed class VaultBackupSummary
 {
-    internal VaultBackupSummary(string vaultPath, VaultBackup backup, int entries, int groups, int envProjects,
+    internal VaultBackupSummary(string vaultPath, VaultBackup backup, int? entries, int? groups, int? envProjects,
         VaultFileFacts replaces, byte[] digest)
     {
         VaultPath = vaultPath;
@@ -27,11 +27,11 @@ public sealed class VaultBackupSummary
 
     public VaultBackup Backup { get; }
 
-    public int Entries { get; }
+    public int? Entries { get; }
 
-    public int Groups { get; }
+    public int? Groups { get; }
 
-    public int EnvProjects { get; }
+    public int? EnvProjects { get; }
 
     public VaultFileFacts Replaces { get; }
 

@@ -1,19 +1,24 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Qualelia.App;
 using Qualelia.App.Navigation;
+using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
 using Qualelia.Core;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Browser;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Recent;
 
 namespace Qualelia.Tests;
 
-/// <summary>The settings screen: the idle lock, the vault's master password and the recent vaults.</summary>
+/// <summary>The settings screen: the idle lock, the vault's master password and its backups, the recent vaults, the browsers' host switch and the command's link.</summary>
 public class SettingsTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("qualelia-settings-").FullName;
@@ -29,8 +34,25 @@ public class SettingsTests : IDisposable
 
     public void Dispose()
     {
+        foreach (var (name, value) in _environment)
+            Environment.SetEnvironmentVariable(name, value);
         _session.Dispose();
         Directory.Delete(_home, true);
+    }
+
+    /// <summary>The environment as it was before <see cref="WithEnvironment"/> changed it.</summary>
+    private readonly Dictionary<string, string?> _environment = [];
+
+    /// <summary>Runs this copy under a home folder of its own with the environment <paramref name="variables"/> set; returns the home.</summary>
+    private string WithEnvironment(params (string Name, string? Value)[] variables)
+    {
+        var home = Directory.CreateDirectory(Path.Combine(_home, "user")).FullName;
+        foreach (var (name, value) in variables.Prepend(("HOME", home)).Append(("XDG_CONFIG_HOME", null)))
+        {
+            _environment.TryAdd(name, Environment.GetEnvironmentVariable(name));
+            Environment.SetEnvironmentVariable(name, value);
+        }
+        return home;
     }
 
     private string VaultPath => Path.Combine(_home, "Work.kdbx");
@@ -62,7 +84,7 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void AChangedMasterPasswordUnlocksTheVaultAndTheOldOneNoLonger()
+    public void AChangedMasterPasswordUnlocksTheVaultAndTheOldOneNoLongerAndTheVaultAsItWasIsCountedAmongTheBackups()
     {
         var settings = new SettingsViewModel(_session, new DesktopPreferences(_home));
         settings.OpenAccessFormCommand.Execute(null);
@@ -73,6 +95,8 @@ public class SettingsTests : IDisposable
         settings.ReviewAccessChangeCommand.Execute(null);
         settings.ConfirmAccessChangeCommand.Execute(null);
         Assert.False(settings.IsAccessFormOpen);
+        // The vault as it was is kept among the backups, which the new key does not open.
+        Assert.StartsWith($"{Strings.Backups}: 1 ", settings.BackupsSummary);
         _session.Lock(VaultLockReason.Manual);
 
         using (var old = new VaultKeyParts("old-one"u8.ToArray(), null, null, null))
@@ -96,5 +120,61 @@ public class SettingsTests : IDisposable
         Assert.Empty(RecentVaults.Load(recent));
         Assert.Equal(0, settings.RecentVaultsCount);
         Assert.True(File.Exists(VaultPath));
+    }
+
+    [Fact]
+    public async Task TheBrowsersSwitchWritesTheNativeMessagingManifestAndTurnedOffRemovesIt()
+    {
+        // The qualelia command on PATH, and Chrome's profile in the home folder.
+        var bin = Directory.CreateDirectory(Path.Combine(_home, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "qualelia"), "#!/bin/sh\n");
+        File.SetUnixFileMode(Path.Combine(bin, "qualelia"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var home = WithEnvironment(("PATH", bin), ("APPIMAGE", null));
+        Directory.CreateDirectory(Path.Combine(home, ".config", "google-chrome", "Default"));
+        var manifest = Path.Combine(home, ".config", "google-chrome", "NativeMessagingHosts", "com.qualelia.browser.json");
+        var (on, off) = await Headless.Run(() =>
+        {
+            var shell = new ShellViewModel(_session) { Preferences = new DesktopPreferences(_home) };
+            var window = new Window { Width = 1100, Height = 720, Content = new ShellView { DataContext = shell } };
+            window.Show();
+            shell.Current = Destinations.Of(DestinationKind.Settings);
+            var settings = (SettingsViewModel)shell.Content!;
+            settings.Section = SettingsSectionChoice.Browser;
+            settings.BrowserHosts.IsOpen = true;
+            ToggleSwitch Chrome()
+            {
+                window.UpdateLayout();
+                return window.FindDescendantNamed<ItemsControl>("BrowserHostsList")!.GetVisualDescendants().OfType<ToggleSwitch>()
+                    .Single(toggle => toggle.DataContext is BrowserHostRow { Browser: HostBrowser.Chrome });
+            }
+            Click(window, Chrome());
+            var on = File.Exists(manifest);
+            Click(window, Chrome());
+            window.Close();
+            return (on, File.Exists(manifest));
+        });
+        Assert.True(on);
+        Assert.False(off);
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+    }
+
+    [Fact]
+    public void LinkingTheCommandWhereItsFolderIsNotOnPathSaysSo()
+    {
+        // From an AppImage, whose link goes to ~/.local/bin.
+        var home = WithEnvironment(("PATH", "/usr/bin:/bin"), ("APPIMAGE", Path.Combine(_home, "qualelia.AppImage")), ("APPDIR", AppContext.BaseDirectory));
+        var settings = new SettingsViewModel(_session, new DesktopPreferences(_home));
+        Assert.True(settings.CanLinkCli);
+
+        settings.LinkCliCommand.Execute(null);
+
+        Assert.True(File.Exists(Path.Combine(home, ".local", "bin", "qualelia")));
+        Assert.Equal($"{Path.Combine(home, ".local", "bin")} is not on PATH", settings.CliLinkNote);
     }
 }

@@ -366,7 +366,8 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private void Linked(CliLinkResult? result)
     {
         ReadCliLink();
-        if (result is { Outcome: CliLinkOutcome.Refused or CliLinkOutcome.Failed })
+        // A link made where the shell does not look comes with its word, as a refusal or failure does.
+        if (result is { Outcome: CliLinkOutcome.Refused or CliLinkOutcome.Failed } or { Reason: not null })
             CliLinkNote = result.Reason ?? result.Refusal?.ToString();
     }
 
