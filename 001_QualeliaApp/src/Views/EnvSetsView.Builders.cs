@@ -172,9 +172,11 @@ internal sealed partial class EnvSetsView
         var newValue = new MaskedInput { MinWidth = 220, PlaceholderText = "value" };
         newValue.Bind(MaskedInput.SinkProperty, new Binding("Paste.NewValue"));
         newValue.Bind(MaskedInput.MaskedLengthProperty, new Binding("Paste.NewValue.MaskedLength"));
-        var addVariable = Row(newName, newValue,
+        // Wraps, so Paste .env stays in reach in a narrow window.
+        var addVariable = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+        addVariable.Children.AddRange([newName, newValue,
             CommandButton(Strings.AddVariable, "Paste.SaveNewCommand", "sm", "primary"),
-            CommandButton(Strings.PasteDotEnvLabel, "Paste.PasteCommand", "sm"));
+            CommandButton(Strings.PasteDotEnvLabel, "Paste.PasteCommand", "sm")]);
         var newProblem = Text(new Binding("Paste.NewProblem"));
         newProblem.Classes.Add("danger");
         newProblem.Bind(IsVisibleProperty, new Binding("Paste.HasNewProblem"));
