@@ -263,9 +263,9 @@ public sealed partial class Vault
             while (entry.History.UCount > (uint)_db.HistoryMaxItems) entry.History.RemoveAt(0);
     }
 
+    /// <summary>Whether two states hold the same; a field one leaves out and the other holds empty (KeePassXC writes every standard field) is the same.</summary>
     private static bool SameContent(PwEntry a, PwEntry b) =>
-        a.Strings.Count() == b.Strings.Count()
-        && a.Strings.All(pair => b.Strings.Get(pair.Key)?.ReadString() == pair.Value.ReadString())
+        a.Strings.Concat(b.Strings).All(pair => a.Strings.ReadSafe(pair.Key) == b.Strings.ReadSafe(pair.Key))
         && a.Binaries.Count() == b.Binaries.Count()
         && a.Binaries.All(pair => b.Binaries.Get(pair.Key) is { } other && other.ReadData().AsSpan().SequenceEqual(pair.Value.ReadData()))
         && a.Tags.SequenceEqual(b.Tags) && a.Expires == b.Expires && (!a.Expires || S(a.ExpiryTime) == S(b.ExpiryTime));

@@ -364,6 +364,26 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task AnItemKeePassXcAddedIsMergedWithNoOtherItemSaidToHaveChanged()
+    {
+        var path = Path.Combine(_dir, "kp.kdbx");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "keepass.kdbx"), path);
+        using var session = new AppVaultSession(Path.Combine(_dir, "kp-home"));
+        using (var parts = new VaultKeyParts("kp"u8.ToArray(), null, null, null))
+            Assert.Equal(UnlockOutcome.Opened, session.Open(path, parts, out _));
+        var notice = await Headless.Run(() =>
+        {
+            using var shell = new ShellViewModel(session);
+            // keepass-extra.kdbx is keepass.kdbx after `keepassxc-cli add -u bob keepass.kdbx Extra`.
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "keepass-extra.kdbx"), path, true);
+            SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.Notice is not null; }, TimeSpan.FromSeconds(10));
+            return shell.Notice;
+        });
+        Assert.Equal("Another program saved kp, and qualelia merged it with your changes and saved.", notice);
+        Assert.NotNull(session.Unlocked!.Find(new EntryName("", "Extra")));
+    }
+
+    [Fact]
     public async Task TheGenerateDialogAppliesAPassphraseToTheEditor()
     {
         var detail = AddLogin();
