@@ -1,7 +1,8 @@
 // Item jobs through the app's own view models over an unlocked vault: add from templates, search,
-// edit (an empty title refused), copy with the clipboard cleared when the countdown ends, trash,
-// restore and delete for good, history, attachments, a TOTP code against RFC 6238, and the
-// generator by characters and by words.
+// sort, edit (an empty title refused), copy with the clipboard cleared when the countdown ends, trash,
+// restore and delete for good, history, attachments through the window's picker, a TOTP code against
+// RFC 6238 (asked for, refused, shown), the sidebar's counts after a change, another program's save
+// merged, and the generator by characters and by words.
 using Avalonia.VisualTree;
 using Qualelia.App.Clipboard;
 using Qualelia.App.Session;
@@ -180,24 +181,26 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
-    public async Task AttachmentIsAddedSavedOutAndRemoved()
+    public async Task AttachmentIsAddedThroughTheWindowsPickerSavedOutTheSameAndRemoved()
     {
-        var detail = AddLogin();
-        var file = Path.Combine(_dir, "recovery.txt");
-        await File.WriteAllTextAsync(file, "codes: 1 2 3");
-        var picker = new TestPicker(Path.Combine(_dir, "out.txt"));
-        var attachments = new EntryAttachmentsViewModel(_session, detail.Name, picker, _ => { }, () => { });
-        attachments.AddDropped(file);
+        var file = Path.Combine(_dir, "recovery.bin");
+        var content = System.Security.Cryptography.RandomNumberGenerator.GetBytes(3000);
+        await File.WriteAllBytesAsync(file, content);
+        var picker = new TestPicker(Path.Combine(_dir, "out.bin"), file);
+        using var shell = new ShellViewModel(_session) { Picker = picker };
+        Assert.NotNull(shell.Items.Add(ItemTemplate.Login, "GitHub"));
+        var attachments = shell.Items.Detail!.Attachments;
+        await attachments.AddCommand.ExecuteAsync(null);
         var row = Assert.Single(attachments.Rows);
-        Assert.Equal("recovery.txt", row.Name);
+        Assert.Equal("recovery.bin", row.Name);
 
         await row.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("codes: 1 2 3", await File.ReadAllTextAsync(picker.Destination));
+        Assert.Equal(content, await File.ReadAllBytesAsync(picker.Destination));
 
         row.RemoveCommand.Execute(null);
         attachments.ConfirmRemoveCommand.Execute(null);
         Assert.Empty(attachments.Rows);
-        Assert.Empty(_session.Unlocked!.Attachments(detail.Name)!);
+        Assert.Empty(_session.Unlocked!.Attachments(shell.Items.Detail!.Name)!);
     }
 
     [Fact]
@@ -211,6 +214,35 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal("287082", detail.ReadTotpCode());
         await detail.Totp!.CopyCommand.ExecuteAsync(null);
         Assert.Equal("287082", _board.Text);
+    }
+
+    [Fact]
+    public async Task AddOneTimeCodeRefusesTextThatIsNoSetupAndThePaneShowsTheStoredCode()
+    {
+        var detail = AddLogin();
+        detail.BeginSetTotpCommand.Execute(null);
+        foreach (var c in "not a key!") detail.TotpDraft!.Type(c);
+        detail.SaveTotpCommand.Execute(null);
+        Assert.NotNull(_items.Error);
+        Assert.True(detail.IsSettingTotp);
+        Assert.Null(detail.Totp);
+
+        detail.TotpDraft!.Clear();
+        foreach (var c in "otpauth://totp/GitHub?secret=GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ") detail.TotpDraft.Type(c);
+        detail.SaveTotpCommand.Execute(null);
+        Assert.Null(_items.Error);
+        var shown = await Headless.Run(() =>
+        {
+            var window = new Avalonia.Controls.Window { Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
+            window.Show();
+            var code = window.FindDescendantNamed<Qualelia.App.Controls.RevealedValue>("TotpCode")!;
+            code.Toggle();
+            var text = ((Avalonia.Controls.TextBlock)code.Child!).Text;
+            window.Close();
+            return text;
+        });
+        // RFC 6238's SHA-1 secret at T = 59 s, as in OneTimeCodeMatchesRfc6238.
+        Assert.Equal("287082", shown);
     }
 
     [Fact]
@@ -252,6 +284,26 @@ public sealed class ItemsTests : IDisposable
             return (rows?.ItemCount, title);
         });
         Assert.Equal((1, "GitHub"), shown);
+    }
+
+    [Fact]
+    public async Task TheSortMenuOrdersTheListByUsername()
+    {
+        Assert.NotNull(_items.Add(ItemTemplate.Login, "Alpha", "zoe"));
+        Assert.NotNull(_items.Add(ItemTemplate.Login, "Bravo", "amy"));
+        var order = await Headless.Run(() =>
+        {
+            var window = new Avalonia.Controls.Window { Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
+            window.Show();
+            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
+            sort.Flyout!.ShowAt(sort);
+            var byUsername = Avalonia.Controls.TopLevel.GetTopLevel(sort)!.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>()
+                .Single(item => item.Header as string == "Username");
+            byUsername.Command!.Execute(byUsername.CommandParameter);
+            window.Close();
+            return _items.Rows.Select(row => row.Title).ToList();
+        });
+        Assert.Equal(["Bravo", "Alpha"], order);
     }
 
     [Fact]
@@ -351,16 +403,39 @@ public sealed class ItemsTests : IDisposable
             window.UpdateLayout();
             var sheet = window.GetVisualDescendants().OfType<Qualelia.App.Views.EditItemSheet>().Single();
             var fieldRows = sheet.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>().Count(box => box.Name == "EditedFieldName");
+            sheet.FindDescendantNamed<Avalonia.Controls.TextBox>("EditedFieldName")!.Text = "PIN";
+            var label = sheet.FindDescendantNamed<Qualelia.App.Controls.FieldRow>("EditedField")!.Label;
             sheet.FindDescendantNamed<Avalonia.Controls.TextBox>("DraftTitle")!.Text = "GitHub work";
             var save = sheet.FindDescendantNamed<Avalonia.Controls.Button>("SaveEdit")!;
             var open = sheet.IsVisible;
             save.Command!.Execute(null);
             var closed = !sheet.IsVisible;
             window.Close();
-            return (open, fieldRows, closed, _items.Selected?.Title);
+            return (open, fieldRows, label, closed, _items.Selected?.Title);
         });
-        Assert.Equal((true, 1, true, "GitHub work"), shown);
+        Assert.Equal((true, 1, "PIN", true, "GitHub work"), shown);
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub work")));
+    }
+
+    [Fact]
+    public async Task ANewItemIsCountedInTheSidebarAtOnce()
+    {
+        var counts = await Headless.Run(() =>
+        {
+            using var vaults = new OpenVaults(_session, () => new AppVaultSession(Path.Combine(_dir, "home")),
+                (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+            using var shell = new ShellViewModel(_session);
+            shell.Serve(vaults);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            string AllItems() => shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All).Count;
+            var before = AllItems();
+            // File › New item (Ctrl+N): the new-item panel, then Create.
+            shell.Items.BeginAddCommand.Execute(null);
+            shell.Items.NewTitle = "GitHub";
+            shell.Items.CreateCommand.Execute(null);
+            return (before, AllItems(), shell.Items.Rows.Count);
+        });
+        Assert.Equal(("", "1", 1), counts);
     }
 
     [Fact]
@@ -376,7 +451,9 @@ public sealed class ItemsTests : IDisposable
             using var shell = new ShellViewModel(session);
             // keepass-extra.kdbx is keepass.kdbx after `keepassxc-cli add -u bob keepass.kdbx Extra`.
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "keepass-extra.kdbx"), path, true);
-            SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.Notice is not null; }, TimeSpan.FromSeconds(10));
+            // As the file's watch does when it sees the save (here without waiting on the watch).
+            shell.MergeOutside();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             return shell.Notice;
         });
         Assert.Equal("Another program saved kp, and qualelia merged it with your changes and saved.", notice);
@@ -423,9 +500,9 @@ public sealed class ItemsTests : IDisposable
             using var shell = new ShellViewModel(_session);
             File.Copy(theirs, path, true);
             SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.Notice is not null; }, TimeSpan.FromSeconds(10));
-            return shell.Notice;
+            return (shell.Notice, shell.Items.Rows.Any(row => row.Title == "Mail"));
         });
-        Assert.Equal("Another program saved v, and qualelia merged it with your changes and saved.", notice);
+        Assert.Equal(("Another program saved v, and qualelia merged it with your changes and saved.", true), notice);
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "Mail")));
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub")));
     }
@@ -438,7 +515,7 @@ public sealed class ItemsTests : IDisposable
         public Task ClearAsync() { Text = null; return Task.CompletedTask; }
     }
 
-    private sealed class TestPicker(string destination) : IVaultFilePicker
+    private sealed class TestPicker(string destination, string? attachment = null) : IVaultFilePicker
     {
         internal string Destination => destination;
         public Task<string?> PickAttachmentDestinationAsync(string suggestedName) => Task.FromResult<string?>(destination);
@@ -446,7 +523,7 @@ public sealed class ItemsTests : IDisposable
         public Task<string?> PickNewVaultAsync(string suggestedName) => Task.FromResult<string?>(null);
         public Task<string?> PickKeyFileAsync() => Task.FromResult<string?>(null);
         public Task<string?> PickBackupAsync() => Task.FromResult<string?>(null);
-        public Task<string?> PickAttachmentAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickAttachmentAsync() => Task.FromResult(attachment);
         public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
         public Task<string?> PickDotEnvAsync(string? directory) => Task.FromResult<string?>(null);
         public Task<string?> PickDotEnvFolderAsync(string? directory) => Task.FromResult<string?>(null);

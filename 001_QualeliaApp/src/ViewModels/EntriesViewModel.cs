@@ -35,6 +35,12 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal TimeProvider Clock { get; }
     internal EntryActivity Activity { get; }
 
+    /// <summary>The file dialogs the chosen item's attachments ask for; set by the shell.</summary>
+    internal IVaultFilePicker? Picker { get; set; }
+
+    /// <summary>Told once the rows are read again after the vault's items changed; the shell counts its places again.</summary>
+    internal Action? ItemsChanged { get; init; }
+
     /// <summary>The generator options every Generate Password dialog of this screen starts from and hands back.</summary>
     internal GeneratorViewModel GeneratorChoices { get; } = new();
 
@@ -157,6 +163,13 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         Selected = chosen is null ? null : Rows.FirstOrDefault(row => row.Uuid == chosen.Uuid);
     }
 
+    /// <summary>Reads the rows again after the vault's items changed, here or elsewhere, and tells <see cref="ItemsChanged"/>.</summary>
+    internal void RefreshChanged()
+    {
+        Refresh();
+        ItemsChanged?.Invoke();
+    }
+
     /// <summary>The tag that stars an item.</summary>
     internal const string FavoriteTag = "Favorite";
 
@@ -257,7 +270,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
             return null;
         }
         Error = null;
-        Refresh();
+        RefreshChanged();
         Selected = Rows.FirstOrDefault(row => row.GroupPath == entry.GroupPath && row.Title == entry.Title);
         return Selected?.Name ?? EntryName.Of(entry);
     }
@@ -279,7 +292,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         var tags = vault.Tags(row.Name) ?? [];
         var result = Session.Write(v => { v.CreateEntry(copy, fields, tags); return true; }, done => done);
         Error = result.Problem("duplicate it again");
-        Refresh();
+        RefreshChanged();
         Selected = Rows.FirstOrDefault(r => r.GroupPath == copy.GroupPath && r.Title == copy.Title);
     }
 
@@ -296,7 +309,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(CanUndo));
         UndoCommand.NotifyCanExecuteChanged();
         Selected = null;
-        Refresh();
+        RefreshChanged();
     }
 
     /// <summary>Brings the item last deleted back from the trash.</summary>
@@ -311,7 +324,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         Error = result.Outcome == WriteOutcome.NothingToSave ? "That item couldn't be brought back; look for it in the trash." : result.Problem("undo again");
         OnPropertyChanged(nameof(CanUndo));
         UndoCommand.NotifyCanExecuteChanged();
-        Refresh();
+        RefreshChanged();
         Selected = Rows.FirstOrDefault(row => row.Uuid == recycled.Uuid);
     }
 

@@ -29,7 +29,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
         Name = name;
         _entry = new VaultEntry { Title = name.Title, GroupPath = name.GroupPath };
         History = new EntryHistoryViewModel(this);
-        Attachments = new EntryAttachmentsViewModel(Session, name, null, problem => _owner.Error = problem, Read);
+        Attachments = new EntryAttachmentsViewModel(Session, name, owner.Picker, problem => _owner.Error = problem, Read);
         Read();
     }
 
@@ -64,6 +64,13 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
     internal partial EntryTotpRow? Totp { get; private set; }
 
     internal bool CanAddTotp => Totp is null;
+
+    /// <summary>The setup key or otpauth:// link being typed, while Add one time code asks for it.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSettingTotp))]
+    internal partial SecretField? TotpDraft { get; private set; }
+
+    internal bool IsSettingTotp => TotpDraft is not null;
 
     /// <summary>The editor, while it is open.</summary>
     [ObservableProperty]
@@ -171,7 +178,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
         var result = Session.Write(edit, changed => changed);
         _owner.Error = result.Outcome == WriteOutcome.NothingToSave ? null : result.Problem(again);
         Read();
-        _owner.Refresh();
+        _owner.RefreshChanged();
     }
 
     [RelayCommand]
@@ -224,8 +231,28 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
         return Totp is not null;
     }
 
+    /// <summary>Asks for the setup key or otpauth:// link (Item › Add one time code).</summary>
     [RelayCommand]
-    private void BeginSetTotp() => BeginEdit();
+    private void BeginSetTotp()
+    {
+        TotpDraft?.Dispose();
+        TotpDraft = new SecretField(Clipboard);
+    }
+
+    /// <summary>Stores what was typed; a refusal stays in Error and the question stays open.</summary>
+    [RelayCommand]
+    private void SaveTotp()
+    {
+        if (TotpDraft is { } typed && SetTotp(typed.Compose() ?? string.Empty))
+            CancelTotp();
+    }
+
+    [RelayCommand]
+    private void CancelTotp()
+    {
+        TotpDraft?.Dispose();
+        TotpDraft = null;
+    }
 
     [RelayCommand]
     private void BeginRemoveTotp() => Write(vault => (vault.Fields(Name) ?? []).Where(field => TotpSpec.IsSourceField(field.Name)).ToList() is { Count: > 0 } held
@@ -257,7 +284,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
         if (saved)
         {
             Read();
-            _owner.Refresh();
+            _owner.RefreshChanged();
         }
     }
 
@@ -273,6 +300,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
     public void Dispose()
     {
         Totp?.Dispose();
+        TotpDraft?.Dispose();
         Edit?.Dispose();
         Attachments.Dispose();
     }

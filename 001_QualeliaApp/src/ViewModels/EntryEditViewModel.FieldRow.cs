@@ -61,7 +61,7 @@ internal sealed partial class EditedFieldRow : ObservableObject, IDisposable
     internal string? OpenedName { get; }
     internal bool IsNew => OpenedName is null;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(NameProblem), nameof(HasNameProblem))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(NameProblem), nameof(HasNameProblem), nameof(DisplayName))]
     internal partial string Name { get; set; }
 
     [ObservableProperty] internal partial bool IsProtected { get; set; }

@@ -43,6 +43,9 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
     /// <summary>Asked to open an item (its place in the vault); <c>true</c> when to edit its password.</summary>
     internal event EventHandler<(EntryName Entry, bool ChangePassword)>? OpenRequested;
 
+    /// <summary>A conflicted copy was merged into the vault, which may now hold other items.</summary>
+    internal event EventHandler? Merged;
+
     public bool ShowsHeader => !IsEmbedded;
 
     [ObservableProperty]
@@ -285,6 +288,7 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
             Message = $"Merged {row.Name} into the vault.";
             ConflictedCopies.Remove(row);
             OnPropertyChanged(nameof(HasConflictedCopies));
+            Merged?.Invoke(this, EventArgs.Empty);
         }
         else if (merge is not null)
             row.Message = VaultMergeSave.Refusal(merge.Outcome, merge.Reason);

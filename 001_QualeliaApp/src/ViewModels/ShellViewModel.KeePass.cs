@@ -19,6 +19,7 @@ internal sealed partial class ShellViewModel
     private void ImportKeePass(string path)
     {
         var import = new KeePassImportViewModel(Session, path, Clipboard, text => Notice = text);
+        import.PropertyChanged += OnImported;
         import.Closed += (_, _) => { if (KeePassImporting == import) KeePassImporting = null; ImportCommand.NotifyCanExecuteChanged(); };
         KeePassImporting = import;
         ImportCommand.NotifyCanExecuteChanged();

@@ -108,6 +108,7 @@ internal sealed partial class ShellViewModel
         }
 
         var import = new ExportImportViewModel(Session, path, text => Notice = text, chooseAnother: () => { Importing = null; return ImportCommand.ExecuteAsync(null); }, post: UiThread.Post);
+        import.PropertyChanged += OnImported;
         import.Closed += (_, _) => { if (Importing == import) Importing = null; ImportCommand.NotifyCanExecuteChanged(); };
         Importing = import;
         ImportCommand.NotifyCanExecuteChanged();
@@ -141,7 +142,7 @@ internal sealed partial class ShellViewModel
         var accounts = Session.Home is { } home ? new AccountStore(home) : null;
         ReceiveShareViewModel? received = null;
         received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts!), Clipboard,
-            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => { Notice = text; Items.Refresh(); },
+            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
             () => { if (Received == received) Received = null; }, Session.Clock,
             accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock));
         Received = received;

@@ -34,8 +34,10 @@ internal sealed partial class ShellViewModel
             UiThread.Post(() =>
             {
                 LastMerge = merged;
-                if (merged.Merged || merged.Refused)
-                    Notice = merged.Merged ? MergeNotice.Saved(vault, merged) : MergeNotice.Refused(merged);
+                if (merged.Merged)
+                    ItemsChanged(MergeNotice.Saved(vault, merged));
+                else if (merged.Refused)
+                    Notice = MergeNotice.Refused(merged);
                 Refresh();
             });
             return merged;

@@ -33,8 +33,22 @@ internal sealed partial class ShellViewModel
     /// <summary>The open vault's name, as the list screens show it beside their title.</summary>
     internal string? VaultName => Session.VaultPath is { } path ? System.IO.Path.GetFileNameWithoutExtension(path) : null;
 
-    /// <summary>The items page, made when first shown.</summary>
-    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock);
+    /// <summary>The items page, made when first shown; after its items change the sidebar counts them again.</summary>
+    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock) { ItemsChanged = Recount };
+
+    /// <summary>Says <paramref name="notice"/> after the vault's items changed off the items screen; the list and the counts follow, as after an edit there.</summary>
+    private void ItemsChanged(string notice)
+    {
+        Notice = notice;
+        Items.RefreshChanged();
+    }
+
+    /// <summary>An import over the page has imported: the list and the counts follow at once, as after an edit on the items screen.</summary>
+    private void OnImported(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ExportImportViewModel.IsImported) && sender is ExportImportViewModel { IsImported: true } or KeePassImportViewModel { IsImported: true })
+            Items.RefreshChanged();
+    }
 
     /// <summary>The preferences the settings page changes; set by the app.</summary>
     internal DesktopPreferences? Preferences { get; init; }
@@ -42,8 +56,8 @@ internal sealed partial class ShellViewModel
     /// <summary>The crash reports the diagnostics page shows and switches; set by the app.</summary>
     internal CrashReporting? Crashes { get; init; }
 
-    /// <summary>The file dialogs the settings page asks for; set by the app.</summary>
-    internal IVaultFilePicker? Picker { get; init; }
+    /// <summary>The file dialogs the settings page and the items' attachments ask for; set by the app.</summary>
+    internal IVaultFilePicker? Picker { get; init => field = Items.Picker = value; }
 
     /// <summary>The heading of the "+" menu.</summary>
     internal string NewItemHeading => Resources.Strings.NewItem;
@@ -87,6 +101,7 @@ internal sealed partial class ShellViewModel
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
+                recommendations.Merged += (_, _) => Items.RefreshChanged();
                 Content = recommendations;
                 break;
             case DestinationKind.Log when Session.Identity is { } identity:

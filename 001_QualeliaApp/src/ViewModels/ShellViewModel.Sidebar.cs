@@ -48,6 +48,14 @@ internal sealed partial class ShellViewModel
         }
     }
 
+    /// <summary>Counts the places of the window's vault again, after its items changed.</summary>
+    private void Recount()
+    {
+        if (_sections.TryGetValue(Session, out var section))
+            section.Count();
+        RefreshSidebar();
+    }
+
     partial void OnSelectedSidebarRowChanged(object? value)
     {
         if (value is VaultRow { Vault.IsLocked: true } row)
