@@ -317,10 +317,15 @@ public sealed class ItemsTests : IDisposable
             var window = new Avalonia.Controls.Window { Width = 900, Height = 600, Content = new Qualelia.App.Views.TrashView { DataContext = trash } };
             window.Show();
             var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("TrashRows")?.ItemCount;
+            // Its sort menu opens, and a choice orders the list.
+            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
+            sort.Flyout!.ShowAt(sort);
+            var byTitle = window.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>().Single(item => item.Header as string == "Title");
+            byTitle.Command!.Execute(byTitle.CommandParameter);
             window.Close();
-            return rows;
+            return (rows, trash.Sort);
         });
-        Assert.Equal(1, count);
+        Assert.Equal((1, SortOrder.Title), count);
     }
 
     [Fact]
