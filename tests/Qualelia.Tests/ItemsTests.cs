@@ -503,7 +503,7 @@ public sealed class ItemsTests : IDisposable
         var notice = await Headless.Run(() =>
         {
             using var shell = new ShellViewModel(_session);
-            File.Copy(theirs, path, true);
+            File.Move(theirs, path, true);
             SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.Notice is not null; }, TimeSpan.FromSeconds(10));
             return (shell.Notice, shell.Items.Rows.Any(row => row.Title == "Mail"));
         });

@@ -5,6 +5,7 @@
  * share over the page), the generator dialog, the search box, and whether anything covers the
  * page. The window supplies the file chooser and opens the generator's window.
  */
+using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Qualelia.App.Notifications;
@@ -128,7 +129,7 @@ internal sealed partial class ShellViewModel
         SharingViewModel? sharing = null;
         sharing = new SharingViewModel(new ShareService(new ShareClient(transport), accounts, Session.Clock), vault, Session.Clock,
             () => Session.Write(_ => true, changed => changed), item, new AccountSignIn(new AccountClient(transport), accounts, Session.Clock),
-            Clipboard, () => { if (Sharing == sharing) Sharing = null; sharing?.Dispose(); });
+            Clipboard, () => { if (Sharing == sharing) Sharing = null; sharing?.Dispose(); }, (Application.Current as App)?.Terms);
         Sharing = sharing;
     }
 
@@ -144,7 +145,7 @@ internal sealed partial class ShellViewModel
         received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts!), Clipboard,
             () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
             () => { if (Received == received) Received = null; }, Session.Clock,
-            accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock));
+            accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock), (Application.Current as App)?.Terms);
         Received = received;
     }
 }
