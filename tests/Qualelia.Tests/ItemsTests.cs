@@ -434,13 +434,15 @@ public sealed class ItemsTests : IDisposable
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             string AllItems() => shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All).Count;
             var before = AllItems();
+            shell.SelectedSidebarRow = shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All);
             // File › New item (Ctrl+N): the new-item panel, then Create.
             shell.Items.BeginAddCommand.Execute(null);
             shell.Items.NewTitle = "GitHub";
             shell.Items.CreateCommand.Execute(null);
-            return (before, AllItems(), shell.Items.Rows.Count);
+            // The recounted sidebar still marks the place shown.
+            return (before, AllItems(), shell.Items.Rows.Count, (shell.SelectedSidebarRow as PlaceRow)?.Count);
         });
-        Assert.Equal(("", "1", 1), counts);
+        Assert.Equal(("", "1", 1, "1"), counts);
     }
 
     [Fact]

@@ -14,6 +14,9 @@ internal sealed partial class ShellViewModel
 {
     private readonly Dictionary<AppVaultSession, VaultSection> _sections = [];
 
+    /// <summary>Set while a rebuilt sidebar marks the place it showed before.</summary>
+    private bool _remarking;
+
     /// <summary>The locked page for the vault picked in the sidebar while it is locked.</summary>
     internal LockedVaultViewModel? Locked { get; private set; }
 
@@ -34,9 +37,17 @@ internal sealed partial class ShellViewModel
                     .Where(place => ItemPlaces.ShownEmpty(place) || section.CountOf(place) > 0)
                     .Select(place => new PlaceRow(section, place, section.CountOf(place) is var count and > 0 ? count.ToString(System.Globalization.CultureInfo.CurrentCulture) : "")));
         }
+        var shown = SelectedSidebarRow as PlaceRow;
         SidebarRows.Clear();
         foreach (var row in rows)
             SidebarRows.Add(row);
+        // The place shown stays marked under its new count, without opening its page again.
+        if (rows.OfType<PlaceRow>().FirstOrDefault(row => row.Vault == shown?.Vault && row.Place == shown?.Place) is { } again)
+        {
+            _remarking = true;
+            SelectedSidebarRow = again;
+            _remarking = false;
+        }
         if (SelectedSidebarRow is VaultRow { Vault.IsLocked: true } locked)
             ShowLocked(locked.Vault);
         // A vault opened from its locked page gives the page back to the place shown.
@@ -58,6 +69,8 @@ internal sealed partial class ShellViewModel
 
     partial void OnSelectedSidebarRowChanged(object? value)
     {
+        if (_remarking)
+            return;
         if (value is VaultRow { Vault.IsLocked: true } row)
             ShowLocked(row.Vault);
         // A place opens its page: Environments the projects, Trash the trash, the others the items.
