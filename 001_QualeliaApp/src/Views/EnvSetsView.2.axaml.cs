@@ -477,7 +477,7 @@ namespace Qualelia.App.Views
             var heading = new TextBlock { Text = Strings.NewProject };
             heading.Classes.Add("dialog-title");
 
-            var intro = new TextBlock { Text = Strings.AProjectIsTheItemsInYourX9f49b8 };
+            var intro = new TextBlock { Text = Strings.AProjectIsTheItemsInYourX9f49b8, TextWrapping = TextWrapping.Wrap };
             intro.Classes.Add("caption");
             MachineRuns.SetInText(intro, true);
 
