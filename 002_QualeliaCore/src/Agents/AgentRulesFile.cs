@@ -507,11 +507,9 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
                         return false;
                 }
             }
-            // Any other key must be a ruled category's key, and the next check treats
-            // FieldCategory.Empty as no match.
-            var category = FieldCategories.Ruled.FirstOrDefault(ruled =>
-                string.Equals(FieldCategories.Key(ruled), pair.Key, StringComparison.Ordinal));
-            if (category is FieldCategory.Username || !TryWord(pair.Value.Text, out var one))
+            // Any other key must be a ruled category's key, as FieldCategories.TryParseKey reads it.
+            if (!FieldCategories.TryParseKey(pair.Key, out var category) ||
+                !TryWord(pair.Value.Text, out var one))
             {
                 error = $"{At(pair.Line)}: {pair.Key} = \"{pair.Value.Text}\" is not a rule qualelia reads; each is ask, allow or block";
                 return false;
@@ -559,9 +557,7 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
         // ask, allow or block.
         foreach (var pair in table.Pairs.Where(pair => pair.Key is not _nameKey and not _runKey))
         {
-            var category = FieldCategories.Ruled.FirstOrDefault(ruled =>
-                string.Equals(FieldCategories.Key(ruled), pair.Key, StringComparison.Ordinal));
-            if (category is FieldCategory.Username)
+            if (!FieldCategories.TryParseKey(pair.Key, out var category))
             {
                 error = At(pair.Line) + ": " + pair.Key + " is not a key qualelia reads in [[agent]]";
                 return false;
