@@ -5,4 +5,8 @@ namespace Qualelia.Core.Approval;
 /// </summary>
 /// <param name="Argument">The argument as written, so the message names what the author can go and fix.</param>
 /// <param name="Rule">What was expected there.</param>
-public sealed record CredentialRequestProblem(string Argument, string Rule);
+/// <param name="Name">
+/// Which of the request's arguments was refused (entry, field, attachment or reason), where
+/// CredentialRequestRules found the problem; empty otherwise.
+/// </param>
+public sealed record CredentialRequestProblem(string Argument, string Rule, string Name = "");

@@ -19,22 +19,22 @@ public static class CredentialRequestRules
     {
         if (string.IsNullOrWhiteSpace(entry) || entry.Length > EntryLength)
         {
-            return new CredentialRequestProblem(entry ?? string.Empty, $"an item's name or path, at most {EntryLength} characters");
+            return new CredentialRequestProblem(entry ?? string.Empty, $"an item's name or path, at most {EntryLength} characters", nameof(entry));
         }
 
         if (attachment is null && (field is null || !CredentialFields.IsRequestable(field)))
         {
-            return new CredentialRequestProblem(field ?? string.Empty, "password, username, url, notes, totp, or a custom field's name");
+            return new CredentialRequestProblem(field ?? string.Empty, "password, username, url, notes, totp, or a custom field's name", nameof(field));
         }
 
         if (attachment is not null && (attachment.Length is 0 or > AttachmentLength || attachment.Any(char.IsControl)))
         {
-            return new CredentialRequestProblem(attachment, $"an attachment's name, at most {AttachmentLength} characters");
+            return new CredentialRequestProblem(attachment, $"an attachment's name, at most {AttachmentLength} characters", nameof(attachment));
         }
 
         if (string.IsNullOrWhiteSpace(reason) || reason.Length > ReasonLength)
         {
-            return new CredentialRequestProblem(reason ?? string.Empty, $"a reason the person can read, at most {ReasonLength} characters");
+            return new CredentialRequestProblem(reason ?? string.Empty, $"a reason the person can read, at most {ReasonLength} characters", nameof(reason));
         }
 
         return null;

@@ -49,9 +49,9 @@ public static class ItemChangeRules
         if (item is not null)
         {
             // The shared check names the refused value; this check's problems name the argument, as
-            // the refusal ("the request's entry is ...") reads them. A valid entry never equals a
-            // refused reason.
-            return new CredentialRequestProblem(item.Argument == (request.Entry ?? string.Empty) ? "entry" : "reason", "is " + item.Rule);
+            // the refusal ("the request's entry is ...") reads them, so the shared problem's Name
+            // (entry or reason here) takes the value's place.
+            return new CredentialRequestProblem(item.Name, "is " + item.Rule);
         }
 
         // Casting the first arm to a nullable type lets the fallback arm be null. String matching
