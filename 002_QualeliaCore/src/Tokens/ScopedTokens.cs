@@ -6,6 +6,7 @@
  * but not saved yet is refused. Scopes read "read:<project>/<stage>/<key or *>"; a protected
  * stage is never in a token's reach.
  */
+using System.Buffers.Text;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -68,7 +69,7 @@ public static class ScopedTokens
         if (!IsScope(scope, out var problem))
             throw new ArgumentException(problem, nameof(scope));
         var id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
-        var token = Prefix + id + "_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var token = Prefix + id + "_" + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         var now = clock.GetUtcNow();
         made = new ScopedToken(id, name.Trim(), scope.Trim(), now, now + lasts, HashOf(token));
         vault.WriteRecord(new EntryName(ScopedToken.Group, id), Agents.AcafIds.Agent, ScopedToken.RecordField, made.ToJson());
