@@ -45,8 +45,7 @@ public static partial class McpServerLocator
 
     /// <summary>Whether the path goes away on its own: a macOS disk image or a translocated copy.</summary>
     public static bool IsTransient(string path, McpClientPlatform platform) =>
-        platform is McpClientPlatform.MacOS
-        && (path.StartsWith("/Volumes/", StringComparison.Ordinal) || MacCliLink.IsTranslocated(path));
+        platform is McpClientPlatform.MacOS && MacCliLink.IsTransient(path);
 
     private static bool Named(string program, [NotNullWhen(true)] out McpBridgeTarget? target, out string error)
     {

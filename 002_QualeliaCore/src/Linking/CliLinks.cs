@@ -1,7 +1,8 @@
 /*
  * Finds the program a command link should start: the running AppImage where this process runs
  * from one, else the qualelia program beside this build. On macOS a bundle's program is found in
- * its Contents/MacOS folder, and a copy macOS translocated is recognised by its path.
+ * its Contents/MacOS folder, and a copy macOS translocated, or one on a disk image, is recognised
+ * by its path.
  */
 namespace Qualelia.Core.Linking;
 
@@ -41,4 +42,12 @@ public static class MacCliLink
     /// <summary>Whether the path lies under an <c>AppTranslocation</c> folder.</summary>
     public static bool IsTranslocated(string path) =>
         path.Contains("/AppTranslocation/", StringComparison.Ordinal);
+
+    /// <summary>
+    /// Whether a macOS path goes away on its own: it lies on a mounted disk image (under
+    /// <c>/Volumes/</c>) or is a translocated copy. The MCP registration and the updater both
+    /// refuse such a path.
+    /// </summary>
+    internal static bool IsTransient(string path) =>
+        path.StartsWith("/Volumes/", StringComparison.Ordinal) || IsTranslocated(path);
 }

@@ -70,8 +70,7 @@ public sealed record UpdateTarget(UpdateKind Kind, string InstalledPath)
 				    || !string.Equals(Path.GetFileName(macOs), "MacOS", StringComparison.Ordinal)
 				    || !string.Equals(Path.GetFileName(contents), "Contents", StringComparison.Ordinal)
 				    || !bundle.EndsWith(".app", StringComparison.Ordinal)
-				    || bundle.StartsWith("/Volumes/", StringComparison.Ordinal)
-				    || Linking.MacCliLink.IsTranslocated(bundle))
+				    || Linking.MacCliLink.IsTransient(bundle))
 				{
 					return null;
 				}
