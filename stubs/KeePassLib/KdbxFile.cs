@@ -59,45 +59,45 @@ namespace KeePassLib.Serialization
 
             var h = Guard(() => ReadHeader(file));
             var (encKey, hmacBase) = DeriveKeys(h.MasterSeed, h.Kdf, true);
-            if (h.StartBytes is null
-                && !CryptographicOperations.FixedTimeEquals(Hmac(BlockKey(hmacBase, ulong.MaxValue), file.AsSpan(0, h.Length)), file.AsSpan(h.Length + 32, 32)))
-                throw new InvalidCompositeKeyException();
-
-            Guard(() =>
+            if (h.StartBytes is { } start)
             {
-                var plain = h.StartBytes is { } start ? Payload3(file, h, encKey, start) : Payload4(file, h, encKey, hmacBase);
-                if (h.Compression == PwCompressionAlgorithm.GZip)
-                {
-                    using var gz = new GZipStream(new MemoryStream(plain), CompressionMode.Decompress);
-                    using var unzipped = new MemoryStream();
-                    gz.CopyTo(unzipped);
-                    plain = unzipped.ToArray();
-                }
-                if (h.StartBytes is not null)
-                {
-                    ReadXml(plain, XorStream.Inner(h.StreamId, h.StreamKey), [], SHA256.HashData(file.AsSpan(0, h.Length)));
-                    return;
-                }
-
-                var inner = new Cursor(plain, 0);
-                uint streamId = 0;
-                byte[] streamKey = [];
-                var binaries = new List<ProtectedBinary>();
-                for (var id = inner.Byte(); ; id = inner.Byte())
-                {
-                    var data = inner.Bytes(inner.I32());
-                    if (id == 0) break;
-                    if (id == 1) streamId = BinaryPrimitives.ReadUInt32LittleEndian(data);
-                    else if (id == 2) streamKey = data;
-                    else if (id == 3) binaries.Add(new ProtectedBinary(data.Length > 0 && (data[0] & 1) != 0, data.Length > 0 ? data[1..] : []));
-                }
-                ReadXml(plain[inner.Position..], XorStream.Inner(streamId, streamKey), binaries);
-            });
+                // KDBX 3: the key shows in the payload's start bytes, and the XML holds the header's hash.
+                Guard(() => ReadXml(Unzipped(h, Payload3(file, h, encKey, start)), XorStream.Inner(h.StreamId, h.StreamKey), [],
+                    SHA256.HashData(file.AsSpan(0, h.Length))));
+            }
+            else
+            {
+                // KDBX 4: the key shows in the header's HMAC, and the payload opens with an inner header.
+                if (!CryptographicOperations.FixedTimeEquals(Hmac(BlockKey(hmacBase, ulong.MaxValue), file.AsSpan(0, h.Length)), file.AsSpan(h.Length + 32, 32)))
+                    throw new InvalidCompositeKeyException();
+                Guard(() => ReadInner(Unzipped(h, Payload4(file, h, encKey, hmacBase))));
+            }
             db.DataCipherUuid = h.Cipher;
             db.Compression = h.Compression;
             db.KdfParameters = h.Kdf;
             db.IsOpen = true;
         }
+
+        /// <summary>KDBX 4's decrypted payload: the inner header (the inner stream and the attachments), then the XML.</summary>
+        private void ReadInner(byte[] plain)
+        {
+            var inner = new Cursor(plain, 0);
+            uint streamId = 0;
+            byte[] streamKey = [];
+            var binaries = new List<ProtectedBinary>();
+            for (var id = inner.Byte(); ; id = inner.Byte())
+            {
+                var data = inner.Bytes(inner.I32());
+                if (id == 0) break;
+                if (id == 1) streamId = BinaryPrimitives.ReadUInt32LittleEndian(data);
+                else if (id == 2) streamKey = data;
+                else if (id == 3) binaries.Add(new ProtectedBinary(data.Length > 0 && (data[0] & 1) != 0, data.Length > 0 ? data[1..] : []));
+            }
+            ReadXml(plain[inner.Position..], XorStream.Inner(streamId, streamKey), binaries);
+        }
+
+        /// <summary>A decrypted payload as its header says it was stored: gunzipped when GZip-compressed.</summary>
+        private static byte[] Unzipped(Header h, byte[] plain) => h.Compression == PwCompressionAlgorithm.GZip ? Gunzip(plain) : plain;
 
         public void Save(Stream s, PwGroup? subtree, KdbxFormat fmt, IStatusLogger? logger)
         {
