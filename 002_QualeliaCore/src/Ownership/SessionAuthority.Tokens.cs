@@ -18,8 +18,8 @@ public sealed partial class SessionAuthority
         ArgumentNullException.ThrowIfNull(request);
         TokenInfo? info = null;
         EnvReply reply;
-        var why = Refusal(request.Session);
-        if ((why is null && Live() is { } lifetime ? _environments.VaultFor(lifetime) : null) is not { } vault)
+        var why = Refusal(request.Session, out var lifetime);
+        if ((why is null ? _environments.VaultFor(lifetime) : null) is not { } vault)
         {
             reply = Refused(request, EnvOutcome.NoSession, why?.Reason ?? "the vault is locked", why?.Method ?? AuditMethod.VaultLocked);
         }

@@ -143,10 +143,10 @@ public sealed partial class SessionAuthority : IApproverHandler
             return await ReleaseLaunchAsync(request, connectionId, cancellationToken).ConfigureAwait(false);
         }
 
-        var reply = Refusal(request.Session) is not null || Live() is not { } lifetime
-            ? new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Profile, null), Refusal(request.Session)?.Reason ?? "the vault is locked")
+        var reply = Refusal(request.Session, out var lifetime) is { } refused
+            ? new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Profile, null), refused.Reason)
             {
-                Refusal = Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked,
+                Refusal = refused.Method,
             }
             : await _releaser.EnvAsync(request, ClientOf(connectionId, null, null, null), lifetime, cancellationToken).ConfigureAwait(false);
         return RecordedEnv(request.Project, request.Profile, reply, RequestRecords.EnvRun(request.Project, request.Profile,
@@ -176,9 +176,9 @@ public sealed partial class SessionAuthority : IApproverHandler
     {
         ArgumentNullException.ThrowIfNull(request);
         var client = ClientOf(connectionId, request.ClientName, request.ClientVersion, request.ClientLabel);
-        var reply = Refusal(request.Session) is not null || Live() is not { } lifetime
+        var reply = Refusal(request.Session, out var lifetime) is { } refused
             ? new RunReply(EnvResolved.Refused(request.Project ?? string.Empty, EnvOutcome.NoSession, null, request.Profile, null),
-                Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked, Refusal(request.Session)?.Reason ?? "the vault is locked")
+                refused.Method, refused.Reason)
             : await _releaser.RunAsync(request, client, ApprovalGate.Asker(request.ClientLabel ?? string.Empty, connectionId), lifetime, cancellationToken).ConfigureAwait(false);
         var granted = reply.Set.Outcome == EnvOutcome.Resolved;
         var recorded = _recorder.Recorded(RequestRecords.Run(client, Audit.RunArguments.Of(request), request.Command.FirstOrDefault(),
@@ -192,9 +192,9 @@ public sealed partial class SessionAuthority : IApproverHandler
     public async ValueTask<EnvReply> LoadShellAsync(ShellLoadRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        var (reply, method) = Refusal(request.Session) is not null || Live() is not { } lifetime
-            ? (new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Stage, null), Refusal(request.Session)?.Reason ?? "the vault is locked"),
-                Refusal(request.Session)?.Method ?? AuditMethod.VaultLocked)
+        var (reply, method) = Refusal(request.Session, out var lifetime) is { } refused
+            ? (new EnvReply(EnvResolved.Refused(request.Project, EnvOutcome.NoSession, null, request.Stage, null), refused.Reason),
+                refused.Method)
             : await _releaser.ShellAsync(request, PipeCaller.Lineage, lifetime, cancellationToken).ConfigureAwait(false);
         return RecordedEnv(request.Project, request.Stage, reply with { Refusal = reply.Refusal ?? (reply.Set.Outcome == EnvOutcome.Resolved ? null : method) },
             RequestRecords.ShellLoad(request.Shell, request.Project, request.Stage, method, reply, request.Directory, request.Session, _vault.Key));
@@ -203,8 +203,8 @@ public sealed partial class SessionAuthority : IApproverHandler
     public ValueTask<ShellAliveReply> IsShellGrantAliveAsync(ShellLoadRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        return ValueTask.FromResult(Refusal(request.Session) is not null || Live() is not { } lifetime
-            ? new ShellAliveReply(false, Refusal(request.Session)?.Reason ?? "the vault is locked")
+        return ValueTask.FromResult(Refusal(request.Session, out var lifetime) is { } refused
+            ? new ShellAliveReply(false, refused.Reason)
             : _releaser.Alive(request, PipeCaller.Lineage, lifetime));
     }
 
@@ -229,14 +229,9 @@ public sealed partial class SessionAuthority : IApproverHandler
             return new SetReply { Decision = AuditDecision.Denied, Method = method, Reason = reason, Session = request.Session, Recorded = recorded };
         }
 
-        if (Refusal(request.Session) is { } refused)
+        if (Refusal(request.Session, out var lifetime) is { } refused)
         {
             return Denied(refused.Method, refused.Reason);
-        }
-
-        if (Live() is not { } lifetime)
-        {
-            return Denied(AuditMethod.VaultLocked, "the vault is locked; unlock it in the qualelia app");
         }
 
         if (SetRequestRules.Check(request.Items, request.Reason) is { } problem)
@@ -304,10 +299,14 @@ public sealed partial class SessionAuthority : IApproverHandler
     public async ValueTask<EditReply> EditAsync(EditRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (Refusal(request.Session ?? string.Empty) is { } refused || _editor is null || Live() is not { } lifetime)
+        if (Refusal(request.Session ?? string.Empty, out var lifetime) is { } refused)
         {
-            return new EditReply(AuditDecision.Denied, Refusal(request.Session ?? string.Empty)?.Method ?? AuditMethod.NotImplemented,
-                Refusal(request.Session ?? string.Empty)?.Reason ?? "this qualelia process takes no edits");
+            return new EditReply(AuditDecision.Denied, refused.Method, refused.Reason);
+        }
+
+        if (_editor is null)
+        {
+            return new EditReply(AuditDecision.Denied, AuditMethod.NotImplemented, "this qualelia process takes no edits");
         }
 
         bool Record(EditReply reply) =>
@@ -321,12 +320,12 @@ public sealed partial class SessionAuthority : IApproverHandler
     public async ValueTask<SaveReply> SaveAsync(SaveRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (Refusal(request.Session ?? string.Empty) is { } refused)
+        if (Refusal(request.Session ?? string.Empty, out var lifetime) is { } refused)
         {
             return new SaveReply(AuditDecision.Denied, refused.Method, refused.Reason);
         }
 
-        if (_saver is null || Live() is not { } lifetime)
+        if (_saver is null)
         {
             return new SaveReply(AuditDecision.Denied, AuditMethod.NotImplemented, "this qualelia process does not save values agents ask for");
         }
@@ -342,12 +341,12 @@ public sealed partial class SessionAuthority : IApproverHandler
     public async ValueTask<ItemChangeReply> ChangeItemAsync(ItemChangeRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (Refusal(request.Session) is { } refused)
+        if (Refusal(request.Session, out var lifetime) is { } refused)
         {
             return new ItemChangeReply(AuditDecision.Denied, refused.Method, refused.Reason);
         }
 
-        if (_changer is null || Live() is not { } lifetime)
+        if (_changer is null)
         {
             return new ItemChangeReply(AuditDecision.Denied, AuditMethod.NotImplemented, "this qualelia process does not change items agents ask about");
         }
@@ -455,16 +454,28 @@ public sealed partial class SessionAuthority : IApproverHandler
     }
 
     /// <summary>Why <paramref name="session"/> gets no answer now, or null when it does.</summary>
-    private (AuditMethod Method, string Reason)? Refusal(string session)
+    private (AuditMethod Method, string Reason)? Refusal(string session) => Refusal(session, out _);
+
+    /// <summary>
+    /// Why <paramref name="session"/> gets no answer now, or null when it does, with the live
+    /// <paramref name="lifetime"/> it is answered under (null when refused). A request asks once,
+    /// so what it goes on with is the lifetime this check saw.
+    /// </summary>
+    private (AuditMethod Method, string Reason)? Refusal(string session, out SessionLifetime lifetime)
     {
-        if (Live() is not { } lifetime)
+        lifetime = null!;
+        if (Live() is not { } live)
         {
             return (AuditMethod.VaultLocked, "the vault is locked; unlock it in the qualelia app");
         }
 
-        return string.Equals(session, lifetime.Id, StringComparison.Ordinal)
-            ? null
-            : (AuditMethod.NoSession, "this session is not the vault's current one; attach again");
+        if (!string.Equals(session, live.Id, StringComparison.Ordinal))
+        {
+            return (AuditMethod.NoSession, "this session is not the vault's current one; attach again");
+        }
+
+        lifetime = live;
+        return null;
     }
 
     private AuditClient ClientOf(string connectionId, string? name, string? version, string? label)
