@@ -22,7 +22,8 @@ internal sealed record AuditHistory(AuditReadKind Kind, string Error)
     internal int Unreadable { get; init; }
     internal IReadOnlySet<int> Unverified { get; init; } = new HashSet<int>();
     internal IReadOnlySet<int> Edited { get; init; } = new HashSet<int>();
-    internal AuditChainReport Report { get; init; }
+    /// <summary>The chain's verification; none where the read returned early.</summary>
+    internal AuditChainReport? Report { get; init; }
 
     /// <summary>
     /// Reads the log and verifies its chain, against <paramref name="checkpoints"/> when given.

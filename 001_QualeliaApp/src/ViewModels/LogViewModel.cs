@@ -105,7 +105,8 @@ internal sealed partial class LogViewModel : ObservableObject
     private void Verify()
     {
         Refresh();
-        var report = AuditChainVerifier.Verify(Path, null, _checkpoints());
+        // The read verified the chain and kept the report; one that returned early (no log, an unreadable one, no chain yet) kept none.
+        var report = _history.Report ?? AuditChainVerifier.Verify(Path, null, _checkpoints());
         var breaks = report.Findings.Where(finding => finding.IsBreak).ToList();
         IsIntact = report.Verdict is AuditChainVerdict.Intact or AuditChainVerdict.Empty;
         Findings = [.. breaks.Select(finding => $"Line {finding.Line}: {Fault(finding.Fault)}")];
