@@ -82,7 +82,7 @@ internal sealed partial class ShellViewModel
     }
 
     /// <summary>The authority answering agents for this window's vault, where the window serves a vault set.</summary>
-    partial void Authoritative(ref AppAuthority? authority);
+    private AppAuthority? Authority => Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority;
 
     partial void Paging(Destination value)
     {
@@ -112,9 +112,7 @@ internal sealed partial class ShellViewModel
                 Content = new ScopedTokensViewModel(Session, Clipboard);
                 break;
             case DestinationKind.AgentActivity:
-                AppAuthority? answering = null;
-                Authoritative(ref answering);
-                if (answering is null)
+                if (Authority is not { } answering)
                     break;
                 var agents = new AgentActivityViewModel(answering, Clipboard, Qualelia.Core.Clients.McpClientMachine.ForTheApp(),
                     new Qualelia.Core.Processes.SystemProcessRunner(),
@@ -125,17 +123,15 @@ internal sealed partial class ShellViewModel
                 _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker, Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority);
+                Content = new SettingsViewModel(Session, Preferences, Picker, Authority);
                 break;
             case DestinationKind.Sharing when Session.Unlocked is { } vault:
                 Content = new SharingViewModel(new Qualelia.Core.Sharing.ShareService(new Qualelia.Core.Sharing.ShareClient(Qualelia.Core.Sharing.ShareClient.CreateTransport()),
                     new Qualelia.Core.Account.AccountStore(Session.Home), Session.Clock), vault, Session.Clock, () => Session.Write(_ => true, changed => changed));
                 break;
             case DestinationKind.Diagnostics:
-                AppAuthority? authority = null;
-                Authoritative(ref authority);
                 Content = new DiagnosticsViewModel(Session, System.Environment.GetEnvironmentVariable(Qualelia.Core.Audit.QualeliaHome.Variable),
-                    Crashes, authority, Clipboard);
+                    Crashes, Authority, Clipboard);
                 break;
         }
     }
