@@ -87,8 +87,7 @@ internal sealed partial class ShellViewModel
     private void ImportEnv()
     {
         Current = Destinations.Of(DestinationKind.EnvSets);
-        if (Content is EnvSetsViewModel { OpenProject: { } project } && project.Folder.ChooseFileCommand.CanExecute(null))
-            project.Folder.ChooseFileCommand.Execute(null);
+        if (Content is EnvSetsViewModel sets) sets.ImportEnvCommand.Execute(null);
     }
 
     private bool CanImport() => Session.IsUnlocked && !HasImport && !HasKeePassImport;
