@@ -101,13 +101,13 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal bool LockWhenMinimized
     {
         get => _preferences.LockWhenMinimized;
-        set => Save(settings => settings with { LockWhenMinimized = value });
+        set => Save(settings => settings with { LockWhenMinimized = value }, nameof(LockWhenMinimized));
     }
 
     internal bool StayInTray
     {
         get => _preferences.StaysInTray;
-        set => Save(settings => settings with { StayInTray = value });
+        set => Save(settings => settings with { StayInTray = value }, nameof(StayInTray));
     }
 
     internal IReadOnlyList<SearchShortcutChoice> SearchShortcutChoices { get; } =
@@ -140,7 +140,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal bool ReduceTransparency
     {
         get => _preferences.ReduceTransparency;
-        set => Save(settings => settings with { ReduceTransparency = value });
+        set => Save(settings => settings with { ReduceTransparency = value }, nameof(ReduceTransparency));
     }
 
     internal IReadOnlyList<AppTheme> Themes { get; } = [AppTheme.System, AppTheme.Light, AppTheme.Dark];
@@ -164,7 +164,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal bool CheckForUpdates
     {
         get => _preferences.Current.CheckForUpdates;
-        set => Save(settings => settings with { CheckForUpdates = value });
+        set => Save(settings => settings with { CheckForUpdates = value }, nameof(CheckForUpdates));
     }
 
     /// <summary>Checking for and installing updates, as the app runs them.</summary>
@@ -198,19 +198,19 @@ internal sealed partial class SettingsViewModel : ObservableObject
         if (!_reading) Save(settings => settings with { ExpiryReminderDays = value.Days });
     }
 
-    /// <summary>Writes one change to app.toml, and tells the bindings the file's values may have moved.</summary>
-    private void Save(Func<AppSettings, AppSettings> change)
+    /// <summary>Writes one change to app.toml, and tells the binding of <paramref name="property"/>, a preference read from the file, that its value may have moved.</summary>
+    /// <param name="property">The pass-through property changed; none for a choice that tells its own binding.</param>
+    private void Save(Func<AppSettings, AppSettings> change, string? property = null)
     {
         _preferences.Update(change(_preferences.Current));
-        OnPropertyChanged(string.Empty);
+        if (property is not null)
+            OnPropertyChanged(property);
     }
 
     // Recent vaults
 
     /// <summary>How many vaults the recent list holds.</summary>
     internal int RecentVaultsCount => RecentVaults.Load(QualeliaHome.RecentPath(_session.Home)).Count;
-
-    internal string RecentVaultsText => $"{Strings.RecentVaults}: {RecentVaultsCount}";
 
     [ObservableProperty]
     internal partial bool IsConfirmingForgetAll { get; private set; }
@@ -228,7 +228,6 @@ internal sealed partial class SettingsViewModel : ObservableObject
         RecentVaults.Save(QualeliaHome.RecentPath(_session.Home), []);
         IsConfirmingForgetAll = false;
         OnPropertyChanged(nameof(RecentVaultsCount));
-        OnPropertyChanged(nameof(RecentVaultsText));
     }
 
     // This vault
