@@ -293,7 +293,8 @@ internal sealed partial class SettingsViewModel : ObservableObject
 
     partial void OnAgentVaultChanged(AgentVaultChoice? value)
     {
-        if (!_reading && value is not null && !ChosenVault.Same(value.Path, ChosenVault.Read(_session.Home)))
+        // Choose writes nothing when the vault is the one chosen already.
+        if (!_reading && value is not null)
             ChosenVault.Choose(_session.Home, value.Path, onlyIfNone: false);
     }
 
