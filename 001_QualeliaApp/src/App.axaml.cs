@@ -69,7 +69,7 @@ public partial class App : Application
         var preferences = new DesktopPreferences(home);
         // The look the settings chose; the system's unless set.
         if (preferences.Current.Theme != Qualelia.Core.Settings.AppTheme.System)
-            RequestedThemeVariant = preferences.Current.Theme == Qualelia.Core.Settings.AppTheme.Dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            RequestedThemeVariant = SettingsViewModel.VariantOf(preferences.Current.Theme);
         // Crashes are kept in the outbox and sent only once the terms are agreed and sending is on.
         _crashes = CrashReporting.ForThisProcess(home, preferences);
         _crashes.Hook();

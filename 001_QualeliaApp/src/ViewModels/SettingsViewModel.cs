@@ -152,14 +152,17 @@ internal sealed partial class SettingsViewModel : ObservableObject
     partial void OnThemeChanged(AppTheme value)
     {
         if (Application.Current is { } app)
-            app.RequestedThemeVariant = value switch
-            {
-                AppTheme.Light => ThemeVariant.Light,
-                AppTheme.Dark => ThemeVariant.Dark,
-                _ => ThemeVariant.Default,
-            };
+            app.RequestedThemeVariant = VariantOf(value);
         if (!_reading) Save(settings => settings with { Theme = value });
     }
+
+    /// <summary>The variant the app takes for <paramref name="theme"/>, at its start and here: the system's is Default, and any other than Dark is Light.</summary>
+    internal static ThemeVariant VariantOf(AppTheme theme) => theme switch
+    {
+        AppTheme.System => ThemeVariant.Default,
+        AppTheme.Dark => ThemeVariant.Dark,
+        _ => ThemeVariant.Light,
+    };
 
     internal bool CheckForUpdates
     {
