@@ -7,7 +7,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Threading;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -76,7 +75,7 @@ public partial class App : Application
         _crashes.Start();
         // Where this copy can replace itself (on Linux, an AppImage), the feed is checked while the
         // preference is on; a ready install starts the staged copy once this process has ended.
-        _updates = new AppUpdates(CoreUpdater.ForThisProcess(home), preferences, TimeProvider.System, work => Dispatcher.UIThread.Post(work))
+        _updates = new AppUpdates(CoreUpdater.ForThisProcess(home), preferences, TimeProvider.System, UiThread.Post)
         {
             Relaunch = install =>
             {
