@@ -491,7 +491,8 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
             Dispose();
     }
 
-    private static string Show(string name) => EntryNameSanitizer.SanitizePath(name, 16, 128).Text;
+    /// <summary>A name from the file, made safe to show; the KeePass import shows its names so too.</summary>
+    internal static string Show(string name) => EntryNameSanitizer.SanitizePath(name, 16, 128).Text;
 
     /// <summary>
     /// For example, the group "Work" with the title "Mail" shows as "Work/Mail", and an empty group
@@ -507,5 +508,5 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     /// 1 gives "1 item" and 0 gives "0 items". Invariant formatting keeps the number's form the
     /// same in every culture.
     /// </summary>
-    private static string Items(int count) => count == 1 ? "1 item" : FormattableString.Invariant($"{count} items");
+    internal static string Items(int count) => count == 1 ? "1 item" : FormattableString.Invariant($"{count} items");
 }

@@ -36,7 +36,7 @@ internal sealed partial class KeePassImportViewModel : ObservableObject, IDispos
 
     internal event EventHandler? Closed;
 
-    internal string FileName => EntryNameSanitizer.SanitizePath(Path.GetFileName(_path), 16, 128).Text;
+    internal string FileName => ExportImportViewModel.Show(Path.GetFileName(_path));
 
     internal string Heading => Resources.Strings.ImportAKeePassDatabase;
 
@@ -107,7 +107,7 @@ internal sealed partial class KeePassImportViewModel : ObservableObject, IDispos
                 problems.Any(problem => problem.Index == row.Row.Index && problem.Blocks));
         var skipped = _import.Skipped(plan);
         Skipped = skipped.Count == 0 ? string.Empty
-            : "Not imported: " + string.Join(", ", skipped.Select(skip => $"{EntryNameSanitizer.SanitizePath(skip.SourceGroup, 16, 128).Text} ({(skip.EntryCount == 1 ? "1 item" : $"{skip.EntryCount} items")})")) + ".";
+            : "Not imported: " + string.Join(", ", skipped.Select(skip => $"{ExportImportViewModel.Show(skip.SourceGroup)} ({ExportImportViewModel.Items(skip.EntryCount)})")) + ".";
         ConfirmCommand.NotifyCanExecuteChanged();
     }
 
@@ -125,7 +125,7 @@ internal sealed partial class KeePassImportViewModel : ObservableObject, IDispos
             return;
         }
 
-        ImportedText = $"Imported {(result.Value!.Entries == 1 ? "1 item" : $"{result.Value.Entries} items")} from {FileName}.";
+        ImportedText = $"Imported {ExportImportViewModel.Items(result.Value!.Entries)} from {FileName}.";
         Step = KeePassImportStep.Imported;
     }
 
