@@ -122,9 +122,9 @@ internal sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanShare))]
     private void Share(EntryName? item)
     {
-        if (item is null || Session.Unlocked is not { } vault || Session.Home is not { } home) return;
+        if (item is null || Session.Unlocked is not { } vault) return;
         var transport = ShareClient.CreateTransport();
-        var accounts = new AccountStore(home);
+        var accounts = new AccountStore(Session.Home);
         SharingViewModel? sharing = null;
         sharing = new SharingViewModel(new ShareService(new ShareClient(transport), accounts, Session.Clock), vault, Session.Clock,
             () => Session.Write(_ => true, changed => changed), item, new AccountSignIn(new AccountClient(transport), accounts, Session.Clock),
@@ -139,12 +139,12 @@ internal sealed partial class ShellViewModel
     private void OpenShareLink()
     {
         var transport = ShareClient.CreateTransport();
-        var accounts = Session.Home is { } home ? new AccountStore(home) : null;
+        var accounts = new AccountStore(Session.Home);
         ReceiveShareViewModel? received = null;
-        received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts!), Clipboard,
+        received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts), Clipboard,
             () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
             () => { if (Received == received) Received = null; }, Session.Clock,
-            accounts is null ? null : new AccountSignIn(new AccountClient(transport), accounts, Session.Clock), (Application.Current as App)?.Terms);
+            new AccountSignIn(new AccountClient(transport), accounts, Session.Clock), (Application.Current as App)?.Terms);
         Received = received;
     }
 }
