@@ -221,9 +221,9 @@ internal sealed partial class AgentActivityViewModel : ObservableObject, IDispos
         {
             plan = McpClientSetup.Remove(tool, detection, McpClientConfig.Read(tool, _machine));
         }
-        else if (_bridge() is not { Target: { } target })
+        else if (_bridge() is var bridge && bridge is not { Target: { } target })
         {
-            error = _bridge().Error;
+            error = bridge.Error;
         }
         else if (!McpClientSetup.TryConnect(tool, detection,
             new McpServerRegistration(target.Server.Path, [.. target.Server.Arguments, "mcp", "--client-label", tool.Id]), target.Link, out plan, out var refused))
