@@ -7,7 +7,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Threading;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -69,14 +68,14 @@ public partial class App : Application
         var preferences = new DesktopPreferences(home);
         // The look the settings chose; the system's unless set.
         if (preferences.Current.Theme != Qualelia.Core.Settings.AppTheme.System)
-            RequestedThemeVariant = preferences.Current.Theme == Qualelia.Core.Settings.AppTheme.Dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            RequestedThemeVariant = SettingsViewModel.VariantOf(preferences.Current.Theme);
         // Crashes are kept in the outbox and sent only once the terms are agreed and sending is on.
         _crashes = CrashReporting.ForThisProcess(home, preferences);
         _crashes.Hook();
         _crashes.Start();
         // Where this copy can replace itself (on Linux, an AppImage), the feed is checked while the
         // preference is on; a ready install starts the staged copy once this process has ended.
-        _updates = new AppUpdates(CoreUpdater.ForThisProcess(home), preferences, TimeProvider.System, work => Dispatcher.UIThread.Post(work))
+        _updates = new AppUpdates(CoreUpdater.ForThisProcess(home), preferences, TimeProvider.System, UiThread.Post)
         {
             Relaunch = install =>
             {

@@ -101,13 +101,13 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal bool LockWhenMinimized
     {
         get => _preferences.LockWhenMinimized;
-        set => Save(settings => settings with { LockWhenMinimized = value });
+        set => Save(settings => settings with { LockWhenMinimized = value }, nameof(LockWhenMinimized));
     }
 
     internal bool StayInTray
     {
         get => _preferences.StaysInTray;
-        set => Save(settings => settings with { StayInTray = value });
+        set => Save(settings => settings with { StayInTray = value }, nameof(StayInTray));
     }
 
     internal IReadOnlyList<SearchShortcutChoice> SearchShortcutChoices { get; } =
@@ -140,7 +140,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal bool ReduceTransparency
     {
         get => _preferences.ReduceTransparency;
-        set => Save(settings => settings with { ReduceTransparency = value });
+        set => Save(settings => settings with { ReduceTransparency = value }, nameof(ReduceTransparency));
     }
 
     internal IReadOnlyList<AppTheme> Themes { get; } = [AppTheme.System, AppTheme.Light, AppTheme.Dark];
@@ -152,19 +152,22 @@ internal sealed partial class SettingsViewModel : ObservableObject
     partial void OnThemeChanged(AppTheme value)
     {
         if (Application.Current is { } app)
-            app.RequestedThemeVariant = value switch
-            {
-                AppTheme.Light => ThemeVariant.Light,
-                AppTheme.Dark => ThemeVariant.Dark,
-                _ => ThemeVariant.Default,
-            };
+            app.RequestedThemeVariant = VariantOf(value);
         if (!_reading) Save(settings => settings with { Theme = value });
     }
+
+    /// <summary>The variant the app takes for <paramref name="theme"/>, at its start and here: the system's is Default, and any other than Dark is Light.</summary>
+    internal static ThemeVariant VariantOf(AppTheme theme) => theme switch
+    {
+        AppTheme.System => ThemeVariant.Default,
+        AppTheme.Dark => ThemeVariant.Dark,
+        _ => ThemeVariant.Light,
+    };
 
     internal bool CheckForUpdates
     {
         get => _preferences.Current.CheckForUpdates;
-        set => Save(settings => settings with { CheckForUpdates = value });
+        set => Save(settings => settings with { CheckForUpdates = value }, nameof(CheckForUpdates));
     }
 
     /// <summary>Checking for and installing updates, as the app runs them.</summary>
@@ -198,19 +201,19 @@ internal sealed partial class SettingsViewModel : ObservableObject
         if (!_reading) Save(settings => settings with { ExpiryReminderDays = value.Days });
     }
 
-    /// <summary>Writes one change to app.toml, and tells the bindings the file's values may have moved.</summary>
-    private void Save(Func<AppSettings, AppSettings> change)
+    /// <summary>Writes one change to app.toml, and tells the binding of <paramref name="property"/>, a preference read from the file, that its value may have moved.</summary>
+    /// <param name="property">The pass-through property changed; none for a choice that tells its own binding.</param>
+    private void Save(Func<AppSettings, AppSettings> change, string? property = null)
     {
         _preferences.Update(change(_preferences.Current));
-        OnPropertyChanged(string.Empty);
+        if (property is not null)
+            OnPropertyChanged(property);
     }
 
     // Recent vaults
 
     /// <summary>How many vaults the recent list holds.</summary>
     internal int RecentVaultsCount => RecentVaults.Load(QualeliaHome.RecentPath(_session.Home)).Count;
-
-    internal string RecentVaultsText => $"{Strings.RecentVaults}: {RecentVaultsCount}";
 
     [ObservableProperty]
     internal partial bool IsConfirmingForgetAll { get; private set; }
@@ -228,7 +231,6 @@ internal sealed partial class SettingsViewModel : ObservableObject
         RecentVaults.Save(QualeliaHome.RecentPath(_session.Home), []);
         IsConfirmingForgetAll = false;
         OnPropertyChanged(nameof(RecentVaultsCount));
-        OnPropertyChanged(nameof(RecentVaultsText));
     }
 
     // This vault
@@ -294,7 +296,8 @@ internal sealed partial class SettingsViewModel : ObservableObject
 
     partial void OnAgentVaultChanged(AgentVaultChoice? value)
     {
-        if (!_reading && value is not null && !ChosenVault.Same(value.Path, ChosenVault.Read(_session.Home)))
+        // Choose writes nothing when the vault is the one chosen already.
+        if (!_reading && value is not null)
             ChosenVault.Choose(_session.Home, value.Path, onlyIfNone: false);
     }
 
