@@ -61,7 +61,7 @@ internal sealed class AppUpdates : ObservableObject, IDisposable
     private UpdateRefusal? _refusal;
     /// <summary>
     /// Reset to Downloading at 0 when an install begins, replaced by each report while Updating,
-    /// and set to Restarting once the install succeeds.
+    /// and set to Installing once the install succeeds, which Status words as restarting.
     /// </summary>
     private UpdateProgress _progress;
 
@@ -353,7 +353,7 @@ internal sealed class AppUpdates : ObservableObject, IDisposable
             return;
         }
 
-        // State stays Updating and only the stage becomes Restarting, so Status shows the
+        // State stays Updating and only the stage becomes Installing, so Status shows the
         // restarting line and HasPercent turns false. The notification is raised here directly
         // because State itself does not change.
         _progress = new UpdateProgress(UpdateStage.Installing, Fraction: null);
