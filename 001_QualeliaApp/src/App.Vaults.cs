@@ -23,21 +23,19 @@ public partial class App
             (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(_crashes!.Unexpected) { Vault = OpenVaults.NameShown(session), Notices = RequestNotices },
                 AppAuthority.RequestLock(session, UiThread.Post), _crashes!.Unexpected, set.Turns, () => set.KeysBesides(session), set.Pairings),
             preferences);
-        // A paired browser's show (open, new login, unlock, passwords) brings the window forward.
-        _vaults.Pairings.Show = (_, _, _) => UiThread.Post(() =>
+        // Shows the window and brings it forward, for a paired browser's show and the locked notice.
+        void Forward()
         {
             window.Show();
             window.Activate();
-        });
+        }
+        // A paired browser's show (open, new login, unlock, passwords) brings the window forward.
+        _vaults.Pairings.Show = (_, _, _) => UiThread.Post(Forward);
         _vaults.HoldAccount();
         _watched = _vaults;
         shell.Serve(_vaults);
         window.Serve(_vaults);
-        _locked = new LockedNotice(_vaults, () =>
-        {
-            window.Show();
-            window.Activate();
-        }, TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
+        _locked = new LockedNotice(_vaults, Forward, TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
             _crashes!.Unexpected, _notifications);
         _locked.Watch(unlock);
     }
