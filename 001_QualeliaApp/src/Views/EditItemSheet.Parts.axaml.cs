@@ -22,7 +22,7 @@ internal sealed partial class EditItemSheet
     [
         new Style(s => s.OfType<Border>().Class("backdrop"))
         {
-            Setters = { new Setter(Border.BackgroundProperty, new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0))) },
+            Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("KpBackdrop")) },
         },
         new Style(s => s.OfType<Border>().Class("item-sheet"))
         {
