@@ -52,12 +52,10 @@ internal sealed partial class EnvSetsView
         fix.Bind(ContentControl.ContentProperty, new Binding(nameof(EnvTagProblemRow.FixLabel)));
         fix.Bind(Button.CommandProperty, new Binding(nameof(EnvTagProblemRow.Change)));
         fix.Bind(IsVisibleProperty, new Binding(nameof(EnvTagProblemRow.HasFix)));
-        var open = new Button { Content = Strings.OpenItem };
-        open.Classes.Add("sm");
-        open.Bind(Button.CommandProperty, new Binding(nameof(EnvTagProblemRow.Open)));
+        var open = CommandButton(Strings.OpenItem, nameof(EnvTagProblemRow.Open), "sm");
         var row = new StackPanel { Spacing = 4 };
         row.Children.Add(sentence);
-        row.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { fix, open } });
+        row.Children.Add(Row(fix, open));
         return row;
     }
 
@@ -108,11 +106,8 @@ internal sealed partial class EnvSetsView
                 pick.Bind(Button.CommandProperty, new Binding(nameof(EnvProfileColumn.Select)));
                 pick.Bind(ToolTip.TipProperty, new Binding(nameof(EnvProfileColumn.Tip)));
                 pick.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding(nameof(EnvProfileColumn.Spoken)));
-                var renameStage = new Button { Content = "✎" };
-                renameStage.Classes.Add("ghost");
-                renameStage.Classes.Add("sm");
+                var renameStage = CommandButton("✎", nameof(EnvProfileColumn.Rename), "ghost", "sm");
                 Avalonia.Automation.AutomationProperties.SetName(renameStage, Strings.RenameStageLabel);
-                renameStage.Bind(Button.CommandProperty, new Binding(nameof(EnvProfileColumn.Rename)));
                 return new StackPanel { Orientation = Orientation.Horizontal, Children = { pick, renameStage } };
             }),
         };
@@ -136,10 +131,8 @@ internal sealed partial class EnvSetsView
 
         var newStage = new TextBox { Watermark = Strings.AddAStageSuchAsStagingOrProd };
         newStage.Bind(TextBox.TextProperty, new Binding(nameof(EnvProjectViewModel.NewProfileName)) { Mode = BindingMode.TwoWay });
-        var addStage = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var addStage = Row(newStage, CommandButton(Strings.AddStage, nameof(EnvProjectViewModel.AddProfileCommand), "sm", "primary"));
         addStage.Bind(IsVisibleProperty, new Binding(nameof(EnvProjectViewModel.IsAddingProfile)));
-        addStage.Children.Add(newStage);
-        addStage.Children.Add(CommandButton(Strings.AddStage, nameof(EnvProjectViewModel.AddProfileCommand), "sm", "primary"));
 
         // Each key across the stages: the chosen stage's value can be removed, the others are said.
         var keys = new ItemsControl
@@ -154,10 +147,8 @@ internal sealed partial class EnvSetsView
                     ItemTemplate = new FuncDataTemplate<EnvProfileCell>((_, _) => Text(new Binding(nameof(EnvProfileCell.Spoken)))),
                 };
                 cells.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(EnvKeyRow.Cells)));
-                var remove = new Button { Content = "×" };
-                remove.Classes.Add("ghost");
+                var remove = CommandButton("×", "Variable.RemoveCommand", "ghost");
                 Avalonia.Automation.AutomationProperties.SetName(remove, Strings.RemoveKey);
-                remove.Bind(Button.CommandProperty, new Binding("Variable.RemoveCommand"));
                 remove.Bind(IsVisibleProperty, new Binding(nameof(EnvKeyRow.HasVariable)));
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { key, cells, remove } };
                 row.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding(nameof(EnvKeyRow.Spoken)));
@@ -207,11 +198,10 @@ internal sealed partial class EnvSetsView
         Avalonia.Automation.AutomationProperties.SetName(candidates, Strings.AddItem);
         candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(EnvProjectViewModel.Candidates)));
         candidates.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(EnvProjectViewModel.Candidate)) { Mode = BindingMode.TwoWay });
-        var addEntry = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var addEntry = Row(candidates,
+            CommandButton(Strings.AddItem, nameof(EnvProjectViewModel.AddEntryCommand), "sm", "primary"),
+            CommandButton(Strings.Cancel, nameof(EnvProjectViewModel.CancelAddEntryCommand), "sm"));
         addEntry.Bind(IsVisibleProperty, new Binding(nameof(EnvProjectViewModel.IsAddingEntry)));
-        addEntry.Children.Add(candidates);
-        addEntry.Children.Add(CommandButton(Strings.AddItem, nameof(EnvProjectViewModel.AddEntryCommand), "sm", "primary"));
-        addEntry.Children.Add(CommandButton(Strings.Cancel, nameof(EnvProjectViewModel.CancelAddEntryCommand), "sm"));
 
         var detail = new StackPanel { Spacing = 12 };
         detail.Children.Add(head);
