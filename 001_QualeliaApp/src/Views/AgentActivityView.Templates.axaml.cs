@@ -16,11 +16,12 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class AgentActivityView
 {
-    /// <summary>Once the markup is loaded, its lists take the code-built templates.</summary>
+    /// <summary>Once the markup is loaded, its lists take the code-built templates. This runs when the
+    /// view joins a logical tree, after the constructor has found the agent list (_rows).</summary>
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        this.FindControl<ListBox>("AgentRows")!.DataTemplates.Add(new FuncDataTemplate<AgentRow>((_, _) => BuildAgentRow()));
+        _rows.DataTemplates.Add(new FuncDataTemplate<AgentRow>((_, _) => BuildAgentRow()));
         this.FindControl<ItemsControl>("WaitingRequests")!.ItemTemplate = new FuncDataTemplate<WaitingRow>((_, scope) => CreateActivityRow(scope));
         this.FindControl<ItemsControl>("FoundTools")!.ItemTemplate = new FuncDataTemplate<AgentRow>((_, _) => BuildFoundToolRow());
     }
