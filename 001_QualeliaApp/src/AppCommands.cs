@@ -119,7 +119,7 @@ internal sealed class AppCommands
         {
             // a host with a vault set locks every unlocked vault; one without has a single
             // session, which is locked instead. Both record the lock as manual.
-            if (_host.Vaults is { } vaults) vaults.LockAllAsync(VaultLockReason.Manual);
+            if (_host.Vaults() is { } vaults) vaults.LockAllAsync(VaultLockReason.Manual);
             else _host.Session.LockAsync(VaultLockReason.Manual);
         }
 
@@ -161,7 +161,7 @@ internal sealed class AppCommands
         // enabled while anything is unlocked: at least one vault in the vault set, or the single
         // session.
         var lockVaults = new AppCommand(Strings.LockLabel, Keys(Key.L),
-            () => _host.Vaults is { } vaults ? vaults.Unlocked.Count > 0 : _host.Session.IsUnlocked,
+            () => _host.Vaults() is { } vaults ? vaults.Unlocked.Count > 0 : _host.Session.IsUnlocked,
             () =>
             {
                 // the shell is handed LockAll; when it answers true the locking is left to it, and

@@ -84,8 +84,9 @@ internal sealed class AppCommandHost
 	/// </summary>
 	internal required AppVaultSession Session { get; init; }
 
-	/// <summary>The open vaults, or null where none are given.</summary>
-	internal OpenVaults? Vaults { get; init; }
+	/// <summary>The open vaults, or null where none are given. A factory like Shell and Unlock, so
+	/// a set the window is served after its commands are built is still the one they reach.</summary>
+	internal Func<OpenVaults?> Vaults { get; init; } = () => null;
 
 	/// <summary>
 	/// Shell and Unlock are factories, so each call yields the view model current at that moment

@@ -12,11 +12,11 @@ public partial class MainWindow
 {
     private OpenVaults? _vaults;
 
-    /// <summary>Follows the vault set the window's session belongs to.</summary>
+    /// <summary>Follows the vault set the window's session belongs to; the menu's commands, built
+    /// once by Join, ask for the set as they run (their host's Vaults reads _vaults).</summary>
     internal void Serve(OpenVaults vaults)
     {
         _vaults = vaults;
-        JoinMenu();
         vaults.Opened += (_, _) => UiThread.Post(ShowScreen);
         vaults.Locked += (_, _) => UiThread.Post(ShowScreen);
         ShowScreen();

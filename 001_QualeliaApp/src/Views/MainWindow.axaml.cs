@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         _commands = new AppCommands(new AppCommandHost
         {
             Session = _session,
-            Vaults = _vaults,
+            Vaults = () => _vaults,
             Shell = () => Screen.Content is ShellView ? _shell : null!,
             Unlock = () => _unlock,
             Home = _session.Home,
