@@ -212,20 +212,6 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(panel.IsEnteringEmail);
     }
 
-    /// <summary>Runs <paramref name="action"/> on the UI thread, running the dispatcher's jobs until it ends.</summary>
-    private static Task<T> OnUi<T>(Func<Task<T>> action) => Headless.Run(() =>
-    {
-        var task = action();
-        while (!task.IsCompleted)
-        {
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(5);
-        }
-        return task.GetAwaiter().GetResult();
-    });
-
-    private static Task OnUi(Func<Task> action) => OnUi(async () => { await action(); return true; });
-
     /// <summary>An open vault session of its own home, holding <paramref name="items"/>.</summary>
     private AppVaultSession OpenSession(string name, params VaultEntry[] items)
     {
@@ -263,7 +249,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
     {
         using var session = OpenSession("dialog", Bank);
         await SignedInAsync(session.Home, "dan@example.org");
-        var links = await OnUi(async () =>
+        var links = await Headless.RunAsync(async () =>
         {
             var shell = new ShellViewModel(session);
             async Task<string> ShareAsync(bool whole, TimeSpan expiry, int views)
@@ -301,7 +287,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         var link = await LinkAsync(sender, 2, Passphrase);
         using var receiver = OpenSession("to", new VaultEntry { Title = "Old bank", Username = "ann" });
 
-        await OnUi(async () =>
+        await Headless.RunAsync(async () =>
         {
             var shell = new ShellViewModel(receiver);
             async Task<ReceiveShareViewModel> OpenAsync()
@@ -323,6 +309,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
             into.TargetItem = into.Items.Single(path => path.EndsWith("Old bank", StringComparison.Ordinal));
             into.TargetField = into.Fields.Single(row => row.Name == "password");
             into.AddToItemCommand.Execute(null);
+            return 0;
         });
 
         var vault = receiver.Unlocked!;
@@ -338,7 +325,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         var link = await LinkAsync(sender, 1, Passphrase);
         using var receiver = OpenSession("wrong-to");
 
-        var (opened, error, status) = await OnUi(async () =>
+        var (opened, error, status) = await Headless.RunAsync(async () =>
         {
             var shell = new ShellViewModel(receiver);
             shell.OpenShareLinkCommand.Execute(null);
@@ -358,9 +345,6 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.Equal(1, left!.ViewsLeft);
     }
 
-    private static Task<SharingViewModel> CheckedPageAsyncFor(AppVaultSession session) =>
-        OnUi(() => CheckedPageAsync(new ShellViewModel(session)));
-
     [Fact]
     public async Task TheShareLinksPageChecksHowALinkStands()
     {
@@ -370,7 +354,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(ShareAddress.TryRead(link, out var address));
         Assert.Equal(ShareOpenEnd.Opened, (await new ShareOpener(new ShareClient(_transport)).OpenAsync(address, ReadOnlyMemory<char>.Empty, null!, default)).End);
 
-        var row = Assert.Single((await CheckedPageAsyncFor(sender)).Shares);
+        var row = Assert.Single((await Headless.RunAsync(() => CheckedPageAsync(new ShellViewModel(sender)))).Shares);
 
         Assert.Equal(ShareStatusTone.Ok, row.StatusTone);
         Assert.Equal(UseText.ShareOpensWarning(2), row.Status);
@@ -385,7 +369,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         var link = await LinkAsync(sender, 3, null);
         using var receiver = OpenSession("revoke-to");
 
-        var (left, refused) = await OnUi(async () =>
+        var (left, refused) = await Headless.RunAsync(async () =>
         {
             var page = await CheckedPageAsync(new ShellViewModel(sender));
             page.AskRevokeCommand.Execute(page.Shares[0]);
@@ -408,7 +392,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         using var session = OpenSession("out");
         await SignedInAsync(session.Home, "joe@example.org");
 
-        var (before, after) = await OnUi(async () =>
+        var (before, after) = await Headless.RunAsync(async () =>
         {
             var account = new SettingsViewModel(session, new DesktopPreferences(session.Home)).Account;
             var before = account.IsSignedIn;
