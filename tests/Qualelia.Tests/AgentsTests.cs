@@ -83,14 +83,6 @@ public sealed class AgentsTests : IDisposable
         return await client.RequestAsync(new CredentialRequest("GitHub", "password", "deploy") { Session = attached!.Session!, ClientLabel = "tester" }, CancellationToken.None);
     }
 
-    private sealed class Board : IAppClipboard
-    {
-        public string? Text { get; private set; }
-        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(Text);
-        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
-    }
-
     /// <summary>Sends each request over the vault's pipe, attached as "tester", and returns the replies.</summary>
     private async Task<List<object?>> OverThePipeAsync(params Func<string, object>[] requests)
     {
@@ -144,7 +136,7 @@ public sealed class AgentsTests : IDisposable
     public async Task A_scoped_token_is_shown_once_gets_its_stage_and_is_refused_after_revoke()
     {
         _session.Write(vault => new EnvStore(vault).TryApply(new EnvStore(vault).Plan("web", "dev", [new EnvVariable("API_KEY", "k-123")], null), out _), applied => applied);
-        var board = new Board();
+        var board = new TestClipboard();
         using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
         var tokens = new ScopedTokensViewModel(_session, clipboard);
         tokens.StartNewCommand.Execute(null);

@@ -22,7 +22,7 @@ public sealed class EnvScreenTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("qualelia-envscreen-").FullName;
     private readonly AppVaultSession _session;
     private readonly ClipboardCountdown _clipboard;
-    private readonly Board _board = new();
+    private readonly TestClipboard _board = new();
 
     public EnvScreenTests()
     {
@@ -231,13 +231,5 @@ public sealed class EnvScreenTests : IDisposable
             return shown;
         });
         Assert.Contains("api", names);
-    }
-
-    private sealed class Board : IAppClipboard
-    {
-        private string? _text;
-        public Task SetTextAsync(string text) { _text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(_text);
-        public Task ClearAsync() { _text = null; return Task.CompletedTask; }
     }
 }

@@ -514,14 +514,6 @@ public sealed class ItemsTests : IDisposable
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub")));
     }
 
-    private sealed class TestClipboard : IAppClipboard
-    {
-        internal string? Text { get; private set; }
-        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(Text);
-        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
-    }
-
     private sealed class TestPicker(string destination, string? attachment = null) : IVaultFilePicker
     {
         internal string Destination => destination;
@@ -536,6 +528,15 @@ public sealed class ItemsTests : IDisposable
         public Task<string?> PickDotEnvFolderAsync(string? directory) => Task.FromResult<string?>(null);
         public Task<string?> PickReferenceFileAsync(string suggestedName, string? folder) => Task.FromResult<string?>(null);
     }
+}
+
+/// <summary>A clipboard held in memory, for the tests that look at what was copied.</summary>
+internal sealed class TestClipboard : IAppClipboard
+{
+    internal string? Text { get; private set; }
+    public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
+    public Task<string?> GetTextAsync() => Task.FromResult(Text);
+    public Task ClearAsync() { Text = null; return Task.CompletedTask; }
 }
 
 internal static class Find

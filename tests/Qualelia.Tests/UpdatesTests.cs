@@ -130,7 +130,7 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
     [Fact]
     public async Task DiagnosticsCopiesItsText()
     {
-        var board = new Board();
+        var board = new TestClipboard();
         using var session = new AppVaultSession(_home);
         using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
         var diagnostics = new DiagnosticsViewModel(session, _home, clipboard: clipboard);
@@ -169,14 +169,6 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
             return Assert.Single(((DiagnosticsViewModel)shell.Content!).Reports).Title;
         });
         Assert.Equal($"Crash on {clock.GetUtcNow():yyyy-MM-dd} · ", title);
-    }
-
-    private sealed class Board : IAppClipboard
-    {
-        public string? Text { get; private set; }
-        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(Text);
-        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
     }
 
     private static Exception Thrown(string message)
