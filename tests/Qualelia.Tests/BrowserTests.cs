@@ -50,8 +50,7 @@ public sealed class BrowserTests : IDisposable
         Create().Dispose();
         WindowApprovalChannel? channel = null;
         var inView = new AppVaultSession(_dir);
-        using var vaults = new OpenVaults(inView, () => new AppVaultSession(_dir),
-            (set, session) => new AppAuthority(session, null, () => channel = new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+        using var vaults = VaultSetTests.Vaults(inView, () => channel = new WindowApprovalChannel());
         using (var parts = new VaultKeyParts(System.Text.Encoding.UTF8.GetBytes(Password), null, null, null))
             Assert.Equal(UnlockOutcome.Opened, inView.Open(Path.Combine(_dir, "v.kdbx"), parts, out _));
         var authority = vaults.InView.Authority;

@@ -427,8 +427,7 @@ public sealed class ItemsTests : IDisposable
     {
         var counts = await Headless.Run(() =>
         {
-            using var vaults = new OpenVaults(_session, () => new AppVaultSession(Path.Combine(_dir, "home")),
-                (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+            using var vaults = VaultSetTests.Vaults(_session);
             using var shell = new ShellViewModel(_session);
             shell.Serve(vaults);
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();

@@ -4,6 +4,7 @@ using Qualelia.App.Notifications;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
+using Qualelia.Core.Approval;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ipc;
 
@@ -26,9 +27,10 @@ public class VaultSetTests : IDisposable
         return path;
     }
 
-    private OpenVaults Vaults(AppVaultSession inView) =>
-        new(inView, () => new AppVaultSession(_home),
-            (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+    /// <summary>The open vaults around <paramref name="inView"/>, served as the app serves them, a vault added opening in the same home; each vault's questions go to a channel from <paramref name="channel"/>, or to approval windows.</summary>
+    internal static OpenVaults Vaults(AppVaultSession inView, Func<IApprovalChannel>? channel = null) =>
+        new(inView, () => new AppVaultSession(inView.Home),
+            (set, session) => new AppAuthority(session, null, channel ?? (() => new WindowApprovalChannel()), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
 
 
     [Fact]
