@@ -49,24 +49,6 @@ public sealed class AgentsTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private sealed class Allowing : IApprovalChannel
-    {
-        public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken) =>
-            ValueTask.FromResult(ApprovalAnswer.ApprovedOnce);
-    }
-
-    /// <summary>Answers every prompt with one answer, counting them.</summary>
-    private sealed class Answering(ApprovalAnswer answer) : IApprovalChannel
-    {
-        public int Asked;
-
-        public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
-        {
-            Interlocked.Increment(ref Asked);
-            return ValueTask.FromResult(answer);
-        }
-    }
-
     /// <summary>The app's authority over the session, once it serves; and a request for GitHub's password over its pipe.</summary>
     private AppAuthority Serve(IApprovalChannel channel)
     {
@@ -91,7 +73,7 @@ public sealed class AgentsTests : IDisposable
         using var server = SessionServer.Listen(pipe, new SessionServerOptions
         {
             Vault = _session.Identity!, Lifetime = lifetime, CurrentLifetime = () => _session.Lifetime,
-            UnlockedFor = held => held is null ? null : _session.UnlockedFor(held), Channel = new Allowing(),
+            UnlockedFor = held => held is null ? null : _session.UnlockedFor(held), Channel = new ScriptedChannel(ApprovalAnswer.ApprovedOnce),
             Rules = IAgentRules.Defaults, Audit = () => new AuditLog(_log), AuditPath = _log, LockNow = () => { },
         });
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -172,7 +154,7 @@ public sealed class AgentsTests : IDisposable
         Directory.CreateDirectory(Path.Combine(home, ".cursor"));
         var bin = Directory.CreateDirectory(Path.Combine(home, "empty-bin")).FullName;
         var machine = McpClientMachine.From(name => name switch { "HOME" => home, "PATH" => bin, _ => null }, McpClientPlatform.Linux);
-        using var authority = new AppAuthority(_session, null, () => new Allowing());
+        using var authority = new AppAuthority(_session, null, () => new ScriptedChannel(ApprovalAnswer.ApprovedOnce));
         using var agents = new AgentActivityViewModel(authority, null, machine, new SystemProcessRunner(), () => new McpBridgeTargetResult(null, "not here"));
 
         await agents.LookAsync();
@@ -197,7 +179,7 @@ public sealed class AgentsTests : IDisposable
     {
         var listed = await Headless.RunAsync(async () =>
         {
-            using var vaults = new OpenVaults(_session, () => new AppVaultSession(_session.Home), (_, session) => new AppAuthority(session, null, () => new Allowing()));
+            using var vaults = new OpenVaults(_session, () => new AppVaultSession(_session.Home), (_, session) => new AppAuthority(session, null, () => new ScriptedChannel(ApprovalAnswer.ApprovedOnce)));
             using var shell = new ShellViewModel(_session);
             shell.Serve(vaults);
             var window = new Window { Width = 1100, Height = 720, Content = new ShellView { DataContext = shell } };
@@ -221,7 +203,7 @@ public sealed class AgentsTests : IDisposable
     [Fact]
     public async Task A_kind_moved_from_Ask_to_Allow_on_the_rules_card_is_released_without_a_prompt()
     {
-        var channel = new Answering(ApprovalAnswer.Denied);
+        var channel = new ScriptedChannel(ApprovalAnswer.Denied);
         using var authority = Serve(channel);
         var rules = new AgentRulesViewModel(authority);
         CategoryChoice Choice(CategoryRule rule) =>
@@ -237,17 +219,17 @@ public sealed class AgentsTests : IDisposable
         var reply = await AskForGitHubAsync(authority);
         Assert.Equal(AuditDecision.Granted, reply?.Decision);
         Assert.Equal("s3cret", reply?.Value);
-        Assert.Equal(1, channel.Asked);
+        Assert.Equal(1, channel.Shown.Count);
     }
 
     [Fact]
     public async Task An_answer_remembered_for_an_agent_is_removed_in_its_settings()
     {
-        var channel = new Answering(ApprovalAnswer.AlwaysAllowed);
+        var channel = new ScriptedChannel(ApprovalAnswer.AlwaysAllowed);
         using var authority = Serve(channel);
         Assert.Equal(AuditDecision.Granted, (await AskForGitHubAsync(authority))?.Decision);
         await AskForGitHubAsync(authority);
-        Assert.Equal(1, channel.Asked);
+        Assert.Equal(1, channel.Shown.Count);
 
         using var settings = new AgentSettingsViewModel(authority, "tester");
         var remembered = Assert.Single(settings.Remembered);
@@ -255,6 +237,6 @@ public sealed class AgentsTests : IDisposable
         Assert.Empty(settings.Remembered);
 
         await AskForGitHubAsync(authority);
-        Assert.Equal(2, channel.Asked);
+        Assert.Equal(2, channel.Shown.Count);
     }
 }

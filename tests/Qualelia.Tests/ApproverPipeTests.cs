@@ -18,18 +18,6 @@ namespace Qualelia.Tests;
 
 public sealed class ApproverPipeTests
 {
-    /// <summary>Answers every prompt with one answer, and remembers what it was shown.</summary>
-    private sealed class ScriptedChannel(ApprovalAnswer answer) : IApprovalChannel
-    {
-        public List<ApprovalPrompt> Shown { get; } = [];
-
-        public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
-        {
-            Shown.Add(prompt);
-            return ValueTask.FromResult(answer);
-        }
-    }
-
     /// <summary>One item, "Work/GitHub", whose password is "s3cret".</summary>
     private sealed class OneItem : ICredentialSource
     {
@@ -133,5 +121,17 @@ public sealed class ApproverPipeTests
             File.Delete(path);
             File.Delete(path + ".lock");
         }
+    }
+}
+
+/// <summary>Answers every prompt with one answer, and remembers what it was shown.</summary>
+internal sealed class ScriptedChannel(ApprovalAnswer answer) : IApprovalChannel
+{
+    public List<ApprovalPrompt> Shown { get; } = [];
+
+    public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
+    {
+        Shown.Add(prompt);
+        return ValueTask.FromResult(answer);
     }
 }
