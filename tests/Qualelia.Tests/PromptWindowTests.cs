@@ -16,11 +16,12 @@ namespace Qualelia.Tests;
 public sealed class PromptWindowTests
 {
     [Fact]
-    public async Task The_approval_window_opens_for_a_credential_question_and_Deny_answers_it()
+    public async Task The_approval_window_opens_for_a_credential_question_with_a_system_notice_while_the_app_is_not_in_front_and_Deny_answers_it()
     {
+        var posted = new RecordingNotifications();
         var (window, answer) = await Headless.RunAsync(async () =>
         {
-            var channel = new WindowApprovalChannel();
+            var channel = new WindowApprovalChannel { Notices = new Qualelia.App.Notifications.RequestNotices(posted, TimeProvider.System, () => false) };
             var prompt = ApprovalPrompt.For("test", new EntryName("Work", "GitHub"), "password", "deploy the site", "tester");
             var asking = channel.AskAsync(prompt, CancellationToken.None).AsTask();
             await Task.Delay(50);
@@ -32,6 +33,7 @@ public sealed class PromptWindowTests
 
         Assert.Equal(nameof(ApprovalWindow), window);
         Assert.Equal(ApprovalAnswer.Denied, answer);
+        Assert.Equal([Qualelia.App.Notifications.SystemNotice.RequestWaiting], posted.Notices);
     }
 
     [Fact]
@@ -50,21 +52,5 @@ public sealed class PromptWindowTests
         });
 
         Assert.Equal(Orientation.Horizontal, orientation);
-    }
-
-    [Fact]
-    public async Task A_question_asked_while_the_app_is_not_in_front_raises_a_system_notice()
-    {
-        var posted = new RecordingNotifications();
-        await Headless.RunAsync(async () =>
-        {
-            var channel = new WindowApprovalChannel { Notices = new Qualelia.App.Notifications.RequestNotices(posted, TimeProvider.System, () => false) };
-            var asking = channel.AskAsync(ApprovalPrompt.For("test", new EntryName("Work", "GitHub"), "password", "deploy", "tester"), CancellationToken.None).AsTask();
-            await Task.Delay(50);
-            ((ApprovalViewModel)channel.Showing!.DataContext!).DenyCommand.Execute(null);
-            return await asking;
-        });
-
-        Assert.Equal([Qualelia.App.Notifications.SystemNotice.RequestWaiting], posted.Notices);
     }
 }
