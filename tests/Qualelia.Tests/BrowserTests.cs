@@ -62,13 +62,13 @@ public sealed class BrowserTests : IDisposable
             await using var link = await BrowserLink.TryConnectAsync(((AuthorityStatus.Serving)authority.Status).Address, TimeSpan.FromSeconds(5), CancellationToken.None);
             return await link!.PairAsync(new BrowserPairRequest(key), CancellationToken.None);
         });
-        for (var i = 0; i < 200 && channel?.Showing is not PairingWindow; i++)
-            await Task.Delay(50);
-        var shown = (PairingViewModel)channel!.Showing!.DataContext!;
-        shown.IsInFront = true;
-        shown.Name = "Desk Chrome";
-        await Task.Delay(PromptViewModel.ArmDelay + TimeSpan.FromMilliseconds(100));
-        shown.AllowOnceCommand.Execute(null);
+        PairingViewModel? shown = null;
+        Assert.Equal(nameof(PairingWindow), await PromptTests.AnswerAsync(channel!, model =>
+        {
+            shown = (PairingViewModel)model;
+            shown.Name = "Desk Chrome";
+            shown.AllowOnceCommand.Execute(null);
+        }));
 
         var reply = await asking;
         Assert.Equal((PairingCode.Of(key), BrowserOutcome.Done, "Desk Chrome"), (shown.Code, reply!.Outcome, reply.Pairing));

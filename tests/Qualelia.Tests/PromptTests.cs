@@ -55,7 +55,7 @@ public sealed class PromptTests : IDisposable
     {
         // The agent's side runs off the UI thread, as an agent's process would.
         var sending = Task.Run(() => SendAsync(request));
-        var window = await AnswerAsync(answer);
+        var window = await AnswerAsync(_channel, answer);
         return (window, await sending);
     }
 
@@ -77,12 +77,12 @@ public sealed class PromptTests : IDisposable
         return await client.ExchangeAsync(request(attached!.Session!), stop.Token);
     }
 
-    /// <summary>Waits for the prompt window, lets it arm, and answers it through its view model.</summary>
-    private async Task<string> AnswerAsync(Action<PromptViewModel> answer)
+    /// <summary>Waits for <paramref name="channel"/>'s prompt window, lets it arm, and answers it through its view model.</summary>
+    internal static async Task<string> AnswerAsync(WindowApprovalChannel channel, Action<PromptViewModel> answer)
     {
-        for (var i = 0; i < 200 && _channel.Showing is null; i++)
+        for (var i = 0; i < 200 && channel.Showing is null; i++)
             await Task.Delay(50);
-        var shown = _channel.Showing!;
+        var shown = channel.Showing!;
         var model = (PromptViewModel)shown.DataContext!;
         model.IsInFront = true;
         await Task.Delay(PromptViewModel.ArmDelay + TimeSpan.FromMilliseconds(100));
@@ -321,7 +321,7 @@ public sealed class PromptTests : IDisposable
             PipeCaller.Lineage = PeerLineage.Of(30, new BashStartedQualelia(), static _ => false);
             var request = new ShellLoadRequest("web", "dev", _dir, ShellKind.Bash, 20) { Session = _session.Lifetime!.Id, FileLines = [] };
             var loading = _host.Answering!.LoadShellAsync(request, "terminal", CancellationToken.None).AsTask();
-            var shown = await AnswerAsync(Allow);
+            var shown = await AnswerAsync(_channel, Allow);
             var first = await loading;
             var again = await _host.Answering!.LoadShellAsync(request, "terminal", CancellationToken.None);
             var alive = await _host.Answering!.IsShellGrantAliveAsync(request, "terminal", CancellationToken.None);
