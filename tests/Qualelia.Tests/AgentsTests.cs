@@ -219,7 +219,7 @@ public sealed class AgentsTests : IDisposable
         var reply = await AskForGitHubAsync(authority);
         Assert.Equal(AuditDecision.Granted, reply?.Decision);
         Assert.Equal("s3cret", reply?.Value);
-        Assert.Equal(1, channel.Shown.Count);
+        Assert.Single(channel.Shown);
     }
 
     [Fact]
@@ -229,7 +229,7 @@ public sealed class AgentsTests : IDisposable
         using var authority = Serve(channel);
         Assert.Equal(AuditDecision.Granted, (await AskForGitHubAsync(authority))?.Decision);
         await AskForGitHubAsync(authority);
-        Assert.Equal(1, channel.Shown.Count);
+        Assert.Single(channel.Shown);
 
         using var settings = new AgentSettingsViewModel(authority, "tester");
         var remembered = Assert.Single(settings.Remembered);
