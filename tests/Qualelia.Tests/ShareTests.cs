@@ -23,12 +23,18 @@ public sealed class ShareServerFixture : IDisposable
 {
     public ShareServerFixture()
     {
+        Server = StartOnFreePort();
+        Environment.SetEnvironmentVariable(ShareEndpoint.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
+    }
+
+    /// <summary>A stand-in server on a free 127.0.0.1 port, its mail in a new temporary folder, with the feed and crash folders given.</summary>
+    internal static ShareServer StartOnFreePort(string? feed = null, string? crashes = null)
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Server = ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName);
-        Environment.SetEnvironmentVariable(ShareEndpoint.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
+        return ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName, feed: feed, crashes: crashes);
     }
 
     public ShareServer Server { get; }

@@ -2,8 +2,6 @@
 // 127.0.0.1 port: its /updates/ feed (a folder of files the tests write) through
 // QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL; and the diagnostics
 // page's Copy Diagnostics button and its row for a run that ended unexpectedly.
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
@@ -25,12 +23,7 @@ public sealed class FeedServerFixture : IDisposable
 {
     public FeedServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Server = ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName,
-            feed: Feed, crashes: Directory.CreateTempSubdirectory("qualelia-crashes-").FullName);
+        Server = ShareServerFixture.StartOnFreePort(feed: Feed, crashes: Directory.CreateTempSubdirectory("qualelia-crashes-").FullName);
         Environment.SetEnvironmentVariable(UpdateClient.EnvironmentVariable, Server.Feed.ToString());
         Environment.SetEnvironmentVariable(CrashSender.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
     }
