@@ -152,8 +152,7 @@ public sealed class AgentsTests : IDisposable
         var home = Directory.CreateDirectory(Path.Combine(_dir, "user")).FullName;
         Directory.CreateDirectory(Path.Combine(home, ".config", "Code", "User"));
         Directory.CreateDirectory(Path.Combine(home, ".cursor"));
-        var bin = Directory.CreateDirectory(Path.Combine(home, "empty-bin")).FullName;
-        var machine = McpClientMachine.From(name => name switch { "HOME" => home, "PATH" => bin, _ => null }, McpClientPlatform.Linux);
+        var machine = ClientsTests.Machine(home);
         using var authority = new AppAuthority(_session, null, () => new ScriptedChannel(ApprovalAnswer.ApprovedOnce));
         using var agents = new AgentActivityViewModel(authority, null, machine, new SystemProcessRunner(), () => new McpBridgeTargetResult(null, "not here"));
 

@@ -18,11 +18,11 @@ public sealed class ClientsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_home, true);
 
-    // PATH is an empty folder, so no tool with a command line of its own is found.
-    private McpClientMachine Machine()
+    /// <summary>A Linux machine whose HOME is <paramref name="home"/>; PATH is an empty folder, so no tool with a command line of its own is found.</summary>
+    internal static McpClientMachine Machine(string home)
     {
-        var bin = Directory.CreateDirectory(Path.Combine(_home, "empty-bin")).FullName;
-        return McpClientMachine.From(name => name switch { "HOME" => _home, "PATH" => bin, _ => null }, McpClientPlatform.Linux);
+        var bin = Directory.CreateDirectory(Path.Combine(home, "empty-bin")).FullName;
+        return McpClientMachine.From(name => name switch { "HOME" => home, "PATH" => bin, _ => null }, McpClientPlatform.Linux);
     }
 
     [Fact]
@@ -31,7 +31,7 @@ public sealed class ClientsTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_home, ".config", "Code", "User"));
         Directory.CreateDirectory(Path.Combine(_home, ".cursor"));
 
-        var found = await McpToolSurvey.LookAsync(Machine(), _runner, CancellationToken.None);
+        var found = await McpToolSurvey.LookAsync(Machine(_home), _runner, CancellationToken.None);
 
         Assert.Equal(["vscode", "cursor"], found.Select(finding => finding.Tool.Id));
         Assert.All(found, finding => Assert.Equal(McpToolState.NotConnected, finding.Presence.State));
@@ -43,7 +43,7 @@ public sealed class ClientsTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_home, ".cursor"));
         var file = Path.Combine(_home, ".cursor", "mcp.json");
         File.WriteAllText(file, "{ \"mcpServers\": { \"other\": { \"command\": \"x\" } } }");
-        var machine = Machine();
+        var machine = Machine(_home);
         var cursor = McpClientCatalog.Find("cursor")!;
         var registration = new McpServerRegistration("/opt/qualelia/qualelia", ["mcp", "--client-label", "Cursor"]);
         var detection = McpClientSetup.Detect(cursor, machine, _runner);
