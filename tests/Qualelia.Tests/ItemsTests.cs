@@ -286,6 +286,15 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal((1, "GitHub"), shown);
     }
 
+    /// <summary>Opens <paramref name="window"/>'s sort menu and picks the choice headed <paramref name="header"/>.</summary>
+    private static void PickSort(Avalonia.Controls.Window window, string header)
+    {
+        var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
+        sort.Flyout!.ShowAt(sort);
+        var choice = window.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>().Single(item => item.Header as string == header);
+        choice.Command!.Execute(choice.CommandParameter);
+    }
+
     [Fact]
     public async Task TheSortMenuOrdersTheListByUsername()
     {
@@ -295,11 +304,7 @@ public sealed class ItemsTests : IDisposable
         {
             var window = new Avalonia.Controls.Window { Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
             window.Show();
-            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
-            sort.Flyout!.ShowAt(sort);
-            var byUsername = Avalonia.Controls.TopLevel.GetTopLevel(sort)!.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>()
-                .Single(item => item.Header as string == "Username");
-            byUsername.Command!.Execute(byUsername.CommandParameter);
+            PickSort(window, "Username");
             window.Close();
             return _items.Rows.Select(row => row.Title).ToList();
         });
@@ -318,10 +323,7 @@ public sealed class ItemsTests : IDisposable
             window.Show();
             var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("TrashRows")?.ItemCount;
             // Its sort menu opens, and a choice orders the list.
-            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
-            sort.Flyout!.ShowAt(sort);
-            var byTitle = window.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>().Single(item => item.Header as string == "Title");
-            byTitle.Command!.Execute(byTitle.CommandParameter);
+            PickSort(window, "Title");
             window.Close();
             return (rows, trash.Sort);
         });
