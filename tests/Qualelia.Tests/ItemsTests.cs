@@ -286,6 +286,15 @@ public sealed class ItemsTests : IDisposable
         Assert.Equal((1, "GitHub"), shown);
     }
 
+    /// <summary>Opens <paramref name="window"/>'s sort menu and picks the choice headed <paramref name="header"/>.</summary>
+    private static void PickSort(Avalonia.Controls.Window window, string header)
+    {
+        var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
+        sort.Flyout!.ShowAt(sort);
+        var choice = window.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>().Single(item => item.Header as string == header);
+        choice.Command!.Execute(choice.CommandParameter);
+    }
+
     [Fact]
     public async Task TheSortMenuOrdersTheListByUsername()
     {
@@ -295,11 +304,7 @@ public sealed class ItemsTests : IDisposable
         {
             var window = new Avalonia.Controls.Window { Content = new Qualelia.App.Views.EntriesView { DataContext = _items } };
             window.Show();
-            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
-            sort.Flyout!.ShowAt(sort);
-            var byUsername = Avalonia.Controls.TopLevel.GetTopLevel(sort)!.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>()
-                .Single(item => item.Header as string == "Username");
-            byUsername.Command!.Execute(byUsername.CommandParameter);
+            PickSort(window, "Username");
             window.Close();
             return _items.Rows.Select(row => row.Title).ToList();
         });
@@ -318,10 +323,7 @@ public sealed class ItemsTests : IDisposable
             window.Show();
             var rows = window.FindDescendantNamed<Avalonia.Controls.ListBox>("TrashRows")?.ItemCount;
             // Its sort menu opens, and a choice orders the list.
-            var sort = window.FindDescendantNamed<Avalonia.Controls.Button>("SortMenu")!;
-            sort.Flyout!.ShowAt(sort);
-            var byTitle = window.GetVisualDescendants().OfType<Avalonia.Controls.MenuItem>().Single(item => item.Header as string == "Title");
-            byTitle.Command!.Execute(byTitle.CommandParameter);
+            PickSort(window, "Title");
             window.Close();
             return (rows, trash.Sort);
         });
@@ -427,8 +429,7 @@ public sealed class ItemsTests : IDisposable
     {
         var counts = await Headless.Run(() =>
         {
-            using var vaults = new OpenVaults(_session, () => new AppVaultSession(Path.Combine(_dir, "home")),
-                (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(), null, null, set.Turns, () => set.KeysBesides(session), set.Pairings));
+            using var vaults = VaultSetTests.Vaults(_session);
             using var shell = new ShellViewModel(_session);
             shell.Serve(vaults);
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
@@ -514,14 +515,6 @@ public sealed class ItemsTests : IDisposable
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub")));
     }
 
-    private sealed class TestClipboard : IAppClipboard
-    {
-        internal string? Text { get; private set; }
-        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(Text);
-        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
-    }
-
     private sealed class TestPicker(string destination, string? attachment = null) : IVaultFilePicker
     {
         internal string Destination => destination;
@@ -536,6 +529,15 @@ public sealed class ItemsTests : IDisposable
         public Task<string?> PickDotEnvFolderAsync(string? directory) => Task.FromResult<string?>(null);
         public Task<string?> PickReferenceFileAsync(string suggestedName, string? folder) => Task.FromResult<string?>(null);
     }
+}
+
+/// <summary>A clipboard held in memory, for the tests that look at what was copied.</summary>
+internal sealed class TestClipboard : IAppClipboard
+{
+    internal string? Text { get; private set; }
+    public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
+    public Task<string?> GetTextAsync() => Task.FromResult(Text);
+    public Task ClearAsync() { Text = null; return Task.CompletedTask; }
 }
 
 internal static class Find

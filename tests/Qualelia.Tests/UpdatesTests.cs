@@ -2,8 +2,6 @@
 // 127.0.0.1 port: its /updates/ feed (a folder of files the tests write) through
 // QUALELIA_UPDATE_URL, and its /v1/crash endpoint through QUALELIA_CRASH_URL; and the diagnostics
 // page's Copy Diagnostics button and its row for a run that ended unexpectedly.
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
@@ -25,12 +23,7 @@ public sealed class FeedServerFixture : IDisposable
 {
     public FeedServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Server = ShareServer.Start(port, Directory.CreateTempSubdirectory("qualelia-mail-").FullName,
-            feed: Feed, crashes: Directory.CreateTempSubdirectory("qualelia-crashes-").FullName);
+        Server = ShareServerFixture.StartOnFreePort(feed: Feed, crashes: Directory.CreateTempSubdirectory("qualelia-crashes-").FullName);
         Environment.SetEnvironmentVariable(UpdateClient.EnvironmentVariable, Server.Feed.ToString());
         Environment.SetEnvironmentVariable(CrashSender.EnvironmentVariable, Server.Address.GetLeftPart(UriPartial.Authority));
     }
@@ -130,7 +123,7 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
     [Fact]
     public async Task DiagnosticsCopiesItsText()
     {
-        var board = new Board();
+        var board = new TestClipboard();
         using var session = new AppVaultSession(_home);
         using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
         var diagnostics = new DiagnosticsViewModel(session, _home, clipboard: clipboard);
@@ -169,14 +162,6 @@ public sealed class UpdatesTests(FeedServerFixture fixture) : IClassFixture<Feed
             return Assert.Single(((DiagnosticsViewModel)shell.Content!).Reports).Title;
         });
         Assert.Equal($"Crash on {clock.GetUtcNow():yyyy-MM-dd} · ", title);
-    }
-
-    private sealed class Board : IAppClipboard
-    {
-        public string? Text { get; private set; }
-        public Task SetTextAsync(string text) { Text = text; return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(Text);
-        public Task ClearAsync() { Text = null; return Task.CompletedTask; }
     }
 
     private static Exception Thrown(string message)
