@@ -57,6 +57,10 @@ internal static class HomeFiles
     internal static FileStream Create(string path) =>
         new(path, AcquiredOptions(FileMode.Create, FileAccess.Write, FileShare.Read));
 
+    /// <summary>Creates a file that must not exist yet; others may read it while it is written.</summary>
+    internal static FileStream CreateNew(string path) =>
+        new(path, AcquiredOptions(FileMode.CreateNew, FileAccess.Write, FileShare.Read));
+
     /// <summary>
     /// Sharing write and delete lets other appenders and deleters open the file at the same time
     /// without an IOException.

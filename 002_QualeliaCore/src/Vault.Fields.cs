@@ -119,14 +119,14 @@ public sealed partial class Vault
         return true;
     }
 
-    /// <summary>Writes an attachment's content to a new file at <paramref name="destination"/>.</summary>
+    /// <summary>Writes an attachment's content to a new file at <paramref name="destination"/>, owner-only off Windows.</summary>
     public AttachmentSaveOutcome SaveAttachment(EntryName name, string attachment, string destination, out string? problem)
     {
         problem = null;
         if (Entry(name)?.Binaries.Get(attachment) is not { } data) return AttachmentSaveOutcome.NotFound;
         try
         {
-            using var file = new FileStream(destination, FileMode.CreateNew, FileAccess.Write);
+            using var file = HomeFiles.CreateNew(destination);
             file.Write(data.ReadData());
             file.Flush(true);
             return AttachmentSaveOutcome.Saved;

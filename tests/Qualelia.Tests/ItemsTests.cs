@@ -204,6 +204,18 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task ASavedAttachmentIsReadableByItsOwnerOnly()
+    {
+        var saved = Path.Combine(_dir, "saved.pem");
+        await File.WriteAllTextAsync(Path.Combine(_dir, "key.pem"), "k");
+        _items.Picker = new TestPicker(saved, Path.Combine(_dir, "key.pem"));
+        var attachments = AddLogin().Attachments;
+        await attachments.AddCommand.ExecuteAsync(null);
+        await Assert.Single(attachments.Rows).SaveCommand.ExecuteAsync(null);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(saved));
+    }
+
+    [Fact]
     public async Task OneTimeCodeMatchesRfc6238()
     {
         var detail = AddLogin();
