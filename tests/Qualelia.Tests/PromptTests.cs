@@ -6,7 +6,7 @@
  * of the audit log too. A shell load is asked of the authority directly, as the terminal's lineage
  * (qualelia started by a bash) cannot be had over a test socket.
  * A lock request is posted to the UI thread as the app's own (AppAuthority.RequestLock); a password
- * kind the rules block is refused with no window.
+ * kind the rules block is refused with no window, alone or in a linked set.
  */
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -285,19 +285,33 @@ public sealed class PromptTests : IDisposable
         Assert.Null(_session.Unlocked);
     }
 
+    /// <summary>Sends <paramref name="request"/> once the rules block passwords for every agent.</summary>
+    private Task<object?> SendBlockedAsync(Func<string, object> request) => Headless.RunAsync(async () =>
+    {
+        for (var i = 0; i < 100 && _host.Serving is null; i++)
+            await Task.Delay(50);
+        Assert.True(_host.ChangeRules("every agent", rules => rules.With(FieldCategory.Password, CategoryRule.Block)).Changed);
+        return await SendAsync(request);
+    });
+
     [Fact]
     public async Task A_password_the_rules_block_is_refused_with_no_prompt()
     {
-        var reply = await Headless.RunAsync(async () =>
-        {
-            for (var i = 0; i < 100 && _host.Serving is null; i++)
-                await Task.Delay(50);
-            Assert.True(_host.ChangeRules("every agent", rules => rules.With(FieldCategory.Password, CategoryRule.Block)).Changed);
-            return await SendAsync(session => new CredentialRequest("Work/GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" });
-        });
+        var reply = await SendBlockedAsync(session => new CredentialRequest("Work/GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" });
 
         var credential = Assert.IsType<CredentialReply>(reply);
         Assert.Equal((AuditDecision.Denied, AuditMethod.Blocked, null), (credential.Decision, credential.Method, credential.Value));
+    }
+
+    [Fact]
+    public async Task A_set_naming_a_password_the_rules_block_is_refused_with_no_prompt_and_logged()
+    {
+        var set = Assert.IsType<SetReply>(await SendBlockedAsync(session => new SetRequest
+        {
+            Session = session, Items = [new("Work/GitHub", "password"), new("Old", "password")], Reason = "sign in", Exposure = [], ClientLabel = "tester",
+        }));
+
+        Assert.Equal((AuditDecision.Denied, AuditMethod.Blocked, true, 0), (set.Decision, set.Method, set.Recorded, set.Fields.Count));
     }
 
     /// <summary>qualelia (pid 30) started by an interactive bash (pid 20, on a terminal).</summary>

@@ -119,15 +119,13 @@ public sealed class ApproverHandler : IApproverHandler
             return Denied(AuditMethod.OutOfScope, ApprovalPrompt.Shown(name) + " is outside what this bridge exposes");
         }
 
-        var rules = _rules.TryRead(out var read, out _) ? read : AgentRules.Defaults;
         var item = _source.ItemId(name);
         var isProtected = _source.IsProtected(name, field);
-        var decided = rules.Decide(label, item, field, FieldCategories.Of(field, tags, isProtected));
         var live = _source.RequiresLiveApproval(name);
         AuditMethod method;
-        if (decided.Rule == CategoryRule.Block)
+        if (Blocked(_source, label, name, field, out var rules, out var decided) is { } blocked)
         {
-            return Denied(AuditMethod.Blocked, $"the rules block {field} of {ApprovalPrompt.Shown(name)} for {(AgentNames.IsNamed(label) ? label : "agents")}");
+            return Denied(AuditMethod.Blocked, blocked);
         }
 
         if (picked)
@@ -181,6 +179,19 @@ public sealed class ApproverHandler : IApproverHandler
                 CodeSeconds = value.CurrentFor is { } current ? (int)Math.Ceiling(current.TotalSeconds) : 0,
             };
         }
+    }
+
+    /// <summary>
+    /// Why the agent rules block <paramref name="label"/> from <paramref name="field"/> of <paramref name="name"/>, or null
+    /// when they do not; with the rules read and what they decided.
+    /// </summary>
+    internal string? Blocked(ICredentialSource source, string label, EntryName name, string field, out AgentRules rules, out DecidedRule decided)
+    {
+        rules = _rules.TryRead(out var read, out _) ? read : AgentRules.Defaults;
+        decided = rules.Decide(label, source.ItemId(name), field, FieldCategories.Of(field, source.Tags(name), source.IsProtected(name, field)));
+        return decided.Rule == CategoryRule.Block
+            ? $"the rules block {field} of {ApprovalPrompt.Shown(name)} for {(AgentNames.IsNamed(label) ? label : "agents")}"
+            : null;
     }
 
     /// <summary>Environments are the authority's to release; a handler alone refuses them.</summary>

@@ -217,7 +217,7 @@ public sealed partial class SessionAuthority : IApproverHandler
             : reply;
     }
 
-    /// <summary>A linked set: two to four fields the person allows together in the set window, each recorded as released.</summary>
+    /// <summary>A linked set: two to four fields the person allows together in the set window, each recorded as released; a field the agent rules block refuses the set unasked.</summary>
     public async ValueTask<SetReply> RequestSetAsync(SetRequest request, string connectionId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -251,6 +251,11 @@ public sealed partial class SessionAuthority : IApproverHandler
             if (!source.TryResolve(item.Entry, out var name, out _) || !EntryExposure.Permits(exposure!.Reach(name, source.Tags(name)), item.Field))
             {
                 return Denied(AuditMethod.OutOfScope, "no item this bridge can see answers to " + EntryNameSanitizer.Sanitize(item.Entry, 128).Text);
+            }
+
+            if (_credentials.Blocked(source, request.ClientLabel, name, item.Field, out _, out _) is { } blocked)
+            {
+                return Denied(AuditMethod.Blocked, blocked);
             }
 
             names.Add(name);
