@@ -3,11 +3,14 @@
 // previewed and written, a repeated or malformed key refused; the stages compared; a stage copied
 // as .env, as references and as its run command, and exported; a folder linked, scanned and its
 // .env moved in (git's ignore check for real); a .env file imported into a stage; a stage and the
-// project renamed and deleted; a malformed project tag found and fixed; and the screen's view
-// built from its pieces showing the project in its list.
+// project renamed and deleted; a malformed project tag found and fixed; the page's writes followed
+// by the shell's sidebar counts; and the screen's view built from its pieces showing the project in
+// its list.
 using Avalonia.Controls;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Qualelia.App.Clipboard;
+using Qualelia.App.Navigation;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
@@ -216,6 +219,38 @@ public sealed class EnvScreenTests : IDisposable
         sets.ConfirmTagFixCommand.Execute(null);
         Assert.Empty(sets.MalformedTags);
         Assert.Equal(["web"], ProjectCatalog.Read(_session.Unlocked!).Projects.Select(project => project.Name));
+    }
+
+    /// <summary>The shell as the app joins it over the vault set, showing the Environments page with a new project "web".</summary>
+    private ShellViewModel ShellWithProject(OpenVaults vaults)
+    {
+        var shell = new ShellViewModel(_session);
+        shell.Serve(vaults);
+        Dispatcher.UIThread.RunJobs();
+        shell.Current = Destinations.Of(DestinationKind.EnvSets);
+        var sets = (EnvSetsViewModel)shell.Content!;
+        sets.NewProjectName = "web";
+        sets.CreateProjectCommand.Execute(null);
+        return shell;
+    }
+
+    private static string Count(ShellViewModel shell, ItemPlace place) => shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == place).Count;
+
+    [Fact]
+    public async Task ThePagesWritesAreCountedInTheSidebarAtOnce()
+    {
+        var counts = await Headless.Run(() =>
+        {
+            using var vaults = VaultSetTests.Vaults(_session);
+            using var shell = ShellWithProject(vaults);
+            var sets = (EnvSetsViewModel)shell.Content!;
+            var afterProject = (Count(shell, ItemPlace.Environments), Count(shell, ItemPlace.All));
+            sets.OpenProject!.BeginAddProfileCommand.Execute(null);
+            sets.OpenProject.NewProfileName = "prod";
+            sets.OpenProject.AddProfileCommand.Execute(null);
+            return (afterProject, Count(shell, ItemPlace.All));
+        });
+        Assert.Equal((("1", "1"), "2"), counts);
     }
 
     [Fact]

@@ -34,6 +34,9 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         Refresh();
     }
 
+    /// <summary>Told after the page's own writes; the shell counts its places again.</summary>
+    internal Action? ItemsChanged { get; init; }
+
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowEmptyState), nameof(ShowNoEnvironmentMatches), nameof(EnvironmentCountLabel))]
     internal partial IReadOnlyList<EnvListRow> FilteredEnvironments { get; private set; } = [];
 
@@ -112,6 +115,13 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         SelectedProject?.Refresh();
     }
 
+    /// <summary>Reads the page again after one of its writes, and tells <see cref="ItemsChanged"/>.</summary>
+    private void Changed()
+    {
+        Refresh();
+        ItemsChanged?.Invoke();
+    }
+
     partial void OnEnvironmentSearchChanged(string value) => Filter();
 
     /// <summary>While the list is replaced, the row it lets go of keeps its project open.</summary>
@@ -120,7 +130,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
     partial void OnSelectedEnvironmentChanged(EnvListRow? value) =>
         SelectedProject = value is null ? (_refreshing ? SelectedProject : null)
             : SelectedProject?.Name == value.Name ? SelectedProject
-            : Opened(new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Refresh, _picker));
+            : Opened(new EnvProjectViewModel(_session, _clipboard, value.Name, Report, Changed, _picker));
 
     private EnvProjectViewModel Opened(EnvProjectViewModel project)
     {
@@ -179,7 +189,7 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         }
 
         IsAddingProject = false;
-        Refresh();
+        Changed();
         SelectedEnvironment = _all.FirstOrDefault(row => row.Name == name);
     }
 
@@ -224,6 +234,6 @@ internal sealed partial class EnvSetsViewModel : ObservableObject
         if (ProjectTag.Read(fixedTag).Kind != ProjectTagKind.Member) return;
         var saved = _session.Write(vault => vault.RemoveTags(problem.Entry, [problem.Tag]) && vault.AddTag(problem.Entry, fixedTag), changed => changed);
         Report(saved.Problem("change it again"));
-        Refresh();
+        Changed();
     }
 }

@@ -96,7 +96,7 @@ internal sealed partial class ShellViewModel
                 Content = new TrashViewModel(Session);
                 break;
             case DestinationKind.EnvSets:
-                Content = new EnvSetsViewModel(Session, Clipboard, Picker, OpenItem);
+                Content = new EnvSetsViewModel(Session, Clipboard, Picker, OpenItem) { ItemsChanged = Recount };
                 break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Session);
