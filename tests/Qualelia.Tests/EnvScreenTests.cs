@@ -3,9 +3,9 @@
 // previewed and written, a repeated or malformed key refused; the stages compared; a stage copied
 // as .env, as references and as its run command, and exported; a folder linked, scanned and its
 // .env moved in (git's ignore check for real); a .env file imported into a stage; a stage and the
-// project renamed and deleted; a malformed project tag found and fixed; the page's writes followed
-// by the shell's sidebar counts; and the screen's view built from its pieces showing the project in
-// its list.
+// project renamed and deleted; a malformed project tag found and fixed; the page's writes and a
+// terminal's allowed edit followed by the shell's sidebar counts (and the edit by the open page); and
+// the screen's view built from its pieces showing the project in its list.
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -15,7 +15,9 @@ using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
 using Qualelia.Core;
+using Qualelia.Core.Editing;
 using Qualelia.Core.Internal;
+using Qualelia.Core.Ipc;
 using Qualelia.Core.Projects;
 
 namespace Qualelia.Tests;
@@ -251,6 +253,34 @@ public sealed class EnvScreenTests : IDisposable
             return (afterProject, Count(shell, ItemPlace.All));
         });
         Assert.Equal((("1", "1"), "2"), counts);
+    }
+
+    [Fact]
+    public async Task AnAllowedTerminalEditShowsOnTheOpenPageAndInTheCounts()
+    {
+        var shown = await Headless.RunAsync(async () =>
+        {
+            var channel = new WindowApprovalChannel();
+            using var vaults = VaultSetTests.Vaults(_session, () => channel);
+            using var shell = ShellWithProject(vaults);
+            var sets = (EnvSetsViewModel)shell.Content!;
+            var authority = vaults.InView.Authority;
+            for (var i = 0; i < 200 && authority.Status is not AuthorityStatus.Serving; i++)
+                await Task.Delay(50);
+            // The terminal's side runs off the UI thread, as its process would; the edit window is allowed.
+            var sending = Task.Run(async () =>
+            {
+                await using var client = await ApproverClient.TryConnectAsync(((AuthorityStatus.Serving)authority.Status).Address, TimeSpan.FromSeconds(5), CancellationToken.None);
+                var attached = await client!.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, CancellationToken.None);
+                return await client.ExchangeAsync(new EditRequest(new EnvSetKey("web", "prod", "TERM_SET", string.Empty, NewSecret.Of("1"))) { Session = attached!.Session }, CancellationToken.None);
+            });
+            await PromptTests.AnswerAsync(channel, model => model.AllowOnceCommand.Execute(null));
+            await sending;
+            for (var i = 0; i < 100 && sets.OpenProject!.Environments.Count < 2; i++)
+                await Task.Delay(50);
+            return (sets.OpenProject!.Environments.Count, Count(shell, ItemPlace.All), shell.Items.Rows.Count);
+        });
+        Assert.Equal((2, "2", 2), shown);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * The shell over several vaults at once: once Serve hands it the window's vault set, locking locks
  * every vault of the set, the title names whichever is open, and the set's changes (a vault opened,
- * locked, added or closed) refresh the shell as the window's own session does.
+ * locked, added or closed) refresh the shell as the window's own session does. A terminal's edit the
+ * window's vault allowed and saved reads the open Environments page, the items and their counts again.
  */
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
@@ -22,8 +23,16 @@ internal sealed partial class ShellViewModel
         vaults.Opened += OnVaultsChanged;
         vaults.Locked += OnVaultsLocked;
         vaults.PlacesChanged += OnVaultsChanged;
+        vaults.InView.Authority.TerminalEdited += OnTerminalEdited;
         UiThread.Post(Refresh);
     }
+
+    /// <summary>Raised on the pipe's thread: posted to the UI thread, where the page, the list and the counts follow as after a merge.</summary>
+    private void OnTerminalEdited(object? sender, Qualelia.Core.Editing.EditDone e) => UiThread.Post(() =>
+    {
+        (Content as EnvSetsViewModel)?.Refresh();
+        Items.RefreshChanged();
+    });
 
     partial void LockingAll(ref Task? locking) => locking = Vaults?.LockAllAsync(VaultLockReason.Manual);
 
@@ -37,5 +46,6 @@ internal sealed partial class ShellViewModel
         vaults.Opened -= OnVaultsChanged;
         vaults.Locked -= OnVaultsLocked;
         vaults.PlacesChanged -= OnVaultsChanged;
+        vaults.InView.Authority.TerminalEdited -= OnTerminalEdited;
     }
 }
