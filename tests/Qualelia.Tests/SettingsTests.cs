@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Qualelia.App;
+using Qualelia.App.Clipboard;
 using Qualelia.App.Navigation;
 using Qualelia.App.Resources;
 using Qualelia.App.Session;
@@ -157,7 +158,7 @@ public class SettingsTests : IDisposable
         Assert.False(off);
     }
 
-    private static void Click(Window window, Control control)
+    internal static void Click(Window window, Control control)
     {
         var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
@@ -176,5 +177,29 @@ public class SettingsTests : IDisposable
 
         Assert.True(File.Exists(Path.Combine(home, ".local", "bin", "qualelia")));
         Assert.Equal($"{Path.Combine(home, ".local", "bin")} is not on PATH", settings.CliLinkNote);
+    }
+
+    [Fact]
+    public async Task TheShellHookGroupShowsTheLineForTheUsersShellAndCopyPutsItOnTheClipboard()
+    {
+        WithEnvironment(("SHELL", "/usr/bin/zsh"), ("PATH", "/usr/bin:/bin"), ("APPIMAGE", Path.Combine(_home, "qualelia.AppImage")), ("APPDIR", AppContext.BaseDirectory));
+        var board = new TestClipboard();
+        var (line, note, link) = await Headless.Run(() =>
+        {
+            using var clipboard = new ClipboardCountdown(board, TimeProvider.System);
+            var settings = new SettingsViewModel(_session, new DesktopPreferences(_home), clipboard: clipboard) { Section = SettingsSectionChoice.Agents };
+            var window = new Window { Width = 1100, Height = 720, Content = new SettingsView { DataContext = settings } };
+            window.Show();
+            window.UpdateLayout();
+            Click(window, window.FindDescendantNamed<Button>("CopyShellHook")!);
+            var shown = (window.FindDescendantNamed<TextBlock>("ShellHookLine")!.Text, window.FindDescendantNamed<TextBlock>("ShellHookNote")!.Text,
+                window.FindDescendantNamed<Button>("LinkCliForShellHook")!.IsEffectivelyVisible);
+            window.Close();
+            return shown;
+        });
+        Assert.Equal("eval \"$(qualelia hook zsh)\"", line);
+        Assert.Equal(line, board.Text);
+        Assert.Equal("Add this line to ~/.zshrc; new terminals pick it up.", note);
+        Assert.True(link);
     }
 }

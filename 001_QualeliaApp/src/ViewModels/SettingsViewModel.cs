@@ -3,7 +3,7 @@
  * with the command line in app.toml through DesktopPreferences (idle lock, lock when minimized,
  * tray, the search chord and what it opens, transparency, theme, updates, how long the log is kept,
  * the expiry reminder) with the app's own update (App.Updates), the recent vaults to forget, the vault for agents and the command line, the
- * command's link, the export of an encrypted copy, the browsers and the account. Each change is written at once; the idle
+ * command's link and the shell hook's line, the export of an encrypted copy, the browsers and the account. Each change is written at once; the idle
  * timeout is applied to the open session as it is saved. Changing the vault's access is in
  * SettingsViewModel.Access.cs.
  */
@@ -11,6 +11,7 @@ using Avalonia;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Qualelia.App.Clipboard;
 using Qualelia.App.Notifications;
 using Qualelia.App.Resources;
 using Qualelia.App.Session;
@@ -19,6 +20,7 @@ using Qualelia.Core.Account;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Browser;
 using Qualelia.Core.Clients;
+using Qualelia.Core.Ipc;
 using Qualelia.Core.Linking;
 using Qualelia.Core.Recent;
 using Qualelia.Core.Settings;
@@ -34,16 +36,18 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private readonly DesktopPreferences _preferences;
     private readonly IVaultFilePicker? _picker;
     private readonly ICliLink? _cli;
+    private readonly ClipboardCountdown? _clipboard;
 
     /// <param name="authority">The open vault's authority, whose paired browsers the Browser leaf lists; none where the vault is not served.</param>
     internal SettingsViewModel(AppVaultSession session, DesktopPreferences preferences, IVaultFilePicker? picker = null,
-        AppAuthority? authority = null)
+        AppAuthority? authority = null, ClipboardCountdown? clipboard = null)
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(preferences);
         _session = session;
         _preferences = preferences;
         _picker = picker;
+        _clipboard = clipboard;
         _cli = CliLinkForThisProcess();
         BrowserFill = authority is null ? null : new BrowserFillViewModel(authority, UiThread.Post);
         var now = preferences.Current;
@@ -389,6 +393,17 @@ internal sealed partial class SettingsViewModel : ObservableObject
         CanLinkCli = status?.State == CliLinkState.Absent;
         OffersCliReplace = status?.State == CliLinkState.OtherCopy;
     }
+
+    // The shell hook: the line for $SHELL and the startup file it goes into
+
+    private readonly ShellKind _shell = ShellHookLine.Current(Environment.GetEnvironmentVariable("SHELL") ?? string.Empty, OperatingSystem.IsWindows());
+
+    internal string ShellHook => ShellHookLine.For(_shell);
+
+    internal string ShellHookNote => UseText.ShellHookNote(ShellHookLine.File(_shell));
+
+    [RelayCommand]
+    private Task CopyShellHook() => _clipboard?.CopyPlainAsync(ShellHook, Strings.ShellHook) ?? Task.CompletedTask;
 
     /// <summary>The link of this copy's command, where this copy has one to link.</summary>
     private static ICliLink? CliLinkForThisProcess()

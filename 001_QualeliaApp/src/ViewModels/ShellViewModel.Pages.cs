@@ -123,7 +123,7 @@ internal sealed partial class ShellViewModel
                 _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker, Authority);
+                Content = new SettingsViewModel(Session, Preferences, Picker, Authority, Clipboard);
                 break;
             case DestinationKind.Sharing when Session.Unlocked is { } vault:
                 Content = new SharingViewModel(new Qualelia.Core.Sharing.ShareService(new Qualelia.Core.Sharing.ShareClient(Qualelia.Core.Sharing.ShareClient.CreateTransport()),
