@@ -5,10 +5,12 @@
 // points the Core at.
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using Qualelia.App;
 using Qualelia.App.Navigation;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
+using Qualelia.App.Views;
 using Qualelia.Core;
 using Qualelia.Core.Account;
 using Qualelia.Core.Internal;
@@ -409,5 +411,36 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.True(before);
         Assert.False(after);
         Assert.Null(new AccountStore(session.Home).Read());
+    }
+
+    [Fact]
+    public async Task TheSettingsAccountLeafSendsTheSignInLinkThenOffersCancelAndSendAgain()
+    {
+        using var session = OpenSession("send");
+
+        var (sent, cancelled) = await Headless.RunAsync(async () =>
+        {
+            var settings = new SettingsViewModel(session, new DesktopPreferences(session.Home)) { Section = SettingsSectionChoice.Account };
+            var window = new Window { Width = 1100, Height = 720, Content = new SettingsView { DataContext = settings } };
+            window.Show();
+            settings.Account.SignIn.Email = "kim@example.org";
+            string Shown()
+            {
+                window.UpdateLayout();
+                return string.Join(",", new[] { "AccountSendSignInLink", "AccountCancelSignIn", "AccountSendSignInAgain" }
+                    .Where(name => window.FindDescendantNamed<Button>(name)!.IsEffectivelyVisible));
+            }
+            SettingsTests.Click(window, window.FindDescendantNamed<Button>("AccountSendSignInLink")!);
+            await settings.Account.SignIn.SendLinkCommand.ExecutionTask!;
+            var sent = Shown();
+            SettingsTests.Click(window, window.FindDescendantNamed<Button>("AccountCancelSignIn")!);
+            var cancelled = Shown();
+            window.Close();
+            return (sent, cancelled);
+        });
+
+        Assert.Equal("AccountCancelSignIn,AccountSendSignInAgain", sent);
+        Assert.Equal("AccountSendSignInLink", cancelled);
+        Assert.True(File.Exists(_fixture.Server.MailFile("kim@example.org")));
     }
 }

@@ -3,7 +3,8 @@
  * email address, then the six-digit code the mail brings. Sending starts the sign-in (after the
  * terms, when a gate is given) and a wait that collects the account however the sign-in is
  * confirmed: by the code typed here or by the mailed link opened on this computer. SignedIn fires
- * once the account is kept. Dispose stops the wait and puts the open sign-in down.
+ * once the account is kept. Dispose stops the wait and puts the open sign-in down; Cancel does so
+ * and asks for the address again.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -31,6 +32,7 @@ internal sealed partial class AccountSignInViewModel : ObservableObject, IDispos
         SendSignInCodeCommand = new AsyncRelayCommand(SendAsync, () => !IsWaiting && Email.Trim().Length > 0);
         SendAgainCommand = new AsyncRelayCommand(SendAsync, () => IsWaiting);
         ConfirmCodeCommand = new AsyncRelayCommand(ConfirmAsync, () => IsWaiting && Code.Trim().Length > 0);
+        CancelCommand = new RelayCommand(() => { Dispose(); Login = null; });
     }
 
     /// <summary>Raised once the account is kept on this computer.</summary>
@@ -70,6 +72,9 @@ internal sealed partial class AccountSignInViewModel : ObservableObject, IDispos
     internal AsyncRelayCommand SendSignInCodeCommand { get; }
     internal AsyncRelayCommand SendAgainCommand { get; }
     internal AsyncRelayCommand ConfirmCodeCommand { get; }
+
+    /// <summary>Puts the sent sign-in down and asks for the address again.</summary>
+    internal RelayCommand CancelCommand { get; }
 
     public void Dispose()
     {

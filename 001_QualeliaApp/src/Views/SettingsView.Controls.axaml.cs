@@ -2,8 +2,8 @@
  * The settings view's frame in code: it loads the markup (SettingsView.axaml, through
  * InitializeComponent in SettingsView.axaml.cs), gives the paired browsers' list its rows
  * (SettingsView.3) and holds the named controls that InitializeComponent looks up. The lookups of
- * controls the markup leaves out (open at login, the account sign-in form's own) find nothing and
- * stay null.
+ * controls the markup leaves out (open at login, the search chord's note, the settings' vault, learn
+ * more about backups) find nothing and stay null.
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
