@@ -110,7 +110,7 @@ internal sealed partial class ShareDialogView : UserControl
         {
             Setters =
             {
-                new Setter(TemplatedControl.PaddingProperty, new Thickness(0, 4, 0, 4)),
+                new Setter(TemplatedControl.PaddingProperty, new Thickness(8, 4, 8, 4)),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
             },
         });
@@ -431,7 +431,7 @@ internal sealed partial class ShareDialogView : UserControl
         recipient.MaxLength = 128;
         recipientPanel.Children.Add(recipient);
 
-        var limits = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
+        var limits = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,10,*") };
         compose.Children.Add(limits);
 
         var expiresPanel = new StackPanel { Spacing = 6 };
