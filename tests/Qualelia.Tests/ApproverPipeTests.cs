@@ -2,7 +2,8 @@
  * The approver pipe end to end: a credential request sent over a real Unix socket (a named pipe)
  * through the Core's ApproverClient reaches ApproverHandler behind ApproverListener, is put to a
  * scripted approval channel, and comes back granted or denied; a holder that hangs up, as a locked
- * vault's pipe does, is no reply; and the audit log's hash chain verifies until a line is changed.
+ * vault's pipe does, is no reply, and keeps hanging up after a lock that came while a request
+ * waited; and the audit log's hash chain verifies until a line is changed.
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
@@ -45,9 +46,9 @@ public sealed class ApproverPipeTests
         public string? ItemId(EntryName name) => name.Uuid;
     }
 
-    private static async Task<CredentialReply?> AskAsync(ApprovalAnswer answer, ScriptedChannel channel)
+    private static async Task<CredentialReply?> AskAsync(ApprovalAnswer answer, ScriptedChannel channel, string? pipe = null, Action<ApproverListener>? meanwhile = null)
     {
-        var pipe = "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
+        pipe ??= "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
         using var gate = new ApprovalGate(channel, TimeProvider.System, ApprovalLimits.Default);
         var handler = new ApproverHandler(new OneItem(), new VaultEntryNameLister(() => null), gate, IAgentRules.Defaults, null);
         using var listener = new ApproverListener(pipe, handler);
@@ -58,10 +59,12 @@ public sealed class ApproverPipeTests
         Assert.NotNull(client);
         var attached = await client.AttachAsync(new AttachRequest(string.Empty) { Client = new AttachClient("test", "1", "tester") }, stop.Token);
         Assert.True(attached?.Attached);
-        var reply = await client.RequestAsync(new CredentialRequest("GitHub", "password", "deploy the site")
+        var asking = client.RequestAsync(new CredentialRequest("GitHub", "password", "deploy the site")
         {
             Session = attached!.Session!, ClientName = "test", ClientLabel = "tester",
         }, stop.Token);
+        meanwhile?.Invoke(listener);
+        var reply = await asking;
 
         await stop.CancelAsync();
         await serving;
@@ -91,6 +94,30 @@ public sealed class ApproverPipeTests
         await using var client = await ApproverClient.TryConnectAsync(pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
 
         Assert.Null(await client!.AttachAsync(new AttachRequest(string.Empty), CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_lock_while_a_request_waits_keeps_the_locked_endpoint()
+    {
+        var pipe = "qualelia-test-" + Guid.NewGuid().ToString("N")[..12];
+        var prompt = new TaskCompletionSource<ApprovalAnswer>();
+        var channel = new ScriptedChannel(ApprovalAnswer.Denied, prompt.Task);
+        var knocks = 0;
+        LockedAppEndpoint? locked = null;
+        // The vault locks while its prompt is up: the listener stops, and the locked endpoint listens before the prompt has gone down.
+        await AskAsync(ApprovalAnswer.Denied, channel, pipe, listener =>
+        {
+            Assert.True(SpinWait.SpinUntil(() => channel.Shown.Count == 1, TimeSpan.FromSeconds(5)));
+            listener.Dispose();
+            locked = LockedAppEndpoint.Listen(pipe, () => Interlocked.Increment(ref knocks), reason => Assert.Fail(reason));
+            prompt.SetResult(ApprovalAnswer.Cancelled);
+        });
+        using (locked)
+        {
+            await using var next = await ApproverClient.TryConnectAsync(pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
+            Assert.Null(await next!.AttachAsync(new AttachRequest(string.Empty), CancellationToken.None));
+            Assert.Equal(1, knocks);
+        }
     }
 
     [Fact]
@@ -124,14 +151,14 @@ public sealed class ApproverPipeTests
     }
 }
 
-/// <summary>Answers every prompt with one answer, and remembers what it was shown.</summary>
-internal sealed class ScriptedChannel(ApprovalAnswer answer) : IApprovalChannel
+/// <summary>Answers every prompt with one answer (or, given <paramref name="held"/>, once it ends), and remembers what it was shown.</summary>
+internal sealed class ScriptedChannel(ApprovalAnswer answer, Task<ApprovalAnswer>? held = null) : IApprovalChannel
 {
     public List<ApprovalPrompt> Shown { get; } = [];
 
     public ValueTask<ApprovalAnswer> AskAsync(ApprovalPrompt prompt, CancellationToken cancellationToken)
     {
         Shown.Add(prompt);
-        return ValueTask.FromResult(answer);
+        return held is null ? ValueTask.FromResult(answer) : new ValueTask<ApprovalAnswer>(held);
     }
 }

@@ -95,8 +95,8 @@ internal sealed class KnockListener : IDisposable
     }
 
     /// <summary>
-    /// Every instance is restricted to the current user and opened for asynchronous I/O. The
-    /// instance limit is 1 off Windows and unlimited on Windows.
+    /// Every instance is restricted to the current user and opened for asynchronous I/O, with no
+    /// instance limit.
     /// </summary>
     private static NamedPipeServerStream Create(string endpoint, int instances, PipeOptions options)
         => new(endpoint, PipeDirection.InOut, instances, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous | options);
@@ -128,7 +128,9 @@ internal sealed class KnockListener : IDisposable
     // Serves one instance, connection after connection, until waiting on it fails.
     private static async Task AnswerOnInstanceAsync(string endpoint, Func<NamedPipeServerStream, CancellationToken, Task> answer, CancellationToken stop)
     {
-        await using NamedPipeServerStream pipe = Create(endpoint, 1, PipeOptions.None);
+        // No limit of one: connections the vault's listener still serves as it locks hold instances of this name, and
+        // the name's socket goes with the last instance.
+        await using NamedPipeServerStream pipe = Create(endpoint, NamedPipeServerStream.MaxAllowedServerInstances, PipeOptions.None);
 
         while (true)
         {
