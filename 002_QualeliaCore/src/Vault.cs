@@ -22,6 +22,8 @@ public sealed partial class Vault : IDisposable
 {
     private PwDatabase _db;
     private byte[]? _fileDigest;
+    // Held while a save replaces the file and remembers it, and while SaveState compares the two, so a save is never read half done.
+    private readonly Lock _file = new();
     private bool _pending;
     private bool _failed;
     private bool _unflushed;
@@ -225,13 +227,16 @@ public sealed partial class Vault : IDisposable
                     file.Write(bytes);
                     file.Flush(true);
                 }
-                File.Move(temp, Path, true);
+                using (_file.EnterScope())
+                {
+                    File.Move(temp, Path, true);
+                    _fileDigest = SHA256.HashData(bytes);
+                }
             }
             finally
             {
                 if (File.Exists(temp)) File.Delete(temp);
             }
-            _fileDigest = SHA256.HashData(bytes);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -263,16 +268,16 @@ public sealed partial class Vault : IDisposable
     public VaultSaveState SaveState()
     {
         _ = Live;
-        byte[]? onDisk;
+        bool changed;
         try
         {
-            onDisk = VaultFiles.Digest(Path);
+            using (_file.EnterScope())
+                changed = !SameDigest(VaultFiles.Digest(Path), _fileDigest);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return new VaultSaveState(VaultSaveStatus.Unreadable, null);
         }
-        var changed = !SameDigest(onDisk, _fileDigest);
         var status = changed ? _pending ? VaultSaveStatus.Conflict : VaultSaveStatus.ChangedOnDisk
             : _failed ? VaultSaveStatus.Failed
             : _pending ? VaultSaveStatus.Unsaved

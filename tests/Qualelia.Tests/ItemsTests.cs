@@ -515,6 +515,20 @@ public sealed class ItemsTests : IDisposable
         Assert.NotNull(_session.Unlocked!.Find(new EntryName("", "GitHub")));
     }
 
+    [Fact]
+    public async Task TheVaultsOwnSavesInARowAreNotTakenForAnotherPrograms()
+    {
+        var seen = await Headless.Run(() =>
+        {
+            using var shell = new ShellViewModel(_session);
+            for (var i = 0; i < 5; i++)
+                AddLogin("Site " + i);
+            SpinWait.SpinUntil(() => { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); return shell.LastMerge is not null; }, TimeSpan.FromSeconds(1));
+            return (shell.LastMerge, shell.Notice);
+        });
+        Assert.Equal((null, null), seen);
+    }
+
     private sealed class TestPicker(string destination, string? attachment = null) : IVaultFilePicker
     {
         internal string Destination => destination;
