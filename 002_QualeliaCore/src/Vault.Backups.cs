@@ -83,10 +83,13 @@ public sealed partial class Vault
             var db = Load(bytes, Path, Live.MasterKey);
             var temp = Path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
             File.WriteAllBytes(temp, bytes);
-            File.Move(temp, Path, true);
+            using (_file.EnterScope())
+            {
+                File.Move(temp, Path, true);
+                _fileDigest = SHA256.HashData(bytes);
+            }
             _db.Close();
             _db = db;
-            _fileDigest = SHA256.HashData(bytes);
             _pending = false;
             _failed = false;
             return new VaultRestoreReport(backup.Backup, preserved, already ?? preserved);

@@ -22,7 +22,7 @@ public sealed partial class Vault : IDisposable
 {
     private PwDatabase _db;
     private byte[]? _fileDigest;
-    // Held while a save replaces the file and remembers it, and while SaveState compares the two, so a save is never read half done.
+    // Held while a save or a restore replaces the file and remembers it, and while SaveState compares the two, so neither is read half done.
     private readonly Lock _file = new();
     private bool _pending;
     private bool _failed;
