@@ -257,15 +257,17 @@ public sealed class PromptTests : IDisposable
     [Fact]
     public async Task A_denied_save_a_denied_edit_and_a_malformed_item_change_are_each_a_line_of_the_log()
     {
-        var change = await Headless.RunAsync(async () =>
+        var (change, unreasoned) = await Headless.RunAsync(async () =>
         {
             static void Deny(PromptViewModel model) => model.DenyCommand.Execute(null);
             await AskAsync(session => new SaveRequest { Session = session, Item = "Old", Field = "password", Reason = "store it", ClientLabel = "tester" }, Deny);
             await AskAsync(session => new EditRequest(new SetPassword(EntryName.Parse("Old"), NewSecret.Of("new-pw"))) { Session = session }, Deny);
-            return await SendAsync(session => new ItemChangeRequest { Session = session, Entry = string.Empty, Change = "move_to_recycle_bin", Reason = "retired", Exposure = [] });
+            return (await SendAsync(session => new ItemChangeRequest { Session = session, Entry = string.Empty, Change = "move_to_recycle_bin", Reason = "retired", Exposure = [] }),
+                await SendAsync(session => new SaveRequest { Session = session, Item = "Old", Field = "password", Reason = string.Empty, ClientLabel = "tester" }));
         });
 
         Assert.Equal("the request's entry is an item's name or path, at most 1024 characters", Assert.IsType<ItemChangeReply>(change).Reason);
+        Assert.StartsWith("the request's reason is a reason the person can read", Assert.IsType<SaveReply>(unreasoned).Reason);
         var log = File.ReadAllText(QualeliaHome.AuditPath(_session.Home, _session.Identity!));
         Assert.All(new[] { "request_save", "terminal_edit", "request_item_change" }, tool => Assert.Contains($"\"tool\":\"{tool}\"", log));
     }

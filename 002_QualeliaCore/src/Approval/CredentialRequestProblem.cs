@@ -9,4 +9,11 @@ namespace Qualelia.Core.Approval;
 /// Which of the request's arguments was refused (entry, field, attachment or reason), where
 /// CredentialRequestRules found the problem; empty otherwise.
 /// </param>
-public sealed record CredentialRequestProblem(string Argument, string Rule, string Name = "");
+public sealed record CredentialRequestProblem(string Argument, string Rule, string Name = "")
+{
+    /// <summary>
+    /// This problem as a request's own check words it, naming the argument rather than its value
+    /// ("the request's reason is ..."); for a problem that CredentialRequestRules found.
+    /// </summary>
+    internal CredentialRequestProblem ByName() => new(Name, "is " + Rule);
+}

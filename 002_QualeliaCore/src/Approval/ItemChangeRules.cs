@@ -51,7 +51,7 @@ public static class ItemChangeRules
             // The shared check names the refused value; this check's problems name the argument, as
             // the refusal ("the request's entry is ...") reads them, so the shared problem's Name
             // (entry or reason here) takes the value's place.
-            return new CredentialRequestProblem(item.Name, "is " + item.Rule);
+            return item.ByName();
         }
 
         // Casting the first arm to a nullable type lets the fallback arm be null. String matching

@@ -47,7 +47,7 @@ public static class SaveRequestRules
 		{
 			if (request.Project.Length > 0 && request.Environment.Length > 0 && request.Key.Length > 0)
 			{
-				return CredentialRequestRules.Check("project", Password, request.Reason);
+				return CredentialRequestRules.Check("project", Password, request.Reason)?.ByName();
 			}
 
 			// A request with a key but no project, for example, reaches here and is refused.
@@ -60,7 +60,7 @@ public static class SaveRequestRules
 		var problem = CredentialRequestRules.Check(request.Item, Password, request.Reason);
 		if (problem is not null)
 		{
-			return problem;
+			return problem.ByName();
 		}
 
 		if (EntryHandle.Classify(request.Item) != EntryAddressKind.Path)

@@ -42,7 +42,7 @@ public static class SetRequestRules
 			var problem = CredentialRequestRules.Check(item.Entry, item.Field, null, reason);
 			if (problem is not null)
 			{
-				return problem;
+				return problem.ByName();
 			}
 		}
 
