@@ -210,6 +210,20 @@ public sealed class EnvScreenTests : IDisposable
     }
 
     [Fact]
+    public void ARefusedRenameKeepsTheProjectsFolder()
+    {
+        var project = NewProject("web").OpenProject!;
+        project.Folder.SetUpCommand.Execute(null);
+        project.Folder.Directory = Directory.CreateDirectory(Path.Combine(_dir, "app")).FullName;
+        project.Folder.SaveCommand.Execute(null);
+
+        project.BeginRenameCommand.Execute(null);
+        project.NameEditorText = "bad name!";
+        project.CommitRenameCommand.Execute(null);
+        Assert.NotNull(new EnvProjectViewModel(_session, _clipboard, "web", _ => { }, () => { }).Folder.Mapping);
+    }
+
+    [Fact]
     public void MalformedProjectTagIsFoundAndFixed()
     {
         _session.Write(vault => { vault.CreateEntry(new VaultEntry { Title = "Db", GroupPath = "Servers" }, [], ["env:Web:DEV"]); return true; }, changed => changed);

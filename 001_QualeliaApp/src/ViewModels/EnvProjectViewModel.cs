@@ -288,7 +288,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         }, changed => changed);
         _report(string.IsNullOrEmpty(problem) ? saved.Problem("rename it again") : problem);
         IsRenaming = false;
-        Folder.RenameMapping(renamed);
+        if (string.IsNullOrEmpty(problem) && saved.Value) Folder.RenameMapping(renamed);
         _changed();
         if (string.IsNullOrEmpty(problem) && saved.Value) Renamed?.Invoke(this, renamed);
     }
@@ -306,7 +306,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         var saved = _session.Write(vault => ProjectDeletion.Preview(vault, Name).TryApply(vault, out problem), changed => changed);
         _report(string.IsNullOrEmpty(problem) ? saved.Problem("delete it again") : problem);
         IsConfirmingDelete = false;
-        Folder.RemoveMapping();
+        if (string.IsNullOrEmpty(problem) && saved.Value) Folder.RemoveMapping();
         _changed();
     }
 }
