@@ -3,7 +3,7 @@
  * through the Core's ApproverClient reaches ApproverHandler behind ApproverListener, is put to a
  * scripted approval channel, and comes back granted or denied; a holder that hangs up, as a locked
  * vault's pipe does, is no reply, and keeps hanging up after a lock that came while a request
- * waited; and the audit log's hash chain verifies until a line is changed.
+ * waited; and the audit log is owner-only, and its hash chain verifies until a line is changed.
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
@@ -137,6 +137,7 @@ public sealed class ApproverPipeTests
             }
 
             Assert.Equal(AuditChainVerdict.Intact, AuditChainVerifier.Verify(path, null, null).Verdict);
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
 
             File.WriteAllText(path, File.ReadAllText(path, Encoding.UTF8).Replace("\"second\"", "\"altered\""), Encoding.UTF8);
             var report = AuditChainVerifier.Verify(path, null, null);
