@@ -19,6 +19,7 @@ using Qualelia.Core.Editing;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ipc;
 using Qualelia.Core.Projects;
+using Qualelia.Core.Tokens;
 
 namespace Qualelia.Tests;
 
@@ -221,6 +222,15 @@ public sealed class EnvScreenTests : IDisposable
         project.NameEditorText = "bad name!";
         project.CommitRenameCommand.Execute(null);
         Assert.NotNull(new EnvProjectViewModel(_session, _clipboard, "web", _ => { }, () => { }).Folder.Mapping);
+    }
+
+    [Fact]
+    public void AnItemToAddIsNeverOneOfQualeliasOwnRecords()
+    {
+        var project = NewProject("web").OpenProject!;
+        _session.Write(vault => ScopedTokens.Mint(vault, "ci", "read:web/dev/*", TimeSpan.FromDays(7), TimeProvider.System, out _), _ => true);
+        project.Environments[0].AddEntry.Execute(null);
+        Assert.DoesNotContain(project.Candidates, candidate => ReservedGroups.IsReserved(candidate.Entry.GroupPath));
     }
 
     [Fact]
