@@ -3,15 +3,17 @@
  * Core's SessionServer, its audit log at the vault's place in the home; the activity log screen
  * lists the requests and checks the log's chain, which fails once a line is changed; a scoped token
  * made on the tokens page is shown once, gets a project stage's variables over the pipe, and is
- * refused after Revoke; with two AI tools' config folders in a temporary HOME the Agents screen
- * lists both, and an agent that attaches while the shell shows the Agents place is listed without
- * leaving it; a kind of value moved from Ask to Allow on the rules card is released without a
- * prompt; an "Always" answer remembered for an agent is removed in its settings, and it is asked
- * again.
+ * refused after Revoke, its Reveal button saying whether it shows; with two AI tools' config
+ * folders in a temporary HOME the Agents screen lists both, and an agent that attaches while the
+ * shell shows the Agents place is listed without leaving it; a kind of value moved from Ask to
+ * Allow on the rules card is released without a prompt; an "Always" answer remembered for an agent
+ * is removed in its settings, and it is asked again.
  */
 using Avalonia.Controls;
 using Qualelia.App.Clipboard;
+using Qualelia.App.Controls;
 using Qualelia.App.Navigation;
+using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.App.Views;
@@ -144,6 +146,28 @@ public sealed class AgentsTests : IDisposable
         Assert.True(tokens.IsEmpty);
         var refused = (EnvReply)(await OverThePipeAsync(ask))[0]!;
         Assert.Equal(EnvOutcome.Unauthorized, refused.Set.Outcome);
+    }
+
+    [Fact]
+    public async Task The_made_tokens_Reveal_button_says_whether_the_token_shows()
+    {
+        var tokens = new ScopedTokensViewModel(_session);
+        tokens.StartNewCommand.Execute(null);
+        (tokens.TokenName, tokens.Scope) = ("ci", "read:web/dev/*");
+        tokens.CreateCommand.Execute(null);
+        var words = await Headless.Run(() =>
+        {
+            var view = new ScopedTokensView { DataContext = tokens };
+            var window = new Window { Content = view, Width = 900, Height = 600 };
+            window.Show();
+            var reveal = view.FindControl<RevealButton>("RevealToken")!;
+            view.FindControl<RevealedValue>("MintedToken")!.Toggle();
+            var shown = reveal.Content;
+            tokens.DoneCommand.Execute(null);
+            window.Close();
+            return (shown, reveal.Content);
+        });
+        Assert.Equal(((object?)Strings.Hide, (object?)Strings.Reveal), words);
     }
 
     [Fact]
