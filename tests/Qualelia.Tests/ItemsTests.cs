@@ -5,6 +5,7 @@
 // merged, and the generator by characters and by words.
 using Avalonia.VisualTree;
 using Qualelia.App.Clipboard;
+using Qualelia.App.Navigation;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
@@ -456,6 +457,25 @@ public sealed class ItemsTests : IDisposable
             return (before, AllItems(), shell.Items.Rows.Count, (shell.SelectedSidebarRow as PlaceRow)?.Count);
         });
         Assert.Equal(("", "1", 1, "1"), counts);
+    }
+
+    [Fact]
+    public async Task ASidebarPlaceOpensAgainAfterTheMenuShowedAnotherPage()
+    {
+        var shown = await Headless.Run(() =>
+        {
+            using var vaults = VaultSetTests.Vaults(_session);
+            using var shell = new ShellViewModel(_session);
+            shell.Serve(vaults);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            PlaceRow Environments() => shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.Environments);
+            shell.SelectedSidebarRow = Environments();
+            // ☰ qualelia › Settings, as AppCommands goes there.
+            shell.Current = Destinations.Of(DestinationKind.Settings);
+            shell.SelectedSidebarRow = Environments();
+            return shell.Current.Kind;
+        });
+        Assert.Equal(DestinationKind.EnvSets, shown);
     }
 
     [Fact]

@@ -76,12 +76,22 @@ internal sealed partial class ShellViewModel
         // A place opens its page: Environments the projects, Trash the trash, the others the items.
         else if (value is PlaceRow place)
         {
-            var kind = place.Place switch { ItemPlace.Environments => DestinationKind.EnvSets, ItemPlace.Trash => DestinationKind.Trash, _ => DestinationKind.Entries };
+            var kind = KindOf(place.Place);
             if (Current.Kind == kind) Paging(Current);
             else Current = Destinations.Of(kind);
         }
         else if (value is VaultRow)
             Content = null;
+    }
+
+    private static DestinationKind KindOf(ItemPlace place) =>
+        place switch { ItemPlace.Environments => DestinationKind.EnvSets, ItemPlace.Trash => DestinationKind.Trash, _ => DestinationKind.Entries };
+
+    /// <summary>A page the marked place does not open (one from the rail or the menu) takes the mark off, so a click on the place opens it again.</summary>
+    private void Unmark(Destination shown)
+    {
+        if (SelectedSidebarRow is PlaceRow place && KindOf(place.Place) != shown.Kind)
+            SelectedSidebarRow = null;
     }
 
     private void ShowLocked(VaultSection vault)

@@ -110,6 +110,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     partial void OnCurrentChanged(Destination value)
     {
         SelectedRailPlace = Rail.FirstOrDefault(item => item.Destination.Kind == (value.Parent ?? value.Kind));
+        Unmark(value);
         Content = null;
         Paging(value);
     }
