@@ -367,6 +367,18 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task QuickSearchCopiesTheRowTheArrowsChose()
+    {
+        AddLogin("GitHub one", "first");
+        AddLogin("GitHub two", "second");
+        var quick = new QuickSearchViewModel(new EntriesViewModel(_session, _clipboard, _clock), _clipboard, _ => "v", () => { }, (_, _) => { });
+        quick.Search = "github";
+        quick.MoveChoice(1);
+        await quick.CopyPasswordAsync();
+        Assert.Equal("second", _board.Text);
+    }
+
+    [Fact]
     public async Task TheShellShowsTheItemsAndTheTrash()
     {
         AddLogin();

@@ -201,9 +201,9 @@ internal sealed partial class QuickSearchViewModel : ObservableObject, IDisposab
             return;
         }
 
-        // Detail is read only after this call, so the copy acts on whatever ChooseFirstMatch
-        // leaves chosen, not on the highlighted row.
-        _entries.ChooseFirstMatch();
+        // The copy acts on the highlighted row; the first match only when none of the matches is chosen.
+        if (Selected is null)
+            _entries.ChooseFirstMatch();
         Message = null;
         EntryDetailViewModel? detail = _entries.Detail;
         if (detail is null)
