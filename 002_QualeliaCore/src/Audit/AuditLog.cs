@@ -46,7 +46,7 @@ public sealed class AuditLog
         try
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-            using var stream = new FileStream(Path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+            using var stream = HomeFiles.Append(Path);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -86,7 +86,7 @@ public sealed class AuditLog
                     var (sequence, previous) = Head(Path);
                     var timestamp = _clock.GetUtcNow().UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
                     var line = Compose(record(sequence, previous), timestamp, sequence, previous, compaction: false, out _);
-                    using var stream = new FileStream(Path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                    using var stream = HomeFiles.Append(Path);
                     stream.Write(line);
                     stream.Flush(flushToDisk: true);
                 }
