@@ -54,6 +54,8 @@ public partial class App
             {
                 shown?.Close();
                 shell.Current = Navigation.Destinations.Of(Navigation.DestinationKind.Entries);
+                // The list's own search would hide the item.
+                shell.Items.Search = string.Empty;
                 shell.Items.Refresh();
                 shell.Items.Selected = shell.Items.Rows.FirstOrDefault(row => row.Is(item));
                 window.Activate();

@@ -1,7 +1,7 @@
 // The application menu as the main window joins it (AppCommands over the window's session and
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, About
-// Qualelia opens the About window, and View › Zoom In scales the main window's content.
+// Qualelia opens the About window, View › Zoom In scales the main window's content, and the quick search's Ctrl+Enter shows its item there.
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -136,5 +136,24 @@ public sealed class MenuTests : IDisposable
             return scale;
         });
         Assert.Equal(1.25, scale);
+    }
+
+    [Fact]
+    public async Task QuickSearchCtrlEnterShowsTheItemTheListsSearchHid()
+    {
+        _session.Write(vault => { vault.CreateEntryAtPath(new VaultEntry { Title = "GitHub" }); vault.CreateEntryAtPath(new VaultEntry { Title = "Evil" }); return true; }, made => made);
+        var shown = await Headless.Run(() =>
+        {
+            var (window, shell) = Open();
+            shell.Items.Search = "evil";
+            QuickSearchWindow? quick = null;
+            using (Window.WindowOpenedEvent.AddClassHandler<QuickSearchWindow>((opened, _) => quick = opened))
+                ((Qualelia.App.App)Avalonia.Application.Current!).OpenQuickSearch(window, shell);
+            var model = (QuickSearchViewModel)quick!.DataContext!;
+            model.Search = "git";
+            model.OpenInWindow();
+            return shell.Items.Selected?.Title;
+        });
+        Assert.Equal("GitHub", shown);
     }
 }
