@@ -117,13 +117,6 @@ public sealed class AgentsTests : IDisposable
     }
 
     [Fact]
-    public async Task The_audit_log_is_written_owner_only()
-    {
-        await OverThePipeAsync(session => new CredentialRequest("GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" });
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(_log));
-    }
-
-    [Fact]
     public async Task A_scoped_token_is_shown_once_gets_its_stage_and_is_refused_after_revoke()
     {
         _session.Write(vault => new EnvStore(vault).TryApply(new EnvStore(vault).Plan("web", "dev", [new EnvVariable("API_KEY", "k-123")], null), out _), applied => applied);

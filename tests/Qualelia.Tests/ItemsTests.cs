@@ -450,7 +450,7 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
-    public async Task ANewItemIsCountedInTheSidebarAtOnce()
+    public async Task ANewItemIsCountedInTheSidebarAtOnceAndItsPlaceOpensAgainAfterTheMenusPage()
     {
         var counts = await Headless.Run(() =>
         {
@@ -466,28 +466,13 @@ public sealed class ItemsTests : IDisposable
             shell.Items.NewTitle = "GitHub";
             shell.Items.CreateCommand.Execute(null);
             // The recounted sidebar still marks the place shown.
-            return (before, AllItems(), shell.Items.Rows.Count, (shell.SelectedSidebarRow as PlaceRow)?.Count);
-        });
-        Assert.Equal(("", "1", 1, "1"), counts);
-    }
-
-    [Fact]
-    public async Task ASidebarPlaceOpensAgainAfterTheMenuShowedAnotherPage()
-    {
-        var shown = await Headless.Run(() =>
-        {
-            using var vaults = VaultSetTests.Vaults(_session);
-            using var shell = new ShellViewModel(_session);
-            shell.Serve(vaults);
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            PlaceRow Environments() => shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.Environments);
-            shell.SelectedSidebarRow = Environments();
-            // ☰ qualelia › Settings, as AppCommands goes there.
+            var marked = (shell.SelectedSidebarRow as PlaceRow)?.Count;
+            // ☰ qualelia › Settings, as AppCommands goes there; then the place is clicked again.
             shell.Current = Destinations.Of(DestinationKind.Settings);
-            shell.SelectedSidebarRow = Environments();
-            return shell.Current.Kind;
+            shell.SelectedSidebarRow = shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All);
+            return (before, AllItems(), shell.Items.Rows.Count, marked, shell.Current.Kind);
         });
-        Assert.Equal(DestinationKind.EnvSets, shown);
+        Assert.Equal(("", "1", 1, "1", DestinationKind.Entries), counts);
     }
 
     [Fact]
