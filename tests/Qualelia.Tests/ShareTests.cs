@@ -267,7 +267,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
                 dialog.ShareWholeItem = whole;
                 foreach (var field in dialog.Fields)
                     field.IsChecked = field.Name == "password";
-                (dialog.SelectedExpiry, dialog.SelectedViews, dialog.RequirePassphrase) = (expiry, views, true);
+                (dialog.SelectedExpiry, dialog.SelectedViews, dialog.RequirePassphrase, dialog.Recipient) = (expiry, views, true, "Bob");
                 foreach (var typed in Passphrase)
                     dialog.Passphrase!.Type(typed);
                 await dialog.CreateLinkCommand!.ExecuteAsync(null);
@@ -280,7 +280,7 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
 
         Assert.All(links, link => Assert.True(ShareAddress.TryRead(link, out _), link));
         var sent = ShareService.List(session.Unlocked!).OrderBy(info => info.Views).ToList();
-        Assert.Equal([("password", 1), ("", 3)], sent.Select(info => (info.Field, info.Views)));
+        Assert.Equal([("password", 1, "Bob"), ("", 3, "Bob")], sent.Select(info => (info.Field, info.Views, info.Recipient)));
         Assert.InRange(sent[0].ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(58), TimeSpan.FromMinutes(61));
         Assert.InRange(sent[1].ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromDays(6.9), TimeSpan.FromDays(7.1));
         var (status, _) = await new ShareService(new ShareClient(_transport), new AccountStore(session.Home), TimeProvider.System).StatusAsync(sent[0], default);

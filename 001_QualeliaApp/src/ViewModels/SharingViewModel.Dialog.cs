@@ -93,6 +93,9 @@ internal sealed partial class SharingViewModel : IDisposable
 
     [ObservableProperty] internal partial bool RequirePassphrase { get; set; }
 
+    /// <summary>Who the link is for, as typed; kept in the sender's list only.</summary>
+    [ObservableProperty] internal partial string Recipient { get; set; } = string.Empty;
+
     /// <summary>The passphrase box; sent nowhere, only used to seal.</summary>
     internal SecretField? Passphrase { get; }
 
@@ -140,7 +143,7 @@ internal sealed partial class SharingViewModel : IDisposable
         if (RequirePassphrase && Passphrase?.Compose() is { } typed)
             passphrase.Append(typed);
         var outcome = await _service.CreateAsync(_vault, new ShareRequest(_item, field, SelectedExpiry, SelectedViews,
-            passphrase.Length > 0 ? passphrase : null, null), CancellationToken.None).ConfigureAwait(true);
+            passphrase.Length > 0 ? passphrase : null, Recipient.Trim() is { Length: > 0 } recipient ? recipient : null), CancellationToken.None).ConfigureAwait(true);
         if (!outcome.Ok)
         {
             if (outcome.Failure == ShareFailure.AccountRequired)
