@@ -6,6 +6,9 @@
 using System.Net;
 using System.Net.Sockets;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Qualelia.App;
 using Qualelia.App.Navigation;
 using Qualelia.App.Session;
@@ -338,11 +341,17 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
             var shell = new ShellViewModel(receiver);
             shell.OpenShareLinkCommand.Execute(null);
             var received = shell.Received!;
+            var window = new Window { Content = new ReceiveShareView { DataContext = received } };
+            window.Show();
             received.LinkText = link;
             await received.Peeking;
             foreach (var typed in "not-the-passphrase")
                 received.Passphrase.Type(typed);
-            await received.OpenCommand.ExecuteAsync(null);
+            // Enter in the passphrase box opens, as the dialog's Open does.
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            await (received.OpenCommand.ExecutionTask ?? Task.CompletedTask);
+            window.Close();
             return (received.IsOpened, received.IsError, received.Status);
         });
 

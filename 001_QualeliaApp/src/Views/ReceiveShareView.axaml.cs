@@ -371,6 +371,7 @@ namespace Qualelia.App.Views {
             passphrase.Bind(MaskedInput.SinkProperty, new Binding("Passphrase"));
             passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("Passphrase.MaskedLength"));
             AutomationProperties.SetName(passphrase, Strings.Passphrase);
+            passphrase.Submitted += (_, _) => FormKeys.GetConfirm(dialog)?.Press();
 
             // After opening
             var received = new StackPanel();

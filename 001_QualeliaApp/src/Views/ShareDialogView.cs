@@ -478,6 +478,7 @@ internal sealed partial class ShareDialogView : UserControl
         passphrase.Bind(MaskedInput.MaskedLengthProperty, new Binding("Passphrase.MaskedLength"));
         ToolTip.SetTip(passphrase, Strings.NotStoredSendItAnotherWayThanXdd068f);
         AutomationProperties.SetName(passphrase, Strings.Passphrase);
+        passphrase.Submitted += (_, _) => FormKeys.GetConfirm(dialog)?.Press();
         passphrasePanel.Children.Add(passphrase);
 
         var passphraseHint = new TextBlock { Text = Strings.AtLeast20CharactersSuchAsSixGeneratedWords };
