@@ -74,6 +74,7 @@ internal sealed partial class ReceiveShareView : UserControl
         revealedValue.Bind(RevealedValue.MaskedLengthProperty, new Binding(nameof(ReceivedFieldRow.MaskedLength)));
         revealedValue.Bind(AutomationProperties.NameProperty, new Binding(nameof(ReceivedFieldRow.Label)));
         revealedValue.Bind(RevealedValue.FontFamilyProperty, new DynamicResourceExtension("KpMono"));
+        revealedValue.Bind(RevealedValue.ForegroundProperty, new DynamicResourceExtension("KpTextPrimary"));
         // Width follows the Bounds of the nearest enclosing PressToCopy so a wrapped, shown value
         // fits the button; ClipToBounds then cuts anything larger.
         revealedValue.Bind(Layoutable.WidthProperty, new Binding("Bounds")
