@@ -459,6 +459,25 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task AnItemRestoredFromTheTrashIsCountedInTheSidebar()
+    {
+        AddLogin();
+        _session.Write(vault => vault.RemoveEntry(new EntryName("", "GitHub")), outcome => outcome == DeletionOutcome.Recycled);
+        var count = await Headless.Run(() =>
+        {
+            using var vaults = VaultSetTests.Vaults(_session);
+            using var shell = new ShellViewModel(_session);
+            shell.Serve(vaults);
+            shell.Current = Qualelia.App.Navigation.Destinations.Of(Qualelia.App.Navigation.DestinationKind.Trash);
+            var trash = (TrashViewModel)shell.Content!;
+            trash.Selected = trash.Rows[0];
+            trash.RestoreCommand.Execute(null);
+            return shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All).Count;
+        });
+        Assert.Equal("1", count);
+    }
+
+    [Fact]
     public async Task AnItemKeePassXcAddedIsMergedWithNoOtherItemSaidToHaveChanged()
     {
         var path = Path.Combine(_dir, "kp.kdbx");

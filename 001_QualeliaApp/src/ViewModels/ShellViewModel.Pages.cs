@@ -93,7 +93,7 @@ internal sealed partial class ShellViewModel
                 Content = Items;
                 break;
             case DestinationKind.Trash:
-                Content = new TrashViewModel(Session);
+                Content = new TrashViewModel(Session) { ItemsChanged = Recount };
                 break;
             case DestinationKind.EnvSets:
                 Content = new EnvSetsViewModel(Session, Clipboard, Picker, OpenItem) { ItemsChanged = Recount };

@@ -32,6 +32,9 @@ internal sealed partial class TrashViewModel : ObservableObject
         Read();
     }
 
+    /// <summary>Told after an item comes back; the shell counts its places again.</summary>
+    internal Action? ItemsChanged { get; init; }
+
     internal string Title => Strings.Trash;
     internal string Intro => "Deleted items stay here until you delete them for good or empty the trash.";
     internal IReadOnlyList<SortOption> SortOptions => SortOption.All;
@@ -124,6 +127,7 @@ internal sealed partial class TrashViewModel : ObservableObject
         Notice = Error is null ? $"“{row.Title}” is back." : null;
         Selected = null;
         Read();
+        ItemsChanged?.Invoke();
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
