@@ -148,7 +148,7 @@ public class UnlockTests : IDisposable
 
         Assert.True(session.IsUnlocked);
         Assert.Equal(path, session.VaultPath);
-        Assert.Contains(Directory.GetFiles(backups), kept => File.ReadAllText(kept) == "not the vault any more");
+        Assert.Contains(session.Unlocked!.ReadBackups(), kept => File.ReadAllText(kept.Backup.Path) == "not the vault any more");
     }
 
     [Fact]

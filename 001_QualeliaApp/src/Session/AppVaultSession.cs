@@ -187,7 +187,7 @@ internal sealed class AppVaultSession : IIdleWatched, IDisposable
                 var folder = Path.Combine(Path.GetDirectoryName(full)!, Path.GetFileNameWithoutExtension(full) + ".backups");
                 Directory.CreateDirectory(folder);
                 var now = Clock.GetUtcNow();
-                var copy = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(full)}-before-restore-{now:yyyyMMdd-HHmmss-fff}.kdbx");
+                var copy = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(full)}-{now:yyyyMMdd-HHmmss-fff}.kdbx");
                 File.Copy(full, copy, false);
                 kept = new VaultBackup(copy, now);
             }
