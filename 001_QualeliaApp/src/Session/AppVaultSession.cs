@@ -185,7 +185,7 @@ internal sealed class AppVaultSession : IIdleWatched, IDisposable
             if (File.Exists(full))
             {
                 var folder = Path.Combine(Path.GetDirectoryName(full)!, Path.GetFileNameWithoutExtension(full) + ".backups");
-                Directory.CreateDirectory(folder);
+                VaultFiles.CreateDirectory(folder, true);
                 var now = Clock.GetUtcNow();
                 var copy = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(full)}-{now:yyyyMMdd-HHmmss-fff}.kdbx");
                 File.Copy(full, copy, false);
