@@ -88,7 +88,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     [
         new(60, Strings.OneMinute), new(300, string.Format(Strings.ValueMinutes, 5)),
         new(900, string.Format(Strings.ValueMinutes, 15)), new(1800, string.Format(Strings.ValueMinutes, 30)),
-        new(3600, string.Format(Strings.ValueHours, 1)), new(14400, string.Format(Strings.ValueHours, 4)),
+        new(3600, string.Format(Strings.ValueMinutes, 60)), new(14400, string.Format(Strings.ValueHours, 4)),
     ];
 
     /// <summary>How long the vault stays open untouched.</summary>
