@@ -91,6 +91,7 @@ public sealed partial class Vault
             _db.Close();
             _db = db;
             _pending = false;
+            _backedUp.Clear();
             _failed = false;
             return new VaultRestoreReport(backup.Backup, preserved, already ?? preserved);
         }

@@ -338,8 +338,14 @@ public sealed partial class Vault
         Live.CustomData.Set(DeletedKey, string.Join(';', map.Select(item =>
             item.Key + "@" + item.Value.Ticks.ToString(CultureInfo.InvariantCulture))));
 
-    /// <summary>Keeps the entry's current state in its history, within the vault's limits.</summary>
-    private void Backup(PwEntry entry) => entry.CreateBackup(Live);
+    /// <summary>Keeps the entry's current state in its history, within the vault's limits, once until the next save.</summary>
+    private void Backup(PwEntry entry)
+    {
+        if (_backedUp.Add(entry.Uuid)) entry.CreateBackup(Live);
+    }
+
+    /// <summary>The entries whose state before the unsaved changes is already in their history.</summary>
+    private readonly HashSet<PwUuid> _backedUp = [];
 
     private static string Title(PwEntry entry) => entry.Strings.ReadSafe(PwDefs.TitleField);
 

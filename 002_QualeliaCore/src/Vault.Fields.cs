@@ -159,8 +159,9 @@ public sealed partial class Vault
     private bool KeepInHistory(PwEntry entry)
     {
         var before = entry.LastModificationTime;
+        var earlier = _backedUp.Contains(entry.Uuid);
         Backup(entry);
-        return entry.History.UCount > 0 && entry.History.GetAt(entry.History.UCount - 1).LastModificationTime == before;
+        return earlier || (entry.History.UCount > 0 && entry.History.GetAt(entry.History.UCount - 1).LastModificationTime == before);
     }
 
     private static void Write(PwEntry entry, FieldWrite write)

@@ -245,6 +245,7 @@ public sealed partial class Vault : IDisposable
         }
         _pending = false;
         _failed = false;
+        _backedUp.Clear();
         _savedAt = DateTimeOffset.UtcNow;
     }
 

@@ -169,9 +169,12 @@ public sealed class ItemsTests : IDisposable
         detail.BeginEditCommand.Execute(null);
         var edit = detail.Edit!;
         edit.Username = "bob";
+        edit.TagDraft = "work";
+        edit.AddTagCommand.Execute(null);
         Assert.True(edit.Save(), edit.Error);
         Assert.Equal("bob", detail.Username);
 
+        // One save keeps one revision, whatever it changed.
         var revision = Assert.Single(detail.History.Rows);
         Assert.True(revision.UsernameDiffers);
         detail.History.Selected = revision;
