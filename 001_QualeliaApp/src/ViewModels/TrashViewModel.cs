@@ -66,7 +66,7 @@ internal sealed partial class TrashViewModel : ObservableObject
     [ObservableProperty] internal partial bool IsConfirmingEmpty { get; private set; }
 
     internal string PurgePrompt => $"Delete “{Selected?.Title}” for good? This can't be undone.";
-    internal string EmptyPrompt => $"Delete all {Rows.Count} items in the trash for good? This can't be undone.";
+    internal string EmptyPrompt => $"Delete {(Rows.Count == 1 ? "the item" : $"all {Rows.Count} items")} in the trash for good? This can't be undone.";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasError))]
