@@ -222,7 +222,9 @@ public sealed partial class Vault : IDisposable
                 "." + System.IO.Path.GetFileName(Path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
             try
             {
-                using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write))
+                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using (var file = new FileStream(temp, options))
                 {
                     file.Write(bytes);
                     file.Flush(true);

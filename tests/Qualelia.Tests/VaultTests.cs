@@ -44,6 +44,7 @@ public sealed class VaultTests : IDisposable
         var vault = Create();
         vault.CreateEntryAtPath(Login("Mail"));
         vault.Save();
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(vault.Path));
         using var reopened = Reopen(vault);
         Assert.Equal("s3cret", reopened.Find("Web/Mail")!.Password);
 
