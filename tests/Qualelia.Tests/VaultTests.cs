@@ -215,6 +215,7 @@ public sealed class VaultTests : IDisposable
         var report = vault.RestoreBackup(Assert.Single(vault.ReadBackups()));
         Assert.Equal("before", vault.Find(name)!.Password);
         Assert.NotEqual(report.Restored.Path, report.Preserved.Path);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(vault.Path));
         using var reopened = Reopen(vault);
         Assert.Equal("before", reopened.Find(name)!.Password);
     }
