@@ -481,6 +481,26 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public async Task AnotherVaultOpenedInTheWindowListsItsOwnItems()
+    {
+        AddLogin();
+        var path = Path.Combine(_dir, "kp.kdbx");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "keepass.kdbx"), path);
+        var titles = await Headless.Run(() =>
+        {
+            using var shell = new ShellViewModel(_session);
+            _ = shell.Items;
+            _session.Lock(VaultLockReason.Manual);
+            using (var parts = new VaultKeyParts("kp"u8.ToArray(), null, null, null))
+                _session.Open(path, parts, out _);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            return shell.Items.Rows.Select(row => row.Title).ToList();
+        });
+        Assert.NotEmpty(titles);
+        Assert.DoesNotContain("GitHub", titles);
+    }
+
+    [Fact]
     public async Task AnItemKeePassXcAddedIsMergedWithNoOtherItemSaidToHaveChanged()
     {
         var path = Path.Combine(_dir, "kp.kdbx");

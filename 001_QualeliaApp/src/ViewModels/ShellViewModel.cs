@@ -31,7 +31,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
         Rail = [.. Destinations.Places.Select(place => new NavItem(place) { HasDot = place.Kind == DestinationKind.AgentActivity })];
         Current = Destinations.Of(DestinationKind.Entries);
         WindowTitle = "Qualelia";
-        Session.Opened += OnVaultsChanged;
+        Session.Opened += OnOpened;
         Session.Locked += OnVaultsLocked;
         _watch = new VaultFileWatch(session);
         _watch.Changed += OnChangedOutside;
@@ -206,6 +206,9 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     private void OnVaultsChanged(object? sender, EventArgs e) => UiThread.Post(Refresh);
 
+    /// <summary>The window's vault opened (unlocked, another one chosen, or a backup restored): the page shown reads it again.</summary>
+    private void OnOpened(object? sender, EventArgs e) => UiThread.Post(() => { Refresh(); Paging(Current); });
+
     private void OnVaultsLocked(object? sender, VaultLockReason e) => UiThread.Post(Refresh);
 
     /// <summary>Reads the vaults again: the title, the reload offer and the sidebar.</summary>
@@ -238,7 +241,7 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        Session.Opened -= OnVaultsChanged;
+        Session.Opened -= OnOpened;
         Session.Locked -= OnVaultsLocked;
         _watch.Changed -= OnChangedOutside;
         _watch.Dispose();
