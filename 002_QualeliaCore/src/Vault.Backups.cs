@@ -83,7 +83,7 @@ public sealed partial class Vault
             var db = Load(bytes, Path, Live.MasterKey);
             var temp = Path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
             File.WriteAllBytes(temp, bytes);
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            if (!OperatingSystem.IsWindows()) HomeFiles.MakeOwnerOnly(temp);
             using (_file.EnterScope())
             {
                 File.Move(temp, Path, true);

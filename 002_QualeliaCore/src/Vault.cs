@@ -222,9 +222,7 @@ public sealed partial class Vault : IDisposable
                 "." + System.IO.Path.GetFileName(Path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
             try
             {
-                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-                if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-                using (var file = new FileStream(temp, options))
+                using (var file = HomeFiles.CreateNew(temp))
                 {
                     file.Write(bytes);
                     file.Flush(true);
