@@ -83,6 +83,7 @@ public sealed partial class Vault
             var db = Load(bytes, Path, Live.MasterKey);
             var temp = Path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
             File.WriteAllBytes(temp, bytes);
+            if (!OperatingSystem.IsWindows()) HomeFiles.MakeOwnerOnly(temp);
             using (_file.EnterScope())
             {
                 File.Move(temp, Path, true);
@@ -91,6 +92,7 @@ public sealed partial class Vault
             _db.Close();
             _db = db;
             _pending = false;
+            _backedUp.Clear();
             _failed = false;
             return new VaultRestoreReport(backup.Backup, preserved, already ?? preserved);
         }

@@ -222,7 +222,7 @@ public sealed partial class Vault : IDisposable
                 "." + System.IO.Path.GetFileName(Path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
             try
             {
-                using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write))
+                using (var file = HomeFiles.CreateNew(temp))
                 {
                     file.Write(bytes);
                     file.Flush(true);
@@ -245,6 +245,7 @@ public sealed partial class Vault : IDisposable
         }
         _pending = false;
         _failed = false;
+        _backedUp.Clear();
         _savedAt = DateTimeOffset.UtcNow;
     }
 

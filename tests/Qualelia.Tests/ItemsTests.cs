@@ -170,9 +170,12 @@ public sealed class ItemsTests : IDisposable
         detail.BeginEditCommand.Execute(null);
         var edit = detail.Edit!;
         edit.Username = "bob";
+        edit.TagDraft = "work";
+        edit.AddTagCommand.Execute(null);
         Assert.True(edit.Save(), edit.Error);
         Assert.Equal("bob", detail.Username);
 
+        // One save keeps one revision, whatever it changed.
         var revision = Assert.Single(detail.History.Rows);
         Assert.True(revision.UsernameDiffers);
         detail.History.Selected = revision;
@@ -473,6 +476,45 @@ public sealed class ItemsTests : IDisposable
             return (before, AllItems(), shell.Items.Rows.Count, marked, shell.Current.Kind);
         });
         Assert.Equal(("", "1", 1, "1", DestinationKind.Entries), counts);
+    }
+
+    [Fact]
+    public async Task AnItemRestoredFromTheTrashIsCountedInTheSidebar()
+    {
+        AddLogin();
+        _session.Write(vault => vault.RemoveEntry(new EntryName("", "GitHub")), outcome => outcome == DeletionOutcome.Recycled);
+        var count = await Headless.Run(() =>
+        {
+            using var vaults = VaultSetTests.Vaults(_session);
+            using var shell = new ShellViewModel(_session);
+            shell.Serve(vaults);
+            shell.Current = Qualelia.App.Navigation.Destinations.Of(Qualelia.App.Navigation.DestinationKind.Trash);
+            var trash = (TrashViewModel)shell.Content!;
+            trash.Selected = trash.Rows[0];
+            trash.RestoreCommand.Execute(null);
+            return shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Place == ItemPlace.All).Count;
+        });
+        Assert.Equal("1", count);
+    }
+
+    [Fact]
+    public async Task AnotherVaultOpenedInTheWindowListsItsOwnItems()
+    {
+        AddLogin();
+        var path = Path.Combine(_dir, "kp.kdbx");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "keepass.kdbx"), path);
+        var titles = await Headless.Run(() =>
+        {
+            using var shell = new ShellViewModel(_session);
+            _ = shell.Items;
+            _session.Lock(VaultLockReason.Manual);
+            using (var parts = new VaultKeyParts("kp"u8.ToArray(), null, null, null))
+                _session.Open(path, parts, out _);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            return shell.Items.Rows.Select(row => row.Title).ToList();
+        });
+        Assert.NotEmpty(titles);
+        Assert.DoesNotContain("GitHub", titles);
     }
 
     [Fact]

@@ -32,6 +32,9 @@ internal sealed partial class TrashViewModel : ObservableObject
         Read();
     }
 
+    /// <summary>Told after an item comes back; the shell counts its places again.</summary>
+    internal Action? ItemsChanged { get; init; }
+
     internal string Title => Strings.Trash;
     internal string Intro => "Deleted items stay here until you delete them for good or empty the trash.";
     internal IReadOnlyList<SortOption> SortOptions => SortOption.All;
@@ -63,7 +66,7 @@ internal sealed partial class TrashViewModel : ObservableObject
     [ObservableProperty] internal partial bool IsConfirmingEmpty { get; private set; }
 
     internal string PurgePrompt => $"Delete “{Selected?.Title}” for good? This can't be undone.";
-    internal string EmptyPrompt => $"Delete all {Rows.Count} items in the trash for good? This can't be undone.";
+    internal string EmptyPrompt => $"Delete {(Rows.Count == 1 ? "the item" : $"all {Rows.Count} items")} in the trash for good? This can't be undone.";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasError))]
@@ -124,6 +127,7 @@ internal sealed partial class TrashViewModel : ObservableObject
         Notice = Error is null ? $"“{row.Title}” is back." : null;
         Selected = null;
         Read();
+        ItemsChanged?.Invoke();
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
