@@ -394,7 +394,9 @@ internal sealed class AppCommands
         var replaceTotp = Routed(Strings.ReplaceTheOneTimeCode,
             () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null,
             detail => detail.BeginSetTotpCommand);
-        var removeTotp = Routed(Strings.RemoveTheOneTimeCode, PaneOutOfEdit,
+        // remove, as replace, only where the item has a code.
+        var removeTotp = Routed(Strings.RemoveTheOneTimeCode,
+            () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null,
             detail => detail.BeginRemoveTotpCommand);
         // one entry per kept template kind, each passing its kind as the parameter to the same
         // ChangeKindCommand.
