@@ -15,6 +15,7 @@ using Qualelia.App.ViewModels;
 using Qualelia.App.Theme;
 using Qualelia.App.Views;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Ownership;
 
 namespace Qualelia.App;
 
@@ -53,6 +54,8 @@ public partial class App : Application
             new CalmPermission(_notifications, () => false).Offer();
             RequestNotices = new RequestNotices(_notifications, TimeProvider.System, () => window.IsActive);
             StartVaults(window);
+            // A vault file or qualelia:// link the program was started with.
+            _ = window.Take(HandedFile.HandedBy(desktop.Args ?? [], Environment.CurrentDirectory));
             desktop.Exit += (_, _) => Quit();
         }
         base.OnFrameworkInitializationCompleted();

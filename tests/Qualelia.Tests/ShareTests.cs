@@ -422,6 +422,31 @@ public sealed class ShareTests : IClassFixture<ShareServerFixture>, IDisposable
         Assert.Null(new AccountStore(session.Home).Read());
     }
 
+    /// <summary>The mailed link the app is started with, as the start hands it to the window, completes the Account leaf's waiting sign-in.</summary>
+    [Fact]
+    public async Task TheSignInLinkTheAppIsStartedWithSignsInTheWaitingAccountLeaf()
+    {
+        using var session = OpenSession("link");
+
+        var (end, signedIn) = await Headless.RunAsync(async () =>
+        {
+            var account = new SettingsViewModel(session, new DesktopPreferences(session.Home)).Account;
+            account.SignIn.Email = "lee@example.org";
+            await account.SignIn.SendLinkCommand.ExecuteAsync(null);
+            var window = new MainWindow();
+            window.Join(session, new UnlockViewModel(session, window.Picker), new ShellViewModel(session));
+            var link = File.ReadAllLines(_fixture.Server.MailFile("lee@example.org")).Single(line => line.StartsWith("link: "))[6..];
+            var outcome = (Task<SignInLinkOutcome>)window.Take(HandedFile.HandedBy([link], _dir));
+            var end = (await outcome).End;
+            for (var i = 0; i < 50 && !account.IsSignedIn; i++)
+                await Task.Delay(100);
+            return (end, account.IsSignedIn);
+        });
+
+        Assert.Equal(SignInLinkEnd.Confirmed, end);
+        Assert.True(signedIn);
+    }
+
     [Fact]
     public async Task TheSettingsAccountLeafSendsTheSignInLinkThenOffersCancelAndSendAgain()
     {

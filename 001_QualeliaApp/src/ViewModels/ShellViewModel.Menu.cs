@@ -134,17 +134,18 @@ internal sealed partial class ShellViewModel
 
     private bool CanShare(EntryName? item) => item is not null && Session.IsUnlocked;
 
-    /// <summary>Opens a share link the person pastes, over the page.</summary>
+    /// <summary>Opens a share link over the page: the one <paramref name="address"/> names, else one the person pastes.</summary>
     [RelayCommand]
-    private void OpenShareLink()
+    private void OpenShareLink(ShareAddress? address)
     {
         var transport = ShareClient.CreateTransport();
         var accounts = new AccountStore(Session.Home);
         ReceiveShareViewModel? received = null;
-        received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts), Clipboard,
+        received = new ReceiveShareViewModel(address, new ShareOpener(new ShareClient(transport), accounts), Clipboard,
             () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
             () => { if (Received == received) Received = null; }, Session.Clock,
             new AccountSignIn(new AccountClient(transport), accounts, Session.Clock), (Application.Current as App)?.Terms);
         Received = received;
+        _ = received.StartAsync();
     }
 }

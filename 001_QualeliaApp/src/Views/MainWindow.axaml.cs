@@ -17,7 +17,10 @@ using Avalonia.VisualTree;
 using Qualelia.App.Notifications;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
+using Qualelia.Core.Account;
 using Qualelia.Core.Audit;
+using Qualelia.Core.Ownership;
+using Qualelia.Core.Sharing;
 
 namespace Qualelia.App.Views;
 
@@ -185,6 +188,31 @@ public partial class MainWindow : Window
         _choosing = true;
         _unlock.Offer(path);
         ShowScreen();
+    }
+
+    /// <summary>
+    /// What the program was started with: a vault file is offered to open, a sign-in link confirms the sign-in this
+    /// computer started (waking the one waiting), and a share link opens over the page once the vault is open.
+    /// </summary>
+    internal Task Take(string? handed)
+    {
+        if (handed is null || _session is not { } session || _shell is not { } shell)
+            return Task.CompletedTask;
+        if (!HandedLink.TryParse(handed, out var link))
+            OpenAnother(handed);
+        else if (link.Kind == HandedLinkKind.SignIn)
+            return new AccountSignIn(new AccountClient(ShareClient.CreateTransport()), new AccountStore(session.Home), session.Clock)
+                .ConfirmLinkAsync(link.Id, link.Secret, CancellationToken.None);
+        else if (ShareAddress.TryRead(handed, out var address))
+        {
+            void Open(object? sender, EventArgs e)
+            {
+                session.Opened -= Open;
+                UiThread.Post(() => shell.OpenShareLinkCommand.Execute(address));
+            }
+            session.Opened += Open;
+        }
+        return Task.CompletedTask;
     }
 
     /// <summary>Opens the vault at <paramref name="path"/> beside the others, where there is a set.</summary>
