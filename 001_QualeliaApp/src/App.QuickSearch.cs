@@ -1,6 +1,6 @@
 /*
  * The quick search from anywhere on the desktop: on Linux the X11 chord (QUALELIA_SEARCH_SHORTCUT,
- * e.g. "Ctrl+Alt+K", else the settings' chord, else Ctrl+Shift+Space) opens a QuickSearchWindow over the window's vault,
+ * e.g. "Ctrl+Alt+K", else the settings' chord, else Ctrl+Shift+Space) opens a QuickSearchWindow over the vault shown,
  * searching through its own EntriesViewModel and copying through the shell's clipboard countdown.
  * Enter copies the password and closes it; Ctrl+Enter shows the item in the main window.
  */
@@ -45,10 +45,10 @@ public partial class App
             open.Activate();
             return;
         }
-        if (!shell.Session.IsUnlocked)
+        if (!shell.Shown.IsUnlocked)
             return;
         QuickSearchWindow? shown = null;
-        var model = new QuickSearchViewModel(new EntriesViewModel(shell.Session, shell.Clipboard, shell.Session.Clock), shell.Clipboard,
+        var model = new QuickSearchViewModel(new EntriesViewModel(shell.Shown, shell.Clipboard, shell.Shown.Clock), shell.Clipboard,
             _ => shell.VaultName ?? string.Empty, () => shown?.Close(),
             (item, _) =>
             {

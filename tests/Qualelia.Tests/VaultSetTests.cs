@@ -58,6 +58,38 @@ public class VaultSetTests : IDisposable
 
 
     [Fact]
+    public async Task EachVaultsPlaceInTheSidebarShowsThatVaultsItems()
+    {
+        var work = Created("Work");
+        var home = Created("Home");
+        var titles = await Headless.Run(() =>
+        {
+            var inView = new AppVaultSession(_home);
+            using var vaults = Vaults(inView);
+            var second = vaults.Add(home);
+            using (var parts = new VaultKeyParts("right"u8.ToArray(), null, null, null))
+            {
+                inView.Open(work, parts, out _);
+                second.Session.Open(home, parts, out _);
+            }
+            using var shell = new ShellViewModel(inView);
+            shell.Serve(vaults);
+            Dispatcher.UIThread.RunJobs();
+            shell.Items.Add(ItemTemplate.Login, "GitHub");
+            string Pick(AppVaultSession vault)
+            {
+                shell.SelectedSidebarRow = shell.SidebarRows.OfType<PlaceRow>().Single(row => row.Vault?.Session == vault && row.Place == ItemPlace.All);
+                return string.Join(",", ((EntriesViewModel)shell.Content!).Rows.Select(row => row.Title));
+            }
+            var before = Pick(second.Session);
+            shell.Items.Add(ItemTemplate.Card, "Visa");
+            return (before, Pick(second.Session), Pick(inView));
+        });
+        Assert.Equal(("", "Visa", "GitHub"), titles);
+    }
+
+
+    [Fact]
     public async Task AKnockOnALockedVaultRaisesTheNotice()
     {
         var path = Created("Work");

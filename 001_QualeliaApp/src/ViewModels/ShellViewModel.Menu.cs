@@ -122,17 +122,17 @@ internal sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanShare))]
     private void Share(EntryName? item)
     {
-        if (item is null || Session.Unlocked is not { } vault) return;
+        if (item is null || Shown.Unlocked is not { } vault) return;
         var transport = ShareClient.CreateTransport();
-        var accounts = new AccountStore(Session.Home);
+        var accounts = new AccountStore(Shown.Home);
         SharingViewModel? sharing = null;
-        sharing = new SharingViewModel(new ShareService(new ShareClient(transport), accounts, Session.Clock), vault, Session.Clock,
-            () => Session.Write(_ => true, changed => changed), item, new AccountSignIn(new AccountClient(transport), accounts, Session.Clock),
+        sharing = new SharingViewModel(new ShareService(new ShareClient(transport), accounts, Shown.Clock), vault, Shown.Clock,
+            () => Shown.Write(_ => true, changed => changed), item, new AccountSignIn(new AccountClient(transport), accounts, Shown.Clock),
             Clipboard, () => { if (Sharing == sharing) Sharing = null; sharing?.Dispose(); }, (Application.Current as App)?.Terms);
         Sharing = sharing;
     }
 
-    private bool CanShare(EntryName? item) => item is not null && Session.IsUnlocked;
+    private bool CanShare(EntryName? item) => item is not null && Shown.IsUnlocked;
 
     /// <summary>Opens a share link the person pastes, over the page.</summary>
     [RelayCommand]
@@ -142,7 +142,7 @@ internal sealed partial class ShellViewModel
         var accounts = new AccountStore(Session.Home);
         ReceiveShareViewModel? received = null;
         received = new ReceiveShareViewModel(null, new ShareOpener(new ShareClient(transport), accounts), Clipboard,
-            () => [new SaveInChoice(Session, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
+            () => [new SaveInChoice(Shown, string.Empty, VaultName ?? string.Empty)], (text, _) => ItemsChanged(text),
             () => { if (Received == received) Received = null; }, Session.Clock,
             new AccountSignIn(new AccountClient(transport), accounts, Session.Clock), (Application.Current as App)?.Terms);
         Received = received;

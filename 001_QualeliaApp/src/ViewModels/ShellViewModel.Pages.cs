@@ -1,10 +1,11 @@
 /*
- * The shell's pages for the items: the Entries place shows the EntriesViewModel (kept while the
- * shell lives, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
+ * The shell's pages for the items, each over the vault shown: the one whose place was picked last in
+ * the sidebar, else the window's own. The Entries place shows the EntriesViewModel (kept while that
+ * vault is shown, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
  * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an
  * EnvSetsViewModel. Settings shows a SettingsViewModel over the app's preferences, Diagnostics a
- * DiagnosticsViewModel over the app's crash reporting and the window's vault authority. Activity
+ * DiagnosticsViewModel over the app's crash reporting and the vault's authority. Activity
  * shows the vault's audit log in a LogViewModel; Share links the links this vault sent in a
  * SharingViewModel; Scoped Tokens a ScopedTokensViewModel; Agents an
  * AgentActivityViewModel over the vault's authority, which starts looking for the AI tools on this
@@ -25,16 +26,22 @@ internal sealed partial class ShellViewModel
     private ClipboardCountdown? _clipboard;
     private EntriesViewModel? _items;
 
+    /// <summary>The vault whose place was picked last in the sidebar; null for the window's own.</summary>
+    private AppVaultSession? _picked;
+
+    /// <summary>The vault the pages show: the one whose place was picked in the sidebar, else the window's own.</summary>
+    internal AppVaultSession Shown => _picked ?? Session;
+
     /// <summary>The clipboard every page copies through, with its countdown (Edit › Clear the clipboard now).</summary>
     internal ClipboardCountdown Clipboard => _clipboard ??= new ClipboardCountdown(
         new AvaloniaAppClipboard(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow),
         Session.Clock);
 
-    /// <summary>The open vault's name, as the list screens show it beside their title.</summary>
-    internal string? VaultName => Session.VaultPath is { } path ? System.IO.Path.GetFileNameWithoutExtension(path) : null;
+    /// <summary>The shown vault's name, as the list screens show it beside their title.</summary>
+    internal string? VaultName => Shown.VaultPath is { } path ? System.IO.Path.GetFileNameWithoutExtension(path) : null;
 
-    /// <summary>The items page, made when first shown; after its items change the sidebar counts them again.</summary>
-    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Session, Clipboard, Session.Clock) { ItemsChanged = Recount };
+    /// <summary>The items page of the shown vault, made when first shown; after its items change the sidebar counts them again.</summary>
+    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Shown, Clipboard, Shown.Clock) { ItemsChanged = Recount, Picker = Picker };
 
     /// <summary>Says <paramref name="notice"/> after the vault's items changed off the items screen; the list and the counts follow, as after an edit there.</summary>
     private void ItemsChanged(string notice)
@@ -81,8 +88,8 @@ internal sealed partial class ShellViewModel
         Items.Selected = Items.Rows.FirstOrDefault(row => row.Title == entry.Title && row.GroupPath == entry.GroupPath);
     }
 
-    /// <summary>The authority answering agents for this window's vault, where the window serves a vault set.</summary>
-    private AppAuthority? Authority => Vaults?.All.FirstOrDefault(open => open.Session == Session)?.Authority;
+    /// <summary>The authority answering agents for the shown vault, where the window serves a vault set.</summary>
+    private AppAuthority? Authority => Vaults?.All.FirstOrDefault(open => open.Session == Shown)?.Authority;
 
     partial void Paging(Destination value)
     {
@@ -93,23 +100,23 @@ internal sealed partial class ShellViewModel
                 Content = Items;
                 break;
             case DestinationKind.Trash:
-                Content = new TrashViewModel(Session) { ItemsChanged = Recount };
+                Content = new TrashViewModel(Shown) { ItemsChanged = Recount };
                 break;
             case DestinationKind.EnvSets:
-                Content = new EnvSetsViewModel(Session, Clipboard, Picker, OpenItem) { ItemsChanged = Recount };
+                Content = new EnvSetsViewModel(Shown, Clipboard, Picker, OpenItem) { ItemsChanged = Recount };
                 break;
             case DestinationKind.Recommendations:
-                var recommendations = new RecommendationsViewModel(Session);
+                var recommendations = new RecommendationsViewModel(Shown);
                 recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
                 recommendations.Merged += (_, _) => Items.RefreshChanged();
                 Content = recommendations;
                 break;
-            case DestinationKind.Log when Session.Identity is { } identity:
-                Content = new LogViewModel(QualeliaHome.AuditPath(Session.Home, identity),
-                    () => Session.Unlocked is { } vault ? AuditCheckpointKey.Read(vault, identity) : null, Clipboard, Session.Clock);
+            case DestinationKind.Log when Shown.Identity is { } identity:
+                Content = new LogViewModel(QualeliaHome.AuditPath(Shown.Home, identity),
+                    () => Shown.Unlocked is { } vault ? AuditCheckpointKey.Read(vault, identity) : null, Clipboard, Shown.Clock);
                 break;
             case DestinationKind.Tokens:
-                Content = new ScopedTokensViewModel(Session, Clipboard);
+                Content = new ScopedTokensViewModel(Shown, Clipboard);
                 break;
             case DestinationKind.AgentActivity:
                 if (Authority is not { } answering)
@@ -118,19 +125,19 @@ internal sealed partial class ShellViewModel
                     new Qualelia.Core.Processes.SystemProcessRunner(),
                     () => McpBridgeTargetResult.ForDesktop(AppContext.BaseDirectory, Qualelia.Core.Clients.McpAppImage.ForThisProcess()!,
                         Environment.GetEnvironmentVariable("PATH") ?? string.Empty),
-                    () => Current = Destinations.Of(DestinationKind.Log), Session.Clock);
+                    () => Current = Destinations.Of(DestinationKind.Log), Shown.Clock);
                 Content = agents;
                 _ = agents.LookAsync();
                 break;
             case DestinationKind.Settings when Preferences is not null:
-                Content = new SettingsViewModel(Session, Preferences, Picker, Authority, Clipboard);
+                Content = new SettingsViewModel(Shown, Preferences, Picker, Authority, Clipboard);
                 break;
-            case DestinationKind.Sharing when Session.Unlocked is { } vault:
+            case DestinationKind.Sharing when Shown.Unlocked is { } vault:
                 Content = new SharingViewModel(new Qualelia.Core.Sharing.ShareService(new Qualelia.Core.Sharing.ShareClient(Qualelia.Core.Sharing.ShareClient.CreateTransport()),
-                    new Qualelia.Core.Account.AccountStore(Session.Home), Session.Clock), vault, Session.Clock, () => Session.Write(_ => true, changed => changed));
+                    new Qualelia.Core.Account.AccountStore(Shown.Home), Shown.Clock), vault, Shown.Clock, () => Shown.Write(_ => true, changed => changed));
                 break;
             case DestinationKind.Diagnostics:
-                Content = new DiagnosticsViewModel(Session, System.Environment.GetEnvironmentVariable(Qualelia.Core.Audit.QualeliaHome.Variable),
+                Content = new DiagnosticsViewModel(Shown, System.Environment.GetEnvironmentVariable(Qualelia.Core.Audit.QualeliaHome.Variable),
                     Crashes, Authority, Clipboard);
                 break;
         }

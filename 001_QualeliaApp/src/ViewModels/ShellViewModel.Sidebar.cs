@@ -59,10 +59,10 @@ internal sealed partial class ShellViewModel
         }
     }
 
-    /// <summary>Counts the places of the window's vault again, after its items changed.</summary>
+    /// <summary>Counts the places of the vaults again, after the items of one changed.</summary>
     private void Recount()
     {
-        if (_sections.TryGetValue(Session, out var section))
+        foreach (var section in _sections.Values)
             section.Count();
         RefreshSidebar();
     }
@@ -73,9 +73,14 @@ internal sealed partial class ShellViewModel
             return;
         if (value is VaultRow { Vault.IsLocked: true } row)
             ShowLocked(row.Vault);
-        // A place opens its page: Environments the projects, Trash the trash, the others the items.
+        // A place opens its vault's page: Environments the projects, Trash the trash, the others the items.
         else if (value is PlaceRow place)
         {
+            if (place.Vault?.Session is { } picked && picked != Shown)
+            {
+                _items?.Dispose();
+                (_picked, _items) = (picked, null);
+            }
             var kind = KindOf(place.Place);
             if (Current.Kind == kind) Paging(Current);
             else Current = Destinations.Of(kind);
