@@ -299,6 +299,8 @@ public sealed partial class Vault : IDisposable
         if (!ReferenceEquals(checkpoint.Vault, this))
             throw new ArgumentException("The checkpoint was taken of another vault.", nameof(checkpoint));
         KeePassInterop.Put(Live, checkpoint.Taken);
+        // The history taken back may hold none of the revisions kept since.
+        _backedUp.Clear();
         _pending = checkpoint.WasPending;
         _savedAt = checkpoint.SavedAt;
     }
