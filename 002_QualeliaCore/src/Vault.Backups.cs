@@ -82,8 +82,8 @@ public sealed partial class Vault
             var preserved = already ?? KeepCopy(Path);
             var db = Load(bytes, Path, Live.MasterKey);
             var temp = Path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
-            File.WriteAllBytes(temp, bytes);
-            if (!OperatingSystem.IsWindows()) HomeFiles.MakeOwnerOnly(temp);
+            using (var file = HomeFiles.CreateNew(temp))
+                file.Write(bytes);
             using (_file.EnterScope())
             {
                 File.Move(temp, Path, true);
