@@ -190,7 +190,7 @@ internal sealed partial class QuickSearchViewModel : ObservableObject, IDisposab
     internal void Close() => _done();
 
     /// <summary>
-    /// Reads the first match's entry through <c>_entries.Detail</c> and runs the command it
+    /// Reads the chosen row's entry (the first match when none is) through <c>_entries.Detail</c> and runs the command it
     /// hands back; closes the window once the clipboard took the value, and otherwise says
     /// why, in words.
     /// </summary>
