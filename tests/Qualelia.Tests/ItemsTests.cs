@@ -200,23 +200,12 @@ public sealed class ItemsTests : IDisposable
 
         await row.SaveCommand.ExecuteAsync(null);
         Assert.Equal(content, await File.ReadAllBytesAsync(picker.Destination));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(picker.Destination));
 
         row.RemoveCommand.Execute(null);
         attachments.ConfirmRemoveCommand.Execute(null);
         Assert.Empty(attachments.Rows);
         Assert.Empty(_session.Unlocked!.Attachments(shell.Items.Detail!.Name)!);
-    }
-
-    [Fact]
-    public async Task ASavedAttachmentIsReadableByItsOwnerOnly()
-    {
-        var saved = Path.Combine(_dir, "saved.pem");
-        await File.WriteAllTextAsync(Path.Combine(_dir, "key.pem"), "k");
-        _items.Picker = new TestPicker(saved, Path.Combine(_dir, "key.pem"));
-        var attachments = AddLogin().Attachments;
-        await attachments.AddCommand.ExecuteAsync(null);
-        await Assert.Single(attachments.Rows).SaveCommand.ExecuteAsync(null);
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(saved));
     }
 
     [Fact]
