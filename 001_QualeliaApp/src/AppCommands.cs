@@ -391,13 +391,10 @@ internal sealed class AppCommands
         var addTotp = Routed(Strings.AddOneTimeCode,
             () => PaneOutOfEdit() is { CanAddTotp: true } detail ? detail : null,
             detail => detail.BeginSetTotpCommand);
-        var replaceTotp = Routed(Strings.ReplaceTheOneTimeCode,
-            () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null,
-            detail => detail.BeginSetTotpCommand);
+        Func<EntryDetailViewModel?> withCode = () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null;
+        var replaceTotp = Routed(Strings.ReplaceTheOneTimeCode, withCode, detail => detail.BeginSetTotpCommand);
         // remove, as replace, only where the item has a code.
-        var removeTotp = Routed(Strings.RemoveTheOneTimeCode,
-            () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null,
-            detail => detail.BeginRemoveTotpCommand);
+        var removeTotp = Routed(Strings.RemoveTheOneTimeCode, withCode, detail => detail.BeginRemoveTotpCommand);
         // one entry per kept template kind, each passing its kind as the parameter to the same
         // ChangeKindCommand.
         var changeKind = Folder(Strings.ChangeKind,
