@@ -83,9 +83,14 @@ public class VaultSetTests : IDisposable
             }
             var before = Pick(second.Session);
             shell.Items.Add(ItemTemplate.Card, "Visa");
-            return (before, Pick(second.Session), Pick(inView));
+            var (picked, own) = (Pick(second.Session), Pick(inView));
+            // The picked vault closed: the pages show the window's own again.
+            Pick(second.Session);
+            vaults.Close(second);
+            Dispatcher.UIThread.RunJobs();
+            return (before, picked, own, string.Join(",", ((EntriesViewModel)shell.Content!).Rows.Select(row => row.Title)));
         });
-        Assert.Equal(("", "Visa", "GitHub"), titles);
+        Assert.Equal(("", "Visa", "GitHub", "GitHub"), titles);
     }
 
 

@@ -1,6 +1,6 @@
 /*
  * The shell's pages for the items, each over the vault shown: the one whose place was picked last in
- * the sidebar, else the window's own. The Entries place shows the EntriesViewModel (kept while that
+ * the sidebar while it stays open, else the window's own. The Entries place shows the EntriesViewModel (kept while that
  * vault is shown, read afresh each time it is shown) and Trash a TrashViewModel; both copy through
  * the one ClipboardCountdown the shell holds, over the app window's clipboard. Security shows a
  * RecommendationsViewModel, whose rows open their item on the Entries page, and Environments an

@@ -77,16 +77,20 @@ internal sealed partial class ShellViewModel
         else if (value is PlaceRow place)
         {
             if (place.Vault?.Session is { } picked && picked != Shown)
-            {
-                _items?.Dispose();
-                (_picked, _items) = (picked, null);
-            }
+                Pick(picked);
             var kind = KindOf(place.Place);
             if (Current.Kind == kind) Paging(Current);
             else Current = Destinations.Of(kind);
         }
         else if (value is VaultRow)
             Content = null;
+    }
+
+    /// <summary>The pages show <paramref name="picked"/>'s vault from here on; null for the window's own.</summary>
+    private void Pick(AppVaultSession? picked)
+    {
+        _items?.Dispose();
+        (_picked, _items) = (picked, null);
     }
 
     private static DestinationKind KindOf(ItemPlace place) =>

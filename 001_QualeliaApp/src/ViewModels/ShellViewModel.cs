@@ -210,7 +210,16 @@ internal sealed partial class ShellViewModel : ObservableObject, IDisposable
     /// <summary>The window's vault opened (unlocked, another one chosen, or a backup restored): the page shown reads it again.</summary>
     private void OnOpened(object? sender, EventArgs e) => UiThread.Post(() => { Refresh(); Paging(Current); });
 
-    private void OnVaultsLocked(object? sender, VaultLockReason e) => UiThread.Post(Refresh);
+    /// <summary>A vault locked (or closed): where it was the one picked, the pages show the window's own again.</summary>
+    private void OnVaultsLocked(object? sender, VaultLockReason e) => UiThread.Post(() =>
+    {
+        if (_picked is { IsUnlocked: false })
+        {
+            Pick(null);
+            Paging(Current);
+        }
+        Refresh();
+    });
 
     /// <summary>Reads the vaults again: the title, the reload offer and the sidebar.</summary>
     private void Refresh()
