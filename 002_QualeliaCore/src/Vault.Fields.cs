@@ -91,6 +91,9 @@ public sealed partial class Vault
     public IReadOnlyList<EntryAttachment>? Attachments(EntryName name) =>
         Entry(name) is { } entry ? [.. entry.Binaries.Select(pair => new EntryAttachment(pair.Key, pair.Value.Length))] : null;
 
+    /// <summary>An attachment's content, or null when the entry or attachment is gone.</summary>
+    public byte[]? AttachmentData(EntryName name, string attachment) => Entry(name)?.Binaries.Get(attachment)?.ReadData();
+
     /// <summary>Attaches <paramref name="content"/> as a new attachment; false when the entry is gone or the name is taken.</summary>
     public bool AddAttachment(EntryName name, string attachment, Stream content, out bool kept)
     {

@@ -136,6 +136,23 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task An_attachment_asked_for_by_name_is_named_in_its_window_and_given()
+    {
+        Assert.True(_session.Unlocked!.AddAttachment(new EntryName(string.Empty, "Old"), "note.txt", new MemoryStream("hello"u8.ToArray()), out _));
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Old", "password", "read the note")
+        {
+            Session = session, ClientLabel = "tester", Attachment = "note.txt",
+        }, model =>
+        {
+            Assert.Equal("attachment note.txt", ((ApprovalViewModel)model).Field);
+            Allow(model);
+        }));
+
+        Assert.Equal("ApprovalWindow", window);
+        Assert.Equal((AuditDecision.Granted, "hello"), (((CredentialReply)reply!).Decision, ((CredentialReply)reply!).Value));
+    }
+
+    [Fact]
     public async Task A_name_two_items_answer_to_opens_the_pick_and_the_picked_one_is_given()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("GitHub", "password", "push the fix")

@@ -80,6 +80,7 @@ public sealed class ApproverHandler : IApproverHandler
         var label = request.ClientLabel ?? string.Empty;
         var client = request.ClientName ?? label;
         var field = request.Attachment is null ? request.Field : "attachment";
+        var asked = request.Attachment is null ? field : "attachment " + request.Attachment;
         if (CredentialRequestRules.Check(request.Entry, request.Field, request.Attachment, request.Reason) is { } problem)
         {
             return Denied(AuditMethod.InvalidRequest, $"'{EntryNameSanitizer.Sanitize(problem.Argument, 64).Text}' is not {problem.Rule}");
@@ -99,7 +100,7 @@ public sealed class ApproverHandler : IApproverHandler
                 return Denied(MethodOf(failure), Said(failure, request.Entry));
             }
 
-            var prompt = ApprovalPrompt.For(client, EntryName.Parse(request.Entry), field, request.Reason, label) with
+            var prompt = ApprovalPrompt.For(client, EntryName.Parse(request.Entry), asked, request.Reason, label) with
             {
                 Candidates = [.. items.Select(item => Candidate(item, field))],
             };
@@ -138,7 +139,7 @@ public sealed class ApproverHandler : IApproverHandler
         }
         else
         {
-            var prompt = ApprovalPrompt.For(client, name, field, request.Reason, label) with
+            var prompt = ApprovalPrompt.For(client, name, asked, request.Reason, label) with
             {
                 Protected = isProtected,
                 OffersAlways = AgentNames.IsNamed(label) && item is not null && !live && rules.HasRoom,

@@ -106,6 +106,21 @@ public sealed class VaultCredentialSource : ICredentialSource
         return true;
     }
 
+    public bool TryReadAttachment(EntryName name, string attachment, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out ReleasedField? value, out CredentialFailure failure)
+    {
+        value = null;
+        var vault = _vault();
+        var data = vault?.AttachmentData(name, attachment);
+        failure = vault is null ? CredentialFailure.VaultLocked : data is null ? CredentialFailure.NoSuchField : data.Length == 0 ? CredentialFailure.Empty : CredentialFailure.None;
+        if (failure != CredentialFailure.None)
+        {
+            return false;
+        }
+
+        value = new ReleasedField("attachment", System.Text.Encoding.UTF8.GetString(data!));
+        return true;
+    }
+
     /// <summary>An item of a protected profile ("prod" and the like) always asks a person.</summary>
     public bool RequiresLiveApproval(EntryName name) =>
         Tags(name).Select(ProjectTag.Read).Any(tag => tag.Environment is { } environment && EnvProfileNames.IsProtected(environment));
