@@ -103,6 +103,17 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task A_search_gives_no_username_once_the_rules_turn_usernames_off()
+    {
+        _session.Unlocked!.CreateEntryAtPath(new VaultEntry { Title = "Mail", Username = "alice", Password = "m" });
+        Func<string, object> find = session => new FindRequest([], "mail", null, null, null) { ClientLabel = "tester", Session = session };
+        Assert.Contains("\"alice\"", System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!));
+
+        Assert.True(_host.ChangeRules("every agent", rules => rules with { ShowsUsername = false }).Changed);
+        Assert.DoesNotContain("alice", System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!));
+    }
+
+    [Fact]
     public async Task An_env_request_for_a_project_stage_is_allowed_in_its_window_and_gets_the_values()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EnvRequest

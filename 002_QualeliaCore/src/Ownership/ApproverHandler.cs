@@ -65,7 +65,7 @@ public sealed class ApproverHandler : IApproverHandler
             return ValueTask.FromResult(new FindReply(true, [], "a search names text, a host, a kind, a related item or an environment", true) { Refusal = AuditMethod.InvalidRequest });
         }
 
-        if (!_lister.TryIndex(exposure!, out var index, out _))
+        if (!_lister.TryIndex(exposure!, (_rules.TryRead(out var rules, out _) ? rules : AgentRules.Defaults).ShowsUsername, out var index, out _))
         {
             return ValueTask.FromResult(new FindReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
         }

@@ -169,8 +169,8 @@ public sealed class VaultEntryNameLister
         _vault = vault;
     }
 
-    /// <summary>The entries <paramref name="exposure"/> admits, with the login details a search matches on; false while the vault is locked.</summary>
-    public bool TryIndex(EntryExposure exposure, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<IndexedEntry>? index, out CredentialFailure failure)
+    /// <summary>The entries <paramref name="exposure"/> admits, with the login details a search matches on (the username only where <paramref name="showsUsername"/>); false while the vault is locked.</summary>
+    public bool TryIndex(EntryExposure exposure, bool showsUsername, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<IndexedEntry>? index, out CredentialFailure failure)
     {
         ArgumentNullException.ThrowIfNull(exposure);
         index = null;
@@ -181,8 +181,8 @@ public sealed class VaultEntryNameLister
         }
 
         // Both lists walk the entries outside the recycle bin in vault order, so they pair up one to one.
-        index = AccessIndex.Admitted(vault.ReadTags().Zip(vault.ReadEntries(), static (listed, entry) =>
-            new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, entry.Username.Length > 0 ? entry.Username : null)), exposure);
+        index = AccessIndex.Admitted(vault.ReadTags().Zip(vault.ReadEntries(), (listed, entry) =>
+            new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, showsUsername && entry.Username.Length > 0 ? entry.Username : null)), exposure);
         failure = default;
         return true;
     }
