@@ -147,6 +147,18 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task A_plain_password_is_not_called_protected_and_offers_always_allow()
+    {
+        var (_, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Work/GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" }, model =>
+        {
+            Assert.Equal((false, true), (((ApprovalViewModel)model).Protected, model.OffersAlways));
+            Allow(model);
+        }));
+
+        Assert.Equal("work-pw", ((CredentialReply)reply!).Value);
+    }
+
+    [Fact]
     public async Task An_attachment_asked_for_by_name_is_named_in_its_window_and_given()
     {
         Assert.True(_session.Unlocked!.AddAttachment(new EntryName(string.Empty, "Old"), "note.txt", new MemoryStream("hello"u8.ToArray()), out _));

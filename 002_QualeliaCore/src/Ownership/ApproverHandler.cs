@@ -121,7 +121,6 @@ public sealed class ApproverHandler : IApproverHandler
         }
 
         var item = _source.ItemId(name);
-        var isProtected = _source.IsProtected(name, field);
         var live = _source.RequiresLiveApproval(name);
         AuditMethod method;
         if (Blocked(_source, label, name, field, out var rules, out var decided) is { } blocked)
@@ -141,7 +140,7 @@ public sealed class ApproverHandler : IApproverHandler
         {
             var prompt = ApprovalPrompt.For(client, name, asked, request.Reason, label) with
             {
-                Protected = isProtected,
+                Protected = live,
                 OffersAlways = AgentNames.IsNamed(label) && item is not null && !live && rules.HasRoom,
             };
             var answer = await _gate.AskAsync(ApprovalGate.FieldKey(EntryHandle.For(name), field), prompt, cancellationToken, asker).ConfigureAwait(false);
@@ -214,7 +213,7 @@ public sealed class ApproverHandler : IApproverHandler
         Group = EntryNameSanitizer.SanitizePath(item.Name.GroupPath).Text,
         Username = item.Username.Length > 0 ? EntryNameSanitizer.Sanitize(item.Username, 128).Text : string.Empty,
         Url = item.Url.Length > 0 ? EntryNameSanitizer.Sanitize(item.Url, 256).Text : string.Empty,
-        Protected = _source.IsProtected(item.Name, field),
+        Protected = _source.RequiresLiveApproval(item.Name),
     };
 
     private static AuditMethod MethodOf(CredentialFailure failure) => failure switch
