@@ -176,6 +176,17 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task A_one_time_code_allowed_in_its_window_is_the_current_code()
+    {
+        Assert.True(_session.Unlocked!.SetFields(new EntryName(string.Empty, "Old"), [new FieldWrite(Qualelia.Core.Totp.TotpSpec.OtpField, "otpauth://totp/x?secret=JBSWY3DPEHPK3PXP", true)]));
+        var (_, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Old", "totp", "sign in") { Session = session, ClientLabel = "tester" }, Allow));
+
+        var credential = Assert.IsType<CredentialReply>(reply);
+        Assert.Matches("^[0-9]{6}$", credential.Value);
+        Assert.InRange(credential.CodeSeconds, 1, 30);
+    }
+
+    [Fact]
     public async Task A_name_two_items_answer_to_opens_the_pick_and_the_picked_one_is_given()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("GitHub", "password", "push the fix")

@@ -85,8 +85,11 @@ public sealed class VaultCredentialSource : ICredentialSource
         };
         if (field == "totp")
         {
-            failure = CredentialFailure.NoCode;
-            return false;
+            using var spec = Totp.TotpSpec.Read((vault.Fields(name) ?? []).Where(held => Totp.TotpSpec.IsSourceField(held.Name)).ToDictionary(held => held.Name, held => held.Value, StringComparer.Ordinal), out _);
+            var code = spec?.Code(_clock);
+            value = code is null ? null : new ReleasedField(field, code.Value) { CurrentFor = code.Remaining };
+            failure = code is null ? CredentialFailure.NoCode : CredentialFailure.None;
+            return code is not null;
         }
 
         if (text is null)
