@@ -103,6 +103,17 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task A_search_gives_no_username_once_the_rules_turn_usernames_off()
+    {
+        _session.Unlocked!.CreateEntryAtPath(new VaultEntry { Title = "Mail", Username = "alice", Password = "m" });
+        Func<string, object> find = session => new FindRequest([], "mail", null, null, null) { ClientLabel = "tester", Session = session };
+        Assert.Contains("\"alice\"", System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!));
+
+        Assert.True(_host.ChangeRules("every agent", rules => rules with { ShowsUsername = false }).Changed);
+        Assert.DoesNotContain("alice", System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!));
+    }
+
+    [Fact]
     public async Task An_env_request_for_a_project_stage_is_allowed_in_its_window_and_gets_the_values()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EnvRequest
@@ -133,6 +144,46 @@ public sealed class PromptTests : IDisposable
         var run = Assert.IsType<RunReply>(reply);
         Assert.Equal((EnvOutcome.Resolved, AuditMethod.Prompt, true), (run.Set.Outcome, run.Method, run.Recorded));
         Assert.Equal(2, run.Set.Variables.Count);
+    }
+
+    [Fact]
+    public async Task A_plain_password_is_not_called_protected_and_offers_always_allow()
+    {
+        var (_, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Work/GitHub", "password", "deploy") { Session = session, ClientLabel = "tester" }, model =>
+        {
+            Assert.Equal((false, true), (((ApprovalViewModel)model).Protected, model.OffersAlways));
+            Allow(model);
+        }));
+
+        Assert.Equal("work-pw", ((CredentialReply)reply!).Value);
+    }
+
+    [Fact]
+    public async Task An_attachment_asked_for_by_name_is_named_in_its_window_and_given()
+    {
+        Assert.True(_session.Unlocked!.AddAttachment(new EntryName(string.Empty, "Old"), "note.txt", new MemoryStream("hello"u8.ToArray()), out _));
+        var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Old", "password", "read the note")
+        {
+            Session = session, ClientLabel = "tester", Attachment = "note.txt",
+        }, model =>
+        {
+            Assert.Equal("attachment note.txt", ((ApprovalViewModel)model).Field);
+            Allow(model);
+        }));
+
+        Assert.Equal("ApprovalWindow", window);
+        Assert.Equal((AuditDecision.Granted, "hello"), (((CredentialReply)reply!).Decision, ((CredentialReply)reply!).Value));
+    }
+
+    [Fact]
+    public async Task A_one_time_code_allowed_in_its_window_is_the_current_code()
+    {
+        Assert.True(_session.Unlocked!.SetFields(new EntryName(string.Empty, "Old"), [new FieldWrite(Qualelia.Core.Totp.TotpSpec.OtpField, "otpauth://totp/x?secret=JBSWY3DPEHPK3PXP", true)]));
+        var (_, reply) = await Headless.RunAsync(() => AskAsync(session => new CredentialRequest("Old", "totp", "sign in") { Session = session, ClientLabel = "tester" }, Allow));
+
+        var credential = Assert.IsType<CredentialReply>(reply);
+        Assert.Matches("^[0-9]{6}$", credential.Value);
+        Assert.InRange(credential.CodeSeconds, 1, 30);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public sealed class ApproverHandler : IApproverHandler
             return ValueTask.FromResult(new FindReply(true, [], "a search names text, a host, a kind, a related item or an environment", true) { Refusal = AuditMethod.InvalidRequest });
         }
 
-        if (!_lister.TryIndex(exposure!, out var index, out _))
+        if (!_lister.TryIndex(exposure!, (_rules.TryRead(out var rules, out _) ? rules : AgentRules.Defaults).ShowsUsername, out var index, out _))
         {
             return ValueTask.FromResult(new FindReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
         }
@@ -80,6 +80,7 @@ public sealed class ApproverHandler : IApproverHandler
         var label = request.ClientLabel ?? string.Empty;
         var client = request.ClientName ?? label;
         var field = request.Attachment is null ? request.Field : "attachment";
+        var asked = request.Attachment is null ? field : "attachment " + request.Attachment;
         if (CredentialRequestRules.Check(request.Entry, request.Field, request.Attachment, request.Reason) is { } problem)
         {
             return Denied(AuditMethod.InvalidRequest, $"'{EntryNameSanitizer.Sanitize(problem.Argument, 64).Text}' is not {problem.Rule}");
@@ -99,7 +100,7 @@ public sealed class ApproverHandler : IApproverHandler
                 return Denied(MethodOf(failure), Said(failure, request.Entry));
             }
 
-            var prompt = ApprovalPrompt.For(client, EntryName.Parse(request.Entry), field, request.Reason, label) with
+            var prompt = ApprovalPrompt.For(client, EntryName.Parse(request.Entry), asked, request.Reason, label) with
             {
                 Candidates = [.. items.Select(item => Candidate(item, field))],
             };
@@ -120,7 +121,6 @@ public sealed class ApproverHandler : IApproverHandler
         }
 
         var item = _source.ItemId(name);
-        var isProtected = _source.IsProtected(name, field);
         var live = _source.RequiresLiveApproval(name);
         AuditMethod method;
         if (Blocked(_source, label, name, field, out var rules, out var decided) is { } blocked)
@@ -138,9 +138,9 @@ public sealed class ApproverHandler : IApproverHandler
         }
         else
         {
-            var prompt = ApprovalPrompt.For(client, name, field, request.Reason, label) with
+            var prompt = ApprovalPrompt.For(client, name, asked, request.Reason, label) with
             {
-                Protected = isProtected,
+                Protected = live,
                 OffersAlways = AgentNames.IsNamed(label) && item is not null && !live && rules.HasRoom,
             };
             var answer = await _gate.AskAsync(ApprovalGate.FieldKey(EntryHandle.For(name), field), prompt, cancellationToken, asker).ConfigureAwait(false);
@@ -213,7 +213,7 @@ public sealed class ApproverHandler : IApproverHandler
         Group = EntryNameSanitizer.SanitizePath(item.Name.GroupPath).Text,
         Username = item.Username.Length > 0 ? EntryNameSanitizer.Sanitize(item.Username, 128).Text : string.Empty,
         Url = item.Url.Length > 0 ? EntryNameSanitizer.Sanitize(item.Url, 256).Text : string.Empty,
-        Protected = _source.IsProtected(item.Name, field),
+        Protected = _source.RequiresLiveApproval(item.Name),
     };
 
     private static AuditMethod MethodOf(CredentialFailure failure) => failure switch

@@ -85,8 +85,11 @@ public sealed class VaultCredentialSource : ICredentialSource
         };
         if (field == "totp")
         {
-            failure = CredentialFailure.NoCode;
-            return false;
+            using var spec = Totp.TotpSpec.Read((vault.Fields(name) ?? []).Where(held => Totp.TotpSpec.IsSourceField(held.Name)).ToDictionary(held => held.Name, held => held.Value, StringComparer.Ordinal), out _);
+            var code = spec?.Code(_clock);
+            value = code is null ? null : new ReleasedField(field, code.Value) { CurrentFor = code.Remaining };
+            failure = code is null ? CredentialFailure.NoCode : CredentialFailure.None;
+            return code is not null;
         }
 
         if (text is null)
@@ -103,6 +106,21 @@ public sealed class VaultCredentialSource : ICredentialSource
 
         value = new ReleasedField(field, text);
         failure = CredentialFailure.None;
+        return true;
+    }
+
+    public bool TryReadAttachment(EntryName name, string attachment, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out ReleasedField? value, out CredentialFailure failure)
+    {
+        value = null;
+        var vault = _vault();
+        var data = vault?.AttachmentData(name, attachment);
+        failure = vault is null ? CredentialFailure.VaultLocked : data is null ? CredentialFailure.NoSuchField : data.Length == 0 ? CredentialFailure.Empty : CredentialFailure.None;
+        if (failure != CredentialFailure.None)
+        {
+            return false;
+        }
+
+        value = new ReleasedField("attachment", System.Text.Encoding.UTF8.GetString(data!));
         return true;
     }
 
@@ -154,8 +172,8 @@ public sealed class VaultEntryNameLister
         _vault = vault;
     }
 
-    /// <summary>The entries <paramref name="exposure"/> admits, with the login details a search matches on; false while the vault is locked.</summary>
-    public bool TryIndex(EntryExposure exposure, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<IndexedEntry>? index, out CredentialFailure failure)
+    /// <summary>The entries <paramref name="exposure"/> admits, with the login details a search matches on (the username only where <paramref name="showsUsername"/>); false while the vault is locked.</summary>
+    public bool TryIndex(EntryExposure exposure, bool showsUsername, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<IndexedEntry>? index, out CredentialFailure failure)
     {
         ArgumentNullException.ThrowIfNull(exposure);
         index = null;
@@ -166,8 +184,8 @@ public sealed class VaultEntryNameLister
         }
 
         // Both lists walk the entries outside the recycle bin in vault order, so they pair up one to one.
-        index = AccessIndex.Admitted(vault.ReadTags().Zip(vault.ReadEntries(), static (listed, entry) =>
-            new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, entry.Username.Length > 0 ? entry.Username : null)), exposure);
+        index = AccessIndex.Admitted(vault.ReadTags().Zip(vault.ReadEntries(), (listed, entry) =>
+            new IndexedEntry(listed, entry.Kind, Browser.WebOrigin.TryReadItem(entry.Url, out var origin) ? origin : null, showsUsername && entry.Username.Length > 0 ? entry.Username : null)), exposure);
         failure = default;
         return true;
     }
