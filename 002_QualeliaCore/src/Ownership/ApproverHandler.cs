@@ -65,7 +65,7 @@ public sealed class ApproverHandler : IApproverHandler
             return ValueTask.FromResult(new FindReply(true, [], "a search names text, a host, a kind, a related item or an environment", true) { Refusal = AuditMethod.InvalidRequest });
         }
 
-        if (!_lister.TryIndex(exposure!, (_rules.TryRead(out var rules, out _) ? rules : AgentRules.Defaults).ShowsUsername, out var index, out _))
+        if (!_lister.TryIndex(exposure!, Rules().ShowsUsername, out var index, out _))
         {
             return ValueTask.FromResult(new FindReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
         }
@@ -181,13 +181,16 @@ public sealed class ApproverHandler : IApproverHandler
         }
     }
 
+    /// <summary>The agent rules as stored, or the defaults where none can be read.</summary>
+    private AgentRules Rules() => _rules.TryRead(out var read, out _) ? read : AgentRules.Defaults;
+
     /// <summary>
     /// Why the agent rules block <paramref name="label"/> from <paramref name="field"/> of <paramref name="name"/>, or null
     /// when they do not; with the rules read and what they decided.
     /// </summary>
     internal string? Blocked(ICredentialSource source, string label, EntryName name, string field, out AgentRules rules, out DecidedRule decided)
     {
-        rules = _rules.TryRead(out var read, out _) ? read : AgentRules.Defaults;
+        rules = Rules();
         decided = rules.Decide(label, source.ItemId(name), field, FieldCategories.Of(field, source.Tags(name), source.IsProtected(name, field)));
         return decided.Rule == CategoryRule.Block
             ? $"the rules block {field} of {ApprovalPrompt.Shown(name)} for {(AgentNames.IsNamed(label) ? label : "agents")}"
