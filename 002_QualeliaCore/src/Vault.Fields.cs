@@ -5,6 +5,7 @@
  */
 using KeePassLib;
 using KeePassLib.Security;
+using Qualelia.Core.Totp;
 
 namespace Qualelia.Core;
 
@@ -15,6 +16,13 @@ public sealed partial class Vault
 
     /// <summary>The entry's custom fields, or null when there is no such entry.</summary>
     public IReadOnlyList<EntryField>? Fields(EntryName name) => Entry(name) is { } entry ? CustomFields(entry) : null;
+
+    /// <summary>The entry's one-time code, read from the fields that define it; null when it has none or they are refused.</summary>
+    internal TotpSpec? TotpSpecOf(EntryName name)
+    {
+        var fields = (Fields(name) ?? []).Where(field => TotpSpec.IsSourceField(field.Name)).ToDictionary(field => field.Name, field => field.Value, StringComparer.Ordinal);
+        return fields.Count == 0 ? null : TotpSpec.Read(fields, out _);
+    }
 
     /// <summary>Writes custom fields (a null value removes one); false when there is no such entry.</summary>
     public bool SetFields(EntryName name, IReadOnlyList<FieldWrite> fields)

@@ -102,11 +102,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
         OnPropertyChanged(string.Empty);
     }
 
-    private TotpSpec? ReadTotp(Vault vault)
-    {
-        var fields = (vault.Fields(Name) ?? []).Where(field => TotpSpec.IsSourceField(field.Name)).ToDictionary(field => field.Name, field => field.Value, StringComparer.Ordinal);
-        return fields.Count == 0 ? null : TotpSpec.Read(fields, out _);
-    }
+    private TotpSpec? ReadTotp(Vault vault) => vault.TotpSpecOf(Name);
 
     /// <summary>The current one-time code, read from the vault now; null when there is none.</summary>
     internal string? ReadTotpCode()

@@ -85,7 +85,7 @@ public sealed class VaultCredentialSource : ICredentialSource
         };
         if (field == "totp")
         {
-            using var spec = Totp.TotpSpec.Read((vault.Fields(name) ?? []).Where(held => Totp.TotpSpec.IsSourceField(held.Name)).ToDictionary(held => held.Name, held => held.Value, StringComparer.Ordinal), out _);
+            using var spec = vault.TotpSpecOf(name);
             var code = spec?.Code(_clock);
             value = code is null ? null : new ReleasedField(field, code.Value) { CurrentFor = code.Remaining };
             failure = code is null ? CredentialFailure.NoCode : CredentialFailure.None;
