@@ -250,20 +250,24 @@ public sealed partial class Vault : IDisposable
     }
 
     /// <summary>Copies the file at <paramref name="source"/> among this vault's backups.</summary>
-    private VaultBackup KeepCopy(string source)
+    private VaultBackup KeepCopy(string source) => KeepCopy(source, DateTimeOffset.UtcNow);
+
+    /// <summary>Copies the vault file at <paramref name="path"/> among its backups, named for <paramref name="now"/>.</summary>
+    public static VaultBackup KeepCopy(string path, DateTimeOffset now)
     {
-        var now = DateTimeOffset.UtcNow;
-        var folder = BackupFolder;
+        var folder = BackupFolderOf(path);
         VaultFiles.CreateDirectory(folder, true);
         var target = System.IO.Path.Combine(folder,
-            System.IO.Path.GetFileNameWithoutExtension(Path) + "-" + now.ToString("yyyyMMdd-HHmmss-fff", System.Globalization.CultureInfo.InvariantCulture) + ".kdbx");
-        File.Copy(source, target, false);
+            System.IO.Path.GetFileNameWithoutExtension(path) + "-" + now.ToString("yyyyMMdd-HHmmss-fff", System.Globalization.CultureInfo.InvariantCulture) + ".kdbx");
+        File.Copy(path, target, false);
         return new VaultBackup(target, now);
     }
 
     /// <summary>The folder beside the vault that holds its backups.</summary>
-    public string BackupFolder =>
-        System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path)!, System.IO.Path.GetFileNameWithoutExtension(Path) + ".backups");
+    public string BackupFolder => BackupFolderOf(Path);
+
+    private static string BackupFolderOf(string path) =>
+        System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path)!, System.IO.Path.GetFileNameWithoutExtension(path) + ".backups");
 
     /// <summary>How the open vault stands against its file.</summary>
     public VaultSaveState SaveState()

@@ -183,14 +183,7 @@ internal sealed class AppVaultSession : IIdleWatched, IDisposable
         {
             VaultBackup? kept = null;
             if (File.Exists(full))
-            {
-                var folder = Path.Combine(Path.GetDirectoryName(full)!, Path.GetFileNameWithoutExtension(full) + ".backups");
-                VaultFiles.CreateDirectory(folder, true);
-                var now = Clock.GetUtcNow();
-                var copy = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(full)}-{now:yyyyMMdd-HHmmss-fff}.kdbx");
-                File.Copy(full, copy, false);
-                kept = new VaultBackup(copy, now);
-            }
+                kept = Vault.KeepCopy(full, Clock.GetUtcNow());
             File.Copy(backup, full, true);
             Install(full, claim, Vault.Open(full, key));
             return kept;
