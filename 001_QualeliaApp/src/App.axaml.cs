@@ -3,12 +3,15 @@
  * and disposes them in order when the app quits.
  */
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform;
 using Qualelia.App.Globalization;
 using Qualelia.App.Notifications;
+using Qualelia.App.Resources;
 using Qualelia.App.Session;
 using Qualelia.App.Terms;
 using Qualelia.App.ViewModels;
@@ -105,6 +108,28 @@ public partial class App : Application
         Serving(window, preferences, unlock, shell);
         QuickSearching(window, shell);
         _idle = new IdleWatcher(window, _watched, () => preferences.LockWhenMinimized, LockMinimized);
+        Tray(window, preferences);
+    }
+
+    /// <summary>The tray icon while the settings keep Qualelia there: Open (or a click) brings the window back, Quit Qualelia quits.</summary>
+    private void Tray(MainWindow window, DesktopPreferences preferences)
+    {
+        void Open()
+        {
+            window.Show();
+            window.Activate();
+        }
+        var tray = new TrayIcon
+        {
+            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://qualelia-app/Assets/qualelia.ico"))),
+            ToolTipText = "Qualelia",
+            Menu = AppMenu.Native([new AppCommand(Strings.Open, [], () => true, Open),
+                new AppCommand(Strings.QuitQualelia, [], () => true, () => (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown())]),
+            IsVisible = preferences.StaysInTray,
+        };
+        tray.Clicked += (_, _) => Open();
+        preferences.Changed += (_, _) => tray.IsVisible = preferences.StaysInTray;
+        TrayIcon.SetIcons(this, [tray]);
     }
 
     /// <summary>The global quick search shortcut, where the desktop offers one (App.QuickSearch.cs).</summary>

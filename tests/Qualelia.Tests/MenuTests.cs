@@ -1,7 +1,7 @@
 // The application menu as the main window joins it (AppCommands over the window's session and
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, About
-// Qualelia opens the About window, View › Zoom In scales the main window's content, and the quick search's Ctrl+Enter shows its item there.
+// Qualelia opens the About window, File › Close window only hides the window while Settings keep Qualelia in the tray, View › Zoom In scales the main window's content, and the quick search's Ctrl+Enter shows its item there.
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -36,10 +36,10 @@ public sealed class MenuTests : IDisposable
     }
 
     /// <summary>The main window joined as the app joins it, shown over the open vault.</summary>
-    private (MainWindow Window, ShellViewModel Shell) Open()
+    private (MainWindow Window, ShellViewModel Shell) Open(DesktopPreferences? preferences = null)
     {
         var window = new MainWindow();
-        var shell = new ShellViewModel(_session, window.OpenAnother);
+        var shell = new ShellViewModel(_session, window.OpenAnother) { Preferences = preferences };
         window.Join(_session, new UnlockViewModel(_session, window.Picker), shell);
         window.Show();
         return (window, shell);
@@ -121,6 +121,29 @@ public sealed class MenuTests : IDisposable
             return version;
         });
         Assert.Equal(AboutWindow.Version, version);
+    }
+
+    [Fact]
+    public async Task CloseWindowHidesTheWindowWhileKeptInTheTrayAndClosesItOtherwise()
+    {
+        var (hidden, closedInTray, closedOtherwise) = await Headless.Run(() =>
+        {
+            var preferences = new DesktopPreferences(_session.Home);
+            var (window, _) = Open(preferences);
+            var closed = false;
+            window.Closed += (_, _) => closed = true;
+            var settings = new SettingsViewModel(_session, preferences) { StayInTray = true };
+            Command(window, Strings.FileMenu, Strings.CloseWindow).Run();
+            var hidden = !window.IsVisible;
+            var closedInTray = closed;
+            settings.StayInTray = false;
+            window.Show();
+            Command(window, Strings.FileMenu, Strings.CloseWindow).Run();
+            return (hidden, closedInTray, closed);
+        });
+        Assert.True(hidden);
+        Assert.False(closedInTray);
+        Assert.True(closedOtherwise);
     }
 
     [Fact]

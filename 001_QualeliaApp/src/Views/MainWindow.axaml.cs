@@ -66,6 +66,14 @@ public partial class MainWindow : Window
         shell.ChooseImportFile = () => (Picker as StorageVaultFilePicker)?.PickExportAsync() ?? Task.FromResult<string?>(null);
         shell.GeneratorRequested += (_, _) => OpenGenerator();
         KeyDown += OnChord;
+        // While the settings keep Qualelia in the tray, closing hides the window and the app runs on; quitting still closes it.
+        Closing += (_, e) =>
+        {
+            if (e.CloseReason != WindowCloseReason.WindowClosing || shell.Preferences?.StaysInTray != true)
+                return;
+            e.Cancel = true;
+            Hide();
+        };
         AddHandler(ContextRequestedEvent, OnContextRequested);
         JoinMenu();
         ShowScreen();
