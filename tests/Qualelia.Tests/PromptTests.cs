@@ -114,6 +114,22 @@ public sealed class PromptTests : IDisposable
     }
 
     [Fact]
+    public async Task A_host_search_shows_origins_and_links_only_once_the_rules_turn_hosts_on()
+    {
+        _session.Unlocked!.CreateEntryAtPath(new VaultEntry { Title = "Repo", Url = "https://github.com/", Password = "r" });
+        _session.Unlocked!.CreateEntryAtPath(new VaultEntry { Title = "Gist", Url = "https://gist.github.com/", Password = "g" });
+        Func<string, object> find = session => new FindRequest([], string.Empty, "github.com", null, null) { ClientLabel = "tester", Session = session };
+        var hidden = System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!);
+        Assert.Contains("\"Gist\"", hidden);
+        Assert.DoesNotContain("https://", hidden);
+
+        Assert.True(_host.ChangeRules("every agent", rules => rules with { ShowsLinkedHosts = true }).Changed);
+        var shown = System.Text.Encoding.UTF8.GetString((await ExchangeAsync(find))!);
+        Assert.Contains("https://gist.github.com", shown);
+        Assert.Contains("\"site\"", shown);
+    }
+
+    [Fact]
     public async Task An_env_request_for_a_project_stage_is_allowed_in_its_window_and_gets_the_values()
     {
         var (window, reply) = await Headless.RunAsync(() => AskAsync(session => new EnvRequest

@@ -65,12 +65,19 @@ public sealed class ApproverHandler : IApproverHandler
             return ValueTask.FromResult(new FindReply(true, [], "a search names text, a host, a kind, a related item or an environment", true) { Refusal = AuditMethod.InvalidRequest });
         }
 
-        if (!_lister.TryIndex(exposure!, Rules().ShowsUsername, out var index, out _))
+        var rules = Rules();
+        if (!_lister.TryIndex(exposure!, rules.ShowsUsername, out var index, out _))
         {
             return ValueTask.FromResult(new FindReply(false, [], "the vault is locked", true) { Refusal = AuditMethod.VaultLocked });
         }
 
+        // A host still matches by the item's site; only the reply leaves out origins and links while the rules hide them.
         var found = AccessIndex.Find(index, request.Query);
+        if (!rules.ShowsLinkedHosts)
+        {
+            found = [.. found.Select(item => new FoundAccess(item.Entry with { Origin = null }, []))];
+        }
+
         return ValueTask.FromResult(new FindReply(true, found, string.Empty, found.Count < AccessIndex.MaximumResults) { Projects = AccessIndex.Projects(found, index) });
     }
 
