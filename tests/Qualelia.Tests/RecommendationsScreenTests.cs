@@ -1,9 +1,11 @@
 // The security page over an unlocked session: findings grouped on the page, a dismissal kept after
 // the vault is locked and opened again, a conflicted copy reviewed and merged, the key-derivation
-// advice taken, a lost tag restored and keys in notes moved, all through RecommendationsViewModel.
+// advice taken, a lost tag restored, keys in notes moved and expiries reminded of as far as Settings
+// says, all through RecommendationsViewModel.
 using KeePassLib;
 using KeePassLib.Keys;
 using KeePassLib.Serialization;
+using Qualelia.App;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
@@ -74,6 +76,20 @@ public sealed class RecommendationsScreenTests : IDisposable
             return (groups, first);
         });
         Assert.Equal((2, "Mail"), shown);
+    }
+
+    [Fact]
+    public void ExpiresSoonReachesAsFarAsTheSavedExpiryRemindersAndOffShowsNone()
+    {
+        CreateVault();
+        Add("Card", "T7#qLx!9vR2@mW5$zK8&pN3^");
+        _session.Unlocked!.SetExpiry(EntryName.Parse("Web/Card"), DateTimeOffset.UtcNow.AddDays(20));
+        var settings = new SettingsViewModel(_session, new DesktopPreferences(_session.Home));
+
+        settings.ExpiryReminder = settings.ExpiryReminderChoices.Single(choice => choice.Days == 30);
+        Assert.Equal(["Expires soon"], new RecommendationsViewModel(_session).ReminderGroups.Select(group => group.Heading));
+        settings.ExpiryReminder = settings.ExpiryReminderChoices.Single(choice => choice.Days == 0);
+        Assert.Empty(new RecommendationsViewModel(_session).ReminderGroups);
     }
 
     [Fact]

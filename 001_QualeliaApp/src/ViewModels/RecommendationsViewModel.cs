@@ -14,6 +14,7 @@ using Qualelia.App.Session;
 using Qualelia.Core;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Recommendations;
+using Qualelia.Core.Settings;
 
 namespace Qualelia.App.ViewModels;
 
@@ -37,8 +38,8 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
 
     internal TimeProvider Clock { get; }
 
-    /// <summary>How many days ahead an expiry is reminded of.</summary>
-    internal int ExpiryDays { get; init; } = 7;
+    /// <summary>How many days ahead an expiry is reminded of: Settings › Expiry reminders as saved, 0 for off.</summary>
+    internal int ExpiryDays => AppSettings.Load(QualeliaHome.SettingsPath(_session.Home)).ExpiryReminderDays;
 
     /// <summary>Asked to open an item (its place in the vault); <c>true</c> when to edit its password.</summary>
     internal event EventHandler<(EntryName Entry, bool ChangePassword)>? OpenRequested;
@@ -174,10 +175,11 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
                 .Select(group => new PasswordGroup(PasswordRow.Heading(group.Key), PasswordRow.Reason(group.Key),
                     [.. group.Select(finding => new PasswordRow(this, finding, IsDismissed(finding.EntryUuid, finding.Problem.ToString(), finding.Key)))])),
         ];
+        var expiryDays = ExpiryDays;
         ReminderGroups =
         [
-            .. ItemReminderCheck.Scan(vault, now, ExpiryDays).GroupBy(reminder => reminder.Reason).OrderBy(group => group.Key)
-                .Select(group => new ReminderGroup(ReminderRow.Heading(group.Key), ReminderRow.Reason(group.Key, ExpiryDays),
+            .. ItemReminderCheck.Scan(vault, now, expiryDays).GroupBy(reminder => reminder.Reason).OrderBy(group => group.Key)
+                .Select(group => new ReminderGroup(ReminderRow.Heading(group.Key), ReminderRow.Reason(group.Key, expiryDays),
                     [.. group.Select(reminder => new ReminderRow(this, reminder, IsDismissed(reminder.EntryUuid, "reminder", reminder.Key)))])),
         ];
         OnPropertyChanged(nameof(IsEmpty));
