@@ -64,7 +64,7 @@ public sealed class ItemsTests : IDisposable
         Assert.Empty(_items.Rows);
         Assert.True(_items.ListEmptyOffersClearSearch);
         _items.ClearSearchCommand.Execute(null);
-        Assert.Equal(["GitHub", "Visa"], _items.Rows.Select(row => row.Title));
+        Assert.Equal(["Visa", "GitHub"], _items.Rows.Select(row => row.Title));
     }
 
     [Fact]
@@ -330,9 +330,9 @@ public sealed class ItemsTests : IDisposable
             // Its sort menu opens, and a choice orders the list.
             PickSort(window, "Title");
             window.Close();
-            return (rows, trash.Sort);
+            return (rows, trash.Table.SortText);
         });
-        Assert.Equal((1, SortOrder.Title), count);
+        Assert.Equal((1, "trash:title:asc"), count);
     }
 
     [Fact]
@@ -362,8 +362,8 @@ public sealed class ItemsTests : IDisposable
     [Fact]
     public async Task QuickSearchCopiesTheRowTheArrowsChose()
     {
-        AddLogin("GitHub one", "first");
         AddLogin("GitHub two", "second");
+        AddLogin("GitHub one", "first");
         var quick = new QuickSearchViewModel(new EntriesViewModel(_session, _clipboard, _clock), _clipboard, _ => "v", () => { }, (_, _) => { });
         quick.Search = "github";
         quick.MoveChoice(1);

@@ -1,7 +1,8 @@
 /*
  * The items screen: the open vault's entries as rows, narrowed by Search (title, group, username,
- * URL, tags) and ordered by Sort; the chosen row's detail (Detail), its editor (Detail.Edit), and
- * the item commands: add from a template, duplicate, delete to the trash with one step of undo.
+ * URL, tags) and ordered by the window's items table (Table); the chosen row's detail (Detail), its
+ * editor (Detail.Edit), and the item commands: add from a template, duplicate, delete to the trash
+ * with one step of undo.
  * Reads go to the session's unlocked vault, writes through AppVaultSession.Write so each one is
  * saved; a write that fails leaves its sentence in Error.
  */
@@ -19,7 +20,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
 {
     private RecycledEntryId? _undo;
 
-    internal EntriesViewModel(AppVaultSession session, ClipboardCountdown clipboard, TimeProvider? clock = null)
+    internal EntriesViewModel(AppVaultSession session, ClipboardCountdown clipboard, TimeProvider? clock = null, TableState? table = null)
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(clipboard);
@@ -27,6 +28,8 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         Clipboard = clipboard;
         Clock = clock ?? TimeProvider.System;
         Activity = new EntryActivity(Clock);
+        Table = table ?? TableStates.NewItems();
+        Table.OrderChanged += Refresh;
         Refresh();
     }
 
@@ -34,6 +37,9 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal ClipboardCountdown Clipboard { get; }
     internal TimeProvider Clock { get; }
     internal EntryActivity Activity { get; }
+
+    /// <summary>The items table's order; the window's own where the shell made this screen.</summary>
+    internal TableState Table { get; }
 
     /// <summary>The file dialogs the chosen item's attachments ask for; set by the shell.</summary>
     internal IVaultFilePicker? Picker { get; set; }
@@ -48,13 +54,10 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal IReadOnlyList<TemplateChoice> Templates => TemplateChoice.All;
 
     /// <summary>The choices of the sort menu.</summary>
-    internal IReadOnlyList<SortOption> SortOptions => SortOption.All;
+    internal IReadOnlyList<TableColumn> SortOptions => Table.Columns;
 
     [ObservableProperty]
     internal partial string Search { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    internal partial SortOrder Sort { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ListEmptyNote), nameof(ListEmptyOffersClearSearch), nameof(IsEmpty))]
@@ -97,8 +100,6 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     internal bool CanUndo => _undo is not null;
 
     partial void OnSearchChanged(string value) => Refresh();
-
-    partial void OnSortChanged(SortOrder value) => Refresh();
 
     partial void OnSelectedChanged(EntryRow? value)
     {
@@ -154,12 +155,14 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
         }
         // Read before the rows change: the list drops its selection with its rows, and says so.
         var chosen = Selected;
-        Rows = Sort switch
+        Rows = [.. TableSorting.Sorted(rows, Table.Order, (row, column) => column switch
         {
-            SortOrder.Modified => [.. rows.OrderByDescending(row => row.ModifiedTicks ?? 0)],
-            SortOrder.Username => [.. rows.OrderBy(row => row.Username, StringComparer.CurrentCultureIgnoreCase)],
-            _ => [.. rows.OrderBy(row => row.Title, StringComparer.CurrentCultureIgnoreCase)],
-        };
+            TableStates.Title => new SortValue(row.Title),
+            TableStates.Username => new SortValue(row.Username),
+            TableStates.Url => new SortValue(row.Url),
+            TableStates.LastUsed => SortValue.At(row.LastUsedTicks),
+            _ => SortValue.At(row.ModifiedTicks),
+        }, (left, right) => TableSorting.CompareText(left.Title, right.Title))];
         Selected = chosen is null ? null : Rows.FirstOrDefault(row => row.Uuid == chosen.Uuid);
     }
 
@@ -202,7 +205,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     private void ClearSearch() => Search = string.Empty;
 
     [RelayCommand]
-    private void SortBy(SortOption option) => Sort = option.Order;
+    private void SortBy(TableColumn column) => Table.Press(column.Key);
 
     /// <summary>Opens the new-item sheet on a login.</summary>
     [RelayCommand]
@@ -330,6 +333,7 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
+        Table.OrderChanged -= Refresh;
         Detail?.Dispose();
         Detail = null;
     }

@@ -54,8 +54,11 @@ internal sealed partial class ShellViewModel
     [ObservableProperty]
     internal partial bool IsWaitingForTouch { get; set; }
 
-    /// <summary>The table on the page whose order View › Reset List Order resets; set by the page that shows one.</summary>
-    internal TableState? TableInView { get; set; }
+    /// <summary>The window's tables: the one order of its items and trash lists, kept with the window's layout.</summary>
+    internal TableStates Tables { get; } = new();
+
+    /// <summary>The table on the page whose order View › Reset List Order resets: the items' or the trash's, while its page shows.</summary>
+    internal TableState? TableInView => Content switch { EntriesViewModel items => items.Table, TrashViewModel trash => trash.Table, _ => null };
 
     /// <summary>Asks the window to open the generator.</summary>
     internal event EventHandler? GeneratorRequested;

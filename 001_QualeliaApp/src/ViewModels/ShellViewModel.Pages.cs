@@ -41,7 +41,7 @@ internal sealed partial class ShellViewModel
     internal string? VaultName => Shown.VaultPath is { } path ? System.IO.Path.GetFileNameWithoutExtension(path) : null;
 
     /// <summary>The items page of the shown vault, made when first shown; after its items change the sidebar counts them again.</summary>
-    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Shown, Clipboard, Shown.Clock) { ItemsChanged = Recount, Picker = Picker };
+    internal EntriesViewModel Items => _items ??= new EntriesViewModel(Shown, Clipboard, Shown.Clock, Tables.Items) { ItemsChanged = Recount, Picker = Picker };
 
     /// <summary>Says <paramref name="notice"/> after the vault's items changed off the items screen; the list and the counts follow, as after an edit there.</summary>
     private void ItemsChanged(string notice)
@@ -91,6 +91,9 @@ internal sealed partial class ShellViewModel
     /// <summary>The authority answering agents for the shown vault, where the window serves a vault set.</summary>
     private AppAuthority? Authority => Vaults?.All.FirstOrDefault(open => open.Session == Shown)?.Authority;
 
+    /// <summary>A trash page left stops following the window's trash table.</summary>
+    partial void OnContentChanged(object? oldValue, object? newValue) => (oldValue as TrashViewModel)?.Dispose();
+
     partial void Paging(Destination value)
     {
         switch (value.Kind)
@@ -100,7 +103,7 @@ internal sealed partial class ShellViewModel
                 Content = Items;
                 break;
             case DestinationKind.Trash:
-                Content = new TrashViewModel(Shown) { ItemsChanged = Recount };
+                Content = new TrashViewModel(Shown, Tables.Trash) { ItemsChanged = Recount };
                 break;
             case DestinationKind.EnvSets:
                 Content = new EnvSetsViewModel(Shown, Clipboard, Picker, OpenItem) { ItemsChanged = Recount };

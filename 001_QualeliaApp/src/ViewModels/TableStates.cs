@@ -99,16 +99,14 @@ internal sealed class TableStates
     private IEnumerable<TableState> All { get { return [Items, Trash, Log]; } }
 
     /// <summary>Folds the stored order and widths back in, dropping widths that are out of range.</summary>
-    internal static TableStates Read(string? sorts, string? widths)
+    internal void Read(string? sorts, string? widths)
     {
-        TableStates states = new();
-        foreach (TableState table in states.All)
+        foreach (TableState table in All)
         {
             // Sorts and widths are looked up separately, so a table can get one back without the
             // other.
             table.Restore(Part(sorts, ',', table.Id), Numbers(Part(widths, ';', table.Id)));
         }
-        return states;
     }
 
     private static string? Joined(char separator, IEnumerable<string?> parts)

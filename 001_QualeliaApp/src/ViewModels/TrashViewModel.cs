@@ -1,8 +1,8 @@
 /*
- * The trash: the items the vault's recycle bin holds, newest first, with the chosen one's detail.
- * Restore puts it back where it was deleted from (or at the top level); Delete for good and Empty
- * trash each ask first (AskPurge/AskEmpty, then Purge/Empty or Cancel). Writes go through the
- * session and end in Read.
+ * The trash: the items the vault's recycle bin holds, in the window's trash table's order (newest
+ * first unless another is chosen), with the chosen one's detail. Restore puts it back where it was
+ * deleted from (or at the top level); Delete for good and Empty trash each ask first
+ * (AskPurge/AskEmpty, then Purge/Empty or Cancel). Writes go through the session and end in Read.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -21,14 +21,16 @@ internal sealed record TrashRow(EntryName Name, string Id, string Title, string 
 }
 
 /// <summary>The trash screen.</summary>
-internal sealed partial class TrashViewModel : ObservableObject
+internal sealed partial class TrashViewModel : ObservableObject, IDisposable
 {
     private readonly AppVaultSession _session;
 
-    internal TrashViewModel(AppVaultSession session)
+    internal TrashViewModel(AppVaultSession session, TableState? table = null)
     {
         ArgumentNullException.ThrowIfNull(session);
         _session = session;
+        Table = table ?? TableStates.NewTrash();
+        Table.OrderChanged += Read;
         Read();
     }
 
@@ -37,10 +39,10 @@ internal sealed partial class TrashViewModel : ObservableObject
 
     internal string Title => Strings.Trash;
     internal string Intro => "Deleted items stay here until you delete them for good or empty the trash.";
-    internal IReadOnlyList<SortOption> SortOptions => SortOption.All;
+    internal IReadOnlyList<TableColumn> SortOptions => Table.Columns;
 
-    [ObservableProperty]
-    internal partial SortOrder Sort { get; set; } = SortOrder.Modified;
+    /// <summary>The trash table's order; the window's own where the shell made this screen.</summary>
+    internal TableState Table { get; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEmpty), nameof(EmptyText), nameof(EmptyPrompt))]
@@ -80,8 +82,6 @@ internal sealed partial class TrashViewModel : ObservableObject
 
     internal bool HasNotice => Notice is not null;
 
-    partial void OnSortChanged(SortOrder value) => Read();
-
     /// <summary>Reads the trash again from the vault.</summary>
     internal void Read()
     {
@@ -99,14 +99,18 @@ internal sealed partial class TrashViewModel : ObservableObject
             return new TrashRow(name, entry.Uuid ?? string.Empty, EntryNameSanitizer.Sanitize(entry.Title, 128).Text,
                 from, from.Length == 0 || groups.Contains(from), vault.ReadTimes(name)?.Modified);
         });
-        Rows = Sort == SortOrder.Title ? [.. rows.OrderBy(row => row.Title, StringComparer.CurrentCultureIgnoreCase)]
-            : [.. rows.OrderByDescending(row => row.Deleted)];
+        Rows = [.. TableSorting.Sorted(rows, Table.Order, (row, column) => column switch
+        {
+            TableStates.Title => new SortValue(row.Title),
+            TableStates.DeletedFrom => new SortValue(row.FolderName),
+            _ => SortValue.At(row.Deleted?.UtcTicks),
+        }, (left, right) => TableSorting.CompareText(left.Title, right.Title))];
         var chosen = Selected;
         Selected = chosen is null ? null : Rows.FirstOrDefault(row => row.Id == chosen.Id);
     }
 
     [RelayCommand]
-    private void SortBy(SortOption option) => Sort = option.Order;
+    private void SortBy(TableColumn column) => Table.Press(column.Key);
 
     internal IRelayCommand SortCommand => SortByCommand;
 
@@ -168,4 +172,7 @@ internal sealed partial class TrashViewModel : ObservableObject
         Selected = null;
         Read();
     }
+
+    /// <summary>Stops following the window's trash table, once the page is left.</summary>
+    public void Dispose() => Table.OrderChanged -= Read;
 }

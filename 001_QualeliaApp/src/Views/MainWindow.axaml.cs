@@ -6,6 +6,7 @@
  * them is open. The menu button carries the application's menus (AppCommands, made into a flyout
  * by AppMenu); their chords are answered here, right-clicking a row opens its menu, and Escape
  * leaves an unlock screen opened over a vault that is still open. Its content follows the interface zoom.
+ * Join lays it out as it was kept last (place, size, mode, sidebar, zoom, the lists' order), and it keeps that as it closes.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -20,6 +21,7 @@ using Qualelia.App.ViewModels;
 using Qualelia.Core.Account;
 using Qualelia.Core.Audit;
 using Qualelia.Core.Ownership;
+using Qualelia.Core.Settings;
 using Qualelia.Core.Sharing;
 
 namespace Qualelia.App.Views;
@@ -68,7 +70,33 @@ public partial class MainWindow : Window
         KeyDown += OnChord;
         AddHandler(ContextRequestedEvent, OnContextRequested);
         JoinMenu();
+        Lay(shell);
+        Closing += (_, _) => KeepLayout();
         ShowScreen();
+    }
+
+    /// <summary>Lays the window out as it was kept last: place, size, mode, sidebar, zoom and the lists' order.</summary>
+    private void Lay(ShellViewModel shell)
+    {
+        if (shell.Preferences?.Current.Window is not { } kept)
+            return;
+        Position = new PixelPoint(kept.X, kept.Y);
+        Width = kept.Width;
+        Height = kept.Height;
+        WindowState = kept.Mode switch { WindowMode.Maximized => WindowState.Maximized, WindowMode.FullScreen => WindowState.FullScreen, _ => WindowState.Normal };
+        shell.SidebarHidden = kept.SidebarHidden;
+        InterfaceZoom.Set(kept.ZoomPercent);
+        shell.Tables.Read(kept.TableSorts, kept.TableWidths);
+    }
+
+    /// <summary>Keeps the window's layout for the next start, as it closes.</summary>
+    private void KeepLayout()
+    {
+        if (_shell is not { Preferences: { } preferences } shell)
+            return;
+        preferences.KeepWindow(new WindowLayout(Position.X, Position.Y, (int)ClientSize.Width, (int)ClientSize.Height,
+            WindowState switch { WindowState.Maximized => WindowMode.Maximized, WindowState.FullScreen => WindowMode.FullScreen, _ => WindowMode.Normal },
+            shell.SidebarHidden, InterfaceZoom.Percent, shell.Tables.SortsText, shell.Tables.WidthsText));
     }
 
     /// <summary>The application's commands, as this window's menu and chords reach them.</summary>
