@@ -1,7 +1,8 @@
 // The application menu as the main window joins it (AppCommands over the window's session and
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, About
-// Qualelia opens the About window, View › Zoom In scales the main window's content, and the quick search's Ctrl+Enter shows its item there.
+// Qualelia opens the About window, View › Zoom In scales the main window's content, the quick search's Ctrl+Enter shows its item there,
+// the window's layout and the items' order come back after a restart, and View › Reset List Order puts the items back newest first.
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -36,10 +37,10 @@ public sealed class MenuTests : IDisposable
     }
 
     /// <summary>The main window joined as the app joins it, shown over the open vault.</summary>
-    private (MainWindow Window, ShellViewModel Shell) Open()
+    private (MainWindow Window, ShellViewModel Shell) Open(DesktopPreferences? preferences = null)
     {
         var window = new MainWindow();
-        var shell = new ShellViewModel(_session, window.OpenAnother);
+        var shell = new ShellViewModel(_session, window.OpenAnother) { Preferences = preferences };
         window.Join(_session, new UnlockViewModel(_session, window.Picker), shell);
         window.Show();
         return (window, shell);
@@ -155,5 +156,48 @@ public sealed class MenuTests : IDisposable
             return shell.Items.Selected?.Title;
         });
         Assert.Equal("GitHub", shown);
+    }
+
+    [Fact]
+    public async Task TheWindowsLayoutAndTheItemsOrderComeBackAfterARestart()
+    {
+        var back = await Headless.Run(() =>
+        {
+            var (window, shell) = Open(new DesktopPreferences(_session.Home));
+            (window.Width, window.Height) = (1000, 700);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            InterfaceZoom.Enlarge();
+            shell.ToggleSidebar();
+            shell.Items.SortByCommand.Execute(TableStates.ItemColumns[0]);
+            window.Close();
+            InterfaceZoom.ActualSize();
+            (window, shell) = Open(new DesktopPreferences(_session.Home));
+            var back = (window.ClientSize, InterfaceZoom.Percent, shell.SidebarHidden, shell.Items.Table.SortText);
+            InterfaceZoom.ActualSize();
+            window.Close();
+            return back;
+        });
+        Assert.Equal((new Avalonia.Size(1000, 700), 125, true, "items:title:asc"), back);
+    }
+
+    [Fact]
+    public async Task ResetListOrderPutsTheItemsBackNewestFirst()
+    {
+        foreach (var title in new[] { "Alpha", "Bravo" })
+            _session.Write(vault => { vault.CreateEntryAtPath(new VaultEntry { Title = title }); return true; }, made => made);
+        var reset = await Headless.Run(() =>
+        {
+            var (window, shell) = Open();
+            var command = Command(window, Strings.ViewMenu, Strings.ResetListOrder);
+            string Titles() => string.Join(",", shell.Items.Rows.Select(row => row.Title));
+            var before = (command.CanRun(), Titles());
+            shell.Items.SortByCommand.Execute(TableStates.ItemColumns[0]);
+            var chosen = (command.CanRun(), Titles());
+            command.Run();
+            var after = (command.CanRun(), Titles());
+            window.Close();
+            return (before, chosen, after);
+        });
+        Assert.Equal(((false, "Bravo,Alpha"), (true, "Alpha,Bravo"), (false, "Bravo,Alpha")), reset);
     }
 }
