@@ -131,6 +131,10 @@ public sealed partial class Vault
     /// <summary>The group a trashed entry was deleted from, or null when it is not in the trash.</summary>
     public string? TrashedFrom(EntryName trashed) => Entry(trashed)?.CustomData.Get(TrashedFromKey);
 
+    /// <summary>When a trashed entry went to the trash (its last move), or null when it is not in the trash.</summary>
+    public DateTimeOffset? TrashedAt(EntryName trashed) =>
+        Entry(trashed) is { } entry && IsTrash(entry.ParentGroup!) ? Utc(entry.LocationChanged) : null;
+
     /// <summary>Moves an entry out of the recycle bin to the group it was removed from (or the root when that is gone).</summary>
     public RestoreOutcome RestoreEntry(EntryName trashed)
     {

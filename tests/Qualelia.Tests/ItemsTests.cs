@@ -153,6 +153,21 @@ public sealed class ItemsTests : IDisposable
     }
 
     [Fact]
+    public void TheTrashListsTheItemDeletedLastFirstWithWhenItWasDeleted()
+    {
+        AddLogin("Bravo");
+        AddLogin("Alpha");
+        foreach (var title in new[] { "Alpha", "Bravo" })
+        {
+            _items.Selected = _items.Rows.Single(row => row.Title == title);
+            _items.DeleteCommand.Execute(null);
+        }
+        var trash = new TrashViewModel(_session);
+        Assert.Equal(["Bravo", "Alpha"], trash.Rows.Select(row => row.Title));
+        Assert.DoesNotContain("Changed", trash.Rows[0].DeletedWhen);
+    }
+
+    [Fact]
     public void UndoBringsBackTheItemJustDeleted()
     {
         AddLogin();

@@ -17,7 +17,7 @@ internal sealed record TrashRow(EntryName Name, string Id, string Title, string 
 {
     internal string Subtitle => FolderName.Length == 0 ? "Top level" : FolderName;
     internal string? SubtitleTip => FolderExists ? null : Strings.ComesBackAtTheTopLevel;
-    internal string DeletedWhen => Deleted is { } when ? UseText.Changed(when) : string.Empty;
+    internal string DeletedWhen => UseText.LocalMinute(Deleted);
 }
 
 /// <summary>The trash screen.</summary>
@@ -97,7 +97,7 @@ internal sealed partial class TrashViewModel : ObservableObject, IDisposable
             var name = EntryName.Of(entry) with { Uuid = entry.Uuid };
             var from = vault.TrashedFrom(name) ?? string.Empty;
             return new TrashRow(name, entry.Uuid ?? string.Empty, EntryNameSanitizer.Sanitize(entry.Title, 128).Text,
-                from, from.Length == 0 || groups.Contains(from), vault.ReadTimes(name)?.Modified);
+                from, from.Length == 0 || groups.Contains(from), vault.TrashedAt(name));
         });
         Rows = [.. TableSorting.Sorted(rows, Table.Order, (row, column) => column switch
         {
