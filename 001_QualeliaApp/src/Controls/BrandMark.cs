@@ -20,7 +20,7 @@ internal sealed class BrandMark : Control
     public override void Render(DrawingContext context)
     {
         var side = Math.Min(Bounds.Width, Bounds.Height);
-        var brush = this.FindResource("KpAccentText") as IBrush ?? Brushes.SteelBlue;
+        var brush = this.FindResource(ActualThemeVariant, "KpAccentText") as IBrush ?? Brushes.SteelBlue;
         context.DrawRectangle(brush, null, new Rect(0, 0, side, side), side / 4.5, side / 4.5);
         var hole = Brushes.White;
         context.DrawEllipse(hole, null, new Point(side / 2, side * 0.42), side * 0.13, side * 0.13);

@@ -161,7 +161,7 @@ internal sealed class Monogram : Control
             Size >= _largeFrom ? "KpRadiusLargeTile" : "KpRadiusTile")!;
         var tile = new Rect(
             (Bounds.Width - Size) / 2, (Bounds.Height - Size) / 2, Size, Size);
-        var brush = this.FindResource("KpMonogram" + Hue(Id).ToString(CultureInfo.InvariantCulture)) as IBrush;
+        var brush = Brush("KpMonogram" + Hue(Id).ToString(CultureInfo.InvariantCulture));
 
         // The known services bring their brand geometry on the brand ground.
         if (Mark?.Service is { } service
@@ -199,7 +199,7 @@ internal sealed class Monogram : Control
         // Two or more characters get a smaller font. At Size 30, one letter is round(12.9) = 13
         // and two are round(11.1) = 11.
         var text = new FormattedText(initials, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-            typeface, Math.Round(Size * (initials.Length > 1 ? 0.37 : 0.43)), this.FindResource("KpOnMonogram") as IBrush);
+            typeface, Math.Round(Size * (initials.Length > 1 ? 0.37 : 0.43)), Brush("KpOnMonogram"));
         context.DrawText(text, new Point(
             tile.X + (Size - text.Width) / 2, tile.Y + (Size - text.Height) / 2));
     }
@@ -230,7 +230,7 @@ internal sealed class Monogram : Control
         // is then drawn in KpTextPrimary below.
         context.DrawRectangle(ink is { } bare
             ? new SolidColorBrush(brand)
-            : this.FindResource("KpBgActive") as IBrush, null, new RoundedRect(tile, radius));
+            : Brush("KpBgActive"), null, new RoundedRect(tile, radius));
 
         // At Size 30 the mark is 16.2 units wide, the factor is 0.675 and the mark is inset by 6.9
         // on each side.
@@ -243,7 +243,7 @@ internal sealed class Monogram : Control
         {
             context.DrawGeometry(ink is { } painted
                 ? new SolidColorBrush(painted)
-                : this.FindResource("KpTextPrimary") as IBrush, null, glyph);
+                : Brush("KpTextPrimary"), null, glyph);
         }
     }
 
@@ -260,13 +260,16 @@ internal sealed class Monogram : Control
         // The width is divided by the factor so it comes out as max(1.5, Size/20) on screen after
         // scaling. At Size 30 the factor is 0.7, so 1.5/0.7 ≈ 2.14 units gives 1.5 pixels. At Size
         // 60 it gives 3 pixels.
-        var pen = new Pen(this.FindResource("KpOnMonogram") as IBrush, Math.Max(1.5, Size / 20) / factor,
+        var pen = new Pen(Brush("KpOnMonogram"), Math.Max(1.5, Size / 20) / factor,
             lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
         using (context.PushTransform(Matrix.CreateScale(factor, factor) * Matrix.CreateTranslation(origin.X, origin.Y)))
         {
             context.DrawGeometry(null, pen, outline);
         }
     }
+
+    /// <summary>A brush of the theme this tile shows in: the Kp brushes stand in the theme's dictionary.</summary>
+    private IBrush? Brush(string key) => this.FindResource(ActualThemeVariant, key) as IBrush;
 
     /// <summary>
     /// The tile is given a NoneAutomationPeer, so the letter or glyph it draws is not offered to
