@@ -79,6 +79,18 @@ public sealed class RecommendationsScreenTests : IDisposable
     }
 
     [Fact]
+    public void ChangePasswordOpensTheItemInItsEditor()
+    {
+        CreateVault();
+        Add("Mail", "abc");
+        using var shell = new ShellViewModel(_session);
+        shell.Current = Qualelia.App.Navigation.Destinations.Of(Qualelia.App.Navigation.DestinationKind.Recommendations);
+        ((RecommendationsViewModel)shell.Content!).PasswordGroups[0].Rows[0].ChangePasswordCommand.Execute(null);
+        Assert.Equal("Mail", shell.Items.Detail?.Name.Title);
+        Assert.True(shell.Items.Detail!.IsEditing);
+    }
+
+    [Fact]
     public void ExpiresSoonReachesAsFarAsTheSavedExpiryRemindersAndOffShowsNone()
     {
         CreateVault();

@@ -81,7 +81,7 @@ internal sealed partial class ShellViewModel
         Items.BeginAddOfKindCommand.Execute(template);
     }
 
-    /// <summary>The items page, with the item chosen (the security page's rows open their item so).</summary>
+    /// <summary>The items page, with the item chosen (the security page's rows open their item so, and its Change password in its editor).</summary>
     private void OpenItem(Qualelia.Core.EntryName entry)
     {
         Current = Destinations.Of(DestinationKind.Entries);
@@ -110,7 +110,12 @@ internal sealed partial class ShellViewModel
                 break;
             case DestinationKind.Recommendations:
                 var recommendations = new RecommendationsViewModel(Shown);
-                recommendations.OpenRequested += (_, opening) => OpenItem(opening.Entry);
+                recommendations.OpenRequested += (_, opening) =>
+                {
+                    OpenItem(opening.Entry);
+                    if (opening.ChangePassword)
+                        Items.Detail?.EditCommand.Execute(null);
+                };
                 recommendations.Merged += (_, _) => Items.RefreshChanged();
                 Content = recommendations;
                 break;
