@@ -5,7 +5,8 @@
 // .env moved in (git's ignore check for real); a .env file imported into a stage; a stage and the
 // project renamed and deleted; a malformed project tag found and fixed; the page's writes and a
 // terminal's allowed edit followed by the shell's sidebar counts (and the edit by the open page); and
-// the screen's view built from its pieces showing the project in its list.
+// the screen's view built from its pieces showing the project in its list, and its delete question
+// with its buttons inside the window.
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -320,5 +321,22 @@ public sealed class EnvScreenTests : IDisposable
             return shown;
         });
         Assert.Contains("api", names);
+    }
+
+    [Fact]
+    public async Task ProjectDeleteQuestionKeepsItsButtonInTheWindow()
+    {
+        var sets = NewProject("api");
+        sets.OpenProject!.BeginDeleteCommand.Execute(null);
+        var (right, width) = await Headless.Run(() =>
+        {
+            var window = new Window { Content = new EnvSetsView { DataContext = sets }, Width = 800, Height = 600 };
+            window.Show();
+            var delete = window.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("danger") && button.IsEffectivelyVisible);
+            var edge = Avalonia.VisualExtensions.TranslatePoint(delete, new Avalonia.Point(delete.Bounds.Width, 0), window)!.Value.X;
+            window.Close();
+            return (edge, window.Width);
+        });
+        Assert.True(right <= width, $"Delete ends at {right} in a {width} window");
     }
 }

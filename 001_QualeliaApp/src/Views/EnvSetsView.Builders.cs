@@ -300,9 +300,9 @@ internal sealed partial class EnvSetsView
         return box;
     }
 
-    private static StackPanel Row(params Control[] children)
+    private static WrapPanel Row(params Control[] children)
     {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var row = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
         row.Children.AddRange(children);
         return row;
     }
