@@ -2,8 +2,11 @@
 // 1Password CSV, Bitwarden JSON, a 1Password 1PUX built here) and a KeePass database made through Vault, each
 // with two items landing in an unlocked vault; what is skipped is reported; a malformed file is
 // refused with its reason; a KeePass database chosen in File › Import from Another App opens its
-// own import in the shell, asks its password and lands its items.
+// own import in the shell, asks its password and lands its items; what an export leaves out wraps
+// within the page.
 using System.IO.Compression;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Qualelia.App.ViewModels;
 using Qualelia.Core;
 using Qualelia.Core.Import;
@@ -175,5 +178,26 @@ public sealed class ImportTests : IDisposable
         Assert.Equal("Not imported: Recycle Bin (1 item).", skipped);
         Assert.Equal("Imported 2 items from keepass.kdbx.", imported);
         Assert.Equal("pw1", session.Unlocked!.Find("keepass/Web/Mail")!.Password);
+    }
+
+    [Fact]
+    public async Task WhatIsLeftOutWrapsWithinThePage()
+    {
+        using var session = new Qualelia.App.Session.AppVaultSession(Path.Combine(_dir, "home"));
+        session.Create(Path.Combine(_dir, "into.kdbx"), Password, Password, null, out _);
+        var (right, width) = await Headless.RunAsync(async () =>
+        {
+            var shell = new ShellViewModel(session, _ => { }) { ChooseImportFile = () => Task.FromResult<string?>(Data("keepassxc.csv")) };
+            await shell.ImportCommand.ExecuteAsync(null);
+            var window = new Window { Content = new Qualelia.App.Views.ExportImportView { DataContext = shell.Importing }, Width = 800, Height = 600 };
+            window.Show();
+            window.GetVisualDescendants().OfType<Expander>().Single().IsExpanded = true;
+            window.UpdateLayout();
+            var what = window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text?.Contains("recycle bin") == true);
+            var edge = Avalonia.VisualExtensions.TranslatePoint(what, new Avalonia.Point(what.Bounds.Width, 0), window)!.Value.X;
+            window.Close();
+            return (edge, window.Width);
+        });
+        Assert.True(right <= width, $"the reason ends at {right} in a {width} window");
     }
 }
