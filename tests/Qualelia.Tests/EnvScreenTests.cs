@@ -312,15 +312,31 @@ public sealed class EnvScreenTests : IDisposable
     public async Task ScreenListsTheProject()
     {
         var sets = NewProject("api");
-        var names = await Headless.Run(() =>
-        {
-            var window = new Window { Content = new EnvSetsView { DataContext = sets }, Width = 900, Height = 600 };
-            window.Show();
-            var shown = window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
-            window.Close();
-            return shown;
-        });
+        var names = await OnScreen(sets, 900, window => window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList());
         Assert.Contains("api", names);
+    }
+
+    /// <summary>Shows the screen over <paramref name="sets"/> in a window <paramref name="width"/> wide and reads it.</summary>
+    private static Task<T> OnScreen<T>(EnvSetsViewModel sets, int width, Func<Window, T> read) => Headless.Run(() =>
+    {
+        var window = new Window { Content = new EnvSetsView { DataContext = sets }, Width = width, Height = 600 };
+        window.Show();
+        var seen = read(window);
+        window.Close();
+        return seen;
+    });
+
+    [Fact]
+    public async Task AddVariableFromTheMenuPutsTheKeyboardInTheNameBox()
+    {
+        var sets = NewProject("api");
+        var focused = await OnScreen(sets, 900, window =>
+        {
+            sets.OpenProject!.Paste.FocusCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            return (window.FocusManager?.GetFocusedElement() as TextBox)?.Watermark;
+        });
+        Assert.Equal("API_KEY", focused);
     }
 
     [Fact]
@@ -328,14 +344,10 @@ public sealed class EnvScreenTests : IDisposable
     {
         var sets = NewProject("api");
         sets.OpenProject!.BeginDeleteCommand.Execute(null);
-        var (right, width) = await Headless.Run(() =>
+        var (right, width) = await OnScreen(sets, 800, window =>
         {
-            var window = new Window { Content = new EnvSetsView { DataContext = sets }, Width = 800, Height = 600 };
-            window.Show();
             var delete = window.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("danger") && button.IsEffectivelyVisible);
-            var edge = Avalonia.VisualExtensions.TranslatePoint(delete, new Avalonia.Point(delete.Bounds.Width, 0), window)!.Value.X;
-            window.Close();
-            return (edge, window.Width);
+            return (Avalonia.VisualExtensions.TranslatePoint(delete, new Avalonia.Point(delete.Bounds.Width, 0), window)!.Value.X, window.Width);
         });
         Assert.True(right <= width, $"Delete ends at {right} in a {width} window");
     }

@@ -160,7 +160,9 @@ internal sealed partial class EnvSetsView
         // One variable typed in (its value never held as text), or a .env pasted from the clipboard.
         var newName = Box("Paste.NewName", "API_KEY");
         newName.MinWidth = 180;
+        newName.Bind(FocusOn.RequestsProperty, new Binding("Paste.FocusRequests"));
         var newValue = new MaskedInput { MinWidth = 220, PlaceholderText = "value" };
+        newValue.Bind(FocusOn.RequestsProperty, new Binding("Paste.ValueFocusRequests"));
         newValue.Bind(MaskedInput.SinkProperty, new Binding("Paste.NewValue"));
         newValue.Bind(MaskedInput.MaskedLengthProperty, new Binding("Paste.NewValue.MaskedLength"));
         // Wraps, so Paste .env stays in reach in a narrow window.
