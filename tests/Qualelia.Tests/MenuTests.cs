@@ -2,7 +2,8 @@
 // screens): File › Import from Another App opens the import view, File › New Project starts a
 // project that the Project menu then acts on, File › Lock (Ctrl+L) locks the vault, About
 // Qualelia opens the About window, File › Close window only hides the window while Settings keep Qualelia in the tray, View › Zoom In scales the main window's content,
-// the quick search's Ctrl+Enter shows its item there, the window's layout and the items' order come back after a restart, and View › Reset List Order puts the items back newest first.
+// the quick search's Ctrl+Enter shows its item there, the window's layout and the items' order come back after a restart, and View › Reset List Order puts the items back newest first,
+// and File › New item from template opens the new-item sheet.
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -222,5 +223,19 @@ public sealed class MenuTests : IDisposable
             return (before, chosen, after);
         });
         Assert.Equal(((false, "Bravo,Alpha"), (true, "Alpha,Bravo"), (false, "Bravo,Alpha")), reset);
+    }
+
+    [Fact]
+    public async Task NewItemFromTemplateOpensTheNewItemSheet()
+    {
+        var adding = await Headless.Run(() =>
+        {
+            var (window, shell) = Open();
+            Command(window, Strings.FileMenu, Strings.NewItemFromTemplateLabel).Run();
+            var adding = shell.Items.IsAdding;
+            window.Close();
+            return adding;
+        });
+        Assert.True(adding);
     }
 }

@@ -214,10 +214,11 @@ internal sealed partial class EntriesViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void BeginAddOfKind(ItemTemplate template) => ChooseTemplate(TemplateChoice.Of(template));
 
+    /// <summary>Opens the new-item sheet on <paramref name="choice"/>; none (File › New item from template) opens it on a login, its templates offered above.</summary>
     [RelayCommand]
-    private void ChooseTemplate(TemplateChoice choice)
+    private void ChooseTemplate(TemplateChoice? choice)
     {
-        Adding = choice;
+        Adding = choice ?? TemplateChoice.Of(ItemTemplate.Login);
         NewTitle = string.Empty;
         NewUsername = string.Empty;
         Error = null;
