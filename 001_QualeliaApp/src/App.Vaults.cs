@@ -23,21 +23,22 @@ public partial class App
             (set, session) => new AppAuthority(session, null, () => new WindowApprovalChannel(_crashes!.Unexpected) { Vault = OpenVaults.NameShown(session), Notices = RequestNotices },
                 AppAuthority.RequestLock(session, UiThread.Post), _crashes!.Unexpected, set.Turns, () => set.KeysBesides(session), set.Pairings),
             preferences);
-        // Shows the window and brings it forward, for a paired browser's show and the locked notice.
-        void Forward()
-        {
-            window.Show();
-            window.Activate();
-        }
         // A paired browser's show (open, new login, unlock, passwords) brings the window forward.
-        _vaults.Pairings.Show = (_, _, _) => UiThread.Post(Forward);
+        _vaults.Pairings.Show = (_, _, _) => UiThread.Post(() => Forward(window));
         _vaults.HoldAccount();
         _watched = _vaults;
         shell.Serve(_vaults);
         window.Serve(_vaults);
-        _locked = new LockedNotice(_vaults, Forward, TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
+        _locked = new LockedNotice(_vaults, () => Forward(window), TimeProvider.System, reason => System.Diagnostics.Trace.WriteLine($"qualelia: a locked vault's endpoint is unreachable: {reason}"),
             _crashes!.Unexpected, _notifications);
         _locked.Watch(unlock);
+    }
+
+    /// <summary>Shows the window and brings it forward: a paired browser's show, the locked notice, the tray's Open.</summary>
+    private static void Forward(MainWindow window)
+    {
+        window.Show();
+        window.Activate();
     }
 
     partial void LockingSetMinimized(ref bool locked)

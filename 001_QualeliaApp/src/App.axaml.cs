@@ -114,11 +114,7 @@ public partial class App : Application
     /// <summary>The tray icon while the settings keep Qualelia there: Open (or a click) brings the window back, Quit Qualelia quits.</summary>
     private void Tray(MainWindow window, DesktopPreferences preferences)
     {
-        void Open()
-        {
-            window.Show();
-            window.Activate();
-        }
+        void Open() => Forward(window);
         var tray = new TrayIcon
         {
             Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://qualelia-app/Assets/qualelia.ico"))),

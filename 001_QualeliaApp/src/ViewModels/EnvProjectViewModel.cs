@@ -288,9 +288,10 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         }, changed => changed);
         _report(string.IsNullOrEmpty(problem) ? saved.Problem("rename it again") : problem);
         IsRenaming = false;
-        if (string.IsNullOrEmpty(problem) && saved.Value) Folder.RenameMapping(renamed);
+        var done = string.IsNullOrEmpty(problem) && saved.Value;
+        if (done) Folder.RenameMapping(renamed);
         _changed();
-        if (string.IsNullOrEmpty(problem) && saved.Value) Renamed?.Invoke(this, renamed);
+        if (done) Renamed?.Invoke(this, renamed);
     }
 
     [RelayCommand]
