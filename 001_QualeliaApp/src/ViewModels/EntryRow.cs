@@ -214,9 +214,8 @@ internal sealed record EntryRow(string Title, string GroupPath,
     }
 
     /// <summary>
-    /// The vault is compared by reference. `Modified`, `ChangedText`, `IsFavorite`, `IsShared`,
-    /// `InProject` and the usage values take no part, so rows differing only in those compare
-    /// equal.
+    /// The vault is compared by reference. The usage values take no part, so rows differing only
+    /// in those compare equal.
     /// </summary>
     public bool Equals(EntryRow? other) =>
         other is not null
@@ -229,6 +228,11 @@ internal sealed record EntryRow(string Title, string GroupPath,
         && Kind == other.Kind
         && string.Equals(SharedNameTell, other.SharedNameTell, StringComparison.Ordinal)
         && Fields == other.Fields
+        && Modified == other.Modified
+        && string.Equals(ChangedText, other.ChangedText, StringComparison.Ordinal)
+        && IsFavorite == other.IsFavorite
+        && IsShared == other.IsShared
+        && InProject == other.InProject
         && Tags.SequenceEqual(other.Tags, StringComparer.Ordinal);
 
     /// <summary>
