@@ -751,13 +751,17 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
             if (!IsNamingStage)
             {
                 // A real stage is prepared at once. Choosing the naming entry prepares only when
-                // the typed name is already valid; otherwise the review on screen is left as it
-                // was.
+                // the typed name is already valid; otherwise the earlier proposal is withdrawn so
+                // it cannot be confirmed.
                 Prepare(value);
             }
             else if (EnvProfileNames.IsValid(NewReviewStage, out _))
             {
                 Prepare(NewReviewStage);
+            }
+            else
+            {
+                WithdrawProposal();
             }
         }
     }
@@ -778,10 +782,16 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
             // Typed text is normalised by EnvNameTyping.Stage before it is stored. A proposal is
             // prepared only while the naming entry is chosen and the name is valid.
             if (SetProperty(ref _newReviewStage, EnvNameTyping.Stage(value ?? string.Empty))
-                && IsNamingStage
-                && EnvProfileNames.IsValid(_newReviewStage, out _))
+                && IsNamingStage)
             {
-                Prepare(_newReviewStage);
+                if (EnvProfileNames.IsValid(_newReviewStage, out _))
+                {
+                    Prepare(_newReviewStage);
+                }
+                else
+                {
+                    WithdrawProposal();
+                }
             }
         }
     }
@@ -868,6 +878,13 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
 
         // Git may be null; the proposal is built either way.
         Review(FolderAdoption.PrepareFile(vault, _reviewed, _project, stage, Git));
+    }
+
+    private void WithdrawProposal()
+    {
+        _adoption = null;
+        ConfirmMoveCommand.NotifyCanExecuteChanged();
+        ImportKeepCommand.NotifyCanExecuteChanged();
     }
 
     private void Review(FolderAdoption adoption)
