@@ -83,5 +83,6 @@ internal sealed class ReceivedFieldRow : ObservableObject, IRevealSource
         // the field.
         _field = null;
         Shown = string.Empty;
+        OnPropertyChanged(nameof(Shown));
     }
 }
