@@ -371,7 +371,7 @@ internal static class UseText
         if (access is null)
             return "None active";
         if (access.Clients.Count > 0)
-            return access.Clients[0].Client;
+            return EntryNameSanitizer.Sanitize(access.Clients[0].Client, 128).Text;
         if (access.Waiting)
             return "a request is waiting";
         // Listed is only reached with at least one name, since an empty seeing list falls back to
