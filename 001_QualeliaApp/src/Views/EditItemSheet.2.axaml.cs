@@ -392,7 +392,7 @@ internal sealed partial class EditItemSheet : UserControl
                 Children = { footer, editRows },
             },
         }, "EditSheet");
-        KeyboardNavigation.SetTabNavigation(editSheet, KeyboardNavigationMode.Once);
+        KeyboardNavigation.SetTabNavigation(editSheet, KeyboardNavigationMode.Cycle);
         AutomationProperties.SetName(editSheet, Strings.EditItemSheet);
         editSheet.Bind(FormKeys.ConfirmProperty, new Binding("Detail.Edit.SaveCommand") { FallbackValue = null });
         editSheet.Bind(FormKeys.CancelProperty, new Binding("Detail.Edit.CancelCommand") { FallbackValue = null });
