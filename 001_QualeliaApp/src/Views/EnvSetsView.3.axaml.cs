@@ -74,7 +74,7 @@ namespace Qualelia.App.Views
                 // The class is toggled by the bound value, so the status gets "danger" styling
                 // only while IsAssigned is true.
                 status.BindClass("danger", new Binding("IsAssigned"), null);
-                status.Bind(TextBlock.TextProperty, new Binding("Detail"));
+                status.Bind(TextBlock.TextProperty, new Binding("Status"));
                 status.Bind(ToolTip.TipProperty, new Binding("EnvName"));
                 grid.Children.Add(status);
 
@@ -127,8 +127,8 @@ namespace Qualelia.App.Views
                     TextWrapping = TextWrapping.NoWrap,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
-                caption.Bind(TextBlock.TextProperty, new Binding("Title"));
-                caption.Bind(ToolTip.TipProperty, new Binding("Title"));
+                caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+                caption.Bind(ToolTip.TipProperty, new Binding("Caption"));
                 texts.Children.Add(caption);
 
                 return grid;
