@@ -175,7 +175,7 @@ internal sealed partial class ShellView : UserControl
         {
             Cue.Hide();
             // A set is still a FILE payload: allowing makes the cursor say droppable and drop then lands NOWHERE. Refusing here is honest.
-            var drag = path is null && !FileDragData.HasMany(e.DataTransfer) && e.DataTransfer.Contains(DataFormat.File);
+            var drag = path is not null && _shell is not null;
             e.DragEffects = drag ? DragDropEffects.Copy : DragDropEffects.None;
             return;
         }
