@@ -172,7 +172,10 @@ public sealed class CrashOutbox
                 // A folder that is missing already means nothing waits, so it counts as cleared.
                 if (Directory.Exists(Folder))
                 {
-                    HomeFiles.DeleteFolder(Folder);
+                    foreach (string path in Directory.GetFiles(Folder, "*" + _extension))
+                    {
+                        HomeFiles.Delete(path);
+                    }
                 }
 
                 return true;
