@@ -58,6 +58,12 @@ public sealed record DatabaseConnection(
         // The driver's own knobs ride after the question mark, so the login ends at the last "@"
         // before the first raw one.
         int query = rest.IndexOf('?', StringComparison.Ordinal);
+        // SQL Server's options start at its first ";", so its login also ends before that.
+        int semicolon = sqlServer ? rest.IndexOf(';', StringComparison.Ordinal) : -1;
+
+        if (semicolon >= 0 && (query < 0 || semicolon < query))
+            query = semicolon;
+
         // In "u:p@ss@h/db?x=a@b" the last "@" before "?" is the one after "ss", so the password is
         // "p@ss" and the "@" in the query is left alone.
         int at = (query < 0 ? rest : rest[..query]).LastIndexOf('@');
