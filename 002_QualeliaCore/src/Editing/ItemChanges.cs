@@ -123,6 +123,8 @@ public static class ItemChanges
 		// meanwhile or the Trash was turned off.
 		if (gate.Refusal is { } refusal)
 			return refusal;
+		if (change.Kind == ItemChangeKind.Delete && gate.Created != shown.Created)
+			return "the item was replaced while you were asked; nothing was changed";
 		// Each write reports success as a bool. MoveToTrash counts only if the vault recycled
 		// rather than deleting outright, MarkExpired falls back to now when no day is named, and
 		// an unlisted kind is false.
