@@ -110,7 +110,7 @@ internal sealed class KnockListener : IDisposable
             {
                 // AnswerOnInstanceAsync returns only when waiting fails, so each pass of this loop
                 // disposes the old instance and creates a new one. Cancellation, creation failures
-                // and exceptions from answer escape to the catches below.
+                // and exceptions from answer other than IOException escape to the catches below.
                 await AnswerOnInstanceAsync(endpoint, answer, stop).ConfigureAwait(false);
             }
         }
@@ -145,7 +145,14 @@ internal sealed class KnockListener : IDisposable
                 return;
             }
 
-            await answer(pipe, stop).ConfigureAwait(false);
+            try
+            {
+                await answer(pipe, stop).ConfigureAwait(false);
+            }
+            catch (IOException)
+            {
+                // The client left mid-answer; hang up and wait for the next one.
+            }
             // Disconnecting after each answer lets the same instance wait for the next client.
             HangUp(pipe);
         }
@@ -253,7 +260,14 @@ internal sealed class KnockListener : IDisposable
                         continue;
                     }
 
-                    await answer(pipe, stop).ConfigureAwait(false);
+                    try
+                    {
+                        await answer(pipe, stop).ConfigureAwait(false);
+                    }
+                    catch (IOException)
+                    {
+                        // The client left mid-answer; move on to the next arrival.
+                    }
                 }
             }
         }
