@@ -23,10 +23,10 @@ public sealed class VaultKeyParts : IDisposable
     // big-endian length and its bytes.
     private const byte _format = 1;
     /// <summary>
-    /// FromBytes rejects any part longer than this, while ToBytes only stops at 65535 bytes, where
+    /// FromBytes rejects any part longer than this, the same limit at which ToBytes stops, where
     /// the checked cast in Write throws.
     /// </summary>
-    private const int _longestPart = 1024;
+    private const int _longestPart = ushort.MaxValue;
     private byte[]? _password;
     private byte[]? _keyfile;
     private bool _disposed;
