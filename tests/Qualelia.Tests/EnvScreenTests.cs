@@ -177,6 +177,9 @@ public sealed class EnvScreenTests : IDisposable
         var project = NewProject("web").OpenProject!;
 
         project.Folder.ReviewFile(file);
+        project.Folder.ReviewStage = Qualelia.App.Resources.Strings.NewStageLabel;
+        Assert.False(project.Folder.ImportKeepCommand.CanExecute(null));
+        project.Folder.ReviewStage = "staging";
         project.Folder.ImportKeepCommand.Execute(null);
 
         Assert.Equal(["dev", "staging"], project.Environments.Select(stage => stage.Name));
