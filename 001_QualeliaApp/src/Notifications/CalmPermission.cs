@@ -4,8 +4,7 @@
  */
 namespace Qualelia.App.Notifications;
 
-// The first-run request for permission to notify, made once and only when no other prompt is waiting
-// (DD-032).
+// The first-run request for permission to notify, made once and only when no other prompt is waiting.
 internal sealed class CalmPermission
 {
 	private readonly ISystemNotifications notifications;

@@ -9,7 +9,7 @@ internal interface ISystemNotifications : IDisposable
 	// No handle means the platform refused or is not there, and nothing will ever be pressable.
 	Task<IPostedNotice> PostAsync(SystemNotice notice, Action pressed);
 
-	// Asks, once, whether the application may notify at all (DD-032). A driver whose platform has no
+	// Asks, once, whether the application may notify at all. A driver whose platform has no
 	// such question to ask keeps this default and does nothing.
 	public void AskPermission()
 	{

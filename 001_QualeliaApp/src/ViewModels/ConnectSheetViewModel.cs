@@ -15,7 +15,7 @@ namespace Qualelia.App.ViewModels;
 
 /// <summary>
 /// Drives the Connect control: a sheet that names its environment, offers the prompt to set it
-/// up from a copy, and lists the agents on this machine with a Connect button each (#259).
+/// up from a copy, and lists the agents on this machine with a Connect button each.
 /// Names reach the server as an argument, because that is the one channel every MCP client this
 /// sheet offers to set up shares.
 /// </summary>

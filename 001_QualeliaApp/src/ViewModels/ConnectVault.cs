@@ -4,7 +4,7 @@ namespace Qualelia.App.ViewModels;
 
 /// <summary>
 /// One vault and whether the connection being set up may draw on it - the row a person ticks
-/// in the Connect sheet when choosing which of several vaults an agent reaches (#618).
+/// in the Connect sheet when choosing which of several vaults an agent reaches.
 /// </summary>
 internal sealed partial class ConnectVault(string path, bool chosen) : ObservableObject
 {

@@ -26,7 +26,7 @@ internal static class CopiedRunCommand
 	internal static string? For(string? vault, string project, string? environment, string command)
 		=> For(vault, project, environment, command, OperatingSystem.IsWindows());
 
-	/// <summary>The command, for a terminal on the named platform - Windows quotes with double quotes, POSIX with single ones (#22).</summary>
+	/// <summary>The command, for a terminal on the named platform - Windows quotes with double quotes, POSIX with single ones.</summary>
 	internal static string? For(string? vault, string project, string? environment, string command, bool windows)
 	{
 		// The && binds first: a null vault skips the vault check entirely, while the project is
@@ -44,7 +44,7 @@ internal static class CopiedRunCommand
 		return $"qualelia run {selectVault}{selectEnvironment}{ProjectArgument(project, windows)} -- {command}";
 	}
 
-	/// <summary>Whether an environment copied by hand should be named with its vault (#214).</summary>
+	/// <summary>Whether an environment copied by hand should be named with its vault.</summary>
 	/// <remarks>A copy made in the vault any command uses names no vault: the command's own vault is the default.</remarks>
 	internal static bool NamesVault(string vault, string home, bool elsewhere)
 		=> elsewhere || !Qualelia.Core.Settings.ChosenVault.Same(Qualelia.Core.Settings.ChosenVault.Read(home), vault);
@@ -74,7 +74,7 @@ internal static class CopiedRunCommand
 		}
 
 		// A POSIX path with a backslash is refused outright; a Windows path is held to the name
-		// rule and may hold neither a doubled nor a trailing backslash (#390).
+		// rule and may hold neither a doubled nor a trailing backslash.
 		if (!windows)
 		{
 			// A POSIX path passes as long as it holds no backslash.
@@ -86,7 +86,7 @@ internal static class CopiedRunCommand
 		return IsCopyable(vault, windows) && !vault.Contains(@"\\", StringComparison.Ordinal) && !vault.EndsWith('\\');
 	}
 
-	/// <summary>The run command's vault selector, quoted as the terminal expands it (#22, #390).</summary>
+	/// <summary>The run command's vault selector, quoted as the terminal expands it.</summary>
 	private static string VaultArgument(string vault, bool windows)
 	{
 		if (windows)
@@ -96,7 +96,7 @@ internal static class CopiedRunCommand
 			return $"--vault \"{vault}\"";
 		}
 
-		// single quotes in the path: the path goes in pieces with alternating quote marks (#390).
+		// single quotes in the path: the path goes in pieces with alternating quote marks.
 		return vault.Any(IsSingleQuote) ? Pieces("--vault=", vault) : $"--vault '{vault}'";
 	}
 
@@ -126,7 +126,7 @@ internal static class CopiedRunCommand
 
 	/// <summary>
 	/// One shell argument as a sequence of pieces with alternating quote marks: single quotes
-	/// inside double quotes, everything else inside single ones (#390).
+	/// inside double quotes, everything else inside single ones.
 	/// </summary>
 	private static string Pieces(string option, string value)
 	{

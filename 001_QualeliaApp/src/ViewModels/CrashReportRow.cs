@@ -13,7 +13,7 @@ using Qualelia.Core.CrashReports;
 namespace Qualelia.App.ViewModels;
 
 /// <summary>
-/// One crash report kept on this machine, shown on Diagnostics (#281): a person can read it or
+/// One crash report kept on this machine, shown on Diagnostics: a person can read it or
 /// delete it.
 /// </summary>
 internal sealed partial class CrashReportRow : ObservableObject

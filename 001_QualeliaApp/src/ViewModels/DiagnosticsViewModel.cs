@@ -34,7 +34,7 @@ internal sealed partial class DiagnosticsViewModel : ObservableObject
 	private readonly AppAuthority _authority;
 	private readonly ClipboardCountdown _clipboard;
 
-	/// <summary>The page's facts and crash-report state (#281).</summary>
+	/// <summary>The page's facts and crash-report state.</summary>
 	internal DiagnosticsViewModel(AppVaultSession session, string home, CrashReporting crashes = null, AppAuthority authority = null, ClipboardCountdown clipboard = null)
 	{
 		ArgumentNullException.ThrowIfNull(session);
@@ -74,13 +74,13 @@ internal sealed partial class DiagnosticsViewModel : ObservableObject
 	/// <summary>Places the facts on the system clipboard.</summary>
 	internal AsyncRelayCommand CopyCommand { get; }
 
-	/// <summary>Whether this copy of qualelia can send crash reports at all (#281).</summary>
+	/// <summary>Whether this copy of qualelia can send crash reports at all.</summary>
 	internal bool HasCrashReports => _crashes is not null;
 
-	/// <summary>Asks a view to open the crash terms as the point of decision (#281).</summary>
+	/// <summary>Asks a view to open the crash terms as the point of decision.</summary>
 	internal Action<TermsAgreementViewModel> AskTerms { get; set; }
 
-	/// <summary>Whether crash reports are being sent - the switch's face (#281). Turning it on asks the terms first when they have not been agreed to.</summary>
+	/// <summary>Whether crash reports are being sent - the switch's face. Turning it on asks the terms first when they have not been agreed to.</summary>
 	internal bool SendCrashReports
 	{
 		// Without crash reporting the switch always reads off.
@@ -125,13 +125,13 @@ internal sealed partial class DiagnosticsViewModel : ObservableObject
 	/// <summary>Whether <see cref="Message"/> holds anything to say.</summary>
 	internal bool HasMessage => Message.Length > 0;
 
-	/// <summary>The reports waiting to be sent, read from the folder (#281).</summary>
+	/// <summary>The reports waiting to be sent, read from the folder.</summary>
 	internal ObservableCollection<CrashReportRow> Reports { get; } = [];
 
 	/// <summary>Whether any report is kept.</summary>
 	internal bool HasReports => Reports.Count > 0;
 
-	/// <summary>The crash-report line: what is waiting, and where it would go (#281).</summary>
+	/// <summary>The crash-report line: what is waiting, and where it would go.</summary>
 	internal string ReportsSummary
 	{
 		get

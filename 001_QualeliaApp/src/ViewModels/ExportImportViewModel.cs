@@ -17,7 +17,7 @@ using Qualelia.Core.Import;
 namespace Qualelia.App.ViewModels;
 
 /// <summary>
-/// The dialog after a chosen file can be read as an export (issue 25, US-14). It can disagree with
+/// The dialog after a chosen file can be read as an export. It can disagree with
 /// the chooser about what the file is, so what it reports is what was read, not what it was filed
 /// as; a file it cannot read is refused here rather than back at the chooser, because the chooser is
 /// long gone by then.
@@ -98,7 +98,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     /// <summary>The file's own name, for naming it; the path is reachable separately.</summary>
     internal string FileName => Show(Path.GetFileName(_path));
 
-    /// <summary>The file's full path, laid out for the reader (issue 25, US-14).</summary>
+    /// <summary>The file's full path, laid out for the reader.</summary>
     internal string FilePath => DisplayTextSanitizer.Sanitize(_path, 512).Text;
 
     internal bool IsReading => State == ExportDialogState.Reading;
@@ -151,7 +151,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     /// <summary>
     /// The destination, by the same path every other place names an entry: empty is the open
     /// group's. Moving it lays the preview out again, because which entries are duplicates depends
-    /// on where they would land (issue 25, US-14).
+    /// on where they would land.
     /// </summary>
     internal string Into
     {
@@ -418,7 +418,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>
-    /// Writes what was read through the session's single write path (issue #1, US-1.4): the one
+    /// Writes what was read through the session's single write path: the one
     /// serialisation point, held across the open, the write and the close.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanConfirm))]

@@ -5,7 +5,7 @@
 namespace Qualelia.App.ViewModels;
 
 /// <summary>One row of the export preview: what a piece of the backup becomes elsewhere (the
-/// §2.6 data-flow table made visual). The columns hold plain English already, so the view is
+/// data-flow table made visual). The columns hold plain English already, so the view is
 /// stupid about formats.</summary>
 internal sealed record ExportPreviewRow(string Item, string Lands, bool Skipped, string Note)
 {

@@ -79,7 +79,7 @@ internal sealed partial class GeneratePasswordViewModel : ObservableObject, IRev
 
     /// <summary>True when no Apply takes the held value elsewhere: the standalone shape.
     /// Ctrl+C on a kept value stays plain clipboard – the shape is not secret-looking,
-    /// so no guard backs it (the v1.0.2 honest stance). Else Copy's secret routing
+    /// so no guard backs it (the honest stance). Else Copy's secret routing
     /// discipline, unchanged.</summary>
     internal bool KeepsElsewhere => !Applies;
 
