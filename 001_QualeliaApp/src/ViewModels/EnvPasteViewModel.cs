@@ -376,8 +376,8 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
             }
             return;
         }
-        var text1 = _pendingText;
-        if (text1 is null)
+        var text = _pendingText;
+        if (text is null)
         {
             return;
         }
@@ -390,7 +390,7 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
             // Planned again against the vault at the moment of writing, and refused unless it
             // produces exactly the rows that were shown.
             var store = new EnvStore(vault);
-            var current = EnvImport.PlanText(store, _project, stage, text1.Value);
+            var current = EnvImport.PlanText(store, _project, stage, text.Value);
             if (!current.Rows.SequenceEqual(shown))
             {
                 stopped = Changed(stage);
@@ -422,26 +422,26 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool Write(string key, SecretBuffer value, IReadOnlyList<EnvKeyWrite> shown)
     {
-        var stage1 = _stage();
-        string? stopped1 = null;
-        var write1 = _session.Write<bool>(vault => {
+        var stage = _stage();
+        string? stopped = null;
+        var write = _session.Write<bool>(vault => {
             var store = new EnvStore(vault);
             var plan = PlanVariable(store, key, value);
             // Also stops when the fresh plan now carries a refusal, even if its keys match.
             if (!plan.Keys.SequenceEqual(shown) || plan.Refusal is not null)
             {
-                stopped1 = Changed(stage1);
+                stopped = Changed(stage);
                 return false;
             }
-            return plan.WritesAnything && Applied(store, plan, ref stopped1);
+            return plan.WritesAnything && Applied(store, plan, ref stopped);
         }, changed => changed);
-        if (Stopped(stopped1) || !Wrote(write1))
+        if (Stopped(stopped) || !Wrote(write))
         {
             return false;
         }
         _announce(UseText.SavedVariable(
                 EntryNameSanitizer.Sanitize(key, 128).Text,
-                EntryNameSanitizer.Sanitize(stage1, 128).Text), ToastTone.Success);
+                EntryNameSanitizer.Sanitize(stage, 128).Text), ToastTone.Success);
         _saved();
         return true;
     }

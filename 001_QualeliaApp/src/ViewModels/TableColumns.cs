@@ -48,10 +48,10 @@ internal static class TableSorting
             .Order(Comparer<(T row, SortValue key)>.Create(
                 (left, right) =>
                 {
-                    int by2 = Compare(left.key, right.key, by.Descending);
+                    int compared = Compare(left.key, right.key, by.Descending);
                     // Equal keys, two blanks included, fall to tie; Order is stable, so rows that
                     // tie reports as equal keep their input order.
-                    return by2 != 0 ? by2 : tie(left.row, right.row);
+                    return compared != 0 ? compared : tie(left.row, right.row);
                 }))
             .Select(sorted => sorted.row);
     }
