@@ -890,7 +890,7 @@ internal sealed class AppCommands
         return
         [
             .. vaults.Select(vault => new AppCommand(
-                DisplayTextSanitizer.Sanitize(Path.GetFileName(vault.Path), 512).Text, [],
+                DisplayTextSanitizer.Sanitize(Path.GetFileName(vault.Path), DisplayTextSanitizer.MaximumLength).Text, [],
                 CanOpenVault, () => OpenVault(vault.Path))),
             _line,
             clear

@@ -168,5 +168,5 @@ internal sealed partial class AccountViewModel : ObservableObject, IDisposable
     /// <remarks>The email comes back off the sign-in session and is drawn here - sanitized as any
     /// drawn untrusted text (section 12.10, matching Premium's account line), so a control is
     /// dropped and a long one cut where format-marks rode along.</remarks>
-    private static string Shown(string email) => EntryNameSanitizer.SanitizeProse(email, 128).Text;
+    private static string Shown(string email) => EntryNameSanitizer.SanitizeProse(email, EntryNameSanitizer.MaximumLength).Text;
 }

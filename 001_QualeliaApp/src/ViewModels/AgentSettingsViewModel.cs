@@ -286,7 +286,7 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
                 held => held.Forgetting(answer))));
         remembered.AddRange(rules.Picks.Where(pick => pick.Agent == Agent).Select(pick =>
             new RememberedRow(
-                $"Always picked: {Item(pick.Item)}, {Field(pick.Field)}, when it asks for {DisplayTextSanitizer.Sanitize(pick.Name, 512).Text}",
+                $"Always picked: {Item(pick.Item)}, {Field(pick.Field)}, when it asks for {DisplayTextSanitizer.Sanitize(pick.Name, DisplayTextSanitizer.MaximumLength).Text}",
                 held => held.Forgetting(pick))));
         Remembered = remembered;
         // The answers area closes once the last remembered row is gone.
@@ -376,8 +376,8 @@ internal sealed partial class AgentSettingsViewModel : ObservableObject, IDispos
 
     /// <summary>The field an approval was given for, with an attachment's key shown as its name.</summary>
     private static string Field(string field) => field.StartsWith("attachment:", StringComparison.Ordinal)
-        ? $"attachment {EntryNameSanitizer.Sanitize(field["attachment:".Length..], 128).Text}"
-        : EntryNameSanitizer.Sanitize(field, 128).Text;
+        ? $"attachment {EntryNameSanitizer.Sanitize(field["attachment:".Length..], EntryNameSanitizer.MaximumLength).Text}"
+        : EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>A word as it opens a sentence.</summary>
     private static string Capitalized(string shown) => char.ToUpperInvariant(shown[0]) + shown[1..];

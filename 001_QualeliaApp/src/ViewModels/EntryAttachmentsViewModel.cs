@@ -228,7 +228,7 @@ internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDis
             return;
         }
         // The name in the messages is capped at 128 characters by the sanitizer.
-        var name = EntryNameSanitizer.Sanitize(attachment, 128).Text;
+        var name = EntryNameSanitizer.Sanitize(attachment, EntryNameSanitizer.MaximumLength).Text;
         Finish(write,
             replacing
                 ? name + " is no longer on this item. Add it again."
@@ -278,7 +278,7 @@ internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDis
     /// <summary>
     /// Caps displayed text at 512 characters and runs it through the display sanitizer.
     /// </summary>
-    private static string Shown(string text) => DisplayTextSanitizer.Sanitize(text, 512).Text;
+    private static string Shown(string text) => DisplayTextSanitizer.Sanitize(text, DisplayTextSanitizer.MaximumLength).Text;
 
     [RelayCommand(CanExecute = nameof(CanPick))]
     private async Task AddAsync()
@@ -376,7 +376,7 @@ internal sealed class EntryAttachmentRow
     /// <summary>
     /// Recomputed on every access, and capped at 128 characters like the other displayed names.
     /// </summary>
-    internal string DisplayName => EntryNameSanitizer.Sanitize(Name, 128).Text;
+    internal string DisplayName => EntryNameSanitizer.Sanitize(Name, EntryNameSanitizer.MaximumLength).Text;
 
     internal string SizeText { get; }
 
@@ -407,7 +407,7 @@ internal sealed class EntryAttachmentRow
     {
         // "name" comes out of the database: untrusted text. Sanitize caps it before it
         // copies; the copy below is then at most that length.
-        var rendered = EntryNameSanitizer.Sanitize(name, 128).Text;
+        var rendered = EntryNameSanitizer.Sanitize(name, EntryNameSanitizer.MaximumLength).Text;
         // Copies the rendered name one character at a time at the same length, replacing reserved
         // ones, then trims trailing spaces and dots. If the rendered name is "a:b/c." the result
         // is "a_b_c".

@@ -39,7 +39,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
     /// <summary>The item, by its group and title.</summary>
     internal EntryName Name { get; private set; }
 
-    internal string DisplayTitle => EntryNameSanitizer.Sanitize(_entry.Title, 128).Text;
+    internal string DisplayTitle => EntryNameSanitizer.Sanitize(_entry.Title, EntryNameSanitizer.MaximumLength).Text;
     internal string Username => _entry.Username;
     internal string Url => _entry.Url;
     internal string Notes => _entry.Notes;
@@ -155,7 +155,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
     private Task CopyTotp() => CopyAsync(ReadTotpCode(), "One-time code", secret: true);
 
     internal Task CopyFieldAsync(string field) =>
-        CopyAsync(ReadField(field), EntryNameSanitizer.Sanitize(field, 128).Text,
+        CopyAsync(ReadField(field), EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength).Text,
             secret: Fields.FirstOrDefault(row => row.Name == field)?.IsProtected ?? true);
 
     /// <summary>Opens the item's address in the browser.</summary>

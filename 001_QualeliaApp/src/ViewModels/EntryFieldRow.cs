@@ -31,7 +31,7 @@ internal sealed class EntryFieldRow
     }
 
     internal string Name { get; }
-    internal string DisplayName => EntryNameSanitizer.Sanitize(Name, 128).Text;
+    internal string DisplayName => EntryNameSanitizer.Sanitize(Name, EntryNameSanitizer.MaximumLength).Text;
     internal bool IsProtected { get; }
     internal bool IsReadOnly { get; }
 

@@ -83,16 +83,16 @@ internal sealed class EntryRevisionRow : ObservableObject, IRevealSource
             .ToLocalTime());
 
     // Titles, usernames and notes are sanitised at the point of use.
-    internal string DisplayTitle => EntryNameSanitizer.Sanitize(Title, 128).Text;
+    internal string DisplayTitle => EntryNameSanitizer.Sanitize(Title, EntryNameSanitizer.MaximumLength).Text;
 
     // A row is announced as its time, then its title.
     public override string ToString() => When + ", " + DisplayTitle;
 
     internal string DisplayUsername =>
-        Qualelia.Core.DisplayTextSanitizer.Sanitize(_username, 512).Text;
+        Qualelia.Core.DisplayTextSanitizer.Sanitize(_username, Qualelia.Core.DisplayTextSanitizer.MaximumLength).Text;
 
     internal string DisplayUrl =>
-        Qualelia.Core.DisplayTextSanitizer.Sanitize(_url, 512).Text;
+        Qualelia.Core.DisplayTextSanitizer.Sanitize(_url, Qualelia.Core.DisplayTextSanitizer.MaximumLength).Text;
 
     internal string DisplayNotes =>
         Qualelia.Core.DisplayTextSanitizer.Sanitize(_notes, 8192).Text;
@@ -151,12 +151,12 @@ internal sealed class EntryRevisionRow : ObservableObject, IRevealSource
     /// </summary>
     internal static string Describe(System.Collections.Generic.IEnumerable<(string Name, bool IsProtected)> fields) =>
         string.Join(", ", fields.Select(static field =>
-            Qualelia.Core.EntryNameSanitizer.Sanitize(field.Name, 128).Text + (field.IsProtected ? " (protected)" : string.Empty)));
+            Qualelia.Core.EntryNameSanitizer.Sanitize(field.Name, Qualelia.Core.EntryNameSanitizer.MaximumLength).Text + (field.IsProtected ? " (protected)" : string.Empty)));
 
     internal static string Describe(
         System.Collections.Generic.IEnumerable<string> tags) =>
         string.Join(", ", tags.Select(static tag =>
-            Qualelia.Core.EntryNameSanitizer.Sanitize(tag, 128).Text));
+            Qualelia.Core.EntryNameSanitizer.Sanitize(tag, Qualelia.Core.EntryNameSanitizer.MaximumLength).Text));
 
     // The real length of this version's password; the mask drawn for it is capped.
     public int MaskedLength { get; }

@@ -58,7 +58,7 @@ internal sealed record EntryRow(string Title, string GroupPath,
     internal string? SharedNameTell { get; init; }
     internal string DisplayPath =>
         SameNameTells.WithTell(
-            EntryNameSanitizer.SanitizePath(Path, 16, 128).Text, SharedNameTell);
+            EntryNameSanitizer.SanitizePath(Path, 16, EntryNameSanitizer.MaximumLength).Text, SharedNameTell);
     internal string DisplayName => SameNameTells.WithTell(DisplayTitle, SharedNameTell);
     /// <summary>
     /// For example, an empty group with title "Mail" gives "Mail", and group "Work/Ops" gives
@@ -69,7 +69,7 @@ internal sealed record EntryRow(string Title, string GroupPath,
     /// Computed once, when the row is constructed. A `with` expression copies the stored value
     /// rather than recomputing it.
     /// </summary>
-    internal string DisplayTitle { get; } = EntryNameSanitizer.Sanitize(Title, 128).Text;
+    internal string DisplayTitle { get; } = EntryNameSanitizer.Sanitize(Title, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>
     /// Empty columns are dropped, so the joined text never shows doubled commas.
@@ -85,8 +85,8 @@ internal sealed record EntryRow(string Title, string GroupPath,
     /// <summary>
     /// Sanitised on every read, from the raw value kept for the list.
     /// </summary>
-    internal string DisplayUsername => DisplayTextSanitizer.Sanitize(Username, 512).Text;
-    internal string DisplayUrl => DisplayTextSanitizer.Sanitize(Url, 512).Text;
+    internal string DisplayUsername => DisplayTextSanitizer.Sanitize(Username, DisplayTextSanitizer.MaximumLength).Text;
+    internal string DisplayUrl => DisplayTextSanitizer.Sanitize(Url, DisplayTextSanitizer.MaximumLength).Text;
 
     // What the card draws under its title: why it matched, else the tell for a name it
     // shares, else the username, else its sort.
@@ -266,7 +266,7 @@ internal sealed record EntryRow(string Title, string GroupPath,
             if (Fields.HasFlag(MatchedFields.Tag) && Tags.Count > 0)
             {
                 var terms = string.Join(", ", Tags.Select(static tag =>
-                    Qualelia.Core.EntryNameSanitizer.Sanitize(tag, 128).Text));
+                    Qualelia.Core.EntryNameSanitizer.Sanitize(tag, Qualelia.Core.EntryNameSanitizer.MaximumLength).Text));
                 // All of the row's tags are listed. For example, Url and Tag flags with tags
                 // ["work", "ops"] give "URL, tags work, ops".
                 parts.Add(Tags.Count == 1 ? "tag " + terms : "tags " + terms);

@@ -20,7 +20,7 @@ internal sealed class EntryTagChip
 
     internal string Tag { get; }
 
-    internal string Display => EntryNameSanitizer.Sanitize(Tag, 128).Text;
+    internal string Display => EntryNameSanitizer.Sanitize(Tag, EntryNameSanitizer.MaximumLength).Text;
 
     internal bool IsProject => ProjectTag.Read(Tag).Kind == ProjectTagKind.Member;
 

@@ -113,7 +113,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
     /// they do.
     /// </summary>
     internal string CopyQuestion =>
-        UseText.CopyProtected(EntryNameSanitizer.Sanitize(_stage(), 128).Text, _referenceKeys.Count);
+        UseText.CopyProtected(EntryNameSanitizer.Sanitize(_stage(), EntryNameSanitizer.MaximumLength).Text, _referenceKeys.Count);
 
     /// <summary>The entry's name as stored.</summary>
     private string Project { get; }
@@ -122,7 +122,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
     /// Sanitised on every read to at most 128 characters for labels and messages. Project itself
     /// stays as stored for vault calls.
     /// </summary>
-    private string DisplayName => EntryNameSanitizer.Sanitize(Project, 128).Text;
+    private string DisplayName => EntryNameSanitizer.Sanitize(Project, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>
     /// Raised after the run command is copied, so the caller can close its view and leave the
@@ -364,7 +364,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         // A successful copy clears any earlier refusal. Its clipboard label reads like "App/dev
         // .env", with both names sanitised.
         _report(null);
-        await _clipboard.CopyAsync(new string(text.Value), $"{DisplayName}/{EntryNameSanitizer.Sanitize(stage, 128).Text} .env").ConfigureAwait(true);
+        await _clipboard.CopyAsync(new string(text.Value), $"{DisplayName}/{EntryNameSanitizer.Sanitize(stage, EntryNameSanitizer.MaximumLength).Text} .env").ConfigureAwait(true);
     }
 
     private async Task CopyReferencesAsync()

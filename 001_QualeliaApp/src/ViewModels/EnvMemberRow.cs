@@ -10,7 +10,7 @@ namespace Qualelia.App.ViewModels;
 /// <summary>An item in the open stage.</summary>
 internal sealed record EnvMemberRow(EntryName Entry, ICommand Remove)
 {
-    internal string Title => EntryNameSanitizer.Sanitize(Entry.Title, 128).Text;
+    internal string Title => EntryNameSanitizer.Sanitize(Entry.Title, EntryNameSanitizer.MaximumLength).Text;
 
     internal string Path => EntryNameSanitizer.SanitizePath(Entry.GroupPath).Text;
 }

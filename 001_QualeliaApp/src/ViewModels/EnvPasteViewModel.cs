@@ -411,7 +411,7 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
         var count = shown.Count(row => row.Change is EnvPasteChange.New or EnvPasteChange.Replaces);
         Cancel();
         _announce(UseText.Saved(
-                count, EntryNameSanitizer.Sanitize(stage, 128).Text), ToastTone.Success);
+                count, EntryNameSanitizer.Sanitize(stage, EntryNameSanitizer.MaximumLength).Text), ToastTone.Success);
         _saved();
         AskForFocus();
     }
@@ -440,8 +440,8 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
             return false;
         }
         _announce(UseText.SavedVariable(
-                EntryNameSanitizer.Sanitize(key, 128).Text,
-                EntryNameSanitizer.Sanitize(stage, 128).Text), ToastTone.Success);
+                EntryNameSanitizer.Sanitize(key, EntryNameSanitizer.MaximumLength).Text,
+                EntryNameSanitizer.Sanitize(stage, EntryNameSanitizer.MaximumLength).Text), ToastTone.Success);
         _saved();
         return true;
     }
@@ -451,8 +451,8 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
     /// shown".
     /// </summary>
     private string Changed(string stage) =>
-        EntryNameSanitizer.Sanitize(_project, 128).Text + "/"
-        + EntryNameSanitizer.Sanitize(stage, 128).Text
+        EntryNameSanitizer.Sanitize(_project, EntryNameSanitizer.MaximumLength).Text + "/"
+        + EntryNameSanitizer.Sanitize(stage, EntryNameSanitizer.MaximumLength).Text
         + " changed since this was shown, so nothing was saved. Check the list, then try again.";
 
     private static bool Applied(EnvStore store, EnvWritePlan plan, ref string? stopped)

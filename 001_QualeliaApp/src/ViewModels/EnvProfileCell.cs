@@ -16,7 +16,7 @@ internal sealed record EnvProfileCell(string Profile, EnvCellState State, string
     internal IReadOnlyList<string> Sources { get; init; } = [];
 
     /// <summary>The sanitized titles of <see cref="Sources"/>.</summary>
-    internal IReadOnlyList<string> SourceTitles => [.. Sources.Select(source => EntryNameSanitizer.Sanitize(source.Split('/')[^1], 128).Text)];
+    internal IReadOnlyList<string> SourceTitles => [.. Sources.Select(source => EntryNameSanitizer.Sanitize(source.Split('/')[^1], EntryNameSanitizer.MaximumLength).Text)];
 
     /// <summary>The variable the open stage edits, or null when the stage lacks the key.</summary>
     internal EnvVariableRow? Variable { get; init; }

@@ -212,7 +212,7 @@ internal sealed partial class EnvProjectViewModel : ObservableObject
         SelectedProfile = stage;
         if (_session.Unlocked is not { } vault) return;
         Candidates = [.. vault.ReadTags().Select(listed => listed.Name).Where(entry => !ReservedGroups.IsReserved(entry.GroupPath) && !Members.Any(member => member.Entry == entry))
-            .Select(entry => new EnvEntryCandidate(entry, EntryNameSanitizer.Sanitize(entry.Title, 128).Text))];
+            .Select(entry => new EnvEntryCandidate(entry, EntryNameSanitizer.Sanitize(entry.Title, EntryNameSanitizer.MaximumLength).Text))];
         Candidate = null;
         IsAddingEntry = true;
     }

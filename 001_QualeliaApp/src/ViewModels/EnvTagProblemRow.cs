@@ -19,13 +19,13 @@ internal sealed record EnvTagProblemRow(
     internal bool HasFix => Fixed is not null;
 
     internal string FixLabel => Fixed is { } tag
-        ? UseText.ChangeTo(EntryNameSanitizer.Sanitize(ProjectTag.Read(tag)!.Environment, 128).Text)
+        ? UseText.ChangeTo(EntryNameSanitizer.Sanitize(ProjectTag.Read(tag)!.Environment, EntryNameSanitizer.MaximumLength).Text)
         : string.Empty;
 
-    internal string Title => EntryNameSanitizer.Sanitize(Problem.Entry.Title, 128).Text;
+    internal string Title => EntryNameSanitizer.Sanitize(Problem.Entry.Title, EntryNameSanitizer.MaximumLength).Text;
 
     internal string Sentence => HasFix
-        ? UseText.TagIsNotAStage(Title, EntryNameSanitizer.Sanitize(Problem.Tag.Split(':')[^1], 128).Text)
+        ? UseText.TagIsNotAStage(Title, EntryNameSanitizer.Sanitize(Problem.Tag.Split(':')[^1], EntryNameSanitizer.MaximumLength).Text)
         : EntryNameSanitizer.SanitizeProse(
             $"{Title} has the tag {Problem.Tag}, which puts it in no environment: {Problem.Problem}." +
             (Problem.Protects ? " Every agent request for the item is still asked live." : string.Empty),

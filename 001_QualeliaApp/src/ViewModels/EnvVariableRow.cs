@@ -12,5 +12,5 @@ internal sealed record EnvVariableRow(string Key, EntryName Entry, ICommand Copy
 {
     internal string DisplayKey => EntryNameSanitizer.Sanitize(Key).Text;
 
-    internal string From => EntryNameSanitizer.Sanitize(Entry.Title, 128).Text;
+    internal string From => EntryNameSanitizer.Sanitize(Entry.Title, EntryNameSanitizer.MaximumLength).Text;
 }

@@ -20,7 +20,7 @@ internal sealed class EnvironmentRow
 
         // Joined first and then sanitised to at most 128 characters, so the chip match below
         // compares against the sanitised text.
-        Label = EntryNameSanitizer.Sanitize(environment.Project + " · " + environment.Environment, 128).Text;
+        Label = EntryNameSanitizer.Sanitize(environment.Project + " · " + environment.Environment, EntryNameSanitizer.MaximumLength).Text;
         // Only a project chip whose Display equals the label exactly is taken, the first if
         // several match. If none does, Tag stays null.
         Tag = tags.FirstOrDefault(chip => chip.IsProject && chip.Display == Label);

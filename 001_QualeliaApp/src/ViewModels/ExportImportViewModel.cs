@@ -99,7 +99,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     internal string FileName => Show(Path.GetFileName(_path));
 
     /// <summary>The file's full path, laid out for the reader.</summary>
-    internal string FilePath => DisplayTextSanitizer.Sanitize(_path, 512).Text;
+    internal string FilePath => DisplayTextSanitizer.Sanitize(_path, DisplayTextSanitizer.MaximumLength).Text;
 
     internal bool IsReading => State == ExportDialogState.Reading;
 
@@ -492,7 +492,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>A name from the file, made safe to show; the KeePass import shows its names so too.</summary>
-    internal static string Show(string name) => EntryNameSanitizer.SanitizePath(name, 16, 128).Text;
+    internal static string Show(string name) => EntryNameSanitizer.SanitizePath(name, 16, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>
     /// For example, the group "Work" with the title "Mail" shows as "Work/Mail", and an empty group
@@ -502,7 +502,7 @@ internal sealed partial class ExportImportViewModel : ObservableObject, IDisposa
         => Show(name.GroupPath.Length == 0 ? name.Title : name.GroupPath + "/" + name.Title);
 
     /// <summary>The reader's own words, made safe to show.</summary>
-    private static string Prose(string text) => DisplayTextSanitizer.Sanitize(text, 512).Text;
+    private static string Prose(string text) => DisplayTextSanitizer.Sanitize(text, DisplayTextSanitizer.MaximumLength).Text;
 
     /// <summary>
     /// 1 gives "1 item" and 0 gives "0 items". Invariant formatting keeps the number's form the

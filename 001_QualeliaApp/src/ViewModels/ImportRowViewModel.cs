@@ -31,7 +31,7 @@ internal sealed partial class ImportRowViewModel : ObservableObject
     // The row's source group, sanitized for display.
     internal string SourceGroup => _row.IsRootEntries
         ? "(top level)"
-        : EntryNameSanitizer.SanitizePath(_row.SourceGroup, 16, 128).Text;
+        : EntryNameSanitizer.SanitizePath(_row.SourceGroup, 16, EntryNameSanitizer.MaximumLength).Text;
 
     // The row's entry count.
     internal int Count => _row.EntryCount;

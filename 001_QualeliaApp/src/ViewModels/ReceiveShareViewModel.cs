@@ -463,7 +463,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
                 _opensAs = opened.OpensAs;
                 // The account email is sanitized as prose and capped at 128 before it reaches the
                 // privacy text; it is null when the link opens under no account.
-                PrivacyText = UseText.ShareOpeningTells(opened.OpensAs is { } signedInSender ? EntryNameSanitizer.SanitizeProse(signedInSender.Email, 128).Text : null);
+                PrivacyText = UseText.ShareOpeningTells(opened.OpensAs is { } signedInSender ? EntryNameSanitizer.SanitizeProse(signedInSender.Email, EntryNameSanitizer.MaximumLength).Text : null);
                 Status = NeedsPassphrase ? Strings.ThisLinkNeedsItsPassphrase : string.Empty;
                 OffersOpen = true;
                 IsReady = true;
@@ -604,7 +604,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
         _sharedBy = sharedBy;
         // The sender is sanitized as prose and capped at 128 before it becomes text, and is empty
         // when none was given.
-        SenderText = sharedBy is null ? string.Empty : UseText.ShareFrom(EntryNameSanitizer.SanitizeProse(sharedBy, 128).Text);
+        SenderText = sharedBy is null ? string.Empty : UseText.ShareFrom(EntryNameSanitizer.SanitizeProse(sharedBy, EntryNameSanitizer.MaximumLength).Text);
     }
 
     private void Show(ShareOpened opened)
@@ -616,7 +616,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
         NeedsPassphrase = false;
         IsReady = false;
         // The title is sanitized as a name and capped at 128, unlike the prose fields.
-        SharedTitle = EntryNameSanitizer.Sanitize(_payload.Title, 128).Text;
+        SharedTitle = EntryNameSanitizer.Sanitize(_payload.Title, EntryNameSanitizer.MaximumLength).Text;
         ViewsLeft = opened.ViewsLeft;
         // A missing count is passed on as 0.
         ViewsLeftText = UseText.ShareOpenedNote(opened.ViewsLeft ?? 0);
@@ -660,7 +660,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
         _kept.UnionWith(Fields.Select(field => field.Name));
         // The toast names the new item's sanitized title, the vault, and how many fields were
         // skipped.
-        _done(UseText.ShareAddedItem(EntryNameSanitizer.Sanitize(made.Title, 128).Text, place.Vault, skipped.Count),
+        _done(UseText.ShareAddedItem(EntryNameSanitizer.Sanitize(made.Title, EntryNameSanitizer.MaximumLength).Text, place.Vault, skipped.Count),
             new ToastAction(Strings.Undo, () =>
             {
                 // Undo removes the item that was made, by the name the write returned.
@@ -704,7 +704,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
         // Only this field is marked kept; the others still count toward LosesOnClose.
         _kept.Add(field.Name);
         Error = null;
-        _done(UseText.ShareAddedField(spoken, EntryNameSanitizer.Sanitize(target.Title, 128).Text),
+        _done(UseText.ShareAddedField(spoken, EntryNameSanitizer.Sanitize(target.Title, EntryNameSanitizer.MaximumLength).Text),
             new ToastAction(Strings.Undo, () =>
             {
                 // Undo writes the item back through RestoreRevision.

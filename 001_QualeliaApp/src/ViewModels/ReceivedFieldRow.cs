@@ -31,13 +31,13 @@ internal sealed class ReceivedFieldRow : ObservableObject, IRevealSource
             "password" => Strings.Password,
             "url" => Strings.URL,
             "notes" => Strings.Notes,
-            _ => EntryNameSanitizer.Sanitize(field.Name, 128).Text,
+            _ => EntryNameSanitizer.Sanitize(field.Name, EntryNameSanitizer.MaximumLength).Text,
         };
         IsProtected = field.Protected;
         _standard = field.IsStandard;
         Shown = field.Protected
             ? string.Empty
-            : DisplayTextSanitizer.Sanitize(field.Value, 512).Text;
+            : DisplayTextSanitizer.Sanitize(field.Value, DisplayTextSanitizer.MaximumLength).Text;
         // _field is read when the command runs, not when it is built, so after Forget the copy
         // completes without touching the clipboard.
         CopyCommand = new AsyncRelayCommand(() => _field is { } bound

@@ -79,7 +79,7 @@ internal sealed class ReminderRow : IRecommendationRow
         _ => "Open URL",
     };
     internal string PageAddress => Finding.Page is { } page
-        ? DisplayTextSanitizer.Sanitize(page.Address.AbsoluteUri, 512).Text : string.Empty;
+        ? DisplayTextSanitizer.Sanitize(page.Address.AbsoluteUri, DisplayTextSanitizer.MaximumLength).Text : string.Empty;
     public bool IsDismissed { get; }
     public bool NeedsReview => !IsDismissed;
     internal string StateLabel => IsDismissed

@@ -186,7 +186,7 @@ internal sealed partial class RecommendationsViewModel : ObservableObject
     }
 
     /// <summary>The item's title as shown.</summary>
-    internal string? Named(EntryName entry) => EntryNameSanitizer.Sanitize(entry.Title, 128).Text;
+    internal string? Named(EntryName entry) => EntryNameSanitizer.Sanitize(entry.Title, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>The mark the item wears on the board, or null when it is gone.</summary>
     internal ItemMark? MarkOf(string uuid) =>

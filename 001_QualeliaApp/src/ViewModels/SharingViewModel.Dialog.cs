@@ -47,7 +47,7 @@ internal sealed partial class SharingViewModel : IDisposable
                     "password" => Strings.Password,
                     "url" => Strings.URL,
                     "notes" => Strings.Notes,
-                    _ => EntryNameSanitizer.Sanitize(field.Name, 128).Text,
+                    _ => EntryNameSanitizer.Sanitize(field.Name, EntryNameSanitizer.MaximumLength).Text,
                 })),
         ];
 

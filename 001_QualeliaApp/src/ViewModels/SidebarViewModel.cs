@@ -178,7 +178,7 @@ internal sealed class VaultSection
     /// The vault's heading: its file's own name, or the locked-vault label while no file is known.
     /// </summary>
     internal string Title => VaultPath.Length > 0
-        ? EntryNameSanitizer.Sanitize(Path.GetFileNameWithoutExtension(VaultPath), 128).Text
+        ? EntryNameSanitizer.Sanitize(Path.GetFileNameWithoutExtension(VaultPath), EntryNameSanitizer.MaximumLength).Text
         : Strings.LockedVault;
 
     /// <summary>

@@ -96,7 +96,7 @@ internal sealed partial class TrashViewModel : ObservableObject, IDisposable
         {
             var name = EntryName.Of(entry) with { Uuid = entry.Uuid };
             var from = vault.TrashedFrom(name) ?? string.Empty;
-            return new TrashRow(name, entry.Uuid ?? string.Empty, EntryNameSanitizer.Sanitize(entry.Title, 128).Text,
+            return new TrashRow(name, entry.Uuid ?? string.Empty, EntryNameSanitizer.Sanitize(entry.Title, EntryNameSanitizer.MaximumLength).Text,
                 from, from.Length == 0 || groups.Contains(from), vault.TrashedAt(name));
         });
         Rows = [.. TableSorting.Sorted(rows, Table.Order, (row, column) => column switch

@@ -25,7 +25,7 @@ internal sealed class RecentVaultItem(string path)
 {
     internal string Path { get; } = path;
 
-    internal string DisplayName { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileNameWithoutExtension(path), 128).Text;
+    internal string DisplayName { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileNameWithoutExtension(path), EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>Whether the file is still where it was opened from.</summary>
     internal bool Exists { get; } = File.Exists(path);
@@ -38,7 +38,7 @@ internal sealed class KeePassXcDatabaseItem(string path)
 {
     internal string Path { get; } = path;
 
-    internal string Name { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileName(path), 128).Text;
+    internal string Name { get; } = EntryNameSanitizer.Sanitize(System.IO.Path.GetFileName(path), EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>Public, because the list reads it through a reflection binding.</summary>
     public string AutomationId => "KeePassXc" + Name;
@@ -133,7 +133,7 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
 
     internal string? KeyFileName => KeyFilePath is null ? null : Path.GetFileName(KeyFilePath);
 
-    internal string VaultTitle => SelectedPath is null ? Strings.LockedVault : EntryNameSanitizer.Sanitize(Path.GetFileNameWithoutExtension(SelectedPath), 128).Text;
+    internal string VaultTitle => SelectedPath is null ? Strings.LockedVault : EntryNameSanitizer.Sanitize(Path.GetFileNameWithoutExtension(SelectedPath), EntryNameSanitizer.MaximumLength).Text;
 
     internal bool ShowMissingActions => SelectedRecentVault is { Exists: false };
 

@@ -159,7 +159,7 @@ internal static class UseText
                 ? string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.ShareOpenedNotSignedInOnValue,
                     PersonTime.MonthDay(open.At.ToLocalTime()))
                 : string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.ShareOpenedByValueOnValue,
-                    EntryNameSanitizer.SanitizeProse(open.By, 128).Text,
+                    EntryNameSanitizer.SanitizeProse(open.By, EntryNameSanitizer.MaximumLength).Text,
                     PersonTime.MonthDay(open.At.ToLocalTime())))];
     }
 
@@ -371,7 +371,7 @@ internal static class UseText
         if (access is null)
             return "None active";
         if (access.Clients.Count > 0)
-            return EntryNameSanitizer.Sanitize(access.Clients[0].Client, 128).Text;
+            return EntryNameSanitizer.Sanitize(access.Clients[0].Client, EntryNameSanitizer.MaximumLength).Text;
         if (access.Waiting)
             return "a request is waiting";
         // Listed is only reached with at least one name, since an empty seeing list falls back to
@@ -403,7 +403,7 @@ internal static class UseText
         // MaximumLines lines are built and the rest are never formatted.
         return access.Clients.Count is 0
             ? []
-            : [.. access.Clients.Select(client => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{EntryNameSanitizer.Sanitize(client.Client, 128).Text} · {Ago(client.LastAt, now)} · {client.Releases}×")).Take(MaximumLines)];
+            : [.. access.Clients.Select(client => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{EntryNameSanitizer.Sanitize(client.Client, EntryNameSanitizer.MaximumLength).Text} · {Ago(client.LastAt, now)} · {client.Releases}×")).Take(MaximumLines)];
     }
 
     // Full sentences: each string is complete on its own, in any language,

@@ -40,7 +40,7 @@ internal sealed class UsernameSuggestions
         // so a bidirectional or zero-width name is in some vaults already;
         // dropping it here keeps it out of the list.
         _used = uses.Keys
-            .Where(username => !DisplayTextSanitizer.Sanitize(username, 512).WasAltered)
+            .Where(username => !DisplayTextSanitizer.Sanitize(username, DisplayTextSanitizer.MaximumLength).WasAltered)
             .Order(StringComparer.Ordinal).ToList();
         // MaxBy keeps the first of tied counts in the sorted order: {"bob":3,"amy":3} gives "amy".
         MostUsed = _used.Count == 0 ? null
