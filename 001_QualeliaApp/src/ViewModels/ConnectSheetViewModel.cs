@@ -120,7 +120,7 @@ internal sealed partial class ConnectSheetViewModel : ObservableObject
 			char.IsAsciiLetterOrDigit(character) || character is '-' or '.' or '_' ? character : '-').ToArray()).Trim('-');
 		// The cut to 64 characters comes after the trim, so a cut name can end in a hyphen;
 		// AgentNames.IsNamed then decides whether anything is returned.
-		folded = folded.Length > 64 ? folded[..64] : folded;
+		folded = folded.Length > AgentNames.MaximumLength ? folded[..AgentNames.MaximumLength] : folded;
 		return AgentNames.IsNamed(folded) ? folded : string.Empty;
 	}
 

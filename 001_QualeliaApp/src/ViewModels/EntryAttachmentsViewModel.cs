@@ -294,9 +294,9 @@ internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDis
     {
         ArgumentNullException.ThrowIfNull(path);
         var name = Path.GetFileName(path);
-        // The cap is 5L * 1024 * 1024 = 5,242,880 bytes: a file of exactly that size passes, and
+        // The cap is EntryAttachment.MaximumSize, 5,242,880 bytes: a file of exactly that size passes, and
         // one byte more is refused.
-        if (HandedFile.LengthOf(path) is > 5L * 1024 * 1024)
+        if (HandedFile.LengthOf(path) is > EntryAttachment.MaximumSize)
             return Shown(name) + " is larger than 5 MiB, the most qualelia attaches.";
         if (!VaultNameRules.IsValidAttachmentName(name, out var why))
             return "qualelia won't attach " + Shown(name) + ": " + why + ".";
