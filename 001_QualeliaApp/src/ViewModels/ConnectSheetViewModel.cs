@@ -15,7 +15,7 @@ namespace Qualelia.App.ViewModels;
 
 /// <summary>
 /// Drives the Connect control: a sheet that names its environment, offers the prompt to set it
-/// up from a copy, and lists the agents on this machine with a Connect button each (#259).
+/// up from a copy, and lists the agents on this machine with a Connect button each.
 /// Names reach the server as an argument, because that is the one channel every MCP client this
 /// sheet offers to set up shares.
 /// </summary>
@@ -120,7 +120,7 @@ internal sealed partial class ConnectSheetViewModel : ObservableObject
 			char.IsAsciiLetterOrDigit(character) || character is '-' or '.' or '_' ? character : '-').ToArray()).Trim('-');
 		// The cut to 64 characters comes after the trim, so a cut name can end in a hyphen;
 		// AgentNames.IsNamed then decides whether anything is returned.
-		folded = folded.Length > 64 ? folded[..64] : folded;
+		folded = folded.Length > AgentNames.MaximumLength ? folded[..AgentNames.MaximumLength] : folded;
 		return AgentNames.IsNamed(folded) ? folded : string.Empty;
 	}
 
