@@ -1,8 +1,8 @@
 /*
  * The item templates the Agents screen's markup takes from the code-built pieces: an agent row
- * (AgentActivityView.cs), a waiting request with Show the Prompt (.2), and a found tool with its
- * Connect button (.4). The heading over each group is a markup template, laid out as the
- * compiled-XAML piece .3 (a section title, or the spinner and words while still looking), which
+ * (AgentActivityView.cs), a waiting request with Show the Prompt (.FilterAndRow), and a found tool with its
+ * Connect button (.ItemRows). The heading over each group is a markup template, laid out as the
+ * compiled-XAML piece .Heading (a section title, or the spinner and words while still looking), which
  * stays out of the build: it is decompiled output, calling the XAML compiler's own runtime
  * helpers, and the markup builds the same tree. While the view is on screen its model reads again
  * every two seconds.

@@ -1,8 +1,8 @@
 /*
- * The edit sheet's own pieces that EditItemSheet.2 builds with: its styles (the backdrop over the
+ * The edit sheet's own pieces that EditItemSheet.Form builds with: its styles (the backdrop over the
  * items screen, the sheet, the notes, the grouped rows and their dividers), the lines of a save, the
- * custom fields' panel and row (EditItemSheet.3, each row in a name scope of its own), and the tags'
- * wrapping panel and chip (EditItemSheet.4).
+ * custom fields' panel and row (EditItemSheet.FieldRow, each row in a name scope of its own), and the tags'
+ * wrapping panel and chip (EditItemSheet.Tags).
  */
 using Avalonia;
 using Avalonia.Controls;

@@ -1,5 +1,5 @@
 /*
- * The builders the EnvSetsView skeleton (.2) calls that no piece supplied: a project row of the
+ * The builders the EnvSetsView skeleton (.Layout) calls that no piece supplied: a project row of the
  * list, the malformed-tag panel, row and suggestion, the paste row's theme and the included
  * styles, and the open project's detail (rename and delete, the stages compared, the copy and
  * export actions, the variables with the add and paste editor, the items, and the linked folder).
@@ -311,7 +311,7 @@ internal sealed partial class EnvSetsView
 
     private partial class XamlClosure_19
     {
-        /// <summary>One item of a stage's members list (.9 asks for it by this name).</summary>
+        /// <summary>One item of a stage's members list (.StageSection asks for it by this name).</summary>
         public static object Build_20(IServiceProvider serviceProvider) => BuildMemberRow();
     }
 }

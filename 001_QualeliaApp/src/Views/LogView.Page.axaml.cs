@@ -1,6 +1,6 @@
 /*
  * Loads the activity log's markup and gives its lists their templates: each row of the log is
- * made by MakeRow (LogView.2), the lines Check Log Integrity found in the compact list panel.
+ * made by MakeRow (LogView.EntryRow), the lines Check Log Integrity found in the compact list panel.
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;

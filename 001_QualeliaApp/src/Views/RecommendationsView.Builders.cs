@@ -1,7 +1,7 @@
 /*
- * Joins the security page's pieces into one view: InitializeComponent builds the page of .2, and
- * the builders it names hand each list its panel and row, from the pieces beside this file (.3
- * conflicted copies, .6 lost tags, .8 reminder sections, .g password rows) or, for the rows no
+ * Joins the security page's pieces into one view: InitializeComponent builds the page of .Layout, and
+ * the builders it names hand each list its panel and row, from the pieces beside this file (.ConflictedCopies,
+ * .LostTags, .Reminders, .g password rows) or, for the rows no
  * piece builds in plain code (keys in notes, reminders, other vaults), here.
  */
 using Avalonia;

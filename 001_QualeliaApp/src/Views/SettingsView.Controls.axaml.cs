@@ -1,7 +1,7 @@
 /*
  * The settings view's frame in code: it loads the markup (SettingsView.axaml, through
  * InitializeComponent in SettingsView.axaml.cs), gives the paired browsers' list its rows
- * (SettingsView.3) and holds the named controls that InitializeComponent looks up. The lookups of
+ * (SettingsView.PairedDevices) and holds the named controls that InitializeComponent looks up. The lookups of
  * controls the markup leaves out (open at login, the search chord's note, the settings' vault, learn
  * more about backups) find nothing and stay null.
  */
@@ -17,7 +17,7 @@ internal sealed partial class SettingsView
     public SettingsView()
     {
         InitializeComponent();
-        // The paired browsers' rows are SettingsView.3's, in rows separated by hairlines.
+        // The paired browsers' rows are SettingsView.PairedDevices', in rows separated by hairlines.
         PairingsList?.ItemsPanel = new FuncTemplate<Panel?>(BuildGroupedRows);
         PairingsList?.ItemTemplate = new FuncDataTemplate<PairingItem>((_, _) => BuildPairedDeviceRow());
     }

@@ -2,7 +2,7 @@
  * The shell view's frame: it loads the markup, follows whichever ShellViewModel is its DataContext,
  * names the window after it, and places the sidebar beside or over the page. The page for the
  * model's Content, the drag-and-drop offers and the keyboard around the two questions are the
- * other pieces' (ShellView.axaml.cs, ShellView.2.axaml.cs); they are hooked up through Hook and
+ * other pieces' (ShellView.axaml.cs, ShellView.Templates.axaml.cs); they are hooked up through Hook and
  * ShowPage once they are in.
  */
 using System.ComponentModel;

@@ -1,5 +1,5 @@
 /*
- * Joins ShellView.axaml.cs and ShellView.2.axaml.cs to the frame: the model's changes, the drag
+ * Joins ShellView.axaml.cs and ShellView.Templates.axaml.cs to the frame: the model's changes, the drag
  * handlers and Escape go to their handlers, and the window's commands are told when the sidebar
  * moves; each Content's page is ShellView.Pages.axaml.cs's.
  */

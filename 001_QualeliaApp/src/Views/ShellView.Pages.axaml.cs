@@ -5,7 +5,7 @@
  * settings for a SettingsViewModel, diagnostics for a DiagnosticsViewModel, the activity log for a
  * LogViewModel, the share links for a SharingViewModel, the scoped tokens for a ScopedTokensViewModel, the agents for an AgentActivityViewModel;
  * any other content leaves the area empty under its heading. Each page comes from the view's templates
- * (ShellView.2.axaml.cs), and so do the rail's panel and its places.
+ * (ShellView.Templates.axaml.cs), and so do the rail's panel and its places.
  */
 using Avalonia.Automation;
 using Avalonia.Controls;
