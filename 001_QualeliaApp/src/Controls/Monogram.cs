@@ -142,7 +142,7 @@ internal sealed class Monogram : Control
 
         // The result is always 1 to 7. For example, a final hash of 100 gives 100 % 7 = 2, then 3,
         // which selects "KpMonogram3".
-        return (int)(hash % 7) + 1;
+        return (int)(hash % Hues) + 1;
     }
 
     /// <summary>
