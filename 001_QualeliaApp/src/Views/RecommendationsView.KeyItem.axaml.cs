@@ -23,9 +23,9 @@ internal sealed partial class RecommendationsView : UserControl
 {
 	private partial class XamlClosure_29
 	{
-		public static object Build_5(IServiceProvider P_0)
+		public static object Build_5(IServiceProvider serviceProvider)
 		{
-			CompiledAvaloniaXaml.XamlIlContext.Context<RecommendationsView> context = CreateContext(P_0);
+			CompiledAvaloniaXaml.XamlIlContext.Context<RecommendationsView> context = CreateContext(serviceProvider);
 			CheckBox checkBox = new CheckBox();
 			context.IntermediateRoot = checkBox;
 			BindCompiled(context, checkBox, ToggleButton.IsCheckedProperty, InpcPath(CompiledAvaloniaXaml.XamlIlHelpers.nnh()));
@@ -67,7 +67,7 @@ internal sealed partial class RecommendationsView : UserControl
 			return checkBox;
 		}
 
-		public static object Build_6(IServiceProvider P_0)
+		public static object Build_6(IServiceProvider serviceProvider)
 		{
 			return new GroupedRows();
 		}
