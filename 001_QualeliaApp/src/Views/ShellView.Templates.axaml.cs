@@ -2,7 +2,7 @@
  * Builds each section's page and the navigation rail's panel and items in code, and checks whether
  * any navigation surface is showing. Each page helper returns a new view on every call. RailItem
  * assembles a 36x36 panel whose icon, agent status dot and count badge all bind to properties of
- * the item's data context. OpenHolds searches a view's visual descendants for a visible navigation
+ * the item's data context. ShowsNavigation searches a view's visual descendants for a visible navigation
  * control.
  */
 using System.Linq;
@@ -24,7 +24,7 @@ internal sealed partial class ShellView : UserControl
     /// meaning it and all its ancestors are visible; a named control under a hidden parent does not
     /// count.
     /// </summary>
-    internal static bool OpenHolds(Avalonia.Visual view) =>
+    internal static bool ShowsNavigation(Avalonia.Visual view) =>
         view.GetVisualDescendants().OfType<Control>()
             .Any(c => c.Name is "SidebarNew" or "Nav" or "RailNav" && c.IsEffectivelyVisible);
 
