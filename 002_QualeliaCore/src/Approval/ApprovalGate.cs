@@ -62,7 +62,7 @@ public sealed class ApprovalGate : IDisposable
 
         /// <summary>
         /// The cooldown key one field of one item is given, shared by the ask to change it and the
-        /// ask to read it so an answer to either settles about the other (#51, #59).
+        /// ask to read it so an answer to either settles about the other.
         /// </summary>
         internal static string FieldKey(string handle, string field) => handle + "|" + field;
 
@@ -75,13 +75,13 @@ public sealed class ApprovalGate : IDisposable
     /// <summary>What the person is being asked to release environment entries into right now, if anything, and how much of the window is left.</summary>
     public WaitingEnv? WaitingEnv => _asking is { Listed.Env: { } env } asking ? new WaitingEnv(env, asking.Window.Remaining(_clock)) : null;
 
-    /// <summary>What the person is being asked about a terminal revising an item's stored text in place right now, if anything, and how much of the window is left (#52).</summary>
+    /// <summary>What the person is being asked about a terminal revising an item's stored text in place right now, if anything, and how much of the window is left.</summary>
     public WaitingEdit? WaitingEdit => _asking is { Listed.Edit: { } edit } asking ? new WaitingEdit(edit, asking.Window.Remaining(_clock)) : null;
 
-    /// <summary>What the person is being asked about an agent creating or revising an item right now, if anything, and how much of the window is left (#58).</summary>
+    /// <summary>What the person is being asked about an agent creating or revising an item right now, if anything, and how much of the window is left.</summary>
     public WaitingSet? WaitingSet => _asking is { Listed.Set: { } set } asking ? new WaitingSet(set, asking.Window.Remaining(_clock)) : null;
 
-    /// <summary>What the person is being asked to accept a create or revise held back for their approval (#67).</summary>
+    /// <summary>What the person is being asked to accept a create or revise held back for their approval.</summary>
     public WaitingSave? WaitingSave => _asking is { Listed.Save: { } save } asking ? new WaitingSave(save, asking.Window.Remaining(_clock)) : null;
 
     /// <summary>What the person is being asked about changing an item right now, if anything, and how much of the window is left.</summary>
@@ -108,9 +108,9 @@ public sealed class ApprovalGate : IDisposable
         /// <see cref="ApprovalLimits.DenialCooldown"/> after a denial, while a different one is still asked.
         /// </summary>
         /// <param name="cooldownKey">The request. Two asks for the same secret share a key, so refusing one stops an agent asking again by another name.</param>
-        /// <param name="prompt">What to ask about; <see cref="ApprovalPrompt.OffersAlways"/> gives the dialog its <c>Always allow</c> button (#53).</param>
+        /// <param name="prompt">What to ask about; <see cref="ApprovalPrompt.OffersAlways"/> gives the dialog its <c>Always allow</c> button.</param>
         /// <param name="cancellationToken">Aborts the ask; does not leave a cooldown.</param>
-        /// <param name="asker">One asker's asks wait their turn; another asker's ask does not queue behind them (#59).</param>
+        /// <param name="asker">One asker's asks wait their turn; another asker's ask does not queue behind them.</param>
     public System.Threading.Tasks.ValueTask<ApprovalAnswer> AskAsync(string cooldownKey, ApprovalPrompt prompt, System.Threading.CancellationToken cancellationToken, string? asker = null)
     {
         System.ArgumentNullException.ThrowIfNull(cooldownKey);
@@ -121,7 +121,7 @@ public sealed class ApprovalGate : IDisposable
         return AskThroughAsync([cooldownKey], new Asked(prompt, null, null, null, null, null, null), ask: token => _channel.AskAsync(prompt, token), cancellationToken: cancellationToken, always: prompt.OffersAlways, asker: asker);
     }
 
-        /// <summary>Puts a trigger-confirm prompt to the person and lets her tick which items the key should run against (#51).</summary>
+        /// <summary>Puts a trigger-confirm prompt to the person and lets her tick which items the key should run against.</summary>
     public async System.Threading.Tasks.ValueTask<ItemPick> AskPickingAsync(string cooldownKey, ApprovalPrompt prompt, System.Threading.CancellationToken cancellationToken, string? asker = null)
     {
         System.ArgumentNullException.ThrowIfNull(cooldownKey);
@@ -147,7 +147,7 @@ public sealed class ApprovalGate : IDisposable
         return new ItemPick(answer, answer is ApprovalAnswer.ApprovedOnce or ApprovalAnswer.AlwaysAllowed ? picked : null);
     }
 
-        /// <summary>Puts an agent's native save prompt to the person along with the value the terminal typed (#24).</summary>
+        /// <summary>Puts an agent's native save prompt to the person along with the value the terminal typed.</summary>
     public async System.Threading.Tasks.ValueTask<SaveAnswer> AskSavingAsync(string cooldownKey, SavePrompt prompt, System.Threading.CancellationToken cancellationToken, string? asker = null)
     {
         System.ArgumentNullException.ThrowIfNull(cooldownKey);
@@ -180,7 +180,7 @@ public sealed class ApprovalGate : IDisposable
         return AskThroughAsync([cooldownKey], new Asked(null, null, null, null, null, null, prompt), ask: token => _channel.AskAsync(prompt, token), cancellationToken: cancellationToken, asker: asker);
     }
 
-        /// <summary>Puts an agent asking to create or revise an item to the person (#58). One decision settles every key.</summary>
+        /// <summary>Puts an agent asking to create or revise an item to the person. One decision settles every key.</summary>
         public System.Threading.Tasks.ValueTask<ApprovalAnswer> AskAsync(System.Collections.Generic.IReadOnlyList<string> cooldownKeys, SetPrompt prompt, System.Threading.CancellationToken cancellationToken, string? asker = null)
     {
         System.ArgumentNullException.ThrowIfNull(cooldownKeys);
@@ -205,7 +205,7 @@ public sealed class ApprovalGate : IDisposable
 
         /// <summary>
         /// One ask to lift a scope's tty block for a tool that puts a prompt on the screen and reads
-        /// the answer back (#63). An ask left unanswered is put under cooldown the way a refusal is.
+        /// the answer back. An ask left unanswered is put under cooldown the way a refusal is.
         /// </summary>
     public System.Threading.Tasks.ValueTask<ApprovalAnswer> AskAsync(string cooldownKey, ShellLoadPrompt prompt, System.Threading.CancellationToken cancellationToken)
     {
@@ -227,7 +227,7 @@ public sealed class ApprovalGate : IDisposable
         return AskThroughAsync(cooldownKeys, new Asked(null, prompt, null, null, null, null, null), ask: token => _channel.AskAsync(prompt, token), cancellationToken: cancellationToken, asker: asker);
     }
 
-        /// <summary>Puts one terminal edit to the person: one decision settles every key (#52).</summary>
+        /// <summary>Puts one terminal edit to the person: one decision settles every key.</summary>
     public System.Threading.Tasks.ValueTask<ApprovalAnswer> AskAsync(System.Collections.Generic.IReadOnlyList<string> cooldownKeys, TerminalEditPrompt prompt, System.Threading.CancellationToken cancellationToken)
     {
         System.ArgumentNullException.ThrowIfNull(cooldownKeys);
@@ -239,7 +239,7 @@ public sealed class ApprovalGate : IDisposable
 
         /// <summary>
         /// Puts a new agent's identification to the person and leaves the name she chose in it on
-        /// approval (#60). An approval whose name the prompt finds a problem with is refused
+        /// approval. An approval whose name the prompt finds a problem with is refused
         /// rather than taken.
         /// </summary>
     public async System.Threading.Tasks.ValueTask<PairingAnswer> AskAsync(PairingPrompt prompt, System.Threading.CancellationToken cancellationToken)
@@ -467,7 +467,7 @@ public sealed class ApprovalGate : IDisposable
 
         /// <summary>
         /// Removes the standing cooldowns whose keys <paramref name="answered"/> picks, so a request
-        /// refused once can be asked again at once rather than when the cooldown runs out (#65).
+        /// refused once can be asked again at once rather than when the cooldown runs out.
         /// </summary>
     internal void ClearCooldowns(System.Func<string, bool> answered)
     {

@@ -187,7 +187,7 @@ internal static class CodexConfigScan
 
 			rest = rest.TrimStart("\t "u8);
 			if (rest.StartsWith(","u8)) rest = rest[1..].TrimStart("\t "u8);
-			else if (!rest.StartsWith("]"u8)) return false;  // a second value with no comma (#388)
+			else if (!rest.StartsWith("]"u8)) return false;  // a second value with no comma
 		}
 
 		rest = rest[1..];
