@@ -87,9 +87,9 @@ public sealed class SealedAgentRules :
         // A missing file needs no seal and its read rules are used as they are. A present file
         // with no seal, no key, no home id, an unreadable count or a mismatched seal yields the
         // defaults and sets Ignored.
-        var sealed_ = !read.Present || Sealed(read, open, key);
-        _ignored = sealed_ ? null : IgnoredText;
-        rules = sealed_ ? read.Rules : AgentRules.Defaults;
+        var trusted = !read.Present || Sealed(read, open, key);
+        _ignored = trusted ? null : IgnoredText;
+        rules = trusted ? read.Rules : AgentRules.Defaults;
         return true;
     }
 

@@ -107,17 +107,17 @@ public sealed record RequesterIdentity(string Agent, string? App, bool Verified)
                 : string.Equals(name, program, StringComparison.OrdinalIgnoreCase));
 
         // A folder may appear anywhere in the normalised path, not only as its direct parent.
-        bool munged = client.ProgramFolders.Any(folder => path.Contains(folder, PathIdentity.Comparison));
+        bool inFolder = client.ProgramFolders.Any(folder => path.Contains(folder, PathIdentity.Comparison));
 
         // A macOS bundle is recognised by its folder anywhere in the path.
         string? mac = client.MacApp;
         // The slashes on both sides make the bundle a whole path segment. With MacApp "Foo.app",
         // "/Applications/Foo.app/Contents/MacOS/foo" matches, but "/Applications/MyFoo.app/..."
         // does not.
-        bool agents = mac is not null && path.Contains("/" + mac + "/", PathIdentity.Comparison);
+        bool inBundle = mac is not null && path.Contains("/" + mac + "/", PathIdentity.Comparison);
 
         // Any one of the three matches is enough.
-        return named || munged || agents;
+        return named || inFolder || inBundle;
     }
 
     /// <summary>Whether <paramref name="script"/>, run as <paramref name="host"/>, is a package the client reads from.</summary>

@@ -103,18 +103,18 @@ public sealed class LoginLookup
             return string.Equals(trimmed[1..^1], _url, StringComparison.Ordinal);
         }
         if (trimmed.Contains('*', StringComparison.Ordinal)
-            || !WebOrigin.TryReadItemParts(trimmed, out var address_)
-            || address_.Scheme != Page.Scheme || address_.Port != Page.Port)
+            || !WebOrigin.TryReadItemParts(trimmed, out var parts)
+            || parts.Scheme != Page.Scheme || parts.Port != Page.Port)
         {
             return false;
         }
-        if (address_.IsExactHost || Page.IsExactHost)
+        if (parts.IsExactHost || Page.IsExactHost)
         {
-            return address_.Host == Page.Host;
+            return parts.Host == Page.Host;
         }
         // A parent name of the page's host on the same site covers it too.
-        return address_.Host == Page.Host
-            || (IsParentLabelOfPage(address_.Host) && address_.Site == Page.Site);
+        return parts.Host == Page.Host
+            || (IsParentLabelOfPage(parts.Host) && parts.Site == Page.Site);
     }
 
     /// <summary>

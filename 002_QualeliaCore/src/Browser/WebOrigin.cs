@@ -31,7 +31,7 @@ public sealed record WebOrigin
     private readonly string _host;
     private readonly int _port;
     private readonly string _site;
-    private readonly bool _iseact;
+    private readonly bool _isExact;
     private readonly bool _single;
 
     private WebOrigin(Parts parts)
@@ -39,7 +39,7 @@ public sealed record WebOrigin
         _scheme = parts.Scheme;
         _host = parts.Host;
         _port = parts.Port;
-        _iseact = parts.IsExactHost;
+        _isExact = parts.IsExactHost;
         _single = parts.IsSingleLabel;
         // Parts.Site consults the public suffix list here, once per origin, unless the host
         // compares on itself.
@@ -62,7 +62,7 @@ public sealed record WebOrigin
 
     /// <summary>Gets a value indicating whether the host overlooks the public suffix list, so what it is
     /// compared on is the host itself.</summary>
-    internal bool IsExactHost => _iseact;
+    internal bool IsExactHost => _isExact;
 
     /// <summary>Gets a value indicating whether the host is a single label that names no public suffix.</summary>
     public bool IsSingleLabel => _single;

@@ -79,10 +79,10 @@ public static class McpClientSetup
         // A MovedOn override wins over a known path: ConfigPath stays null and Problem explains
         // why, so no plan edits a file the client may not read.
         string? moved = location.MovedOn(machine), path = location.PathOn(machine);
-        string? trouble2 = moved is not null ? $"{moved} is set, so {client.DisplayName} may keep its configuration where qualelia does not look"
+        string? problem = moved is not null ? $"{moved} is set, so {client.DisplayName} may keep its configuration where qualelia does not look"
             : path is null ? $"qualelia cannot tell where {client.DisplayName} keeps its configuration" : null;
 
-        return trouble2 is null ? undecided with { Found = true, ConfigPath = path } : undecided with { Found = true, Problem = trouble2 };
+        return problem is null ? undecided with { Found = true, ConfigPath = path } : undecided with { Found = true, Problem = problem };
     }
 
     /// <summary>

@@ -1076,10 +1076,10 @@ internal sealed class OnePassword1PuxReader : IExportReader
 			}
 
 			// Only the value's first member is read; any other that holds something is noted.
-			String rail = OnePassword1PuxReader.Join(where, "value");
+			String valuePath = OnePassword1PuxReader.Join(where, "value");
 			JsonProperty choice = typed.EnumerateObject().First();
 			JsonElement body = choice.Value;
-			String path = OnePassword1PuxReader.Join(rail, choice.Name);
+			String path = OnePassword1PuxReader.Join(valuePath, choice.Name);
 			landing.Omitted.AddRange(typed.EnumerateObject().Skip(1)
 				.Where(other => OnePassword1PuxReader.Holds(other.Value))
 				.Select(other => new ExportOmission($"value.{other.Name}", "qualelia does not read this part of a 1Password export")));

@@ -168,10 +168,10 @@ public sealed class ApproverHandler : IApproverHandler
         }
 
         ReleasedField? value;
-        var read2 = request.Attachment is null
+        var read = request.Attachment is null
             ? _source.TryRead(name, request.Field, out value, out failure, out _)
             : _source.TryReadAttachment(name, request.Attachment, out value, out failure);
-        if (!read2)
+        if (!read)
         {
             return Denied(MethodOf(failure), Said(failure, ApprovalPrompt.Shown(name))) with { Entry = ApprovalPrompt.Shown(name) };
         }

@@ -99,7 +99,7 @@ public sealed record HandedLink(HandedLinkKind Kind, string Id, string Secret)
             return false;
         }
 
-        string? id2 = null;
+        string? signInId = null;
         string? secret = null;
         // Values are taken raw, without unescaping. A pair with no '=' gets an empty value, and an
         // empty segment from '&&' or a trailing '&' gets an empty name, which the switch refuses.
@@ -111,8 +111,8 @@ public sealed record HandedLink(HandedLinkKind Kind, string Id, string Secret)
             // third name such as 'x=1' returns false at the first offending pair.
             switch (name)
             {
-                case "l" when id2 is null:
-                    id2 = value;
+                case "l" when signInId is null:
+                    signInId = value;
                     break;
                 case "c" when secret is null:
                     secret = value;
@@ -124,12 +124,12 @@ public sealed record HandedLink(HandedLinkKind Kind, string Id, string Secret)
 
         // Both parameters must be present, in either order, so 'c=b&l=a' decodes the same as
         // 'l=a&c=b'.
-        if (id2 is null || secret is null || !AccountStore.IsServiceValue(id2) || !AccountStore.IsServiceValue(secret))
+        if (signInId is null || secret is null || !AccountStore.IsServiceValue(signInId) || !AccountStore.IsServiceValue(secret))
         {
             return false;
         }
 
-        link = new HandedLink(HandedLinkKind.SignIn, id2, secret);
+        link = new HandedLink(HandedLinkKind.SignIn, signInId, secret);
         return true;
     }
 

@@ -226,7 +226,7 @@ public sealed class SessionEditor
         // The vault was not saved. The edit was not allowed in full, because
         // the change did not stay made - the next open would say nothing had
         // happened.
-        if (!written.Made || result?.Done is not { } done2)
+        if (!written.Made || result?.Done is not { } saved)
         {
             _narrate?.Invoke($"did not change {prompt.Item}: {written.Saved.Reason}");
             return Refused(MethodOf(written.Saved),
@@ -237,13 +237,13 @@ public sealed class SessionEditor
 
         _narrate?.Invoke($"changed {prompt.Item} for qualelia {edit.Verb}");
         // Reached only when the vault was saved and Done is set, matching the rule on _edited.
-        _edited?.Invoke(done2);
+        _edited?.Invoke(saved);
 
         // The only reply built with Recorded set to true.
         return new EditReply(AuditDecision.Granted, AuditMethod.Prompt,
             "a person allowed it, and the vault holds it")
         {
-            Done = done2,
+            Done = saved,
             Recorded = true,
         };
     }
