@@ -149,8 +149,7 @@ public sealed record HandedLink(HandedLinkKind Kind, string Id, string Secret)
     {
         ArgumentNullException.ThrowIfNull(args);
         string? arg = args.FirstOrDefault(arg => !arg.StartsWith('-'));
-        HandedLink? link = arg is not null && TryParse(arg, out HandedLink? decoded) ? decoded : null;
-        return link;
+        return arg is not null && TryParse(arg, out HandedLink? decoded) ? decoded : null;
     }
 
     /// <summary>
