@@ -31,7 +31,7 @@ internal sealed class EditRequestFrame
         _edit = request.Edit;
         // V is 2 on every frame in these files, and Kind names the message; both are fixed when
         // the frame is built.
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "edit";
     }
 
@@ -205,7 +205,7 @@ internal sealed class EditReplyFrame
     {
         _reply = reply;
         _withKeys = withKeys;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "edit";
     }
 

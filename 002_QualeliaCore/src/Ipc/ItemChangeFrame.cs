@@ -16,7 +16,7 @@ internal sealed class ItemChangeRequestFrame
     public ItemChangeRequestFrame(ItemChangeRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "item_change";
     }
 
@@ -42,7 +42,7 @@ internal sealed class ItemChangeReplyFrame
     public ItemChangeReplyFrame(ItemChangeReply reply)
     {
         _reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "item_change";
     }
 

@@ -12,7 +12,7 @@ internal sealed class LockReplyFrame
     public LockReplyFrame(LockReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "lock";
     }
 

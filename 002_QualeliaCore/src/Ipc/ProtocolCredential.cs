@@ -17,7 +17,7 @@ internal sealed class AttachRequestFrame
     public AttachRequestFrame(AttachRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "attach";
     }
 
@@ -47,7 +47,7 @@ internal sealed class AttachReplyFrame
     public AttachReplyFrame(AttachReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "attach";
     }
 
@@ -71,7 +71,7 @@ internal sealed class CredentialRequestFrame
     public CredentialRequestFrame(CredentialRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "credential";
     }
 
@@ -105,7 +105,7 @@ internal sealed class CredentialReplyFrame
     public CredentialReplyFrame(CredentialReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "credential";
     }
 

@@ -17,7 +17,7 @@ internal sealed class EnvRequestFrame
     public EnvRequestFrame(EnvRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "env-profile";
     }
 
@@ -42,7 +42,7 @@ internal sealed class EnvReplyFrame
     public EnvReplyFrame(EnvReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "env";
     }
 

@@ -14,7 +14,7 @@ internal sealed class FindRequestFrame
     public FindRequestFrame(FindRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "find";
     }
 
@@ -43,7 +43,7 @@ internal sealed class FindReplyFrame
     public FindReplyFrame(FindReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "find";
     }
 

@@ -14,7 +14,7 @@ internal sealed class RulesChangeRequestFrame
     public RulesChangeRequestFrame(RulesChangeRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "rules-change";
     }
 
@@ -39,7 +39,7 @@ internal sealed class RulesChangeReplyFrame
     public RulesChangeReplyFrame(RulesChangeReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "rules-change";
     }
 

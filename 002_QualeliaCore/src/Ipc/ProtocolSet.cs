@@ -16,7 +16,7 @@ internal sealed class SetRequestFrame
     public SetRequestFrame(SetRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "set";
     }
 
@@ -58,7 +58,7 @@ internal sealed class SetReplyFrame
     public SetReplyFrame(SetReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "set";
     }
 

@@ -13,7 +13,7 @@ internal sealed class AttachedFrame
         Kind = kind;
         Vault = vault;
         Session = session;
-        V = 2;
+        V = ApproverProtocol.Version;
     }
 
     public int V { get; }
@@ -32,7 +32,7 @@ internal sealed class ShellRequestFrame
     {
         this.kind = kind;
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
     }
 
     public int V { get; }
@@ -66,7 +66,7 @@ internal sealed class ShellAliveReplyFrame
     public ShellAliveReplyFrame(ShellAliveReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "shell-alive";
     }
 
@@ -79,7 +79,7 @@ internal sealed class ShellAliveReplyFrame
 /// <summary>A withdraw message; it carries nothing but its version and kind.</summary>
 internal sealed class WithdrawFrame
 {
-    public int V { get; } = 2;
+    public int V { get; } = ApproverProtocol.Version;
 
     public string Kind { get; } = "withdraw";
 }

@@ -14,7 +14,7 @@ internal sealed class TokenEnvRequestFrame
     public TokenEnvRequestFrame(TokenEnvRequest request)
     {
         this.request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "token-env";
     }
 
@@ -54,7 +54,7 @@ internal sealed class RunReplyFrame
     public RunReplyFrame(RunReply reply)
     {
         this.reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "run";
     }
 

@@ -16,7 +16,7 @@ internal sealed class SaveRequestFrame
     public SaveRequestFrame(SaveRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "save";
     }
 
@@ -47,7 +47,7 @@ internal sealed class SaveReplyFrame
     public SaveReplyFrame(SaveReply reply)
     {
         _reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "save";
     }
 

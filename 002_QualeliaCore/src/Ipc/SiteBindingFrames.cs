@@ -19,7 +19,7 @@ internal sealed class BrowserPairRequestFrame
     public BrowserPairRequestFrame(BrowserPairRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         // Kind alone does not tell request from reply for every step. The list request and list
         // reply are both "browser-list", and the release request and fill reply are both
         // "browser-release".
@@ -44,7 +44,7 @@ internal sealed class BrowserCheckRequestFrame
     public BrowserCheckRequestFrame(BrowserCheckRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-check";
     }
 
@@ -70,7 +70,7 @@ internal sealed class BrowserListRequestFrame
     public BrowserListRequestFrame(BrowserListRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-list";
     }
 
@@ -98,7 +98,7 @@ internal sealed class BrowserReleaseRequestFrame
     public BrowserReleaseRequestFrame(BrowserReleaseRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-release";
     }
 
@@ -127,7 +127,7 @@ internal sealed class BrowserShowRequestFrame
     public BrowserShowRequestFrame(BrowserShowRequest request)
     {
         _request = request;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-show";
     }
 
@@ -153,7 +153,7 @@ internal sealed class BrowserReplyFrame
     public BrowserReplyFrame(BrowserReply reply)
     {
         _reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser";
     }
 
@@ -178,7 +178,7 @@ internal sealed class BrowserListReplyFrame
     public BrowserListReplyFrame(BrowserListReply reply)
     {
         _reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-list";
     }
 
@@ -227,7 +227,7 @@ internal sealed class BrowserFillReplyFrame
     public BrowserFillReplyFrame(BrowserFillReply reply)
     {
         _reply = reply;
-        V = 2;
+        V = ApproverProtocol.Version;
         Kind = "browser-release";
     }
 
