@@ -127,7 +127,7 @@ internal static class AuditCheckpoint
         vault = string.Empty;
         mac = string.Empty;
         // The checkpoint fields end 149 bytes before the end of the line.
-        var tail = Width + 149;
+        var tail = Width + AuditChain.TailWidth;
         // The vault prefix is 10 bytes, the vault name 16, the MAC prefix 16, the MAC 64 and the
         // closing quote 1, so Width is 107. Any line under 256 bytes is rejected before slicing.
         if (line.Length < tail)
@@ -138,7 +138,7 @@ internal static class AuditCheckpoint
         // This slice is the 107 bytes that end 149 bytes before the line's end. The checks then
         // require the vault prefix at its start, the MAC prefix right after 16 vault bytes, and a
         // quote as its last byte.
-        var tailOf = line[^tail..^149];
+        var tailOf = line[^tail..^AuditChain.TailWidth];
         if (!tailOf.StartsWith(VaultPrefix) || !tailOf[(VaultPrefix.Length + 16)..].StartsWith(MacPrefix) || tailOf[^1] != '"')
         {
             return false;

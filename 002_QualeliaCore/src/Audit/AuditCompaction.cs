@@ -178,14 +178,14 @@ public static class AuditCompaction
     {
         seal = default;
         // The chain's fixed-width tail follows the compaction field.
-        if (line.Length < 149 + SealWidth)
+        if (line.Length < AuditChain.TailWidth + SealWidth)
         {
             return false;
         }
 
         // json is the line without the fixed tail, and it must end with the compaction field's
         // closing quote.
-        var json = line[..^149];
+        var json = line[..^AuditChain.TailWidth];
         if (json[^1] is not (byte)'"')
         {
             return false;
@@ -333,9 +333,9 @@ public static class AuditCompaction
         // removed. With now on day D, the last chained line on D - 40 and keepDays 90, foldBefore
         // is D - 40 and removeBefore is D - 90.
         var day = DateOnly.FromDateTime(now.UtcDateTime);
-        var foldBefore = Min(day.AddDays(-30), today);
+        var foldBefore = Min(day.AddDays(-AuditRetention.FoldAfterDays), today);
         // DateOnly.MinValue has no earlier day, so a clamped keepDays of zero removes nothing.
-        var removeBefore = keepDays == 0 ? DateOnly.MinValue : Min(day.AddDays(-keepDays), today);
+        var removeBefore = keepDays == AuditRetention.Forever ? DateOnly.MinValue : Min(day.AddDays(-keepDays), today);
 
         bool IsRemovable(Line line) =>
             line.Chained && !IsMarker(line) && line.Day is { } lineDay && lineDay < removeBefore;

@@ -479,7 +479,7 @@ public static class RequestRecords
             Session = session,
             Vault = vault,
             Entries = entries,
-            Command = command.Length > 256 ? string.Concat(command.AsSpan(0, 255), "…") : command,
+            Command = command.Length > AuditRecord.CommandLength ? string.Concat(command.AsSpan(0, AuditRecord.CommandLength - 1), "…") : command,
         };
         // The hash is only computed when the command has at least one cell, so an empty command
         // leaves CommandSha256 unset.

@@ -71,7 +71,7 @@ public sealed record SessionServerOptions
     public string AuditPath { get; init; }
 
     /// <summary>The log days to keep, asked anew for each compaction; null resolves to the product's yearlong default.</summary>
-    public System.Func<int>? KeepLogDays { get; init; } = () => 365;
+    public System.Func<int>? KeepLogDays { get; init; } = () => AuditRetention.DefaultDays;
     /// <summary>
     /// Passed to the authority as its way to lock the vault.
     /// </summary>
