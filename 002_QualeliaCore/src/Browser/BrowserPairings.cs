@@ -99,13 +99,11 @@ public sealed class BrowserPairings
             return Array.Empty<BrowserPairing>();
         }
 
-        List<BrowserPairing> pairings = new(
+        return new List<BrowserPairing>(
             Vouched(held, vaults)
                 .Select(stored => stored.Pairing)
                 .OrderBy(pairing => pairing.Id, StringComparer.Ordinal)
                 .ThenBy(pairing => pairing.Created));
-
-        return pairings;
     }
 
     /// <summary>
