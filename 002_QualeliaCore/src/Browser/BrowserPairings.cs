@@ -331,12 +331,12 @@ public sealed class BrowserPairings
     /// </summary>
     private static IEnumerable<Stored> Vouched(Held held, IReadOnlyList<Vault> vaults)
     {
-        List<(byte[], ulong)> vouchers = new(vaults
+        List<(byte[] Key, ulong Count)> vouchers = new(vaults
             .Select(vault => Voucher(vault, held.Home))
             .OfType<(byte[], ulong)>());
 
         return held.Pairings.Where(
-            stored => vouchers.Any(voucher => Holds(stored, held.Home, voucher.Item1, voucher.Item2)));
+            stored => vouchers.Any(voucher => Holds(stored, held.Home, voucher.Key, voucher.Count)));
     }
 
     private static bool Holds(Stored stored, string home, byte[] key, ulong count)
