@@ -136,15 +136,15 @@ public sealed class ShareOpener {
         // travels with the request; a link on another server opens as no one.
         // Taken once, before the wait, so the account that sent the request is the
         // one the result names.
-        string as_writer = address.IsElsewhere ? null : opensAs?.Token;
-        (ShareEnvelope travelled, ShareFailure opened) = await client.OpenAsync(address.Id, as_writer, ct).ConfigureAwait(false);
+        string sentToken = address.IsElsewhere ? null : opensAs?.Token;
+        (ShareEnvelope travelled, ShareFailure opened) = await client.OpenAsync(address.Id, sentToken, ct).ConfigureAwait(false);
 
         if (travelled == null) {
             // Only a refusal of a token that was actually sent counts as a lapsed sign-in.
             // AccountRequired with no token sent falls through to the generic failure below.
-            if (opened == ShareFailure.AccountRequired && as_writer != null) {
+            if (opened == ShareFailure.AccountRequired && sentToken != null) {
                 // The token was refused: forget it so the window asks for a sign-in again.
-                _accounts?.Forget(as_writer);
+                _accounts?.Forget(sentToken);
 
                 return new ShareOpened(
                     ShareOpenEnd.SignInExpired,
@@ -187,7 +187,7 @@ public sealed class ShareOpener {
         int left = Math.Max(0, status.ViewsLeft - 1);
 
         // The sender named in the open's reply, else the one the status read named.
-        string shared_by = travelled.SharedBy ?? status.SharedBy;
+        string sharedBy = travelled.SharedBy ?? status.SharedBy;
 
         // Decryption failed after the server took a view.
         if (!ShareCrypto.TryOpen(travelled.Envelope, address.Key, passphrase.Span, out SharePayload payload, out string error)) {
@@ -197,7 +197,7 @@ public sealed class ShareOpener {
                 left,
                 error + (left == 0 ? "; opening it used its last view, so the link won't open again" : "; opening it used one of its views")) {
                 Spent = ShareViewSpent.Yes,
-                SharedBy = shared_by,
+                SharedBy = sharedBy,
             };
         }
 
@@ -206,11 +206,11 @@ public sealed class ShareOpener {
         return new ShareOpened(ShareOpenEnd.Opened, payload, left, string.Empty) {
             ExpiresAt = status.ExpiresAt,
             Spent = ShareViewSpent.Yes,
-            SharedBy = shared_by,
+            SharedBy = sharedBy,
 
             // The account it opened as: the one whose sign-in went with the
             // request, or none when no sign-in did.
-            OpensAs = as_writer == null ? null : opensAs,
+            OpensAs = sentToken == null ? null : opensAs,
         };
     }
 }
