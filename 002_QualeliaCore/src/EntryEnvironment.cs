@@ -17,23 +17,23 @@ public sealed record EntryEnvironment(string Project, string Environment, bool? 
 		ArgumentNullException.ThrowIfNull(vault);
 		ArgumentNullException.ThrowIfNull(entry);
 		ArgumentNullException.ThrowIfNull(rules);
-		IReadOnlyList<string> strings = vault.Tags(entry);
+		IReadOnlyList<string> tags = vault.Tags(entry);
 		// A null tag list gives null, while an entry with no member tags gives an empty list.
-		if (strings == null) {
+		if (tags == null) {
 			return null;
 		}
-		List<ValueTuple<string, string>> list = (from tag in (from path in strings select ProjectTag.Read(path)).Where(delegate(ProjectTag tag) {
+		List<ValueTuple<string, string>> places = (from tag in (from text in tags select ProjectTag.Read(text)).Where(delegate(ProjectTag tag) {
 			return tag.Kind == ProjectTagKind.Member;
 		})
 			select new ValueTuple<string, string>(tag.Project, tag.Environment)).Distinct().ToList();
-		if (list.Count == 0) {
+		if (places.Count == 0) {
 			return Array.Empty<EntryEnvironment>();
 		}
 		// Approval is required unless project variables are allowed and no live tag applies; if
 		// the rules can't be read, the flag stays null.
-		bool? @required = (rules.TryRead(out var rules2, out var _) ? new bool?(rules2.RuleFor(FieldCategory.ProjectVariable) != CategoryRule.Allow || EnvProfileNames.RequiresLiveApproval(strings)) : ((bool?)null));
-		List<EntryEnvironment> list2 = new List<EntryEnvironment>();
-		list2.AddRange(list.Select((ValueTuple<string, string> place) => new EntryEnvironment(place.Item1, place.Item2, @required)));
-		return list2.AsReadOnly();
+		bool? approvalRequired = rules.TryRead(out var read, out _) ? read.RuleFor(FieldCategory.ProjectVariable) != CategoryRule.Allow || EnvProfileNames.RequiresLiveApproval(tags) : null;
+		List<EntryEnvironment> environments = new List<EntryEnvironment>();
+		environments.AddRange(places.Select((ValueTuple<string, string> place) => new EntryEnvironment(place.Item1, place.Item2, approvalRequired)));
+		return environments.AsReadOnly();
 	}
 }
