@@ -39,21 +39,21 @@ public static class RememberedVaults
         // This list holds the account paths that survive, the ones Same does not match to
         // vaultPath; when the forgotten vault was the chosen one, the replacement is searched in
         // surviving recent entries first, then these accounts.
-        var forgottenAccountPaths = current.AccountVaults.Where(path => !ChosenVault.Same(path, vaultPath)).ToList();
+        var survivingAccountPaths = current.AccountVaults.Where(path => !ChosenVault.Same(path, vaultPath)).ToList();
         // The replacement is the first survivor still on disk, not null while one survives.
         var replacement = ChosenVault.Same(current.Vault, vaultPath)
-            ? remaining.Select(vault => vault.Path).Concat(forgottenAccountPaths).FirstOrDefault(File.Exists)
+            ? remaining.Select(vault => vault.Path).Concat(survivingAccountPaths).FirstOrDefault(File.Exists)
             : current.Vault;
         // The string comparison is ordinal. For example, forgetting a path held only in the recent
         // list leaves both count and Vault unchanged, so only the recent result is returned. If no
         // survivor exists on disk, replacement is null and the chosen vault is cleared.
-        if (forgottenAccountPaths.Count == current.AccountVaults.Count && replacement == current.Vault)
+        if (survivingAccountPaths.Count == current.AccountVaults.Count && replacement == current.Vault)
             return recentForgot;                       // nothing changed for the settings file — no settings write at all
         // The settings save is attempted even when the recent write failed, and true needs both to
         // succeed.
         return AppSettings.Save(settings, current with
         {
-            AccountVaults = forgottenAccountPaths,
+            AccountVaults = survivingAccountPaths,
             Vault = replacement,
         }) && recentForgot;
     }
