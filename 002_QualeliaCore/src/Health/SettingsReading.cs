@@ -81,11 +81,10 @@ public sealed record SettingsReading(
 			"policy.toml",
 			QualeliaHome.PolicyPath(home),
 			RetiredPolicy));
-		var currents = candidates.ToArray();
 
 		// The existence filter runs before any rules, so an absent file is neither parsed nor
 		// reported; the surviving files keep the candidate order.
-		return [.. currents
+		return [.. candidates
 			.Where(file => File.Exists(file.Path))
 			.Select(file => new SettingsReading(
 				file.Name,
