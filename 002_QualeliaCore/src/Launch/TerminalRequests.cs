@@ -440,12 +440,11 @@ public sealed partial class TerminalRequests
     /// <summary>This user's temporary directory as macOS names it, without a trailing separator; <see langword="null" /> when the system will not say.</summary>
     private static string? DarwinUserTempDir()
     {
-        const int DarwinUserTempDirName = 65537; // _CS_DARWIN_USER_TEMP_DIR
-        var needed = confstr(DarwinUserTempDirName, null, 0);
+        var needed = confstr(_darwinUserTempDir, null, 0);
         if (needed == 0)
             return null;
         var buffer = new byte[(int)needed];
-        if (confstr(DarwinUserTempDirName, buffer, needed) == 0)
+        if (confstr(_darwinUserTempDir, buffer, needed) == 0)
             return null;
         var text = System.Text.Encoding.UTF8.GetString(buffer).TrimEnd('\0');
         return text.Length == 0 ? null : Path.TrimEndingDirectorySeparator(text);
