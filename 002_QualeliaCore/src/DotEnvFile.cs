@@ -85,7 +85,7 @@ public static class EnvNameRules
     public static bool TryCheck(IReadOnlyList<EnvVariable> variables, out string problem)
     {
         var bad = variables.FirstOrDefault(variable => !EnvConvention.IsEnvNamedField(variable.Key));
-        problem = bad is null ? string.Empty : $"has a name no .env file takes: {EntryNameSanitizer.Sanitize(bad.Key, 128).Text}";
+        problem = bad is null ? string.Empty : $"has a name no .env file takes: {EntryNameSanitizer.Sanitize(bad.Key, EntryNameSanitizer.MaximumLength).Text}";
         return bad is null;
     }
 }

@@ -91,7 +91,7 @@ public sealed record EnvReferenceExport(
             Qualelia.Core.Approval.ApprovalPrompt.Shown(source.Entry)));
         // The key is passed through EntryNameSanitizer with a limit of 128 before it goes into the
         // message.
-        return EntryNameSanitizer.Sanitize(repeated.Key, 128).Text
+        return EntryNameSanitizer.Sanitize(repeated.Key, EntryNameSanitizer.MaximumLength).Text
             + " is on more than one item (" + members + ")";
     }
 

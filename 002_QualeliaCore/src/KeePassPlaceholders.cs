@@ -464,7 +464,7 @@ public static class KeePassPlaceholders
             if (Field is not { } field || fields?.Has(field) != true)
                 return _namedShown;
 
-            return $"{{S:{EntryNameSanitizer.Sanitize(field, 128).Text}}}";
+            return $"{{S:{EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength).Text}}}";
         }
     }
 

@@ -19,7 +19,7 @@ public static class WebAddress
 
     string text = (url ?? string.Empty).Trim();
 
-    if (text.Length == 0 || DisplayTextSanitizer.Sanitize(text, 512).WasAltered
+    if (text.Length == 0 || DisplayTextSanitizer.Sanitize(text, DisplayTextSanitizer.MaximumLength).WasAltered
         || text.Any(char.IsWhiteSpace))
     {
       return false;

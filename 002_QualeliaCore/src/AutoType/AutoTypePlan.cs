@@ -220,7 +220,7 @@ public sealed class AutoTypePlan : IDisposable
         "URL" => "its URL holds",
         "Title" => "its title holds",
         "Notes" => "its notes hold",
-        _ => "its field " + EntryNameSanitizer.Sanitize(field, 128).Text + " holds",
+        _ => "its field " + EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength).Text + " holds",
     };
 
     /// <summary>

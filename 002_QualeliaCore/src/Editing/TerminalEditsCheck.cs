@@ -109,7 +109,7 @@ public static partial class TerminalEdits
     private static string Shown(string path) => EntryNameSanitizer.SanitizePath(path, 16, 128).Text;
 
     /// <summary>One variable name, shown to the person rather than trusted as it came.</summary>
-    private static string Name(string name) => EntryNameSanitizer.Sanitize(name, 128).Text;
+    private static string Name(string name) => EntryNameSanitizer.Sanitize(name, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>A proposed value, shown to the person rather than trusted as it came.</summary>
     private static string Prose(string text) =>

@@ -787,7 +787,7 @@ public sealed class TotpSpec : IDisposable
         if (Named(Parameter(listing, given, _keeOtpAlgorithm)) is not TotpAlgorithm algorithm)
             return Refuse(out refusal, "The " + field + " field's otpHashMode must be SHA1, SHA256 or SHA512.");
         // size accepts 6 to 8, with 6 when absent.
-        if (!TryWhole(Parameter(listing, given, _keeOtpSize), _defaultDigits, FewestDigits, 8, out int digits))
+        if (!TryWhole(Parameter(listing, given, _keeOtpSize), _defaultDigits, FewestDigits, MostDigits, out int digits))
             return Refuse(out refusal, "The " + field + " field's size must be 6, 7 or 8.");
         if (!TryWhole(Parameter(listing, given, _keeOtpStep), _defaultPeriod, 1, LongestPeriod, out int period))
             return Refuse(out refusal, "The " + field + " field's step must be a whole number of seconds from 1 to " + LongestPeriod + ".");
