@@ -2,7 +2,7 @@
  * Reads a KeePass Auto-Type sequence into tokens: plain characters, {KEY} and {KEY n} presses,
  * the +, ^ and % modifiers for the next key or character, ~ for Enter, field placeholders, {TOTP},
  * {DELAY n} pauses, {DELAY=n} key delays and {CLEARFIELD}. Anything else is refused with the
- * clause the plan puts after "its Auto-Type sequence".
+ * clause that follows "its Auto-Type sequence".
  */
 using System.Globalization;
 
