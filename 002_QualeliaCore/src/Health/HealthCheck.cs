@@ -148,14 +148,14 @@ public static class HealthCheck
         int current = 0;
         foreach (ToolReading reading in tools.Where(static reading => reading.Version is not null))
         {
-            string to = reading.Tool.DisplayName;
+            string tool = reading.Tool.DisplayName;
             // The advice names the tool's Id so that setup rewrites the entry for that tool alone.
-            string act = $"run `qualelia setup --client {reading.Tool.Id}` from the qualelia you keep";
+            string advice = $"run `qualelia setup --client {reading.Tool.Id}` from the qualelia you keep";
             switch (Order(reading.Version, mine))
             {
                 case > 0:
                     findings.Add(VersionFinding(HealthStatus.Fix,
-                        $"{to} starts qualelia {reading.Version}, this is {here}",
+                        $"{tool} starts qualelia {reading.Version}, this is {here}",
                         "update this qualelia, or run the one the app installed"));
                     break;
                 case 0:
@@ -163,13 +163,13 @@ public static class HealthCheck
                     break;
                 case < 0:
                     findings.Add(VersionFinding(HealthStatus.Fix,
-                        $"{to} starts qualelia {reading.Version}, this is {here}", act));
+                        $"{tool} starts qualelia {reading.Version}, this is {here}", advice));
                     break;
                 default:
                     // A version qualelia cannot make sense of either way: the setup line
                     // has to be run again from the qualelia that is kept.
                     findings.Add(VersionFinding(HealthStatus.Fix,
-                        $"{to} starts a qualelia whose version qualelia cannot read", act));
+                        $"{tool} starts a qualelia whose version qualelia cannot read", advice));
                     break;
             }
         }
