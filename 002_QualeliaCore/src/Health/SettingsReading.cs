@@ -116,7 +116,7 @@ public sealed record SettingsReading(
 
 		// Gathers the names of files with no finding, which are the ones that parsed; they are
 		// summed up in one line rather than one line each.
-		var unparsed = files
+		var parsed = files
 			.Where(file => file.Finding is null)
 			.Select(file => file.Name)
 			.ToList();
@@ -125,12 +125,12 @@ public sealed record SettingsReading(
 			.Select(file => file.Finding)
 			.OfType<HealthFinding>()
 			.ToList();
-		if (unparsed.Count > 0)
+		if (parsed.Count > 0)
 		{
 			// Example: ["app.toml"] reads "app.toml parses", while two or more names, joined by
 			// HealthCheck.Joined, end in "parse".
-			var plural = unparsed.Count == 1 ? " parses" : " parse";
-			var sum = HealthCheck.Joined(unparsed) + plural;
+			var plural = parsed.Count == 1 ? " parses" : " parse";
+			var summary = HealthCheck.Joined(parsed) + plural;
 			// The summary goes in at index 0 so it comes before the per-file findings; when every
 			// file has a finding, there is no Ok line.
 			details.Insert(
@@ -139,7 +139,7 @@ public sealed record SettingsReading(
 					HealthArea.Settings,
 					Subject,
 					HealthStatus.Ok,
-					sum));
+					summary));
 		}
 
 		return details;
