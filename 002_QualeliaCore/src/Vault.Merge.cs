@@ -132,14 +132,14 @@ public sealed partial class Vault
                 groups[group.Uuid] = namesake;
                 continue;
             }
-            if (held.Name != group.Name && S(group.LastModificationTime) > S(held.LastModificationTime))
+            if (held.Name != group.Name && WholeSeconds(group.LastModificationTime) > WholeSeconds(held.LastModificationTime))
             {
                 renamed.Add(new MergeRenamedGroup(GroupPathOf(held), held.Name));
                 held.Name = group.Name;
                 held.LastModificationTime = group.LastModificationTime;
                 took = true;
             }
-            if (!held.ParentGroup!.Uuid.Equals(group.ParentGroup!.Uuid) && S(group.LocationChanged) > S(held.LocationChanged)
+            if (!held.ParentGroup!.Uuid.Equals(group.ParentGroup!.Uuid) && WholeSeconds(group.LocationChanged) > WholeSeconds(held.LocationChanged)
                 && root.FindGroup(group.ParentGroup.Uuid, true) is { } newParent && !newParent.IsContainedIn(held) && newParent != held)
             {
                 held.ParentGroup.Groups.Remove(held);
@@ -159,7 +159,7 @@ public sealed partial class Vault
             {
                 if (mine.TryGetValue(key, out var deletedAt))
                 {
-                    if (S(entry.LastModificationTime) <= S(deletedAt)) continue;
+                    if (WholeSeconds(entry.LastModificationTime) <= WholeSeconds(deletedAt)) continue;
                     mine.Remove(key);
                     kept.Add(new MergeKept(ShownName(other, entry), false, false));
                 }
@@ -178,7 +178,7 @@ public sealed partial class Vault
                 }
                 if (conflict) conflicts.Add(new MergeConflict(NameOf(held), change < 0));
             }
-            if (!held.ParentGroup!.Uuid.Equals(entry.ParentGroup!.Uuid) && S(entry.LocationChanged) > S(held.LocationChanged)
+            if (!held.ParentGroup!.Uuid.Equals(entry.ParentGroup!.Uuid) && WholeSeconds(entry.LocationChanged) > WholeSeconds(held.LocationChanged)
                 && Mapped(entry.ParentGroup.Uuid) is { } target && !ReferenceEquals(target, held.ParentGroup))
             {
                 Move(held, target);
@@ -191,7 +191,7 @@ public sealed partial class Vault
         foreach (var (key, deletedAt) in theirs)
         {
             if (root.FindEntry(new PwUuid(Convert.FromHexString(key)), true) is not { } held) continue;
-            if (S(held.LastModificationTime) > S(deletedAt))
+            if (WholeSeconds(held.LastModificationTime) > WholeSeconds(deletedAt))
             {
                 kept.Add(new MergeKept(NameOf(held), true, IsTrash(held.ParentGroup!)));
                 continue;
@@ -213,16 +213,16 @@ public sealed partial class Vault
     private int EntryMerge(PwEntry held, PwEntry theirs, out bool conflict)
     {
         conflict = false;
-        if (S(held.LastModificationTime) == S(theirs.LastModificationTime))
+        if (WholeSeconds(held.LastModificationTime) == WholeSeconds(theirs.LastModificationTime))
         {
             // Two different states within one second cannot be ordered; the open copy's stays current.
             conflict = !SameContent(held, theirs);
             JoinHistory(held, theirs, conflict ? theirs : null);
             return conflict ? -1 : 0;
         }
-        var theirsNewer = S(theirs.LastModificationTime) > S(held.LastModificationTime);
+        var theirsNewer = WholeSeconds(theirs.LastModificationTime) > WholeSeconds(held.LastModificationTime);
         var (newer, older) = theirsNewer ? (theirs, held) : (held, theirs);
-        conflict = !newer.History.Any(state => S(state.LastModificationTime) == S(older.LastModificationTime));
+        conflict = !newer.History.Any(state => WholeSeconds(state.LastModificationTime) == WholeSeconds(older.LastModificationTime));
         if (!theirsNewer)
         {
             JoinHistory(held, theirs, conflict ? theirs : null);
@@ -249,8 +249,8 @@ public sealed partial class Vault
     {
         var states = entry.History.CloneShallowToList();
         foreach (var state in other.History.Concat(extra is null ? [] : [extra]))
-            if (S(state.LastModificationTime) != S(entry.LastModificationTime)
-                && !states.Any(held => S(held.LastModificationTime) == S(state.LastModificationTime)))
+            if (WholeSeconds(state.LastModificationTime) != WholeSeconds(entry.LastModificationTime)
+                && !states.Any(held => WholeSeconds(held.LastModificationTime) == WholeSeconds(state.LastModificationTime)))
             {
                 var copy = state.CloneDeep();
                 copy.History.Clear();
@@ -268,10 +268,10 @@ public sealed partial class Vault
         a.Strings.Concat(b.Strings).All(pair => a.Strings.ReadSafe(pair.Key) == b.Strings.ReadSafe(pair.Key))
         && a.Binaries.Count() == b.Binaries.Count()
         && a.Binaries.All(pair => b.Binaries.Get(pair.Key) is { } other && other.ReadData().AsSpan().SequenceEqual(pair.Value.ReadData()))
-        && a.Tags.SequenceEqual(b.Tags) && a.Expires == b.Expires && (!a.Expires || S(a.ExpiryTime) == S(b.ExpiryTime));
+        && a.Tags.SequenceEqual(b.Tags) && a.Expires == b.Expires && (!a.Expires || WholeSeconds(a.ExpiryTime) == WholeSeconds(b.ExpiryTime));
 
     /// <summary>A time in whole seconds, as KDBX 4 stores it, so a state read back from a file matches the one written.</summary>
-    private static long S(DateTime time) => time.Ticks / TimeSpan.TicksPerSecond;
+    private static long WholeSeconds(DateTime time) => time.Ticks / TimeSpan.TicksPerSecond;
 
     private static EntryName ShownName(PwDatabase db, PwEntry entry)
     {
