@@ -12,25 +12,25 @@ namespace Qualelia.Core;
 
 /// <summary>
 /// An item the search matches against: the listed item plus what identifies a login entry to the sites and
-/// programs it serves (ADR-0040) — the <see cref="Qualelia.Core.Browser.WebOrigin"/> its login URL canonicalises to, the username a pasted
-/// credential must match (ADR-0044), and the other items the entry's bundle references (ADR-0056) — none on
+/// programs it serves — the <see cref="Qualelia.Core.Browser.WebOrigin"/> its login URL canonicalises to, the username a pasted
+/// credential must match, and the other items the entry's bundle references — none on
 /// a note.
 /// </summary>
 /// <param name="Listing">The entry, as reachable from this vault's screen — its project membership only.</param>
 /// <param name="Kind">Whether the item's type is the password-manager login or the secure-note type.</param>
 /// <param name="Origin">The origin the login's URL canonicalises to — present only for a login whose URL parses.</param>
-/// <param name="Username">The login's stored username — a pasted credential applies only where this matches (ADR-0044).</param>
+/// <param name="Username">The login's stored username — a pasted credential applies only where this matches.</param>
 public sealed record IndexedEntry(
     ListedEntry Listing,
     ItemKind Kind,
     WebOrigin? Origin,
     string? Username)
 {
-    /// <summary>The custom-field key an item's reference list lives under (<see cref="References"/>; ADR-0056).</summary>
+    /// <summary>The custom-field key an item's reference list lives under (<see cref="References"/>).</summary>
     public const string HostField = "Host";
 
     /// <summary>
-    /// The item ids this item's bundle references (ADR-0056) — read off the item's own <c>Host</c> custom data,
+    /// The item ids this item's bundle references — read off the item's own <c>Host</c> custom data,
     /// present for a login and a note alike, empty when it declares none.
     /// </summary>
     public IReadOnlyList<string> References { get; init; } = [];

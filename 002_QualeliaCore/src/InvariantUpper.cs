@@ -15,7 +15,7 @@ namespace Qualelia.Core;
 public static class InvariantUpper
 {
     // The long s upper-cases invariantly to 'S'; it is kept as it is, so it never matches an ASCII 'S' in a
-    // marker (ADR-0023).
+    // marker.
     private const char _longS = '\u017F';
 
     /// <summary>The invariant upper case of <paramref name="c"/>, leaving the long s as it is.</summary>
@@ -23,7 +23,7 @@ public static class InvariantUpper
     /// <returns>The upper-cased character.</returns>
     public static char Of(char c) => c == _longS ? c : char.ToUpperInvariant(c);
 
-    /// <summary>The invariant-upper-cased form of <paramref name="text"/>, matching decoded field references (ADR-0023).</summary>
+    /// <summary>The invariant-upper-cased form of <paramref name="text"/>, matching decoded field references.</summary>
     /// <param name="text">The text to upper-case.</param>
     /// <returns>The upper-cased text.</returns>
     public static string Of(string text)

@@ -45,10 +45,10 @@ public sealed record ItemEdit
     /// <summary>The custom-field mappings — renames, changed values, new fields and removals (see the type doc).</summary>
     public IReadOnlyList<FieldEdit> Fields { get; init; } = [];
 
-    /// <summary>The tags to add (ADR-0041).</summary>
+    /// <summary>The tags to add .</summary>
     public IReadOnlyList<string> AddedTags { get; init; } = [];
 
-    /// <summary>The tags to remove (ADR-0041).</summary>
+    /// <summary>The tags to remove .</summary>
     public IReadOnlyList<string> RemovedTags { get; init; } = [];
 
     /// <summary>
@@ -80,6 +80,6 @@ public sealed record FieldEdit(string? From, string? To, string? Value = null, b
 /// <param name="Name">The item's new name after a save — where the screen advanced to — <c>null</c> otherwise.</param>
 /// <param name="TitleRefusal">
 /// The title policy's verdict behind a <see cref="ItemEditOutcome.TitleRefused"/> — rejected or unavailable —
-/// <c>null</c> otherwise (ADR-0024).
+/// <c>null</c> otherwise.
 /// </param>
 public sealed record ItemEditResult(ItemEditOutcome Outcome, EntryName? Name = null, OrganizeOutcome? TitleRefusal = null);

@@ -13,7 +13,7 @@ using Qualelia.Core.Ownership;
 namespace Qualelia.Core;
 
 /// <summary>
-/// A vault file's format version, read from its 12-byte signature rather than from the decoder (ADR-0027) —
+/// A vault file's format version, read from its 12-byte signature rather than from the decoder —
 /// the create-time KDF demotion has to know whether a kdbx 3 passphrase vault on disk is being asked to vouch
 /// for new material (<see cref="IsOlderThan41"/>).
 /// </summary>
@@ -69,7 +69,7 @@ public readonly record struct KdbxHeader
     }
 
     /// <summary>
-    /// Whether <paramref name="path"/> rests as a vault older than kdbx 4.1 (ADR-0027). An unreadable file is
+    /// Whether <paramref name="path"/> rests as a vault older than kdbx 4.1. An unreadable file is
     /// left to the caller's own open, which already names that failure; the read here only decides whether
     /// the demotion applies.
     /// </summary>
@@ -98,7 +98,7 @@ public readonly record struct KdbxHeader
 
     /// <summary>
     /// Whether <paramref name="path"/> is a KeePass database the read side recognises. The file must first pass
-    /// <see cref="HandedFile.IsWholeFile"/> (ADR-0038, ADR-0061); an absent or unreadable file is a plain
+    /// <see cref="HandedFile.IsWholeFile"/>; an absent or unreadable file is a plain
     /// "not one," never an error.
     /// </summary>
     /// <param name="path">The file's path.</param>

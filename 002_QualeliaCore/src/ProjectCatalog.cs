@@ -12,12 +12,12 @@ using Qualelia.Core;
 namespace Qualelia.Core;
 
 /// <summary>
-/// ADR-009's projects adapter, built over Vault's four calls and nothing else: tags on entries
+/// The projects adapter, built over Vault's four calls and nothing else: tags on entries
 /// today, custom data or a sidecar group if the tag route is outgrown (one rewrite of this
 /// file, never the shell). The "Env: dev/prod" rule below is spelled here and nowhere in the
 /// spine — Env* stays Project's field name, but EnvSnapshot carries no membership behavior
-/// (ADR-009) and the spine's only tag reads are the unfiltered ones this file already does.
-/// Value semantics: anchors hold the catalog they rode in on (ADR-014).
+/// and the spine's only tag reads are the unfiltered ones this file already does.
+/// Value semantics: anchors hold the catalog they rode in on.
 /// </summary>
 public sealed class ProjectCatalog
 {
@@ -112,7 +112,7 @@ public sealed class ProjectCatalog
     }
 
     /// <summary>
-    /// Internal because the adapter (not the spine) carries ADR-009's rules in their final home.
+    /// Internal because the adapter (not the spine) carries the project rules in their final home.
     /// The shell reads through Read(Vault); the library's own tests read the same path.
     /// </summary>
     internal static ProjectCatalog Read(EnvSnapshot snapshot)
@@ -172,7 +172,7 @@ public sealed class ProjectCatalog
         // protected, the order is dev, staging, prod.
         IReadOnlyList<ProjectListing> listings =
         [
-            .. tagged                                 // map key order is the database's (ADR-008)
+            .. tagged                                 // map key order is the database's
                 .Keys.Order(StringComparer.Ordinal)   // ordinal — never culture collation: Spanish
                                                       // tables reorder the same members
                 .Select(project => new ProjectListing(

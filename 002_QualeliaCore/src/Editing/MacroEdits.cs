@@ -6,7 +6,7 @@
  */
 namespace Qualelia.Core.Editing;
 
-/// <summary>Removes an item (ADR-050).</summary>
+/// <summary>Removes an item.</summary>
 public sealed record RemoveItem(string Item) : TerminalEdit
 {
     /// <inheritdoc/>
@@ -25,7 +25,7 @@ public sealed record RemoveItem(string Item) : TerminalEdit
     }
 }
 
-/// <summary>Rotates one entry from the recipe it was created from, or an edited recipe (ADR-031/038).</summary>
+/// <summary>Rotates one entry from the recipe it was created from, or an edited recipe.</summary>
 public sealed record RotatePassword(EntryName Name, SecretRecipe Recipe) : TerminalEdit
 {
     /// <inheritdoc/>

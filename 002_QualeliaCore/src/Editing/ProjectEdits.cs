@@ -6,7 +6,7 @@
  */
 namespace Qualelia.Core.Editing;
 
-/// <summary>Writes one environment variable: the plaintext, or a secret for the entry to mint (ADR-051).</summary>
+/// <summary>Writes one environment variable: the plaintext, or a secret for the entry to mint.</summary>
 public sealed record EnvSetKey(string Project, string Environment, string Key, string Entry, NewSecret? Value) : TerminalEdit
 {
     /// <inheritdoc/>
@@ -77,7 +77,7 @@ public sealed record EnvPullFile(string Project, string Environment, string Entr
 }
 
 /// <summary>Tags or untags an item with one environment — the project's own record, never the vault's.</summary>
-/// <remarks>Tagging is not a vault mutation (ADR-039), so it is not a vault action.</remarks>
+/// <remarks>Tagging is not a vault mutation, so it is not a vault action.</remarks>
 public sealed record TagItem(string Project, string Environment, string Item, bool Tagging) : TerminalEdit
 {
     /// <inheritdoc/>
