@@ -3,9 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
 using System.Text.Json;
 using KeePassLib;
-#if !NET7_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core
 {

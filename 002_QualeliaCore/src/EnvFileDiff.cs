@@ -2,9 +2,6 @@ using System.Diagnostics.Contracts;
 using KeePassLib;
 using KeePassLib.Cryptography;
 using Qualelia.Core.Audit;
-#if !NET5_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core
 {

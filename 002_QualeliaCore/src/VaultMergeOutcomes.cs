@@ -5,9 +5,6 @@ using KeePassLib.Collections;
 using KeePassLib.Cryptography;
 using KeePassLib.Keys;
 using KeePassLib.Serialization;
-#if !NET5_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core
 {

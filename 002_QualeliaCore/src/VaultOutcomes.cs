@@ -4,9 +4,6 @@ using System.Diagnostics.Contracts;
 using KeePassLib;
 using KeePassLib.Cryptography;
 using KeePassLib.Keys;
-#if !NET7_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core
 {

@@ -11,9 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Qualelia.Core.Audit;
-#if !NET5_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core.Account
 {

@@ -11,9 +11,6 @@ using KeePassLib.Cryptography.Cipher;
 using KeePassLib.Delegates;
 using KeePassLib.Keys;
 using KeePassLib.Serialization;
-#if !NET8_0_OR_GREATER
-using System.Runtime.CompilerServices;
-#endif
 
 namespace Qualelia.Core.Activity
 {
