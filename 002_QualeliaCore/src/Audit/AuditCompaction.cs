@@ -16,7 +16,7 @@ using Qualelia.Infrastructure;
 
 namespace Qualelia.Core.Audit;
 
-/// <summary>Folds and removes the log's older history while a vault is open (audit.md§9).</summary>
+/// <summary>Folds and removes the log's older history while a vault is open.</summary>
 /// <remarks>
 /// <para>
 /// Three things happen to the lines that age out, and none of them disturbs the lines that stay.
@@ -284,7 +284,7 @@ public static class AuditCompaction
         return true;
     }
 
-    /// <summary>Decides the result and the contents to commit from a read of the log (audit.md§9).</summary>
+    /// <summary>Decides the result and the contents to commit from a read of the log.</summary>
     private static Planned Plan(
         string path, byte[] snapshot, AuditCheckpointKey key, IReadOnlyCollection<AuditCheckpointKey> keys,
         int keepDays, DateTimeOffset now, string session)
@@ -492,7 +492,7 @@ public static class AuditCompaction
     private static bool IsMarker(Line line) =>
         line.Chained && string.Equals(line.Tool, "log_compaction", StringComparison.Ordinal);
 
-    /// <summary>The record that stands in for lines a retention decision removed (audit.md§9).</summary>
+    /// <summary>The record that stands in for lines a retention decision removed.</summary>
     private static AuditRecord Removal(IReadOnlyList<Line> removed)
     {
         // The digest runs over the removed lines' hashes in log order.
@@ -519,7 +519,7 @@ public static class AuditCompaction
         };
     }
 
-    /// <summary>The record that stands in for a run of identical lookups (audit.md§9).</summary>
+    /// <summary>The record that stands in for a run of identical lookups.</summary>
     private static AuditRecord Summary(IReadOnlyList<Line> group)
     {
         using var hashes = new Digest();

@@ -13,9 +13,9 @@ using Qualelia.Core.Audit;
 
 /// <summary>
 /// The second round trip a native messaging host makes after it dials the vault server: the
-/// identity it earns from the OS process table rather than from the JSON a browser wrote
-/// (ADR 0072), and, once the user has checked that identity against the record, the session an
-/// exposure decision lives in (ADR 0088).
+/// identity it earns from the OS process table rather than from the JSON a browser wrote,
+/// and, once the user has checked that identity against the record, the session an
+/// exposure decision lives in.
 ///
 /// <para>Two requests and two replies, deliberately not one that carries both answers at once:
 /// the vault only speaks once the user has put the doors the connecting client can reach on
@@ -23,7 +23,7 @@ using Qualelia.Core.Audit;
 ///
 /// <para><c>Client</c> rides the request as the browser words it, and the <em>user</em> is the
 /// thing being shown here: looking a browser up in the process table and finding it there says
-/// it is the browser that launched the host, which is ADR 0072's mistake in one more place — a
+/// it is the browser that launched the host — a
 /// malicious extension runs inside the browser to which its unforgeable request id belongs. What
 /// the user is shown is what the record holds, and the two are put side by side so a mismatch is
 /// a fact rather than a judgement.</para>
@@ -34,13 +34,13 @@ public sealed record AttachRequest(string Vault)
     public AttachClient? Client { get; init; }
 
     /// <summary>
-    /// The doors the endpoint the caller is sitting at may open (<see cref="Policy.Caller"/>,
-    /// ADR 0077) — the only thing on the table that must not be forgeable from a process the
+    /// The doors the endpoint the caller is sitting at may open (<see cref="Policy.Caller"/>)
+    /// — the only thing on the table that must not be forgeable from a process the
     /// user never chose to attach.
     /// </summary>
     public IReadOnlyList<string>? Exposure { get; init; }
 
-    /// <summary>The executable name forty-three ADRs called browser evidence — retained, not believed (ADR 0072).</summary>
+    /// <summary>The executable name called browser evidence — retained, not believed.</summary>
     public string? Browser { get; init; }
 }
 
@@ -51,9 +51,9 @@ public sealed record AttachRequest(string Vault)
 /// <para>A confirmation can be refused in two places, and they are not the same refusal.
 /// <em>Rejected</em> is the user declining a <em>name</em>: nothing has been recorded, nothing can
 /// have been opened, and the pairing prompt stays in reach — the prompt offered a choice between
-/// this name and the other one and nothing more (ADR 0088). <c>Refusal</c> set instead means the
+/// this name and the other one and nothing more. <c>Refusal</c> set instead means the
 /// record itself would not hold this attach, and says why: an attach refused is an event recorded,
-/// same as an exposure decision (ADR 0082).</para>
+/// same as an exposure decision.</para>
 /// </summary>
 public sealed record AttachReply(string? Session, AuditMethod? Refusal = null, string Reason = "")
 {
@@ -89,7 +89,7 @@ public sealed record AttachReply(string? Session, AuditMethod? Refusal = null, s
 }
 
 /// <summary>
-/// The controlled-work request of ADR 0167: the tool asks for the entries that may be answered
+/// The controlled-work request: the tool asks for the entries that may be answered
 /// and for nothing else. Naming a value never reaches this — there is no such field — and the
 /// host derives <c>ClientLabel</c> from the attested session exactly as the conversation does.
 /// </summary>
@@ -115,8 +115,8 @@ public sealed record NamesRequest(IReadOnlyList<string> Exposure)
 
 /// <summary>
 /// Entry names, usernames, URLs and kinds — every label the attended client's exposure admits,
-/// names sorted, nothing else (ADR 0167): no secret, no notes, no per-entry status. <c>Complete</c>
-/// is whether expired keys were included (ADR 0166), and <c>Session</c> rides back whenever a new
+/// names sorted, nothing else: no secret, no notes, no per-entry status. <c>Complete</c>
+/// is whether expired keys were included, and <c>Session</c> rides back whenever a new
 /// one was attested so the next question on the same connection says <c>vaultSession</c>.
 /// </summary>
 public sealed record NamesReply(
@@ -126,7 +126,7 @@ public sealed record NamesReply(
     bool Complete)
 {
     /// <summary>
-    /// The session (ADR 0088) now answering for this connection: carried on a search that ran and
+    /// The session now answering for this connection: carried on a search that ran and
     /// on one the caller may issue on its own next time round, whether the vault came from
     /// <c>vaultSession</c> on that request or a just-confirmed attach.
     /// </summary>
@@ -135,12 +135,12 @@ public sealed record NamesReply(
     /// <summary>What the caller's exposure decision refused, set alone for a search that ran into one.</summary>
     public AuditMethod? Refusal { get; init; }
 
-    /// <summary>One <see cref="AuditMethod.FindKeys"/> row per party per hour (ADR 0121).</summary>
+    /// <summary>One <see cref="AuditMethod.FindKeys"/> row per party per hour.</summary>
     public bool Recorded { get; init; }
 }
 
 /// <summary>
-/// <para>The tool's question for ADR 0136: entries the attended client's exposure may use that
+/// <para>The tool's question: entries the attended client's exposure may use that
 /// plausibly match a site. It carries text, never a secret value.</para>
 ///
 /// <para>There is no way to name what it may answer about: the label is derived from the session
@@ -176,7 +176,7 @@ public sealed record FindRequest(
     /// <summary>
     /// The scope selected on exposure — the project's <em>name</em>, folded the same way the exposed
     /// name is folded into the session's <c>scopes</c> array. A wire field rather than a flag
-    /// because whether tokens are in scope at all is already the client host's business (ADR 0129):
+    /// because whether tokens are in scope at all is already the client host's business:
     /// the VAULT decides here whether the named entries were written by that project or by one that
     /// took the label.
     /// </summary>

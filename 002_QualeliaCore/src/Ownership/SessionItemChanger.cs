@@ -16,25 +16,25 @@ namespace Qualelia.Core.Ownership;
 
 /// <summary>
 /// Handles an <c>itemChange</c> frame, which marks an item entry <c>needs-update</c> or takes the
-/// mark off, and exactly asks the decision paste asks (ADR-012): the change is checked and nothing
+/// mark off, and exactly asks the decision paste asks: the change is checked and nothing
 /// is put on screen while it is not, copying the name into the prompt only when all of these hold:
 /// the bridge that passed the check has an <c>--expose</c> (at least <c>tag-only</c>), the handle
 /// or path in the request names an item that exposure reaches, and the change that item can take is
 /// one the policy only asks for. A change the policy lets happen without asking does not change,
-/// up to once a minute for each item, by 'open OwnershipPolicy.RecordsetAsk' (ADR-006): a
+/// up to once a minute for each item, by 'open OwnershipPolicy.RecordsetAsk': a
 /// rule-following agent file-locked off its three-way merge opens an item, adds its tag, and saves,
 /// 10-15 times a session (P-ma4i0g), and the person does that every time without a prompt. Wrong
 /// against an agent's input on that item, the row it was on stops listing it, and that comes back on
 /// its own, once the roster syncs again; and the first attempt inside a minute is recorded, the
 /// ones after it are refused without being recorded, so the log says '1 tagged, 14 cooldown'
-/// instead of a line every minute.(ADR-003, ADR-005, ADR-007, ADR-008)
+/// instead of a line every minute.
 /// </summary>
 public sealed class SessionItemChanger {
 
     /// <summary>
     /// How long one successful tag on an item keeps the next asked for, unasked ones coming back
     /// <c>cooldown</c> in the meantime. A minute is how long an agent spends editing and waiting
-    /// for the sync round-trip to show it the result (ADR-006).
+    /// for the sync round-trip to show it the result.
     /// </summary>
     private static readonly TimeSpan _tagInterval = TimeSpan.FromMinutes(1);
 
@@ -88,7 +88,7 @@ public sealed class SessionItemChanger {
     }
 
     /// <summary>
-    /// Decides one item change and returns the reply to send (ADR-007). Nothing the frame states
+    /// Decides one item change and returns the reply to send. Nothing the frame states
     /// is trusted unchecked: a handle or path that names nothing, a policy that does not allow this
     /// change or allows it only by asking, a locked vault, the answer's window running out, and an
     /// agent allowed one try in a minute on an item that tried again, all refuse.
@@ -150,7 +150,7 @@ public sealed class SessionItemChanger {
         }
 
         // The exposure's own rule on the item as it is. The same check the agent's paste proposals
-        // go through (ADR-007): a tag-only reach sees an item by its environment variables, which is
+        // go through: a tag-only reach sees an item by its environment variables, which is
         // not the listing, so it is not something it can mark.
         ExposureReach reach = exposure!.Reach(entry!, vault.Tags(entry!) ?? []);
         // Item tags that come back null are passed as an empty list, so an untagged item is judged
@@ -225,7 +225,7 @@ public sealed class SessionItemChanger {
 
                 _narrate?.Invoke($"did not {prompt.Says} for {prompt.Client}: {text}");
 
-                // Denied, timed out and busy all record (ADR-008).
+                // Denied, timed out and busy all record.
                 return Refused(ApprovalAnswers.ToAuditMethod(answer), text, where, check.Item.Uuid);
             }
 
@@ -258,7 +258,7 @@ public sealed class SessionItemChanger {
                 }
 
                 // Recorded once per minute per item, the first attempt inside the minute, so a loop
-                // collapses to one line in the log (ADR-008) instead of fifteen.
+                // collapses to one line in the log instead of fifteen.
                 return Refused(AuditMethod.Cooldown, text, where, check.Item.Uuid) with {
                     Unrecorded = !recordIt,
                 };
@@ -279,14 +279,14 @@ public sealed class SessionItemChanger {
         }
 
         // The prompt and the save are one thing: the vault is written only after a person answered
-        // asking it (ADR-003), and here that is the person the caller reached through this bridge.
-        // 'record' makes their line first (ADR-008); a failed write records 'failed' (ADR-011).
+        // asking it, and here that is the person the caller reached through this bridge.
+        // 'record' makes their line first; a failed write records 'failed'.
         try {
             // made is set to Make's result before the finally runs. If Make throws, made keeps the
             // unrecorded granted decision, so the turn is still given back.
             return made = Make();
         } finally {
-            // The schedule is kept only once the mark change happened (ADR-006): a refused item
+            // The schedule is kept only once the mark change happened: a refused item
             // shares the turn it was refused with, for everyone asking what is wrong to know
             // the same time, and a soft-error in the middle may be retried at once. Edit is not
             // scheduled at all, because what it did is known only after it frees the vault.
@@ -298,7 +298,7 @@ public sealed class SessionItemChanger {
         }
 
         // Checks the item again the moment the prompt has answered before what it named is changed,
-        // like the save handler checks its edits again before anything is written (ADR-012).
+        // like the save handler checks its edits again before anything is written.
         Decided Make() {
             // Checked again after any wait: a cancelled call, or a false from
             // lifetime.TryCommitAfter on the waiting token, withdraws before the vault is touched.
@@ -308,7 +308,7 @@ public sealed class SessionItemChanger {
 
             // Captured for the one failure NOT recorded as 'changed': the item named by its path or a
             // handle that answers elsewhere by now. Captured rather than remade inside the untouch
-            // delegate so the used-list line and the refused reply always agree (ADR-011).
+            // delegate so the used-list line and the refused reply always agree.
             string? late = null;
 
             // The apply delegate reports success only when ItemChanges.Apply returns null; any
@@ -363,7 +363,7 @@ public sealed class SessionItemChanger {
 
     /// <summary>
     /// The item's turn to be changed, and whether the asking agent has yet to be recorded as
-    /// having been refused this same minute (ADR-008, ADR-006). A turn held past its lapse time is
+    /// having been refused this same minute. A turn held past its lapse time is
     /// released here.
     /// </summary>
     private bool TryTakeTagTurn(string item, out DateTimeOffset until, out bool recordsRefusal) {
@@ -404,7 +404,7 @@ public sealed class SessionItemChanger {
         }
     }
 
-    /// <summary>Gives back a turn taken for a change that did not happen (ADR-006).</summary>
+    /// <summary>Gives back a turn taken for a change that did not happen.</summary>
     private void GiveBackTagTurn(string item) {
         using (_tagTurnsLock.EnterScope()) {
             // Removes the item's turn whatever its age; an item with no turn is left as it was.
@@ -414,7 +414,7 @@ public sealed class SessionItemChanger {
 
     /// <summary>
     /// The local time of day a cooldown runs out, to the minute, for a refused reply to say which
-    /// is reachable (ADR-006). Rounded up, so a reply taken a second either side of the moment
+    /// is reachable. Rounded up, so a reply taken a second either side of the moment
     /// the minute ends does not name a time a breath too soon to ask again.
     /// </summary>
     private static string MinuteAfter(DateTimeOffset until, TimeZoneInfo zone) {
@@ -432,7 +432,7 @@ public sealed class SessionItemChanger {
 
     /// <summary>
     /// The refusal for an item change that could not be given, distinguishing a vault the person
-    /// locked from a session withdrawn for another reason (ADR-003).
+    /// locked from a session withdrawn for another reason.
     /// </summary>
     private static Decided Withdrawn(SessionLifetime lifetime, string? resolved, string? item) => !lifetime.IsLive
         ? SessionItemChanger.Refused(AuditMethod.VaultLocked, "the vault was locked before this was changed", where: resolved, item: item)
@@ -451,7 +451,7 @@ public sealed class SessionItemChanger {
     internal sealed record Decided(ItemChangeReply Reply, string? Resolved = null, string? Item = null) {
         /// <summary>
         /// Whether the decision was written to the used-items log, so any failure after the prompt
-        /// can refuse as <c>failed</c> rather than leaving that record missing (ADR-011).
+        /// can refuse as <c>failed</c> rather than leaving that record missing.
         /// </summary>
         public bool Recorded { get; init; }
 
@@ -459,7 +459,7 @@ public sealed class SessionItemChanger {
         /// Whether the line about this reply in the used-items log is not to be written at all. A
         /// refusal that comes out of minute-old bookkeeping and not out of anything from the person
         /// sits on the item someone's tag is mid-save on, so recording it takes the index and the
-        /// file away from that change (REQ-032, ADR-008).
+        /// file away from that change.
         /// </summary>
         public bool Unrecorded { get; init; }
     }
