@@ -26,24 +26,24 @@ using System.Runtime.Versioning;
 namespace Qualelia.App.Views
 {
     /// <summary>
-    /// The manual-item composer (Figma node 34 / SECRETS_UI_SPEC.md §3). Pushed on the Vault nav dock
+    /// The manual-item composer. Pushed on the Vault nav dock
     /// by <see cref="VaultsPanel.DashboardView"/>'s "New item" button (via the shell's
     /// <see cref="IShellNavigation"/>), and also the panel the picker's sheet-overlay hosts
-    /// (<see cref="VaultsPanel"/> backs that as a cross-fade card — see §3: the Figma design inlines
+    /// (<see cref="VaultsPanel"/> backs that as a cross-fade card — the design inlines
     /// this on top of the Manage picker, the port's nav-dock treatment is to stack the panels instead).
     /// Sink-backed fields: every Reveal/Copy machine routes through an in-process sink over this
     /// panel's own <see cref="NewItemSheetViewModel"/> rows — the plaintext never leaves the app.
     /// Each row is a named field plus a <see cref="MaskedInput"/> (the header input-with-trailing
-    /// icons, §7.1/§3.3) plus a remove button; "Add field" appends a new row. The footer is "Save to
-    /// vault" (disabled until the name and ≥1 field are non-blank, §3.9-§3.10 — the spec's Save gate is
+    /// icons) plus a remove button; "Add field" appends a new row. The footer is "Save to
+    /// vault" (disabled until the name and ≥1 field are non-blank — the Save gate is
     /// "a name + at least one field"; the "no blank values" rule is enforced at save time, not gating
     /// this button, since a blank value is already blocked from persisting) + "Cancel".
     ///
-    /// On save: the VM-level create runs first (re-validates blank/duplicate-name rules, §3.9/§3.10);
-    /// then the vault lock + save-time TOTP persistence (all-or-nothing, §3.2 "New item" exception). A
+    /// On save: the VM-level create runs first (re-validates blank/duplicate-name rules);
+    /// then the vault lock + save-time TOTP persistence (all-or-nothing). A
     /// create or save-time persistence failure surfaces an inline error + "Try again"/"Discard" — the
     /// backing unsaved row stays (nothing pops the sheet on a failure). On success the saved item opens
-    /// the standard detail panel (§3.8) and the sheet pops.
+    /// the standard detail panel and the sheet pops.
     /// </summary>
     internal sealed partial class NewItemSheet : UserControl
     {
