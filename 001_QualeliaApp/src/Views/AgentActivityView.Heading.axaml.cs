@@ -23,9 +23,9 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class AgentActivityView : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class HeadingTemplate
     {
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildHeading(IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
             var root = new Panel();
