@@ -83,7 +83,7 @@ internal sealed partial class EditItemSheet
         return row;
     }
 
-    private static Panel BuildTagsPanel() => (Panel)XamlClosure_14.Build_4(null!);
+    private static Panel BuildTagsPanel() => (Panel)TagTemplates.BuildTagsPanel(null!);
 
-    private static Control BuildTagChip() => (Control)XamlClosure_14.Build_5(null!);
+    private static Control BuildTagChip() => (Control)TagTemplates.BuildTagChip(null!);
 }

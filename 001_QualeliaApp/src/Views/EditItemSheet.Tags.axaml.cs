@@ -17,9 +17,9 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class EditItemSheet : UserControl
 {
-    private partial class XamlClosure_14
+    private partial class TagTemplates
     {
-        public static object Build_4(System.IServiceProvider serviceProvider)
+        public static object BuildTagsPanel(System.IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             // Template priority lets a local value set on the panel override these defaults.
@@ -30,7 +30,7 @@ internal sealed partial class EditItemSheet : UserControl
             return panel;
         }
 
-        public static object Build_5(System.IServiceProvider serviceProvider)
+        public static object BuildTagChip(System.IServiceProvider serviceProvider)
         {
             var chip = new Border();
             chip.Classes.Add("chip");
