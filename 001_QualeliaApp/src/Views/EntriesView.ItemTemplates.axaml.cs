@@ -23,13 +23,13 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class EntriesView : UserControl
 {
-    private partial class XamlClosure_15
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Returns an empty GroupedRows. BeginInit and EndInit run back to back because nothing is
         /// added between them.
         /// </summary>
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildFieldsPanel(IServiceProvider serviceProvider)
         {
             var instance = CreateContext(serviceProvider);
             instance.IntermediateRoot = new GroupedRows();
@@ -43,7 +43,7 @@ internal sealed partial class EntriesView : UserControl
         /// Builds a row whose content is a press-to-copy button that wraps the field's value, so
         /// pressing anywhere on the shown value runs the item's CopyField command.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildFieldRow(IServiceProvider serviceProvider)
         {
             var instance = CreateContext(serviceProvider);
             var row = new FieldRow();
@@ -51,8 +51,8 @@ internal sealed partial class EntriesView : UserControl
             ((ISupportInitialize)row).BeginInit();
             instance.PushParent(row);
             row.Classes.Add("item-field");
-            // ActionsFirst is set only on this row. The attachment row built by Build_8 leaves it
-            // at its default.
+            // ActionsFirst is set only on this row. The attachment row built by BuildAttachmentRow
+            // leaves it at its default.
             row.ActionsFirst = true;
             row.Bind(FieldRow.LabelProperty, new Binding("Label"));
             row.Bind(ToolTip.TipProperty, new Binding("Label"));
@@ -113,10 +113,10 @@ internal sealed partial class EntriesView : UserControl
         }
 
         /// <summary>
-        /// Same as Build_5: a new, empty GroupedRows with nothing added between BeginInit and
-        /// EndInit.
+        /// Same as BuildFieldsPanel: a new, empty GroupedRows with nothing added between BeginInit
+        /// and EndInit.
         /// </summary>
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildAttachmentsPanel(IServiceProvider serviceProvider)
         {
             var instance = CreateContext(serviceProvider);
             instance.IntermediateRoot = new GroupedRows();
@@ -130,7 +130,7 @@ internal sealed partial class EntriesView : UserControl
         /// Builds an attachment row that shows the label as both the row label and the body text,
         /// with a save button in the actions slot.
         /// </summary>
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildAttachmentRow(IServiceProvider serviceProvider)
         {
             var instance = CreateContext(serviceProvider);
             var row = new FieldRow();
@@ -179,7 +179,7 @@ internal sealed partial class EntriesView : UserControl
         /// Returns a WrapPanel whose items flow left to right, wrap onto new lines and align to the
         /// end of each line.
         /// </summary>
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildWrapPanel(IServiceProvider serviceProvider)
         {
             var instance = CreateContext(serviceProvider);
             instance.IntermediateRoot = new WrapPanel();
