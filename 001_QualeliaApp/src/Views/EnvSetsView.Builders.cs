@@ -309,9 +309,9 @@ internal sealed partial class EnvSetsView
         return row;
     }
 
-    private partial class XamlClosure_19
+    private partial class PageTemplates
     {
         /// <summary>One item of a stage's members list (.StageSection asks for it by this name).</summary>
-        public static object Build_20(IServiceProvider serviceProvider) => BuildMemberRow();
+        public static object BuildMemberItem(IServiceProvider serviceProvider) => BuildMemberRow();
     }
 }

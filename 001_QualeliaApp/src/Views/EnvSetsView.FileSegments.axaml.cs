@@ -20,9 +20,9 @@ using Qualelia.App.Resources;
 namespace Qualelia.App.Views;
 internal sealed partial class EnvSetsView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class PageTemplates
     {
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildCaption(IServiceProvider serviceProvider)
         {
             var caption = new TextBlock();
             caption.Classes.Add("caption");
@@ -38,7 +38,7 @@ internal sealed partial class EnvSetsView : UserControl
             return caption;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildFilesPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority means any local value set on this panel later takes precedence
@@ -47,7 +47,7 @@ internal sealed partial class EnvSetsView : UserControl
             return panel;
         }
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildFileSegment(IServiceProvider serviceProvider)
         {
             // Prefixes the path with "DataContext." and resolves it from the nearest ItemsControl
             // ancestor; FallbackValue is used whenever that ancestor or path cannot be resolved.

@@ -1,9 +1,10 @@
 /*
  * Builds two control trees on demand, each through a static factory that returns a fresh object
- * for every call. Build_17 makes a padded card whose grid places the wrapped Env text in a
+ * for every call. BuildRemoveCard makes a padded card whose grid places the wrapped Env text in a
  * star-sized column and puts a horizontal Cancel/Remove button pair in an auto-sized column. Every
  * binding resolves against the card's inherited data context, so that object must expose Env,
- * DeselectCommand and RemoveCommand. Build_18 returns an empty vertical stack spaced 16 apart.
+ * DeselectCommand and RemoveCommand. BuildSpacedStack returns an empty vertical stack spaced 16
+ * apart.
  */
 #pragma warning disable CS1591, CS0169, CS0414, CS0649
 using System;
@@ -17,9 +18,9 @@ using Qualelia.App.Resources;
 namespace Qualelia.App.Views;
 internal sealed partial class EnvSetsView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class PageTemplates
     {
-        public static object Build_17(IServiceProvider serviceProvider)
+        public static object BuildRemoveCard(IServiceProvider serviceProvider)
         {
             var root = new Border();
             root.Classes.Add("card");
@@ -73,7 +74,7 @@ internal sealed partial class EnvSetsView : UserControl
 
             return root;
         }
-        public static object Build_18(IServiceProvider serviceProvider)
+        public static object BuildSpacedStack(IServiceProvider serviceProvider)
         {
             var root = new StackPanel();
             // Template priority lets a value set directly on the panel override this spacing.

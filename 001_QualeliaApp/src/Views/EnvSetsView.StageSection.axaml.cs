@@ -2,8 +2,8 @@
  * Builds in code the control tree for one set's section: a header row with the set's name, an
  * approval badge and an add button, then a bordered group holding an empty-state caption and the
  * member list. Every binding is a relative path, so values resolve against whatever DataContext
- * the returned root inherits once it is attached. Each member row comes from Build_20 with the
- * same service provider.
+ * the returned root inherits once it is attached. Each member row comes from BuildMemberItem with
+ * the same service provider.
  */
 using System;
 using Avalonia;
@@ -24,12 +24,12 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class EnvSetsView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class PageTemplates
     {
         /// <summary>
         /// Each call creates a new tree, so every set shown gets its own controls.
         /// </summary>
-        public static object Build_19(IServiceProvider serviceProvider)
+        public static object BuildStageSection(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 6.0 };
 
@@ -117,7 +117,7 @@ internal sealed partial class EnvSetsView : UserControl
 
             var members = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<EnvMemberRow>((_, _) => (Control)Build_20(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<EnvMemberRow>((_, _) => (Control)BuildMemberItem(serviceProvider))
             };
             members.Bind(ItemsControl.ItemsSourceProperty, new Binding("Members"));
             groupPanel.Children.Add(members);
