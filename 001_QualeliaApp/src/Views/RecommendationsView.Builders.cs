@@ -56,7 +56,7 @@ internal sealed partial class RecommendationsView
         var rows = new ItemsControl
         {
             ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new GroupedRows()),
-            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PasswordRow>((_, _) => (Control)XamlClosure_29.Build_12(null!)),
+            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PasswordRow>((_, _) => (Control)RowTemplates.BuildPasswordRow(null!)),
         };
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         return new StackPanel { Classes = { "section" }, Children = { heading, new Border { Classes = { "group" }, Child = rows } } };

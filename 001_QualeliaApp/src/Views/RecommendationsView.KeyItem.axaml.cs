@@ -21,9 +21,9 @@ using Qualelia.App.ViewModels;
 namespace Qualelia.App.Views;
 internal sealed partial class RecommendationsView : UserControl
 {
-	private partial class XamlClosure_29
+	private partial class RowTemplates
 	{
-		public static object Build_5(IServiceProvider serviceProvider)
+		public static object BuildKeyItem(IServiceProvider serviceProvider)
 		{
 			CompiledAvaloniaXaml.XamlIlContext.Context<RecommendationsView> context = CreateContext(serviceProvider);
 			CheckBox checkBox = new CheckBox();
@@ -67,7 +67,7 @@ internal sealed partial class RecommendationsView : UserControl
 			return checkBox;
 		}
 
-		public static object Build_6(IServiceProvider serviceProvider)
+		public static object BuildGroupedRows(IServiceProvider serviceProvider)
 		{
 			return new GroupedRows();
 		}

@@ -4,8 +4,8 @@
  * followed by a list of keys and a form for moving the keys to a stage. Every changing value is
  * attached through BindTo with a compiled path from PathOf, so the row follows whatever item is
  * its data context. Named children go into a name scope taken from the service provider, or into a
- * new scope attached to the row when none is supplied. Key items are built by Build_5 through a
- * CreateOpensItem_3_NS provider, which swaps in the template's own name scope and forwards every
+ * new scope attached to the row when none is supplied. Key items are built by BuildKeyItem through
+ * a KeyItemServices provider, which swaps in the template's own name scope and forwards every
  * other service request.
  */
 #pragma warning disable 436 // suppress type conflicts with types included implicitly by Xaml
@@ -45,13 +45,13 @@ namespace Qualelia.App.Views
 {
     internal sealed partial class RecommendationsView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_29
+        private partial class RowTemplates
         {
             /// <summary>
             /// Returns the root FieldRow. serviceProvider may be null, and the null-conditional
             /// lookup then yields no scope, so the fallback below applies.
             /// </summary>
-            public static unsafe object Build_4(global::System.IServiceProvider serviceProvider)
+            public static unsafe object BuildRecommendationRow(global::System.IServiceProvider serviceProvider)
             {
                 var row = new global::Qualelia.App.Controls.FieldRow();
                 var nameScope = serviceProvider?.GetService(typeof(INameScope)) as INameScope;
@@ -244,9 +244,9 @@ namespace Qualelia.App.Views
                     Name = "RecommendationKeys",
                     Margin = new Thickness(32d, 0d, 0d, 0d),
                     ItemTemplate = new FuncDataTemplate<global::Qualelia.App.ViewModels.NoteKeyRow>(
-                        (_, templateScope) => (Control)Build_5(new CreateOpensItem_3_NS(serviceProvider, templateScope)))
+                        (_, templateScope) => (Control)BuildKeyItem(new KeyItemServices(serviceProvider, templateScope)))
                 };
-                // Each key item is built by Build_5 with a provider that wraps the row's
+                // Each key item is built by BuildKeyItem with a provider that wraps the row's
                 // serviceProvider and the template's own scope. Names registered inside an item
                 // therefore land in that item's scope and not in the row's scope.
                 content.Children.Add(keys);
@@ -343,12 +343,12 @@ namespace Qualelia.App.Views
         /// Provides services to templated key items. It answers name-scope requests itself and
         /// passes every other request on to the parent provider.
         /// </summary>
-        private sealed class CreateOpensItem_3_NS : global::System.IServiceProvider
+        private sealed class KeyItemServices : global::System.IServiceProvider
         {
             private readonly global::System.IServiceProvider _parentServiceProvider;
             private readonly INameScope _nameScope;
 
-            public CreateOpensItem_3_NS(
+            public KeyItemServices(
                 global::System.IServiceProvider parentServiceProvider,
                 INameScope nameScope
             )

@@ -3,8 +3,8 @@
  * and caption, the action buttons and a chevron. Each value that depends on the item comes from a
  * compiled binding that CompiledPath makes from a property info supplied by
  * CompiledAvaloniaXaml.XamlIlHelpers. The row shows only its fixed text and icon until a data
- * context supplies those properties. Build_16 returns the finished row, and no state is kept
- * between calls.
+ * context supplies those properties. BuildSuggestionRow returns the finished row, and no state is
+ * kept between calls.
  */
 using System;
 using Avalonia;
@@ -25,9 +25,9 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class RecommendationsView : UserControl
 {
-    private partial class XamlClosure_29
+    private partial class RowTemplates
     {
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static object BuildSuggestionRow(IServiceProvider serviceProvider)
         {
             var row = new FieldRow();
             // Each row gets its own name scope. "ReminderItem" and "OpenReminderPage" are

@@ -13,9 +13,9 @@ namespace Qualelia.App.Views
 {
     internal sealed partial class RecommendationsView : UserControl
     {
-        private partial class XamlClosure_29
+        private partial class RowTemplates
         {
-            public static object Build_12(IServiceProvider serviceProvider)
+            public static object BuildPasswordRow(IServiceProvider serviceProvider)
             {
                 var nameScope = new NameScope();
 
