@@ -28,13 +28,13 @@ namespace Qualelia.App.Views;
 
 internal sealed partial class SettingsView
 {
-    private partial class XamlClosure_33
+    private partial class HostRowTemplate
     {
         /// <summary>
         /// Returns the finished row typed as object. The context made from serviceProvider carries
         /// the parent stack and the target property that every Provide call reads.
         /// </summary>
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildHostRow(IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
             var row = new FieldRow();
