@@ -14,9 +14,9 @@ using Qualelia.App.Controls;
 
 namespace Qualelia.App.Views {
     internal sealed partial class ShellView : global::Avalonia.Controls.UserControl {
-        private partial class XamlClosure_37
+        private partial class SidebarRowTemplates
         {
-            public static object Build_14(global::System.IServiceProvider prov)
+            public static object BuildNavRow(global::System.IServiceProvider prov)
             {
                 BindingBase Compiled(CompiledBindingPathBuilder path) =>
                     new CompiledBindingExtension(path.Build()).ProvideValue(prov);
@@ -60,7 +60,7 @@ namespace Qualelia.App.Views {
 
                 return grid;
             }
-            public static object Build_15(global::System.IServiceProvider prov)
+            public static object BuildAccountLabel(global::System.IServiceProvider prov)
             {
                 BindingBase Compiled(CompiledBindingPathBuilder path) =>
                     new CompiledBindingExtension(path.Build()).ProvideValue(prov);

@@ -1,9 +1,9 @@
 /*
  * Two static factories each build one list row as a Grid whose children bind to the row's data
- * context, so one builder serves every item in the list. Build_16 lays out a fold button, a title
- * and a strip of marks in three columns, and Build_17 lays out a name and a count in two. All
- * bindings resolve against the item the row shows, except the fold command, which is taken from
- * the enclosing ListBox. The service provider argument is never read.
+ * context, so one builder serves every item in the list. BuildVaultRow lays out a fold button, a
+ * title and a strip of marks in three columns, and BuildProjectRow lays out a name and a count in
+ * two. All bindings resolve against the item the row shows, except the fold command, which is
+ * taken from the enclosing ListBox. The service provider argument is never read.
  */
 using System;
 using Avalonia;
@@ -18,9 +18,9 @@ namespace Qualelia.App.Views
 {
     internal sealed partial class ShellView : UserControl
     {
-        private partial class XamlClosure_37
+        private partial class SidebarRowTemplates
         {
-            public static object Build_16(IServiceProvider _)
+            public static object BuildVaultRow(IServiceProvider _)
             {
                 // Both Auto columns size to their content and the star column takes what is left,
                 // so a long title is what gets squeezed.
@@ -113,7 +113,7 @@ namespace Qualelia.App.Views
                 return row;
             }
 
-            public static object Build_17(IServiceProvider _)
+            public static object BuildProjectRow(IServiceProvider _)
             {
                 // The name fills the spare width and the count keeps its natural width at the
                 // right edge.
