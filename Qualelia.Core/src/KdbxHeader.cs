@@ -55,8 +55,8 @@ public readonly record struct KdbxHeader
         // Any shorter span is not a signature; both words are compared as little-endian 32-bit
         // values.
         if (bytes.Length < 12
-            || BinaryPrimitives.ReadUInt32LittleEndian(bytes[..4]) != 0x9AA2D903
-            || BinaryPrimitives.ReadUInt32LittleEndian(bytes[4..8]) != 0xB54BFB67)
+            || BinaryPrimitives.ReadUInt32LittleEndian(bytes[..4]) != KdbxFormat.FileSignature1
+            || BinaryPrimitives.ReadUInt32LittleEndian(bytes[4..8]) != KdbxFormat.FileSignature2)
             return null;
 
         // The minor version comes first at offset 8 and the major at offset 10, each

@@ -41,8 +41,8 @@ public sealed record VaultKeyDerivation
 
     /// <summary>The settings a vault qualelia itself creates is written under.</summary>
     public static VaultKeyDerivation Qualelias =>
-        new(KeyDerivationFunction.Argon2d, TestKeyDerivation.Applies ? 1ul : 2ul,
-            TestKeyDerivation.Applies ? 1ul << 20 : 1ul << 26, 2u);
+        new(KeyDerivationFunction.Argon2d, TestKeyDerivation.Applies ? TestKeyDerivation.Iterations : KdbxFormat.Argon2Iterations,
+            TestKeyDerivation.Applies ? TestKeyDerivation.Memory : KdbxFormat.Argon2Memory, KdbxFormat.Argon2Parallelism);
 
     /// <summary>Whether these settings are cheaper to guess against than qualelia's own.</summary>
     public bool IsWeakerThanQualelias
