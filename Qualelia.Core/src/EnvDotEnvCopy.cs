@@ -39,7 +39,7 @@ public sealed class EnvDotEnvCopy : IDisposable
 
     /// <summary>
     /// This is null on success. A refused copy still carries the listing's Outcome, so refusals
-    /// after the lookup report Found.
+    /// after the lookup report Resolved.
     /// </summary>
     public string? Refusal { get; }
 
@@ -67,7 +67,7 @@ public sealed class EnvDotEnvCopy : IDisposable
         // Failed references must refuse the request rather than decrypt or disclose a partial local layer.
         var listing = EnvResolution.ListFilled(vault, project, stage, clock,
             out var problems);
-        // NoProject gets the project message, and every other non-Found outcome is reported as a
+        // NoProject gets the project message, and every other non-Resolved outcome is reported as a
         // missing stage.
         if (listing.Outcome != EnvOutcome.Resolved)
             return Refused(listing.Outcome, listing.Outcome == EnvOutcome.NoProject
