@@ -48,7 +48,7 @@ public sealed record IndexedEntry(
     {
         // The test is equality, so every reach other than Entry gets the redacted form, however
         // the enum is ordered, while Kind is always kept.
-        var entries = reach == ExposureReach.Entry;
+        var atEntryReach = reach == ExposureReach.Entry;
         // The with-expression copies this record and replaces only the listed members, so the
         // original is left unchanged; for example, at any non-Entry reach a login with an Origin
         // and References ["a","b"] comes back with a null Origin, a null Username and an empty
@@ -56,9 +56,9 @@ public sealed record IndexedEntry(
         return this with
         {
             Listing = Listing.Within(reach),
-            Origin = entries ? Origin : null,
-            Username = entries ? Username : null,
-            References = entries ? References : []
+            Origin = atEntryReach ? Origin : null,
+            Username = atEntryReach ? Username : null,
+            References = atEntryReach ? References : []
         };
     }
 }

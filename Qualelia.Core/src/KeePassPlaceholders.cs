@@ -228,17 +228,17 @@ public static class KeePassPlaceholders
         var matched = new MatchedBraces(text);
         // Groups come in order and never overlap; in {A{TITLE}B} the {TITLE} token lies inside the
         // group from 0 to 10 and is refused.
-        var filled = Groups(text, matched);
+        var groups = Groups(text, matched);
         // Moves only forward, since tokens come in rising order.
-        var filling = 0;
+        var group = 0;
         foreach (var token in Tokens(text, matched))
         {
             // KeePassXC 2.7 and 2.8 differ over what lies inside braces that hold another brace.
-            while (filling < filled.Count && filled[filling].Close < token.Open)
-                filling++;
+            while (group < groups.Count && groups[group].Close < token.Open)
+                group++;
             // A token without a placeholder takes the escape placeholder so that it can carry the
             // refusal.
-            yield return filling < filled.Count && filled[filling].Open < token.Open
+            yield return group < groups.Count && groups[group].Open < token.Open
                 ? token with { Placeholder = (token.Placeholder ?? _escape) with { Refused = _differs } }
                 : token;
         }

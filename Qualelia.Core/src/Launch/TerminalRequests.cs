@@ -394,10 +394,10 @@ public sealed partial class TerminalRequests
 
         // The list is taken in full before any deletion, so deleting never changes the enumeration
         // while it runs.
-        foreach (var name in Directory.EnumerateFiles(Folder).ToList())
+        foreach (var path in Directory.EnumerateFiles(Folder).ToList())
         {
             // Only the name is parsed; the file's contents and its timestamps are never read.
-            var file = Path.GetFileName(name);
+            var file = Path.GetFileName(path);
 
             // What is not named as a record this format wrote is deleted, as is a record whose
             // pass has expired: neither can be handed to a Terminal.
@@ -408,7 +408,7 @@ public sealed partial class TerminalRequests
             {
                 // A name shorter than 19 characters, or one whose first 19 characters are not all
                 // digits, is deleted. NumberStyles.None rejects signs and spaces.
-                Delete(name);
+                Delete(path);
             }
         }
     }

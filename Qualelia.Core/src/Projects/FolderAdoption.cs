@@ -276,10 +276,10 @@ public sealed class FolderAdoption
             return new(done, FolderAdoptionStep.Vault, Refusal ?? string.Empty, null);
         }
 
-        var store = WriteVault(writeVault);
-        if (store is not null)
+        var failure = WriteVault(writeVault);
+        if (failure is not null)
         {
-            return new(done, FolderAdoptionStep.Vault, store, null);
+            return new(done, FolderAdoptionStep.Vault, failure, null);
         }
 
         done.Add(FolderAdoptionStep.Vault);

@@ -145,16 +145,16 @@ public static class ShareReceipt
             var held = vault.Fields(item);
             return held is not null && held.Any(h => h.Name == field.Name);
         }
-        var path = vault.Find(item);
-        var value = path is null ? string.Empty : field.Name switch
+        var entry = vault.Find(item);
+        var value = entry is null ? string.Empty : field.Name switch
         {
-            "username" => path.Username,
-            "password" => path.Password,
-            "url" => path.Url,
-            _ => path.Notes,
+            "username" => entry.Username,
+            "password" => entry.Password,
+            "url" => entry.Url,
+            _ => entry.Notes,
         };
         // A standard field needs confirmation only when the entry exists and the current value is
         // non-empty.
-        return path is not null && value.Length > 0;
+        return entry is not null && value.Length > 0;
     }
 }
