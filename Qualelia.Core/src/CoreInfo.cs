@@ -15,18 +15,18 @@ public static class CoreInfo
 
     private static string ReadVersion()
     {
-        string? v = typeof(CoreInfo).Assembly
+        string? version = typeof(CoreInfo).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
         // A missing or empty attribute yields a fixed placeholder, never null.
-        if (string.IsNullOrEmpty(v))
+        if (string.IsNullOrEmpty(version))
             return "0.0.0-unknown";
 
         // .NET appends "+<source-revision-sha>" to the informational version for every build off a git
         // checkout, and that metadata has no place in anything shown to or sent by the user.
-        int plus = v.IndexOf('+', StringComparison.Ordinal);
+        int plus = version.IndexOf('+', StringComparison.Ordinal);
 
         // For example, "1.4.0+abc" becomes "1.4.0".
-        return plus < 0 ? v : v[..plus];
+        return plus < 0 ? version : version[..plus];
     }
 }

@@ -57,7 +57,7 @@ public static class EnvResolution
     private static EnvListing List(EnvSnapshot snapshot, string project, string profile, DateTimeOffset? now, out IReadOnlyList<EnvProblem> problems)
     {
         problems = [];
-        var listing = ProjectCatalog.Read(snapshot).Projects.FirstOrDefault(project1 => string.Equals(project1.Name, project, StringComparison.Ordinal));
+        var listing = ProjectCatalog.Read(snapshot).Projects.FirstOrDefault(listed => string.Equals(listed.Name, project, StringComparison.Ordinal));
         if (listing is null) return new EnvListing(EnvOutcome.NoProject, [], []);
         if (!listing.Environments.Any(environment => string.Equals(environment.Name, profile, StringComparison.Ordinal)))
             return new EnvListing(EnvOutcome.NoProfile, [], []);
