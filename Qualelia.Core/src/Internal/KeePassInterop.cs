@@ -51,8 +51,7 @@ internal static class KeePassInterop
         var copy = Shell(group);
         foreach (var entry in group.Entries)
         {
-            var cloned = entry.CloneDeep();
-            copy.AddEntry(cloned, true);
+            copy.AddEntry(entry.CloneDeep(), true);
         }
         foreach (var child in group.Groups)
             copy.AddGroup(Clone(child), true);

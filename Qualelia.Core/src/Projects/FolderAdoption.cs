@@ -180,12 +180,10 @@ public sealed class FolderAdoption
 
         // The reference file names the project and stage being adopted and the keys of the rows,
         // never the vault.
-        var referenceProject = project;
-        var referenceStage = stage;
         IReadOnlyList<string> references = [.. plan.Rows.Select(row => row.Key)];
         // The reference text is formatted up front so an existing file can be compared against it
         // byte for byte.
-        var referenceText = EnvReferenceFile.Format(referenceProject, referenceStage, references, ".env.qualelia");
+        var referenceText = EnvReferenceFile.Format(project, stage, references, ".env.qualelia");
         var path = Path.Combine(folder, ".env.qualelia");
 
         var write = true;

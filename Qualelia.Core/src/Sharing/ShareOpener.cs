@@ -70,7 +70,7 @@ public sealed class ShareOpener {
 
         // When no passphrase is needed the peek reports Opened with no payload, meaning the link
         // would open as it stands.
-        ShareOpened peek = new ShareOpened(
+        return new ShareOpened(
             status.NeedsPassphrase ? ShareOpenEnd.NeedsPassphrase : ShareOpenEnd.Opened,
             null,
             status.ViewsLeft,
@@ -82,8 +82,6 @@ public sealed class ShareOpener {
             // one on another server is never opened with the account's sign-in.
             OpensAs = address.IsElsewhere ? null : _accounts?.Read(),
         };
-
-        return peek;
     }
 
     /// <summary>

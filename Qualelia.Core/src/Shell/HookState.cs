@@ -112,7 +112,7 @@ public sealed record HookState
             // the list and flags throw InvalidOperationException, which is caught below.
             using var document = JsonDocument.Parse(Convert.FromBase64String(payload));
             var root = document.RootElement;
-            var state = new HookState
+            return new HookState
             {
                 Folder = Read(root, "folder"),
                 Vault = Read(root, "vault"),
@@ -125,8 +125,6 @@ public sealed record HookState
                 Declined = root.TryGetProperty("declined", out var declined) && declined.ValueKind == JsonValueKind.True,
                 Noted = root.TryGetProperty("noted", out var noted) && noted.ValueKind == JsonValueKind.True
             };
-
-            return state;
         }
         catch (Exception exception) when (exception is FormatException or JsonException or InvalidOperationException)
         {

@@ -598,10 +598,9 @@ public sealed class TotpSpec : IDisposable
             // invalid text.
             if (!Convert.TryFromBase64Chars(text, bytes, out int length) || length <= 0)
                 return null;
-            ReadOnlySpan<byte> written = bytes.AsSpan(..length);
             // Only this exact-length copy leaves the method; the scratch buffer is zeroed in the
             // finally.
-            return written.ToArray();
+            return bytes.AsSpan(..length).ToArray();
         }
         finally
         {
