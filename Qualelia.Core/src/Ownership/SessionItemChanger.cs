@@ -21,9 +21,9 @@ namespace Qualelia.Core.Ownership;
 /// the bridge that passed the check has an <c>--expose</c> (at least <c>tag-only</c>), the handle
 /// or path in the request names an item that exposure reaches, and the change that item can take is
 /// one the policy only asks for. A change the policy lets happen without asking does not change,
-/// up to once a minute for each item, by 'open OwnershipPolicy.RecordsetAsk': a
+/// up to once a minute for each item: a
 /// rule-following agent file-locked off its three-way merge opens an item, adds its tag, and saves,
-/// 10-15 times a session (P-ma4i0g), and the person does that every time without a prompt. Wrong
+/// 10-15 times a session, and the person does that every time without a prompt. Wrong
 /// against an agent's input on that item, the row it was on stops listing it, and that comes back on
 /// its own, once the roster syncs again; and the first attempt inside a minute is recorded, the
 /// ones after it are refused without being recorded, so the log says '1 tagged, 14 cooldown'
@@ -196,7 +196,7 @@ public sealed class SessionItemChanger {
                 Created = check.Created,
             };
 
-            // One prompt per item at a time: queued agents do not multiply the pop-ups (REQ-026).
+            // One prompt per item at a time: queued agents do not multiply the pop-ups.
             ApprovalAnswer answer = await _gate.AskAsync(
                 "change\0" + EntryHandle.For(check.Item),
                 prompt,
@@ -238,12 +238,12 @@ public sealed class SessionItemChanger {
                 Item = where,
             }, Resolved: where, Item: check.Item.Uuid);
         } else {
-            // A change the policy lets happen without asking, which is the one kind so far
-            // ('open OwnershipPolicy.RecordsetAsk'): the handle or path resolving to exactly one item
+            // A change the policy lets happen without asking, which is the one kind so far:
+            // the handle or path resolving to exactly one item
             // is as sure of what is changed as the paste asking names by typing its handle, and the
             // agent's file lock is not held through the person's answer, so a rule-following agent can
             // add its tag inside the watcher's hold window and overwrite what a prompt had changed by
-            // the time the person clicked (P-ma4i0g).
+            // the time the person clicked.
             // The schedule is taken before anything is committed and given back if the change does
             // not happen, so a refusal or the agent's own input cannot cost the first one its turn.
             if (!TryTakeTagTurn(EntryHandle.For(check.Item), out DateTimeOffset nextAt, out bool recordIt)) {
@@ -335,7 +335,7 @@ public sealed class SessionItemChanger {
                 _narrate?.Invoke("did not " + says + ": the audit log could not be written, so nothing was changed");
 
                 // 'failed' is the line that means "the caller can retry": a write error is transient
-                // and the agent's own file lock holds the vault mid-tag (REQ-032).
+                // and the agent's own file lock holds the vault mid-tag.
                 return Refused(AuditMethod.Failed, "the audit log could not be written, so nothing was changed", where, check.Item!.Uuid);
             }
 
