@@ -130,10 +130,9 @@ public static class HandedFile
         byte[] bytes = path is not null && IsRequestable(path)
             ? Encoding.UTF8.GetBytes(path + "\n")
             : [];
-        int size = bytes.Length;
         // The limit includes the line feed: an 8191-byte path plus its line feed is 8192 bytes and
         // is sent as is, while one byte more sends only "\n".
-        return size is > 0 and <= MaximumRequestBytes ? bytes : [(byte)'\n'];
+        return bytes.Length is > 0 and <= MaximumRequestBytes ? bytes : [(byte)'\n'];
     }
 
     /// <summary>The path a request frame names, or null when it is not requestable.</summary>
