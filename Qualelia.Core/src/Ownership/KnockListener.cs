@@ -295,7 +295,7 @@ internal sealed class KnockListener : IDisposable
 
     // -1: no limit on the number of instances.
     private static NamedPipeServerStream CreateOnWindows(string endpoint, PipeOptions options)
-        => Create(endpoint, -1, options);
+        => Create(endpoint, NamedPipeServerStream.MaxAllowedServerInstances, options);
 
     // Completes the connection a queued instance has already seen arrive; a client that left in between is no
     // connection.
