@@ -107,7 +107,7 @@ public sealed record SavePrompt
 		var prompt = ApprovalPrompt.For(client, EntryName.Parse(where), field, reason, label);
 		// The field is sanitised apart from the entry, with a limit of 128, which is the same call
 		// and limit that SetPrompt applies to each of its fields.
-		var sanitized = EntryNameSanitizer.Sanitize(field, 128);
+		var sanitized = EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength);
 
 		// ForProject, Creates and Replaces are never set here, so every prompt this builds has
 		// them false. WasAltered is true if sanitising changed any one of the entry, the reason or

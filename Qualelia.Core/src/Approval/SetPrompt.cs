@@ -128,9 +128,9 @@ public sealed record SetPrompt
 
 		// The field name gets the same 128 limit as in SavePrompt. Because ItemTitle is set here,
 		// fields built by Shown never use the path-slicing fallback.
-		return new SetPromptField(display.Text, EntryNameSanitizer.Sanitize(field, 128).Text, display.WasAltered)
+		return new SetPromptField(display.Text, EntryNameSanitizer.Sanitize(field, EntryNameSanitizer.MaximumLength).Text, display.WasAltered)
 		{
-			ItemTitle = EntryNameSanitizer.Sanitize(entry.Title, 128).Text,
+			ItemTitle = EntryNameSanitizer.Sanitize(entry.Title, EntryNameSanitizer.MaximumLength).Text,
 		};
 	}
 }

@@ -45,8 +45,8 @@ public sealed record ShellLoadPrompt
 
         return new()
         {
-            Project = EntryNameSanitizer.Sanitize(preview.Project, 128).Text,
-            Stage = EntryNameSanitizer.Sanitize(preview.Profile, 128).Text,
+            Project = EntryNameSanitizer.Sanitize(preview.Project, EntryNameSanitizer.MaximumLength).Text,
+            Stage = EntryNameSanitizer.Sanitize(preview.Profile, EntryNameSanitizer.MaximumLength).Text,
             Keys = preview.Keys,
             Entries = [.. preview.Keys.Select((key, i) =>
                 ApprovalPrompt.Shown(i < preview.Sources.Count
@@ -57,7 +57,7 @@ public sealed record ShellLoadPrompt
                 shownDirectory,
                 directory,
                 StringComparison.Ordinal),
-            Shell = DisplayTextSanitizer.Sanitize(shell, 512).Text,
+            Shell = DisplayTextSanitizer.Sanitize(shell, DisplayTextSanitizer.MaximumLength).Text,
             App = app,
             Identity = RequesterIdentity.CurrentRunner(HookName) with { App = app }
         };

@@ -219,9 +219,9 @@ public sealed class ApproverHandler : IApproverHandler
     {
         Name = item.Name,
         Item = _source.ItemId(item.Name) ?? EntryHandle.For(item.Name),
-        Title = EntryNameSanitizer.Sanitize(item.Name.Title, 128).Text,
+        Title = EntryNameSanitizer.Sanitize(item.Name.Title, EntryNameSanitizer.MaximumLength).Text,
         Group = EntryNameSanitizer.SanitizePath(item.Name.GroupPath).Text,
-        Username = item.Username.Length > 0 ? EntryNameSanitizer.Sanitize(item.Username, 128).Text : string.Empty,
+        Username = item.Username.Length > 0 ? EntryNameSanitizer.Sanitize(item.Username, EntryNameSanitizer.MaximumLength).Text : string.Empty,
         Url = item.Url.Length > 0 ? EntryNameSanitizer.Sanitize(item.Url, 256).Text : string.Empty,
         Protected = _source.RequiresLiveApproval(item.Name),
     };
@@ -237,8 +237,8 @@ public sealed class ApproverHandler : IApproverHandler
     private static string Said(CredentialFailure failure, string what) => failure switch
     {
         CredentialFailure.VaultLocked => "the vault is locked",
-        CredentialFailure.NotFound => $"no item is named {EntryNameSanitizer.Sanitize(what, 128).Text}",
-        CredentialFailure.Ambiguous => $"several items are named {EntryNameSanitizer.Sanitize(what, 128).Text}",
+        CredentialFailure.NotFound => $"no item is named {EntryNameSanitizer.Sanitize(what, EntryNameSanitizer.MaximumLength).Text}",
+        CredentialFailure.Ambiguous => $"several items are named {EntryNameSanitizer.Sanitize(what, EntryNameSanitizer.MaximumLength).Text}",
         CredentialFailure.NoSuchField => $"{what} has no such field",
         CredentialFailure.Empty => $"that field of {what} is empty",
         CredentialFailure.NoCode => $"{what} has no one-time code to give",

@@ -250,7 +250,7 @@ public sealed partial class SessionAuthority : IApproverHandler
         {
             if (!source.TryResolve(item.Entry, out var name, out _) || !EntryExposure.Permits(exposure!.Reach(name, source.Tags(name)), item.Field))
             {
-                return Denied(AuditMethod.OutOfScope, "no item this bridge can see answers to " + EntryNameSanitizer.Sanitize(item.Entry, 128).Text);
+                return Denied(AuditMethod.OutOfScope, "no item this bridge can see answers to " + EntryNameSanitizer.Sanitize(item.Entry, EntryNameSanitizer.MaximumLength).Text);
             }
 
             if (_credentials.Blocked(source, request.ClientLabel, name, item.Field, out _, out _) is { } blocked)

@@ -599,7 +599,7 @@ public sealed class SessionBrowsers : IBrowserRequests
   private static string Sanitized(string text)
   {
     // Empty text stays empty; anything else goes through the sanitizer with a limit of 128.
-    return text.Length != 0 ? EntryNameSanitizer.Sanitize(text, 128).Text : string.Empty;
+    return text.Length != 0 ? EntryNameSanitizer.Sanitize(text, EntryNameSanitizer.MaximumLength).Text : string.Empty;
   }
 
   /// <summary>
