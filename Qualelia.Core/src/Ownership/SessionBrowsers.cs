@@ -362,7 +362,7 @@ public sealed class SessionBrowsers : IBrowserRequests
     IReadOnlyList<string> locked = _pairings.Locked();
     // A page that LoginLookup cannot read is answered Done with no names, not refused, and the
     // locked-vault list is still included.
-    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, httpAuthentication: false, out LoginLookup? lookup, out LookupRefusal empty))
+    if (!LoginLookup.TryRead(request.Url, request.SubmitUrl, httpAuthentication: false, out LoginLookup? lookup, out LookupRefusal refusal))
     {
       // A page qualelia fills no login on is answered with no names.
       return new BrowserListReply(BrowserOutcome.Done, string.Empty) { LockedVaults = locked };
@@ -536,8 +536,8 @@ public sealed class SessionBrowsers : IBrowserRequests
     // reason if it was refused there, otherwise as OutOfScope.
     if (read.Items.FirstOrDefault(candidate => IsItem(candidate, request.Uuid)) is not { } item)
     {
-      return read.Refused.FirstOrDefault(refused => IsItem(refused.Item, request.Uuid)) is { } findable
-          ? Refuse(browser, pairing.Id, AuditMethod.Blocked, findable.Reason, origin, item: findable.Item.Name)
+      return read.Refused.FirstOrDefault(refused => IsItem(refused.Item, request.Uuid)) is { } blocked
+          ? Refuse(browser, pairing.Id, AuditMethod.Blocked, blocked.Reason, origin, item: blocked.Item.Name)
           : Refuse(browser, pairing.Id, AuditMethod.OutOfScope, "the item does not match this page", origin);
     }
     if (_unlockedFor(_lifetime) is not { } vault)
