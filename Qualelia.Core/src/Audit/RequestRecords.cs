@@ -28,7 +28,7 @@ public static class RequestRecords
     internal const string BrowserListField = "list";
 
     /// <summary>The length an audited name, field or attachment is cut to.</summary>
-    private const int _attachmentLength = 128;
+    private const int _nameLength = 128;
 
     /// <summary>A merge's reason is a bounded sentence describing what happened, not an entry address, free text from another program's input.</summary>
     private const int _mergeReasonLength = 4096;
@@ -165,7 +165,7 @@ public static class RequestRecords
     public static string Naming(string? attachment, string reason) =>
         attachment is null
             ? reason
-            : reason + "; attachment " + EntryNameSanitizer.Sanitize(attachment, _attachmentLength).Text;
+            : reason + "; attachment " + EntryNameSanitizer.Sanitize(attachment, _nameLength).Text;
 
     /// <summary>
     /// The record of one credential ask, shared by the prompt and the exposure path.
@@ -198,7 +198,7 @@ public static class RequestRecords
         var cleaned = CredentialFields
             .IsRequestable(field)
             ? EntryNameSanitizer
-                .Sanitize(field, _attachmentLength)
+                .Sanitize(field, _nameLength)
                 .Text
             : null;
         // `cleaned` is null for a field the protocol does not know, so the args can carry no field
@@ -214,7 +214,7 @@ public static class RequestRecords
             // id. The path is sanitised with the same bounds every path in this class uses.
             asked = asked with
             {
-                Entry = EntryNameSanitizer.SanitizePath(resolvedEntry, 16, _attachmentLength).Text,
+                Entry = EntryNameSanitizer.SanitizePath(resolvedEntry, 16, _nameLength).Text,
                 EntryKind = EntryAddressKind.Path,
                 Item = item,
             };
@@ -348,7 +348,7 @@ public static class RequestRecords
         refused.Entries = entries.Count <= 0
             ? null
             : new List<string>(entries.Select(entry =>
-                EntryNameSanitizer.SanitizePath(entry, 16, _attachmentLength).Text));
+                EntryNameSanitizer.SanitizePath(entry, 16, _nameLength).Text));
         return refused;
     }
 
@@ -577,11 +577,11 @@ public static class RequestRecords
             Client = client,
             Args = new AuditArgs
             {
-                Entry = EntryNameSanitizer.SanitizePath(path, 16, _attachmentLength).Text,
+                Entry = EntryNameSanitizer.SanitizePath(path, 16, _nameLength).Text,
                 EntryKind = EntryAddressKind.Path,
                 Field = field == null
                     ? null
-                    : EntryNameSanitizer.Sanitize(field, _attachmentLength).Text,
+                    : EntryNameSanitizer.Sanitize(field, _nameLength).Text,
             },
             Decision = decision,
             Method = method,
@@ -749,7 +749,7 @@ public static class RequestRecords
             {
                 Args = record.Args with
                 {
-                    Entry = EntryNameSanitizer.SanitizePath(TerminalEdit.PathOf(item), 16, _attachmentLength).Text,
+                    Entry = EntryNameSanitizer.SanitizePath(TerminalEdit.PathOf(item), 16, _nameLength).Text,
                     Item = item.Uuid,
                 },
             };
@@ -843,7 +843,7 @@ public static class RequestRecords
                 ? said
                 : TokenAuditReason.Format(
                     token.Id,
-                    EntryNameSanitizer.Sanitize(token.Name, _attachmentLength)
+                    EntryNameSanitizer.Sanitize(token.Name, _nameLength)
                         .Text,
                     said),
             session,
@@ -886,7 +886,7 @@ public static class RequestRecords
             Client = client,
             Args = new AuditArgs
             {
-                Entry = EntryNameSanitizer.SanitizePath($"env/{project}/{profile}", 16, _attachmentLength).Text
+                Entry = EntryNameSanitizer.SanitizePath($"env/{project}/{profile}", 16, _nameLength).Text
             },
             Decision = resolved ? AuditDecision.Granted : AuditDecision.Denied,
             Method = method,
