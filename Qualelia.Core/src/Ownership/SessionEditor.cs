@@ -135,7 +135,7 @@ public sealed class SessionEditor
         var preview = check.Preview!;
 
         var prompt = TerminalEditPrompt.For(edit, preview);
-        var key = new List<string> { "access" };
+        var key = new List<string> { ApprovalGate.AskedForMore };
         var answer = await _gate.AskAsync(key, prompt, cancellationToken).ConfigureAwait(false);
 
         // The session can be locked or withdrawn while the prompt is open. This test runs before
