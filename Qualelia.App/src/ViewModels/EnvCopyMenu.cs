@@ -238,7 +238,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
 
         // The full path is what is checked against the vault and what is said back.
         string file = Path.GetFullPath(path);
-        // One message serves both refusals: the overwrite rule here and the AlreadyExists outcome
+        // One message serves both refusals: the overwrite rule here and the Unwritable outcome
         // below.
         string remove = file + " is a vault, so nothing was written. Choose another file.";
         if (VaultOverwriteRule.Check(vault.Path, file) != VaultOverwrite.None)
@@ -256,7 +256,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         // name different stages.
         string stage = _stage();
         var export = EnvReferenceExport.Run(vault, Project, stage, file, replace);
-        // Only Wrote counts as written. Every other outcome leaves the caller reporting in place.
+        // Only Written counts as written. Every other outcome leaves the caller reporting in place.
         written = export.Outcome is EnvReferenceExportOutcome.Written;
 
         // A count of 1 reads "1 reference" and a count of 3 reads "3 references". Trailing periods
@@ -266,7 +266,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         {
             EnvReferenceExportOutcome.Written => $"Wrote {(export.Count == 1 ? "1 reference" : $"{export.Count} references")} to {file}. It holds no value and is safe to commit.",
 
-            // `Gone` means the entry left between the click and the write.
+            // `NoProject` or `NoProfile` means the entry left between the click and the write.
             EnvReferenceExportOutcome.NoProject or EnvReferenceExportOutcome.NoProfile
                 => $"{DisplayName}/{stage} has no variables yet, so nothing was written.",
             EnvReferenceExportOutcome.Refused => $"{EntryNameSanitizer.SanitizeProse(export.Problem, 1024).Text.TrimEnd('.')}. Nothing was written. Correct that, then export again.",

@@ -1044,7 +1044,7 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
         Refresh(Stages);
         if (!result.Succeeded)
         {
-            // The prefix names the step that stopped. For example, a failure on ReferenceWritten
+            // The prefix names the step that stopped. For example, a failure on ReferenceFile
             // reads "The values are in qualelia, but .env.qualelia was not written:" followed by
             // the problem and a period.
             _report(Shown(Stopped(result.Failed) + " " + result.Problem.TrimEnd('.') + "."));
