@@ -63,7 +63,7 @@ internal sealed class ApprovalViewModel : PromptViewModel
         var note = string.Join(" ", new[] { scrubbed, truncation }.Where(static note => note.Length > 0));
 
         // When nothing is left to join, the result is null rather than an empty string.
-        return note is { Length: > 0 } list ? list : null;
+        return note is { Length: > 0 } ? note : null;
     }
 
     /// <summary>The plain words for the released field, or <c>null</c> for one qualelia does not name, which rides as itself.</summary>

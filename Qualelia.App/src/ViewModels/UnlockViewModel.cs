@@ -360,7 +360,7 @@ internal sealed partial class UnlockViewModel : ObservableObject, IDisposable
         using (parts)
         {
             var generation = _quick is null ? 0 : _quick.Generation(VaultIdentity.Of(_session.Home, path));
-            if (await Busy(() => _session.Open(path, parts, out var problem) is var outcome && outcome == UnlockOutcome.Opened ? null : problem) is { } refused)
+            if (await Busy(() => _session.Open(path, parts, out var problem) == UnlockOutcome.Opened ? null : problem) is { } refused)
             {
                 Error = refused;
                 return;
