@@ -98,7 +98,7 @@ internal sealed class ApprovalViewModel : PromptViewModel
         ? string.Empty
         : label is null
             ? "Always allow: not offered, because this agent's bridge has no --client-label, so qualelia can't remember an answer for it."
-            : $"Always allow: not offered, because qualelia keeps at most {128} always answers. Remove some on an agent's page to add another.";
+            : $"Always allow: not offered, because qualelia keeps at most {Qualelia.Core.Agents.AgentRules.MaximumRemembered} always answers. Remove some on an agent's page to add another.";
 
     internal static string ScrubbedText(ApprovalPrompt prompt)
     {
