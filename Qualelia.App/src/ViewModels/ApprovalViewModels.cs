@@ -139,10 +139,10 @@ internal sealed partial class ItemPickViewModel : PromptViewModel
     internal ItemPickViewModel(ApprovalPrompt prompt) : base(prompt?.Identity)
     {
         ArgumentNullException.ThrowIfNull(prompt);
-        // _agent keeps the raw label, which may be null, for NoAlwaysText, while Label below
+        // _label keeps the raw label, which may be null, for NoAlwaysText, while Label below
         // carries the display fallback.
         _offersAlways = prompt.OffersAlways;
-        _agent = prompt.Label;
+        _label = prompt.Label;
         _candidates = prompt.Candidates;
         // Each row names where its item lives and whether it is protected,
         // so two entries under one name are told apart before one of them
@@ -229,7 +229,7 @@ internal sealed partial class ItemPickViewModel : PromptViewModel
     {
         // Protected is the stronger reason, so its note is the one said
         // when Always is not offered.
-        get => AnyProtected ? "Always allow: not offered, because an item here is protected and asked about every time." : ApprovalViewModel.NoAlwaysText(_offersAlways, _agent);
+        get => AnyProtected ? "Always allow: not offered, because an item here is protected and asked about every time." : ApprovalViewModel.NoAlwaysText(_offersAlways, _label);
     }
 
     /// <summary>True when any row is protected.</summary>
@@ -294,7 +294,7 @@ internal sealed partial class ItemPickViewModel : PromptViewModel
 
     private readonly bool _offersAlways;
 
-    private readonly string _agent;
+    private readonly string _label;
 
     /// <summary>
     /// The one name every row answers to, used in the question, the tip and Item.
