@@ -251,12 +251,12 @@ internal sealed partial class AgentRulesViewModel : ObservableObject, IDisposabl
         // Ask and Block take access away, so they are written without confirmation. Block and Ask
         // each get their own outcome text.
         Confirming = null;
-        var held = FieldCategories.Shown(choice.Category);
+        var shownCategory = FieldCategories.Shown(choice.Category);
         Change(
             rules => rules.With(choice.Category, choice.Rule),
             choice.Rule == CategoryRule.Block
-                ? $"Agents are refused {held} without you being asked."
-                : $"You're asked before an agent gets {held}.");
+                ? $"Agents are refused {shownCategory} without you being asked."
+                : $"You're asked before an agent gets {shownCategory}.");
     }
 
     private void Ask(string property, Confirmation confirmation)

@@ -102,17 +102,17 @@ internal sealed class ApprovalViewModel : PromptViewModel
 
     internal static string ScrubbedText(ApprovalPrompt prompt)
     {
-        var entry = prompt.EntryWasAltered;
-        var reason = prompt.ReasonWasAltered;
+        var entryAltered = prompt.EntryWasAltered;
+        var reasonAltered = prompt.ReasonWasAltered;
 
         // The entry flag is tested first, so when both are altered the combined sentence wins.
         // With entry false and reason true the result is the reason-only sentence. With neither
         // altered it is empty, which Says and NoteOn treat as no mark.
-        return entry switch
+        return entryAltered switch
         {
-            true when reason => "The item and the reason are not what the vault holds and the agent sent: both were scrubbed.",
+            true when reasonAltered => "The item and the reason are not what the vault holds and the agent sent: both were scrubbed.",
             true => "The item is not what the vault holds: the stored name was scrubbed.",
-            _ when reason => "The reason is not what the agent sent: it was scrubbed.",
+            _ when reasonAltered => "The reason is not what the agent sent: it was scrubbed.",
             _ => string.Empty
         };
     }

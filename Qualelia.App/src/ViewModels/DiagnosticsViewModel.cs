@@ -108,11 +108,11 @@ internal sealed partial class DiagnosticsViewModel : ObservableObject
 
 			// A false result means the preference was not saved, which is when the message below
 			// appears.
-			var on = crashes.SetSending(value);
+			var saved = crashes.SetSending(value);
 			// Re-raising SendCrashReports makes a bound switch show the state the crash reporting
 			// now holds, not the value that was set.
 			CrashSwitchMoved();
-			Message = on
+			Message = saved
 				? string.Empty
 				: "That preference could not be saved, so it will not survive a restart. Check that qualelia's folder can be written, then change it again.";
 		}

@@ -158,12 +158,12 @@ internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDis
             return;
         }
         // The absolute path is what gets written to and what the note shows.
-        var destinationName = Path.GetFullPath(path);
+        var destination = Path.GetFullPath(path);
         string? problemText = null;
         AttachmentSaveOutcome outcome;
         try
         {
-            outcome = live.SaveAttachment(_item, row.Name, destinationName, out problemText);
+            outcome = live.SaveAttachment(_item, row.Name, destination, out problemText);
         }
         catch (VaultException problem)
         {
@@ -185,7 +185,7 @@ internal sealed partial class EntryAttachmentsViewModel : ObservableObject, IDis
                 var could = OperatingSystem.IsWindows()
                     ? "it has its folder's permissions"
                     : "only you can read it";
-                Note = $"Saved {row.DisplayName} to {Shown(destinationName)}. The file isn't encrypted, " +
+                Note = $"Saved {row.DisplayName} to {Shown(destination)}. The file isn't encrypted, " +
                     $"and {could}. Delete it when you're done: qualelia can't take it back.";
                 break;
             case AttachmentSaveOutcome.PathAlreadyExists:

@@ -240,10 +240,10 @@ internal sealed partial class EnvCopyMenu : ObservableObject
         string file = Path.GetFullPath(path);
         // One message serves both refusals: the overwrite rule here and the Unwritable outcome
         // below.
-        string remove = file + " is a vault, so nothing was written. Choose another file.";
+        string vaultRefusal = file + " is a vault, so nothing was written. Choose another file.";
         if (VaultOverwriteRule.Check(vault.Path, file) != VaultOverwrite.None)
         {
-            return remove;
+            return vaultRefusal;
         }
 
         // Without consent to replace, an existing file is left alone.
@@ -270,7 +270,7 @@ internal sealed partial class EnvCopyMenu : ObservableObject
             EnvReferenceExportOutcome.NoProject or EnvReferenceExportOutcome.NoProfile
                 => $"{DisplayName}/{stage} has no variables yet, so nothing was written.",
             EnvReferenceExportOutcome.Refused => $"{EntryNameSanitizer.SanitizeProse(export.Problem, 1024).Text.TrimEnd('.')}. Nothing was written. Correct that, then export again.",
-            EnvReferenceExportOutcome.Unwritable when !replace && System.IO.File.Exists(file) => remove,
+            EnvReferenceExportOutcome.Unwritable when !replace && System.IO.File.Exists(file) => vaultRefusal,
             _ => $"{file} could not be written: {export.Problem?.TrimEnd('.')}. Choose another place.",
         };
     }

@@ -510,14 +510,14 @@ internal sealed partial class EnvPasteViewModel : ObservableObject, IDisposable
     {
         // Keys are grouped by note kind into comma-separated lists. For example, notes of the
         // first kind for A and B produce one sentence that names "A, B".
-        var quoted = string.Join(", ", read
+        var commentRemoved = string.Join(", ", read
             .Where(note => note.Kind == DotEnvNoteKind.InlineCommentRemoved).Select(note => note.Key));
         var literal = string.Join(", ", read
             .Where(note => note.Kind == DotEnvNoteKind.LiteralInterpolation).Select(note => note.Key));
         var parts = new List<string>();
-        if (quoted.Length > 0)
+        if (commentRemoved.Length > 0)
         {
-            parts.Add("A trailing ' #' comment was removed from " + quoted
+            parts.Add("A trailing ' #' comment was removed from " + commentRemoved
                 + "; quote the value if the '#' was part of it.");
         }
         if (literal.Length > 0)

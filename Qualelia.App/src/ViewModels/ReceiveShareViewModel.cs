@@ -463,7 +463,7 @@ internal sealed partial class ReceiveShareViewModel : ObservableObject, IDisposa
                 _opensAs = opened.OpensAs;
                 // The account email is sanitized as prose and capped at 128 before it reaches the
                 // privacy text; it is null when the link opens under no account.
-                PrivacyText = UseText.ShareOpeningTells(opened.OpensAs is { } signedInSender ? EntryNameSanitizer.SanitizeProse(signedInSender.Email, EntryNameSanitizer.MaximumLength).Text : null);
+                PrivacyText = UseText.ShareOpeningTells(opened.OpensAs is { } opensAs ? EntryNameSanitizer.SanitizeProse(opensAs.Email, EntryNameSanitizer.MaximumLength).Text : null);
                 Status = NeedsPassphrase ? Strings.ThisLinkNeedsItsPassphrase : string.Empty;
                 OffersOpen = true;
                 IsReady = true;

@@ -226,14 +226,14 @@ internal sealed class VaultSection
         try
         {
             // An entry's tags decide its kind, so they are read first.
-            var projects = EntriesViewModel.TagsByName(vault);
+            var tagsByPath = EntriesViewModel.TagsByName(vault);
             // Trashed entries are skipped. Holds is false for Trash, so this loop never adds to
             // the Trash count.
             foreach (var item in vault.ReadEntries(includeTrash: false).Where(entry => !ReservedGroups.IsReserved(entry.GroupPath)))
             {
                 // Tags are looked up by group path and title together, and an entry with no tags
                 // there gets an empty list.
-                var kind = EntryKinds.Of(item, projects.GetValueOrDefault(item.Path) ?? []);
+                var kind = EntryKinds.Of(item, tagsByPath.GetValueOrDefault(item.Path) ?? []);
                 // One entry counts toward every place that holds its kind: a Totp entry adds 1 to
                 // All and 1 to Logins, and nothing to Environments, Favorites or Shared.
                 foreach (var place in ItemPlaces.InOrder.Where(place => ItemPlaces.Holds(place, kind)))
