@@ -63,7 +63,7 @@ internal sealed class ApprovalViewModel : PromptViewModel
         var note = string.Join(" ", new[] { scrubbed, truncation }.Where(static note => note.Length > 0));
 
         // When nothing is left to join, the result is null rather than an empty string.
-        return note is { Length: > 0 } list ? list : null;
+        return note is { Length: > 0 } ? note : null;
     }
 
     /// <summary>The plain words for the released field, or <c>null</c> for one qualelia does not name, which rides as itself.</summary>
@@ -98,21 +98,21 @@ internal sealed class ApprovalViewModel : PromptViewModel
         ? string.Empty
         : label is null
             ? "Always allow: not offered, because this agent's bridge has no --client-label, so qualelia can't remember an answer for it."
-            : $"Always allow: not offered, because qualelia keeps at most {128} always answers. Remove some on an agent's page to add another.";
+            : $"Always allow: not offered, because qualelia keeps at most {Qualelia.Core.Agents.AgentRules.MaximumRemembered} always answers. Remove some on an agent's page to add another.";
 
     internal static string ScrubbedText(ApprovalPrompt prompt)
     {
-        var entry = prompt.EntryWasAltered;
-        var reason = prompt.ReasonWasAltered;
+        var entryAltered = prompt.EntryWasAltered;
+        var reasonAltered = prompt.ReasonWasAltered;
 
         // The entry flag is tested first, so when both are altered the combined sentence wins.
         // With entry false and reason true the result is the reason-only sentence. With neither
         // altered it is empty, which Says and NoteOn treat as no mark.
-        return entry switch
+        return entryAltered switch
         {
-            true when reason => "The item and the reason are not what the vault holds and the agent sent: both were scrubbed.",
+            true when reasonAltered => "The item and the reason are not what the vault holds and the agent sent: both were scrubbed.",
             true => "The item is not what the vault holds: the stored name was scrubbed.",
-            _ when reason => "The reason is not what the agent sent: it was scrubbed.",
+            _ when reasonAltered => "The reason is not what the agent sent: it was scrubbed.",
             _ => string.Empty
         };
     }
