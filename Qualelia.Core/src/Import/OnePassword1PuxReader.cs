@@ -642,7 +642,7 @@ internal sealed class OnePassword1PuxReader : IExportReader
 		private const Int64 _maximumAttachmentBytes = 5L << 20;
 
 		/// <summary>Each attachment list with the archive file and name it waits for, unpacked once the walk is over.</summary>
-		private readonly List<(List<ExportAttachment> Item, ZipArchiveEntry File, String Name)> _pending = [];
+		private readonly List<(List<ExportAttachment> Attachments, ZipArchiveEntry File, String Name)> _pending = [];
 
 		/// <summary>Everything of the export that lands on no item.</summary>
 		private readonly List<ExportOmission> _unread = new List<ExportOmission>();
@@ -728,11 +728,11 @@ internal sealed class OnePassword1PuxReader : IExportReader
 			{
 				// Each attachment is appended to the very list its ExportItem already holds, so
 				// items gain attachments after they are built.
-				foreach ((List<ExportAttachment> item, ZipArchiveEntry file, String name) in _pending)
+				foreach ((List<ExportAttachment> attachments, ZipArchiveEntry file, String name) in _pending)
 				{
 					ExportAttachment attachment = new ExportAttachment(name, Unpack(file));
 					made.Add(attachment);
-					item.Add(attachment);
+					attachments.Add(attachment);
 				}
 			}
 			catch
@@ -763,9 +763,9 @@ internal sealed class OnePassword1PuxReader : IExportReader
 			}
 
 			// With more than one account, each vault's folder sits under its account's name.
-			List<(JsonElement Element, String Where)> wanted = OnePassword1PuxReader.Objects(root, "accounts", String.Empty).ToList();
+			List<(JsonElement Element, String Where)> accounts = OnePassword1PuxReader.Objects(root, "accounts", String.Empty).ToList();
 			List<ExportItem> items = [];
-			foreach ((JsonElement account, String place) in wanted)
+			foreach ((JsonElement account, String place) in accounts)
 			{
 				// An account's name comes only from attrs.accountName; with no attrs it is empty.
 				String name = OnePassword1PuxReader.OptionalObject(account, "attrs", place) is JsonElement attrs
@@ -775,13 +775,13 @@ internal sealed class OnePassword1PuxReader : IExportReader
 				{
 					JsonElement? attrsElement = OnePassword1PuxReader.OptionalObject(vault, "attrs", vaultPlace);
 					String attrsWhere = OnePassword1PuxReader.Join(vaultPlace, "attrs");
-					String title = attrsElement is JsonElement at
-						? OnePassword1PuxReader.Text(at, "name", attrsWhere)
+					String title = attrsElement is JsonElement vaultAttrs
+						? OnePassword1PuxReader.Text(vaultAttrs, "name", attrsWhere)
 						: String.Empty;
 
 					// Example: with two accounts, vault Private of account Home lands in folder
 					// [Home, Private]; with one account the folder is just [Private].
-					IReadOnlyList<String> folder = wanted.Count > 1 ? [ name, title ] : [ title ];
+					IReadOnlyList<String> folder = accounts.Count > 1 ? [ name, title ] : [ title ];
 					foreach ((JsonElement element, String where) in OnePassword1PuxReader.Objects(vault, "items", vaultPlace))
 					{
 						if (Item(element, where, folder) is ExportItem item)
@@ -826,9 +826,9 @@ internal sealed class OnePassword1PuxReader : IExportReader
 		private ExportItem? Item(JsonElement element, String where, IReadOnlyList<String> folder)
 		{
 			// The title is read before the state so the notice for a trashed item can name it.
-			JsonElement? landingElement = OnePassword1PuxReader.OptionalObject(element, "overview", where);
+			JsonElement? overviewObject = OnePassword1PuxReader.OptionalObject(element, "overview", where);
 			String place = OnePassword1PuxReader.Join(where, "overview");
-			String title = landingElement is JsonElement overview
+			String title = overviewObject is JsonElement overview
 				? OnePassword1PuxReader.Text(overview, "title", place)
 				: String.Empty;
 
@@ -845,7 +845,7 @@ internal sealed class OnePassword1PuxReader : IExportReader
 			Landing landing = new Landing();
 			// Unknown item members are noted with no prefix, unlike those of nested objects.
 			landing.Omitted.AddRange(OnePassword1PuxReader.Unknown(element, _itemMembers, String.Empty));
-			if (landingElement is JsonElement overviewElement)
+			if (overviewObject is JsonElement overviewElement)
 			{
 				Overview(landing, overviewElement, place);
 			}
@@ -888,12 +888,12 @@ internal sealed class OnePassword1PuxReader : IExportReader
 
 			JsonElement? detailsElement = OnePassword1PuxReader.OptionalObject(element, "details", where);
 			String detailsPlace = OnePassword1PuxReader.Join(where, "details");
-			String landingText = String.Empty;
+			String notes = String.Empty;
 			if (detailsElement is JsonElement details)
 			{
 				// Notes are read before Details and passed on to History, which copies them into
 				// every version.
-				landingText = OnePassword1PuxReader.Text(details, "notesPlain", detailsPlace);
+				notes = OnePassword1PuxReader.Text(details, "notesPlain", detailsPlace);
 				Details(landing, details, detailsPlace);
 			}
 
@@ -907,7 +907,7 @@ internal sealed class OnePassword1PuxReader : IExportReader
 			// History runs after Details so each version can take the username and first URL that
 			// Overview and Details landed.
 			List<ExportVersion> history = detailsElement is JsonElement detailsReady
-				? History(landing, detailsReady, detailsPlace, landingText)
+				? History(landing, detailsReady, detailsPlace, notes)
 				: [];
 
 			return new ExportItem
@@ -917,7 +917,7 @@ internal sealed class OnePassword1PuxReader : IExportReader
 				Username = landing.Username,
 				Password = landing.Password,
 				Urls = landing.Urls,
-				Notes = landingText,
+				Notes = notes,
 				Fields = landing.Fields,
 				Tags = landing.Tags,
 				Totp = landing.Totps.Count > 0 ? CsvExport.Totp(landing.Totps[0], title, landing.Username) : String.Empty,
