@@ -191,9 +191,9 @@ sealed class LastPassCsvReader : IExportReader
 		var sshKey = lines[0] is "NoteType:SSH Key";
 		var sections = new List<(string Name, string Value)>();
 
-		for (var target = 0; target < body; target++)
+		for (var index = 0; index < body; index++)
 		{
-			var line = lines[target];
+			var line = lines[index];
 			var colon = line.IndexOf(':', StringComparison.Ordinal);
 			// A colonless line gets the empty name; as the first line it starts a section so
 			// named, otherwise it continues the one before it. For example,
@@ -205,7 +205,7 @@ sealed class LastPassCsvReader : IExportReader
 			if (sections.Count > 0 && (colon < 0 || sshKey && sections[^1].Name is _privateKey && !_sshKeyNames.Contains(name)))
 				sections[^1] = new(sections[^1].Name, sections[^1].Value + "\n" + line);
 			else if (name == _notes)
-				return (sections, string.Join('\n', lines[target..body])[(colon + 1)..]);
+				return (sections, string.Join('\n', lines[index..body])[(colon + 1)..]);
 			else
 				sections.Add(new(name, line[(colon + 1)..]));
 		}
