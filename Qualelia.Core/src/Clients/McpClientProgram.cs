@@ -91,10 +91,10 @@ public sealed partial record McpClientProgram(
             throw new ArgumentException("a tool's command is a bare name", nameof(client));
         }
 
-        // installed is how many folders came from the path, so a match at index i is off the path
-        // when i >= installed: with three path folders, a match at index 4 lies in an install
+        // inherited is how many folders came from the path, so a match at index i is off the path
+        // when i >= inherited: with three path folders, a match at index 4 lies in an install
         // folder.
-        var (folders, installed) = Search(client, machine);
+        var (folders, inherited) = Search(client, machine);
         for (int i = 0; i < folders.Count; i++)
         {
             // Each folder is resolved on its own so the loop knows which index matched.
@@ -107,7 +107,7 @@ public sealed partial record McpClientProgram(
             // Only the first match is used; if it cannot be started, later folders are not tried.
             if (!OperatingSystem.IsWindows())
             {
-                return TryStartElsewhere(found, offPath: i >= installed, folders, out program, out problem);
+                return TryStartElsewhere(found, offPath: i >= inherited, folders, out program, out problem);
             }
 
             return TryStartOnWindows(found, folders, machine.PathExtensions, out program, out problem);
