@@ -49,7 +49,7 @@ internal static class NpmCmdShim
 
     // Through node with PATHEXT cleared inside the choice, through node with it cleared on
     // the launch line, and a binary run directly.
-    private static readonly (string head, string middle, bool node)[] _forms =
+    private static readonly (string head, string tail, bool node)[] _forms =
     [
         (_head + _chooseNode + "  SET " + _clearJs + "\n)\n\n" + _start + "\"%_prog%\"  \"%dp0%\\", "\" %*\n", true),
         (_head + _chooseNode + ")\n\n" + _start + "set " + _clearJs + " & \"%_prog%\"  \"%dp0%\\", "\" %*\n", true),
@@ -63,19 +63,19 @@ internal static class NpmCmdShim
         // Normalising here lets a CRLF shim compare equal to the LF-only templates.
         var body = text.Replace("\r\n", "\n", StringComparison.Ordinal);
         // The target is what lies between a form's head and its tail.
-        foreach (var (head, middle, node) in _forms)
+        foreach (var (head, tail, node) in _forms)
         {
             // Requiring the body to be longer than head and tail together guarantees a non-empty
             // target and keeps the slice below from overlapping them.
-            if (body.Length <= head.Length + middle.Length
+            if (body.Length <= head.Length + tail.Length
                 || !body.StartsWith(head, StringComparison.Ordinal)
-                || !body.EndsWith(middle, StringComparison.Ordinal))
+                || !body.EndsWith(tail, StringComparison.Ordinal))
             {
                 continue;
             }
             // For the first form, a body ending in "%dp0%\node_modules\x\cli.js" %* yields
             // node_modules\x\cli.js.
-            var target = body[head.Length..^middle.Length];
+            var target = body[head.Length..^tail.Length];
             // A colon rejects drive-qualified paths such as C:\x, and a leading slash rejects
             // rooted ones; a rejected target moves on to the next form rather than failing
             // outright.
