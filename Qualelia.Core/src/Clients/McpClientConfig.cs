@@ -20,15 +20,15 @@ public static class McpClientConfig
 
 		var unknown = "qualelia cannot tell where " + client.DisplayName
 			+ " keeps its configuration";
-		var format = client.Configuration;
+		var location = client.Configuration;
 
-		if (format is null) return Unknown(null, unknown);
+		if (location is null) return Unknown(null, unknown);
 		// A set variable that relocates the configuration makes the reading unknown rather than
 		// absent, because the real file may be elsewhere.
-		var moved = format.MovedOn(machine);
+		var moved = location.MovedOn(machine);
 		if (moved is not null) return Unknown(null, moved + " is set, so " + client.DisplayName
 			+ " may keep its configuration where qualelia does not look");
-		var path = format.PathOn(machine);
+		var path = location.PathOn(machine);
 		if (path is null) return Unknown(null, unknown);
 
 		byte[]? file;
@@ -41,12 +41,12 @@ public static class McpClientConfig
 		// scanner's problem text after the path, and a launch is attached only otherwise.
 		try
 		{
-			var presence = format.Format is McpConfigFormat.Toml
-				? CodexConfigScan.Scan(file, format.ServersKey, out var codexProblem, out var codexLaunch)
-				: McpConfigFile.Locate(file, format.ServersKey, out codexProblem, out codexLaunch);
+			var presence = location.Format is McpConfigFormat.Toml
+				? CodexConfigScan.Scan(file, location.ServersKey, out var problem, out var launch)
+				: McpConfigFile.Locate(file, location.ServersKey, out problem, out launch);
 			return presence is McpEntryPresence.Unknown
-				? Unknown(path, path + " " + codexProblem)
-				: new McpEntryReading(presence, path, null) { Launch = codexLaunch };
+				? Unknown(path, path + " " + problem)
+				: new McpEntryReading(presence, path, null) { Launch = launch };
 		}
 		finally { CryptographicOperations.ZeroMemory(file); }
 	}
