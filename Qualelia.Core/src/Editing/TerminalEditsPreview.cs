@@ -47,12 +47,12 @@ public static partial class TerminalEdits
             ? string.Empty
             : ", and the " + Joined(carried) + " the terminal sent";
         // A null password is described as "a password".
-        var familiar = add.Password?.Describe("password") ?? "a password";
+        var described = add.Password?.Describe("password") ?? "a password";
         // A new item holds no fields yet, so placeholders are judged against an empty list of
         // inputs.
         List<string> says =
         [
-            $"Creates {Shown(path)} with {familiar}{extras}.",
+            $"Creates {Shown(path)} with {described}{extras}.",
             .. Planting([
                 new Written("Its new password", add.Password?.Text, "Password"),
                 new Written("Its new username", add.Username, "UserName"),
@@ -78,10 +78,10 @@ public static partial class TerminalEdits
         {
             return Refused(EditRefusalKind.Invalid, reason);
         }
-        var familiar = set.Password?.Describe("password") ?? "a password";
+        var described = set.Password?.Describe("password") ?? "a password";
         var what = existing is null
-            ? $"Creates {Shown(path)} with {familiar}."
-            : $"Replaces the password of {Shown(path)} with {familiar}"
+            ? $"Creates {Shown(path)} with {described}."
+            : $"Replaces the password of {Shown(path)} with {described}"
                 + "; the old one stays in its history.";
         // The new password's placeholders are judged against the item's existing fields, or
         // against none when the item will be created.
@@ -162,11 +162,11 @@ public static partial class TerminalEdits
         // that a group cannot be removed.
         if (vault.Find(remove.Item) is null)
         {
-            var part = vault.ReadGroupPaths(true)
+            var isGroup = vault.ReadGroupPaths(true)
                 .Contains(remove.Item, StringComparer.Ordinal);
             return Refused(
                 EditRefusalKind.NotFound,
-                part ? "'" + remove.Item + "' is a group; only items can be removed" : "no item '" + remove.Item + "'");
+                isGroup ? "'" + remove.Item + "' is a group; only items can be removed" : "no item '" + remove.Item + "'");
         }
         // Whether the vault recycles decides both the sentence and the Recycles flag.
         var recycles = vault.RecyclesDeletedEntries;
