@@ -58,16 +58,16 @@ public static class ValueSaves
             }
 
             // With a plan, the save creates the project's home when plan.CreatesHome is set, and
-            // it replaces when the first key's change is anything but Add. Without a plan, the
+            // it replaces when the first key's change is anything but New. Without a plan, the
             // holder comes from check.Unchanged and the save counts as a replacement. If there is
             // no Unchanged entry, Holder is null and Matches can never succeed.
-            return check.Preview?.Plan is { } plan && check.Preview.Entry is { } project
+            return check.Preview?.Plan is { } plan && check.Preview.Entry is { } home
                 ? new SaveCheck
                 {
-                    Holder = project,
+                    Holder = home,
                     Creates = plan.CreatesHome,
                     Replaces = plan.Keys[0].Change is not EnvWriteChange.New,
-                    HolderTags = plan.CreatesHome ? new[] { plan.Tag } : vault.Tags(project) ?? Array.Empty<string>(),
+                    HolderTags = plan.CreatesHome ? new[] { plan.Tag } : vault.Tags(home) ?? Array.Empty<string>(),
                 }
                 : new SaveCheck
                 {
