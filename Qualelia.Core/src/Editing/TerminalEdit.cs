@@ -90,7 +90,7 @@ public abstract record TerminalEdit
 		{
 			// The path goes through the sanitizer, with its two limits, before it is placed in the
 			// message.
-			error = EntryNameSanitizer.SanitizePath(PathOf(name), 16, 128).Text + " is qualelia's own group; it cannot be written here";
+			error = EntryNameSanitizer.SanitizePath(PathOf(name), 16, EntryNameSanitizer.MaximumLength).Text + " is qualelia's own group; it cannot be written here";
 			return false;
 		}
 		error = string.Empty;

@@ -106,7 +106,7 @@ public static partial class TerminalEdits
     private static EditResult Done(EditDone done) => new() { Done = done };
 
     /// <summary>One path, shown to the person rather than trusted as it came.</summary>
-    private static string Shown(string path) => EntryNameSanitizer.SanitizePath(path, 16, 128).Text;
+    private static string Shown(string path) => EntryNameSanitizer.SanitizePath(path, 16, EntryNameSanitizer.MaximumLength).Text;
 
     /// <summary>One variable name, shown to the person rather than trusted as it came.</summary>
     private static string Name(string name) => EntryNameSanitizer.Sanitize(name, EntryNameSanitizer.MaximumLength).Text;

@@ -23,7 +23,7 @@ public static partial class TerminalEdits
         var found = vault.Find(path);
         if (found is null)
         {
-            error = "no item '" + EntryNameSanitizer.SanitizePath(path, 16, 128).Text + "'";
+            error = "no item '" + EntryNameSanitizer.SanitizePath(path, 16, EntryNameSanitizer.MaximumLength).Text + "'";
             return false;
         }
 
