@@ -355,7 +355,7 @@ public sealed record OwnerReading(
         {
             // An invalid QUALELIA_APPROVER stops the query here, and the rejection reason is
             // included in the finding.
-            return Decline(OwnerAnswer.InvalidPipe, null,
+            return Outcome(OwnerAnswer.InvalidPipe, null,
                 HealthStatus.Fix, "QUALELIA_APPROVER is not a pipe name qualelia accepts: " + rejected,
                 elsewhere, kind);
         }
@@ -380,7 +380,7 @@ public sealed record OwnerReading(
                     // A failed connect may have been caused by cancellation, so a cancelled check
                     // throws here rather than being reported as nothing listening.
                     cancellationToken.ThrowIfCancellationRequested();
-                    return Decline(OwnerAnswer.NothingListening, null,
+                    return Outcome(OwnerAnswer.NothingListening, null,
                         HealthStatus.Fix, "qualelia can't reach the process holding the vault: " + refused, null, kind);
                 }
             }
@@ -389,7 +389,7 @@ public sealed record OwnerReading(
                 // The same cancellation check as above, applied before the plain nothing-listening
                 // note.
                 cancellationToken.ThrowIfCancellationRequested();
-                return Decline(OwnerAnswer.NothingListening, null, HealthStatus.Note,
+                return Outcome(OwnerAnswer.NothingListening, null, HealthStatus.Note,
                     "nothing holds the vault unlocked; agents are refused", "unlock it in the qualelia app, or run `qualelia approve`", kind);
             }
             using CancellationTokenSource bounded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -403,18 +403,18 @@ public sealed record OwnerReading(
             // A null reply, or a refusal other than VaultLocked or NoSession, is reported as
             // NoAnswer with no version. Only Unlocked, Locked and OtherVault outcomes keep the
             // version the holder reported.
-            return reply is null ? Decline(OwnerAnswer.NoAnswer, null, HealthStatus.Fix,
+            return reply is null ? Outcome(OwnerAnswer.NoAnswer, null, HealthStatus.Fix,
                     Holding(kind) + " did not answer; it may be older than this qualelia", Restart(kind), kind)
                 : reply.Attached
-                    ? Decline(OwnerAnswer.Unlocked, reply.OwnerVersion, HealthStatus.Ok,
+                    ? Outcome(OwnerAnswer.Unlocked, reply.OwnerVersion, HealthStatus.Ok,
                         Holder(kind) + " holds the vault and answers", null, kind)
                     : reply.Refusal switch
                     {
-                        AuditMethod.VaultLocked => Decline(OwnerAnswer.Locked, reply.OwnerVersion, HealthStatus.Note,
+                        AuditMethod.VaultLocked => Outcome(OwnerAnswer.Locked, reply.OwnerVersion, HealthStatus.Note,
                             Holder(kind) + " holds the vault locked; agents are refused", "unlock it in the qualelia app", kind),
-                        AuditMethod.NoSession => Decline(OwnerAnswer.OtherVault, reply.OwnerVersion, HealthStatus.Fix,
+                        AuditMethod.NoSession => Outcome(OwnerAnswer.OtherVault, reply.OwnerVersion, HealthStatus.Fix,
                             "the qualelia process that answered holds a different vault", elsewhere, kind),
-                        _ => Decline(OwnerAnswer.NoAnswer, null, HealthStatus.Fix,
+                        _ => Outcome(OwnerAnswer.NoAnswer, null, HealthStatus.Fix,
                             Holding(kind) + " did not answer; it may be older than this qualelia", Restart(kind), kind),
                     };
         }
@@ -466,7 +466,7 @@ public sealed record OwnerReading(
     /// Builds every outcome, agreeing ones included, pairing the answer, kind and version with the
     /// finding that describes them.
     /// </summary>
-    private static OwnerReading Decline(
+    private static OwnerReading Outcome(
         OwnerAnswer answer, string? version, HealthStatus status, string says, string? fix, OwnerKind? kind)
         => new(answer, kind, version, Said(status, says, fix));
 
