@@ -91,13 +91,13 @@ public sealed class AccountClient
 
         // Stays empty when the answer has no "code" property, so a LoginStarted without a code
         // carries an empty Code.
-        var proof = string.Empty;
+        var code = string.Empty;
         // Any missing or misshaped field fails the whole answer as Protocol. A "code" property
         // that is present but not six ASCII digits fails it as well, while an absent one is
         // allowed.
         if (!TryRead(body, out var answer) || !TryString(answer, "id", out var id) || !IsId(id)
             || !TryString(answer, "poll", out var poll) || !IsId(poll)
-            || (answer.TryGetProperty("code", out _) && (!TryString(answer, "code", out proof) || !IsCode(proof)))
+            || (answer.TryGetProperty("code", out _) && (!TryString(answer, "code", out code) || !IsCode(code)))
             || !TryTime(answer, "expires_at", out var expires))
         {
             return (null, ShareFailure.Protocol, Describe(ShareFailure.Protocol));
@@ -110,7 +110,7 @@ public sealed class AccountClient
         // Clamped into zero to LongestLink: an expiry 45 minutes out becomes 30, and one already
         // past becomes zero, so the sign-in expires at now.
         until = until < TimeSpan.Zero ? TimeSpan.Zero : until > LongestLink ? LongestLink : until;
-        return (new LoginStarted(id, poll, proof, now + until), ShareFailure.None, string.Empty);
+        return (new LoginStarted(id, poll, code, now + until), ShareFailure.None, string.Empty);
     }
 
     /// <summary>Asks once whether a started sign-in went through yet.</summary>
