@@ -160,7 +160,7 @@ public sealed partial class AccountSignIn
                 // For example, a retry-after of 30s gives 30s; 5 minutes with 3 minutes left gives
                 // 2 minutes (LongestWait); 1s gives the 2s interval; and with 1s left the pause is
                 // 1s.
-                retryIn = Shortest(answer.RetryAfter is { } keepUntil && keepUntil > retryIn ? keepUntil : retryIn, left, LongestWait);
+                retryIn = Shortest(answer.RetryAfter is { } retryAfter && retryAfter > retryIn ? retryAfter : retryIn, left, LongestWait);
             }
 
             // The pause runs on its own linked token so a confirmation can cut it short and the next ask goes out at once;
