@@ -41,7 +41,7 @@ public sealed class CrashOutbox
     private const int _markerBytes = 128;
 
     /// <summary>Largest file read as a report; anything bigger is not one of ours.</summary>
-    private const int _maximumReportFileBytes = 16384;
+    private const int _maximumReportFileBytes = CrashScrubber.MaximumBytes;
 
     /// <summary>
     /// Only files with this extension are listed as reports, so the marker, which has no extension,
@@ -91,8 +91,7 @@ public sealed class CrashOutbox
                 // and overwritten by the new report.
                 CrashReport? held = Read(path);
                 CrashReport merged = held is null ? report : CrashScrubber.Merge(held, report);
-                ReadOnlySpan<byte> stored = merged.Json.Span;
-                HomeFiles.Replace(path, stored);
+                HomeFiles.Replace(path, merged.Json.Span);
 
                 // By the injected clock, so the ordering below is judged by the same clock.
                 File.SetLastWriteTimeUtc(path, _clock.GetUtcNow().UtcDateTime);
