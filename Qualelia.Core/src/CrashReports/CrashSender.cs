@@ -78,7 +78,7 @@ public sealed class CrashSender
     private readonly Uri _endpoint;
     private readonly CrashOutbox _outbox;
     private readonly TimeProvider _clock;
-    private readonly ResiliencePipeline _requestTime;
+    private readonly ResiliencePipeline _timeout;
     /// <summary>
     /// Starts in the past, so the first pass is never skipped. WaitAfter only ever sets it to a
     /// moment later than now.
@@ -102,7 +102,7 @@ public sealed class CrashSender
         _clock = clock ?? TimeProvider.System;
         // The timeout reads the same clock as the loop, so a test clock drives it too. When it
         // fires, the exception it throws reaches the catch in PostAsync and the report is kept.
-        _requestTime = new ResiliencePipelineBuilder
+        _timeout = new ResiliencePipelineBuilder
         {
             TimeProvider = _clock
         }
@@ -201,7 +201,7 @@ public sealed class CrashSender
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             // a send that does not answer in time is cancelled and the report kept
-            using HttpResponseMessage response = await _requestTime
+            using HttpResponseMessage response = await _timeout
                 .ExecuteAsync(token => new ValueTask<HttpResponseMessage>(client.SendAsync(request, token)), ct)
                 .ConfigureAwait(false);
             switch (response.StatusCode) {
