@@ -171,7 +171,7 @@ internal sealed class AppCommands
 
         // the pairing passed to the remove command is the row a menu was opened on, or the one
         // around the focus.
-        var pairPc = Routed(Strings.RemovePairing,
+        var removePairing = Routed(Strings.RemovePairing,
             () => Settings()?.BrowserFill, browser => browser.AskRemoveCommand,
             browser => Target<PairingItem>());
         // the label follows the targeted browser row's ActionName, falling back to the generic
@@ -241,7 +241,7 @@ internal sealed class AppCommands
                 Routed(Strings.ReplaceTheOtherQualelia,
                     () => { var s = Settings(); return s?.OffersCliReplace == true ? s : null; },
                     s => s.BeginReplaceCliCommand),
-                pairPc, browserHere,
+                removePairing, browserHere,
                 Routed(Strings.ForgetRecentVaults,
                     () => { var s = Settings(); return s is { IsConfirmingForgetAll: false } ? s : null; },
                     s => s.AskForgetAllCommand)),
@@ -418,12 +418,12 @@ internal sealed class AppCommands
         var purge = Routed(Strings.DeleteForGood, Trash, trash => trash.PurgeCommand);
         // copies the current one-time code on command+T, once the pane is out of edit and has a
         // TOTP section.
-        var now = Routed(Strings.CopyTheTOTPCode, () => PaneOutOfEdit()?.Totp, totp => totp.CopyCommand)
+        var copyCode = Routed(Strings.CopyTheTOTPCode, () => PaneOutOfEdit()?.Totp, totp => totp.CopyCommand)
             with { Keys = Keys(Key.T) };
         // targets the revision selected in the pane's history; opening the revision context menu
         // sets that selection first.
-        var pick = Routed(Strings.CopyThisRevisionsPassword, () => PaneOutOfEdit()?.History.Selected, revision => revision.CopyPasswordCommand);
-        var restored = Routed(Strings.RestoreThisRevision, PaneOutOfEdit, detail => detail.History.RestoreCommand);
+        var copyRevisionPassword = Routed(Strings.CopyThisRevisionsPassword, () => PaneOutOfEdit()?.History.Selected, revision => revision.CopyPasswordCommand);
+        var restoreRevision = Routed(Strings.RestoreThisRevision, PaneOutOfEdit, detail => detail.History.RestoreCommand);
         var empty = Routed(Strings.EmptyTrash, Trash, trash => trash.EmptyCommand);
         var copyValue = Routed(Strings.CopyValueMenu, Field, field => field.CopyValueCommand);
         var generate = Routed(Strings.GenerateValueLabel, Field, field => field.GenerateCommand);
@@ -453,7 +453,7 @@ internal sealed class AppCommands
         var importEnvFile = Routed(Strings.ImportEnvLabel, Project, project => project.Folder.ChooseFileCommand);
         // enabled for an agent row with settings, unless that same row is already the one opened
         // in the agents screen.
-        var dot = new AppCommand(Strings.AgentSettingsLabel, [],
+        var agentSettings = new AppCommand(Strings.AgentSettingsLabel, [],
             () => Agents() is { } agents && Target<AgentRow>() is { HasSettings: true } taken
                 && !(agents.IsOpened && ReferenceEquals(agents.Selected, taken)),
             OpenAgentSettings);
@@ -538,7 +538,7 @@ internal sealed class AppCommands
         // that act on the selection, or a copy made by Bound.
         _itemMenu =
         [
-            copyUser, copyPassword, now, copyUrl, copyReference, open, _line,
+            copyUser, copyPassword, copyCode, copyUrl, copyReference, open, _line,
             favorite, edits, changeKind, duplicate, share,
             rotate, renew, addTotp, replaceTotp, removeTotp, history,
             _line,
@@ -546,9 +546,9 @@ internal sealed class AppCommands
         ];
         // the detail pane's own menu, used only when the pane right-clicked is the one Pane()
         // returns.
-        _paneMenu = [copyUser, copyPassword, now, copyUrl, open, _line, edits, favorite, share];
+        _paneMenu = [copyUser, copyPassword, copyCode, copyUrl, open, _line, edits, favorite, share];
         _trashMenu = [restore, _line, purge, empty];
-        _revisionMenu = [pick, restored];
+        _revisionMenu = [copyRevisionPassword, restoreRevision];
         // asks and runs the Rename of the stage column the menu was opened on.
         _stageMenu =
         [
@@ -575,7 +575,7 @@ internal sealed class AppCommands
         ];
         _agentMenu =
         [
-            dot, connect, repair, _line, disconnect
+            agentSettings, connect, repair, _line, disconnect
         ];
         _fieldMenu =
         [
@@ -634,7 +634,7 @@ internal sealed class AppCommands
             _line,
             dismiss, reviewAgain
         ];
-        _pairingMenu = [pairPc];
+        _pairingMenu = [removePairing];
         _browserHostMenu = [browserHere];
         // exposed on its own as well as through the File menu.
         NewProject = newProject;
@@ -654,14 +654,14 @@ internal sealed class AppCommands
             edit,
             new AppMenuGroup(Strings.ItemMenu,
             [
-                copyUser, copyPassword, now, copyUrl, copyReference, open, _line,
+                copyUser, copyPassword, copyCode, copyUrl, copyReference, open, _line,
                 edits, changeKind, duplicate, share, rotate, renew, addTotp, replaceTotp,
                 removeTotp, history,
                 _line,
                 fields, attachments, dropTag,
                 Folder(Strings.Field, copyValue, generate, hide, _line, drop),
                 Folder(Strings.Attachment, keepAs, swap, _line, letGo),
-                Folder(Strings.Revision, pick, restored),
+                Folder(Strings.Revision, copyRevisionPassword, restoreRevision),
                 _line,
                 Folder(Strings.Trash, restore, purge, _line, empty),
                 Folder(Strings.ShareLinks, checkStatus, revokeLink),
@@ -682,7 +682,7 @@ internal sealed class AppCommands
             ]),
             new AppMenuGroup(Strings.Agents,
             [
-                dot, connect, repair, disconnect,
+                agentSettings, connect, repair, disconnect,
                 _line,
                 connectAnAi, setupInstead,
                 _line,
