@@ -47,7 +47,7 @@ internal sealed record AppCommand(
 	/// commands.</summary>
 	internal Func<bool>? ChordCanRun { get; init; }
 
-	/// <summary>The primary gesture <see cref="AppCommands.For"/> binds; the first of
+	/// <summary>The primary gesture <see cref="AppCommands.ForChord"/> binds; the first of
 	/// <see cref="Keys"/>. Null marks a command with no chord — an in-app flow.</summary>
 	internal KeyGesture? Shown => Keys.Count > 0 ? Keys[0] : null;
 
