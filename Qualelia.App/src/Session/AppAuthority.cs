@@ -32,7 +32,7 @@ internal sealed class AppAuthority : IDisposable
         Session = session;
         // The two-argument unexpected handler is adapted into a one-argument callback tagged
         // "SessionAuthority.Decided". The host is also told whether it runs on macOS.
-        _host = new SessionHost(session, approverOverride, approvals, requestLock, OperatingSystem.IsMacOS(), unexpected is null ? null : exception => unexpected(exception, "SessionAuthority.Decided"), turns, otherKeys, pairings);
+        _host = new SessionHost(session, approverOverride, approvals, requestLock, OperatingSystem.IsMacOS(), unexpected is null ? null : exception => unexpected(exception, CrashReporting.OwnerSite), turns, otherKeys, pairings);
     }
 
     /// <summary>A lock request, posted through the given dispatcher.</summary>

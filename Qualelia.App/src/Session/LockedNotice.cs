@@ -467,7 +467,7 @@ internal sealed class LockedNotice : IDisposable
         }
         catch (Exception exception)
         {
-            _unexpected?.Invoke(exception, nameof(LockedNotice) + ".Show");
+            _unexpected?.Invoke(exception, CrashReporting.LockedNoticeSite);
         }
     }
 

@@ -194,7 +194,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         // The raw status travels as the exception's HResult, so the callback can record which code
         // was returned.
         _unexpected?.Invoke(new InvalidOperationException($"A keychain call failed.") { HResult = status },
-            "TouchId.Keychain");
+            CrashReporting.TouchIdSite);
         return KeyOutcome.Failed;
     }
     /// <summary>
@@ -217,7 +217,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         }
         catch (Exception failure)
         {
-            _unexpected?.Invoke(failure, "TouchId.Keychain");
+            _unexpected?.Invoke(failure, CrashReporting.TouchIdSite);
             return fallback;
         }
         finally
