@@ -135,7 +135,7 @@ internal sealed class OpenVaults : IIdleWatched, IDisposable
         ArgumentException.ThrowIfNullOrEmpty(path);
         // Only Listed is searched, so a hidden window vault on this file does not count, and
         // Add(path) serves a new vault instead.
-        return Listed.FirstOrDefault(vault => PathOf(vault.Session) is { } name && ChosenVault.Same(name, path));
+        return Listed.FirstOrDefault(vault => PathOf(vault.Session) is { } vaultPath && ChosenVault.Same(vaultPath, path));
     }
 
     /// <summary>The first vault serving a file with this base name, if any is.</summary>
