@@ -64,11 +64,11 @@ internal sealed class AppAuthority : IDisposable
             string? id = this.Session.Lifetime?.Id;
             if (id is null)
                 return new AuthorityStatus.Locked();
-            // Serving needs the host's region to equal the lifetime id under an ordinal comparison
-            // and an owner to be present. A host whose region differs from the current id falls
+            // Serving needs the host's lifetime id to equal the session's under an ordinal comparison
+            // and an owner to be present. A host whose lifetime id differs from the current id falls
             // through to NotServing.
-            if (_host.Serving is (var region, var address) && string.Equals(region, id, StringComparison.Ordinal) && this.Session.Owner is { } control)
-                return new AuthorityStatus.Serving(region, address, control);
+            if (_host.Serving is (var lifetimeId, var address) && string.Equals(lifetimeId, id, StringComparison.Ordinal) && this.Session.Owner is { } control)
+                return new AuthorityStatus.Serving(lifetimeId, address, control);
             // The host's recorded failure is preferred over the generic message.
             return new AuthorityStatus.NotServing(_host.Failure ?? "qualelia is not listening for agents on this vault");
         }

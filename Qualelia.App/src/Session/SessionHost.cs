@@ -73,7 +73,7 @@ internal sealed class SessionHost : IDisposable
     }
 
     /// <summary>The lifetime served and the endpoint it is served at, while the server runs.</summary>
-    internal (string Region, string Address)? Serving
+    internal (string LifetimeId, string Address)? Serving
     {
         get
         {
