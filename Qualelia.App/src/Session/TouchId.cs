@@ -61,7 +61,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         // instead of throwing.
         Call(() => Delete(null));
     }
-    public string Name => "Touch ID";
+    public string Name => MachineQuickUnlock.TouchIdName;
     /// <summary>
     /// The full path loses a trailing separator before hashing, so "/vaults/a/" and "/vaults/a"
     /// give the same service: the prefix plus the first 16 lowercase hex digits of the path's
