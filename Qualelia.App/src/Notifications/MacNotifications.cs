@@ -26,7 +26,7 @@ internal sealed class MacNotifications : ISystemNotifications
     /// _alert and _foreground have the same value, 4, but go to different calls: the first is an
     /// authorization option and the second an action option.
     /// </summary>
-    const nuint _alert = (nuint)(1 << 2);
+    const nuint _alert = 1 << 2;
     const nuint _foreground = 1 << 2, _presentAsBanner = 1 << 4, _presentInList = 1 << 3;
     const nuint _interruptionActive = 1, _interruptionTimeSensitive = 2;
     const string _actionId = "press";
