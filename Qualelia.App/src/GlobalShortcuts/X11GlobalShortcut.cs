@@ -86,7 +86,6 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
     public bool TryRegister(GlobalChord chord)
     {
         ArgumentNullException.ThrowIfNull(chord);
-        X11GlobalShortcut shortcut = this;
         // The grab call does not report a grab the server refuses. The request carries no reply, and
         // the fault arrives later. So the whole set is grabbed and synced with an error handler
         // installed, and the faults that came with it are collected before the result is read.
@@ -94,11 +93,11 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
         {
             // Any earlier chord is released first, so registering again replaces the grabs instead
             // of adding to them, and a failed registration leaves none behind.
-            shortcut.Ungrab();
+            Ungrab();
             // Only K is mapped to its own keysym; every other ChordKey is grabbed as Space. A key
             // code of 0 means the current keyboard map has no key for the keysym, so nothing is
             // grabbed.
-            byte keyCode = XKeysymToKeycode(shortcut._display, chord.Key == ChordKey.K ? _keysymK : _keysymSpace);
+            byte keyCode = XKeysymToKeycode(_display, chord.Key == ChordKey.K ? _keysymK : _keysymSpace);
             if (keyCode == 0)
             {
                 return false;
@@ -109,24 +108,24 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
 
             // The handler is installed only around these grabs and put back at the next step, so
             // the process's earlier handler still receives every other error.
-            nint previous = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(shortcut._onError));
+            nint previous = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_onError));
             // Reset before grabbing, so a refusal from an earlier attempt does not fail this one.
-            shortcut._refused = false;
+            _refused = false;
             foreach (uint lockState in _lockStates)
             {
-                XGrabKey(shortcut._display, keyCode, modifiers | lockState, shortcut._root, 0, _grabModeAsync, _grabModeAsync);
+                XGrabKey(_display, keyCode, modifiers | lockState, _root, 0, _grabModeAsync, _grabModeAsync);
             }
             // With discard 0, XSync returns only after the server has handled every grab request,
             // so any BadAccess has already passed through OnError when _refused is read.
-            XSync(shortcut._display, 0);
+            XSync(_display, 0);
             XSetErrorHandler(previous);
 
             // Recorded before the refusal check because some of the four lock-state grabs may have
             // been granted, and the Ungrab below must release those.
-            shortcut._grabbed = (keyCode, modifiers);
-            if (shortcut._refused)
+            _grabbed = (keyCode, modifiers);
+            if (_refused)
             {
-                shortcut.Ungrab();
+                Ungrab();
                 return false;
             }
             return true;
@@ -136,12 +135,11 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
     /// <summary>Releases every grab this shortcut holds, so that no other application loses a key.</summary>
     public void Unregister()
     {
-        X11GlobalShortcut shortcut = this;
         // The answer is ignored. If the reader does not reply within the bound, the grabs are left
         // as they were.
         OnReader(() =>
         {
-            shortcut.Ungrab();
+            Ungrab();
             return true;
         });
     }
