@@ -251,7 +251,7 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
         };
         byte[] drained = new byte[64];
         // One unmanaged buffer is reused for every event and freed when the loop ends.
-        nint located = Marshal.AllocHGlobal(_eventBytes);
+        nint eventBuffer = Marshal.AllocHGlobal(_eventBytes);
         try
         {
             while (!_stopping)
@@ -284,10 +284,10 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
                 // see, so every pending event is drained.
                 while (!_stopping && XPending(_display) > 0)
                 {
-                    XNextEvent(_display, located);
+                    XNextEvent(_display, eventBuffer);
                     // An XEvent begins with its int type. Only key presses are passed on; releases
                     // and every other event are read and dropped.
-                    if (Marshal.ReadInt32(located) == _keyPress)
+                    if (Marshal.ReadInt32(eventBuffer) == _keyPress)
                     {
                         // Posting lets the reader return to polling at once instead of waiting on
                         // Pressed's handlers.
@@ -298,7 +298,7 @@ internal sealed class X11GlobalShortcut : IGlobalShortcut
         }
         finally
         {
-            Marshal.FreeHGlobal(located);
+            Marshal.FreeHGlobal(eventBuffer);
         }
     }
 
