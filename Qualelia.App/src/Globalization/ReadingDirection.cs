@@ -56,7 +56,7 @@ internal static class ReadingDirection
     /// </summary>
     internal static Styles RightToLeftWindows()
     {
-        Styles styles =
+        return
         [
             new Style(selector => selector.Is<Window>())
             {
@@ -94,7 +94,6 @@ internal static class ReadingDirection
                 Setters = { new Setter(TextBox.TextAlignmentProperty, TextAlignment.Start) }
             }
         ];
-        return styles;
     }
 
     /// <summary>
@@ -104,7 +103,7 @@ internal static class ReadingDirection
     {
         // Both styles share the prefix from within, so one call covers text blocks and text boxes
         // under the same container.
-        Styles keepsItsStart = new()
+        return new Styles
         {
             new Style(selector => within(selector).Is<TextBlock>())
             {
@@ -121,6 +120,5 @@ internal static class ReadingDirection
                 }
             }
         };
-        return keepsItsStart;
     }
 }
