@@ -152,7 +152,7 @@ internal sealed class FormKeys : AvaloniaObject
     {
         // Unsaved input goes through the shell's discard prompt; the sheet cancels only
         // once the input is let go.
-        if (GetDraft(form)?.Invoke() is { } saved)
+        if (GetDraft(form)?.Invoke() is { } draft)
         {
             var shell = form.FindAncestorOfType<ShellView>()?.DataContext as ShellViewModel;
             // Outside a ShellView, or when its DataContext is not a ShellViewModel, there is
@@ -161,7 +161,7 @@ internal sealed class FormKeys : AvaloniaObject
             {
                 // Cancel runs later, only from the prompt's callback; its CanExecute was checked
                 // before the prompt and is not checked again.
-                shell.AskDiscard(saved, () => cancel.Execute(null), null);
+                shell.AskDiscard(draft, () => cancel.Execute(null), null);
                 return;
             }
         }
