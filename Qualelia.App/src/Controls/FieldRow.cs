@@ -195,7 +195,7 @@ internal sealed class FieldRow : ContentControl
 
         // Up to the nearest ancestor that sets LabelWidthProperty, so every row under it moves together rather than this
         // row alone.
-        ((Control?)this.GetVisualAncestors().OfType<Control>().FirstOrDefault(c => c.IsSet(LabelWidthProperty)) ?? this)
+        (this.GetVisualAncestors().OfType<Control>().FirstOrDefault(c => c.IsSet(LabelWidthProperty)) ?? this)
             .SetCurrentValue(LabelWidthProperty, width);
         e.Handled = true;
     }
