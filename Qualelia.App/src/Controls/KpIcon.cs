@@ -94,14 +94,14 @@ internal sealed class KpIcon : Control
         var scale = Size / _grid;
         // Centres the square when the arranged bounds are larger than Size. Example: 20 by 20
         // bounds with Size 16 give an offset of 2, 2.
-        var bounds = new Point((Bounds.Width - Size) / 2, (Bounds.Height - Size) / 2);
+        var origin = new Point((Bounds.Width - Size) / 2, (Bounds.Height - Size) / 2);
         // Example: Size 16 gives a scale of 16/24 ≈ 0.667, so a stroke of 1.5 becomes 2.25 grid
         // units and 1.5 DIPs after scaling.
         var pen = new Pen(brush, StrokeThickness / scale, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
         // The scale is applied before the translation, so the centring offset is in output DIPs
         // rather than grid units.
         using var _ = context.PushTransform(
-            Matrix.CreateScale(scale, scale) * Matrix.CreateTranslation(bounds.X, bounds.Y));
+            Matrix.CreateScale(scale, scale) * Matrix.CreateTranslation(origin.X, origin.Y));
         context.DrawGeometry(null, pen, data);
     }
 
