@@ -21,13 +21,13 @@ internal sealed class GroupedRows : StackPanel
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        var noneBefore = false;
+        var visibleBefore = false;
         // Marks are refreshed on every arrange, and hidden rows get one too. Example: A hidden,
         // then B and C visible, gives A false, B false, C true.
         foreach (var item in Children)
         {
-            item.SetValue(FollowsARowProperty, noneBefore);
-            noneBefore |= item.IsVisible;
+            item.SetValue(FollowsARowProperty, visibleBefore);
+            visibleBefore |= item.IsVisible;
         }
 
         return base.ArrangeOverride(finalSize);
