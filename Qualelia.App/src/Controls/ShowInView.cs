@@ -25,20 +25,20 @@ public static class ShowInView
 
     static ShowInView()
     {
-        Visual.IsVisibleProperty.Changed.AddClassHandler<Control>((border, e) =>
+        Visual.IsVisibleProperty.Changed.AddClassHandler<Control>((control, e) =>
         {
-            if (e.NewValue is not true || !(GetOnShow(border) || GetScrolls(border)))
+            if (e.NewValue is not true || !(GetOnShow(control) || GetScrolls(control)))
                 return;
-            border.BringIntoView();
-            if (GetOnShow(border))
-                Shown?.Invoke(border);
+            control.BringIntoView();
+            if (GetOnShow(control))
+                Shown?.Invoke(control);
         });
     }
 
-    public static bool GetOnShow(Control border) => border.GetValue(OnShowProperty);
-    public static void SetOnShow(Control border, bool value) => border.SetValue(OnShowProperty, value);
-    public static bool GetScrolls(Control border) => border.GetValue(ScrollsProperty);
-    public static void SetScrolls(Control border, bool value) => border.SetValue(ScrollsProperty, value);
+    public static bool GetOnShow(Control control) => control.GetValue(OnShowProperty);
+    public static void SetOnShow(Control control, bool value) => control.SetValue(OnShowProperty, value);
+    public static bool GetScrolls(Control control) => control.GetValue(ScrollsProperty);
+    public static void SetScrolls(Control control, bool value) => control.SetValue(ScrollsProperty, value);
 
     /// <summary>Gives the keyboard to the first control in <paramref name="part"/> that takes it.</summary>
     public static void TakeTheKeyboard(Control part) =>
