@@ -32,7 +32,7 @@ internal sealed class AppAuthority : IDisposable
         Session = session;
         // The two-argument unexpected handler is adapted into a one-argument callback tagged
         // "SessionAuthority.Decided". The host is also told whether it runs on macOS.
-        _host = new SessionHost(session, approverOverride, approvals, requestLock, OperatingSystem.IsMacOS(), unexpected is null ? null : exception => unexpected(exception, "SessionAuthority.Decided"), turns, otherKeys, pairings);
+        _host = new SessionHost(session, approverOverride, approvals, requestLock, OperatingSystem.IsMacOS(), unexpected is null ? null : exception => unexpected(exception, CrashReporting.OwnerSite), turns, otherKeys, pairings);
     }
 
     /// <summary>A lock request, posted through the given dispatcher.</summary>
@@ -64,11 +64,11 @@ internal sealed class AppAuthority : IDisposable
             string? id = this.Session.Lifetime?.Id;
             if (id is null)
                 return new AuthorityStatus.Locked();
-            // Serving needs the host's region to equal the lifetime id under an ordinal comparison
-            // and an owner to be present. A host whose region differs from the current id falls
+            // Serving needs the host's lifetime id to equal the session's under an ordinal comparison
+            // and an owner to be present. A host whose lifetime id differs from the current id falls
             // through to NotServing.
-            if (_host.Serving is (var region, var address) && string.Equals(region, id, StringComparison.Ordinal) && this.Session.Owner is { } control)
-                return new AuthorityStatus.Serving(region, address, control);
+            if (_host.Serving is (var lifetimeId, var address) && string.Equals(lifetimeId, id, StringComparison.Ordinal) && this.Session.Owner is { } control)
+                return new AuthorityStatus.Serving(lifetimeId, address, control);
             // The host's recorded failure is preferred over the generic message.
             return new AuthorityStatus.NotServing(_host.Failure ?? "qualelia is not listening for agents on this vault");
         }

@@ -61,7 +61,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         // instead of throwing.
         Call(() => Delete(null));
     }
-    public string Name => "Touch ID";
+    public string Name => MachineQuickUnlock.TouchIdName;
     /// <summary>
     /// The full path loses a trailing separator before hashing, so "/vaults/a/" and "/vaults/a"
     /// give the same service: the prefix plus the first 16 lowercase hex digits of the path's
@@ -194,7 +194,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         // The raw status travels as the exception's HResult, so the callback can record which code
         // was returned.
         _unexpected?.Invoke(new InvalidOperationException($"A keychain call failed.") { HResult = status },
-            "TouchId.Keychain");
+            CrashReporting.TouchIdSite);
         return KeyOutcome.Failed;
     }
     /// <summary>
@@ -217,7 +217,7 @@ internal sealed class TouchId : IQuickUnlockKeys
         }
         catch (Exception failure)
         {
-            _unexpected?.Invoke(failure, "TouchId.Keychain");
+            _unexpected?.Invoke(failure, CrashReporting.TouchIdSite);
             return fallback;
         }
         finally
