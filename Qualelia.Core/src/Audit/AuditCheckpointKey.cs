@@ -54,7 +54,7 @@ public sealed record AuditCheckpointKey(byte[] Key, string Vault)
 internal static class AuditCheckpoint
 {
     /// <summary>The width of a checkpoint's MAC in hex characters.</summary>
-    internal const int Every = 64;
+    internal const int MacWidth = 64;
 
     /// <summary>The method a record is signed as.</summary>
     internal const string Method = "checkpoint";
@@ -78,7 +78,7 @@ internal static class AuditCheckpoint
     private static ReadOnlySpan<byte> MacPrefix => "\",\"checkpoint\":\""u8;
 
     /// <summary>The width of a checkpoint line's vault and MAC fields.</summary>
-    private static int Width => VaultPrefix.Length + 16 + MacPrefix.Length + Every + /*"*/ 1;
+    private static int Width => VaultPrefix.Length + 16 + MacPrefix.Length + MacWidth + /*"*/ 1;
 
     /// <summary>
     /// The checkpoint record: <paramref name="sequence"/> is a real sequence number, so writing it names
@@ -93,7 +93,7 @@ internal static class AuditCheckpoint
             throw new ArgumentException("a checkpoint names its vault by its 16-character key", nameof(key));
         }
 
-        // Checkpoint holds the 64-character lowercase hex HMAC from Mac, the width that Every
+        // Checkpoint holds the 64-character lowercase hex HMAC from Mac, the width that MacWidth
         // names and that TryRead reads back.
         return new AuditRecord
         {
@@ -145,7 +145,7 @@ internal static class AuditCheckpoint
         }
 
         var read = Encoding.ASCII.GetString(tailOf.Slice(VaultPrefix.Length, 16));
-        var declared = Encoding.ASCII.GetString(tailOf.Slice(VaultPrefix.Length + 16 + MacPrefix.Length, Every));
+        var declared = Encoding.ASCII.GetString(tailOf.Slice(VaultPrefix.Length + 16 + MacPrefix.Length, MacWidth));
         // The right shape is not enough. The vault name must be lowercase hex and the MAC must
         // pass AuditChain.IsChainValue, so a line with other text in those places is not taken as
         // a checkpoint.
