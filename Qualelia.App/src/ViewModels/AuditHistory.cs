@@ -41,7 +41,7 @@ internal sealed record AuditHistory(AuditReadKind Kind, string Error)
             return new(AuditReadKind.Unreadable, cause);
         }
 
-        var report = AuditChainVerifier.Verify(path, keyId: null, checkpoints: checkpoints);
+        var report = AuditChainVerifier.Verify(path, logName: null, checkpoints: checkpoints);
         if (report.Verdict == AuditChainVerdict.Empty)
         {
             // No chain key yet means there is nothing to verify it against, so the entries are not shown unverified.

@@ -35,13 +35,13 @@ public sealed record AuditChainReport(AuditChainVerdict Verdict, string Error)
 public static class AuditChainVerifier
 {
     /// <summary>Verifies the log at <paramref name="path"/>, its checkpoints under <paramref name="checkpoints"/> when given.</summary>
-    public static AuditChainReport Verify(string path, string? keyId, AuditCheckpointKey? checkpoints)
+    public static AuditChainReport Verify(string path, string? logName, AuditCheckpointKey? checkpoints)
     {
         ArgumentNullException.ThrowIfNull(path);
         try
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            return Verify(stream, keyId ?? path, checkpoints is null ? [] : [checkpoints]);
+            return Verify(stream, logName ?? path, checkpoints is null ? [] : [checkpoints]);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -49,8 +49,8 @@ public static class AuditChainVerifier
         }
     }
 
-    /// <summary>Verifies the log in <paramref name="log"/>; <paramref name="keyId"/> names it in errors.</summary>
-    public static AuditChainReport Verify(Stream log, string? keyId, IReadOnlyCollection<AuditCheckpointKey>? keys = null)
+    /// <summary>Verifies the log in <paramref name="log"/>; <paramref name="logName"/> names it in errors.</summary>
+    public static AuditChainReport Verify(Stream log, string? logName, IReadOnlyCollection<AuditCheckpointKey>? keys = null)
     {
         ArgumentNullException.ThrowIfNull(log);
         keys ??= [];
@@ -155,7 +155,7 @@ public static class AuditChainVerifier
 
         var breaks = findings.Where(static finding => finding.IsBreak).ToList();
         var verdict = breaks.Count > 0 ? AuditChainVerdict.Broken : chained.Count == 0 ? AuditChainVerdict.Empty : AuditChainVerdict.Intact;
-        return new AuditChainReport(verdict, breaks.Count > 0 ? $"{keyId}: line {breaks[0].Line} is {breaks[0].Fault.ToString().ToLowerInvariant()}" : string.Empty)
+        return new AuditChainReport(verdict, breaks.Count > 0 ? $"{logName}: line {breaks[0].Line} is {breaks[0].Fault.ToString().ToLowerInvariant()}" : string.Empty)
         {
             Findings = findings,
             Newer = newer,
