@@ -346,9 +346,9 @@ public static class AuditCompaction
 
         // Removal wins: a line old enough to be removed is never folded.
         var removed = lines.Where(IsRemovable).ToList();
-        // remaining holds the lines to fold, and its count is what the result reports as folded.
-        var remaining = lines.Where(IsFoldable).ToList();
-        if (removed.Count == 0 && remaining.Count == 0)
+        // folded holds the lines to fold, and its count is what the result reports as folded.
+        var folded = lines.Where(IsFoldable).ToList();
+        if (removed.Count == 0 && folded.Count == 0)
         {
             return new Planned(new AuditCompactionResult(AuditCompactionOutcome.Unchanged, 0, 0, string.Empty), null);
         }
@@ -356,7 +356,7 @@ public static class AuditCompaction
         // Makes one group per client label and name, vault, day, and whether the line is a browser
         // list sweep, so sweeps never share a summary with other lookups. Each group is keyed by
         // its last line, which is where its summary is written.
-        var folds = remaining.GroupBy(line => (line.Label, line.Name, line.Vault, line.Day, Browser: IsBrowserLookup(line)))
+        var folds = folded.GroupBy(line => (line.Label, line.Name, line.Vault, line.Day, Browser: IsBrowserLookup(line)))
             .ToDictionary(static group => group.Last(), static group => group.ToList());
 
         // The new file is only assembled in memory and staged by the caller, so a crash anywhere
@@ -473,7 +473,7 @@ public static class AuditCompaction
         // The counts are of lines read, not lines written: three lookups folded into one summary
         // count as three.
         return new Planned(new AuditCompactionResult(AuditCompactionOutcome.Compacted,
-            remaining.Count, removed.Count, string.Empty), assembled);
+            folded.Count, removed.Count, string.Empty), assembled);
     }
 
     /// <summary>Whether a line is a lookup a summary may fold.</summary>
