@@ -62,7 +62,7 @@ public sealed record AuditRecord
     /// <summary>The exact revision's closed reason text — see <see cref="CancellationReasons"/>.
     /// The journal is its sole durable witness (the gate's exposure row is deleted with the
     /// token), so this member preserves it past the original's removal (see
-    /// <see cref="AuditWriter.CompactAsync"/>).</summary>
+    /// <see cref="AuditCompaction.Compact"/>).</summary>
     public required string Reason { get; init; }
 
     /// <summary>Every <c>qualelia:entry:</c> path and nothing else — empty when
@@ -125,7 +125,7 @@ public sealed record AuditRecord
     [System.Text.Json.Serialization.JsonPropertyName("removed")]
     public AuditRemoval? Removal { get; init; }
 
-    /// <summary>Set on the ONE synthetic record that <see cref="AuditWriter.CompactAsync"/>
+    /// <summary>Set on the ONE synthetic record that <see cref="AuditCompaction.Compact"/>
     /// appends before moving anything retired aside: the relocate-to-date rule's auditable
     /// trace (that a historical tail left the active file and where it went). Absent,
     /// obviously, on every client-submitted record. Carries the <b>destination filename</b> only;
