@@ -44,14 +44,14 @@ public static class ItemChangeRules
 
         // The shared item check runs first, so a bad entry or reason is reported ahead of a bad
         // change name.
-        var item = CredentialRequestRules.Check(request.Entry, "password", request.Reason);
+        var problem = CredentialRequestRules.Check(request.Entry, "password", request.Reason);
 
-        if (item is not null)
+        if (problem is not null)
         {
             // The shared check names the refused value; this check's problems name the argument, as
             // the refusal ("the request's entry is ...") reads them, so the shared problem's Name
             // (entry or reason here) takes the value's place.
-            return item.ByName();
+            return problem.ByName();
         }
 
         // Casting the first arm to a nullable type lets the fallback arm be null. String matching
