@@ -279,9 +279,9 @@ public sealed record RequesterIdentity(string Agent, string? App, bool Verified)
     private static string? Shown(string name)
     {
         // The name is cut to at most 40 characters, one line, before it is shown.
-        string? same = EntryNameSanitizer.Sanitize(name, _maximumAppLength).Text;
+        string? sanitized = EntryNameSanitizer.Sanitize(name, _maximumAppLength).Text;
 
         // A name the sanitiser leaves nothing of is no name.
-        return same is { Length: > 0 } ? same : null;
+        return sanitized is { Length: > 0 } ? sanitized : null;
     }
 }
