@@ -97,7 +97,7 @@ public sealed record SetPrompt
 
 		// The reason is limited to 400 characters. ReasonWasTruncated below compares the raw
 		// length, so a reason of 401 characters is reported as cut and one of exactly 400 is not.
-		var sanitized = EntryNameSanitizer.SanitizeProse(reason, 400);
+		var sanitized = EntryNameSanitizer.SanitizeProse(reason, ApprovalPrompt.ReasonLength);
 		// The length pattern also matches null, so a null or empty client shows as "an unnamed
 		// agent", and a null or empty label becomes null rather than an empty name.
 		var safeClient = client is { Length: > 0 } ? EntryNameSanitizer.Sanitize(client, 64).Text : "an unnamed agent";
@@ -113,7 +113,7 @@ public sealed record SetPrompt
 			Identity = RequesterIdentity.Current(safeClient, safeClientLabel),
 			Fields = [.. fields.Select(field => Shown(field.Entry, field.Field))],
 			Reason = sanitized.Text,
-			ReasonWasTruncated = reason.Length > 400,
+			ReasonWasTruncated = reason.Length > ApprovalPrompt.ReasonLength,
 			ReasonWasAltered = sanitized.WasAltered,
 		};
 	}
