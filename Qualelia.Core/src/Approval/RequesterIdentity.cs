@@ -217,7 +217,7 @@ public sealed record RequesterIdentity(string Agent, string? App, bool Verified)
             ? null
             : DisplayTextSanitizer.Sanitize(
                 lineage.Ancestors is [var parent, ..] ? lineage.Executable + ", started by " + parent : lineage.Executable,
-                512).Text;
+                DisplayTextSanitizer.MaximumLength).Text;
 
     /// <summary>
     /// What to call the program asking: the one outside every script the client used to run.
