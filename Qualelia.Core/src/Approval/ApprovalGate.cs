@@ -54,7 +54,7 @@ public sealed class ApprovalGate : IDisposable
         Limits = limits;
         // When no PromptTurns is passed, the gate builds its own, so turns are shared between
         // gates only if the same instance is handed to each.
-        _turns = turns ?? new PromptTurns(3);
+        _turns = turns ?? new PromptTurns(ApprovalLimits.MaximumWaiting);
     }
 
     /// <summary>The window and cooldown lengths the gate works with.</summary>

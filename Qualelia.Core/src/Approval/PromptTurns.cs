@@ -33,7 +33,7 @@ public sealed class PromptTurns
     private readonly object _lock = new();
     private readonly LinkedList<Waiter> _waiting = new();
 
-    public PromptTurns() : this(3)
+    public PromptTurns() : this(ApprovalLimits.MaximumWaiting)
     {
     }
 
