@@ -33,7 +33,7 @@ public sealed record ApprovalLimits
         // Larger units are tried first, so 3600 gives "1 hour" and not "60 minutes", 120 gives "2
         // minutes", and 90, zero and negatives fall through to seconds.
         if (seconds > 0 && seconds % 3600 == 0) return Plural(seconds / 3600, "hour");
-        if (seconds > 0 && seconds % DefaultCooldownSeconds == 0) return Plural(seconds / DefaultCooldownSeconds, "minute");
+        if (seconds > 0 && seconds % 60 == 0) return Plural(seconds / 60, "minute");
         return Plural(seconds, "second");
     }
 
