@@ -252,7 +252,7 @@ public sealed record AgentRules
     {
         ArgumentNullException.ThrowIfNull(answer);
         // Validation runs before the confirmed check, so a malformed answer throws even when
-        // unconfirmed. The item must pass IsItem, and Settings is refused because a remembered
+        // unconfirmed. The item must pass IsItem, and Ask is refused because a remembered
         // answer must allow or block.
         if (!AgentNames.IsNamed(answer.Agent) || !IsItem(answer.Item) || answer.Field.Length == 0 || answer.Rule == CategoryRule.Ask)
         {
@@ -497,7 +497,7 @@ public sealed record AgentRules
 
     private static void Unconfirmed(CategoryRule rule)
     {
-        // Settings and Block pass, while Allow and any undefined enum value throw.
+        // Ask and Block pass, while Allow and any undefined enum value throw.
         if (rule is not (CategoryRule.Ask or CategoryRule.Block))
         {
             throw new ArgumentOutOfRangeException(nameof(rule), rule, "Allow is set only with the person's confirmation");
@@ -540,11 +540,10 @@ public sealed record AgentRules
 
         // The new agent is appended last through the Agents setter, which enforces distinct names
         // and MaximumAgents.
-        var rules = this with
+        return this with
         {
             Agents = [.. _agents, new KnownAgent(name, false)],
         };
-        return rules;
     }
 
     private AgentRules Set(FieldCategory category, CategoryRule rule)
