@@ -12,7 +12,7 @@ namespace Qualelia.Core.Agents;
 /// <summary>
 /// The agent rules a qualelia process sees, and the one way to change them. The tray reads
 /// and writes its file; a console without one runs the defaults of the moment; and
-/// <see cref="With"/> stands in where the rules were sealed, so a process that must not
+/// <see cref="Of"/> stands in where the rules were sealed, so a process that must not
 /// change them cannot.
 /// </summary>
 public interface IAgentRules

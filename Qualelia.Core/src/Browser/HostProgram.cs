@@ -29,7 +29,7 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
         ICliLink? linuxLink, string appDirectory, McpAppImage appImage, string? pathVariable,
         [NotNullWhen(true)] out HostProgram? program, out string error) {
         if (linuxLink is not null) {
-            // Prepare is attached only when the link currently reads Healthy. In any other state
+            // Prepare is attached only when the link currently reads ThisCopy. In any other state
             // the link path is still named, but with nothing to prepare.
             program = new(linuxLink.LinkPath, linuxLink.Read().State == CliLinkState.ThisCopy
                 ? () => Linked(linuxLink)
@@ -57,7 +57,7 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
             ? new(target.Server.Path, Prepare: target.Link is { } link
                 ? () => {
                     var setup = McpClientSetup.Apply(link);
-                    // Only the Written status counts as success. Any other status is reported with
+                    // Only the Done status counts as success. Any other status is reported with
                     // the link path.
                     return setup is { Status: McpSetupStatus.Done }
                         ? null
