@@ -66,7 +66,7 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
     private const string _siteKey = "site";
 
     /// <summary>The most remembered answers and picks a file holds.</summary>
-    private const int _retiredFills = 128;
+    private const int _maximumRemembered = AgentRules.MaximumRemembered;
     /// <summary>
     /// The shape a file may take: the limits of <see cref="TomlLimits.Policy"/>, grown to
     /// hold what qualelia writes. The pair limit covers the largest table: an
@@ -393,7 +393,7 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
                     if (!TryRules(table, current, out current, out error))
                         return false;
                     break;
-                case "agent":
+                case _agentTable:
                     // TryAgent appends this agent's per-category rules to the shared list itself.
                     // They join the rules only after every section has been read.
                     if (!TryAgent(table, out var agent, agentCategories, out error))
@@ -431,9 +431,9 @@ public sealed class AgentRulesFile(string path, string homeIdPath)
         }
         // The cap is shared between answers and picks. For example, 100 answers and 29 picks make
         // 129, which is over the 128 allowed, and the file fails.
-        if (answers.Count + picks.Count > _retiredFills)
+        if (answers.Count + picks.Count > _maximumRemembered)
         {
-            error = $"qualelia reads at most {_retiredFills} [[{_alwaysTable}]] and [[{_pickTable}]] sections";
+            error = $"qualelia reads at most {_maximumRemembered} [[{_alwaysTable}]] and [[{_pickTable}]] sections";
             return false;
         }
         // Duplicates are judged within each kind: two answers with the same agent, item and field
