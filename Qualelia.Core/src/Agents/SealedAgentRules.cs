@@ -162,12 +162,12 @@ public sealed class SealedAgentRules :
         }
 
         var counted = (last + 1).ToString(CultureInfo.InvariantCulture);
-        var order = _save(vault =>
+        var saved = _save(vault =>
             vault.WriteRecord(new EntryName(".qualelia/keys", CountTitle(home)),
                 AcafIds.Agent, CountField, counted));
-        if (!order.Holds)
+        if (!saved.Holds)
         {
-            problem = "the change could not be saved in the vault: " + order.Reason;
+            problem = "the change could not be saved in the vault: " + saved.Reason;
             return false;
         }
 
@@ -194,7 +194,7 @@ public sealed class SealedAgentRules :
         var open = _vault();
         // Only a file that holds retired fills, verifies now and is allowed by mayWrite is
         // rewritten; an ignored file is left alone.
-        if (!_file.TryReadFile(out var read, out var problemRead) ||
+        if (!_file.TryReadFile(out var read, out _) ||
             !read.HoldsRetiredFills ||
             !Sealed(read, open, KeyOf(open)) ||
             !mayWrite())
@@ -319,12 +319,12 @@ public sealed class SealedAgentRules :
         // it now stands rather than taken from made. This way the seal uses whatever key the vault
         // actually holds.
         var made = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-        var order = _save(vault =>
+        var saved = _save(vault =>
             vault.WriteRecord(new EntryName(".qualelia/keys", KeyTitle),
                 AcafIds.Agent, KeyField, made));
 
-        key = order.Holds ? KeyOf(_vault()) : null;
-        problem = key != null ? string.Empty : "the key could not be saved in the vault: " + order.Reason;
+        key = saved.Holds ? KeyOf(_vault()) : null;
+        problem = key != null ? string.Empty : "the key could not be saved in the vault: " + saved.Reason;
         return key != null;
     }
 }

@@ -468,30 +468,30 @@ public sealed class BrowserPairings
         for (int index = 0; index < vaults.Count; index++)
         {
             (byte[] key, ulong count)? counted = Counted(
-                vaults[index], held.Home, out string named);
+                vaults[index], held.Home, out string countProblem);
 
             if (counted is null)
             {
                 if (index == 0)
                 {
-                    problem = named;
+                    problem = countProblem;
                     return false;
                 }
 
                 continue;
             }
 
-            string seal = SealId(counted.Value.key);
+            string sealId = SealId(counted.Value.key);
 
             // Every pairing loses this vault's old seal, which could not verify under the new
             // count anyway, and only the edited pairings are sealed again with the new count.
             foreach (Stored stored in pairings)
             {
-                stored.Seals.Remove(seal);
+                stored.Seals.Remove(sealId);
 
                 if (edited.Contains(stored))
                 {
-                    stored.Seals[seal] = Seal(
+                    stored.Seals[sealId] = Seal(
                         counted.Value.key, held.Home, counted.Value.count,
                         stored.Pairing, stored.KeyHash);
                 }
