@@ -224,7 +224,7 @@ public sealed class BrowserHosts
         {
             var info = new FileInfo(file);
             // Exactly 65536 bytes is still read; one byte more returns null.
-            return !info.Exists || info.Length > 65536
+            return !info.Exists || info.Length > HostManifest.MaximumLength
                 ? null
                 : HostManifest.Read(slot, File.ReadAllBytes(file));
         }

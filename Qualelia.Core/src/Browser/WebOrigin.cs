@@ -69,7 +69,7 @@ public sealed record WebOrigin
 
     /// <summary>Renders the origin as one.</summary>
     /// <returns>The scheme, the host, and the port, never the path the origin was read from.</returns>
-    public override string ToString() => Scheme + "://" + Host + ':' + Port.ToString(CultureInfo.InvariantCulture);
+    public override string ToString() => Scheme + SchemeSeparator + Host + ':' + Port.ToString(CultureInfo.InvariantCulture);
 
     internal static bool IsOrigin(string text) => TryRead(text, out WebOrigin? origin, out _)
         && string.Equals(origin.ToString(), text, StringComparison.Ordinal);
@@ -113,7 +113,7 @@ public sealed record WebOrigin
 
     internal static bool TryReadItemParts(string address, out Parts parts)
     {
-        if (!address.Contains("://", StringComparison.Ordinal))
+        if (!address.Contains(SchemeSeparator, StringComparison.Ordinal))
         {
             // A colon followed by anything but a port names a scheme other than the web's, and assuming
             // https on it would file the address under an origin it never meant.
@@ -123,7 +123,7 @@ public sealed record WebOrigin
                 return false;
             }
 
-            address = HttpsScheme + "://" + address;
+            address = HttpsScheme + SchemeSeparator + address;
         }
 
         // The refusal is dropped: an entry's address either yields an origin or is skipped.
@@ -293,7 +293,7 @@ public sealed record WebOrigin
         // bracketed text as IPv6; its Host then gives the bracketed, lowercase, compressed form.
         if (bracketed.Length < 3
             || bracketed.Contains('%', StringComparison.Ordinal)
-            || !Uri.TryCreate(Uri.UriSchemeHttp + "://" + bracketed + "/", UriKind.Absolute, out Uri? parsed)
+            || !Uri.TryCreate(Uri.UriSchemeHttp + SchemeSeparator + bracketed + "/", UriKind.Absolute, out Uri? parsed)
             || parsed.HostNameType != UriHostNameType.IPv6)
         {
             return false;
