@@ -14,8 +14,8 @@ namespace Qualelia.Core.Ownership;
 /// <summary>
 /// The shell a load names, shown to the user and bound into the load. qualelia reads
 /// the shell itself and prints the program the shell is running rather than taking
-/// either from the request: the program is the argument blueprints use as a restriction
-/// (R16), so a requester-chosen name would let a pasted command tell qualelia it was
+/// either from the request: the program is the argument blueprints use as a restriction,
+/// so a requester-chosen name would let a pasted command tell qualelia it was
 /// running under a shell that was never its parent. The identity is the matching
 /// process's own program and the shell's program and start: a process and its program
 /// do not fall apart, so a handle number behind it and a number taken apart, spoofable
@@ -25,13 +25,13 @@ namespace Qualelia.Core.Ownership;
 /// <param name="Started">When it started, in ticks: the pid is reused, the start is not.</param>
 /// <param name="Terminal">
 /// The terminal session it is running in. A detached shell is a picker the user configured
-/// as one: it is not an interactive session and attaches nothing (R25).
+/// as one: it is not an interactive session and attaches nothing.
 /// </param>
 /// <param name="Shell">The family it is printed as, which is how a request names one.</param>
-/// <param name="Program">Its program, as running, for the access file (R18); the family's name when its own is unreadable.</param>
+/// <param name="Program">Its program, as running, for the access file; the family's name when its own is unreadable.</param>
 /// <param name="App">
 /// The app identity of the shell and the programs above it, bound into the load so the
-/// grant is named to it and not to a requester the same user later runs (R18). Null when
+/// grant is named to it and not to a requester the same user later runs. Null when
 /// there is none.
 /// </param>
 internal sealed record ShellBinding(
@@ -52,10 +52,10 @@ internal sealed record ShellBinding(
     /// Binds the lineage qualelia was actually started by to the shell the request names,
     /// or names the failure: qualelia is in the chain, the named shell is the nearest
     /// program above it, and that process was running as the family the shell is printed
-    /// as. Bare <c>qualelia</c> is the name a shell-prompt run uses (R18); anything else
+    /// as. Bare <c>qualelia</c> is the name a shell-prompt run uses; anything else
     /// qualelia is reached under is a consuming program, whatever it is called, and a
     /// pasted command receives that lineage but can never appear in it. qualelia below
-    /// the shell means some other process sits between them (R18).
+    /// the shell means some other process sits between them.
     /// </summary>
     internal static ShellBinding? Of(PeerLineage? lineage, ShellLoadRequest request, out string problem)
     {

@@ -13,10 +13,10 @@ namespace Qualelia.Core.Ownership;
 /// the allowance cannot mediate, because opening never passes through the broker; this
 /// is what holds such a read to exactly what was shown and keeps the read off the
 /// request pipe. A grant is the session's, so it does not survive the session's end:
-/// every load rides the user's provider unlock (R26, R52), and routing is consequence
-/// only while the provider is unlocked (R29). Against another account's process the
+/// every load rides the user's provider unlock, and routing is consequence
+/// only while the provider is unlocked. Against another account's process the
 /// grant does not reach: the consumer must match what the ownership evidence is partial
-/// about (R1).
+/// about.
 /// </summary>
 internal sealed class ShellGrants
 {
