@@ -17,20 +17,20 @@ using Qualelia.Core.Account;
 
 namespace Qualelia.App.ViewModels;
 
-/// <summary>What an already signed-in Premium user sees under Account (section 11.16): which account
+/// <summary>What an already signed-in Premium user sees under Account: which account
 /// this computer is signed in to, sign out, sign out everywhere, and delete the account - a screen
 /// over <see cref="AccountSignIn"/>, which owns the local session and the three exits. While signed
 /// out it shows the very panel Premium's sign-in panel uses (<see cref="SignIn"/>), so "Manage your
 /// account" works for someone who lost the sign-in password and mailed a reset token back. The
 /// questions are asked first, with their consequences spoken: the account the exits end is this
-/// computer's sign-in (section 11.3), not the exercise client ID or Premium unlock on it.</summary>
+/// computer's sign-in, not the exercise client ID or Premium unlock on it.</summary>
 internal sealed partial class AccountViewModel : ObservableObject, IDisposable
 {
     private readonly AccountSignIn _signIn;
     private readonly TimeProvider _clock;
 
     /// <param name="terms">Lets the sign-in panel's own "accepting" link open Terms and conditions
-    /// (section 11.20) - <c>null</c> (ordinary uses) leaves those words plain.</param>
+    /// - <c>null</c> (ordinary uses) leaves those words plain.</param>
     internal AccountViewModel(AccountSignIn signIn, TimeProvider clock, TermsGate? terms = null)
     {
         ArgumentNullException.ThrowIfNull(signIn);
@@ -64,7 +64,7 @@ internal sealed partial class AccountViewModel : ObservableObject, IDisposable
         Show(signIn.Current);
     }
 
-    /// <summary>The sign-in panel shown while signed out (section 11.16), over the very same sign-in
+    /// <summary>The sign-in panel shown while signed out, over the very same sign-in
     /// operations Premium's sign-in panel uses.</summary>
     internal AccountSignInViewModel SignIn { get; }
 
@@ -166,7 +166,7 @@ internal sealed partial class AccountViewModel : ObservableObject, IDisposable
     }
 
     /// <remarks>The email comes back off the sign-in session and is drawn here - sanitized as any
-    /// drawn untrusted text (section 12.10, matching Premium's account line), so a control is
+    /// drawn untrusted text (matching Premium's account line), so a control is
     /// dropped and a long one cut where format-marks rode along.</remarks>
     private static string Shown(string email) => EntryNameSanitizer.SanitizeProse(email, EntryNameSanitizer.MaximumLength).Text;
 }
