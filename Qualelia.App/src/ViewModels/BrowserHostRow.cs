@@ -30,7 +30,7 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
     /// </summary>
     internal bool IsConfirmingReplace { get; set { if (SetProperty(ref field, value)) { OnPropertyChanged(nameof(OffersSwitch)); OnPropertyChanged(nameof(SwitchedOn)); } } }
     /// <summary>
-    /// None means the browser itself is absent. ExtensionState.NotFound still counts as
+    /// BrowserNotFound means the browser itself is absent. ExtensionState.NotFound still counts as
     /// installed.
     /// </summary>
     internal bool IsInstalled => status.Extension != ExtensionState.BrowserNotFound;
@@ -58,8 +58,8 @@ internal sealed class BrowserHostRow(HostStatus status) : ObservableObject
     /// </summary>
     internal string ActionName => IsOn ? $"Turn off for {Name}" : $"Turn on for {Name}";
     /// <summary>
-    /// The first match wins: a missing browser masks any registration state, and Moved is checked
-    /// before Replaced. For example, Extension Found with State Replaced shows the other-program
+    /// The first match wins: a missing browser masks any registration state, and QualeliaMissing is checked
+    /// before Other. For example, Extension Installed with State Other shows the other-program
     /// notice, not ExtensionInstalled.
     /// </summary>
     internal string Status => status switch

@@ -111,7 +111,7 @@ internal sealed partial class BrowserHostsViewModel : ObservableObject
             1 => $" {sharing[0]} reads the same setting, so it is {word} too.",
             _ => $" {Names(sharing)} read the same setting, so they are {word} too."
         };
-        // OtherProgram and Failed leave out the sharing note; any outcome not listed reads as
+        // LeftOther and Failed leave out the sharing note; any outcome not listed reads as
         // already on or off.
         Message = change?.Outcome switch
         {
