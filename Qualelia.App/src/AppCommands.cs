@@ -394,7 +394,7 @@ internal sealed class AppCommands
         Func<EntryDetailViewModel?> withCode = () => PaneOutOfEdit() is { CanAddTotp: false } detail ? detail : null;
         var replaceTotp = Routed(Strings.ReplaceTheOneTimeCode, withCode, detail => detail.BeginSetTotpCommand);
         // remove, as replace, only where the item has a code.
-        var removeTotp = Routed(Strings.RemoveTheOneTimeCode, withCode, detail => detail.BeginRemoveTotpCommand);
+        var removeTotp = Routed(Strings.RemoveTheOneTimeCode, withCode, detail => detail.RemoveTotpCommand);
         // one entry per kept template kind, each passing its kind as the parameter to the same
         // ChangeKindCommand.
         var changeKind = Folder(Strings.ChangeKind,

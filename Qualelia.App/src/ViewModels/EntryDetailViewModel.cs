@@ -251,7 +251,7 @@ internal sealed partial class EntryDetailViewModel : ObservableObject, IDisposab
     }
 
     [RelayCommand]
-    private void BeginRemoveTotp() => Write(vault => (vault.Fields(Name) ?? []).Where(field => TotpSpec.IsSourceField(field.Name)).ToList() is { Count: > 0 } held
+    private void RemoveTotp() => Write(vault => (vault.Fields(Name) ?? []).Where(field => TotpSpec.IsSourceField(field.Name)).ToList() is { Count: > 0 } held
         && vault.SetFields(Name, [.. held.Select(field => new FieldWrite(field.Name, null))]), "remove it again");
 
     [RelayCommand]
