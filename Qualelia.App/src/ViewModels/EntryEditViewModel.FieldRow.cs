@@ -83,7 +83,7 @@ internal sealed partial class EditedFieldRow : ObservableObject, IDisposable
             // Falls back to the opened name, then to "new field", so blanking the name of "PIN"
             // still displays "PIN".
             var name = Name.Trim().Length > 0 ? Name.Trim() : OpenedName ?? "new field";
-            return EntryNameSanitizer.Sanitize(name, maximumLength: 128).Text;
+            return EntryNameSanitizer.Sanitize(name, maximumLength: EntryNameSanitizer.MaximumLength).Text;
         }
     }
 
