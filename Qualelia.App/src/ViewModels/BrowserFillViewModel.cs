@@ -85,11 +85,8 @@ internal sealed class BrowserFillViewModel : ObservableObject, IDisposable
 
     private IReadOnlyList<PairingItem> Read()
     {
-        List<PairingItem> rows = [];
-        rows.AddRange(_authority.Pairings()
-            .Select(row => new PairingItem(row.Pairing.Id, row.Pairing.Identity.Browser, row.Pairing.Identity.Described, Used(row))));
-
-        return rows;
+        return [.. _authority.Pairings()
+            .Select(row => new PairingItem(row.Pairing.Id, row.Pairing.Identity.Browser, row.Pairing.Identity.Described, Used(row)))];
     }
 
     /// <summary>

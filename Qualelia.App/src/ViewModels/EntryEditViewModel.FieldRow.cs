@@ -140,9 +140,8 @@ internal sealed partial class EditedFieldRow : ObservableObject, IDisposable
         var name = Name.Trim();
         // OpenedName is null for additions. The value is sent only when staged or new, and the
         // protect flag only when new or toggled. Null leaves that part unchanged.
-        var edit = new FieldEdit(OpenedName, name, Value.HasValue || IsNew ? Value.Compose() : null,
+        return new FieldEdit(OpenedName, name, Value.HasValue || IsNew ? Value.Compose() : null,
             IsNew || IsProtected != _openedProtected ? IsProtected : null);
-        return edit;
     }
 
     public void Dispose() => Value.Dispose();
