@@ -25,7 +25,7 @@ namespace Qualelia.App.ViewModels;
 internal static class EnvNameTyping
 {
     /// <summary>The longest a variable name may grow while it is typed.</summary>
-    internal const int MostLength = 128;
+    internal const int MostLength = Qualelia.Core.FieldNameRules.MaximumLength;
 
     /// <summary>
     /// What a typed stage name becomes: lowercase letters, digits and hyphens, at most 32 of them.
