@@ -83,7 +83,7 @@ internal sealed partial class EditedFieldRow : ObservableObject, IDisposable
             // Falls back to the opened name, then to "new field", so blanking the name of "PIN"
             // still displays "PIN".
             var name = Name.Trim().Length > 0 ? Name.Trim() : OpenedName ?? "new field";
-            return EntryNameSanitizer.Sanitize(name, maximumLength: 128).Text;
+            return EntryNameSanitizer.Sanitize(name, maximumLength: EntryNameSanitizer.MaximumLength).Text;
         }
     }
 
@@ -140,9 +140,8 @@ internal sealed partial class EditedFieldRow : ObservableObject, IDisposable
         var name = Name.Trim();
         // OpenedName is null for additions. The value is sent only when staged or new, and the
         // protect flag only when new or toggled. Null leaves that part unchanged.
-        var edit = new FieldEdit(OpenedName, name, Value.HasValue || IsNew ? Value.Compose() : null,
+        return new FieldEdit(OpenedName, name, Value.HasValue || IsNew ? Value.Compose() : null,
             IsNew || IsProtected != _openedProtected ? IsProtected : null);
-        return edit;
     }
 
     public void Dispose() => Value.Dispose();
