@@ -195,18 +195,18 @@ internal sealed partial class LogView : UserControl
 
         // This badge shows for entries served from an earlier approval, not for unread ones. Its
         // registered name stays "UnreadReason" in the scope, so lookups must use that string.
-        var unreadReason = new Border
+        var earlierApproval = new Border
         {
             Name = "UnreadReason",
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             [!Visual.IsVisibleProperty] = new Binding("ServedFromEarlierApproval"),
             Child = earlierApprovalIcon
         };
-        scope.Register("UnreadReason", unreadReason);
+        scope.Register("UnreadReason", earlierApproval);
         // The tooltip and the accessible name use the same string, so a screen reader announces
         // what a pointer hover shows. The badge below follows the same pattern.
-        ToolTip.SetTip(unreadReason, Strings.ServedFromAnEarlierApprovalUnderAXde6ddd);
-        AutomationProperties.SetName(unreadReason, Strings.ServedFromAnEarlierApprovalUnderAXde6ddd);
+        ToolTip.SetTip(earlierApproval, Strings.ServedFromAnEarlierApprovalUnderAXde6ddd);
+        AutomationProperties.SetName(earlierApproval, Strings.ServedFromAnEarlierApprovalUnderAXde6ddd);
 
         var uncheckedIcon = new KpIcon { Icon = "info", Size = 14 };
         WithResource(uncheckedIcon, KpIcon.ForegroundProperty, "KpTextMuted");
@@ -227,7 +227,7 @@ internal sealed partial class LogView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 4,
             Margin = new Thickness(16, 0, 0, 0),
-            Children = { unreadReason, uncheckedRecord }
+            Children = { earlierApproval, uncheckedRecord }
         };
         Grid.SetColumn(badges, 3);
 
