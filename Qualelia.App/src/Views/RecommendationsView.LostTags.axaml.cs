@@ -208,7 +208,7 @@ internal sealed partial class RecommendationsView : UserControl
     /// <summary>
     /// The MM/DD/YYYY overline label for an item's "new since" date, or null when
     /// the item carries no parseable date (the label collapses). The format is
-    /// deliberately English while the surrounding chrome stays localized (SPEC-4.8):
+    /// deliberately English while the surrounding chrome stays localized:
     /// the overline reads <c>NEW 06/14/2026</c> in every UI language.
     /// </summary>
     private sealed class NewSinceDateConverter : IValueConverter
