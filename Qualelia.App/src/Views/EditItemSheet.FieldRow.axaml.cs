@@ -1,8 +1,8 @@
 /*
  * Builds the editor row for one custom field entirely in code and returns it, registering each
  * interactive control under a fixed name in the supplied name scope. No binding names a source, so
- * all of them resolve against the data context the row inherits: the field's Label, Name, Value,
- * IsEditable, IsProtected, Error and commands. The row's Actions slot gets the generate, protect
+ * all of them resolve against the data context the row inherits: the field's DisplayName, Name, Value,
+ * IsWritable, IsProtected, NameProblem and commands. The row's Actions slot gets the generate, protect
  * and remove buttons. Its Content gets a two-column name/value grid, then the error line, then the
  * strength caption.
  */
@@ -70,7 +70,7 @@ internal sealed partial class EditItemSheet : UserControl
         protect.Bind(InputElement.IsEnabledProperty, new Binding("IsWritable"));
         protect.Bind(ToggleButton.IsCheckedProperty, new Binding("IsProtected"));
         ToolTip.SetTip(protect, Strings.ProtectThisField);
-        // The accessible name is Label run through the Strings.ProtectValue format, so a screen
+        // The accessible name is DisplayName run through the Strings.ProtectValue format, so a screen
         // reader hears which field the toggle protects, while the tooltip stays generic.
         protect.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = Strings.ProtectValue });
 
@@ -128,7 +128,7 @@ internal sealed partial class EditItemSheet : UserControl
         valueInput.Classes.Add("bare");
         valueInput.AllowsPaste = true;
         valueInput.Bind(InputElement.IsEnabledProperty, new Binding("IsWritable"));
-        // Value reaches the input through Sink, while MaskedLength is fed Value.Length by a
+        // Value reaches the input through Sink, while MaskedLength is fed Value.MaskedLength by a
         // separate binding.
         valueInput.Bind(MaskedInput.SinkProperty, new Binding("Value"));
         valueInput.Bind(MaskedInput.PlaceholderTextProperty, new Binding("ValuePlaceholder"));
@@ -139,7 +139,7 @@ internal sealed partial class EditItemSheet : UserControl
         body.Children.Add(error);
         error.Classes.Add("caption");
         error.Classes.Add("danger");
-        // The error line shows only when HasError is true, and Error feeds both Announcer.Says and
+        // The error line shows only when HasNameProblem is true, and NameProblem feeds both Announcer.Says and
         // the visible text, so the announced message matches the one on screen.
         error.Bind(Visual.IsVisibleProperty, new Binding("HasNameProblem"));
         error.Bind(Announcer.SaysProperty, new Binding("NameProblem"));
