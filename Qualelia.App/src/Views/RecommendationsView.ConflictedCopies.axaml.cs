@@ -2,7 +2,7 @@
  * Builds, in code, the row shown for a copy kept after a conflicting save. Each built row binds
  * its text blocks and buttons by property name to the item's data context: a summary, the review
  * text, an error message, visibility flags and three commands. The flags shape a simple flow. The
- * review button shows while CanReview is true. Once IsReviewing is true, the review text, Cancel
+ * review button shows while OffersReview is true. Once IsReviewed is true, the review text, Cancel
  * and Merge appear. Cancel and Merge stay disabled unless IsIdle is true.
  */
 using Avalonia;
@@ -76,7 +76,7 @@ internal sealed partial class RecommendationsView : UserControl
         error.TextWrapping = TextWrapping.Wrap;
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("KpDanger"));
         error.Bind(TextBlock.TextProperty, new Binding("Message"));
-        // HasError decides visibility separately from ErrorMessage, so the two must be kept
+        // HasMessage decides visibility separately from Message, so the two must be kept
         // consistent by the data context.
         error.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
 
