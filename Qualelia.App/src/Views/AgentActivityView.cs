@@ -2,8 +2,8 @@
  * Builds the agent list page's controls in code: one factory makes an agent row, one makes an
  * activity line, and one makes the panel that stacks the activity lines. The builders set no data
  * themselves. Every text, visibility and class flag comes from bindings that resolve against the
- * DataContext each built control receives. The item must therefore expose ServiceUrl, Initial,
- * Name, Caption, HasCaption, IsOk, Attribution, Label and Detail. Each call returns a fresh
+ * DataContext each built control receives. The item must therefore expose StatusDetail, Initials,
+ * Title, Named, HasNamed, IsLive, Status, Label and Detail. Each call returns a fresh
  * control tree, so one builder can serve every item.
  */
 using Avalonia;
@@ -81,7 +81,7 @@ internal sealed partial class AgentActivityView : UserControl
         Grid.SetColumn(caption, 1);
         caption.Classes.Add("caption");
         caption.Bind(TextBlock.TextProperty, new Binding("Named"));
-        // The caption hides when HasCaption is false, so its Auto column collapses to zero width.
+        // The caption hides when HasNamed is false, so its Auto column collapses to zero width.
         caption.Bind(IsVisibleProperty, new Binding("HasNamed"));
         caption.VerticalAlignment = VerticalAlignment.Center;
 
@@ -95,7 +95,7 @@ internal sealed partial class AgentActivityView : UserControl
         var dot = new Border();
         status.Children.Add(dot);
         dot.Classes.Add("dot");
-        // The "ok" class is added while IsOk is true and removed otherwise.
+        // The "ok" class is added while IsLive is true and removed otherwise.
         dot.BindClass("ok", new Binding("IsLive"), null);
         dot.VerticalAlignment = VerticalAlignment.Center;
 
