@@ -39,7 +39,7 @@ internal sealed partial class ReceiveShareView : UserControl
         // find it; the names are fixed, so two rows built into one scope would share them.
         scope.Register("CopyReceived", pressToCopy);
         pressToCopy.Classes.Add("quiet");
-        // Hover reveal follows the same CanReveal flag that swaps the two children below.
+        // Hover reveal follows the same IsProtected flag that swaps the two children below.
         pressToCopy.Bind(PressToCopy.RevealsOnHoverProperty, new Binding(nameof(ReceivedFieldRow.IsProtected)));
         pressToCopy.Bind(Button.CommandProperty, new Binding(nameof(ReceivedFieldRow.CopyCommand)));
         pressToCopy.Bind(PressToCopy.SelectionLabelProperty, new Binding(nameof(ReceivedFieldRow.Label)));
@@ -59,7 +59,7 @@ internal sealed partial class ReceiveShareView : UserControl
         selectableTextBlock.Classes.Add("value");
         selectableTextBlock.Focusable = true;
         selectableTextBlock.TextWrapping = TextWrapping.Wrap;
-        // The leading "!" negates CanReveal, so the plain text shows only when the value cannot be
+        // The leading "!" negates IsProtected, so the plain text shows only when the value cannot be
         // revealed.
         selectableTextBlock.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(ReceivedFieldRow.IsProtected)));
         selectableTextBlock.Bind(TextBlock.TextProperty, new Binding(nameof(ReceivedFieldRow.Shown)));

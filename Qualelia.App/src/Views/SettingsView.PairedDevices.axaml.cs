@@ -1,7 +1,7 @@
 /*
  * Builds the paired-device row in code, binding every element to the row's data context (Name,
  * Summary, Identity, IsConfirmingRemove). The row therefore follows whatever device object the
- * hosting list supplies. Two slots each hold a pair of elements that swap on IsConfirmingUnpair:
+ * hosting list supplies. Two slots each hold a pair of elements that swap on IsConfirmingRemove:
  * the unpair button or the cancel/confirm pair, and the status line or the question. All three
  * buttons resolve their commands from the data context of the nearest ancestor ItemsControl and
  * pass the device itself, so the list's view model changes the confirming state.
