@@ -35,10 +35,9 @@ internal sealed partial class TrashView : UserControl {
             if (TopLevel.GetTopLevel(this) is
                   Window { IsVisible: true } window
                 && KeyboardIsHere(window)) {
-              // The cast gives both branches the common InputElement type.
               InputElement? target = split!.ShowsBack
                 ? this.FindControl<Button>("BackToList")
-                : (InputElement?)this.FindControl<ListBox>("TrashRows");
+                : this.FindControl<ListBox>("TrashRows");
               // If the named control is not found, no focus change happens.
               target?.Focus(NavigationMethod.Tab);
             }
