@@ -1,6 +1,6 @@
 /*
- * Builds the reminder section in code: a level-3 heading bound to ReminderReason, with
- * ReminderReasonDetail as its tooltip, above a bordered list bound to Reminders. A GroupedRows
+ * Builds the reminder section in code: a level-3 heading bound to Heading, with
+ * Reason as its tooltip, above a bordered list bound to Rows. A GroupedRows
  * panel lays out the rows, and each ReminderRow item is shown by a row from CreateReminderRow.
  */
 using Avalonia.Automation;
