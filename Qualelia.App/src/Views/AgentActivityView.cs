@@ -16,7 +16,7 @@ using Qualelia.App.Controls;
 namespace Qualelia.App.Views;
 
 /// <summary>
-/// "Agents" list-page content. Columns: name (service URL hovers as a
+/// "Agents" list-page content. Columns: name (status detail hovers as a
 /// tooltip) / recent attribution (one line under the name).
 /// </summary>
 internal sealed partial class AgentActivityView : UserControl
@@ -35,7 +35,7 @@ internal sealed partial class AgentActivityView : UserControl
             ColumnSpacing = 12,
         };
         // The tooltip is bound on the row grid itself, so hovering anywhere on the row shows the
-        // service URL.
+        // status detail.
         row.Bind(ToolTip.TipProperty, new Binding("StatusDetail"));
 
         var tile = new Border();
