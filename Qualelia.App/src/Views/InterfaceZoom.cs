@@ -4,6 +4,7 @@
  */
 using System;
 using System.Linq;
+using Qualelia.Core.Settings;
 
 namespace Qualelia.App.Views;
 
@@ -17,22 +18,22 @@ static class InterfaceZoom
 	/// </summary>
 	static readonly int[] _steps = { 100, 125, 150, 175, 200 };
 
-	internal static int Percent { get; private set; } = 100;
+	internal static int Percent { get; private set; } = WindowLayout.ActualSizePercent;
 
 	/// <summary>Current scale as a fraction: 1.0 at the 100% step,
 	/// 1.25/1.5/1.75/2.0 above it.</summary>
 	internal static double Factor => Percent / 100.0;
 
-	internal static bool CanEnlarge => Percent < 200;
+	internal static bool CanEnlarge => Percent < WindowLayout.LargestZoomPercent;
 
-	internal static bool CanReduce => Percent > 100;
+	internal static bool CanReduce => Percent > WindowLayout.ActualSizePercent;
 
 	/// <summary>Fires after a change.</summary>
 	internal static event Action? Changed;
 
 	internal static void Set(int percent)
 	{
-		int clamped = Math.Clamp(percent, 100, 200);
+		int clamped = Math.Clamp(percent, WindowLayout.ActualSizePercent, WindowLayout.LargestZoomPercent);
 		// Skipping equal values means a step at either end fires no event.
 		if (clamped != Percent)
 		{
@@ -49,5 +50,5 @@ static class InterfaceZoom
 	internal static void Reduce() =>
 		Set(_steps.LastOrDefault(step => step < Percent, Percent));
 
-	internal static void ActualSize() => Set(100);
+	internal static void ActualSize() => Set(WindowLayout.ActualSizePercent);
 }
