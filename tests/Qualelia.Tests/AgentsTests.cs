@@ -105,7 +105,7 @@ public sealed class AgentsTests : IDisposable
 
         var log = new LogViewModel(_log);
         Assert.Equal(2, log.Rows.Count);
-        Assert.Contains(log.Rows, row => row.Caller == "tester" && row.Subject == "GitHub" && row.Unhappy);
+        Assert.Contains(log.Rows, row => row.Caller == "tester" && row.Subject == "GitHub" && row.Danger);
         log.VerifyCommand.Execute(null);
         Assert.True(log.IsIntact, log.Integrity);
 

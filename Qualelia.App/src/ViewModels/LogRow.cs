@@ -58,9 +58,9 @@ internal sealed record LogRow(AuditEntry Entry, DateTimeOffset? At, LogTone Tone
 
     internal bool Ok => Tone == LogTone.Ok;
 
-    internal bool Unhappy => Tone == LogTone.Danger;
+    internal bool Danger => Tone == LogTone.Danger;
 
-    internal bool DaemonDead => Tone == LogTone.Info;
+    internal bool Info => Tone == LogTone.Info;
 
     internal bool Muted => Tone == LogTone.Muted;
 

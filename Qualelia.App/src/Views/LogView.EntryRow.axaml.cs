@@ -139,8 +139,8 @@ internal sealed partial class LogView : UserControl
         // and sits in an Auto column, column 0 collapses to zero width. The edited mark in column
         // 1 then sits where the dot would be.
         dot.BindClass("ok", new Binding("Ok"), null);
-        dot.BindClass("danger", new Binding("Unhappy"), null);
-        dot.BindClass("info", new Binding("DaemonDead"), null);
+        dot.BindClass("danger", new Binding("Danger"), null);
+        dot.BindClass("info", new Binding("Info"), null);
         Grid.SetColumn(dot, 0);
 
         var editedIcon = new KpIcon { Icon = "alert-triangle", Size = 14 };
@@ -185,8 +185,8 @@ internal sealed partial class LogView : UserControl
         // These are the same three flags as the dot's, so the outcome text and dot share one
         // color. The extra muted class applies only to the text.
         result.BindClass("ok", new Binding("Ok"), null);
-        result.BindClass("danger", new Binding("Unhappy"), null);
-        result.BindClass("info", new Binding("DaemonDead"), null);
+        result.BindClass("danger", new Binding("Danger"), null);
+        result.BindClass("info", new Binding("Info"), null);
         result.BindClass("muted", new Binding("Muted"), null);
         Grid.SetColumn(result, 2);
 
