@@ -19,7 +19,7 @@ internal sealed class EnvApprovalViewModel : PromptViewModel
         Profile = prompt.Profile;
         Command = prompt.Command;
         Directory = prompt.Directory;
-        RunName = prompt.Command.Length <= RunApprovalViewModel.CommandLength ? prompt.Command : string.Concat(prompt.Command.AsSpan(0, RunApprovalViewModel.CommandLength - 1), "…");
+        RunName = RunApprovalViewModel.ShortCommand(prompt.Command);
         EnvKeys = [.. prompt.Keys.Select((key, i) => new EnvApprovalKey(key, i < prompt.Entries.Count ? prompt.Entries[i] : string.Empty))];
         EnvFileLines = string.Join(Environment.NewLine, prompt.FileLines);
         Entries = string.Join(", ", prompt.Entries.Distinct(StringComparer.Ordinal));
