@@ -755,13 +755,9 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
                 // it cannot be confirmed.
                 Prepare(value);
             }
-            else if (EnvProfileNames.IsValid(NewReviewStage, out _))
-            {
-                Prepare(NewReviewStage);
-            }
             else
             {
-                WithdrawProposal();
+                PrepareTyped();
             }
         }
     }
@@ -784,14 +780,7 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
             if (SetProperty(ref _newReviewStage, EnvNameTyping.Stage(value ?? string.Empty))
                 && IsNamingStage)
             {
-                if (EnvProfileNames.IsValid(_newReviewStage, out _))
-                {
-                    Prepare(_newReviewStage);
-                }
-                else
-                {
-                    WithdrawProposal();
-                }
+                PrepareTyped();
             }
         }
     }
@@ -880,8 +869,18 @@ internal sealed partial class ProjectFolderViewModel : ObservableObject
         Review(FolderAdoption.PrepareFile(vault, _reviewed, _project, stage, Git));
     }
 
-    private void WithdrawProposal()
+    /// <summary>
+    /// Prepares the typed stage name when it is valid; otherwise withdraws the earlier proposal so
+    /// it cannot be confirmed for a stage other than the one shown.
+    /// </summary>
+    private void PrepareTyped()
     {
+        if (EnvProfileNames.IsValid(_newReviewStage, out _))
+        {
+            Prepare(_newReviewStage);
+            return;
+        }
+
         _adoption = null;
         ConfirmMoveCommand.NotifyCanExecuteChanged();
         ImportKeepCommand.NotifyCanExecuteChanged();
