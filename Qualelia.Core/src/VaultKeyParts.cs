@@ -22,11 +22,6 @@ public sealed class VaultKeyParts : IDisposable
     // A key's bytes: one version byte, the hardware slot byte, then each part in turn as a
     // big-endian length and its bytes.
     private const byte _format = 1;
-    /// <summary>
-    /// FromBytes rejects any part longer than this, the same limit at which ToBytes stops, where
-    /// the checked cast in Write throws.
-    /// </summary>
-    private const int _longestPart = ushort.MaxValue;
     private byte[]? _password;
     private byte[]? _keyfile;
     private bool _disposed;
@@ -140,12 +135,13 @@ public sealed class VaultKeyParts : IDisposable
 
     private static ReadOnlySpan<byte> Read(ReadOnlySpan<byte> bytes, ref int at)
     {
-        // Both checks run before slicing, so a short input or an oversized length throws
-        // Unreadable rather than an index error.
+        // Both checks run before slicing, so a short input or a length past its end throws
+        // Unreadable rather than an index error. A part is as long as the two-byte length says, up
+        // to the 65535 bytes at which the checked cast in Write throws.
         if (bytes.Length - at < 2) throw Unreadable();
         var length = BinaryPrimitives.ReadUInt16BigEndian(bytes[at..]);
         at += 2;
-        if (length > _longestPart || bytes.Length - at < length) throw Unreadable();
+        if (bytes.Length - at < length) throw Unreadable();
         var part = bytes.Slice(at, length);
         at += length;
         return part;
