@@ -1,7 +1,8 @@
 // Browser jobs: a browser paired over the vault's pipe through the pairing window and listed in the
 // settings' pairings; through the Core's own classes, a login looked up for a page by its site (and
 // not for a look-alike host), a pairing listed, removed, then no longer vouched for, and the
-// native-messaging host turned on and off from the settings' browser rows under a temporary HOME.
+// native-messaging host turned on and off from the settings' browser rows under a temporary HOME, making
+// the missing command link that its manifest names.
 using System.Security.Cryptography;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;
@@ -12,7 +13,9 @@ using Qualelia.Core.Browser;
 using Qualelia.Core.Clients;
 using Qualelia.Core.Internal;
 using Qualelia.Core.Ipc;
+using Qualelia.Core.Linking;
 using Qualelia.Core.Ownership;
+using Qualelia.Infrastructure;
 
 namespace Qualelia.Tests;
 
@@ -144,5 +147,20 @@ public sealed class BrowserTests : IDisposable
         Toggle(HostBrowser.Firefox);
         Assert.All(manifests, manifest => Assert.False(File.Exists(manifest)));
         Assert.Equal("Firefox no longer starts qualelia. LibreWolf reads the same setting, so it is off too.", rows.Message);
+    }
+
+    [Fact]
+    public void Turning_the_host_on_makes_the_missing_command_link_that_the_manifest_names()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(_dir, "home")).FullName;
+        Assert.True(SemanticVersion.TryParse("1.2.0", out var version));
+        var link = new LinuxCliLink(home, new CliTarget(Path.Combine(_dir, "Qualelia.AppImage"), ThroughAppImage: true), version, null);
+        var places = HostPlaces.From(name => name == "HOME" ? home : null, McpClientPlatform.Linux);
+        Assert.True(HostProgram.TryForTheApp(link, _dir, null!, null, out var program, out var error), error);
+        var rows = new BrowserHostsViewModel(new BrowserHosts(places, null, program), string.Empty);
+
+        rows.ChangeCommand.Execute(rows.Rows.Single(row => row.Browser == HostBrowser.Firefox));
+        Assert.Contains(link.LinkPath, File.ReadAllText(Path.Combine(home, ".mozilla", "native-messaging-hosts", "com.qualelia.browser.json")));
+        Assert.Equal(CliLinkState.ThisCopy, link.Read().State);
     }
 }

@@ -29,9 +29,9 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
         ICliLink? linuxLink, string appDirectory, McpAppImage appImage, string? pathVariable,
         [NotNullWhen(true)] out HostProgram? program, out string error) {
         if (linuxLink is not null) {
-            // Prepare is attached only when the link currently reads ThisCopy. In any other state
-            // the link path is still named, but with nothing to prepare.
-            program = new(linuxLink.LinkPath, linuxLink.Read().State == CliLinkState.ThisCopy
+            // Prepare is attached unless the link already reads ThisCopy, so a missing or stale
+            // link is made before the registration names its path.
+            program = new(linuxLink.LinkPath, linuxLink.Read().State != CliLinkState.ThisCopy
                 ? () => Linked(linuxLink)
                 : null);
             // This branch always succeeds and leaves error empty, and the locator is never
