@@ -140,7 +140,7 @@ namespace Qualelia.App.Views
                 // The name keeps the default column 0.
                 Grid.SetColumn(count, 1);
                 count.Classes.Add("count");
-                count.Bind(TextBlock.TextProperty, new Binding("VaultSaveStatus"));
+                count.Bind(TextBlock.TextProperty, new Binding("Count"));
                 count.VerticalAlignment = VerticalAlignment.Center;
                 row.Children.Add(count);
 
