@@ -48,7 +48,7 @@ internal sealed record AuditHistory(AuditReadKind Kind, string Error)
             return new(AuditReadKind.Unchecked, report.Error);
         }
 
-        // A Tampered verdict marks the whole read as tampered but still carries every entry, so
+        // A Broken verdict marks the whole read as broken but still carries every entry, so
         // the window can show which lines broke. Edited keeps only the lines of findings that are
         // breaks. Total counts the entries read, not the unreadable ones.
         return new(report.Verdict == AuditChainVerdict.Broken ? AuditReadKind.Broken : AuditReadKind.Intact, string.Empty)

@@ -1,8 +1,9 @@
 /*
  * Outcome codes for the email sign-in flow: one poll of a pending sign-in, one verification by
- * code or link, watching a sign-in until it stops, and finishing one from a link. No member is
- * numbered by hand, so each enum counts from zero in the order written. Its first member is what
- * an unset value holds; for SignInConfirm that is Confirmed.
+ * code or link, and watching a sign-in until it stops (finishing one from a link answers with
+ * SignInLinkEnd, in SignInLink.cs). No member is numbered by hand, so each enum counts from zero
+ * in the order written. Its first member is what an unset value holds; for SignInConfirm that is
+ * Confirmed.
  */
 namespace Qualelia.Core.Account
 {
