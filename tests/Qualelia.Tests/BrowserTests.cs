@@ -1,8 +1,8 @@
 // Browser jobs: a browser paired over the vault's pipe through the pairing window and listed in the
 // settings' pairings; through the Core's own classes, a login looked up for a page by its site (and
 // not for a look-alike host), a pairing listed, removed, then no longer vouched for, and the
-// native-messaging host turned on and off from the settings' browser rows under a temporary HOME, making
-// the missing command link that its manifest names.
+// native-messaging host turned on and off from the settings' browser rows under a temporary HOME,
+// making the missing command link that its manifest names.
 using System.Security.Cryptography;
 using Qualelia.App.Session;
 using Qualelia.App.ViewModels;

@@ -29,11 +29,9 @@ public sealed record HostProgram(string Path, Func<string?>? Prepare = null) {
         ICliLink? linuxLink, string appDirectory, McpAppImage appImage, string? pathVariable,
         [NotNullWhen(true)] out HostProgram? program, out string error) {
         if (linuxLink is not null) {
-            // Prepare is attached unless the link already reads ThisCopy, so a missing or stale
-            // link is made before the registration names its path.
-            program = new(linuxLink.LinkPath, linuxLink.Read().State != CliLinkState.ThisCopy
-                ? () => Linked(linuxLink)
-                : null);
+            // Prepare makes a missing or stale link before the registration names its path; Link
+            // reads the link when it runs and leaves one that names this copy as it is.
+            program = new(linuxLink.LinkPath, () => Linked(linuxLink));
             // This branch always succeeds and leaves error empty, and the locator is never
             // consulted.
             error = string.Empty;
